@@ -1,0 +1,60 @@
+using ParquetFormat;
+using Zensaren.Drawing.Import;
+
+namespace Zensaren.Tests;
+
+/// The decoders under the file formats: Snappy pages, Thrift compact structs, .lin line types.
+public class FormatTests
+{
+    [Fact]
+    public void SnappyExpandsLiteralsAndOverlappingCopies()
+    {
+        // Size 9, a literal "abc", then a copy of 6 at offset 3 (one extra offset byte).
+        byte[] block = [9, 2 << 2, (byte)'a', (byte)'b', (byte)'c', 1 | (2 << 2), 3];
+        Assert.Equal("abcabcabc", System.Text.Encoding.ASCII.GetString(SnappyCodec.Decompress(block)));
+        // A copy reaching before the start, and a block shorter than it says, are damaged.
+        Assert.Throws<InvalidDataException>(() => SnappyCodec.Decompress(new byte[] { 4, 1 | (0 << 2), 9 }));
+        Assert.Throws<InvalidDataException>(() => SnappyCodec.Decompress(new byte[] { 5, 1 << 2, 1, 2 }));
+    }
+
+    [Fact]
+    public void ThriftReadsWhatTheWriterWrote()
+    {
+        var bytes = new Thrift.Writer().Int(1, -7).Text(2, "page").Begin(4).Long(1, 1L << 40).End()
+            .BeginList(5, Thrift.TI32, 3).ListInt(1).ListInt(2).ListInt(3).Finish().ToArray();
+        var f = new Thrift.Reader(bytes, 0).ReadStruct();
+        Assert.Equal(-7, f.Int(1));
+        Assert.Equal("page", f.Text(2));
+        Assert.Equal(1L << 40, f.Sub(4)!.Long(1));
+        Assert.Equal(new object[] { 1L, 2L, 3L }, f.Items(5));
+        Assert.Equal(0, f.Int(9));
+        // Cut short, or a list longer than the data, is refused.
+        Assert.Throws<InvalidDataException>(() => new Thrift.Reader(bytes[..4], 0).ReadStruct());
+        Assert.Throws<InvalidDataException>(() => new Thrift.Reader([0x19, 0xF5, 0xFF, 0x7F], 0).ReadStruct());
+    }
+
+    [Fact]
+    public void LinFileConvertsToMillimetresAndSkipsWhatHasNoGap()
+    {
+        var skipped = new List<string>();
+        var types = LinFile.Parse("""
+            ;; test
+            *DASHDOT, Dash dot __ . __
+            A,.5,-.25,0,-.25
+            *SOLIDONLY
+            A,1
+            *FENCE,Fence with text
+            A,.25,-.1,["X",STANDARD,S=.1],-.1
+            """, 25.4, skipped);
+        Assert.Equal(["SOLIDONLY"], skipped);
+        Assert.Equal(2, types.Count);
+        Assert.Equal("Dash dot __ . __", types[0].Description);
+        Assert.Equal(new[] { 12.7, 6.35, 0.1, 6.35 }, types[0].Dashes);
+        Assert.True(types[1].Complex);
+        Assert.Equal(new[] { 6.35, 5.08 }, types[1].Dashes);
+        // A pattern starting with a gap is turned to start with a dash; a long one is capped.
+        Assert.Equal(new[] { 2.0, 3.0 }, LinFile.Dashes([-1, 2, -2]));
+        Assert.Equal(new[] { 99.9, 1.0 }, LinFile.Dashes([500, -1]));
+        Assert.Equal(types[0].Dashes, LinFile.Parse(LinFile.Write([(types[0].Name, null, types[0].Dashes)]), 1)[0].Dashes);
+    }
+}

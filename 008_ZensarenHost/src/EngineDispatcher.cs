@@ -1,0 +1,108 @@
+using System.Buffers.Binary;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Zensaren.Model;
+using Zensaren.Platform;
+using Zensaren.Protocol;
+
+namespace Zensaren.Host;
+
+/// <summary>
+/// The model's requests: parses each one, runs the command or query that a module registered
+/// under its method's name, and answers with a reply. A command's change comes back as a diff,
+/// for the hub to send to every client. Only one request runs at a time (the hub's gate).
+/// </summary>
+public sealed class EngineDispatcher(Session session, ProjectFiles files, Recovery? recovery, ISupportDesk desk)
+{
+    public TemplateLibrary? Templates { get; init; }
+    public FurnitureLibrary? Furniture { get; init; }
+
+    /// <summary>Where the running request reports its progress, if its caller listens.</summary>
+    public Action<JsonNode?>? Progress { get; set; }
+
+    public ProjectFiles Files => files;
+    public Recovery? Recovery => recovery;
+
+    private readonly List<byte[]> _callerFrames = [];
+
+    public Task<(byte[] Reply, Diff? Diff)> HandleAsync(string text, Caller caller)
+    {
+        JsonNode? id = null;
+        try
+        {
+            if (JsonNode.Parse(text) is not JsonObject msg) throw new CommandException("A request is a JSON object.");
+            id = msg["id"]?.DeepClone();
+            string method = msg["method"] is JsonValue v && v.TryGetValue(out string? m) ? m : throw new CommandException("The request names no method.");
+            var p = msg["params"] as JsonObject ?? [];
+            (JsonNode? result, Diff? diff) = Run(method, p, caller);
+            return Task.FromResult((BinaryFrame.Encode(new Reply(id, result)), diff is { Empty: false } ? diff : null));
+        }
+        catch (JsonException) { return Failed(id, "The request is not JSON."); }
+        catch (Exception e) when (e is CommandException or ModelException or ExprException or InvalidOperationException)
+        {
+            return Failed(id, e.Message);
+        }
+    }
+
+    private static Task<(byte[], Diff?)> Failed(JsonNode? id, string error) =>
+        Task.FromResult((BinaryFrame.Encode(new Reply(id, null, error)), (Diff?)null));
+
+    private (JsonNode?, Diff?) Run(string method, JsonObject p, Caller caller)
+    {
+        if (method == "support.open")
+        {
+            if (caller.Remote) throw new CommandException("Only this computer's window opens links.");
+            desk.Open((string?)p["link"] ?? "", p);
+            return (new JsonObject { ["opened"] = true }, null);
+        }
+        if (session.IsCommand(method))
+        {
+            if (!caller.MayEdit) throw new CommandException("This connection may look, not change the project.");
+            return session.Run(method, p, caller.Author);
+        }
+        if (session.Knows(method)) return (session.Query(method, p), null);
+        throw new CommandException($"There is no method „{method}”.");
+    }
+
+    /// <summary>A change in the pieces it is sent in: here, whole.</summary>
+    public IEnumerable<Diff> Parts(Diff diff) => [diff];
+
+    /// <summary>A diff as one frame: its header lists the nodes and render items, and each render
+    /// item's positions (float32) and indices (uint32) are ranges of the payload, in bytes.</summary>
+    public byte[] DiffFrame(Diff part, string author)
+    {
+        using var payload = new MemoryStream();
+        var render = new JsonArray();
+        foreach (RenderItem r in part.Render)
+        {
+            long at = payload.Length;
+            payload.Write(MemoryMarshal.AsBytes(r.Positions.AsSpan()));
+            long indices = payload.Length;
+            payload.Write(MemoryMarshal.AsBytes(r.Indices.AsSpan()));
+            render.Add(new JsonObject
+            {
+                ["nodeId"] = r.NodeId, ["key"] = r.Key, ["color"] = r.Color,
+                ["positions"] = new JsonArray(at, indices - at), ["indices"] = new JsonArray(indices, payload.Length - indices),
+            });
+        }
+        var header = new JsonObject
+        {
+            ["event"] = "diff",
+            ["reset"] = part.Reset,
+            ["nodes"] = new JsonArray(part.Nodes.Select(n => (JsonNode?)n.Data.DeepClone()).ToArray()),
+            ["removed"] = new JsonArray(part.RemovedNodes.Select(x => (JsonNode?)x).ToArray()),
+            ["render"] = render,
+            ["renderRemoved"] = new JsonArray(part.RenderRemoved.Select(x => (JsonNode?)x).ToArray()),
+        };
+        return BinaryFrame.Encode(header, payload.ToArray());
+    }
+
+    /// <summary>Frames the last request left for its caller alone.</summary>
+    public IEnumerable<byte[]> TakeCallerFrames()
+    {
+        byte[][] frames = [.. _callerFrames];
+        _callerFrames.Clear();
+        return frames;
+    }
+}

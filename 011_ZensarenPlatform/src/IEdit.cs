@@ -1,0 +1,31 @@
+using Zensaren.Model;
+
+namespace Zensaren.Platform;
+
+/// <summary>The changes a command makes to the model, all kept as one version.</summary>
+public interface IEdit
+{
+    /// <summary>The model as the command has changed it so far.</summary>
+    IModelView Model { get; }
+    string NewId();
+    void Add(Entity e);
+    void Replace(Entity e);
+    void Remove(string id);
+    void AddRelation(Relation r);
+    void ReplaceRelation(Relation r);
+    void RemoveRelation(string id);
+}
+
+/// <summary>What a command runs with: its edit, the services, and who asked.</summary>
+public interface ICommandContext : IEdit
+{
+    IServices Services { get; }
+    string Author { get; }
+}
+
+/// <summary>What a query reads.</summary>
+public interface IQueryContext
+{
+    IModelView Model { get; }
+    IServices Services { get; }
+}

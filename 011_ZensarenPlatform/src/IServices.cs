@@ -1,0 +1,8 @@
+namespace Zensaren.Platform;
+
+/// <summary>The services that modules registered for each other, by the interface they implement.</summary>
+public interface IServices
+{
+    T? Get<T>() where T : class;
+    IEnumerable<T> All<T>() where T : class;
+}

@@ -1,0 +1,23 @@
+using System.Text.Json.Nodes;
+using Zensaren.Model;
+
+namespace Zensaren.Platform;
+
+/// <summary>What the modules registered, kept by the session.</summary>
+public sealed class ModuleRegistry : IModuleRegistry, IServices
+{
+    public Dictionary<string, (string Label, Func<ICommandContext, JsonObject, JsonNode?> Run)> Commands { get; } = [];
+    public Dictionary<string, Func<IQueryContext, JsonObject, JsonNode?>> Queries { get; } = [];
+    public Dictionary<string, Func<Entity, IModelView, IServices?, ElementGeometry?>> Geometries { get; } = [];
+    public Dictionary<string, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>>> QuantitySets { get; } = [];
+    private readonly List<object> _services = [];
+
+    public void Command(string name, string label, Func<ICommandContext, JsonObject, JsonNode?> run) => Commands[name] = (label, run);
+    public void Query(string name, Func<IQueryContext, JsonObject, JsonNode?> run) => Queries[name] = run;
+    public void Geometry(string cls, Func<Entity, IModelView, IServices?, ElementGeometry?> make) => Geometries[cls] = make;
+    public void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make) => QuantitySets[cls] = make;
+    public void Service<T>(T service) where T : class => _services.Add(service);
+
+    public T? Get<T>() where T : class => _services.OfType<T>().FirstOrDefault();
+    public IEnumerable<T> All<T>() where T : class => _services.OfType<T>();
+}

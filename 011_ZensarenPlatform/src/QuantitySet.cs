@@ -1,0 +1,7 @@
+namespace Zensaren.Platform;
+
+/// <summary>A named set of an element's quantities, as IFC's Qto sets.</summary>
+public sealed record QuantitySet(string Name, IReadOnlyList<Quantity> Quantities);
+
+/// <summary>One quantity: its name, value, kind (LENGTH, AREA, VOLUME, COUNT, ...) and label.</summary>
+public sealed record Quantity(string Name, double Value, string Kind, string? Label = null);

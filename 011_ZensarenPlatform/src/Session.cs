@@ -1,0 +1,224 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Zensaren.Geometry;
+using Zensaren.Model;
+
+namespace Zensaren.Platform;
+
+/// <summary>
+/// The one shared session: the model, its history, and what the modules registered. A command
+/// runs on an edit of the current version; when it returns, the edit becomes the next version and
+/// its diff is what the clients are sent. The session is not thread-safe: the engine runs one
+/// request at a time.
+/// </summary>
+public sealed class Session
+{
+    /// <summary>The engine's version, as the build stamps it.</summary>
+    public static string AppVersion { get; } =
+        typeof(Session).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "0.0.0";
+
+    public Product Product { get; }
+    public History History { get; } = new();
+    public ModuleRegistry Registry { get; } = new();
+
+    /// <summary>The project file the session was opened from or last saved to.</summary>
+    public string? Path { get; set; }
+
+    public ModelData Data { get; private set; } = ModelData.Empty;
+    public IModelView Model => Data;
+
+    private readonly ConcurrentQueue<DeliveryOutcome> _deliveries = new();
+    private int _nextId;
+
+    public Session(Product product, IEnumerable<IZensarenModule> modules)
+    {
+        Product = product;
+        foreach (IZensarenModule m in modules) m.Register(Registry);
+    }
+
+    // ── commands and queries ────────────────────────────────────────────
+
+    /// <summary>Runs a registered command; the change it made becomes a version of the history.</summary>
+    public (JsonNode? Result, Diff Diff) Run(string name, JsonObject args, string author)
+    {
+        var (label, run) = Registry.Commands.GetValueOrDefault(name);
+        if (run is null) throw new CommandException($"There is no command „{name}”.");
+        var edit = new Edit(this, author);
+        JsonNode? result = run(edit, args);
+        if (edit.Touched.Count == 0) return (result, new Diff());
+        Data = edit.Data;
+        History.Add(label, author, Data);
+        return (result, DiffOf(edit.Touched));
+    }
+
+    /// <summary>Runs a registered query on the model as it is.</summary>
+    public JsonNode? Query(string name, JsonObject args)
+    {
+        var run = Registry.Queries.GetValueOrDefault(name) ?? throw new CommandException($"There is no query „{name}”.");
+        return run(new QueryContext(Data, Registry), args);
+    }
+
+    public bool Knows(string name) => Registry.Commands.ContainsKey(name) || Registry.Queries.ContainsKey(name);
+    public bool IsCommand(string name) => Registry.Commands.ContainsKey(name);
+
+    /// <summary>The element's bodies, made by its class's geometry; null where it has none.</summary>
+    public ElementGeometry? Geometry(string id)
+    {
+        if (Data.Get(id) is not { } e || Registry.Geometries.GetValueOrDefault(e.Class) is not { } make) return null;
+        return make(e, Data, Registry);
+    }
+
+    /// <summary>The element's quantities, from its class's quantities and its geometry.</summary>
+    public IReadOnlyList<QuantitySet> Quantities(string id)
+    {
+        if (Data.Get(id) is not { } e || Registry.QuantitySets.GetValueOrDefault(e.Class) is not { } make) return [];
+        return make(e, Geometry(id), Data).ToList();
+    }
+
+    /// <summary>Replaces the whole model with what a project file held.</summary>
+    public Diff Load(IReadOnlyList<Entity> entities, IReadOnlyList<Relation> relations, string path, IReadOnlyDictionary<string, string> classes)
+    {
+        var data = ModelData.Empty;
+        foreach (Entity e in entities) data = data.Put(e);
+        foreach (Relation r in relations) data = data.Put(r);
+        Data = data;
+        Path = path;
+        History.Clear(Data);
+        var diff = DiffOf(data.Order, reset: true);
+        return diff;
+    }
+
+    string NewId()
+    {
+        string id;
+        do id = "z" + (++_nextId).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        while (Data.ById.ContainsKey(id) || Data.RelationsById.ContainsKey(id));
+        return id;
+    }
+
+    /// <summary>The diff of the ids a change touched, against the model as it is now.</summary>
+    private Diff DiffOf(IEnumerable<string> ids, bool reset = false)
+    {
+        var diff = new Diff { Reset = reset };
+        foreach (string id in ids.Distinct())
+        {
+            if (Data.Get(id) is { } e)
+            {
+                diff.Nodes.Add(new DiffNode(id, e.ToJson()));
+                diff.RenderRemoved.Add(id);
+                if (Geometry(id) is { } g)
+                    foreach (GeometryPart p in g.Parts)
+                        diff.Render.Add(Mesh(id, p));
+            }
+            else if (Data.RelationsById.GetValueOrDefault(id) is { } r) diff.Nodes.Add(new DiffNode(id, r.ToJson()));
+            else { diff.RemovedNodes.Add(id); diff.RenderRemoved.Add(id); }
+        }
+        return diff;
+    }
+
+    /// <summary>A body as triangles: each face's outer loop fanned from its first corner.</summary>
+    private static RenderItem Mesh(string id, GeometryPart p)
+    {
+        var positions = new float[p.Solid.Vertices.Length * 3];
+        for (int i = 0; i < p.Solid.Vertices.Length; i++)
+        {
+            Vec3 v = p.Solid.Vertices[i];
+            positions[3 * i] = (float)v.X; positions[3 * i + 1] = (float)v.Y; positions[3 * i + 2] = (float)v.Z;
+        }
+        var indices = new List<int>();
+        foreach (Face f in p.Solid.Faces)
+            for (int k = 1; k + 1 < f.Outer.Length; k++) indices.AddRange([f.Outer[0], f.Outer[k], f.Outer[k + 1]]);
+        return new RenderItem(id, p.Key, p.Color, positions, [.. indices]);
+    }
+
+    // ── work steps ──────────────────────────────────────────────────────
+
+    private (object Key, ModelData Start, HashSet<string> Touched)? _step;
+
+    /// <summary>Whether a connection holds a work step open: its changes are one, kept or undone together.</summary>
+    public bool StepOpen => _step is not null;
+
+    public bool OwnsStep(object key) => _step is { } s && ReferenceEquals(s.Key, key);
+
+    /// <summary>Undoes the open step of a connection that left without closing it.</summary>
+    public Diff? RollbackFor(object key)
+    {
+        if (_step is not { } s || !ReferenceEquals(s.Key, key)) return null;
+        _step = null;
+        Data = s.Start;
+        History.Add("Undone", "me", Data);
+        return DiffOf(s.Touched);
+    }
+
+    // ── deliveries ──────────────────────────────────────────────────────
+
+    /// <summary>Raised when background work has finished and waits to be handed out.</summary>
+    public event Action? DeliveryWaiting;
+
+    public bool DeliveriesWaiting => !_deliveries.IsEmpty;
+
+    public IEnumerable<DeliveryOutcome> TakeDeliveries()
+    {
+        while (_deliveries.TryDequeue(out DeliveryOutcome? d)) yield return d;
+    }
+
+    // ── the edit a command runs on ──────────────────────────────────────
+
+    private sealed class Edit(Session session, string author) : ICommandContext
+    {
+        public ModelData Data = session.Data;
+        public readonly List<string> Touched = [];
+        public IModelView Model => Data;
+        public IServices Services => session.Registry;
+        public string Author => author;
+        public string NewId() => session.NewId();
+
+        public void Add(Entity e)
+        {
+            if (Data.ById.ContainsKey(e.Id) || Data.RelationsById.ContainsKey(e.Id)) throw new ModelException($"{e.Id} is in the model already.");
+            Put(e.Id, Data.Put(e));
+        }
+
+        public void Replace(Entity e)
+        {
+            if (!Data.ById.ContainsKey(e.Id)) throw new ModelException($"There is no {e.Id} to change.");
+            Put(e.Id, Data.Put(e));
+        }
+
+        public void Remove(string id)
+        {
+            if (!Data.ById.ContainsKey(id)) throw new ModelException($"There is no {id} to remove.");
+            Put(id, Data.Drop(id));
+            // Relations name what they relate: one left with nothing on a side goes too.
+            foreach (Relation r in Data.RelationsOf(id).ToList())
+            {
+                var related = r.Related.Where(x => x != id).ToList();
+                if (r.Relating == id || related.Count == 0) Put(r.Id, Data.Drop(r.Id));
+                else Put(r.Id, Data.Put(r with { Related = related }));
+            }
+        }
+
+        public void AddRelation(Relation r)
+        {
+            if (Data.ById.ContainsKey(r.Id) || Data.RelationsById.ContainsKey(r.Id)) throw new ModelException($"{r.Id} is in the model already.");
+            Put(r.Id, Data.Put(r));
+        }
+
+        public void ReplaceRelation(Relation r)
+        {
+            if (!Data.RelationsById.ContainsKey(r.Id)) throw new ModelException($"There is no relation {r.Id} to change.");
+            Put(r.Id, Data.Put(r));
+        }
+
+        public void RemoveRelation(string id)
+        {
+            if (!Data.RelationsById.ContainsKey(id)) throw new ModelException($"There is no relation {id} to remove.");
+            Put(id, Data.Drop(id));
+        }
+
+        private void Put(string id, ModelData data) { Data = data; Touched.Add(id); }
+    }
+
+    private sealed record QueryContext(IModelView Model, IServices Services) : IQueryContext;
+}

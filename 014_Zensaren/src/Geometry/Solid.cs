@@ -1,0 +1,9 @@
+namespace Zensaren.Geometry;
+
+/// <summary>A closed body as its boundary: vertices and the planar faces between them, each face
+/// an outer loop of vertex indices, counter-clockwise seen from outside, with its holes.
+/// The tag names what made it.</summary>
+public sealed record Solid(Vec3[] Vertices, Face[] Faces, string Tag);
+
+/// <summary>One planar face of a solid.</summary>
+public sealed record Face(int[] Outer, int[][] Holes);

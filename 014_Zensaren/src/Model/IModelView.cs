@@ -1,0 +1,17 @@
+namespace Zensaren.Model;
+
+/// <summary>What a command or a query may read of the model.</summary>
+public interface IModelView
+{
+    Entity? Get(string id);
+    IEnumerable<Entity> OfClass(string cls);
+    /// <summary>Every entity, in the order they were added.</summary>
+    IEnumerable<Entity> Entities { get; }
+    IEnumerable<Relation> Relations { get; }
+    /// <summary>The relations that name the element, relating or related.</summary>
+    IEnumerable<Relation> RelationsOf(string id);
+    /// <summary>The element that the element is related to by a relation of that kind.</summary>
+    Entity? RelatingOf(string id, string kind);
+    /// <summary>The elements related to the element by relations of that kind.</summary>
+    IEnumerable<Entity> RelatedOf(string id, string kind);
+}

@@ -16,4 +16,25 @@ public static class Measure
         }
         return (lo, hi);
     }
+
+    /// <summary>The enclosed volume, by the divergence theorem over the faces (holes subtract).</summary>
+    public static double Volume(Solid s)
+    {
+        double v = 0;
+        foreach (var f in s.Faces)
+        {
+            v += LoopVolume(s.Vertices, f.Outer);
+            foreach (var h in f.Holes) v += LoopVolume(s.Vertices, h);
+        }
+        return Math.Abs(v);
+    }
+
+    // A planar loop's share: the signed volume of the tetrahedra from the origin over its fan.
+    private static double LoopVolume(Vec3[] v, int[] loop)
+    {
+        double sum = 0;
+        for (int k = 1; k + 1 < loop.Length; k++)
+            sum += Vec3.Dot(v[loop[0]], Vec3.Cross(v[loop[k]], v[loop[k + 1]])) / 6;
+        return sum;
+    }
 }

@@ -1,0 +1,31 @@
+namespace Zensaren.Geometry;
+
+/// <summary>Plan polygons as rings of points, the last joined back to the first.</summary>
+public static class Polygon2
+{
+    /// <summary>The area, positive for a counter-clockwise ring.</summary>
+    public static double SignedArea(IReadOnlyList<Vec2> ring)
+    {
+        double a = 0;
+        for (int i = 0; i < ring.Count; i++)
+            a += Vec2.Cross(ring[i], ring[(i + 1) % ring.Count]);
+        return a / 2;
+    }
+
+    /// <summary>The ring, turned counter-clockwise where it was not.</summary>
+    public static IEnumerable<Vec2> EnsureCcw(IReadOnlyList<Vec2> ring) =>
+        SignedArea(ring) < 0 ? ring.Reverse() : ring;
+
+    /// <summary>Whether the point lies inside the ring (even-odd rule).</summary>
+    public static bool Contains(IReadOnlyList<Vec2> ring, Vec2 p)
+    {
+        bool inside = false;
+        for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+        {
+            Vec2 a = ring[i], b = ring[j];
+            if ((a.Y > p.Y) != (b.Y > p.Y) && p.X < (b.X - a.X) * (p.Y - a.Y) / (b.Y - a.Y) + a.X)
+                inside = !inside;
+        }
+        return inside;
+    }
+}

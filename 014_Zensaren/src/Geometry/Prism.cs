@@ -1,0 +1,40 @@
+namespace Zensaren.Geometry;
+
+/// <summary>Solids swept straight up from a plan footprint.</summary>
+public static class Prism
+{
+    /// <summary>The footprint with its holes, from z up by height; null for a footprint with no
+    /// area or no height.</summary>
+    public static Solid? ExtrudeFootprint(IReadOnlyList<Vec2> outline, IReadOnlyList<IReadOnlyList<Vec2>> holes,
+        double z, double height, string name)
+    {
+        if (outline.Count < 3 || !(height > 1e-12) || Math.Abs(Polygon2.SignedArea(outline)) < 1e-12) return null;
+        var rings = new List<Vec2[]> { Polygon2.EnsureCcw(outline).ToArray() };
+        foreach (var h in holes)
+            if (h.Count >= 3 && Math.Abs(Polygon2.SignedArea(h)) > 1e-12)
+                rings.Add([.. Polygon2.EnsureCcw(h).Reverse()]);
+        var verts = new List<Vec3>();
+        var bottom = new List<int[]>();
+        var top = new List<int[]>();
+        foreach (var ring in rings)
+        {
+            bottom.Add([.. ring.Select((p, i) => verts.Count + i)]);
+            verts.AddRange(ring.Select(p => new Vec3(p.X, p.Y, z)));
+            top.Add([.. ring.Select((p, i) => verts.Count + i)]);
+            verts.AddRange(ring.Select(p => new Vec3(p.X, p.Y, z + height)));
+        }
+        var faces = new List<Face>
+        {
+            // The bottom looks down, so its loops run the other way round.
+            new([.. bottom[0].Reverse()], [.. bottom.Skip(1).Select(l => l.Reverse().ToArray())]),
+            new(top[0], [.. top.Skip(1)]),
+        };
+        for (int r = 0; r < rings.Count; r++)
+            for (int i = 0; i < rings[r].Length; i++)
+            {
+                int j = (i + 1) % rings[r].Length;
+                faces.Add(new Face([bottom[r][i], bottom[r][j], top[r][j], top[r][i]], []));
+            }
+        return new Solid([.. verts], [.. faces], name);
+    }
+}

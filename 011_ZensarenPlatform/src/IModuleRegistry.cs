@@ -4,12 +4,15 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>Where a module registers what it offers, by name: commands change the model,
-/// queries read it, and an element class gets its geometry and quantities.</summary>
+/// queries read it, an element class gets its description, geometry and quantities, and
+/// catalogs and services are there for the clients and the other modules.</summary>
 public interface IModuleRegistry
 {
     void Command(string name, string label, Func<ICommandContext, JsonObject, JsonNode?> run);
     void Query(string name, Func<IQueryContext, JsonObject, JsonNode?> run);
+    void Class(ClassDescriptor d);
     void Geometry(string cls, Func<Entity, IModelView, IServices?, ElementGeometry?> make);
     void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make);
+    void Catalog(string name, JsonNode items);
     void Service<T>(T service) where T : class;
 }

@@ -8,15 +8,21 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices
 {
     public Dictionary<string, (string Label, Func<ICommandContext, JsonObject, JsonNode?> Run)> Commands { get; } = [];
     public Dictionary<string, Func<IQueryContext, JsonObject, JsonNode?>> Queries { get; } = [];
+    public Dictionary<string, ClassDescriptor> Classes { get; } = [];
     public Dictionary<string, Func<Entity, IModelView, IServices?, ElementGeometry?>> Geometries { get; } = [];
     public Dictionary<string, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>>> QuantitySets { get; } = [];
+    public Dictionary<string, JsonNode> Catalogs { get; } = [];
     private readonly List<object> _services = [];
 
     public void Command(string name, string label, Func<ICommandContext, JsonObject, JsonNode?> run) => Commands[name] = (label, run);
     public void Query(string name, Func<IQueryContext, JsonObject, JsonNode?> run) => Queries[name] = run;
+    public void Class(ClassDescriptor d) => Classes[d.Class] = d;
     public void Geometry(string cls, Func<Entity, IModelView, IServices?, ElementGeometry?> make) => Geometries[cls] = make;
     public void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make) => QuantitySets[cls] = make;
-    public void Service<T>(T service) where T : class => _services.Add(service);
+    public void Catalog(string name, JsonNode items) => Catalogs[name] = items;
+
+    /// <summary>A service; one object registered twice (a module that is also its own service) counts once.</summary>
+    public void Service<T>(T service) where T : class { if (!_services.Contains(service)) _services.Add(service); }
 
     public T? Get<T>() where T : class => _services.OfType<T>().FirstOrDefault();
     public IEnumerable<T> All<T>() where T : class => _services.OfType<T>();

@@ -34,6 +34,7 @@ public sealed class Session
     public Session(Product product, IEnumerable<IZensarenModule> modules)
     {
         Product = product;
+        Registry.Service<ISolidBooleans>(new SolidBooleans());
         foreach (IZensarenModule m in modules) m.Register(Registry);
     }
 
@@ -117,7 +118,7 @@ public sealed class Session
         return diff;
     }
 
-    /// <summary>A body as triangles: each face's outer loop fanned from its first corner.</summary>
+    /// <summary>A body as triangles.</summary>
     private static RenderItem Mesh(string id, GeometryPart p)
     {
         var positions = new float[p.Solid.Vertices.Length * 3];
@@ -128,7 +129,7 @@ public sealed class Session
         }
         var indices = new List<int>();
         foreach (Face f in p.Solid.Faces)
-            for (int k = 1; k + 1 < f.Outer.Length; k++) indices.AddRange([f.Outer[0], f.Outer[k], f.Outer[k + 1]]);
+            foreach (var (a, b, c) in FaceTriangles.Of(p.Solid.Vertices, f)) indices.AddRange([a, b, c]);
         return new RenderItem(id, p.Key, p.Color, positions, [.. indices]);
     }
 

@@ -23,18 +23,19 @@ public static class Prism
             top.Add([.. ring.Select((p, i) => verts.Count + i)]);
             verts.AddRange(ring.Select(p => new Vec3(p.X, p.Y, z + height)));
         }
+        Vec3[] v = [.. verts];
         var faces = new List<Face>
         {
             // The bottom looks down, so its loops run the other way round.
-            new([.. bottom[0].Reverse()], [.. bottom.Skip(1).Select(l => l.Reverse().ToArray())]),
-            new(top[0], [.. top.Skip(1)]),
+            Face.Of(v, [.. bottom[0].Reverse()], [.. bottom.Skip(1).Select(l => l.Reverse().ToArray())]),
+            Face.Of(v, top[0], [.. top.Skip(1)]),
         };
         for (int r = 0; r < rings.Count; r++)
             for (int i = 0; i < rings[r].Length; i++)
             {
                 int j = (i + 1) % rings[r].Length;
-                faces.Add(new Face([bottom[r][i], bottom[r][j], top[r][j], top[r][i]], []));
+                faces.Add(Face.Of(v, [bottom[r][i], bottom[r][j], top[r][j], top[r][i]]));
             }
-        return new Solid([.. verts], [.. faces], name);
+        return new Solid(v, [.. faces], name);
     }
 }

@@ -235,7 +235,7 @@ public sealed class SolidBooleans : ISolidBooleans
             if (loop.Count < 3) continue;
             var arr = loop.ToArray();
             if (Area(verts, arr) < 1e-12) continue;
-            faces.Add(new Face(arr, []));
+            faces.Add(new Face(arr, [], p.Plane.N));
         }
         return faces.Count == 0 ? null : new Solid([.. verts], [.. faces], name);
     }

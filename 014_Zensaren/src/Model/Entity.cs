@@ -25,6 +25,10 @@ public sealed record Entity(string Id, string Class, string Name, JsonObject Att
     /// <summary>Whether the attribute is there at all.</summary>
     public bool Has(string key) => Attrs[key] is not null;
 
+    /// <summary>The same element under another name or with other attributes.</summary>
+    public Entity With(string? name = null, JsonObject? attrs = null) =>
+        this with { Name = name ?? Name, Attrs = attrs ?? Attrs };
+
     /// <summary>A copy of the attributes, for a command to change and write back.</summary>
     public JsonObject CloneAttrs() => (JsonObject)Attrs.DeepClone();
 

@@ -467,8 +467,8 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             {
                 // A spot with no proposed level draws no cross, label or snap.
                 if (Analysis.Proposed(c.Model, e, t, s) is not { } level) continue;
-                m.Line(s - new Vec2(mark1, 0), s + new Vec2(mark1, 0), "LEVELS", Pens.Default.Fine, "#000000");
-                m.Line(s - new Vec2(0, mark1), s + new Vec2(0, mark1), "LEVELS", Pens.Default.Fine, "#000000");
+                m.Line(s - new Vec2(mark1, 0), s + new Vec2(mark1, 0), "LEVELS", Pens.Default.Overhead, "#000000");
+                m.Line(s - new Vec2(0, mark1), s + new Vec2(0, mark1), "LEVELS", Pens.Default.Overhead, "#000000");
                 m.Text(new PenText(s + new Vec2(mark1 * 1.2, mark1 * 0.3), Zensaren.Drawing.Standards.FormatLevel(level, c.Book),
                     text.Height * 0.8, 0, "start", "bottom", false, text.Font), "#000000");
                 // Spots are offered as snap points so levels can be picked from the plan.

@@ -149,7 +149,7 @@ public static partial class LandXml
             // The plan is evaluated at both ends so the start and end points agree with the
             // prepared geometry, not only with the segment's own data.
             PlanPoint p1 = h.At(start), p2 = h.At(start + len);
-            double k1 = Alignment.CurvatureOf(s.StartRadius), k2 = Alignment.CurvatureOf(s.EndRadiusOf);
+            double k1 = Alignment.CurvatureOf(s.StartRadius), k2 = Alignment.CurvatureOf(s.EndRadius);
             // A segment with zero curvature at both ends is written as a line, whatever its type.
             if (s.Type == HorizontalType.Tangent || (k1 == 0 && k2 == 0))
             {

@@ -259,7 +259,7 @@ public static class Terrains
             {
                 // One above the highest point, so a cut prism always reaches through the top of
                 // the surface.
-                double topZ = t.Bounds.Hi.Z + 1;
+                double topZ = t.Bounds.Max.Z + 1;
                 foreach (var (pad, outline, level, holes) in pads)
                 {
                     try
@@ -367,7 +367,7 @@ public static class Terrains
         if (interval > 0)
         {
             // A mistyped interval could ask for millions of levels; the plan does not need them.
-            if ((t.Bounds.Hi.Z - t.Bounds.Lo.Z) / interval <= 2000)
+            if ((t.Bounds.Max.Z - t.Bounds.Min.Z) / interval <= 2000)
                 foreach (double level in t.Levels(interval))
                 {
                     // A level is major when it is a whole multiple of interval × majorEvery. With
@@ -518,8 +518,8 @@ public static class Terrains
         List<Quantity> items = [];
         items.Add(new("PlanArea", areaSum, "AREA", "Plan area"));
         items.Add(new("SurfaceArea", surfaceSum, "AREA", "Surface area"));
-        items.Add(new("MinElevation", t.Bounds.Lo.Z, "LENGTH", "Lowest point"));
-        items.Add(new("MaxElevation", t.Bounds.Hi.Z, "LENGTH", "Highest point"));
+        items.Add(new("MinElevation", t.Bounds.Min.Z, "LENGTH", "Lowest point"));
+        items.Add(new("MaxElevation", t.Bounds.Max.Z, "LENGTH", "Highest point"));
         items.Add(new("CutVolume", works.Sum(w => w.Cut), "VOLUME", "Cut"));
         items.Add(new("FillVolume", works.Sum(w => w.Fill), "VOLUME", "Fill"));
         // The parcel figures appear only when the parcel has at least three points.

@@ -14,7 +14,7 @@ namespace Zensaren.Host;
 public static class Program
 {
     /// <summary>The modules this build holds, each created and registered at the start.</summary>
-    public static IZensarenModule[] Modules() => [];
+    public static IZensarenModule[] Modules() => [new Zensaren.Civil.CivilModule()];
 
     /// <summary>This build: what the hello reply and the scripting gate read.</summary>
     public static Product Product(IEnumerable<IZensarenModule> modules) =>

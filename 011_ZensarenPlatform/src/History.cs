@@ -7,7 +7,7 @@ public sealed class History
 {
     public sealed record Version(string Label, string Author, ModelData Data, DateTimeOffset At);
 
-    private readonly List<Version> _versions = [new("Start", "me", ModelData.Empty, DateTimeOffset.UtcNow)];
+    private readonly List<Version> _versions = [];
 
     /// <summary>The name of an author by id, as the room knows it now.</summary>
     public Func<string, string?>? AuthorName { get; set; }

@@ -25,7 +25,7 @@ public sealed class Session
     /// <summary>The project file the session was opened from or last saved to.</summary>
     public string? Path { get; set; }
 
-    public ModelData Data { get; private set; } = ModelData.Empty;
+    public ModelData Data { get; private set; } = NewProject();
     public IModelView Model => Data;
 
     private readonly ConcurrentQueue<DeliveryOutcome> _deliveries = new();
@@ -34,7 +34,9 @@ public sealed class Session
     public Session(Product product, IEnumerable<IZensarenModule> modules)
     {
         Product = product;
+        History.Clear(Data);
         Registry.Service<ISolidBooleans>(new SolidBooleans());
+        CoreQueries.Register(Registry, this);
         foreach (IZensarenModule m in modules) m.Register(Registry);
     }
 
@@ -90,6 +92,20 @@ public sealed class Session
         return diff;
     }
 
+    /// <summary>A new project: the project, its site and building, and one storey at ±0.00.</summary>
+    private static ModelData NewProject()
+    {
+        var data = ModelData.Empty
+            .Put(new Entity("project", "IfcProject", "Project", []))
+            .Put(new Entity("site", "IfcSite", "Site", []))
+            .Put(new Entity("building", "IfcBuilding", "Building", []))
+            .Put(new Entity("storey", Spatial.Storey, "Ground floor", new JsonObject { ["elevation"] = 0.0, ["height"] = 3.0 }));
+        data = data.Put(new Relation("project-site", Assemblies.Aggregates, "project", ["site"]))
+            .Put(new Relation("site-building", Assemblies.Aggregates, "site", ["building"]))
+            .Put(new Relation("building-storey", Assemblies.Aggregates, "building", ["storey"]));
+        return data;
+    }
+
     string NewId()
     {
         string id;
@@ -102,7 +118,8 @@ public sealed class Session
     private Diff DiffOf(IEnumerable<string> ids, bool reset = false)
     {
         var diff = new Diff { Reset = reset };
-        foreach (string id in ids.Distinct())
+        var touched = ids.Distinct().ToList();
+        foreach (string id in touched)
         {
             if (Data.Get(id) is { } e)
             {
@@ -114,6 +131,17 @@ public sealed class Session
             }
             else if (Data.RelationsById.GetValueOrDefault(id) is { } r) diff.Nodes.Add(new DiffNode(id, r.ToJson()));
             else { diff.RemovedNodes.Add(id); diff.RenderRemoved.Add(id); }
+        }
+        // An element's body may depend on those it is related to (a terrain on the platforms that
+        // void it): they are drawn again too. Containment and assembly say where, not what.
+        var again = touched.SelectMany(id => Data.RelationsOf(id).Concat(Data.RelationsById.GetValueOrDefault(id) is { } r ? [r] : []))
+            .Where(r => r.Kind is not (Spatial.Contains or Assemblies.Aggregates))
+            .SelectMany(r => r.Related.Prepend(r.Relating)).Distinct().Where(x => !touched.Contains(x) && Data.Get(x) is not null);
+        foreach (string id in again)
+        {
+            diff.RenderRemoved.Add(id);
+            if (Geometry(id) is { } g)
+                foreach (GeometryPart p in g.Parts) diff.Render.Add(Mesh(id, p));
         }
         return diff;
     }

@@ -193,12 +193,12 @@ public static class SitePlans
             }
             else
             {
-                m.Polyline(ViewMark.Circle(tip, r), true, Layer, Pens.Default.Fine, Ink, null);
+                m.Polyline(ViewMark.Circle(tip, r), true, Layer, Pens.Default.Overhead, Ink, null);
                 var north = tip + up * (r * 1.25);
                 var south = tip - up * (r * 0.80);
                 var west = tip - up * (r * 0.45) - right * (r * 0.45);
                 var east = tip - up * (r * 0.45) + right * (r * 0.45);
-                m.Polyline(new[] { north, east, south, west }, true, Layer, Pens.Default.Fine, Ink, null);
+                m.Polyline(new[] { north, east, south, west }, true, Layer, Pens.Default.Overhead, Ink, null);
                 // Only the east half of the diamond is filled, giving the usual half-dark needle.
                 m.Fills.Add(([[north, east, south]], Ink));
                 m.Text(new PenText(north + up * (2.5 * mm), "N", text.Height * 1.2, 0, "middle", "bottom", true, text.Font), Ink);
@@ -220,7 +220,7 @@ public static class SitePlans
                 var a = origin + new Vec2(i * seg, 0);
                 var b = origin + new Vec2((i + 1) * seg, h);
                 var quad = new[] { a, new Vec2(b.X, a.Y), b, new Vec2(a.X, b.Y) };
-                m.Polyline(quad, true, Layer, Pens.Default.Fine, Ink, null);
+                m.Polyline(quad, true, Layer, Pens.Default.Overhead, Ink, null);
                 // Segments 0, 2 and 4 are filled, so the bar alternates dark and light, starting
                 // and ending dark.
                 if (i % 2 == 0) m.Fills.Add(([quad], Ink));

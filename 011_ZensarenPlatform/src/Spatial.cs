@@ -8,6 +8,9 @@ public static class Spatial
     public const string Storey = "IfcBuildingStorey";
     public const string Contains = "IfcRelContainedInSpatialStructure";
 
+    /// <summary>The project: its one IfcProject element.</summary>
+    public static Entity? Project(IModelView m) => m.OfClass("IfcProject").FirstOrDefault();
+
     /// <summary>The storeys from the lowest up.</summary>
     public static IEnumerable<Entity> Storeys(IModelView m) => m.OfClass(Storey).OrderBy(s => s.Num("elevation"));
 

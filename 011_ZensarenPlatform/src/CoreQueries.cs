@@ -1,0 +1,75 @@
+using System.Text.Json.Nodes;
+using Zensaren.Drawing;
+using Zensaren.Geometry;
+using Zensaren.Model;
+
+namespace Zensaren.Platform;
+
+/// <summary>The session's own queries: an element's quantities, and the marks the modules draw in a
+/// view (or in the plan of a storey).</summary>
+public static class CoreQueries
+{
+    public static void Register(IModuleRegistry r, Session s)
+    {
+        r.Query("quantities", (q, a) =>
+        {
+            string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");
+            if (q.Model.Get(id) is null) throw new CommandException($"There is no {id}.");
+            return new JsonArray([.. s.Quantities(id).Select(set => (JsonNode)new JsonObject
+            {
+                ["name"] = set.Name, ["key"] = set.Key, ["label"] = set.Label,
+                ["quantities"] = new JsonArray([.. set.Quantities.Select(x => (JsonNode)new JsonObject
+                {
+                    ["name"] = x.Name, ["value"] = Math.Round(x.Value, 6), ["kind"] = x.Kind, ["label"] = x.Label,
+                })]),
+            })]);
+        });
+
+        r.Query("view.marks", (q, a) =>
+        {
+            var view = (string?)a["id"] is { } id
+                ? q.Model.Get(id) ?? throw new CommandException($"There is no view {id}.")
+                : new Entity("", "ZensarenView", "Plan", new JsonObject
+                {
+                    ["kind"] = "plan",
+                    ["storeyId"] = (string?)a["storeyId"] ?? Spatial.Storeys(q.Model).FirstOrDefault()?.Id,
+                    ["scale"] = Zensaren.Model.Json.Number(a["scale"]) ?? 100,
+                });
+            var c = new ViewContext
+            {
+                Model = q.Model, View = view, Kind = view.Str("kind") ?? "plan",
+                Book = Standards.Read(Spatial.Project(q.Model)?.Attrs["standards"]),
+                Scale = view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
+            };
+            return new JsonArray([.. q.Services.All<IViewAnnotations>().SelectMany(x => x.Marks(c)).Select(ToJson)]);
+        });
+    }
+
+    private static JsonArray P(Vec2 p) => new(Math.Round(p.X, 6), Math.Round(p.Y, 6));
+
+    private static JsonNode ToJson(ViewMark m) => new JsonObject
+    {
+        ["element"] = m.Element,
+        ["under"] = m.Under,
+        ["lines"] = new JsonArray([.. m.Lines.Select(l => (JsonNode)new JsonObject
+        {
+            ["a"] = P(l.A), ["b"] = P(l.B), ["layer"] = l.Layer, ["width"] = l.Width, ["color"] = l.Color,
+            ["dash"] = l.Dash is null ? null : new JsonArray([.. l.Dash.Select(d => (JsonNode)d)]),
+        })]),
+        ["fills"] = new JsonArray([.. m.Fills.Select(f => (JsonNode)new JsonObject
+        {
+            ["rings"] = new JsonArray([.. f.Rings.Select(r => (JsonNode)new JsonArray([.. r.Select(p => (JsonNode)P(p))]))]),
+            ["color"] = f.Color,
+        })]),
+        ["texts"] = new JsonArray([.. m.Texts.Select(t => (JsonNode)new JsonObject
+        {
+            ["at"] = P(t.Text.At), ["text"] = t.Text.Text, ["height"] = t.Text.Height, ["angle"] = Math.Round(t.Text.Angle, 6),
+            ["anchor"] = t.Text.Anchor, ["baseline"] = t.Text.Baseline, ["bold"] = t.Text.Bold, ["font"] = t.Text.Font, ["color"] = t.Color,
+        })]),
+        ["images"] = new JsonArray([.. m.Images.Select(i => (JsonNode)new JsonObject
+        {
+            ["src"] = i.Src, ["corners"] = new JsonArray([.. i.Corners.Select(p => (JsonNode)P(p))]), ["opacity"] = i.Opacity,
+        })]),
+        ["snaps"] = new JsonArray([.. m.Snaps.Select(p => (JsonNode)P(p))]),
+    };
+}

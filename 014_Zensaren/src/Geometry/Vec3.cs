@@ -20,6 +20,8 @@ public readonly record struct Vec3(double X, double Y, double Z)
 
     public Vec3 Normalized() => Length is var l && l > 1e-300 ? new(X / l, Y / l, Z / l) : default;
 
+    public override string ToString() => FormattableString.Invariant($"({X}, {Y}, {Z})");
+
     public static double Dot(Vec3 a, Vec3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
     public static Vec3 Cross(Vec3 a, Vec3 b) =>

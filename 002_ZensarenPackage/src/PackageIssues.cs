@@ -9,7 +9,7 @@ namespace Zensaren.Package;
 /// Opening reads only the file's list of entries; a stored file's bytes are read when
 /// asked for. Files added since are held here until the project is saved.
 /// </summary>
-public sealed class PackageIssues
+public sealed partial class PackageIssues
 {
   public const string Prefix = "issues/blobs/";
   public const string IndexPath = "issues/index.json";

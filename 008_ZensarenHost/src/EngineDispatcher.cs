@@ -43,6 +43,12 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
         {
             return Failed(id, e.Message);
         }
+        catch (Exception e)
+        {
+            // A fault of the engine's own: logged, and answered, so the caller is not left waiting.
+            Console.Error.WriteLine($"[engine] {e}");
+            return Failed(id, "The engine failed: " + e.Message);
+        }
     }
 
     private static Task<(byte[], Diff?)> Failed(JsonNode? id, string error) =>
@@ -56,6 +62,11 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
             desk.Open((string?)p["link"] ?? "", p);
             return (new JsonObject { ["opened"] = true }, null);
         }
+        if (method is "project.open" or "project.save")
+        {
+            if (caller.Remote) throw new CommandException("Only this computer's window opens and saves project files.");
+            return Project(method, p);
+        }
         if (session.IsCommand(method))
         {
             if (!caller.MayEdit) throw new CommandException("This connection may look, not change the project.");
@@ -63,6 +74,29 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
         }
         if (session.Knows(method)) return (session.Query(method, p), null);
         throw new CommandException($"There is no method „{method}”.");
+    }
+
+    /// <summary>project.open {path}: the file replaces the model. project.save {path?}: the model goes to
+    /// the file (without a path, the one the session came from).</summary>
+    private (JsonNode?, Diff?) Project(string method, JsonObject p)
+    {
+        try
+        {
+            if (method == "project.open")
+            {
+                string path = Path.GetFullPath((string?)p["path"] ?? throw new CommandException("Which file? (path)"));
+                if (!File.Exists(path)) throw new CommandException($"There is no file {path}.");
+                Diff diff = files.Open(session, path);
+                return (new JsonObject { ["path"] = session.Path, ["notes"] = new JsonArray([.. files.LastNotes.Select(n => (JsonNode?)n)]) }, diff);
+            }
+            string to = Path.GetFullPath((string?)p["path"] ?? session.Path ?? throw new CommandException("Where to? The project has no file yet (path)."));
+            var report = files.Save(session, to);
+            return (new JsonObject { ["path"] = to, ["warnings"] = new JsonArray([.. report.Warnings.Select(w => (JsonNode?)w)]) }, null);
+        }
+        catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException or JsonException)
+        {
+            throw new CommandException(e.Message);
+        }
     }
 
     /// <summary>A change in the pieces it is sent in: here, whole.</summary>

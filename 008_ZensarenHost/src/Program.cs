@@ -34,7 +34,7 @@ public static class Program
 
         IZensarenModule[] modules = Modules();
         var session = new Session(Product(modules), modules);
-        var hub = new EngineHub(session, new ProjectFiles(), null, userDir) { ModulesDir = Arg("--modules-dir") };
+        var hub = new EngineHub(session, PackageFiles.Create(), null, userDir) { ModulesDir = Arg("--modules-dir") };
         if (ScriptHost.FindPackage(hub.ModulesDir) is { } package) hub.Scripts.PackageDir = package;
 
         EnginePort.Started started = await EnginePort.StartAsync(p => Build(hub, p), port);

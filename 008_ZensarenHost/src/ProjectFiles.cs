@@ -1,7 +1,29 @@
+using Zensaren.Package;
+using Zensaren.Platform;
+
 namespace Zensaren.Host;
 
-/// <summary>How the engine opens and saves project files, and the notes of the last open.</summary>
+/// <summary>How the engine opens and saves project files, and the notes of the last open (a migrated
+/// workspace says what it did).</summary>
 public sealed class ProjectFiles
 {
+    private readonly Func<Session, string, Diff> _open;
+    private readonly Func<Session, string, PackageVersions?, IssueFiles?, PackageForeign?, PackageWriteReport> _save;
+
+    private ProjectFiles(Func<Session, string, Diff> open, Func<Session, string, PackageVersions?, IssueFiles?, PackageForeign?, PackageWriteReport> save)
+    {
+        _open = open;
+        _save = save;
+    }
+
+    public static ProjectFiles Reporting(Func<Session, string, Diff> open,
+        Func<Session, string, PackageVersions?, IssueFiles?, PackageForeign?, PackageWriteReport> save) => new(open, save);
+
     public List<string> LastNotes { get; set; } = [];
+
+    public Diff Open(Session session, string path) => _open(session, path);
+
+    /// <summary>Saves to path, carrying along the versions, issued files and other tools' entries of the file it replaces.</summary>
+    public PackageWriteReport Save(Session session, string path) =>
+        _save(session, path, PackageVersions.Of(path), IssueFiles.Of(path), PackageForeign.Of(path));
 }

@@ -13,11 +13,23 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices
     public Dictionary<string, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>>> QuantitySets { get; } = [];
     public Dictionary<string, JsonNode> Catalogs { get; } = [];
     private readonly List<object> _services = [];
+    private readonly Dictionary<string, string> _moduleOf = [];
+
+    /// <summary>The module registering now: what it registers for a class is its.</summary>
+    public string Module { get; set; } = "core";
+
+    /// <summary>The name of each module that registered, by id.</summary>
+    public Dictionary<string, string> ModuleNames { get; } = [];
+
+    /// <summary>The module a class belongs to: the one that described it or made its geometry.</summary>
+    public string ModuleOf(string cls) => _moduleOf.GetValueOrDefault(cls, "core");
+
+    private void Owns(string cls) => _moduleOf.TryAdd(cls, Module);
 
     public void Command(string name, string label, Func<ICommandContext, JsonObject, JsonNode?> run) => Commands[name] = (label, run);
     public void Query(string name, Func<IQueryContext, JsonObject, JsonNode?> run) => Queries[name] = run;
-    public void Class(ClassDescriptor d) => Classes[d.Class] = d;
-    public void Geometry(string cls, Func<Entity, IModelView, IServices?, ElementGeometry?> make) => Geometries[cls] = make;
+    public void Class(ClassDescriptor d) { Classes[d.Class] = d; Owns(d.Class); }
+    public void Geometry(string cls, Func<Entity, IModelView, IServices?, ElementGeometry?> make) { Geometries[cls] = make; Owns(cls); }
     public void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make) => QuantitySets[cls] = make;
     public void Catalog(string name, JsonNode items) => Catalogs[name] = items;
 

@@ -37,7 +37,13 @@ public sealed class Session
         History.Clear(Data);
         Registry.Service<ISolidBooleans>(new SolidBooleans());
         CoreQueries.Register(Registry, this);
-        foreach (IZensarenModule m in modules) m.Register(Registry);
+        foreach (IZensarenModule m in modules)
+        {
+            Registry.Module = m.Id;
+            Registry.ModuleNames[m.Id] = m.Name;
+            m.Register(Registry);
+        }
+        Registry.Module = "core";
     }
 
     // ── commands and queries ────────────────────────────────────────────
@@ -88,7 +94,7 @@ public sealed class Session
         Data = data;
         Path = path;
         History.Clear(Data);
-        var diff = DiffOf(data.Order, reset: true);
+        var diff = DiffOf(data.Ids, reset: true);
         return diff;
     }
 

@@ -23,7 +23,7 @@ public sealed class Engine : IAsyncDisposable
     {
         userDir ??= Directory.CreateTempSubdirectory("zensaren-test").FullName;
         var modules = Program.Modules();
-        var hub = new EngineHub(new Session(Program.Product(modules), modules), new ProjectFiles(), null, userDir);
+        var hub = new EngineHub(new Session(Program.Product(modules), modules), PackageFiles.Create(), null, userDir);
         var engine = new Engine(hub, userDir);
         var started = await EnginePort.StartAsync(p => Program.Build(hub, p), null, Interlocked.Add(ref _next, 10), 10, TextWriter.Null);
         engine._app = started.App;

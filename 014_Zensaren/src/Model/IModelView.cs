@@ -8,6 +8,8 @@ public interface IModelView
     /// <summary>Every entity, in the order they were added.</summary>
     IEnumerable<Entity> Entities { get; }
     IEnumerable<Relation> Relations { get; }
+    /// <summary>Each entity's and relation's place in the model's order.</summary>
+    IReadOnlyDictionary<string, int> Order { get; }
     /// <summary>The relations that name the element, relating or related.</summary>
     IEnumerable<Relation> RelationsOf(string id);
     /// <summary>The element that the element is related to by a relation of that kind.</summary>

@@ -12,19 +12,24 @@ public sealed class ModelData : IModelView
     public ImmutableDictionary<string, Entity> ById { get; }
     public ImmutableDictionary<string, Relation> RelationsById { get; }
     /// <summary>Entity and relation ids in the order they were added.</summary>
-    public ImmutableList<string> Order { get; }
+    public ImmutableList<string> Ids { get; }
+
+    private IReadOnlyDictionary<string, int>? _order;
+
+    /// <summary>Each id's place in the order they were added.</summary>
+    public IReadOnlyDictionary<string, int> Order => _order ??= Ids.Select((id, i) => (id, i)).ToDictionary(x => x.id, x => x.i);
 
     public ModelData(ImmutableDictionary<string, Entity> byId, ImmutableDictionary<string, Relation> relations, ImmutableList<string> order)
     {
         ById = byId;
         RelationsById = relations;
-        Order = order;
+        Ids = order;
     }
 
     public Entity? Get(string id) => ById.GetValueOrDefault(id);
-    public IEnumerable<Entity> Entities => Order.Select(Get).OfType<Entity>();
+    public IEnumerable<Entity> Entities => Ids.Select(Get).OfType<Entity>();
     public IEnumerable<Entity> OfClass(string cls) => Entities.Where(e => e.Class == cls);
-    public IEnumerable<Relation> Relations => Order.Select(id => RelationsById.GetValueOrDefault(id)).OfType<Relation>();
+    public IEnumerable<Relation> Relations => Ids.Select(id => RelationsById.GetValueOrDefault(id)).OfType<Relation>();
     public IEnumerable<Relation> RelationsOf(string id) => Relations.Where(r => r.Relating == id || r.Related.Contains(id));
 
     public Entity? RelatingOf(string id, string kind) =>
@@ -35,11 +40,11 @@ public sealed class ModelData : IModelView
 
     /// <summary>A version with one entity added or replaced.</summary>
     public ModelData Put(Entity e) =>
-        new(ById.SetItem(e.Id, e), RelationsById, ById.ContainsKey(e.Id) ? Order : Order.Add(e.Id));
+        new(ById.SetItem(e.Id, e), RelationsById, ById.ContainsKey(e.Id) ? Ids : Ids.Add(e.Id));
 
     public ModelData Put(Relation r) =>
-        new(ById, RelationsById.SetItem(r.Id, r), RelationsById.ContainsKey(r.Id) ? Order : Order.Add(r.Id));
+        new(ById, RelationsById.SetItem(r.Id, r), RelationsById.ContainsKey(r.Id) ? Ids : Ids.Add(r.Id));
 
     /// <summary>A version without the entity or relation of that id.</summary>
-    public ModelData Drop(string id) => new(ById.Remove(id), RelationsById.Remove(id), Order.Remove(id));
+    public ModelData Drop(string id) => new(ById.Remove(id), RelationsById.Remove(id), Ids.Remove(id));
 }

@@ -14,11 +14,11 @@ namespace Zensaren.Host;
 public static class Program
 {
     /// <summary>The modules this build holds, each created and registered at the start.</summary>
-    public static IZensarenModule[] Modules() => [new Zensaren.Civil.CivilModule()];
+    public static IZensarenModule[] Modules() => [new Zensaren.Civil.CivilModule(), new ScriptingModule()];
 
     /// <summary>This build: what the hello reply and the scripting gate read.</summary>
     public static Product Product(IEnumerable<IZensarenModule> modules) =>
-        new("zensaren", "Zensaren", [.. modules.Select(m => m.Id), "scripting"]);
+        new("zensaren", "Zensaren", [.. modules.Select(m => m.Id)]);
 
     public static async Task<int> Main(string[] args)
     {

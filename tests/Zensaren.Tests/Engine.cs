@@ -19,10 +19,10 @@ public sealed class Engine : IAsyncDisposable
 
     private Engine(EngineHub hub, string userDir) { Hub = hub; UserDir = userDir; }
 
-    public static async Task<Engine> Start(string? userDir = null)
+    public static async Task<Engine> Start(string? userDir = null, IZensarenModule[]? modules = null)
     {
         userDir ??= Directory.CreateTempSubdirectory("zensaren-test").FullName;
-        var modules = Program.Modules();
+        modules ??= Program.Modules();
         var hub = new EngineHub(new Session(Program.Product(modules), modules), PackageFiles.Create(), null, userDir);
         var engine = new Engine(hub, userDir);
         var started = await EnginePort.StartAsync(p => Program.Build(hub, p), null, Interlocked.Add(ref _next, 10), 10, TextWriter.Null);
@@ -110,6 +110,14 @@ public sealed class Engine : IAsyncDisposable
         /// The error's message.
         public async Task<string> Refused(string method, JsonObject? p = null) =>
             (string?)(await Ask(method, p))["error"] ?? throw new Xunit.Sdk.XunitException($"{method} was not refused");
+
+        /// The next script.output of that type, skipping others.
+        public JsonObject Output(string type)
+        {
+            JsonObject data;
+            do data = (JsonObject)Event("script.output")["data"]!; while ((string?)data["type"] != type);
+            return data;
+        }
 
         /// The next event of that name, skipping others.
         public JsonObject Event(string name, int seconds = 20)

@@ -1,0 +1,127 @@
+"""A script's way to the engine: one WebSocket to the engine that started the kernel
+(ZENSAREN_PORT), proven with the kernel's token (ZENSAREN_SCRIPT_TOKEN), and call(), which sends
+one request and returns its result. Python's standard library only."""
+
+import base64
+import json
+import os
+import socket
+import struct
+import threading
+
+
+class EngineError(Exception):
+    """The engine refused a request: its message is the reply's error."""
+
+
+class _Socket:
+    """A WebSocket client, as little as the engine needs: masked text frames out, whole messages in."""
+
+    def __init__(self, port):
+        self.sock = socket.create_connection(("127.0.0.1", port))
+        key = base64.b64encode(os.urandom(16)).decode()
+        self.sock.sendall((
+            "GET / HTTP/1.1\r\n"
+            f"Host: 127.0.0.1:{port}\r\n"
+            "Upgrade: websocket\r\nConnection: Upgrade\r\n"
+            f"Sec-WebSocket-Key: {key}\r\nSec-WebSocket-Version: 13\r\n\r\n").encode())
+        head = b""
+        while b"\r\n\r\n" not in head:
+            chunk = self.sock.recv(4096)
+            if not chunk:
+                raise EngineError("The engine closed the connection.")
+            head += chunk
+        head, self.rest = head.split(b"\r\n\r\n", 1)
+        if b" 101 " not in head.split(b"\r\n", 1)[0]:
+            raise EngineError("The engine refused the connection: " + head.split(b"\r\n", 1)[0].decode(errors="replace"))
+
+    def _read(self, n):
+        while len(self.rest) < n:
+            chunk = self.sock.recv(65536)
+            if not chunk:
+                raise EngineError("The engine closed the connection.")
+            self.rest += chunk
+        data, self.rest = self.rest[:n], self.rest[n:]
+        return data
+
+    def _frame(self, opcode, payload):
+        mask = os.urandom(4)
+        n = len(payload)
+        head = bytes([0x80 | opcode])
+        if n < 126:
+            head += bytes([0x80 | n])
+        elif n < 65536:
+            head += bytes([0x80 | 126]) + struct.pack(">H", n)
+        else:
+            head += bytes([0x80 | 127]) + struct.pack(">Q", n)
+        self.sock.sendall(head + mask + bytes(b ^ mask[i % 4] for i, b in enumerate(payload)))
+
+    def send(self, text):
+        self._frame(0x1, text.encode())
+
+    def receive(self):
+        """The next whole message: (is_text, bytes)."""
+        parts, kind = [], None
+        while True:
+            b0, b1 = self._read(2)
+            opcode, n = b0 & 0x0F, b1 & 0x7F
+            if n == 126:
+                n = struct.unpack(">H", self._read(2))[0]
+            elif n == 127:
+                n = struct.unpack(">Q", self._read(8))[0]
+            mask = self._read(4) if b1 & 0x80 else None
+            payload = self._read(n)
+            if mask:
+                payload = bytes(b ^ mask[i % 4] for i, b in enumerate(payload))
+            if opcode == 0x8:
+                raise EngineError("The engine closed the connection.")
+            if opcode == 0x9:
+                self._frame(0xA, payload)
+                continue
+            if opcode in (0x1, 0x2):
+                kind = opcode
+            if opcode in (0x0, 0x1, 0x2):
+                parts.append(payload)
+                if b0 & 0x80:
+                    return kind == 0x1, b"".join(parts)
+
+
+_lock = threading.Lock()
+_socket = None
+_next = 0
+
+
+def _connect():
+    global _socket
+    port = int(os.environ.get("ZENSAREN_PORT") or 0)
+    if not port:
+        raise EngineError("The engine's port is not known to this Python (ZENSAREN_PORT).")
+    _socket = _Socket(port)
+    # The kernel proves itself, so the script's changes come in as the script's.
+    _request("script.kernel", {"token": os.environ.get("ZENSAREN_SCRIPT_TOKEN", "")})
+
+
+def _request(method, params):
+    global _next
+    _next += 1
+    me = _next
+    _socket.send(json.dumps({"id": me, "method": method, "params": params}))
+    while True:
+        text, data = _socket.receive()
+        if text:
+            continue  # an event
+        n = struct.unpack("<i", data[:4])[0]
+        header = json.loads(data[4:4 + n])
+        if header.get("id") != me:
+            continue  # a change, or another reply
+        if header.get("error") is not None:
+            raise EngineError(header["error"])
+        return header.get("result")
+
+
+def call(method, **params):
+    """Sends one request to the engine and returns its result; a refusal raises EngineError."""
+    with _lock:
+        if _socket is None:
+            _connect()
+        return _request(method, params)

@@ -21,9 +21,6 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
     /// <summary>Where the running request reports its progress, if its caller listens.</summary>
     public Action<JsonNode?>? Progress { get; set; }
 
-    public ProjectFiles Files => files;
-    public Recovery? Recovery => recovery;
-
     private readonly List<byte[]> _callerFrames = [];
 
     public Task<(byte[] Reply, Diff? Diff)> HandleAsync(string text, Caller caller)

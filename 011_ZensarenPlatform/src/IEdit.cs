@@ -23,9 +23,13 @@ public interface ICommandContext : IEdit
     string Author { get; }
 }
 
-/// <summary>What a query reads.</summary>
+/// <summary>What a query reads: the model, the services, the elements' geometry and quantities,
+/// and what each class is.</summary>
 public interface IQueryContext
 {
     IModelView Model { get; }
     IServices Services { get; }
+    ElementGeometry? Geometry(string id);
+    IReadOnlyList<QuantitySet> Quantities(string id);
+    ClassDescriptor? Describe(string cls);
 }

@@ -4,5 +4,5 @@ namespace Zensaren.Platform;
 public interface IServices
 {
     T? Get<T>() where T : class;
-    IEnumerable<T> All<T>() where T : class;
+    IReadOnlyList<T> All<T>() where T : class;
 }

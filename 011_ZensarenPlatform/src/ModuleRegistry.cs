@@ -37,5 +37,5 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices
     public void Service<T>(T service) where T : class { if (!_services.Contains(service)) _services.Add(service); }
 
     public T? Get<T>() where T : class => _services.OfType<T>().FirstOrDefault();
-    public IEnumerable<T> All<T>() where T : class => _services.OfType<T>();
+    public IReadOnlyList<T> All<T>() where T : class => [.. _services.OfType<T>()];
 }

@@ -65,7 +65,7 @@ public sealed class Session
     public JsonNode? Query(string name, JsonObject args)
     {
         var run = Registry.Queries.GetValueOrDefault(name) ?? throw new CommandException($"There is no query „{name}”.");
-        return run(new QueryContext(Data, Registry), args);
+        return run(new QueryContext(this), args);
     }
 
     public bool Knows(string name) => Registry.Commands.ContainsKey(name) || Registry.Queries.ContainsKey(name);
@@ -255,5 +255,12 @@ public sealed class Session
         private void Put(string id, ModelData data) { Data = data; Touched.Add(id); }
     }
 
-    private sealed record QueryContext(IModelView Model, IServices Services) : IQueryContext;
+    private sealed class QueryContext(Session session) : IQueryContext
+    {
+        public IModelView Model => session.Data;
+        public IServices Services => session.Registry;
+        public ElementGeometry? Geometry(string id) => session.Geometry(id);
+        public IReadOnlyList<QuantitySet> Quantities(string id) => session.Quantities(id);
+        public ClassDescriptor? Describe(string cls) => session.Registry.Classes.GetValueOrDefault(cls);
+    }
 }

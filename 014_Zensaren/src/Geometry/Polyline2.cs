@@ -13,4 +13,13 @@ public static class Polyline2
         if (closed && kept.Count > 1 && (kept[0] - kept[^1]).Length <= 1e-6) kept.RemoveAt(kept.Count - 1);
         return kept;
     }
+
+    /// <summary>How far the point lies from the segment a–b.</summary>
+    public static double SegmentDistance(Vec2 p, Vec2 a, Vec2 b)
+    {
+        Vec2 d = b - a;
+        double l2 = Vec2.Dot(d, d);
+        double t = l2 < 1e-300 ? 0 : Math.Clamp(Vec2.Dot(p - a, d) / l2, 0, 1);
+        return (a + d * t - p).Length;
+    }
 }

@@ -12,8 +12,6 @@ public sealed class History
     /// <summary>The name of an author by id, as the room knows it now.</summary>
     public Func<string, string?>? AuthorName { get; set; }
 
-    public IReadOnlyList<Version> Versions => _versions;
-
     public void Add(string label, string author, ModelData data) => _versions.Add(new(label, author, data, DateTimeOffset.UtcNow));
 
     public void Clear(ModelData data)

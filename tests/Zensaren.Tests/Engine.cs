@@ -84,8 +84,6 @@ public sealed class Engine : IAsyncDisposable
             finally { _events.CompleteAdding(); }
         }
 
-        public bool Closed => Reading.IsCompleted;
-
         public async Task Send(string text) =>
             await _ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
 

@@ -50,10 +50,9 @@ public sealed record CantSegment(CantType Type, double StartDistAlong, double Ho
 /// <summary>A station equation: from where it stands (At, along), the station back and the station ahead.</summary>
 public sealed record StationEquation(double Ahead, double Back, double At);
 
-/// <summary>The stations of an alignment: its start station and the equations that fall on it.</summary>
+/// <summary>The station equations that fall on an alignment of that length.</summary>
 public sealed class Stationing(double start, double length, IReadOnlyList<StationEquation>? equations)
 {
-    public double Start { get; } = start;
     public IReadOnlyList<StationEquation> Equations { get; } =
         [.. (equations ?? []).Where(e => e.At >= 0 && e.At <= length).OrderBy(e => e.At)];
 }

@@ -1,3 +1,5 @@
+using System.Globalization;
+using Zensaren.Model;
 using Zensaren.Platform;
 
 namespace Zensaren.Civil;
@@ -15,6 +17,18 @@ internal sealed class PlantingSchedule : IScheduleSource
 
     public static void RegisterTemplate(IModuleRegistry r) =>
         r.Service(ShippedScheduleTemplate.Of("plantings", "Plantings by species", null, TemplateFields));
+
+    /// <summary>One row a species, by name, with the number of its plants in every planting; a total last.</summary>
+    public ScheduleGrid Grid(IQueryContext q)
+    {
+        var counts = q.Model.OfClass("ZensarenPlanting").SelectMany(Plantings.Plants)
+            .GroupBy(p => p.Species.Name, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase).ToList();
+        List<IReadOnlyList<string>> rows = [.. counts.Select(g => (IReadOnlyList<string>)
+            [g.Key, g.First().Species.Kind, g.Count().ToString(CultureInfo.InvariantCulture)])];
+        if (rows.Count > 0) rows.Add(["Total", "", counts.Sum(g => g.Count()).ToString(CultureInfo.InvariantCulture)]);
+        return new(Label, ["Species", "Kind", "No."], rows);
+    }
 }
 
 /// <summary>The parcel's corners and their coordinates.</summary>
@@ -22,6 +36,25 @@ internal sealed class ParcelCoordinates : IScheduleSource
 {
     public string Kind => "parcelCoordinates";
     public string Label => "Parcel coordinates";
+
+    /// <summary>One row a corner of each terrain's parcel, numbered from 1 as the site plan numbers them, with its
+    /// map coordinates.</summary>
+    public ScheduleGrid Grid(IQueryContext q)
+    {
+        var rows = new List<IReadOnlyList<string>>();
+        foreach (var terrain in q.Model.OfClass("IfcGeographicElement"))
+        {
+            var corners = ArcOutline.CornersOf(terrain, "parcel");
+            if (corners.Count < 3) continue;
+            for (int i = 0; i < corners.Count; i++)
+            {
+                var (e, n) = GeoRef.ToMap(q.Model, corners[i]);
+                rows.Add([terrain.Name, (i + 1).ToString(CultureInfo.InvariantCulture),
+                    e.ToString("0.000", CultureInfo.InvariantCulture), n.ToString("0.000", CultureInfo.InvariantCulture)]);
+            }
+        }
+        return new(Label, ["Parcel", "Point", "E", "N"], rows);
+    }
 }
 
 /// <summary>Civil's say in deletions and updates, and in splitting outlines and lines.</summary>

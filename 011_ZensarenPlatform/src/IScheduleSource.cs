@@ -1,3 +1,5 @@
+using Zensaren.Model;
+
 namespace Zensaren.Platform;
 
 /// <summary>A kind of schedule that a module offers.</summary>
@@ -5,4 +7,8 @@ public interface IScheduleSource
 {
     string Kind { get; }
     string Label { get; }
+    /// <summary>The schedule of the whole model.</summary>
+    ScheduleGrid Grid(IQueryContext q);
+    /// <summary>The schedule as one user-authored schedule element asks for it; by default the whole model's.</summary>
+    ScheduleGrid Grid(IQueryContext q, Entity schedule) => Grid(q);
 }

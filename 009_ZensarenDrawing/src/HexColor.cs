@@ -38,4 +38,9 @@ public static class HexColor
         double H(int i) => int.Parse(s.AsSpan(i, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture) / 255.0;
         return (H(1), H(3), H(5));
     }
+
+    /// <summary>The colour's opacity from 0 to 1: its #rrggbbaa alpha, else 1.</summary>
+    public static double Alpha(string? css) =>
+        Read(css is null ? null : JsonValue.Create(css), null, true) is { Length: 9 } s
+            ? int.Parse(s.AsSpan(7, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture) / 255.0 : 1;
 }

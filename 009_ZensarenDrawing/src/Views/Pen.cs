@@ -15,4 +15,6 @@ public sealed class Pen(string Layer, string? Stroke, double Width, string? Fill
     public List<(Vec2 A, Vec2 B)> Segments { get; } = [];
     public List<PenText> Texts { get; } = [];
     public List<PenImage> Images { get; } = [];
+    /// <summary>The box, in paper mm, that the pen's images are clipped to; none clips nothing.</summary>
+    public (double X0, double Y0, double X1, double Y1)? Clip { get; init; }
 }

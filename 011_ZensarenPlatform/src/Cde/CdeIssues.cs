@@ -146,7 +146,7 @@ public static class CdeIssues
                 tb["status"] = status;
                 updated["titleBlock"] = tb;
 
-                ctx.Replace(sheet.With(null, updated, null));
+                ctx.Replace(sheet.With(null, updated));
             }
         }
 
@@ -163,7 +163,7 @@ public static class CdeIssues
                 JsonObject updated = doc.CloneAttrs();
                 updated["revision"] = revision;
                 updated["status"] = status;
-                ctx.Replace(doc.With(null, updated, null));
+                ctx.Replace(doc.With(null, updated));
             }
         }
 
@@ -241,7 +241,7 @@ public static class CdeIssues
         // Entries keep their order and all fields but Stored, so hashes and sizes still appear in
         // the index after the bytes are gone.
         attrs["files"] = new JsonArray(updated.Select(f => (JsonNode)f.ToJson()).ToArray());
-        ctx.Replace(issue.With(null, attrs, null));
+        ctx.Replace(issue.With(null, attrs));
         return dropped;
     }
 

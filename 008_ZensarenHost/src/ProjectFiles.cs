@@ -1,5 +1,6 @@
 using Zensaren.Package;
 using Zensaren.Platform;
+using Zensaren.Platform.Cde;
 
 namespace Zensaren.Host;
 
@@ -21,9 +22,20 @@ public sealed class ProjectFiles
 
     public List<string> LastNotes { get; set; } = [];
 
-    public Diff Open(Session session, string path) => _open(session, path);
+    public Diff Open(Session session, string path)
+    {
+        var diff = _open(session, path);
+        session.Registry.Get<IssueStore>()?.Opened(path);
+        return diff;
+    }
 
-    /// <summary>Saves to path, carrying along the versions, issued files and other tools' entries of the file it replaces.</summary>
-    public PackageWriteReport Save(Session session, string path) =>
-        _save(session, path, PackageVersions.Of(path), IssueFiles.Of(path), PackageForeign.Of(path));
+    /// <summary>Saves to path, carrying along the versions and other tools' entries of the file it replaces, and
+    /// the session's issued files (else the file's own).</summary>
+    public PackageWriteReport Save(Session session, string path)
+    {
+        var store = session.Registry.Get<IssueStore>();
+        var report = _save(session, path, PackageVersions.Of(path), store?.ToSave(session.Model) ?? IssueFiles.Of(path), PackageForeign.Of(path));
+        store?.Saved(path, report);
+        return report;
+    }
 }

@@ -11,6 +11,7 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
     {
         r.Service<IViewAnnotations>(this);
         Documents.Documents.Register(r);
+        Cde.CdeCommands.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

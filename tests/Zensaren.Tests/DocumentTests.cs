@@ -67,6 +67,49 @@ public class DocumentTests
         Assert.Contains("(Oak) Tj", text);
     }
 
+    [Fact]
+    public async Task ADocumentsPdfIsIssuedTwiceKeptByTheProjectFileAndDropped()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var doc = (string)(await c.Call("document.create", new() { ["template"] = "report", ["name"] = "Report" }))!["id"]!;
+        async Task<string> Export(string format) => (string)(await c.Call("document.export", new() { ["id"] = doc, ["format"] = format }))!["data"]!;
+        JsonObject Issue(string revision, string name, string data) => new()
+        {
+            ["name"] = "For review", ["revision"] = revision, ["status"] = "S2", ["container"] = "Shared",
+            ["files"] = new JsonArray(new JsonObject { ["name"] = name, ["documentId"] = doc, ["data"] = data }),
+        };
+        string pdf = await Export("pdf");
+        Assert.Contains("P01, P02", await c.Refused("cde.issue", Issue("R1", "Report.pdf", pdf)));
+        var first = (await c.Call("cde.issue", Issue("P01", "Report.pdf", pdf)))!;
+        var second = (await c.Call("cde.issue", Issue("P02", "Report.html", await Export("html"))))!;
+        Assert.Equal([1, 2], new[] { (int)first["number"]!, (int)second["number"]! });
+        Assert.Equal("P02", (string?)(await c.Call("document.list"))![0]!["revision"]);
+        var file = Path.Combine(engine.UserDir, "issued.zensaren");
+        await c.Call("project.save", new() { ["path"] = file });
+        await c.Call("project.open", new() { ["path"] = file });
+        var issues = (await c.Call("document.fields", new() { ["id"] = doc }))!["collections"]!.AsArray().Single(k => (string?)k!["key"] == "issues")!;
+        Assert.Equal(2, (int)issues["count"]!);
+        string pdfSha = (string)first["files"]![0]!["sha256"]!;
+        Assert.Equal(Convert.FromBase64String(pdf), Entry(file, "issues/blobs/" + pdfSha));
+        Assert.Equal(1, (int)(await c.Call("cde.drop", new() { ["id"] = (string)first["id"]!, ["kinds"] = new JsonArray("pdf") }))!["dropped"]!);
+        await c.Call("project.save", new() { ["path"] = file });
+        Assert.Null(Entry(file, "issues/blobs/" + pdfSha));
+        var index = JsonNode.Parse(Entry(file, "issues/index.json"))!;
+        Assert.Equal("[false,true]", new JsonArray([.. index["issues"]!.AsArray().Select(i => (JsonNode?)(bool)i!["files"]![0]!["stored"]!)]).ToJsonString());
+        Assert.NotNull(Entry(file, "issues/blobs/" + (string)second["files"]![0]!["sha256"]!));
+    }
+
+    static byte[]? Entry(string zip, string name)
+    {
+        using var z = ZipFile.OpenRead(zip);
+        if (z.GetEntry(name) is not { } e) return null;
+        using var s = e.Open();
+        using var ms = new MemoryStream();
+        s.CopyTo(ms);
+        return ms.ToArray();
+    }
+
     /// The PDF's page contents, inflated.
     static string PdfText(byte[] pdf)
     {

@@ -311,7 +311,7 @@ public static class SiteCommands
             string label;
             if (a["points"] != null)
             {
-                IReadOnlyList<Vec2> contour = Terrains.CheckOutline(Args.Points(a));
+                IReadOnlyList<Vec2> contour = Terrains.CheckOutline(Args.Points(a), "A planting");
                 attrs["contour"] = Terrains.ContourJson(contour);
                 attrs["density"] = Plantings.Density(Json.Number(a["density"]) ?? 3);
                 // Zone labels count only plantings that are zones, so single plants do not shift
@@ -340,7 +340,7 @@ public static class SiteCommands
             Entity planting = Spatial.Require(ctx.Model, (string?)a["id"], "ZensarenPlanting");
             var attrs = planting.CloneAttrs();
             if (a["points"] != null)
-                attrs["contour"] = Terrains.ContourJson(Terrains.CheckOutline(Args.Points(a)));
+                attrs["contour"] = Terrains.ContourJson(Terrains.CheckOutline(Args.Points(a), "A planting"));
             // The position changes only when both x and y are sent.
             if (a.ContainsKey("x") && a.ContainsKey("y"))
             {

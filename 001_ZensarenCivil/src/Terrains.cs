@@ -145,13 +145,13 @@ public static class Terrains
         // Null when the outline carries no arcs. The outline is then only cleaned and checked.
         double[]? rises = ArcOutline.RisesArg(a["arcs"], outline.Count, was);
         if (rises is null)
-            return (CheckOutline(outline), null);
+            return (CheckOutline(outline, what), null);
 
         (var built, rises) = ArcOutline.Check(outline, rises, what);
         return (built, rises);
     }
 
-    public static IReadOnlyList<Vec2> CheckOutline(IReadOnlyList<Vec2> pts)
+    public static IReadOnlyList<Vec2> CheckOutline(IReadOnlyList<Vec2> pts, string what = "A platform")
     {
         List<Vec2> kept = [];
         foreach (Vec2 p in pts)
@@ -165,7 +165,7 @@ public static class Terrains
         if (kept.Count > 1 && (kept[0] - kept[^1]).Length <= 1e-6) kept.RemoveAt(kept.Count - 1);
 
         if (kept.Count < 3 || Math.Abs(Polygon2.SignedArea(kept)) < 1e-6)
-            throw new CommandException("A platform needs an outline that encloses an area.");
+            throw new CommandException($"{what} needs an outline that encloses an area.");
 
         // Every outline leaves here counter-clockwise, whatever order it was given in.
         return [.. Polygon2.EnsureCcw(kept)];

@@ -66,6 +66,7 @@ public static class LegacyImport
         }
         // The project goes beside the workspace: a save must not write over the old file.
         string project = Path.ChangeExtension(w.Path, ZensarenPackage.Suffix);
+        if (project.Equals(w.Path, StringComparison.OrdinalIgnoreCase)) project = Path.ChangeExtension(w.Path, null) + " (migrated)" + ZensarenPackage.Suffix;
         notes.Add($"Migrated from a legacy workspace: {entities.Count} elements, {relations.Count} relations. Saving writes {Path.GetFileName(project)}.");
         return new Result(session.Load(entities, relations, project, new Dictionary<string, string>()), notes);
     }

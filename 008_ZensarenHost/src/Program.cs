@@ -37,15 +37,18 @@ public static class Program
         var hub = new EngineHub(session, PackageFiles.Create(), null, userDir) { ModulesDir = Arg("--modules-dir") };
         if (ScriptHost.FindPackage(hub.ModulesDir) is { } package) hub.Scripts.PackageDir = package;
 
-        EnginePort.Started started = await EnginePort.StartAsync(p => Build(hub, p), port);
+        EnginePort.Started started;
+        try { started = await EnginePort.StartAsync(p => Build(hub, p), port); }
+        catch (Exception e) when (EnginePort.InUse(e)) { Console.Error.WriteLine($"[engine] Port {port} is taken: start with another --port, or auto."); return 1; }
         hub.Port = started.Port;
         hub.Scripts.Port = started.Port;
         Console.Out.WriteLine($"ZENSAREN_HOST_READY {started.Port}");
         Console.Out.Flush();
         Console.Error.WriteLine($"[engine] Listening on 127.0.0.1:{started.Port}, user folder {userDir}.");
 
+        // The kernel ends first: the app's shutdown would otherwise wait for its open socket.
+        started.App.Lifetime.ApplicationStopping.Register(hub.Scripts.Dispose);
         await started.App.WaitForShutdownAsync();
-        hub.Scripts.Dispose();
         await started.App.DisposeAsync();
         return 0;
     }

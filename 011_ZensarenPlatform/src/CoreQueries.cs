@@ -5,8 +5,8 @@ using Zensaren.Model;
 
 namespace Zensaren.Platform;
 
-/// <summary>The session's own queries: an element's quantities, and the marks the modules draw in a
-/// view (or in the plan of a storey).</summary>
+/// <summary>The session's own queries: an element's quantities, the marks the modules draw in a
+/// view (or in the plan of a storey), the classes the modules describe, and their catalogs.</summary>
 public static class CoreQueries
 {
     public static void Register(IModuleRegistry r, Session s)
@@ -42,6 +42,24 @@ public static class CoreQueries
                 Scale = view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
             };
             return new JsonArray([.. q.Services.All<IViewAnnotations>().SelectMany(x => x.Marks(c)).Select(ToJson)]);
+        });
+
+        r.Query("classes", (q, a) => new JsonArray([.. s.Registry.Classes.Values.Select(d => (JsonNode)new JsonObject
+        {
+            ["class"] = d.Class, ["label"] = d.Label, ["color"] = d.Color, ["group"] = d.Group, ["module"] = s.Registry.ModuleOf(d.Class),
+            ["fields"] = new JsonArray([.. d.Fields.Select(f => (JsonNode)new JsonObject
+            {
+                ["key"] = f.Key, ["label"] = f.Label, ["type"] = f.Type, ["min"] = f.Min, ["max"] = f.Max,
+                ["options"] = f.Options is null ? null : new JsonArray([.. f.Options.Select(o => (JsonNode)o)]),
+                ["drilldown"] = f.Drilldown,
+                ["when"] = f.Condition is { } w ? new JsonObject { ["key"] = w.Key, ["value"] = w.Value, ["not"] = w.Not } : null,
+            })]),
+        })]));
+
+        r.Query("catalog", (q, a) =>
+        {
+            string name = (string?)a["name"] ?? throw new CommandException("Which catalog? (name)");
+            return s.Registry.Catalogs.GetValueOrDefault(name)?.DeepClone() ?? throw new CommandException($"There is no catalog „{name}”.");
         });
     }
 

@@ -19,29 +19,24 @@ class _Socket:
 
     def __init__(self, port):
         self.sock = socket.create_connection(("127.0.0.1", port))
+        self.sending = threading.Lock()  # the reader answers pings while a call sends
         key = base64.b64encode(os.urandom(16)).decode()
         self.sock.sendall((
             "GET / HTTP/1.1\r\n"
             f"Host: 127.0.0.1:{port}\r\n"
             "Upgrade: websocket\r\nConnection: Upgrade\r\n"
             f"Sec-WebSocket-Key: {key}\r\nSec-WebSocket-Version: 13\r\n\r\n").encode())
-        head = b""
-        while b"\r\n\r\n" not in head:
-            chunk = self.sock.recv(4096)
-            if not chunk:
-                raise EngineError("The engine closed the connection.")
-            head += chunk
-        head, self.rest = head.split(b"\r\n\r\n", 1)
-        if b" 101 " not in head.split(b"\r\n", 1)[0]:
-            raise EngineError("The engine refused the connection: " + head.split(b"\r\n", 1)[0].decode(errors="replace"))
+        self.file = self.sock.makefile("rb", 1 << 20)  # a large read takes in all that waits at once
+        status = self.file.readline()
+        while self.file.readline() not in (b"\r\n", b""):
+            pass
+        if b" 101 " not in status:
+            raise EngineError("The engine refused the connection: " + status.decode(errors="replace").strip())
 
     def _read(self, n):
-        while len(self.rest) < n:
-            chunk = self.sock.recv(65536)
-            if not chunk:
-                raise EngineError("The engine closed the connection.")
-            self.rest += chunk
-        data, self.rest = self.rest[:n], self.rest[n:]
+        data = self.file.read(n)
+        if len(data) < n:
+            raise EngineError("The engine closed the connection.")
         return data
 
     def _frame(self, opcode, payload):
@@ -54,7 +49,8 @@ class _Socket:
             head += bytes([0x80 | 126]) + struct.pack(">H", n)
         else:
             head += bytes([0x80 | 127]) + struct.pack(">Q", n)
-        self.sock.sendall(head + mask + bytes(b ^ mask[i % 4] for i, b in enumerate(payload)))
+        with self.sending:
+            self.sock.sendall(head + mask + bytes(b ^ mask[i % 4] for i, b in enumerate(payload)))
 
     def send(self, text):
         self._frame(0x1, text.encode())
@@ -89,6 +85,29 @@ class _Socket:
 _lock = threading.Lock()
 _socket = None
 _next = 0
+_arrived = threading.Condition()
+_replies = {}
+
+
+def _listen(sock):
+    """Reads the engine's messages as they come, so its changes and events never wait unread (the
+    engine lets a client go that falls behind); keeps the replies for the call that waits."""
+    try:
+        while True:
+            text, data = sock.receive()
+            if text:
+                continue  # an event
+            n = struct.unpack("<i", data[:4])[0]
+            header = json.loads(data[4:4 + n])
+            with _arrived:
+                if header.get("id") in _replies:
+                    _replies[header["id"]] = header
+                    _arrived.notify_all()
+    except (OSError, ValueError, EngineError):
+        pass
+    with _arrived:
+        sock.lost = True
+        _arrived.notify_all()
 
 
 def _connect():
@@ -96,32 +115,46 @@ def _connect():
     port = int(os.environ.get("ZENSAREN_PORT") or 0)
     if not port:
         raise EngineError("The engine's port is not known to this Python (ZENSAREN_PORT).")
-    _socket = _Socket(port)
+    try:
+        _socket = _Socket(port)
+    except OSError as e:
+        raise EngineError(f"The engine cannot be reached: {e}") from None
+    _socket.lost = False
+    threading.Thread(target=_listen, args=(_socket,), daemon=True).start()
     # The kernel proves itself, so the script's changes come in as the script's.
     _request("script.kernel", {"token": os.environ.get("ZENSAREN_SCRIPT_TOKEN", "")})
 
 
 def _request(method, params):
-    global _next
+    global _next, _socket
     _next += 1
-    me = _next
-    _socket.send(json.dumps({"id": me, "method": method, "params": params}))
-    while True:
-        text, data = _socket.receive()
-        if text:
-            continue  # an event
-        n = struct.unpack("<i", data[:4])[0]
-        header = json.loads(data[4:4 + n])
-        if header.get("id") != me:
-            continue  # a change, or another reply
-        if header.get("error") is not None:
-            raise EngineError(header["error"])
-        return header.get("result")
+    me, sock = _next, _socket
+    with _arrived:
+        _replies[me] = None
+    try:
+        sock.send(json.dumps({"id": me, "method": method, "params": params}))
+        with _arrived:
+            while _replies[me] is None and not sock.lost:
+                _arrived.wait()
+            header = _replies[me]
+    except OSError:
+        header = None
+    finally:
+        with _arrived:
+            _replies.pop(me, None)
+    if header is None:
+        # The next call connects again.
+        _socket = None
+        raise EngineError("The connection to the engine was lost.")
+    if header.get("error") is not None:
+        raise EngineError(header["error"])
+    return header.get("result")
 
 
 def call(method, **params):
-    """Sends one request to the engine and returns its result; a refusal raises EngineError."""
+    """Sends one request to the engine and returns its result; a refusal, or a lost engine, raises EngineError."""
     with _lock:
-        if _socket is None:
+        # A connection the engine let go between calls is made again.
+        if _socket is None or _socket.lost:
             _connect()
         return _request(method, params)

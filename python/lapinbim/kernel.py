@@ -7,6 +7,7 @@ import _thread
 import io
 import json
 import queue
+import signal
 import sys
 import threading
 import traceback
@@ -80,6 +81,8 @@ def _run(message):
 
 def main():
     """Reads the engine's messages on a thread of their own, so an interrupt reaches a running script."""
+    # A start that ignores SIGINT (a shell's background job) hands that on; interrupt_main needs the default.
+    signal.signal(signal.SIGINT, signal.default_int_handler)
     work = queue.Queue()
 
     def read():

@@ -55,6 +55,18 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task TheClassesAndCatalogsTheModulesRegisterReachAClient()
+    {
+        await using var engine = await Engine.Start();
+        await using var window = await engine.Connect();
+        var terrain = (await window.Call("classes"))!.AsArray().Single(d => (string?)d!["class"] == "IfcGeographicElement")!;
+        Assert.Equal("civil", (string?)terrain["module"]);
+        Assert.Contains(terrain["fields"]!.AsArray(), f => (string?)f!["key"] == "interval" && (double?)f["min"] == 0.05);
+        Assert.Contains((await window.Call("catalog", new() { ["name"] = "plants" }))!.AsArray(), p => (string?)p!["name"] == "Oak");
+        Assert.Contains("no catalog", await window.Refused("catalog", new() { ["name"] = "nothing" }));
+    }
+
+    [Fact]
     public async Task AnUnknownMethodAndAMessageThatIsNotJsonGetAnErrorAndTheEngineGoesOn()
     {
         await using var engine = await Engine.Start();

@@ -128,6 +128,15 @@ public class PackageTests
         Assert.Equal(Path.Combine(dir, "old.zensaren"), (string?)opened["path"]);
         Assert.Equal(3, opened["notes"]!.AsArray().Count);
         Assert.Equal(3, c.Diffs.Last()["nodes"]!.AsArray().Count);
+        // A workspace whose own name ends as a project's is not written over by the next save.
+        var named = Path.Combine(dir, "named.zensaren");
+        File.Move(legacy, named);
+        string project = (string)(await c.Call("project.open", new() { ["path"] = named }))!["path"]!;
+        Assert.Equal(dir, Path.GetDirectoryName(project));
+        Assert.NotEqual(named, project);
+        await c.Call("project.save");
+        Assert.True(LegacyPackage.Is(named));
+        Assert.True(File.Exists(project));
     }
 
     [Fact]

@@ -53,6 +53,20 @@ public class ScriptTests
     }
 
     [Fact]
+    public async Task TheKernelKeepsItsConnectionWhileAScriptPrintsMoreThanItCouldHoldUnread()
+    {
+        await using var engine = await Engine.Start();
+        string answer = JsonValue.Create(Path.Combine(engine.UserDir, "answer.txt")).ToJsonString();
+        // Asked with no window, which would fall behind such a flood itself: only the kernel's socket gets it.
+        await engine.Hub.Handle(new JsonObject { ["id"] = 1, ["method"] = "script.run", ["params"] = new JsonObject
+        {
+            ["code"] = $"call('engine.hello')\nfor i in range(200000): print(i)\nopen({answer}, 'w').write(str(call('engine.hello')['ok']))",
+        } }.ToJsonString());
+        for (int i = 0; i < 600 && engine.Hub.Scripts.RunningId is not null; i++) await Task.Delay(100);
+        Assert.Equal("True", File.ReadAllText(JsonNode.Parse(answer)!.GetValue<string>()));
+    }
+
+    [Fact]
     public async Task ScriptsAreSavedListedLoadedAndDeletedInTheUserFolder()
     {
         await using var engine = await Engine.Start();

@@ -5,7 +5,9 @@ using Zensaren.Drawing.Documents;
 using Zensaren.Drawing.Export;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
+using Zensaren.Platform;
 using Zensaren.Platform.Cde;
+using Zensaren.Platform.Documents;
 
 namespace Zensaren.Tests;
 
@@ -98,6 +100,71 @@ public class DocumentTests
         var index = JsonNode.Parse(Entry(file, "issues/index.json"))!;
         Assert.Equal("[false,true]", new JsonArray([.. index["issues"]!.AsArray().Select(i => (JsonNode?)(bool)i!["files"]![0]!["stored"]!)]).ToJsonString());
         Assert.NotNull(Entry(file, "issues/blobs/" + (string)second["files"]![0]!["sha256"]!));
+    }
+
+    [Fact]
+    public void PlaceholdersTakeTheirFieldsAndThoseNamingNoneStayWithOneWarning()
+    {
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["project.name"] = "Villa", ["input.author"] = "" };
+        var warnings = new List<string>();
+        Assert.Equal("Villa by  {{x}} {{x}}", DocumentFill.Text("{{ Project.Name }} by {{input.author}} {{x}} {{x}}", values, warnings));
+        Assert.Single(warnings);
+        var doc = new Zensaren.Model.Entity("d", "ZensarenDocument", "D", new JsonObject
+        {
+            ["inputDefs"] = new JsonArray(new JsonObject { ["key"] = "a", ["default"] = "none" }, new JsonObject { ["key"] = "b", ["label"] = "B" }),
+            ["inputs"] = new JsonObject { ["b"] = "yes" },
+        });
+        var own = DocumentFill.OwnFields(doc).ToDictionary(f => f.Key, f => f.Value);
+        Assert.Equal(("none", "yes"), (own["input.a"], own["input.b"]));
+    }
+
+    [Theory]
+    [InlineData("""[{"type":"heading","text":"T","level":4}]""", "level is 1, 2 or 3")]
+    [InlineData("""[{"type":"list","text":"T"}]""", "needs its collection")]
+    [InlineData("""[{"type":"image","caption":"T"}]""", "needs its picture")]
+    [InlineData("""["text"]""", "is not an object")]
+    public void ABlockLackingWhatItsKindNeedsIsRefused(string blocks, string message) =>
+        Assert.Contains(message, Assert.Throws<CommandException>(() => DocumentBlocks.Check(JsonNode.Parse(blocks)!.AsArray())).Message);
+
+    [Theory]
+    [InlineData("P01", "S0", true)]
+    [InlineData("C12", "CR", true)]
+    [InlineData("C03", "A9", true)]
+    [InlineData("P1", "S2", false)]
+    [InlineData("X01", "S2", false)]
+    [InlineData("P01", "S8", false)]
+    [InlineData("P01", "B0", false)]
+    public void RevisionsAndStatusesFollowTheirCodes(string revision, string status, bool valid) =>
+        Assert.Equal(valid, CdeRevisions.IsRevision(revision) && CdeRevisions.IsStatus(status));
+
+    [Fact]
+    public void APdfsTextKeepsRomanianLettersAndGreekAndMarksWhatItCannotWrite()
+    {
+        var pen = new Pen("TEXT", "#000000", 0.25);
+        pen.Texts.Add(new PenText(new Vec2(20, 20), "(ș) Ж", 2.5));
+        pen.Texts.Add(new PenText(new Vec2(20, 30), "α=1", 2.5));
+        var text = PdfText(PdfWriter.Write([new PaperPage(210, 297, [pen])]));
+        Assert.Contains(@"(\(\217\) ?) Tj", text);
+        Assert.Contains("/F5", text);
+        Assert.Contains("(a) Tj /F1", text);
+        Assert.False(PdfWriter.CanEncode('Ж'));
+        Assert.True(PdfWriter.CanEncode('ț'));
+    }
+
+    [Fact]
+    public void APngIsReadBackThroughItsRowFilters()
+    {
+        // Two RGB rows: the first filtered Sub, the second Up.
+        byte[] rows = [1, 10, 20, 30, 5, 5, 5, 2, 1, 1, 1, 0, 0, 0];
+        var ms = new MemoryStream();
+        using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(rows);
+        static byte[] Chunk(string kind, byte[] data) => [.. BitConverter.GetBytes(data.Length).Reverse(), .. Encoding.ASCII.GetBytes(kind), .. data, 0, 0, 0, 0];
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A,
+            .. Chunk("IHDR", [0, 0, 0, 2, 0, 0, 0, 2, 8, 2, 0, 0, 0]), .. Chunk("IDAT", ms.ToArray()), .. Chunk("IEND", [])];
+        var r = Raster.Read(png)!;
+        Assert.Equal((2, 2, "DeviceRGB", false), (r.W, r.H, r.ColorSpace, r.Jpeg));
+        Assert.Equal([10, 20, 30, 15, 25, 35, 11, 21, 31, 15, 25, 35], r.Data);
+        Assert.Null(r.Alpha);
     }
 
     static byte[]? Entry(string zip, string name)

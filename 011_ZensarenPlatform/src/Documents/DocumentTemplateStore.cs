@@ -3,13 +3,10 @@ using Zensaren.Model;
 
 namespace Zensaren.Platform.Documents;
 
-/// <summary>The templates documents are made from: those shipped with the engine, and those the user keeps as
-/// &lt;id&gt;.json in the folder the start hands in (the user's templates).</summary>
+/// <summary>The templates documents are made from: those shipped with the engine; a request may also send a
+/// template whole.</summary>
 public static class DocumentTemplateStore
 {
-    /// <summary>The user's templates folder; none until the start sets it.</summary>
-    public static string? Folder { get; set; }
-
     // The shipped templates, in their plainest form.
     private const string ShippedJson = """
         [
@@ -38,20 +35,8 @@ public static class DocumentTemplateStore
     /// <summary>Nothing to register beside the documents' commands: the store is read through them.</summary>
     public static void Register(IModuleRegistry r) { }
 
-    /// <summary>A template by id: a shipped one, else the user's; null when there is none.</summary>
-    public static DocTemplate? Find(IModelView m, string? id)
-    {
-        if (id is null) return null;
-        if (Shipped.FirstOrDefault(t => t.Id == id) is { } shipped) return shipped;
-        // Only a plain file name is looked up, so an id cannot reach outside the folder.
-        if (Folder is null || id.IndexOfAny(['/', '\\', ':']) >= 0 || id.StartsWith('.')) return null;
-        var path = Path.Combine(Folder, id + ".json");
-        if (!File.Exists(path)) return null;
-        var o = JsonNode.Parse(File.ReadAllText(path)) as JsonObject
-                ?? throw new CommandException($"The template „{id}” is not a JSON object.");
-        o["id"] = id;
-        return DocumentTemplates.From(o);
-    }
+    /// <summary>A shipped template by id; null when there is none.</summary>
+    public static DocTemplate? Find(IModelView m, string? id) => Shipped.FirstOrDefault(t => t.Id == id);
 
     /// <summary>The template a request names: an id, or a whole template object.</summary>
     public static DocTemplate Resolve(IModelView m, JsonNode? asked) => asked switch

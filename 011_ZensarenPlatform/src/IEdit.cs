@@ -21,6 +21,8 @@ public interface ICommandContext : IEdit
 {
     IServices Services { get; }
     string Author { get; }
+    /// <summary>Where background work started by the command brings its change.</summary>
+    IDeliveries? Deliveries => null;
 }
 
 /// <summary>What a query reads: the model, the services, the elements' geometry and quantities,
@@ -32,4 +34,6 @@ public interface IQueryContext
     ElementGeometry? Geometry(string id);
     IReadOnlyList<QuantitySet> Quantities(string id);
     ClassDescriptor? Describe(string cls);
+    /// <summary>Where background work started by the query brings its change.</summary>
+    IDeliveries? Deliveries => null;
 }

@@ -12,7 +12,7 @@ namespace Zensaren.Platform;
 /// its diff is what the clients are sent. The session is not thread-safe: the engine runs one
 /// request at a time.
 /// </summary>
-public sealed class Session
+public sealed class Session : IDeliveries
 {
     /// <summary>The engine's version, as the build stamps it.</summary>
     public static string AppVersion { get; } =
@@ -28,7 +28,8 @@ public sealed class Session
     public ModelData Data { get; private set; } = NewProject();
     public IModelView Model => Data;
 
-    private readonly ConcurrentQueue<DeliveryOutcome> _deliveries = new();
+    private readonly ConcurrentQueue<Func<DeliveryOutcome>> _deliveries = new();
+    private long _opened;
     private int _nextId;
 
     public Session(Product product, IEnumerable<IZensarenModule> modules)
@@ -93,6 +94,7 @@ public sealed class Session
         foreach (Relation r in relations) data = data.Put(r);
         Data = data;
         Path = path;
+        _opened++;
         History.Clear(Data);
         var diff = DiffOf(data.Ids, reset: true);
         return diff;
@@ -193,9 +195,30 @@ public sealed class Session
 
     public bool DeliveriesWaiting => !_deliveries.IsEmpty;
 
+    /// <summary>Makes the changes that finished work brought, each a version of the history. Run
+    /// by the engine in its turn, as a command is; they wait while a work step is open.</summary>
     public IEnumerable<DeliveryOutcome> TakeDeliveries()
     {
-        while (_deliveries.TryDequeue(out DeliveryOutcome? d)) yield return d;
+        while (!StepOpen && _deliveries.TryDequeue(out var d)) yield return d();
+    }
+
+    public long Stamp() => _opened;
+
+    public void Deliver(string label, long stamp, Action<ICommandContext> change, IReadOnlyList<string> ids)
+    {
+        _deliveries.Enqueue(() =>
+        {
+            // A project opened since the work began may use the same ids for other elements.
+            if (stamp != _opened) return new(label, "failed", "The project it was for is no longer open.", null);
+            var edit = new Edit(this, "me");
+            try { change(edit); }
+            catch (Exception e) when (e is CommandException or ModelException) { return new(label, "failed", e.Message, null); }
+            if (edit.Touched.Count == 0) return new(label, "done", null, null);
+            Data = edit.Data;
+            History.Add(label, "me", Data);
+            return new(label, "done", null, DiffOf(edit.Touched));
+        });
+        DeliveryWaiting?.Invoke();
     }
 
     // ── the edit a command runs on ──────────────────────────────────────
@@ -208,6 +231,7 @@ public sealed class Session
         public IServices Services => session.Registry;
         public string Author => author;
         public string NewId() => session.NewId();
+        public IDeliveries Deliveries => session;
 
         public void Add(Entity e)
         {
@@ -262,5 +286,6 @@ public sealed class Session
         public ElementGeometry? Geometry(string id) => session.Geometry(id);
         public IReadOnlyList<QuantitySet> Quantities(string id) => session.Quantities(id);
         public ClassDescriptor? Describe(string cls) => session.Registry.Classes.GetValueOrDefault(cls);
+        public IDeliveries Deliveries => session;
     }
 }

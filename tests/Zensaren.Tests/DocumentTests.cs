@@ -67,6 +67,12 @@ public class DocumentTests
         Assert.Equal("Planting schedule.pdf", (string?)pdf["name"]);
         var text = PdfText(Convert.FromBase64String((string)pdf["data"]!));
         Assert.Contains("(Oak) Tj", text);
+        // A parcel's corners, numbered as the site plan numbers them.
+        await c.Call("addFlatTerrain", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 30, ["name"] = "Site" });
+        await c.Call("setParcel", new() { ["points"] = new JsonArray(new JsonArray(1, 1), new JsonArray(30, 1), new JsonArray(30, 20)) });
+        var parcel = (await c.Call("document.create", new() { ["template"] = new JsonObject { ["blocks"] = JsonNode.Parse("""[{"type":"table","source":"parcelCoordinates"}]""") } }))!["id"]!;
+        var corners = (await c.Call("document.preview", new() { ["id"] = (string)parcel! }))!["blocks"]![0]!["rows"]!;
+        Assert.Equal("""[["Site","1","1.000","1.000"],["Site","2","30.000","1.000"],["Site","3","30.000","20.000"]]""", corners.ToJsonString());
     }
 
     [Fact]

@@ -8,9 +8,9 @@ namespace Zensaren.Platform;
 public static class Args
 {
     /// <summary>The element ids a request names in "ids".</summary>
-    public static IEnumerable<string> Ids(JsonObject a) =>
+    public static IReadOnlyList<string> Ids(JsonObject a) =>
         a["ids"] is JsonArray ids
-            ? ids.Select(n => n is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>()
+            ? [.. ids.Select(n => n is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>()]
             : [];
 
     /// <summary>A point given as two numbers under its keys.</summary>
@@ -24,6 +24,10 @@ public static class Args
         n is JsonArray { Count: >= 2 } p && Json.Number(p[0]) is { } x && Json.Number(p[1]) is { } y
             ? new Vec2(x, y)
             : throw new CommandException("A point is [x, y].");
+
+    /// <summary>A point given as [x, y], or null where it is not one.</summary>
+    public static Vec2? TryPoint(JsonNode? n) =>
+        n is JsonArray { Count: >= 2 } p && Json.Number(p[0]) is { } x && Json.Number(p[1]) is { } y ? new Vec2(x, y) : null;
 
     /// <summary>The points a request draws: "points" as [[x, y], …], or x1, y1, x2, y2, … .</summary>
     public static IReadOnlyList<Vec2> Points(JsonObject a)

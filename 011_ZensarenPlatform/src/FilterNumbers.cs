@@ -159,7 +159,7 @@ public static class ElevationMarkers
         // The extent is measured from the face's zero, but the frame maps points from its origin,
         // so the origin's offset along right is taken off both ends.
         var origin = Vec3.Dot(c.Frame.Origin, c.Frame.Right);
-        var u = c.Map(p).X;
+        var u = c.Frame.Map(p).X;
         return u >= from - origin - 1e-6 && u <= to - origin + 1e-6;
     }
 

@@ -10,10 +10,12 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
     public void Register(IModuleRegistry r)
     {
         r.Service<IViewAnnotations>(this);
+        Views.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)
     {
+        foreach (var m in Views.Marks(c)) yield return m;
         foreach (var m in SitePlans.Marks(c)) yield return m;
     }
 }

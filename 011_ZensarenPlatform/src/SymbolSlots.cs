@@ -36,4 +36,13 @@ public static class SymbolSlots
             if (pts.Count >= 2) mark.Polyline(pts, path["closed"] is JsonValue cv && cv.TryGetValue(out bool closed) && closed, layer, 0.25, color);
         }
     }
+
+    /// <summary>The tokens a mark's symbol fills its texts with: the element's name and mark, and
+    /// its own attributes by key.</summary>
+    public static Func<string, (bool, string?)> MarkTokens(IModelView m, Entity element, string? lang) => key => key switch
+    {
+        "name" => (true, element.Name),
+        "mark" => (true, element.Str("mark") ?? element.Name),
+        _ => element.Attrs[key] is JsonValue v ? (true, v.ToString()) : (false, null),
+    };
 }

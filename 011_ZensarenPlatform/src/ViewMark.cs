@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 
@@ -15,6 +16,11 @@ public sealed class ViewMark(string? element = null)
     public List<(PenText Text, string Color)> Texts { get; } = [];
     public List<PenImage> Images { get; } = [];
     public List<Vec2> Snaps { get; } = [];
+    /// <summary>What picks the mark (its rings, and whether their inside picks it too), its edges, and
+    /// what the viewer needs to edit it (the ends of a section line, a marker's place).</summary>
+    public (Vec2[][] Rings, bool Filled)? Hit { get; set; }
+    public List<(Vec2 A, Vec2 B)> Edges { get; } = [];
+    public JsonObject? Data { get; set; }
 
     public ViewMark Line(Vec2 a, Vec2 b, string layer, double width, string color = "#000000", double[]? dash = null)
     {

@@ -8,7 +8,6 @@ using Zensaren.Drawing;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
-using Zensaren.PointClouds;
 using Zensaren.Platform;
 
 namespace Zensaren.Platform;
@@ -40,15 +39,15 @@ public static partial class Views
                 // label 0.35 beyond the head.
                 double numMm = num * c.Mm, len = 0.7 * numMm, off = 0.25 * numMm;
                 // The cut as a centre line with arrows pointing where the section looks, and a head at each end.
-                mark.Polyline(path, false, "SECTION", Pens.Default.Center, "#000000", LineStyles.DashOf("center"));
+                mark.Polyline(path, false, "SECTION", Pens.Default.Hidden, "#000000", LineStyles.DashOf("center"));
                 // Unit direction of the first and last pieces; dividing by Length assumes Pieces
                 // never yields a zero-length piece, otherwise the heads get NaN coordinates.
                 Vec2 da = (a.B - a.A) * (1 / a.Length), db = (b.B - b.A) * (1 / b.Length);
                 // The arrow stubs run inward from each end, capped at a third of the piece so
                 // short cuts don't have their stubs cross; with num of 10 and Mm of 1, the cap is
                 // 8 until a piece is under 24 long.
-                mark.Line(a.A, a.A + da * Math.Min(0.8 * numMm, a.Length / 3), "SECTION", Pens.Default.Thin)
-                    .Line(b.B, b.B - db * Math.Min(0.8 * numMm, b.Length / 3), "SECTION", Pens.Default.Thin);
+                mark.Line(a.A, a.A + da * Math.Min(0.8 * numMm, a.Length / 3), "SECTION", Pens.Default.Seen)
+                    .Line(b.B, b.B - db * Math.Min(0.8 * numMm, b.Length / 3), "SECTION", Pens.Default.Seen);
                 JsonArray heads = new();
                 string? sheadSymbol = SymbolSlots.SymbolFor(m, "sectionHead", s);
                 foreach ((string end, Vec2 at, Vec2 toward) in new[] { ("a", a.A, da.Perp), ("b", b.B, db.Perp) })
@@ -58,7 +57,7 @@ public static partial class Views
                     Vec2 off2 = SectionHeads.Offset(s, end);
                     Vec2 at2 = at + off2;
                     if (off2.Length > 1e-9)
-                        mark.Line(at, at2, "SECTION", Pens.Default.Center);
+                        mark.Line(at, at2, "SECTION", Pens.Default.Hidden);
                     // The head sits a distance len along the perpendicular, so with numMm of 10 it
                     // is 7 out, with barbs 2.5 back and 1.25 to either side.
                     Vec2 head = at2 + toward * len;
@@ -66,9 +65,9 @@ public static partial class Views
                         SymbolSlots.Draw(c, mark, sheadSymbol, at2, toward, end == "a", num / 10, "SECTION", "#000000",
                             SymbolSlots.MarkTokens(m, s, null));
                     else
-                        mark.Line(at2, head, "SECTION", Pens.Default.Broad)
-                            .Line(head, head - toward * off + toward.Perp * (off * 0.5), "SECTION", Pens.Default.Broad)
-                            .Line(head, head - toward * off - toward.Perp * (off * 0.5), "SECTION", Pens.Default.Broad)
+                        mark.Line(at2, head, "SECTION", Pens.Default.Cut)
+                            .Line(head, head - toward * off + toward.Perp * (off * 0.5), "SECTION", Pens.Default.Cut)
+                            .Line(head, head - toward * off - toward.Perp * (off * 0.5), "SECTION", Pens.Default.Cut)
                             .Text(new PenText(head + toward * (0.35 * numMm), s.Name, sizeMm, 0, "middle", "middle", false,
                                 font: ts.Font), "#000000");
                     // The head position and offset go out rounded to six places, so the viewer can
@@ -113,7 +112,7 @@ public static partial class Views
                 if (AcrossSections.Is(c.View) && (Math.Abs(c.Frame.Dir.Z) > 0.5 || y < lo.Y - 1.0 * vscale || y > hi.Y + 1.0 * vscale))
                     continue;                                          // outside what the section shows
                 ViewMark lvl = new(st.Id);
-                lvl.Line(new Vec2(ex1, y), new Vec2(ex2, y), "LEVEL", Pens.Default.Light, "#555555", LineStyles.DashOf("center"));
+                lvl.Line(new Vec2(ex1, y), new Vec2(ex2, y), "LEVEL", Pens.Default.Overhead, "#555555", LineStyles.DashOf("center"));
                 (string lhead, double lsizeMm) = LevelMark(Spatial.Project(m));
                 // ltri is lmm over the square root of 3, so the triangle has its apex on the line
                 // and a base of width 2·ltri at height lmm.
@@ -141,19 +140,19 @@ public static partial class Views
                 }
                 switch (lhead)
                 {
-                    case "tick": lvl.Line(apex, flatPoint, "LEVEL", Pens.Default.Thin, "#222222"); break;
+                    case "tick": lvl.Line(apex, flatPoint, "LEVEL", Pens.Default.Seen, "#222222"); break;
                     case "filled":
                         // Filled and half share the outline; half fills only the left half, split
                         // by the vertical from apex to flatPoint.
                         lvl.Fills.Add((new Vec2[][]{ [apex, down, at] }, "#222222"));
-                        lvl.Polyline([apex, down, at], true, "LEVEL", Pens.Default.Broad, "#222222");
+                        lvl.Polyline([apex, down, at], true, "LEVEL", Pens.Default.Cut, "#222222");
                         break;
                     case "half":
                         lvl.Fills.Add((new Vec2[][]{ [apex, down, flatPoint] }, "#222222"));
-                        lvl.Polyline([apex, down, at], true, "LEVEL", Pens.Default.Broad, "#222222");
-                        lvl.Line(apex, flatPoint, "LEVEL", Pens.Default.Broad, "#222222");
+                        lvl.Polyline([apex, down, at], true, "LEVEL", Pens.Default.Cut, "#222222");
+                        lvl.Line(apex, flatPoint, "LEVEL", Pens.Default.Cut, "#222222");
                         break;
-                    default: lvl.Polyline([apex, down, at], true, "LEVEL", Pens.Default.Broad, "#222222"); break;
+                    default: lvl.Polyline([apex, down, at], true, "LEVEL", Pens.Default.Cut, "#222222"); break;
                 }
                 lvl.Text(new PenText(new Vec2(ex2 + ltri + 1.0 * c.Mm, y + lmm * 0.2), st.Name + " " + Standards.FormatLevel(z, c.Book, true), ts.Height, 0, "start", "bottom", false, font: ts.Font), "#555555");
                 yield return lvl;

@@ -28,4 +28,35 @@ public static class Polygon2
         }
         return inside;
     }
+
+    /// <summary>The part of a ring inside a box grown by pad on every side (Sutherland–Hodgman).</summary>
+    public static IEnumerable<Vec2> ClipBox(IReadOnlyList<Vec2> ring, double x0, double y0, double x1, double y1, double pad)
+    {
+        IReadOnlyList<Vec2> pts = ring;
+        (Func<Vec2, double> Inside, bool OnX, double At)[] edges =
+        [
+            (p => p.X - (x0 - pad), true, x0 - pad), (p => (x1 + pad) - p.X, true, x1 + pad),
+            (p => p.Y - (y0 - pad), false, y0 - pad), (p => (y1 + pad) - p.Y, false, y1 + pad),
+        ];
+        foreach (var (inside, onX, at) in edges)
+        {
+            var next = new List<Vec2>();
+            for (int i = 0; i < pts.Count; i++)
+            {
+                Vec2 a = pts[i], b = pts[(i + 1) % pts.Count];
+                double da = inside(a), db = inside(b);
+                if (da >= 0) next.Add(a);
+                // The edge crosses the box's side: its crossing point joins the ring.
+                if ((da >= 0) != (db >= 0))
+                {
+                    double t = da / (da - db);
+                    var p = a + (b - a) * t;
+                    next.Add(onX ? new Vec2(at, p.Y) : new Vec2(p.X, at));
+                }
+            }
+            pts = next;
+            if (pts.Count == 0) break;
+        }
+        return pts;
+    }
 }

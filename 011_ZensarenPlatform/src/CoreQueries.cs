@@ -28,16 +28,21 @@ public static class CoreQueries
         r.Query("view.marks", (q, a) =>
         {
             var view = (string?)a["id"] is { } id
-                ? q.Model.Get(id) ?? throw new CommandException($"There is no view {id}.")
+                ? Views.Find(q.Model, id) ?? q.Model.Get(id) ?? throw new CommandException($"There is no view {id}.")
                 : new Entity("", "ZensarenView", "Plan", new JsonObject
                 {
                     ["kind"] = "plan",
                     ["storeyId"] = (string?)a["storeyId"] ?? Spatial.Storeys(q.Model).FirstOrDefault()?.Id,
                     ["scale"] = Zensaren.Model.Json.Number(a["scale"]) ?? 100,
                 });
+            // The marks are drawn against the view's own drawing: its frame, and the extent of its line-work.
+            Views.Drawn? drawn = null;
+            if (view.Str("kind") is not "3d" && !PaperViews.Is(view))
+                try { drawn = Views.Render(q, view); } catch (CommandException) { }
             var c = new ViewContext
             {
-                Model = q.Model, View = view, Kind = view.Str("kind") ?? "plan",
+                Frame = drawn?.Spec.Frame ?? Zensaren.Drawing.Views.ViewFrame.Plan, Drawing = drawn?.Generated ?? new([], [], null, null, null),
+                Model = q.Model, View = view, Kind = PaperViews.Is(view) ? "sheet" : view.Str("kind") ?? "plan",
                 Book = DraftingResources.Book(q.Model),
                 Scale = view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
             };

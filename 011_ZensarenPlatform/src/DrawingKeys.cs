@@ -5,13 +5,13 @@ using Zensaren.Drawing.Hatch;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
-using Sheets;
+using static Zensaren.Platform.Sheets;
 
 namespace Zensaren.Platform;
 
 /// <summary>The key marks of a sheet: a <c>SHEETLEGEND</c> (the line roles or the materials the
 /// sheet's views show) and a <c>SCALEBAR</c>, placed like any other annotation.</summary>
-public static class DrawingKeys
+public static partial class DrawingKeys
 {
     public const string Legend = "SHEETLEGEND";
     public const string ScaleBar = "SCALEBAR";
@@ -158,7 +158,7 @@ public static class DrawingKeys
                     if (pattern.Solid) mark.Fills.Add(([box], "#000000"));
                     else
                         foreach (var s in HatchFill.Segments([box], pattern, new(r.HatchScale * mm, r.HatchAngle, new(x0, y0), 4000)).lines)
-                            mark.Line(s.A, s.B, "LEGEND", Pens.Default.Hairline, "#000000", null);
+                            mark.Line(s.A, s.B, "LEGEND", Pens.Default.Overhead, "#000000", null);
                 }
                 mark.Polyline(box, true, "LEGEND", 0.18, "#000000", null);
             }
@@ -374,7 +374,7 @@ public static class DrawingKeys
                 // the position, which marks must always keep.
                 if (a["at"] is not null) attrs["at"] = At(a["at"]);
                 Apply(attrs, a);
-                ctx.Replace(mark.With(null, attrs, null));
+                ctx.Replace(mark.With(null, attrs));
             }
             return null;
         });

@@ -11,11 +11,13 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
     {
         r.Service<IViewAnnotations>(this);
         Views.Register(r);
+        DrawingKeys.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)
     {
         foreach (var m in Views.Marks(c)) yield return m;
         foreach (var m in SitePlans.Marks(c)) yield return m;
+        foreach (var m in DrawingKeys.Marks(c)) yield return m;
     }
 }

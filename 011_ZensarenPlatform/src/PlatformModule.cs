@@ -12,6 +12,7 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
         r.Service<IViewAnnotations>(this);
         Views.Register(r);
         DrawingKeys.Register(r);
+        PointCloudLinks.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

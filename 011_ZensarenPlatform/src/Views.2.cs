@@ -8,6 +8,7 @@ using Zensaren.Drawing;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
+using Zensaren.PointClouds;
 using Zensaren.Platform;
 
 namespace Zensaren.Platform;

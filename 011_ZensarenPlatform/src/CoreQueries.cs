@@ -38,7 +38,7 @@ public static class CoreQueries
             var c = new ViewContext
             {
                 Model = q.Model, View = view, Kind = view.Str("kind") ?? "plan",
-                Book = Standards.Read(Spatial.Project(q.Model)?.Attrs["standards"]),
+                Book = DraftingResources.Book(q.Model),
                 Scale = view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
             };
             return new JsonArray([.. q.Services.All<IViewAnnotations>().SelectMany(x => x.Marks(c)).Select(ToJson)]);

@@ -10,6 +10,7 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
     public void Register(IModuleRegistry r)
     {
         r.Service<IViewAnnotations>(this);
+        StandardsLibrary.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

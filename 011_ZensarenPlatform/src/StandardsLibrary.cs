@@ -23,7 +23,7 @@ public static class StandardsLibrary {
         // The book goes through Standards.Read before it is stored, so what is written is the
         // normalised form, not raw input.
         a["drafting"] = Standards.ToJson(Standards.Read(raw));
-        ctx.Replace(project.With(blob: null, a));
+        ctx.Replace(project.With(attrs: a));
     }
 
     static JsonObject LineTypeJson(LineTypeDef l) {
@@ -37,7 +37,7 @@ public static class StandardsLibrary {
         // An array of 2 to 24 entries is required. A missing node or a non-array fails too.
         if (n is not JsonArray a || a.Count is < 2 or > 24) throw new CommandException("A line type is dashes and gaps (mm), two to 24 of them.");
         // A non-numeric entry becomes NaN, so the check below rejects it.
-        double[] d = [.. a.Select(x => x.Number() ?? double.NaN)];
+        double[] d = [.. a.Select(x => Json.Number(x) ?? double.NaN)];
         // The negated comparisons reject NaN along with values of 0 or less and 100 or more.
         if (d.Any(x => !(x > 0) || !(x < 100))) throw new CommandException("Each dash and gap is above 0 and under 100 mm.");
         return d;
@@ -61,7 +61,7 @@ public static class StandardsLibrary {
                             if (to == null) rule.Remove("pattern");
                             else rule["pattern"] = to;
                         }
-        ctx.Replace(project.With(blob: null, p));
+        ctx.Replace(project.With(attrs: p));
     }
 
     // ---- the file: everything on the project that says what the drawing looks like ----
@@ -147,7 +147,7 @@ public static class StandardsLibrary {
         // Hatch patterns are compared by their written form.
         IReadOnlyList<Zensaren.Drawing.Hatch.HatchPattern> mypat = DraftingResources.Patterns(m);
         string pat = (string?)file["hatchPatterns"] ?? "";
-        if (pat.Length > 0) foreach (var np in Zensaren.Drawing.Hatch.Pat.Parse(pat).Set) {
+        if (pat.Length > 0) foreach (var np in Zensaren.Drawing.Hatch.Pat.Parse(pat).Patterns) {
             var have = mypat.FirstOrDefault(x => string.Equals(x.Name, np.Name, StringComparison.OrdinalIgnoreCase));
             rows.Add(("pattern", np.Name, np.Name, have != default,
                 have != default && Zensaren.Drawing.Hatch.Pat.Serialize([have]) == Zensaren.Drawing.Hatch.Pat.Serialize([np])));
@@ -390,7 +390,7 @@ public static class StandardsLibrary {
         string txt = (string?)file["hatchPatterns"] ?? "";
         if (txt.Length > 0) {
             var mine = DraftingResources.Patterns(ctx.Model).ToList();
-            foreach (var np in Zensaren.Drawing.Hatch.Pat.Parse(txt).Set) {
+            foreach (var np in Zensaren.Drawing.Hatch.Pat.Parse(txt).Patterns) {
                 int i = mine.FindIndex(x => string.Equals(x.Name, np.Name, StringComparison.OrdinalIgnoreCase));
                 if (i < 0) { mine.Add(np); added++; continue; }
                 // Two patterns count as the same only when their serialized text is identical.
@@ -408,7 +408,7 @@ public static class StandardsLibrary {
             Entity pr = Project(ctx.Model);
             JsonObject pa = pr.CloneAttrs();
             pa["hatchPatterns"] = Zensaren.Drawing.Hatch.Pat.Serialize(mine);
-            ctx.Replace(pr.With(blob: null, pa));
+            ctx.Replace(pr.With(attrs: pa));
         }
 
         // Symbols the file carries come into the project's own library — a name under which another's form already stands is a choice to make.
@@ -448,7 +448,7 @@ public static class StandardsLibrary {
                 // An empty slot map is never written back.
                 if (mine.Count > 0) a2["symbolSlots"] = mine;
             }
-            ctx.Replace(pr.With(blob: null, a2));
+            ctx.Replace(pr.With(attrs: a2));
         }
         return new JsonObject { ["added"] = added, ["updated"] = updated, ["kept"] = kept, ["skipped"] = skipped,
                                 ["renamed"] = new JsonArray([.. renamed.Select(x => (JsonNode)x)]) };

@@ -15,6 +15,7 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
         PointCloudLinks.Register(r);
         Documents.Documents.Register(r);
         Cde.CdeCommands.Register(r);
+        StandardsLibrary.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

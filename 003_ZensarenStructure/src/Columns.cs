@@ -99,7 +99,7 @@ public static class Columns
         parts = LayerExtentCuts.Apply(column, m, services, parts, names);
         // The plan cut always uses the plain outline, even when the body takes the real shape.
         var foot = Place.Placed(section.Outline(), Place.Point(column), column.Num("rotation", 0));
-        return new ElementGeometry(parts, [new("cut", true, foot, 0, 2)], [Place.Point(column)], names.Count > 0 ? names : null) { FineShape = section.HasRealShape };
+        return new ElementGeometry(parts, [new("cut", true, foot, 0, 2)], [Place.Point(column).At(Place.Elevation(m, column))], names.Count > 0 ? names : null) { FineShape = section.HasRealShape };
     }
 
     public static IEnumerable<QuantitySet> Quantities(Entity column, ElementGeometry? g, IModelView m)

@@ -5,11 +5,15 @@ namespace Zensaren.Platform;
 /// <summary>An element's bodies, made from its attributes by its class's geometry; its plan lines;
 /// its insertion points; and the notes on what could not be built.</summary>
 public sealed record ElementGeometry(IReadOnlyList<GeometryPart> Parts, IReadOnlyList<PlanItem>? Plan = null,
-    IReadOnlyList<Vec3>? Points = null, IReadOnlyList<string>? Diagnostics = null);
+    IReadOnlyList<Vec3>? Points = null, IReadOnlyList<string>? Diagnostics = null)
+{
+    /// <summary>Whether the bodies take a section's real shape when asked for finely.</summary>
+    public bool FineShape { get; init; }
+}
 
 /// <summary>One body of an element, with its colour and material.</summary>
 public sealed record GeometryPart(string Name, string Color, Solid Solid, string? Material, string Key);
 
 /// <summary>A line an element draws in plan of itself: its kind (contour, heavy, cut, ...), whether it
-/// closes, and its points.</summary>
-public sealed record PlanItem(string Kind, bool Closed, IReadOnlyList<Vec2> Points);
+/// closes, its points, and the two numbers a drawing may order it by.</summary>
+public sealed record PlanItem(string Kind, bool Closed, IReadOnlyList<Vec2> Points, int? From = null, int? To = null);

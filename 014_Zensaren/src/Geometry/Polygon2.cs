@@ -13,8 +13,8 @@ public static class Polygon2
     }
 
     /// <summary>The ring, turned counter-clockwise where it was not.</summary>
-    public static IEnumerable<Vec2> EnsureCcw(IReadOnlyList<Vec2> ring) =>
-        SignedArea(ring) < 0 ? ring.Reverse() : ring;
+    public static IReadOnlyList<Vec2> EnsureCcw(IReadOnlyList<Vec2> ring) =>
+        SignedArea(ring) < 0 ? [.. ring.Reverse()] : ring;
 
     /// <summary>Whether the point lies inside the ring (even-odd rule).</summary>
     public static bool Contains(IReadOnlyList<Vec2> ring, Vec2 p)

@@ -163,7 +163,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
         r.Geometry("ZensarenRetainingWall", (e, m, _) => RetainingWalls.Geometry(e, m));
         r.Quantities("ZensarenRetainingWall", RetainingWalls.Quantities);
         LineworkElements.Register(r);
-        LineworkConverters.Register(r);
+        Zensaren.Structure.LineworkConverters.Register(r);
         r.Geometry("ZensarenPlanting", (e, m, _) => Plantings.Geometry(e, m));
         r.Quantities("ZensarenPlanting", Plantings.Quantities);
         r.Geometry("ZensarenEntourage", (e, m, _) => Entourage.Geometry(e, m));

@@ -1,0 +1,60 @@
+using System.Text.Json.Nodes;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Cost;
+
+/// <summary>Costing joined to the engine: price lists imported from a contractor's .xlsx or CSV file
+/// (or the indicative template), and estimates (IfcCostSchedule) priced from the model's quantities
+/// and their manual lines.</summary>
+public sealed class CostModule : IZensarenModule
+{
+    public string Id => "cost";
+    public string Name => "Cost";
+
+    public void Register(IModuleRegistry r)
+    {
+        r.Class(new ClassDescriptor(PriceLists.Class, "Price list", [], Group: "resource"));
+
+        // The file's table, its headings guessed (or the map the window confirmed), its rows read. With
+        // no map the list is not made: the guessed headings and the notes come back for the window to
+        // confirm.
+        r.Command("cost.importPriceList", "Import price list", (ctx, a) =>
+        {
+            byte[] data;
+            try { data = Convert.FromBase64String((string?)a["data"] ?? throw new CommandException("Which file? (data)")); }
+            catch (FormatException) { throw new CommandException("The file's data is not base64."); }
+            var table = PriceLists.Table(data);
+            var (header, map) = PriceLists.Guess(table);
+            var given = a["map"] as JsonObject;
+            if (given is not null)
+            {
+                map = PriceLists.Fields.ToDictionary(f => f, f => Json.Number(given[f]) is { } c ? (int?)c : null);
+                header = Json.Number(a["header"]) is { } h ? (int)h : header;
+            }
+            var result = PriceLists.Import(table, header, map);
+            var answer = new JsonObject
+            {
+                ["header"] = header,
+                ["map"] = new JsonObject(map.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode?)kv.Value))),
+                ["headings"] = header >= 0 ? new JsonArray([.. table[header].Select(h => (JsonNode?)h)]) : new JsonArray(),
+                ["rows"] = result.Rows.Count,
+                ["skipped"] = result.Skipped,
+                ["notes"] = new JsonArray([.. result.Notes.Select(n => (JsonNode?)n)]),
+            };
+            if (given is null) return answer;
+            var name = ((string?)a["name"])?.Trim() is { Length: > 0 } n ? n : "Price list";
+            var e = new Entity(ctx.NewId(), PriceLists.Class, name,
+                PriceLists.Attrs(result.Rows, (string?)a["currency"] ?? "RON", null, false));
+            ctx.Add(e);
+            answer["id"] = e.Id;
+            return answer;
+        });
+
+        r.Query("cost.priceListTemplate", (q, a) => new JsonObject
+        {
+            ["name"] = "price-list-template.csv",
+            ["text"] = PriceLists.TemplateCsv(),
+        });
+    }
+}

@@ -15,6 +15,7 @@ public sealed class CostModule : IZensarenModule
     public void Register(IModuleRegistry r)
     {
         r.Class(new ClassDescriptor(PriceLists.Class, "Price list", [], Group: "resource"));
+        r.Class(new ClassDescriptor(Costing.Class, "Estimate", [], Group: "resource"));
 
         // The file's table, its headings guessed (or the map the window confirmed), its rows read. With
         // no map the list is not made: the guessed headings and the notes come back for the window to
@@ -56,5 +57,56 @@ public sealed class CostModule : IZensarenModule
             ["name"] = "price-list-template.csv",
             ["text"] = PriceLists.TemplateCsv(),
         });
+   
+        r.Command("cost.addEstimate", "Estimate", (ctx, a) =>
+        {
+            var name = ((string?)a["name"])?.Trim() is { Length: > 0 } n ? n : "Estimate";
+            var e = new Entity(ctx.NewId(), Costing.Class, name, new JsonObject
+            {
+                ["settings"] = Settings(a["settings"]) ?? new JsonObject(),
+                ["lines"] = new JsonArray(),
+            });
+            ctx.Add(e);
+            return new JsonObject { ["id"] = e.Id };
+        });
+
+        // The manual lines replace the estimate's when given, the settings likewise. A line without an id
+        // gets one, so that no two lines share the key they are kept under.
+        r.Command("cost.updateEstimate", "Change estimate", (ctx, a) =>
+        {
+            var e = Spatial.Require(ctx.Model, (string?)a["id"], Costing.Class);
+            var attrs = e.CloneAttrs();
+            if (a["lines"] is { } given)
+            {
+                if (given is not JsonArray lines || lines.Any(l => l is not JsonObject))
+                    throw new CommandException("The lines are a list of rows ({id, chapter, code, name, unit, qty, m, l, e, t}).");
+                var seen = new HashSet<string>();
+                var kept = new JsonArray();
+                foreach (var line in lines.Cast<JsonObject>().Select(l => (JsonObject)l.DeepClone()))
+                {
+                    if ((string?)line["id"] is not { Length: > 0 } id || !seen.Add(id)) line["id"] = ctx.NewId();
+                    kept.Add(line);
+                }
+                attrs["lines"] = kept;
+            }
+            if (a["settings"] is not null) attrs["settings"] = Settings(a["settings"]);
+            ctx.Replace(e.With(attrs: attrs));
+            return null;
+        });
+
+        r.Query("cost.estimate", (q, a) =>
+        {
+            var estimate = Costing.EstimateOf(q.Model, (string?)a["id"]);
+            if ((string?)a["id"] is { } asked && estimate?.Id != asked) throw new CommandException($"There is no estimate {asked}.");
+            return EstimateJson.Of(Costing.Compute(q, estimate));
+        });
     }
+
+    /// <summary>The settings as given: an object, or the command is refused.</summary>
+    private static JsonObject? Settings(JsonNode? node) => node switch
+    {
+        null => null,
+        JsonObject o => (JsonObject)o.DeepClone(),
+        _ => throw new CommandException("The settings are an object ({priceLists, derive, grouping, currency, rates, overhead, profit, vat, rules})."),
+    };
 }

@@ -131,7 +131,7 @@ public static class Costing
             var d = q.Describe(e.Class);
             // A class the engine cannot describe is still measured; only a described class of
             // another kind is skipped.
-            if (d != null && d.Kind != "element") continue;
+            if (d != null && d.Group != "element") continue;
             var sets = q.Quantities(e.Id);
             if (sets.Count > 0) yield return (e, sets);
         }
@@ -207,14 +207,14 @@ public static class Costing
                     else Add(e, a, picked, core);
                     any |= picked.Count > 0;
                     if (a.Part == null) tie = true;
-                    foreach (var set in picked) if (set.Part != null) covered.Add(set.Part);
+                    foreach (var set in picked) if (set.Key != null) covered.Add(set.Key);
                 }
                 // Parts the element's rules did not cover are priced by the rule for their
                 // material, one line each.
                 if (!tie && rules.Count > 0)
                 {
-                    var uncovered = sets.Where(x => x.Part != null && x.Material != null && !covered.Contains(x.Part)).ToList();
-                    var layerSets = Zensaren.Platform.LayerSets.BandsOf(m, e.Id);
+                    var uncovered = sets.Where(x => x.Key != null && x.Material != null && !covered.Contains(x.Key)).ToList();
+                    var layerSets = CostLayers.BandsOf(m, e.Id);
                     // With no core band, coreIdx is null and no layer counts as core, so such
                     // layers go to the finishes chapter.
                     int? coreIdx = layerSets?.FirstOrDefault(b => b.Core) is { Core: true } coreBand ? coreBand.Index : null;
@@ -224,16 +224,16 @@ public static class Costing
                         if (rule == null) continue;
                         // A layer counts as core when it is the core band; other parts when they
                         // are zones or surfaced parts (covering, deck, dormer roofs).
-                        var coreZone = Parts.LayerIndex(set.Part) is { } li
+                        var coreZone = Parts.LayerIndex(set.Key) is { } li
                             ? li == coreIdx
-                            : set.Part!.StartsWith("zone:", StringComparison.Ordinal)
-                              || set.Part is "covering" or "deck" or "dormer-roofs";
+                            : set.Key!.StartsWith("zone:", StringComparison.Ordinal)
+                              || set.Key is "covering" or "deck" or "dormer-roofs";
                         Add(e, rule.Article, new[] { set }, core: coreZone, material: set.Material);
                         any = true;
                     }
                 }
                 // No article and no parts at all: the element prices by its own material.
-                if (rules.Count > 0 && built.Count == 0 && !sets.Any(x => x.Part != null))
+                if (rules.Count > 0 && built.Count == 0 && !sets.Any(x => x.Key != null))
                 {
                     var own = OwnMaterial(m, e.Id);
                     if (own != null && RuleFor(m, rules, own) is { } article)
@@ -348,7 +348,7 @@ public static class Costing
             string? storeyId = null;
             if (s.Grouping == "storey")
             {
-                storeyId = Spatial.StoreyOf(m, e, true)?.Id;
+                storeyId = Spatial.StoreyOf(m, e.Id)?.Id;
                 // Elements on no storey are grouped under "—".
                 chapter = ((storeyId != null ? m.Get(storeyId)?.Name : null) ?? "—") + " · " + chapter;
             }
@@ -371,8 +371,8 @@ public static class Costing
             // With one set or none, the whole quantity is a single share. With several, it is
             // split in proportion to each set's own quantity: qty 10 over sets measuring 3 and 1
             // gives shares 7.5 and 2.5. When the sets sum to 0, the split is even.
-            if (sets.Count <= 1) { line.Shares.Add(new LineShare(e.Id, sets.Count == 1 ? sets[0].Part : null, qty)); return; }
-            var per = sets.Select(x => (x.Part, Q: Measures.Quantity(new[] { x }, basis, a, hit?.Row) ?? 0)).ToList();
+            if (sets.Count <= 1) { line.Shares.Add(new LineShare(e.Id, sets.Count == 1 ? sets[0].Key : null, qty)); return; }
+            var per = sets.Select(x => (Part: x.Key, Q: Measures.Quantity(new[] { x }, basis, a, hit?.Row) ?? 0)).ToList();
             var sum = per.Sum(x => x.Q);
             foreach (var (part, v) in per)
                 line.Shares.Add(new LineShare(e.Id, part, sum > 0 ? qty * v / sum : qty / per.Count));
@@ -395,7 +395,7 @@ public static class Costing
     private static bool IsCoreLayer(IModelView m, string id, string part)
     {
         if (Parts.LayerIndex(part) is not { } i) return false;
-        var band = Zensaren.Platform.LayerSets.BandsOf(m, id)?.FirstOrDefault(b => b.Index == i);
+        var band = CostLayers.BandsOf(m, id)?.FirstOrDefault(b => b.Index == i);
         return band is { Core: true };
     }
 

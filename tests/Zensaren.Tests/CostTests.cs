@@ -103,4 +103,80 @@ public class CostTests
         Assert.Contains("No price could be read",
             Assert.Throws<Zensaren.Platform.CommandException>(() => PriceLists.Import(Table("cod;pret", ";5"), 0, map)).Message);
     }
+
+    [Fact]
+    public async Task AnEstimatePricesTheModelByMaterialAndCountsItsManualLines()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var list = Table("cod;denumire;um;material;manopera;utilaj;transport;articol parinte;consum",
+            "CA01A1;Beton in fundatii;mc;420;90;20;18;;",
+            "AMP01;Amenajare spatiu verde;mp;12;6;1,5;0,5;;",
+            "ZID;Zidarie compusa;mc;;;;;;",
+            "R1;Caramida;buc;0,9;;;;ZID;400",
+            "R2;Zidar;ora;;35;;;ZID;4");
+        var data = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", list.Select(r => string.Join(";", r)))));
+        var guess = (await c.Call("cost.importPriceList", new() { ["name"] = "Lista", ["data"] = data }))!;
+        await c.Call("cost.importPriceList", new() { ["name"] = "Lista", ["data"] = data, ["map"] = guess["map"]!.DeepClone() });
+        var terrain = (string)(await c.Call("addFlatTerrain", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 20 }))!["id"]!;
+        var wall = (string)(await c.Call("addRetainingWall", new() { ["points"] = new JsonArray(new JsonArray(2, 5), new JsonArray(12, 5)), ["height"] = 1.5 }))!["id"]!;
+        var planting = (string)(await c.Call("addPlanting", new() { ["points"] = new JsonArray(new JsonArray(2, 8), new JsonArray(12, 8), new JsonArray(12, 12)) }))!["id"]!;
+        var id = (string)(await c.Call("cost.addEstimate", new()
+        {
+            ["name"] = "Deviz",
+            ["settings"] = new JsonObject { ["rules"] = new JsonArray(
+                new JsonObject { ["material"] = "Reinforced concrete", ["code"] = "CA01A1" },
+                new JsonObject { ["material"] = "Earth", ["code"] = "AMP01", ["chapter"] = "Site works" }) },
+        }))!["id"]!;
+        await c.Call("cost.updateEstimate", new()
+        {
+            ["id"] = id,
+            ["lines"] = new JsonArray(
+                new JsonObject { ["code"] = "ZID", ["qty"] = 2 },
+                new JsonObject { ["name"] = "Organizare de santier", ["unit"] = "buc", ["qty"] = 1, ["m"] = 500, ["l"] = 1200 },
+                new JsonObject { ["code"] = "NU-EXISTA", ["qty"] = 3 }),
+        });
+        var r = (await c.Call("cost.estimate", new() { ["id"] = id }))!;
+        var chapters = r["chapters"]!.AsArray();
+        Assert.Equal(["Foundations", "Site works", "Other"], chapters.Select(x => (string)x!["name"]!));
+        // The wall's 7.8 m³ of concrete at 548, the terrain's 800 m² at 20.
+        Assert.Equal(4274.4, (double)chapters[0]!["direct"]!);
+        Assert.Equal([wall], chapters[0]!["lines"]![0]!["elements"]!.AsArray().Select(x => (string)x!));
+        Assert.Equal(16000, (double)chapters[1]!["direct"]!);
+        // The composed article: 400 bricks at 0.90 and 4 hours at 35 a m³, two m³; and the pinned line.
+        var zid = chapters[2]!["lines"]!.AsArray().Single(l => (string?)l!["code"] == "ZID")!;
+        Assert.Equal((360.0, 140.0, 1000.0), ((double)zid["m"]!, (double)zid["l"]!, (double)zid["value"]!));
+        Assert.Equal(2700, (double)chapters[2]!["direct"]!);
+        Assert.Equal(22974.4, (double)r["totals"]!["net"]!);
+        Assert.Equal(4824.62, (double)r["totals"]!["vat"]!);
+        Assert.Equal(27799.02, (double)r["totals"]!["total"]!);
+        Assert.Equal(27799.02, chapters.Sum(x => (double)x!["total"]!), 6);
+        // What nothing priced is said: the planting, and the code no list holds.
+        Assert.Equal([planting], r["unpriced"]!.AsArray().SelectMany(u => u!["ids"]!.AsArray()).Select(x => (string)x!));
+        Assert.Equal(["NU-EXISTA"], r["missing"]!.AsArray().Select(x => (string)x!));
+        Assert.Contains("no estimate", await c.Refused("cost.estimate", new() { ["id"] = terrain }));
+    }
+
+    static EstimateLine Line(string chapter, double qty, double price) =>
+        new(chapter + ":x", chapter, "X") { Quantity = qty, M = price, Priced = true };
+
+    [Fact]
+    public void NetAndVatAreSharedOverChaptersByTheirDirectCostTheLastTakingTheRest()
+    {
+        var s = EstimateSettings.Of(new Zensaren.Model.Entity("e", Costing.Class, "E",
+            new JsonObject { ["settings"] = new JsonObject { ["overhead"] = 1, ["vat"] = 19 } }));
+        EstimateResult Of(params EstimateLine[] lines)
+        {
+            var chapters = lines.Select((l, i) => new EstimateChapter(l.Chapter, i, [l])).ToList();
+            return new EstimateResult(null, s, chapters, Totals.Of(Sums.Of(lines), s), [], []);
+        }
+        // Net 3.03 and VAT 0.58 over three equal chapters: 0.19 each, rounded, and the last chapter
+        // takes what rounding left, so the shares add up to the totals.
+        var shares = Costing.Shares(Of(Line("A", 1, 1), Line("B", 1, 1), Line("C", 1, 1)));
+        Assert.Equal([1.01, 1.01, 1.01], shares.Select(x => x.Net));
+        Assert.Equal([0.19, 0.19, 0.2], shares.Select(x => x.Vat));
+        Assert.Equal(3.61, shares.Sum(x => x.Total), 9);
+        // With no direct cost at all, the last chapter holds the whole (zero) sum.
+        Assert.All(Costing.Shares(Of(Line("A", 0, 5), Line("B", 2, 0))), x => Assert.Equal(0, x.Total));
+    }
 }

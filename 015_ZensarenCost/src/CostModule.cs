@@ -94,12 +94,7 @@ public sealed class CostModule : IZensarenModule
             return null;
         });
 
-        r.Query("cost.estimate", (q, a) =>
-        {
-            var estimate = Costing.EstimateOf(q.Model, (string?)a["id"]);
-            if ((string?)a["id"] is { } asked && estimate?.Id != asked) throw new CommandException($"There is no estimate {asked}.");
-            return EstimateJson.Of(Costing.Compute(q, estimate));
-        });
+        r.Query("cost.estimate", (q, a) => EstimateJson.Of(Costing.Compute(q, Costing.EstimateOf(q.Model, (string?)a["id"]))));
     }
 
     /// <summary>The settings as given: an object, or the command is refused.</summary>

@@ -12,7 +12,6 @@ public static class Measures
         ["volume"] = ("VOLUME", ["NetVolume", "GrossVolume", "Volume"]),
         ["area"] = ("AREA", ["NetArea", "NetSideArea", "GrossArea", "GrossSideArea", "Area"]),
         ["length"] = ("LENGTH", ["Length", "Perimeter"]),
-        ["weight"] = ("MASS", ["NetWeight", "GrossWeight", "Weight", "Mass"]),
         ["count"] = ("COUNT", ["Count"]),
     };
 

@@ -1,13 +1,13 @@
 namespace Zensaren.Cost;
 
 /// <summary>The units a price list writes, and what Zensaren measures them by: a basis (volume, area,
-/// length, weight, count) that picks the quantity of an element.</summary>
+/// length, count) that picks the quantity of an element.</summary>
 public static class Units
 {
     /// <summary>The unit each basis is written in.</summary>
     private static readonly Dictionary<string, string> Written = new()
     {
-        ["volume"] = "m3", ["area"] = "m2", ["length"] = "m", ["weight"] = "kg", ["count"] = "pcs",
+        ["volume"] = "m3", ["area"] = "m2", ["length"] = "m", ["count"] = "pcs",
     };
 
     /// <summary>The units, folded (lower case, no dots or blanks), each with its basis.</summary>
@@ -16,7 +16,6 @@ public static class Units
         ["m3"] = "volume", ["m³"] = "volume", ["mc"] = "volume", ["cum"] = "volume",
         ["m2"] = "area", ["m²"] = "area", ["mp"] = "area", ["sqm"] = "area",
         ["m"] = "length", ["ml"] = "length", ["lm"] = "length",
-        ["kg"] = "weight",
         ["pcs"] = "count", ["pc"] = "count", ["buc"] = "count", ["bucata"] = "count", ["bucati"] = "count",
         ["nr"] = "count", ["no"] = "count", ["each"] = "count", ["ea"] = "count", ["set"] = "count",
     };

@@ -118,7 +118,7 @@ public class CostTests
         var data = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", list.Select(r => string.Join(";", r)))));
         var guess = (await c.Call("cost.importPriceList", new() { ["name"] = "Lista", ["data"] = data }))!;
         await c.Call("cost.importPriceList", new() { ["name"] = "Lista", ["data"] = data, ["map"] = guess["map"]!.DeepClone() });
-        var terrain = (string)(await c.Call("addFlatTerrain", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 20 }))!["id"]!;
+        await c.Call("addFlatTerrain", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 20 });
         var wall = (string)(await c.Call("addRetainingWall", new() { ["points"] = new JsonArray(new JsonArray(2, 5), new JsonArray(12, 5)), ["height"] = 1.5 }))!["id"]!;
         var planting = (string)(await c.Call("addPlanting", new() { ["points"] = new JsonArray(new JsonArray(2, 8), new JsonArray(12, 8), new JsonArray(12, 12)) }))!["id"]!;
         var id = (string)(await c.Call("cost.addEstimate", new()
@@ -154,7 +154,6 @@ public class CostTests
         // What nothing priced is said: the planting, and the code no list holds.
         Assert.Equal([planting], r["unpriced"]!.AsArray().SelectMany(u => u!["ids"]!.AsArray()).Select(x => (string)x!));
         Assert.Equal(["NU-EXISTA"], r["missing"]!.AsArray().Select(x => (string)x!));
-        Assert.Contains("no estimate", await c.Refused("cost.estimate", new() { ["id"] = terrain }));
     }
 
     static EstimateLine Line(string chapter, double qty, double price) =>

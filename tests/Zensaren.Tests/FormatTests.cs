@@ -1,11 +1,50 @@
 using ParquetFormat;
+using Parquet.Schema;
 using Zensaren.Drawing.Import;
 
 namespace Zensaren.Tests;
 
-/// The decoders under the file formats: Snappy pages, Thrift compact structs, .lin line types.
+/// The decoders under the file formats: Parquet files, Snappy pages, Thrift compact structs, .lin line types.
 public class FormatTests
 {
+    [Fact]
+    public async Task ParquetReadsBackTheColumnsAServedWriterWrote()
+    {
+        var schema = new ParquetSchema(new DataField<int>("id"), new DataField<long?>("area"), new DataField<double>("height"),
+            new DataField<string>("name"), new DataField<bool>("load"), new DataField<sbyte>("code"));
+        foreach (var codec in new[] { Parquet.CompressionMethod.Snappy, Parquet.CompressionMethod.Gzip, Parquet.CompressionMethod.None })
+        {
+            using var ms = new MemoryStream();
+            await using (var writer = await Parquet.ParquetWriter.CreateAsync(schema, ms, new Parquet.ParquetOptions { CompressionMethod = codec }))
+            {
+                // Two row groups; the first repeats its names so they are written through a dictionary.
+                foreach (var (ids, names) in new[] { (new[] { 1, 2, 3 }, new string?[] { "wall", "wall", null }), (new[] { 4, 5, 6 }, new string?[] { "slab", "ș", "" }) })
+                {
+                    using var group = writer.CreateRowGroup();
+                    await group.WriteAsync<int>(schema.DataFields[0], ids);
+                    await group.WriteAsync<long>(schema.DataFields[1], ids.Select(i => i % 2 == 0 ? (long?)null : i * 1000L).ToArray());
+                    await group.WriteAsync<double>(schema.DataFields[2], ids.Select(i => i * 0.5).ToArray());
+                    await group.WriteAsync(schema.DataFields[3], names);
+                    await group.WriteAsync<bool>(schema.DataFields[4], ids.Select(i => i > 2).ToArray());
+                    await group.WriteAsync<sbyte>(schema.DataFields[5], ids.Select(i => (sbyte)-i).ToArray());
+                }
+            }
+            var columns = ParquetFormat.Parquet.Read(ms.ToArray());
+            Assert.Equal(["id", "area", "height", "name", "load", "code"], columns.Select(c => c.Name));
+            Assert.Equal([1, 2, 3, 4, 5, 6], columns[0].Ints);
+            Assert.Equal([1000L, 0, 3000, 0, 5000, 0], columns[1].Longs);
+            Assert.Equal([0.5, 1, 1.5, 2, 2.5, 3], columns[2].Doubles);
+            Assert.Equal(new string?[] { "wall", "wall", null, "slab", "ș", "" }, columns[3].Strings!);
+            Assert.Equal([false, false, true, true, true, true], columns[4].Bools);
+            Assert.True(columns[5].Byte);
+            Assert.Equal([-1, -2, -3, -4, -5, -6], columns[5].Ints);
+            Assert.False(columns[0].Byte);
+        }
+        // Not Parquet, or a footer longer than the file, is refused.
+        Assert.Throws<InvalidDataException>(() => ParquetFormat.Parquet.Read("PAR1....PAR1"u8.ToArray()));
+        Assert.Throws<InvalidDataException>(() => ParquetFormat.Parquet.Read([.. "PAR1"u8, 0, 0, 0, 0, 0xFF, 0, 0, 0, .. "PAR1"u8]));
+    }
+
     [Fact]
     public void SnappyExpandsLiteralsAndOverlappingCopies()
     {

@@ -1,6 +1,6 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
-using ParquetFormat.Thrift;
+using static ParquetFormat.Thrift;
 
 namespace ParquetFormat;
 

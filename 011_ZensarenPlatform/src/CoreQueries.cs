@@ -56,6 +56,8 @@ public static class CoreQueries
             })]),
         })]));
 
+        r.Query("export.mesh", MeshExport.Run);
+
         r.Query("catalog", (q, a) =>
         {
             string name = (string?)a["name"] ?? throw new CommandException("Which catalog? (name)");

@@ -51,6 +51,7 @@ public sealed class Engine : IAsyncDisposable
         private readonly ClientWebSocket _ws;
         private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonObject>> _waiting = new();
         private readonly BlockingCollection<JsonObject> _events = new();
+        private readonly ConcurrentDictionary<string, byte[]> _payloads = new();
         private int _id;
         public List<JsonObject> Diffs { get; } = [];
         public Task Reading { get; }
@@ -77,7 +78,12 @@ public sealed class Engine : IAsyncDisposable
                     int n = BinaryPrimitives.ReadInt32LittleEndian(data);
                     var header = (JsonObject)JsonNode.Parse(data.AsSpan(4, n))!;
                     if ((string?)header["event"] == "diff") { lock (Diffs) Diffs.Add(header); _events.Add(header); }
-                    else if (_waiting.TryRemove(header["id"]?.ToJsonString() ?? "null", out var done)) done.SetResult(header);
+                    else
+                    {
+                        string key = header["id"]?.ToJsonString() ?? "null";
+                        if (data.Length > 4 + n) _payloads[key] = data[(4 + n)..];
+                        if (_waiting.TryRemove(key, out var done)) done.SetResult(header);
+                    }
                 }
             }
             catch (WebSocketException) { }
@@ -103,6 +109,14 @@ public sealed class Engine : IAsyncDisposable
             var reply = await Ask(method, p);
             Assert.True(reply["error"] is null, $"{method}: {reply["error"]}");
             return reply["result"];
+        }
+
+        /// The result, and the file that came after the reply's header.
+        public async Task<(JsonNode? Result, byte[] File)> Download(string method, JsonObject? p = null)
+        {
+            var reply = await Ask(method, p);
+            Assert.True(reply["error"] is null, $"{method}: {reply["error"]}");
+            return (reply["result"], _payloads.TryRemove(reply["id"]!.ToJsonString(), out var file) ? file : []);
         }
 
         /// The error's message.

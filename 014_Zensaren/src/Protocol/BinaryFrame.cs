@@ -8,13 +8,20 @@ namespace Zensaren.Protocol;
 /// that length, then the binary payload that the header refers to (none for a plain reply).</summary>
 public static class BinaryFrame
 {
-    /// <summary>A reply as a frame: <c>{"id", "result"}</c> or <c>{"id", "error"}</c>.</summary>
+    /// <summary>A reply as a frame: <c>{"id", "result"}</c> or <c>{"id", "error"}</c>. A file that the result
+    /// carries (bytes under "payload") follows the header as its payload, and the result gives its length.</summary>
     public static byte[] Encode(Reply reply)
     {
         var header = new JsonObject { ["id"] = reply.Id?.DeepClone() };
-        if (reply.Error is null) header["result"] = reply.Result?.DeepClone();
-        else header["error"] = reply.Error;
-        return Encode(header, []);
+        byte[] payload = [];
+        if (reply.Error is not null) header["error"] = reply.Error;
+        else if (reply.Result is JsonObject r && r["payload"] is JsonValue v && v.TryGetValue(out byte[]? file))
+        {
+            header["result"] = new JsonObject([.. r.Where(x => x.Key != "payload").Select(x => KeyValuePair.Create(x.Key, x.Value?.DeepClone())), new("payload", file.Length)]);
+            payload = file;
+        }
+        else header["result"] = reply.Result?.DeepClone();
+        return Encode(header, payload);
     }
 
     /// <summary>A header and its payload as one frame.</summary>

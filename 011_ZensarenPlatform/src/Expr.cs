@@ -1,26 +1,41 @@
 using System.Globalization;
+using System.Text;
 
 namespace Zensaren.Platform;
 
-/// <summary>A formula that a measure or a parameter is written as: numbers, names read through a
-/// resolver (such as attr.height or qty.NetVolume), + - * / ^, brackets and a few functions.</summary>
+/// <summary>A formula that a measure or a parameter is written as: numbers, "texts", names read
+/// through a resolver (such as attr.height or qty.NetVolume), + - * / ^, & (joins texts), the
+/// comparisons = &lt;&gt; &lt; &gt; &lt;= &gt;=, brackets and a few functions.</summary>
 public static class Expr
 {
-    public static readonly string[] FunctionNames = ["abs", "min", "max", "round", "floor", "ceil", "sqrt"];
+    public static readonly string[] FunctionNames = ["abs", "min", "max", "round", "floor", "ceil", "sqrt", "if"];
 
     /// <summary>The formula's value; a name the resolver does not know, or a formula that does not
     /// read, is an <see cref="ExprException"/>.</summary>
     public static double Eval(string text, Func<string, double?> resolve)
     {
+        XValue v = Value(text, n => resolve(n) is { } d ? XValue.Of(d) : null);
+        return v.Numeric ?? throw new ExprException($"„{v.Text}” is a text, not a number.");
+    }
+
+    /// <summary>The formula's value, a number, a text or a truth, or the sentence that says why it has none.</summary>
+    public static (XValue? Result, string? Error) TryEvalValue(string text, Func<string, XValue?> resolve)
+    {
+        try { return (Value(text, resolve), null); }
+        catch (ExprException x) { return (null, x.Message); }
+    }
+
+    private static XValue Value(string text, Func<string, XValue?> resolve)
+    {
         var p = new Parser(text, resolve);
-        double v = p.Sum();
+        XValue v = p.Compare();
         p.Skip();
         if (p.At < text.Length) throw new ExprException($"Unexpected „{text[p.At]}” at {p.At + 1}.");
-        if (!double.IsFinite(v)) throw new ExprException("The formula has no finite value.");
+        if (v.Number is { } n && !double.IsFinite(n)) throw new ExprException("The formula has no finite value.");
         return v;
     }
 
-    private sealed class Parser(string s, Func<string, double?> resolve)
+    private sealed class Parser(string s, Func<string, XValue?> resolve)
     {
         public int At;
 
@@ -28,42 +43,85 @@ public static class Expr
 
         private bool Eat(char c) { Skip(); if (At < s.Length && s[At] == c) { At++; return true; } return false; }
 
-        public double Sum()
+        private bool Eat(string op)
         {
-            double v = Product();
+            Skip();
+            if (string.CompareOrdinal(s, At, op, 0, op.Length) != 0) return false;
+            At += op.Length;
+            return true;
+        }
+
+        private static double Num(XValue v) => v.Numeric ?? throw new ExprException($"„{v.Text}” is a text, not a number.");
+
+        public XValue Compare()
+        {
+            XValue a = Join();
+            foreach (string op in new[] { "<=", ">=", "<>", "=", "<", ">" })
+                if (Eat(op))
+                {
+                    XValue b = Join();
+                    // Two values that read as numbers compare as numbers; anything else as texts, ignoring case.
+                    int c = a.Numeric is { } x && b.Numeric is { } y ? x.CompareTo(y) : string.Compare(a.AsText, b.AsText, StringComparison.OrdinalIgnoreCase);
+                    return XValue.Of(op switch { "<=" => c <= 0, ">=" => c >= 0, "<>" => c != 0, "=" => c == 0, "<" => c < 0, _ => c > 0 });
+                }
+            return a;
+        }
+
+        private XValue Join()
+        {
+            XValue v = Sum();
+            while (Eat('&')) v = XValue.Of(v.AsText + Sum().AsText);
+            return v;
+        }
+
+        private XValue Sum()
+        {
+            XValue v = Product();
             for (; ; )
-                if (Eat('+')) v += Product();
-                else if (Eat('-')) v -= Product();
+                if (Eat('+')) v = XValue.Of(Num(v) + Num(Product()));
+                else if (Eat('-')) v = XValue.Of(Num(v) - Num(Product()));
                 else return v;
         }
 
-        private double Product()
+        private XValue Product()
         {
-            double v = Power();
+            XValue v = Power();
             for (; ; )
-                if (Eat('*')) v *= Power();
-                else if (Eat('/')) v /= Power();
+                if (Eat('*')) v = XValue.Of(Num(v) * Num(Power()));
+                else if (Eat('/')) v = XValue.Of(Num(v) / Num(Power()));
                 else return v;
         }
 
-        private double Power()
+        private XValue Power()
         {
-            double b = Unary();
-            return Eat('^') ? Math.Pow(b, Power()) : b;
+            XValue b = Unary();
+            return Eat('^') ? XValue.Of(Math.Pow(Num(b), Num(Power()))) : b;
         }
 
-        private double Unary() => Eat('-') ? -Unary() : Eat('+') ? Unary() : Atom();
+        private XValue Unary() => Eat('-') ? XValue.Of(-Num(Unary())) : Eat('+') ? XValue.Of(Num(Unary())) : Atom();
 
-        private double Atom()
+        private XValue Atom()
         {
             Skip();
             if (Eat('('))
             {
-                double v = Sum();
+                XValue v = Compare();
                 if (!Eat(')')) throw new ExprException("A bracket is not closed.");
                 return v;
             }
             int start = At;
+            if (At < s.Length && s[At] == '"')
+            {
+                var text = new StringBuilder();
+                for (At++; ; At++)
+                {
+                    if (At >= s.Length) throw new ExprException("A text is not closed with \".");
+                    // A doubled quote stands for one quote inside the text.
+                    if (s[At] == '"' && !(At + 1 < s.Length && s[At + 1] == '"')) { At++; return XValue.Of(text.ToString()); }
+                    if (s[At] == '"') At++;
+                    text.Append(s[At]);
+                }
+            }
             if (At < s.Length && (char.IsDigit(s[At]) || s[At] == '.'))
             {
                 while (At < s.Length && (char.IsDigit(s[At]) || s[At] == '.')) At++;
@@ -74,7 +132,7 @@ public static class Expr
                     while (At < s.Length && char.IsDigit(s[At])) At++;
                 }
                 return double.TryParse(s[start..At], NumberStyles.Float, CultureInfo.InvariantCulture, out double n)
-                    ? n : throw new ExprException($"„{s[start..At]}” is not a number.");
+                    ? XValue.Of(n) : throw new ExprException($"„{s[start..At]}” is not a number.");
             }
             while (At < s.Length && (char.IsLetterOrDigit(s[At]) || s[At] is '_' or '.')) At++;
             if (At == start)
@@ -84,24 +142,25 @@ public static class Expr
             return resolve(name) ?? throw new ExprException($"„{name}” has no value.");
         }
 
-        private double Call(string name)
+        private XValue Call(string name)
         {
-            var args = new List<double>();
+            var args = new List<XValue>();
             if (!Eat(')'))
             {
-                do args.Add(Sum()); while (Eat(','));
+                do args.Add(Compare()); while (Eat(','));
                 if (!Eat(')')) throw new ExprException($"{name}( is not closed.");
             }
-            double One() => args.Count == 1 ? args[0] : throw new ExprException($"{name} takes one value.");
+            double One() => args.Count == 1 ? Num(args[0]) : throw new ExprException($"{name} takes one value.");
             return name switch
             {
-                "abs" => Math.Abs(One()),
-                "sqrt" => Math.Sqrt(One()),
-                "floor" => Math.Floor(One()),
-                "ceil" => Math.Ceiling(One()),
-                "round" => args.Count == 2 ? Math.Round(args[0], (int)args[1]) : Math.Round(One()),
-                "min" when args.Count > 0 => args.Min(),
-                "max" when args.Count > 0 => args.Max(),
+                "abs" => XValue.Of(Math.Abs(One())),
+                "sqrt" => XValue.Of(Math.Sqrt(One())),
+                "floor" => XValue.Of(Math.Floor(One())),
+                "ceil" => XValue.Of(Math.Ceiling(One())),
+                "round" => XValue.Of(args.Count == 2 ? Math.Round(Num(args[0]), (int)Num(args[1])) : Math.Round(One())),
+                "min" when args.Count > 0 => XValue.Of(args.Min(Num)),
+                "max" when args.Count > 0 => XValue.Of(args.Max(Num)),
+                "if" => args.Count == 3 ? (args[0].Truth ? args[1] : args[2]) : throw new ExprException("if takes a condition and two values."),
                 _ => throw new ExprException($"There is no function „{name}”."),
             };
         }

@@ -11,6 +11,7 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
     {
         r.Service<IViewAnnotations>(this);
         StandardsLibrary.Register(r);
+        ParamFormulas.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

@@ -1,0 +1,66 @@
+using System.Text.Json.Nodes;
+using Zensaren.Model;
+
+namespace Zensaren.Platform;
+
+/// <summary>What a label writes of an element: its fields by name (its identity, parameters,
+/// attributes, imported properties and derived fields), and templates of {fields}.</summary>
+public static class TagText
+{
+    /// <summary>The fields every element has.</summary>
+    public static readonly string[] Builtin = ["name", "mark", "type", "class"];
+
+    /// <summary>A field name as it is matched: lower case, without spaces, underscores or hyphens
+    /// ("Gross Area", "gross_area" and "GrossArea" are one field).</summary>
+    public static string Squash(string name) =>
+        new([.. name.Where(c => !char.IsWhiteSpace(c) && c is not ('_' or '-')).Select(char.ToLowerInvariant)]);
+
+    /// <summary>An imported property (its "ifc" → "psets" → set → property): "Pset_WallCommon.FireRating"
+    /// names the set, a bare name takes the first set that has it.</summary>
+    public static JsonNode? ImportedNode(Entity? e, string name)
+    {
+        if (e?.Attrs["ifc"]?["psets"] is not JsonObject sets) return null;
+        int dot = name.LastIndexOf('.');
+        string prop = Squash(dot >= 0 ? name[(dot + 1)..] : name);
+        string? set = dot > 0 ? Squash(name[..dot]) : null;
+        return sets.Where(s => set == null || Squash(s.Key) == set).Select(s => s.Value).OfType<JsonObject>()
+            .SelectMany(s => s).FirstOrDefault(p => Squash(p.Key) == prop).Value;
+    }
+
+    /// <summary>An imported value written out: a list joined by commas, an object by its "value".</summary>
+    public static string ImportedText(JsonNode v) => v switch
+    {
+        JsonArray a => string.Join(", ", a.Where(x => x != null).Select(x => ImportedText(x!))),
+        JsonObject o => o["value"] is { } inner ? ImportedText(inner) : o.ToJsonString(),
+        JsonValue j when j.TryGetValue(out string? s) => s,
+        _ => v.ToJsonString(),
+    };
+
+    /// <summary>The element's mark: its own, else its type's, else its name.</summary>
+    public static string Mark(IModelView m, Entity e) =>
+        e.Str("mark") ?? m.RelatingOf(e.Id, "IfcRelDefinesByType")?.Str("mark") ?? e.Name;
+
+    /// <summary>The template with its {fields} read on the element: a value given first, then the
+    /// field as a formula reads it. A field that reads nothing writes nothing.</summary>
+    public static string Fill(string template, IModelView m, Entity e, JsonObject? values, string units, Func<string, double?>? more)
+    {
+        var type = m.RelatingOf(e.Id, "IfcRelDefinesByType");
+        return LiveText.Formulas(template, name =>
+            values?[name] is JsonValue v ? XValue.Read(v.ToString())
+            : ParamFormulas.Read(m, e, type, more, name) ?? XValue.Of(""), []);
+    }
+
+    /// <summary>The fields a label can write of the element, each with its value as written out.</summary>
+    public static JsonNode Fields(IModelView m, Entity e, string units)
+    {
+        var type = m.RelatingOf(e.Id, "IfcRelDefinesByType");
+        var names = Builtin.Concat(DerivedFields.Names)
+            .Concat(new[] { e, type }.SelectMany(h => h?.Attrs["params"] as JsonArray ?? []).OfType<JsonObject>().Select(p => (string?)p["name"]).OfType<string>())
+            .Concat(e.Attrs.Where(kv => kv.Value is JsonValue).Select(kv => kv.Key))
+            .DistinctBy(Squash);
+        return new JsonArray([.. names.Select(n => (JsonNode)new JsonObject
+        {
+            ["field"] = n, ["value"] = ParamFormulas.Read(m, e, type, null, n)?.AsText,
+        })]);
+    }
+}

@@ -42,11 +42,12 @@ public static class TagText
 
     /// <summary>The template with its {fields} read on the element: a value given first, then the
     /// field as a formula reads it. A field that reads nothing writes nothing.</summary>
-    public static string Fill(string template, IModelView m, Entity e, JsonObject? values, string units, Func<string, double?>? more)
+    public static string Fill(string template, IModelView m, Entity e, IReadOnlyDictionary<string, string>? values, string units,
+        Func<string, double?>? more)
     {
         var type = m.RelatingOf(e.Id, "IfcRelDefinesByType");
         return LiveText.Formulas(template, name =>
-            values?[name] is JsonValue v ? XValue.Read(v.ToString())
+            values?.FirstOrDefault(kv => Squash(kv.Key) == Squash(name)).Value is { } given ? XValue.Read(given)
             : ParamFormulas.Read(m, e, type, more, name) ?? XValue.Of(""), []);
     }
 

@@ -209,8 +209,7 @@ public class ViewTests
     [Fact]
     public async Task ASheetCarriesALegendAndAScaleBar()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var file = Path.Combine(dir, "sheet.json");
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sheet.json");
         File.WriteAllText(file, """
             {"format":"zensaren-workspace","entities":[{"id":"project","class":"IfcProject","name":"Project","attrs":{}},
              {"id":"s1","class":"IfcBuildingStorey","name":"Ground","attrs":{"elevation":0}},
@@ -233,6 +232,26 @@ public class ViewTests
         Assert.Contains("Seen · continuous · 0.25 mm", rows);
         var scale = marks.First(m => (string?)m!["element"] == bar)!["data"]!;
         Assert.Equal((100.0, 10.0), ((double)scale["scale"]!, (double)scale["length"]!));
+    }
+
+    [Fact]
+    public async Task AStudioElementsCutIsPaintedWithThePapersWhite()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "studio.json");
+        File.WriteAllText(file, """
+            {"format":"zensaren-workspace","entities":[{"id":"s1","class":"IfcBuildingStorey","name":"Ground","attrs":{"elevation":0}},
+             {"id":"t1","class":"IfcGeographicElement","name":"Mass","attrs":{"operation":"part","points":[[0,0,0],[40,0,0],[40,40,1],[0,40,0],[20,20,2]]}},
+             {"id":"t2","class":"IfcGeographicElement","name":"Hollow","attrs":{"operation":"void","points":[[50,0,0],[90,0,0],[90,40,1],[50,40,0],[70,20,2]]}}]}
+            """);
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        await c.Call("project.open", new() { ["path"] = file });
+        var drawing = (await c.Call("view.drawing", new() { ["id"] = await Section(c, 20) }))!;
+        // Of the two cuts only the mass is filled white; the void keeps its material's look.
+        var fill = drawing["pens"]!.AsArray().Single(p => (string?)p!["layer"] == "FILL")!;
+        Assert.Equal("#ffffff", (string?)fill["fill"]);
+        Assert.Single(fill["loops"]!.AsArray());
+        Assert.Equal(2, (int)drawing["cuts"]!);
     }
 
     [Fact]

@@ -13,6 +13,9 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
         Views.Register(r);
         DrawingKeys.Register(r);
         PointCloudLinks.Register(r);
+        Documents.Documents.Register(r);
+        Cde.CdeCommands.Register(r);
+        StandardsLibrary.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

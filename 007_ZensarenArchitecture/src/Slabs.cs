@@ -25,7 +25,7 @@ public static class Slabs
             .Select(p => new Vec2(Json.Number(p[0]) ?? 0, Json.Number(p[1]) ?? 0)).ToList();
     }
     public static double[] Rises(Entity e) =>
-        e.Attrs["arcs"] is JsonArray a ? ArcOutline.Rises(a, Corners(e).Count) : null;
+        e.Attrs["arcs"] is JsonArray a ? ArcOutline.Rises(a, Corners(e).Count)?.ToArray() : null;
 
     public static IReadOnlyList<Vec2> Contour(Entity slab)
     {
@@ -177,7 +177,7 @@ public static class Slabs
     /// <summary>Gives a floor a type and lays the type's layers out on it.</summary>
     public static void SetType(IEdit edit, Entity slab, Entity type)
     {
-        edit.Relate("IfcRelDefinesByType", type.Id, slab.Id);
+        edit.AddRelation(new Relation(edit.NewId(), "IfcRelDefinesByType", type.Id, new[] { slab.Id }));
         LayOut(edit, slab, type);
     }
 

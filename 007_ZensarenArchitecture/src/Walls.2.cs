@@ -20,7 +20,7 @@ public static partial class Walls
         var start = Start(wall);
         var end = End(wall);
         if ((end - start).Length < MinLength)
-            return new ElementGeometry([], ErrorMarkers: ["The wall has no length."]);
+            return new ElementGeometry([], Diagnostics: ["The wall has no length."]);
         if (PathCurve.Of(wall).IsArc) return ArcGeometry(wall, PathCurve.Of(wall), m, services);
         var problems = new List<string>();
         if (WallTop.Problem(m, wall) is { } roofProblem) problems.Add(roofProblem);
@@ -49,7 +49,7 @@ public static partial class Walls
         int? CutLevels(Entity l)
         {
             var c = cutOrder?.Level(l);
-            return c == CutLevel.Reached ? c.Value.Level : null;
+            return c is { Reached: true } ? c.Value.Level : null;
         }
 
         var corners = pathElements is null ? new Func<Band, (double, double)>[2]

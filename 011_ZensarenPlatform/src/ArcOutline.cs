@@ -45,6 +45,32 @@ public static class ArcOutline
     public static List<Vec2> Points(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises) =>
         [.. Enumerable.Range(0, corners.Count).SelectMany(i => Edge(corners, rises, i).Widened())];
 
+    /// <summary>The outline's points with its elliptical edges drawn out too; which edge each point
+    /// came from goes into the map.</summary>
+    public static List<Vec2> Points(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, List<int>? map = null, IReadOnlyList<EllipseEdge?>? ellipses = null)
+    {
+        var pts = new List<Vec2>();
+        for (int i = 0; i < corners.Count; i++)
+        {
+            var edge = ellipses is { } el && i < el.Count && el[i] is { } e
+                ? e.Points(corners[i], corners[(i + 1) % corners.Count])
+                : Edge(corners, rises, i).Widened();
+            foreach (var p in edge) { pts.Add(p); map?.Add(i); }
+        }
+        return pts;
+    }
+
+    /// <summary>The area, positive counter-clockwise, arcs and ellipses included.</summary>
+    public static double SignedArea(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, IReadOnlyList<EllipseEdge?>? ellipses) =>
+        ellipses is null ? SignedArea(corners, rises) : Polygon2.SignedArea(Points(corners, rises, null, ellipses));
+
+    public static double Perimeter(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, IReadOnlyList<EllipseEdge?>? ellipses)
+    {
+        if (ellipses is null) return Enumerable.Range(0, corners.Count).Sum(i => Edge(corners, rises, i).Length);
+        var pts = Points(corners, rises, null, ellipses);
+        return pts.Select((p, i) => (pts[(i + 1) % pts.Count] - p).Length).Sum();
+    }
+
     /// <summary>The element's outline as it is built: corners and arcs widened into points.</summary>
     public static IReadOnlyList<Vec2> BuiltOf(Entity e, string key = "contour", string arcsKey = "arcs")
     {
@@ -82,7 +108,7 @@ public static class ArcOutline
     /// An outline checked before it is kept: repeated corners go, it must enclose an area without
     /// crossing itself, and it turns counter-clockwise (its rises reversed and turned with it).
     /// </summary>
-    public static (IReadOnlyList<Vec2> Built, double[]? Rises) Check(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, string what)
+    public static (List<Vec2> Built, double[]? Rises) Check(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, string what)
     {
         var kept = new List<Vec2>();
         var keptRises = new List<double>();

@@ -34,4 +34,16 @@ public static class Args
         if (list.Count == 0) throw new CommandException("Which points? [[x, y], …]");
         return list;
     }
+
+    /// <summary>Points as stored, [[x, y], …]; none where there is no list.</summary>
+    public static IReadOnlyList<Vec2> StoredPoints(JsonNode? n) =>
+        n is JsonArray pts ? [.. pts.OfType<JsonArray>().Where(p => p.Count >= 2).Select(PointOf)] : [];
+
+    /// <summary>A corner style by its name; null where none is given.</summary>
+    public static JoinStyle? JoinStyle(JsonNode? n) => (string?)n switch
+    {
+        null => null,
+        var s when Enum.TryParse<Platform.JoinStyle>(s, true, out var style) => style,
+        var s => throw new CommandException($"„{s}” is no corner style: standard, butt or mitre."),
+    };
 }

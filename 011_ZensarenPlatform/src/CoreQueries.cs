@@ -11,6 +11,7 @@ public static class CoreQueries
 {
     public static void Register(IModuleRegistry r, Session s)
     {
+        r.Command("move", "Move", Placement.Move);
         r.Query("quantities", (q, a) =>
         {
             string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");

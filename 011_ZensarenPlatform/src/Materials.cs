@@ -21,6 +21,10 @@ public static class Materials
         return e;
     }
 
+    /// <summary>The material of that name (case aside), or null.</summary>
+    public static Entity? Find(IModelView m, string name) =>
+        m.OfClass(Class).FirstOrDefault(x => string.Equals(x.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+
     /// <summary>A material's colour, or the default grey.</summary>
     public static string ColorOf(IModelView m, string? id) =>
         id is not null && m.Get(id) is { Class: Class } mat && mat.Str("color") is { Length: > 0 } c ? c : DefaultColor;

@@ -4,7 +4,7 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>What the modules registered, kept by the session.</summary>
-public sealed class ModuleRegistry : IModuleRegistry, IServices
+public sealed class ModuleRegistry : IModuleRegistry, IServices, IGeometryProducers
 {
     public Dictionary<string, (string Label, Func<ICommandContext, JsonObject, JsonNode?> Run)> Commands { get; } = [];
     public Dictionary<string, Func<IQueryContext, JsonObject, JsonNode?>> Queries { get; } = [];
@@ -31,6 +31,7 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices
     public void Class(ClassDescriptor d) { Classes[d.Class] = d; Owns(d.Class); }
     public void Geometry(string cls, Func<Entity, IModelView, IServices?, ElementGeometry?> make) { Geometries[cls] = make; Owns(cls); }
     public void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make) => QuantitySets[cls] = make;
+    GeometryProducer? IGeometryProducers.Geometry(string cls) => Geometries.GetValueOrDefault(cls) is { } make ? new GeometryProducer(make) : null;
     public void Catalog(string name, JsonNode items) => Catalogs[name] = items;
 
     /// <summary>A service; one object registered twice (a module that is also its own service) counts once.</summary>

@@ -23,6 +23,9 @@ public static class OutlineHoles
     public static int? Index(JsonObject a, Entity e) =>
         Zensaren.Model.Json.Number(a["hole"]) is { } i && i >= 0 && i == Math.Floor(i) && i < Of(e).Count ? (int)i : null;
 
+    /// <summary>The area the holes take, arcs included.</summary>
+    public static double Area(Entity e) => Of(e).Sum(h => Math.Abs(ArcOutline.SignedArea(h.Corners, h.Rises)));
+
     /// <summary>The holes widened into points.</summary>
     public static List<IReadOnlyList<Vec2>> Built(Entity e) => [.. Of(e).Select(h => h.Built)];
 

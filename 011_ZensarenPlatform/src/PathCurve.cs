@@ -1,4 +1,5 @@
 using Zensaren.Geometry;
+using Zensaren.Model;
 
 namespace Zensaren.Platform;
 
@@ -9,6 +10,10 @@ namespace Zensaren.Platform;
 /// </summary>
 public sealed record PathCurve(Vec2 A, Vec2 B, double Rise)
 {
+    /// <summary>An element's path: its start and end, and the rise of its arc.</summary>
+    public static PathCurve Of(Entity e) =>
+        new(Args.PointOf(e.Attrs["start"]), Args.PointOf(e.Attrs["end"]), Json.Number(e.Attrs["arc"]) ?? 0);
+
     public bool IsArc => Math.Abs(Rise) > 1e-9 && Chord > 1e-9;
 
     public double Chord => (B - A).Length;

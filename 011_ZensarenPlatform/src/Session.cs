@@ -36,6 +36,7 @@ public sealed class Session
         Product = product;
         History.Clear(Data);
         Registry.Service<ISolidBooleans>(new SolidBooleans());
+        Registry.Service<IGeometryProducers>(Registry);
         CoreQueries.Register(Registry, this);
         foreach (IZensarenModule m in modules)
         {

@@ -29,6 +29,9 @@ public static class Measure
         return Math.Abs(v);
     }
 
+    /// <summary>The solid's faces as triangles of vertex indices.</summary>
+    public static IEnumerable<(int A, int B, int C)> Triangles(Solid s) => s.Faces.SelectMany(f => FaceTriangles.Of(s.Vertices, f));
+
     // A planar loop's share: the signed volume of the tetrahedra from the origin over its fan.
     private static double LoopVolume(Vec3[] v, int[] loop)
     {

@@ -28,4 +28,19 @@ public static class Polygon2
         }
         return inside;
     }
+
+    /// <summary>The part of the ring where <paramref name="f"/> is at least <paramref name="min"/>,
+    /// cut along the line where it equals it (f is taken as linear along each edge).</summary>
+    public static List<Vec2> ClipHalf(IReadOnlyList<Vec2> ring, Func<Vec2, double> f, double min = 0)
+    {
+        var kept = new List<Vec2>();
+        for (int i = 0; i < ring.Count; i++)
+        {
+            Vec2 a = ring[i], b = ring[(i + 1) % ring.Count];
+            double fa = f(a) - min, fb = f(b) - min;
+            if (fa >= 0) kept.Add(a);
+            if ((fa >= 0) != (fb >= 0) && fa != fb) kept.Add(a + (b - a) * (fa / (fa - fb)));
+        }
+        return kept;
+    }
 }

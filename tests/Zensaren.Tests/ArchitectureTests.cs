@@ -1,0 +1,205 @@
+using System.Text.Json.Nodes;
+using Zensaren.Architecture;
+using Zensaren.Architecture.Roofs;
+using Zensaren.Geometry;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Tests;
+
+/// Architecture's jobs through the engine as the start joins it, then the rules they rest on.
+public class ArchitectureTests
+{
+    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
+
+    static JsonArray House => Pts([0, 0], [10, 0], [10, 6], [0, 6]);
+
+    static async Task<double> Q(Engine.Client c, string id, string set, string name) =>
+        (double)(await c.Call("quantities", new() { ["id"] = id }))!.AsArray().First(s => (string?)s!["name"] == set)!["quantities"]!
+            .AsArray().First(q => (string?)q!["name"] == name)!["value"]!;
+
+    static async Task<string[]> House4(Engine.Client c, JsonObject? extra = null)
+    {
+        var a = new JsonObject { ["points"] = House, ["closed"] = true, ["thickness"] = 0.3, ["height"] = 3 };
+        foreach (var (k, v) in extra ?? []) a[k] = v?.DeepClone();
+        return [.. (await c.Call("addWall", a))!["ids"]!.AsArray().Select(x => (string)x!)];
+    }
+
+    [Fact]
+    public async Task FourJoinedWallsWithADoorAndAWindowMeasureWithTheirOpeningsOut()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var w = await House4(c);
+        await c.Call("addDoor", new() { ["wallId"] = w[0], ["along"] = 2, ["width"] = 1, ["height"] = 2.1 });
+        await c.Call("addWindow", new() { ["wallId"] = w[1], ["x"] = 10, ["y"] = 3, ["width"] = 1.5, ["height"] = 1.2, ["sill"] = 0.9 });
+        Assert.Contains("does not fit", await c.Refused("addWindow", new() { ["wallId"] = w[1], ["along"] = 5.9, ["width"] = 1.5 }));
+        // At a standard corner the relating wall runs through: each wall's body is as long as its axis.
+        Assert.Equal(10 * 3 * 0.3 - 1 * 2.1 * 0.3, await Q(c, w[0], "Qto_WallBaseQuantities", "NetVolume"), 6);
+        Assert.Equal(6 * 3 - 1.5 * 1.2, await Q(c, w[1], "Qto_WallBaseQuantities", "NetSideArea"), 6);
+        Assert.Equal(9, await Q(c, w[2], "Qto_WallBaseQuantities", "NetVolume"), 6);
+        // Under a gable roof ridged along x, the short walls rise to the roof's underside; the long ones keep their top.
+        await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x", ["pitch"] = 30 } });
+        // Its gable: half of 6 m by 3 m × tan 30°, over the plates' 0.14 m.
+        Assert.Equal(5.4 + 0.3 * (0.5 * 6 * 3 * Math.Tan(Math.PI / 6) + 6 * 0.14), await Q(c, w[3], "Qto_WallBaseQuantities", "NetVolume"), 1);
+        Assert.Equal(9, await Q(c, w[2], "Qto_WallBaseQuantities", "NetVolume"), 6);
+    }
+
+    [Fact]
+    public async Task AFloorWithAnOpeningMeasuresItsLayers()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var f = (string)(await c.Call("addFloor", new() { ["points"] = House }))!["id"]!;
+        await c.Call("addFloorOpening", new() { ["id"] = f, ["points"] = Pts([2, 2], [4, 2], [4, 3], [2, 3]) });
+        Assert.Contains("outside the floor", await c.Refused("addFloorOpening", new() { ["id"] = f, ["points"] = Pts([9, 2], [11, 2], [11, 3]) }));
+        Assert.Equal(58, await Q(c, f, "Qto_SlabBaseQuantities", "NetArea"), 6);
+        Assert.Equal(0.22 * 58, await Q(c, f, "Qto_SlabBaseQuantities", "NetVolume"), 6);
+        var layers = (await c.Call("quantities", new() { ["id"] = f }))!.AsArray().Where(s => (string?)s!["name"] == "Zensaren_SlabLayerQuantities").ToList();
+        Assert.Equal(["Reinforced concrete", "Screed", "Floor finish"], layers.Select(s => (string?)s!["label"]));
+        await c.Call("updateFloor", new() { ["id"] = f, ["layers"] = new JsonArray(new JsonObject { ["material"] = "Oak", ["thickness"] = 0.3, ["core"] = true }) });
+        Assert.Equal(0.3 * 58, await Q(c, f, "Qto_SlabBaseQuantities", "NetVolume"), 6);
+    }
+
+    [Fact]
+    public async Task GableAndHipRoofsTakeARoofWindowAndMeasureTheirCovering()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var gable = (string)(await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x", ["pitch"] = 30 } }))!["id"]!;
+        var hip = (string)(await c.Call("addRoof", new() { ["points"] = Pts([20, 0], [30, 0], [30, 6], [20, 6]), ["style"] = "hip" }))!["id"]!;
+        // Over the eaves (overhang 0.5, gables 0.3), the slope's area is the plan's over cos 30°.
+        Assert.Equal(10.6 * 7 / Math.Cos(Math.PI / 6), await Q(c, gable, "Qto_RoofBaseQuantities", "GrossArea"), 6);
+        Assert.Equal(10.6, await Q(c, gable, "Qto_RoofBaseQuantities", "RidgeLength"), 6);
+        Assert.Equal(11 * 7 - 7, await Q(c, hip, "Qto_RoofBaseQuantities", "RidgeLength") + 11 * 7 - 11, 6);
+        await c.Call("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW1", ["x"] = 5, ["y"] = 1.5 }) });
+        Assert.Equal(1, await Q(c, gable, "Zensaren_RoofOpeningQuantities", "RoofWindowCount"));
+        Assert.True(await Q(c, gable, "Qto_RoofBaseQuantities", "NetArea") < await Q(c, gable, "Qto_RoofBaseQuantities", "GrossArea") - 0.8);
+        Assert.Contains("does not stand over the roof", await c.Refused("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW2", ["x"] = 50, ["y"] = 1 }) }));
+    }
+
+    [Fact]
+    public async Task AWallIsMovedCopiedAndMirroredWithItsWindow()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var w = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["layers"] = new JsonArray(
+            new JsonObject { ["material"] = "Brick", ["thickness"] = 0.2, ["core"] = true }, new JsonObject { ["material"] = "Plaster", ["thickness"] = 0.02 }) }))!["ids"]![0]!;
+        await c.Call("addWindow", new() { ["wallId"] = w, ["along"] = 1 });
+        await c.Call("move", new() { ["ids"] = new JsonArray(w), ["by"] = new JsonArray(1, 2) });
+        var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(w), ["by"] = new JsonArray(0, 5), ["copy"] = true }))!["ids"]![0]!;
+        await c.Call("move", new() { ["ids"] = new JsonArray(w), ["mirror"] = true, ["about"] = new JsonArray(10, 0) });
+        Assert.Contains("goes nowhere", await c.Refused("move", new() { ["ids"] = new JsonArray(w) }));
+        Assert.Contains("is not moved here", await c.Refused("move", new() { ["ids"] = new JsonArray("storey"), ["by"] = new JsonArray(1, 0) }));
+        JsonObject Last(string id) => (JsonObject)c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["id"] == id)!["attrs"]!;
+        Assert.Equal("[19,2]", Last(w)["start"]!.ToJsonString());
+        Assert.True((bool)Last(w)["layerFlip"]!);
+        Assert.Equal("[1,7]", Last(copy)["start"]!.ToJsonString());
+        // The copy has a window of its own in it: its body is cut like the original's.
+        Assert.Equal(await Q(c, w, "Qto_WallBaseQuantities", "NetVolume"), await Q(c, copy, "Qto_WallBaseQuantities", "NetVolume"), 9);
+    }
+
+    [Fact]
+    public async Task CornersRunThroughByTheirStyle()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        async Task<(double, double)> Corner(string style)
+        {
+            var ids = (await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2, ["join"] = style }))!["ids"]!.AsArray();
+            return (await Q(c, (string)ids[0]!, "Qto_WallBaseQuantities", "NetVolume"), await Q(c, (string)ids[1]!, "Qto_WallBaseQuantities", "NetVolume"));
+        }
+        // Standard: the first wall runs 0.1 past the corner, the second stops 0.1 short of it; a butt turns that round.
+        Assert.Equal((4.1 * 0.6, 2.9 * 0.6), await Corner("standard"), Close);
+        Assert.Equal((3.9 * 0.6, 3.1 * 0.6), await Corner("butt"), Close);
+        Assert.Equal((4 * 0.6, 3 * 0.6), await Corner("mitre"), Close);
+        Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
+        Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));
+    }
+
+    static readonly IEqualityComparer<(double, double)> Close = EqualityComparer<(double, double)>.Create((a, b) => Math.Abs(a.Item1 - b.Item1) < 1e-6 && Math.Abs(a.Item2 - b.Item2) < 1e-6);
+
+    [Fact]
+    public void LayersAreLaidAcrossAWallAndDownFromAFloorsTop()
+    {
+        var type = new Entity("t", "IfcWallType", "T", new JsonObject
+        {
+            ["layers"] = new JsonArray(new JsonObject { ["material"] = "m1", ["name"] = "Brick", ["thickness"] = 0.2, ["core"] = true }, new JsonObject { ["material"] = "m2", ["name"] = "Plaster", ["thickness"] = 0.02 }),
+        });
+        ModelData With(JsonObject attrs) => ModelData.Empty.Put(type).Put(new Entity("e", "IfcWall", "W", attrs)).Put(new Relation("r", "IfcRelDefinesByType", "t", ["e"]));
+        var across = LayerSets.BandsOf(With(new() { ["layerAxis"] = "AXIS2" }), "e")!;
+        Assert.Equal([(0, -0.11, 0.09), (1, 0.09, 0.11)], across.Select(b => (b.Index, Math.Round(b.From, 9), Math.Round(b.To, 9))));
+        var flipped = LayerSets.BandsOf(With(new() { ["layerAxis"] = "AXIS2", ["layerFlip"] = true }), "e")!;
+        Assert.Equal([1, 0], flipped.Select(b => b.Index));
+        var down = LayerSets.BandsOf(With(new() { ["layerAxis"] = "AXIS3" }), "e")!;
+        Assert.Equal([(0, -0.2, 0.0), (1, -0.22, -0.2)], down.OrderBy(b => b.Index).Select(b => (b.Index, Math.Round(b.From, 9), Math.Round(b.To, 9))));
+        Assert.Null(LayerSets.BandsOf(ModelData.Empty.Put(new Entity("e", "IfcWall", "W", [])), "e"));
+        Assert.Contains("one core at most", Assert.Throws<CommandException>(() => LayerSets.Validate([new("A", 0.1, true), new("B", 0.1, true)], "A wall type")).Message);
+        // A layer's span in height: its own bottom and top within the wall's, carried down and up by its extents.
+        Assert.Equal((0.5, 3.0), Walls.LayerSpan(new Walls.Band(0, 1, "", "", Z0: 0.5), 3));
+        Assert.Equal((-0.2, 3.1), Walls.LayerSpan(new Walls.Band(0, 1, "", ""), 3, 0.2, 0.1));
+        Assert.Null(Walls.LayerSpan(new Walls.Band(0, 1, "", "", Z0: 3), 3));
+    }
+
+    [Fact]
+    public void AFloorsOutlineIsCheckedAndTurnedAnticlockwise()
+    {
+        var ring = Slabs.CheckContour([new(0, 0), new(0, 0), new(0, 5), new(5, 5), new(5, 0), new(0, 0)]);
+        Assert.Equal(4, ring.Count);
+        Assert.True(Polygon2.SignedArea(ring) > 0);
+        Assert.Contains("three corners", Assert.Throws<CommandException>(() => Slabs.CheckContour([new(0, 0), new(1, 0), new(0, 0)])).Message);
+        Assert.Contains("encloses nothing", Assert.Throws<CommandException>(() => Slabs.CheckContour([new(0, 0), new(1, 0), new(2, 0)])).Message);
+        // Extents move a floor layer's edges out (or in); too far in leaves no outline.
+        var square = new List<Vec2> { new(0, 0), new(4, 0), new(4, 4), new(0, 4) };
+        var moved = LayerExtents.SlabContour(square, [new(0, "edge", 0, 0.5, false)], 0, x => x.Offset)!;
+        Assert.Equal(new Vec2(0, -0.5), moved[0]);
+        Assert.Null(LayerExtents.SlabContour(square, [new(0, "outline", null, -3, false)], 0, x => x.Offset));
+    }
+
+    [Fact]
+    public void RoofsSolveOverConvexOutlinesOnly()
+    {
+        var rect = new List<Vec2> { new(0, 0), new(10, 0), new(10, 6), new(0, 6) };
+        var hip = RoofSolver.Solve(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 45, 0), 4)], null);
+        Assert.Equal(4, hip.Planes.Count);
+        Assert.Equal(4, hip.Lines.Where(l => l.Kind == LineKind.Ridge).Sum(l => l.Length), 6);
+        Assert.Equal(3, hip.Lines.Max(l => Math.Max(l.A.Z, l.B.Z)), 6);
+        // A clockwise outline solves the same, its rules turned with it.
+        var cw = RoofSolver.Solve([.. rect.AsEnumerable().Reverse()], [new(EdgeKind.Gable, 30, 0), new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0), new(EdgeKind.Eave, 30, 0)], null);
+        Assert.Equal(2, cw.Planes.Count);
+        Assert.Equal(2, cw.Gables.Count);
+        Assert.Equal(["Eave", "Gable", "Eave", "Gable"], Roof.Kinds("gable", rect, "x").Select(k => k.ToString()));
+        var ell = new List<Vec2> { new(0, 0), new(10, 0), new(10, 10), new(5, 10), new(5, 5), new(0, 5) };
+        Assert.Contains("re-entrant", RoofSolver.Problem(ell, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 30, 0.5), 6)]));
+        Assert.Contains("at least one eave", RoofSolver.Problem(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Gable, 30, 0.5), 4)]));
+    }
+
+    [Fact]
+    public async Task OpeningsKeepClearOfEachOtherAndUnderTheWallsTop()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var w = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [6, 0]), ["height"] = 2.5 }))!["ids"]![0]!;
+        await c.Call("addDoor", new() { ["wallId"] = w, ["along"] = 1 });
+        Assert.Contains("runs into", await c.Refused("addWindow", new() { ["wallId"] = w, ["along"] = 1.5 }));
+        Assert.Contains("above the wall's top", await c.Refused("addWindow", new() { ["wallId"] = w, ["along"] = 4, ["sill"] = 1.5 }));
+        Assert.Contains("no such door or window type", await c.Refused("addDoor", new() { ["wallId"] = w, ["along"] = 4, ["typeId"] = w }));
+        var win = (string)(await c.Call("addWindow", new() { ["wallId"] = w, ["along"] = 4, ["flipSide"] = true }))!["id"]!;
+        var sets = (await c.Call("quantities", new() { ["id"] = win }))!.AsArray();
+        Assert.Equal(1.44, (double)sets[0]!["quantities"]![2]!["value"]!, 6);
+    }
+
+    [Fact]
+    public void APlacementTurnsAndMirrorsAboutItsPoint()
+    {
+        var turn = Placement2D.Of(new Vec2(1, 0), Math.PI / 2, new Vec2(1, 1), false, 0);
+        Assert.Equal(new Vec2(2, 2), Round(turn.Point(new Vec2(2, 1))));
+        Assert.Equal(Math.PI / 2, turn.Angle(0), 9);
+        var mirror = Placement2D.Of(default, 0, new Vec2(10, 0), true, Math.PI / 2);
+        Assert.Equal(new Vec2(18, 3), Round(mirror.Point(new Vec2(2, 3))));
+        Assert.Equal(new Vec2(-1, 0), Round(mirror.Dir(new Vec2(1, 0))));
+        Assert.Equal(Math.PI, mirror.Angle(0), 9);
+    }
+
+    static Vec2 Round(Vec2 p) => new(Math.Round(p.X, 9), Math.Round(p.Y, 9));
+}

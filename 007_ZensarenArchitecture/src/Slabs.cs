@@ -328,7 +328,7 @@ public static class Slabs
         if (sections.Count == 0) sections.Add(pts);
         var layers = sections.Select(c => new PlanItem("outline", true, c, 0, 2)).ToList();
         layers.AddRange(outer.Concat(holes).Select(h => new PlanItem("outline", true, h, 0, 2)));
-        var built = new ElementGeometry(parts, layers, pts, problems.Count > 0 ? problems : null);
+        var built = new ElementGeometry(parts, layers, [.. pts.Select(p => new Vec3(p.X, p.Y, top))], problems.Count > 0 ? problems : null);
 
         var beamed = BeamBlock.Of(m, slab);
         return beamed == null ? built : BeamBlock.Apply(slab, built, m, services, beamed);

@@ -324,7 +324,7 @@ public static partial class Walls
             if (BareOpenings.Lining(m, o, frame, o.Along - shift2) is { } lining) parts.Add(lining);
         // Layer-extent cuts run last, after linings and lintels are in the part list.
         parts = LayerExtents.CutBy(wall, m, services, parts, problems);
-        return new ElementGeometry(parts, plan, [start, end],
+        return new ElementGeometry(parts, plan, [new Vec3(start.X, start.Y, z), new Vec3(end.X, end.Y, z)],
             problems.Count > 0 ? problems : null);
     }
 }

@@ -53,7 +53,7 @@ public static partial class Walls
                 parts.Add(new GeometryPart(band.Name, Materials.ColorOf(m, band.Material), s, band.Material, $"layer:{band.Index}"));
             plan.Add(new PlanItem("cut", true, outline));
         }
-        return new ElementGeometry(parts, plan, [curve.A, curve.B]);
+        return new ElementGeometry(parts, plan, [new Vec3(curve.A.X, curve.A.Y, z), new Vec3(curve.B.X, curve.B.Y, z)]);
     }
 
     /// <summary>The lintels over the wall's openings, as its type's rule lays them: over the core, a

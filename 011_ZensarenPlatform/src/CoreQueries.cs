@@ -5,13 +5,14 @@ using Zensaren.Model;
 
 namespace Zensaren.Platform;
 
-/// <summary>The session's own queries: an element's quantities, and the marks the modules draw in a
-/// view (or in the plan of a storey).</summary>
+/// <summary>The session's own queries: an element's quantities, the marks the modules draw in a
+/// view (or in the plan of a storey), the classes the modules describe, and their catalogs.</summary>
 public static class CoreQueries
 {
     public static void Register(IModuleRegistry r, Session s)
     {
         r.Command("move", "Move", Placement.Move);
+        LineworkConversion.Register(r);
         r.Query("quantities", (q, a) =>
         {
             string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");
@@ -29,20 +30,45 @@ public static class CoreQueries
         r.Query("view.marks", (q, a) =>
         {
             var view = (string?)a["id"] is { } id
-                ? q.Model.Get(id) ?? throw new CommandException($"There is no view {id}.")
+                ? Views.Find(q.Model, id) ?? q.Model.Get(id) ?? throw new CommandException($"There is no view {id}.")
                 : new Entity("", "ZensarenView", "Plan", new JsonObject
                 {
                     ["kind"] = "plan",
                     ["storeyId"] = (string?)a["storeyId"] ?? Spatial.Storeys(q.Model).FirstOrDefault()?.Id,
                     ["scale"] = Zensaren.Model.Json.Number(a["scale"]) ?? 100,
                 });
+            // The marks are drawn against the view's own drawing: its frame, and the extent of its line-work.
+            Views.Drawn? drawn = null;
+            if (view.Str("kind") is not "3d" && !PaperViews.Is(view))
+                try { drawn = Views.Render(q, view); } catch (CommandException) { }
             var c = new ViewContext
             {
-                Model = q.Model, View = view, Kind = view.Str("kind") ?? "plan",
-                Book = Standards.Read(Spatial.Project(q.Model)?.Attrs["standards"]),
+                Frame = drawn?.Spec.Frame ?? Zensaren.Drawing.Views.ViewFrame.Plan, Drawing = drawn?.Generated ?? new([], [], null, null, null),
+                Model = q.Model, View = view, Kind = PaperViews.Is(view) ? "sheet" : view.Str("kind") ?? "plan",
+                Book = DraftingResources.Book(q.Model),
                 Scale = view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
             };
             return new JsonArray([.. q.Services.All<IViewAnnotations>().SelectMany(x => x.Marks(c)).Select(ToJson)]);
+        });
+
+        r.Query("classes", (q, a) => new JsonArray([.. s.Registry.Classes.Values.Select(d => (JsonNode)new JsonObject
+        {
+            ["class"] = d.Class, ["label"] = d.Label, ["color"] = d.Color, ["group"] = d.Group, ["module"] = s.Registry.ModuleOf(d.Class),
+            ["fields"] = new JsonArray([.. d.Fields.Select(f => (JsonNode)new JsonObject
+            {
+                ["key"] = f.Key, ["label"] = f.Label, ["type"] = f.Type, ["min"] = f.Min, ["max"] = f.Max,
+                ["options"] = f.Options is null ? null : new JsonArray([.. f.Options.Select(o => (JsonNode)o)]),
+                ["drilldown"] = f.Drilldown,
+                ["when"] = f.Condition is { } w ? new JsonObject { ["key"] = w.Key, ["value"] = w.Value, ["not"] = w.Not } : null,
+            })]),
+        })]));
+
+        r.Query("export.mesh", MeshExport.Run);
+
+        r.Query("catalog", (q, a) =>
+        {
+            string name = (string?)a["name"] ?? throw new CommandException("Which catalog? (name)");
+            return s.Registry.Catalogs.GetValueOrDefault(name)?.DeepClone() ?? throw new CommandException($"There is no catalog „{name}”.");
         });
     }
 
@@ -72,5 +98,6 @@ public static class CoreQueries
             ["src"] = i.Src, ["corners"] = new JsonArray([.. i.Corners.Select(p => (JsonNode)P(p))]), ["opacity"] = i.Opacity,
         })]),
         ["snaps"] = new JsonArray([.. m.Snaps.Select(p => (JsonNode)P(p))]),
+        ["data"] = m.Data?.DeepClone(),
     };
 }

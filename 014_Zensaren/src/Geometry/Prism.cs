@@ -3,10 +3,6 @@ namespace Zensaren.Geometry;
 /// <summary>Solids swept straight up from a plan footprint.</summary>
 public static class Prism
 {
-    /// <summary>The footprint without holes, from z up by height.</summary>
-    public static Solid? ExtrudeFootprint(IReadOnlyList<Vec2> outline, double z, double height, string name) =>
-        ExtrudeFootprint(outline, [], z, height, name);
-
     /// <summary>The footprint with its holes, from z up by height; null for a footprint with no
     /// area or no height.</summary>
     public static Solid? ExtrudeFootprint(IReadOnlyList<Vec2> outline, IReadOnlyList<IReadOnlyList<Vec2>> holes,
@@ -43,17 +39,26 @@ public static class Prism
         return new Solid(v, [.. faces], name);
     }
 
-    /// <summary>A polygon in space (with holes) swept along a vector; null where it has no area or
-    /// the vector runs in its plane.</summary>
-    public static Solid? Extrude(Vec3[] outline, List<Vec3[]> holes, Vec3 by, string name)
+    /// <summary>The footprint without holes, from z up by height.</summary>
+    public static Solid? ExtrudeFootprint(IReadOnlyList<Vec2> outline, double z, double height, string name) =>
+        ExtrudeFootprint(outline, [], z, height, name);
+
+    /// <summary>A flat ring with its holes swept along a direction; null where the ring has no area or the
+    /// direction runs in its plane.</summary>
+    public static Solid? Extrude(IReadOnlyList<Vec3> outer, IReadOnlyList<IReadOnlyList<Vec3>> holes, Vec3 dir, string name)
     {
-        var normal = VecMath.NewellNormal(outline);
-        if (outline.Length < 3 || normal.Length < 1e-12 || Math.Abs(Vec3.Dot(normal.Normalized(), by)) < 1e-12) return null;
-        // Seen from the way it is swept, the outline runs anticlockwise and the holes clockwise.
-        bool along = Vec3.Dot(normal, by) > 0;
-        var rings = new List<Vec3[]> { along ? outline : [.. outline.Reverse()] };
-        foreach (var h in holes.Where(h => h.Length >= 3))
-            rings.Add(Vec3.Dot(VecMath.NewellNormal(h), by) > 0 ? [.. h.Reverse()] : h);
+        static Vec3 Normal(IReadOnlyList<Vec3> r)
+        {
+            var n = Vec3.Zero;
+            for (int i = 0; i < r.Count; i++) n += Vec3.Cross(r[i], r[(i + 1) % r.Count]);
+            return n;
+        }
+        if (outer.Count < 3 || Math.Abs(Vec3.Dot(Normal(outer), dir)) < 1e-12) return null;
+        // Each ring runs round the direction the right way: the outline counter-clockwise seen from its end,
+        // the holes the other way.
+        IReadOnlyList<Vec3> Along(IReadOnlyList<Vec3> r, bool ccw) => Vec3.Dot(Normal(r), dir) > 0 == ccw ? r : [.. r.Reverse()];
+        var rings = new List<IReadOnlyList<Vec3>> { Along(outer, true) };
+        rings.AddRange(holes.Where(h => h.Count >= 3 && Normal(h).Length > 1e-12).Select(h => Along(h, false)));
         var verts = new List<Vec3>();
         var bottom = new List<int[]>();
         var top = new List<int[]>();
@@ -62,7 +67,7 @@ public static class Prism
             bottom.Add([.. ring.Select((p, i) => verts.Count + i)]);
             verts.AddRange(ring);
             top.Add([.. ring.Select((p, i) => verts.Count + i)]);
-            verts.AddRange(ring.Select(p => p + by));
+            verts.AddRange(ring.Select(p => p + dir));
         }
         Vec3[] v = [.. verts];
         var faces = new List<Face>
@@ -71,9 +76,9 @@ public static class Prism
             Face.Of(v, top[0], [.. top.Skip(1)]),
         };
         for (int r = 0; r < rings.Count; r++)
-            for (int i = 0; i < rings[r].Length; i++)
+            for (int i = 0; i < rings[r].Count; i++)
             {
-                int j = (i + 1) % rings[r].Length;
+                int j = (i + 1) % rings[r].Count;
                 faces.Add(Face.Of(v, [bottom[r][i], bottom[r][j], top[r][j], top[r][i]]));
             }
         return new Solid(v, [.. faces], name);

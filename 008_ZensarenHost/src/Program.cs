@@ -18,6 +18,7 @@ public static class Program
     [
         new PlatformModule(),
         new Zensaren.Civil.CivilModule(),
+        new Zensaren.Architecture.ArchitectureModule(),
         new Zensaren.Studio.StudioModule(),
         new Zensaren.Structure.StructureModule(),
         new Zensaren.Cost.CostModule(),

@@ -11,6 +11,7 @@ public static class CoreQueries
 {
     public static void Register(IModuleRegistry r, Session s)
     {
+        r.Command("move", "Move", Placement.Move);
         LineworkConversion.Register(r);
         r.Query("quantities", (q, a) =>
         {

@@ -12,8 +12,12 @@ public sealed record ElementGeometry(IReadOnlyList<GeometryPart> Parts, IReadOnl
 }
 
 /// <summary>One body of an element, with its colour and material.</summary>
-public sealed record GeometryPart(string Name, string Color, Solid Solid, string? Material, string Key);
+public sealed record GeometryPart(string Name, string Color, Solid Solid, string? Material, string Key, string? TypeId = null, string? PropertySet = null)
+{
+    /// <summary>The part's own properties, under its property set.</summary>
+    public IReadOnlyList<(string Name, string Value)>? Properties { get; init; }
+}
 
 /// <summary>A line an element draws in plan of itself: its kind (contour, heavy, cut, ...), whether it
 /// closes, its points, and the two numbers a drawing may order it by.</summary>
-public sealed record PlanItem(string Kind, bool Closed, IReadOnlyList<Vec2> Points, int? From = null, int? To = null);
+public sealed record PlanItem(string Kind, bool Closed, IReadOnlyList<Vec2> Points, int? From = null, int? To = null, string? SurfaceLayer = null);

@@ -289,12 +289,12 @@ public static class Roof
             if (Prism.ExtrudeFootprint(eaves, r.BaseZ, r.StructureDepth, "deck") is { } structure) parts.Add(Deck(structure));
             if (Prism.ExtrudeFootprint(eaves, r.BaseZ + r.StructureDepth, r.Covering.Thickness, "covering") is { } coating)
                 parts.Add(new GeometryPart("Covering", colour, coating, tone, "covering"));
-            return new ElementGeometry(parts, plan, r.Outline);
+            return new ElementGeometry(parts, plan, [.. r.Outline.Select(p => new Vec3(p.X, p.Y, r.PlateZ))]);
         }
 
         var (shape, problem) = Solve(r);
         if (shape is null)
-            return new ElementGeometry([], plan, r.Outline, [problem ?? "The roof cannot be solved."]);
+            return new ElementGeometry([], plan, [.. r.Outline.Select(p => new Vec3(p.X, p.Y, r.PlateZ))], [problem ?? "The roof cannot be solved."]);
 
         double minPitch = RoofRuleSection.MinPitch(m, r.Covering);
         // Barrels are exempt, because their slope is not set by the edge pitches. Gable rules are
@@ -397,7 +397,7 @@ public static class Roof
         // Ridges, hips, valleys and mansard breaks are drawn in plan.
         foreach (var l in shape.Lines.Where(l => l.Kind is LineKind.Ridge or LineKind.Hip or LineKind.Valley or LineKind.Break))
             plan.Add(new PlanItem(l.Kind.ToString().ToLowerInvariant(), false, [l.A.Xy, l.B.Xy]));
-        return new ElementGeometry(parts, plan, r.Outline, problems.Count > 0 ? problems : null);
+        return new ElementGeometry(parts, plan, [.. r.Outline.Select(p => new Vec3(p.X, p.Y, r.PlateZ))], problems.Count > 0 ? problems : null);
     }
 
     /// <summary>

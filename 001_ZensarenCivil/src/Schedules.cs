@@ -60,6 +60,18 @@ internal sealed class ParcelCoordinates : IScheduleSource
 /// <summary>Civil's say in deletions and updates, and in splitting outlines and lines.</summary>
 internal sealed class KindDeletion : IDeletion;
 internal sealed class KindUpdate : IElementUpdate;
-internal sealed class CorridorPieces : IPolylinePieces;
+/// <summary>A road corridor split along its centre line: each piece takes its stretch of the path.</summary>
+internal sealed class CorridorPieces : IPolylinePieces
+{
+    public bool Handles(Entity e) => Corridors.Is(e);
+    public (List<Zensaren.Geometry.Vec2> Points, double[] Bulges) Line(Entity e)
+    {
+        var path = Corridors.ChainOf(e).Path.ToList();
+        return (path, new double[Math.Max(0, path.Count - 1)]);
+    }
+    public void Piece(IModelView m, Entity e, System.Text.Json.Nodes.JsonObject attrs, PolySlice slice, bool newStart, bool newEnd) =>
+        attrs["path"] = new System.Text.Json.Nodes.JsonArray([.. slice.Points.Select(p => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonArray(p.X, p.Y))]);
+    public void Rehost(ICommandContext ctx, Entity e, IReadOnlyList<PathPiece> pieces, System.Text.Json.Nodes.JsonObject args) { }
+}
 internal sealed class PlatformPieces : IOutlinePieces;
 internal sealed class ParcelPieces : IOutlinePieces;

@@ -22,6 +22,7 @@ public static class Program
         new Zensaren.Studio.StudioModule(),
         new Zensaren.Structure.StructureModule(),
         new Zensaren.Cost.CostModule(),
+        new Zensaren.Mep.MepModule(),
         new ScriptingModule(),
     ];
 

@@ -12,6 +12,7 @@ public static class CoreQueries
     public static void Register(IModuleRegistry r, Session s)
     {
         r.Command("move", "Move", Placement.Move);
+        r.Command("split", "Split", PolylineEdits.Split);
         LineworkConversion.Register(r);
         r.Query("quantities", (q, a) =>
         {

@@ -15,4 +15,6 @@ public interface IModuleRegistry
     void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make);
     void Catalog(string name, JsonNode items);
     void Service<T>(T service) where T : class;
+    /// <summary>The elements of a class cut others where they meet, at that priority.</summary>
+    void Cutter(string cls, int priority);
 }

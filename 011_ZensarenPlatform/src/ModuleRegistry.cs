@@ -12,6 +12,8 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices, IGeometryProduc
     public Dictionary<string, Func<Entity, IModelView, IServices?, ElementGeometry?>> Geometries { get; } = [];
     public Dictionary<string, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>>> QuantitySets { get; } = [];
     public Dictionary<string, JsonNode> Catalogs { get; } = [];
+    /// <summary>The classes whose elements cut others, with their priority.</summary>
+    public Dictionary<string, int> Cutters { get; } = [];
     private readonly List<object> _services = [];
     private readonly Dictionary<string, string> _moduleOf = [];
 
@@ -33,6 +35,7 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices, IGeometryProduc
     public void Quantities(string cls, Func<Entity, ElementGeometry?, IModelView, IEnumerable<QuantitySet>> make) => QuantitySets[cls] = make;
     GeometryProducer? IGeometryProducers.Geometry(string cls) => Geometries.GetValueOrDefault(cls) is { } make ? new GeometryProducer(make) : null;
     public void Catalog(string name, JsonNode items) => Catalogs[name] = items;
+    public void Cutter(string cls, int priority) => Cutters[cls] = priority;
 
     /// <summary>A service; one object registered twice (a module that is also its own service) counts once.</summary>
     public void Service<T>(T service) where T : class { if (!_services.Contains(service)) _services.Add(service); }

@@ -2,9 +2,8 @@ using System.Text.Json.Nodes;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
-using Zensaren.Platform.Coordination;
 using Zensaren.Drawing.Views;
-using Zensaren.Drawing.Views.Generator;
+using static Zensaren.Drawing.Views.Generator;
 
 namespace Zensaren.Mep;
 

@@ -124,7 +124,7 @@ public static class Nodes
     public static ElementGeometry Geometry(Entity e, IModelView m)
     {
         var role = RoleOf(e);
-        if (role is null) return new ElementGeometry([], Issues: ["A node needs its role."]);
+        if (role is null) return new ElementGeometry([], Diagnostics: ["A node needs its role."]);
         var parts = new List<GeometryPart>();
 
         // A rise's body is its run; every other node's body is the module itself, built by
@@ -142,25 +142,25 @@ public static class Nodes
             // below its base still yields a tube; the default radius is 10 mm when the system
             // can't be found.
             if (Pipes.Tube(run.Z > b.Z ? b : run, run.Z > b.Z ? run : b, r, 0, "riser") is { } tube)
-                parts.Add(new GeometryPart("Riser", "#6f7f99", tube, Key: "riser"));
+                parts.Add(new GeometryPart("Riser", "#6f7f99", tube, null, "riser"));
         }
         else
         {
             foreach (var piece in Bodies.Of(m, e, role, size))
-                parts.Add(new GeometryPart(piece.Label, piece.Color, piece.Solid, Key: piece.Key));
+                parts.Add(new GeometryPart(piece.Label, piece.Color, piece.Solid, null, piece.Key));
             // A stub out of each port so an unconnected node still shows where things meet.
             foreach (var port in Ports(m, e))
                 if (Pipes.Tube(port.At, port.At + port.Dir * 0.05, Math.Max(0.008, (port.Port.Size > 0 ? port.Port.Size : 0.02) / 2), 8, "port") is { } stub)
-                    parts.Add(new GeometryPart("Port " + port.Port.Key, "#5a5a5a", stub, Key: $"port:{port.Port.Key}"));
+                    parts.Add(new GeometryPart("Port " + port.Port.Key, "#5a5a5a", stub, null, $"port:{port.Port.Key}"));
         }
 
         // The plan symbol is the declared shape read down; the footprint is the position
         // and every port's attachment point.
         var items = Symbol(m, e, role, size);
         // The footprint always includes the position, so a role with no ports still has one point.
-        var footprint = new List<Vec2> { Position(e) };
-        footprint.AddRange(Ports(m, e).Select(p => p.At.Xy));
-        return new ElementGeometry(parts, Plan: items, Footprint: footprint);
+        var footprint = new List<Vec3> { ToWorld(m, e, role, Vec3.Zero) };
+        footprint.AddRange(Ports(m, e).Select(p => p.At));
+        return new ElementGeometry(parts, Plan: items, Points: footprint);
     }
 
     /// <summary>The symbol chart: the conventional plan for each shape, in the module's own
@@ -380,11 +380,11 @@ public static class Nodes
         // Duty is listed when the role has one or the instance sets one, so an explicit 0 still
         // appears.
         if (role.Duty > 0 || e.NumOrNull("duty") is not null)
-            rows.Add(new Quantity("Duty", e.NumOrNull("duty") ?? role.Duty, "COUNT", role.DutyUnit));
+            rows.Add(new Quantity("Duty", e.NumOrNull("duty") ?? role.Duty, "COUNT", role.DutyUnit is { } unit ? $"Duty ({unit})" : "Duty"));
         double use = Consumption(e, role);
         if (use > 0)
             rows.Add(new Quantity("Consumption", use, "COUNT",
-                role.EndpointFor == "fuelOil" || role.Ports.Any(p => p.Service == "fuelOil") ? "L/h" : "m³/h"));
+                role.EndpointFor == "fuelOil" || role.Ports.Any(p => p.Service == "fuelOil") ? "Consumption (L/h)" : "Consumption (m³/h)"));
         // Length is the absolute gap between base and top, so a riser running down still counts
         // positive.
         if (role.IsRise) rows.Add(new Quantity("Length", Math.Abs(RiseTop(m, e) - (StoreyZ(m, e) + Elevation(e, role))), "LENGTH"));
@@ -461,7 +461,7 @@ public static class Nodes
 
     public static readonly Zensaren.Platform.FieldDescriptor[] Fields =
     [
-        new("role", "Role", "choice", Options: Roles.All.Select(x => x.Id).ToArray(), Required: true),
+        new("role", "Role", "choice", Options: Roles.All.Select(x => x.Id).ToArray()),
         new("x", "X", "length"),
         new("y", "Y", "length"),
         new("rotation", "Rotation", "number", -360, 360),

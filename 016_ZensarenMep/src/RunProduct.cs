@@ -85,7 +85,7 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
             double st = Json.Number(h.Attrs?["station"]) ?? 0;
             // The 1e-6 tolerance lets a station just past either end still find a piece.
             var to = pieces.FirstOrDefault(p => st >= p.S0 - 1e-6 && st <= p.S1 + 1e-6);     // at the boundary itself ⇒ the earlier part
-            if (to.Id is null)
+            if (to is null)
                 throw new CommandException($"„{m.Get(h.Relating)?.Name}” branches off „{e.Name}” on the part cut away: disconnect it first, or keep that part.");
             var attrs = (h.Attrs?.DeepClone() as JsonObject) ?? new JsonObject();
             // The tolerance can put st slightly below S0, so the station is clamped at 0 before

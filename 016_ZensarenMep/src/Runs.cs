@@ -103,7 +103,7 @@ public static partial class Runs
     public static IEnumerable<Entity> Of(IModelView m, string systemId) =>
         Classes.SelectMany(m.OfClass).Where(e => IsRun(e) && e.Str("systemId") == systemId);
     public static IEnumerable<Entity> All(IModelView m) => Classes.SelectMany(m.OfClass).Where(IsRun);
-    public static List<Vec2> Points(Entity e) => Args.StoredPoints(e.Attrs["points"]);
+    public static List<Vec2> Points(Entity e) => [.. Args.StoredPoints(e.Attrs["points"])];
     public static JsonArray J(IEnumerable<Vec2> pts) => new(pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y)).ToArray());
 
     /// <summary>
@@ -188,9 +188,9 @@ public static partial class Runs
         if (key is not null)
             return takes.FirstOrDefault(p => p.Key == key)
                 ?? throw new CommandException($"„{node.Name}” has no port „{key}” for that service.");
-        // A run's start draws from the node, so it wants an outgoing flow on the run's side, read
-        // here as the node's In port; a Both port suits either end.
-        Flow want = end == "start" ? Flow.In : Flow.Out;
+        // A run's start draws from the node, so it wants the node's Out port, and its end feeds the
+        // node's In port (as a split fitting takes them); a Both port suits either end.
+        Flow want = end == "start" ? Flow.Out : Flow.In;
         List<RolePort> free = takes.Where(p => !PortTaken(m, node, p.Key)).ToList();
         // When no free port has the wanted flow any free one is used; only when all are taken does
         // picking fail.
@@ -517,13 +517,13 @@ public static partial class Runs
             }
             if (tubes.Count > 0)
                 items.Add(new GeometryPart(role == "pipe" ? "Pipe" : role == "supply" ? "Supply" : "Return",
-                    role == "return" ? "#2e4a9e" : colour, Openings.Combine(tubes, "pipe"), Key: role));
+                    role == "return" ? "#2e4a9e" : colour, Openings.Combine(tubes, "pipe"), null, role));
             var bends = new List<Solid>();
             foreach (List<Vec3> spot in spots)
                 for (int i = 1; i < spot.Count; i++)
                     if (Pipes.Tube(spot[i - 1], spot[i], radius, 0, "bend") is { } bend) bends.Add(bend);
             if (bends.Count > 0)
-                items.Add(new GeometryPart("Bends", colour, Openings.Combine(bends, "bend"), Key: "bend:" + role));
+                items.Add(new GeometryPart("Bends", colour, Openings.Combine(bends, "bend"), null, "bend:" + role));
             plan.Add(new PlanItem("symbol", false, Spots(part)));
         }
         foreach ((Entity branch, double station) in BranchesOf(m, run.Id))
@@ -533,7 +533,7 @@ public static partial class Runs
             double floor = ZAt(line, foot);         // the branch meets the trunk, so it sits where it does
             Vec3 across = new(-dir.Y, dir.X, 0), over = new(foot.X, foot.Y, floor);
             if (Pipes.Tube(over - across * (radius * 1.6), over + across * (radius * 1.6), radius * 1.15, 0,
-                           "tee") is { } body) items.Add(new GeometryPart("Tee", colour, body, Key: "tee:" + branch.Id));
+                           "tee") is { } body) items.Add(new GeometryPart("Tee", colour, body, null, "tee:" + branch.Id));
             // A short bar across the trunk with a tick toward the run direction marks the tee in
             // plan.
             plan.Add(new PlanItem("heavy", true, [foot + across.Xy * 0.03, foot - across.Xy * 0.03,
@@ -542,7 +542,7 @@ public static partial class Runs
         foreach (Sleeves.Sleeve hole in Sleeves.Of(m, run, s, line))
         {
             if (Pipes.Tube(hole.A, hole.B, hole.Diameter / 2, 0, "sleeve") is { } body)
-                items.Add(new GeometryPart("Sleeve", "#7f8c8d", body, Key: "sleeve:" + hole.WallId));
+                items.Add(new GeometryPart("Sleeve", "#7f8c8d", body, null, "sleeve:" + hole.WallId));
             Vec2 axis = (hole.B.Xy - hole.A.Xy).Normalized();
             // Sleeve ends are marked by bars at least 0.04 long each way, or the sleeve diameter
             // when larger.
@@ -551,7 +551,7 @@ public static partial class Runs
             plan.Add(new PlanItem("symbol", false, [hole.B.Xy + end, hole.B.Xy - end]));
         }
         plan.Add(new PlanItem("hit", false, Spots(line)));
-        return new ElementGeometry(items, plan, [.. line.Select(p => p.Xy)]);
+        return new ElementGeometry(items, plan, line);
     }
 
     private static List<Vec2> Spots(List<Vec3> line)
@@ -596,7 +596,7 @@ public static partial class Runs
 
     private static List<Vec2> PointsArg(JsonNode? n)
     {
-        var pts = (n as JsonArray)?.Select((p, i) => Args.Point(p, $"point {i + 1} of the run")).ToList() ?? [];
+        var pts = (n as JsonArray)?.Select((p, i) => Args.PointOf(p)).ToList() ?? [];
         // Fewer than two readable points, or no array at all, is refused.
         if (pts.Count < 2) throw new CommandException("A run needs at least two points [[x, y], …].");
         return pts;
@@ -654,7 +654,7 @@ public static partial class Runs
         string cls = Services.RunClass(service);
         string name = (string?)a["name"] ?? $"{Services.Label(service)} run {n}";
         var run = new Entity(id, cls, name.Length > 0 ? name : $"{Services.Label(service)} run {n}", attrs,
-            predefinedType: "RIGIDSEGMENT");
+            PredefinedType: "RIGIDSEGMENT");
         ctx.Add(run);
         Spatial.Contain(ctx, storeyId, run.Id);
         // Ends connect after the run is added and contained, as connecting reads it from the

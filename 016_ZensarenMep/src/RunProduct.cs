@@ -38,7 +38,7 @@ public static class RunMaterials
         || (x.Aliases?.Any(a => string.Equals(a, id, StringComparison.OrdinalIgnoreCase)) ?? false));
 
     public static RunMaterial Of(string service, string? id)
-        => Get(id) is { } m && m.Services.Contains(service) ? m : (Get(id) ?? All.First(x => x.Services.Contains(service)));
+        => Get(id) is { } m && m.Services.Contains(service) ? m : All.First(x => x.Services.Contains(service));
 
     public static IEnumerable<RunMaterial> For(string service) => All.Where(x => x.Services.Contains(service));
 }

@@ -58,10 +58,13 @@ public static partial class Runs
         Relation? onEnd = Connection(ctx.Model, run.Id, "end");
         var newRunAttrs = run.CloneAttrs();
         newRunAttrs["points"] = J(near);
+        double baseLevel = SettingOf(ctx.Model, run).Elevation;
+        if (RemapLevels(pts, LevelsOf(run), near, baseLevel) is { } nearLevels) newRunAttrs["levels"] = nearLevels;
         ctx.Replace(run.With(attrs: newRunAttrs));
         Entity farRun = new(ctx.NewId(), run.Class, run.Name + " (after " + node.Name + ")",
             run.CloneAttrs(), run.PredefinedType);
         farRun.Attrs["points"] = J(far);
+        if (RemapLevels(pts, LevelsOf(run), far, baseLevel) is { } farLevels) farRun.Attrs["levels"] = farLevels;
         ctx.Add(farRun);
         if (Spatial.StoreyOf(ctx.Model, run.Id) is Entity storey) Spatial.Contain(ctx, storey.Id, farRun.Id);
         if (onEnd is not null)
@@ -85,6 +88,12 @@ public static partial class Runs
             attrs["station"] = station2 - station;
             ctx.AddRelation(new Relation(ctx.NewId(), Connects, r.Relating, [farRun.Id], attrs));
         }
+        // The fitting stands on the run, turned along it.
+        var placed = node.CloneAttrs();
+        placed["x"] = Math.Round(mark.At.X, 9); placed["y"] = Math.Round(mark.At.Y, 9);
+        placed["rotation"] = Math.Round(Math.Atan2(mark.Direction.Y, mark.Direction.X) * 180 / Math.PI, 6);
+        ctx.Replace(node.With(attrs: placed));
+        node = ctx.Model.Get(node.Id)!;
         // The fitting is taken to have a role; a port matching the service and flow is preferred,
         // else the first port feeds in and the last port feeds out.
         Role role = Nodes.RoleOf(node)!;
@@ -203,9 +212,10 @@ public static partial class Runs
         if (end is not ("start" or "end")) throw new CommandException("A run connects at its start or its end.");
         Setting s = SettingOf(ctx.Model, run);
         RolePort port = PickPort(ctx.Model, node, s.Service, end, key);
-        // A taken port is accepted when this end already has a connection, so reconnecting an end
-        // is not refused for the port it frees below.
-        if (PortTaken(ctx.Model, node, port.Key) && Connection(ctx.Model, run.Id, end) is null)
+        // A taken port is accepted only when this very end holds it (or its pair), so reconnecting an
+        // end is not refused for the port it frees below.
+        if (OnNode(ctx.Model, node.Id).Any(x => (x.Port == port.Key || port.Pair is not null && x.Port == port.Pair)
+                && !(x.Run.Id == run.Id && x.End == end)))
             throw new CommandException($"Port „{port.Key}” of „{node.Name}” has a run on it already.");
         Disconnect(ctx, run, end);
         ctx.AddRelation(new Relation(ctx.NewId(), Connects, run.Id, new[] { node.Id },
@@ -214,6 +224,7 @@ public static partial class Runs
 
     public static void ConnectToRun(ICommandContext ctx, Entity run, string end, Entity trunk, double station)
     {
+        if (end is not ("start" or "end")) throw new CommandException("A run connects at its start or its end.");
         if (trunk.Id == run.Id) throw new CommandException("A run cannot branch off itself.");
         if (trunk.Str("systemId") != run.Str("systemId"))
             throw new CommandException("A branch joins a run of its own system.");
@@ -355,9 +366,9 @@ public static partial class Runs
             }
             if (to is not { } z) continue;
             // next and after are the vertices one and two in from this end; on a two-point run
-            // after falls outside the list.
+            // next is the other end, which stays where it is.
             int next = i == 0 ? 1 : pts.Count - 2, after = i == 0 ? 2 : pts.Count - 3;
-            if (next != i)
+            if (pts.Count > 2)
             {
                 Vec2 axis = pts[next] - pts[i];
                 // The neighbouring vertex moves to keep the leg square to the new end.

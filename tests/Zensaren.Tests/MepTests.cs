@@ -12,6 +12,8 @@ public class MepTests
 
     static Entity Get(Engine engine, string id) => engine.Hub.Session.Data.Get(id)!;
 
+    static RunEnd? End(Engine engine, string run, string end) => Runs.EndOf(engine.Hub.Session.Data, Get(engine, run), end);
+
     static List<Vec2> Points(Engine engine, string id) => Runs.Points(Get(engine, id));
 
     static async Task<double> Q(Engine.Client c, string id, string name) =>
@@ -47,5 +49,116 @@ public class MepTests
         Assert.Equal(["port"], open.Select(o => (string)o!["kind"]!));
         Assert.Equal(r3, (string)open[0]!["id"]!);
         Assert.Equal("in", (string)open[0]!["port"]!);
+    }
+
+    [Fact]
+    public async Task RunsAreDrawnConnectedLiftedSlidDetouredRedrawnAndCounted()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var sys = await System(c, "gas", [0, 0], [6, 0]);
+        string id = (string)sys["id"]!, cooker1 = (string)sys["endpointId"]!;
+        var cock = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "gasCock", ["x"] = 10, ["y"] = 0 }))!["id"]!;
+        var cooker = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "cooker", ["x"] = 14, ["y"] = 3, ["rotation"] = 180 }))!["id"]!;
+        Assert.Contains("at least two points", await c.Refused("drawRun", new() { ["systemId"] = id, ["points"] = Pts([10, 0]) }));
+        var run = (string)(await c.Call("drawRun", new()
+        {
+            ["systemId"] = id, ["points"] = Pts([10, 0], [14, 0], [14, 3]),
+            ["start"] = new JsonObject { ["nodeId"] = cock }, ["end"] = new JsonObject { ["nodeId"] = cooker },
+        }))!["id"]!;
+        Assert.Equal(("out", "gas"), (End(engine, run, "start")!.Port, End(engine, run, "end")!.Port));
+        await c.Call("disconnect", new() { ["runId"] = run, ["end"] = "end" });
+        Assert.Null(End(engine, run, "end"));
+        Assert.Contains("has a run on it already", await c.Refused("connect", new() { ["runId"] = run, ["end"] = "end", ["to"] = new JsonObject { ["nodeId"] = cooker1 } }));
+        await c.Call("connect", new() { ["runId"] = run, ["end"] = "end", ["to"] = new JsonObject { ["nodeId"] = cooker } });
+        Assert.Contains("One elevation per point (3)", await c.Refused("setRunLevels", new() { ["id"] = run, ["levels"] = new JsonArray(1, 1) }));
+        await c.Call("setRunLevels", new() { ["id"] = run, ["levels"] = new JsonArray(1, 1.5, 1.5) });
+        // The last leg slid a metre out: its end still comes back to the cooker's inlet.
+        await c.Call("slideLeg", new() { ["id"] = run, ["leg"] = 1, ["by"] = new JsonArray(1, 0) });
+        Assert.Equal([new(10.04, 0), new(15, 0), new(15, 2.7), new(14, 2.7)], Points(engine, run).Select(p => new Vec2(Math.Round(p.X, 6), Math.Round(p.Y, 6))));
+        Assert.Equal([1.5, 1.5, 1.5], Runs.LevelsOf(Get(engine, run))!.Skip(1).Select(x => x!.Value));
+        await c.Call("detour", new() { ["id"] = run, ["from"] = new JsonArray(11, 0), ["to"] = new JsonArray(12, 0), ["offset"] = -0.5 });
+        Assert.Equal([new(10.04, 0), new(11, 0), new(11, -0.5), new(12, -0.5), new(12, 0), new(15, 0)], Points(engine, run).Take(6));
+
+        // A branch keeps its spot when its trunk is moved, and follows it.
+        var trunk = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([0, 5], [10, 5]) }))!["id"]!;
+        var branch = (string)(await c.Call("drawRun", new()
+        {
+            ["systemId"] = id, ["points"] = Pts([4, 5], [4, 8]), ["start"] = new JsonObject { ["runId"] = trunk, ["at"] = new JsonArray(4, 5) },
+        }))!["id"]!;
+        await c.Call("setRunPoints", new() { ["id"] = trunk, ["points"] = Pts([0, 6], [10, 6]) });
+        Assert.Equal([new(4, 6), new(4, 8)], Points(engine, branch));
+        await c.Call("redrawRun", new() { ["id"] = trunk, ["points"] = Pts([0, 6], [8, 6], [8, 9]) });
+        await c.Call("addHandle", new() { ["runId"] = trunk, ["x"] = 5, ["y"] = 6.1 });
+        Assert.Equal([new(0, 6), new(5, 6), new(8, 6), new(8, 9)], Points(engine, trunk));
+        Assert.Contains("a point there already", await c.Refused("addHandle", new() { ["runId"] = trunk, ["x"] = 5, ["y"] = 6 }));
+        Assert.Contains("would close a loop", await c.Refused("connect", new() { ["runId"] = trunk, ["end"] = "end", ["to"] = new JsonObject { ["runId"] = branch, ["station"] = 1 } }));
+        // The cock's run: its corners and drops; the trunk's one corner and its tee; the first run's corner and its drop to the cooker.
+        var fittings = (await c.Call("fittings", new() { ["systemId"] = id }))!;
+        Assert.Equal(1, (int)fittings["tees"]!);
+        var m = engine.Hub.Session.Data;
+        Assert.Equal(Runs.Of(m, id).Sum(r => Layout.FittingsOf(m, r).Bends), (int)fittings["bends"]!);
+        Assert.Equal(3 + Layout.FittingsOf(m, Get(engine, run)).Bends, (int)fittings["bends"]!);
+    }
+
+    [Fact]
+    public async Task AFireAlarmLoopClosesASplitRunGetsACouplingAndAMovedDetectorTakesItsRunsAlong()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var sys = await System(c, "fireAlarm", [0, 0], [4, 0]);
+        string id = (string)sys["id"]!;
+        Assert.Contains("Only a fire detection system", await c.Refused("closeLoop", new() { ["systemId"] = (string)(await System(c, "heating", [0, 9], [3, 9]))["id"]! }));
+        // Each detector connected is chained on from the last one.
+        var d2 = (await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "smokeDetector", ["x"] = 8, ["y"] = 0, ["connect"] = true }))!;
+        var d3 = (await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "smokeDetector", ["x"] = 8, ["y"] = 5, ["connect"] = true }))!;
+        Assert.Equal((string)d2["id"]!, End(engine, (string)d3["runId"]!, "start")!.NodeId);
+        var loop = (string)(await c.Call("closeLoop", new() { ["systemId"] = id }))!["id"]!;
+        Assert.Equal(((string)d3["id"]!, "return"), (End(engine, loop, "start")!.NodeId, End(engine, loop, "end")!.Port));
+        Assert.Contains("no open end", await c.Refused("closeLoop", new() { ["systemId"] = id }));
+
+        // The run between the first two detectors split at 6: a coupling joins the two pieces.
+        string run = (string)d2["runId"]!;
+        Assert.Contains("not on", await c.Refused("split", new() { ["id"] = run, ["at"] = new JsonArray(6, 3) }));
+        var ids = (await c.Call("split", new() { ["id"] = run, ["at"] = new JsonArray(6, 0) }))!["ids"]!.AsArray();
+        var second = (string)ids[1]!;
+        var coupling = End(engine, run, "end")!;
+        Assert.Equal("coupling", Get(engine, coupling.NodeId!).Str("role"));
+        Assert.Equal((coupling.NodeId, "out"), (End(engine, second, "start")!.NodeId, End(engine, second, "start")!.Port));
+        Assert.Equal((string)d2["id"]!, End(engine, second, "end")!.NodeId);
+        Assert.Equal(6, Nodes.Position(Get(engine, coupling.NodeId!)).X, 6);
+
+        // The last detector moved a metre: the runs on it come along to its ports.
+        await c.Call("move", new() { ["ids"] = new JsonArray((string)d3["id"]!), ["by"] = new JsonArray(1, 0) });
+        Assert.Equal(new Vec2(8.95, 5), Points(engine, (string)d3["runId"]!)[^1]);
+        Assert.Equal(new Vec2(9.05, 5), Points(engine, loop)[0]);
+    }
+
+    [Fact]
+    public async Task RunsAndNodesHaveTheirBodiesQuantitiesAndCatalogs()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var sys = await System(c, "coldWater", [0, 0], [5, 0]);
+        string id = (string)sys["id"]!;
+        var run = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([0, 3], [4, 3], [4, 6]), ["elevation"] = 0.5 }))!["id"]!;
+        var pair = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([0, 8], [4, 8]), ["pair"] = true, ["size"] = 0.032 }))!["id"]!;
+        Assert.Equal(7, await Q(c, run, "Length"), 6);
+        Assert.Equal(8, await Q(c, pair, "PipeLength"), 6);
+        Assert.Equal(0.032, await Q(c, pair, "Size"), 6);
+        var heater = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "waterHeater", ["x"] = 9, ["y"] = 0, ["duty"] = 3.5 }))!["id"]!;
+        Assert.Equal(3.5, await Q(c, heater, "Duty"), 6);
+        Assert.Equal(1, await Q(c, heater, "Count"));
+        Assert.Contains("Where?", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "basin" }));
+        Assert.Contains("has no port for cold water", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "light", ["x"] = 1, ["y"] = 1 }));
+        var geometry = engine.Hub.Session.Geometry(run)!;
+        Assert.Contains(geometry.Parts, p => p.Name == "Pipe");
+        Assert.Contains(geometry.Parts, p => p.Name == "Bends");
+        Assert.Contains(engine.Hub.Session.Geometry(pair)!.Parts, p => p.Name == "Return");
+        Assert.Contains(engine.Hub.Session.Geometry(heater)!.Parts, p => p.Name == "Port hot");
+        foreach (var name in new[] { "roles", "services", "materials", "templates" })
+            Assert.NotEmpty((await c.Call("catalog", new() { ["name"] = name }))!.AsArray());
+        var classes = (await c.Call("classes"))!.AsArray();
+        Assert.Equal("mep", (string)classes.First(x => (string?)x!["class"] == "IfcPipeSegment")!["module"]!);
     }
 }

@@ -45,6 +45,7 @@ public sealed partial class ArchitectureModule
         r.Service<IElementPlacement>(new WallPlacement());
         r.Service<IPathElements>(new WallPaths());
         r.Service<IViewAnnotations>(this);
+        Stairs.StairsModule.Register(r); Stairs.StairRuleSection.Register(r);
 
         r.Command("addWall", "Add walls", AddWalls);
         r.Command("updateWall", "Change a wall", UpdateWall);
@@ -64,7 +65,7 @@ public sealed partial class ArchitectureModule
         r.Command("addWindow", "Add a window", (ctx, a) => AddFill(ctx, a, "window"));
     }
 
-    public IEnumerable<ViewMark> Marks(ViewContext c) => [];
+    public IEnumerable<ViewMark> Marks(ViewContext c) => Stairs.StairMarks.Marks(c);
 
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");

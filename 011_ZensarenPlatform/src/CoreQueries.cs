@@ -65,6 +65,12 @@ public static class CoreQueries
 
         r.Query("export.mesh", MeshExport.Run);
 
+        // Every rule check the modules registered, each finding with its module, element, severity and message.
+        r.Query("rules.check", (q, a) => new JsonArray([.. q.Services.All<IRuleCheck>().SelectMany(x => x.Check(q)).Select(f => (JsonNode)new JsonObject
+        {
+            ["module"] = f.Module, ["id"] = f.Id, ["severity"] = f.Severity, ["message"] = f.Message,
+        })]));
+
         r.Query("catalog", (q, a) =>
         {
             string name = (string?)a["name"] ?? throw new CommandException("Which catalog? (name)");

@@ -275,9 +275,9 @@ sealed class StairPens
         // last.
         string? color = filterColor ?? vg.ColorOf(stair) ?? ln?.Color ?? category?.LineColor;
         return role == "overhead"
-            ? (ln?.WidthMm ?? Pens.Default.weight * 0.7, color ?? "#888888",
+            ? (ln?.WidthMm ?? Pens.Default.Seen * 0.7, color ?? "#888888",
                ln?.Dash is { Length: > 0 } d1 ? d1 : new[] { 2.0, 1.0 })
-            : (ln?.WidthMm ?? (Pens.WeightMm(category?.LineWeight) is { } cw ? Pens.SeenWeight(cw) : Pens.Default.weight),
+            : (ln?.WidthMm ?? (Pens.WeightMm(category?.LineWeight) is { } cw ? Pens.SeenWeight(cw) : Pens.Default.Seen),
                color ?? "#000000", ln?.Dash is { Length: > 0 } d2 ? d2 : null);
     }
 }

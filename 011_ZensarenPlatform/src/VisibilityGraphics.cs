@@ -1,0 +1,21 @@
+using System.Text.Json.Nodes;
+using Zensaren.Drawing;
+using Zensaren.Model;
+
+namespace Zensaren.Platform;
+
+/// <summary>What a view shows of an element: the elements it hides (its <c>hide</c>) and the categories
+/// its graphics set turns off. Nothing in the model sets an element's own lines or colour in a view, so
+/// it has none.</summary>
+public sealed class VisibilityGraphics(HashSet<string> hidden, JsonObject? categories)
+{
+    public static VisibilityGraphics Of(IModelView m, Entity view) =>
+        new(ViewHiding.Hidden(view), GraphicsSets.Of(m, view)?["categories"] as JsonObject);
+
+    public bool Hides(Entity e) =>
+        hidden.Contains(e.Id) || LineStyles.CategoryOf(e.Class) is { } cat && CategoryGraphics.From(categories?[cat])?.Hidden == true;
+
+    public JsonNode? LinesOf(Entity e) => null;
+
+    public string? ColorOf(Entity e) => null;
+}

@@ -45,7 +45,7 @@ public sealed partial class ArchitectureModule
         r.Service<IElementPlacement>(new WallPlacement());
         r.Service<IPathElements>(new WallPaths());
         r.Service<IViewAnnotations>(this);
-        Stairs.StairsModule.Register(r); Stairs.StairRuleSection.Register(r);
+        Stairs.StairsModule.Register(r); Stairs.StairRuleSection.Register(r); Rooms.Register(r); RoomFinishes.Register(r);
 
         r.Command("addWall", "Add walls", AddWalls);
         r.Command("updateWall", "Change a wall", UpdateWall);

@@ -12,7 +12,7 @@ public sealed record JoinerySpec(string Kind, double Width, double Height, doubl
 {
     public sealed record FrameSpec(double Offset, double Depth, double Width);
     public sealed record SillSpec(bool On, double Depth);
-    public sealed record DetailSpec(bool SillInside, SillSpec SillOutside);
+    public sealed record DetailSpec(SillSpec SillInside, SillSpec SillOutside);
 
     public bool IsDoor => Kind is "door" or "garage";
 
@@ -26,7 +26,7 @@ public sealed record JoinerySpec(string Kind, double Width, double Height, doubl
         return new JoinerySpec(kind, Json.Number(o["width"])!.Value, Json.Number(o["height"])!.Value,
             Json.Number(o["sill"]) ?? (kind is "door" or "garage" ? 0 : 0.9),
             new FrameSpec(Json.Number(f?["offset"]) ?? 0, Json.Number(f?["depth"]) ?? 0.07, Json.Number(f?["width"]) ?? 0.07),
-            new DetailSpec((bool?)d?["sillInside"] ?? kind == "window", new SillSpec((bool?)d?["sillOutside"] ?? kind == "window", Json.Number(d?["sillDepth"]) ?? 0.05)),
+            new DetailSpec(new SillSpec((bool?)d?["sillInside"] ?? kind == "window", Json.Number(d?["sillDepth"]) ?? 0.05), new SillSpec((bool?)d?["sillOutside"] ?? kind == "window", Json.Number(d?["sillDepth"]) ?? 0.05)),
             Json.Number(o["projection"]) ?? 0);
     }
 
@@ -34,6 +34,6 @@ public sealed record JoinerySpec(string Kind, double Width, double Height, doubl
     {
         ["kind"] = Kind, ["width"] = Width, ["height"] = Height, ["sill"] = Sill, ["projection"] = Projection,
         ["frame"] = new JsonObject { ["offset"] = Frame.Offset, ["depth"] = Frame.Depth, ["width"] = Frame.Width },
-        ["details"] = new JsonObject { ["sillInside"] = Details.SillInside, ["sillOutside"] = Details.SillOutside.On, ["sillDepth"] = Details.SillOutside.Depth },
+        ["details"] = new JsonObject { ["sillInside"] = Details.SillInside.On, ["sillOutside"] = Details.SillOutside.On, ["sillDepth"] = Details.SillOutside.Depth },
     };
 }

@@ -635,7 +635,7 @@ public static partial class RoomFinishes
             }
         }
 
-        var result = new ElementGeometry(parts, [], [.. outer], errors.Count > 0 ? errors : null);
+        var result = new ElementGeometry(parts, [], [.. outer.Select(p => p.At(level))], errors.Count > 0 ? errors : null);
 
         // net area: drawn volume over thickness; for walls, the gross area less what the openings took, plus the reveals
         var measures = rows.GroupBy(x => (x.Layer, x.Material)).Select(gr =>

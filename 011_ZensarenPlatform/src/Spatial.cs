@@ -21,6 +21,9 @@ public static class Spatial
     /// <summary>The level of the storey that holds the element; 0 where none does.</summary>
     public static double Elevation(IModelView m, Entity e) => StoreyOf(m, e.Id)?.Num("elevation") ?? 0;
 
+    /// <summary>The level an element stands on: its storey's, moved by its own <c>baseOffset</c>.</summary>
+    public static double Base(IModelView m, Entity e) => Elevation(m, e) + e.Num("baseOffset");
+
     /// <summary>The element of that id and class, or the request is refused.</summary>
     public static Entity Require(IModelView m, string? id, string cls) =>
         id is not null && m.Get(id) is { } e && e.Class == cls ? e : throw new CommandException($"There is no such {cls}.");

@@ -74,4 +74,24 @@ public static class Polygon2
         }
         return pts;
     }
+
+    /// <summary>The ring with each edge moved out by its distance (the one distance for every edge where one
+    /// is given), inward where negative, the corners mitred; a counter-clockwise ring stays so.</summary>
+    public static IReadOnlyList<Vec2> Offset(IReadOnlyList<Vec2> ring, IReadOnlyList<double> distances)
+    {
+        int n = ring.Count;
+        double D(int edge) => distances[distances.Count == 1 ? 0 : edge % distances.Count];
+        // An edge's outward side is its right for a counter-clockwise ring.
+        Vec2 Out(int edge) => -(ring[(edge + 1) % n] - ring[edge]).Normalized().Perp;
+        var result = new List<Vec2>(n);
+        for (int i = 0; i < n; i++)
+        {
+            int before = (i - 1 + n) % n;
+            Vec2 a = ring[before] + Out(before) * D(before), da = ring[i] - ring[before];
+            Vec2 b = ring[i] + Out(i) * D(i), db = ring[(i + 1) % n] - ring[i];
+            double den = Vec2.Cross(da, db);
+            result.Add(Math.Abs(den) < 1e-12 * da.Length * db.Length ? b : a + da * (Vec2.Cross(b - a, db) / den));
+        }
+        return result;
+    }
 }

@@ -18,6 +18,9 @@ public readonly record struct Vec2(double X, double Y)
     /// <summary>The same direction at unit length; the zero vector stays zero.</summary>
     public Vec2 Normalized() => Length is var l && l > 1e-300 ? new(X / l, Y / l) : default;
 
+    /// <summary>The plan point at a height.</summary>
+    public Vec3 At(double z) => new(X, Y, z);
+
     public override string ToString() => FormattableString.Invariant($"({X}, {Y})");
 
     public static double Dot(Vec2 a, Vec2 b) => a.X * b.X + a.Y * b.Y;

@@ -1,0 +1,31 @@
+using System.Text.Json.Nodes;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Architecture;
+
+public static partial class RoomFinishes
+{
+    /// <summary>Lays a finish type in a room afresh: what was laid goes, then one finish a part the type has
+    /// layers for (floor, walls, ceiling), each of the type (<c>IfcRelDefinesByType</c>, which
+    /// <see cref="SpecOf"/> reads) and in the room's storey; the room keeps the type as its <c>finishType</c>.</summary>
+    public static void Apply(ICommandContext ctx, Entity room, Entity type)
+    {
+        var spec = SpecOf(ctx.Model, type) ?? throw new CommandException($"„{type.Name}”: the finish type cannot be read.");
+        if (Rooms.Live(room, ctx.Model, ctx.Services) is null)
+            throw new CommandException($"„{room.Name}” has no outline: its walls no longer close it.");
+        Clear(ctx, room);
+        var storeyId = Spatial.StoreyOf(ctx.Model, room.Id)?.Id;
+        foreach (var (part, layers, kind) in new[] { ("floor", spec.Floor, "FLOORING"), ("walls", spec.Walls, "CLADDING"), ("ceiling", spec.Ceiling, "CEILING") })
+        {
+            if (layers is not { Count: > 0 }) continue;
+            var finish = new Entity(ctx.NewId(), Class, $"{type.Name} ({part})", new JsonObject { ["roomId"] = room.Id, ["part"] = part }, kind);
+            ctx.Add(finish);
+            if (storeyId is not null) Spatial.Contain(ctx, storeyId, finish.Id);
+            ctx.AddRelation(new Relation(ctx.NewId(), "IfcRelDefinesByType", type.Id, [finish.Id]));
+        }
+        var attrs = ctx.Model.Get(room.Id)!.CloneAttrs();
+        attrs["finishType"] = type.Id;
+        ctx.Replace(room.With(null, attrs));
+    }
+}

@@ -1,0 +1,88 @@
+using System.Text.Json.Nodes;
+using Zensaren.Architecture;
+using Zensaren.Geometry;
+using Zensaren.Model;
+
+namespace Zensaren.Tests;
+
+/// Rooms and their finishes through the engine, then the rules their bodies and outlines rest on.
+public class RoomFinishTests
+{
+    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
+
+    [Fact]
+    public async Task TwoRoomsAreFinishedTheirDoorsRevealLinedAndScheduled()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var outer = (await c.Call("addWall", new() { ["points"] = Pts([0, 0], [10, 0], [10, 6], [0, 6]), ["closed"] = true, ["thickness"] = 0.3, ["height"] = 3 }))!["ids"]!;
+        var inner = (await c.Call("addWall", new() { ["points"] = Pts([4, 0], [4, 6]), ["thickness"] = 0.1, ["height"] = 3 }))!["ids"]!;
+        await c.Call("addDoor", new() { ["wallId"] = (string)inner[0]!, ["along"] = 3, ["width"] = 0.9, ["height"] = 2.1 });
+        Assert.Contains("close no room", await c.Refused("addRoom", new() { ["x"] = 20, ["y"] = 3 }));
+        var west = await c.Call("addRoom", new() { ["x"] = 2, ["y"] = 3 });
+        var east = (string)(await c.Call("addRoom", new() { ["x"] = 7, ["y"] = 3 }))!["id"]!;
+        Assert.Equal(3.8 * 5.7, (double)west!["area"]!, 6);
+
+        Assert.Contains("0 to 0.5 m", await c.Refused("createRoomFinishType", new() { ["spec"] = JsonNode.Parse("""{"name":"Thick","walls":[{"material":"Plaster","thickness":2}]}""") }));
+        var plain = (string)(await c.Call("createRoomFinishType", new() { ["spec"] = JsonNode.Parse("""{"name":"Plain","walls":[{"material":"Plaster","thickness":0.02}],"floor":[{"material":"Oak","thickness":0.02}]}""") }))!["id"]!;
+        var bath = await c.Call("roomFinishTypeFromLibrary", new() { ["name"] = "tiled bathroom" });
+        Assert.True((bool)bath!["created"]!);
+        Assert.False((bool)(await c.Call("roomFinishTypeFromLibrary", new() { ["name"] = "Tiled bathroom" }))!["created"]!);
+        Assert.Equal(2, (await c.Call("applyRoomFinish", new() { ["typeId"] = plain, ["roomIds"] = new JsonArray((string)west["id"]!, east) }))!["rooms"]!.AsArray().Count);
+        Assert.Contains("No room there", await c.Refused("applyRoomFinish", new() { ["typeId"] = plain, ["storeyId"] = "storey", ["x"] = 30, ["y"] = 3 }));
+
+        // The schedule lists each room's layers; the east room's plaster runs round 5.8 × 5.7 up 3 m, less the door, plus its reveal.
+        var doc = (string)(await c.Call("document.create", new() { ["template"] = new JsonObject { ["blocks"] = JsonNode.Parse("""[{"type":"table","source":"roomFinishes"}]""") } }))!["id"]!;
+        async Task<JsonArray> Rows() => (await c.Call("document.preview", new() { ["id"] = doc }))!["blocks"]![0]!["rows"]!.AsArray();
+        var rows = await Rows();
+        Assert.Equal(4, rows.Count);
+        var plaster = rows.Single(r => (string?)r![0] == "Room 2" && (string?)r[3] == "Plaster")!;
+        Assert.Equal("69.00", (string?)plaster[5]);
+        double net = double.Parse((string)plaster[6]!, System.Globalization.CultureInfo.InvariantCulture);
+        // Net of the door's 0.9 × 2.1, the door's reveal lined: more than the gross less the door.
+        Assert.InRange(net, 69 - 0.9 * 2.1 + 0.05, 69 - 0.9 * 2.1 + 0.5);
+
+        // Laid again when the type changes; the tiles' layer lines the door's reveal up to the tiles' top.
+        await c.Call("updateRoomFinishType", new() { ["id"] = plain, ["spec"] = JsonNode.Parse("""{"name":"Plain","walls":[{"material":"Plaster","thickness":0.02,"parts":[{"material":"Tiles","height":1.5,"thickness":0.01}]}]}""") });
+        rows = await Rows();
+        Assert.Equal(["Tiles", "Plaster", "Tiles", "Plaster"], rows.Select(r => (string?)r![3]));
+        Assert.Equal("28.50", (string?)rows[0]![5]);
+        await c.Call("removeRoomFinish", new() { ["roomId"] = east });
+        Assert.DoesNotContain(await Rows(), r => (string?)r![0] == "Room 2");
+        var finish = (string)(await c.Call("applyRoomFinish", new() { ["typeId"] = (string)bath["id"]!, ["roomId"] = east }))!["rooms"]![0]!;
+        Assert.Equal(east, finish);
+    }
+
+    [Fact]
+    public void AnOutlineIsTheLeastFaceOfTheWallsRoundAPointWithItsIslandsAndInsetsStayInside()
+    {
+        // An L of faces with a free-standing square inside: the room is the L less the square.
+        var ring = new List<Vec2> { new(0, 0), new(6, 0), new(6, 3), new(3, 3), new(3, 6), new(0, 6) };
+        var offset = Polygon2.Offset(ring, [-0.5]);
+        Assert.Equal(new Vec2(0.5, 0.5), offset[0]);
+        Assert.Equal(new Vec2(2.5, 2.5), offset[3]);
+        Assert.Equal(new Vec2(-1, -1), Polygon2.Offset(ring, [1])[0]);
+        var o = new Rooms.Outline(ring, [new List<Vec2> { new(1, 1), new(2, 1), new(2, 2), new(1, 2) }]);
+        Assert.Equal(27 - 1, o.GrossArea, 9);
+        Assert.Equal(24 + 4, o.NetPerimeter, 9);
+        Assert.False(o.Holds(new Vec2(1.5, 1.5)));
+        Assert.False(o.Holds(new Vec2(5, 5)));
+        Assert.True(o.Holds(new Vec2(5, 1)));
+        // The walls' face: the deepest first part that has a material and a thickness.
+        Assert.Equal(0.03, RoomFinishes.WallFace(new RoomFinishSpec("F", Walls: [new("Plaster", 0.02), new("Paint", 0, [new FinishPart("Tiles", 1.5, 0.01)])])), 9);
+        Assert.Equal(0.02, RoomFinishes.WallFace(new RoomFinishSpec("F", Walls: [new("Plaster", 0.02), new("Paint", 0)])), 9);
+    }
+
+    [Fact]
+    public void AFinishSpecIsReadCamelCaseAndRefusedOutOfBounds()
+    {
+        var spec = RoomFinishSpec.From(JsonNode.Parse("""{"name":"W","wallHeight":2.1,"thresholds":true,"walls":[{"material":"Tiles","thickness":0.01,"parts":[{"material":"Mosaic","height":1}]}]}"""));
+        Assert.Equal(2.1, spec.WallHeight);
+        Assert.True(spec.Thresholds);
+        Assert.Equal(["Tiles", "Mosaic"], spec.Materials());
+        Assert.Equal(1, (double)spec.ToJson()["walls"]![0]!["parts"]![0]!["height"]!);
+        foreach (var bad in new[] { """{"name":"N"}""", """{"walls":[{"material":"A","thickness":0.1}]}""", """{"name":"N","wallHeight":0,"walls":[{"material":"A","thickness":0.1}]}""",
+                     """{"name":"N","walls":[{"material":"A","thickness":0.1,"parts":[{"material":"B","height":0}]}]}""", """{"name":"N","walls":"plaster"}""" })
+            Assert.Throws<Zensaren.Platform.CommandException>(() => RoomFinishSpec.From(JsonNode.Parse(bad)));
+    }
+}

@@ -14,7 +14,7 @@ namespace Zensaren.Host;
 public static class Program
 {
     /// <summary>The modules this build holds, each created and registered at the start.</summary>
-    public static IZensarenModule[] Modules() => [new PlatformModule(), new Zensaren.Civil.CivilModule(), new Zensaren.Studio.StudioModule(), new Zensaren.Structure.StructureModule(), new ScriptingModule()];
+    public static IZensarenModule[] Modules() => [new PlatformModule(), new Zensaren.Civil.CivilModule(), new Zensaren.Studio.StudioModule(), new Zensaren.Structure.StructureModule(), new Zensaren.Rebar.RebarModule(), new ScriptingModule()];
 
     /// <summary>This build: what the hello reply and the scripting gate read.</summary>
     public static Product Product(IEnumerable<IZensarenModule> modules) =>

@@ -19,7 +19,7 @@ public static class LineworkConversion
     public static void Register(IModuleRegistry r) =>
         r.Command("linework.convert", "Convert linework", (ctx, a) =>
         {
-            var view = ctx.Model.Get((string?)a["viewId"] ?? "") is { Class: "ZensarenView" } v ? v : throw new CommandException("There is no such view.");
+            var view = Views.Find(ctx.Model, (string?)a["viewId"] ?? "") ?? throw new CommandException("There is no such view.");
             var key = (string?)a["converter"];
             var converter = ctx.Services.All<LineworkConverter>().FirstOrDefault(c => c.Key == key)
                 ?? throw new CommandException($"There is no converter „{key}”: {string.Join(", ", ctx.Services.All<LineworkConverter>().Select(c => c.Key))}.");

@@ -9,6 +9,9 @@ namespace Zensaren.Platform;
 /// </summary>
 public sealed record PathCurve(Vec2 A, Vec2 B, double Rise)
 {
+    /// <summary>An element's path: its start and end points, and its rise.</summary>
+    public static PathCurve Of(Zensaren.Model.Entity e) => new(Args.PointOf(e.Attrs["start"]), Args.PointOf(e.Attrs["end"]), e.Num("rise"));
+
     public bool IsArc => Math.Abs(Rise) > 1e-9 && Chord > 1e-9;
 
     public double Chord => (B - A).Length;

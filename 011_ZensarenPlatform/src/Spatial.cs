@@ -18,6 +18,9 @@ public static class Spatial
     public static Entity? StoreyOf(IModelView m, string id) =>
         m.Get(id) is { Class: Storey } self ? self : m.RelatingOf(id, Contains) is { Class: Storey } s ? s : null;
 
+    /// <summary>The level an element stands on: its storey's elevation plus its own base offset.</summary>
+    public static double Base(IModelView m, Entity e) => (StoreyOf(m, e.Id)?.Num("elevation") ?? 0) + e.Num("baseOffset");
+
     /// <summary>The element of that id and class, or the request is refused.</summary>
     public static Entity Require(IModelView m, string? id, string cls) =>
         id is not null && m.Get(id) is { } e && e.Class == cls ? e : throw new CommandException($"There is no such {cls}.");

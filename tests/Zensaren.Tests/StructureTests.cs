@@ -43,4 +43,38 @@ public class StructureTests
         foreach (var id in new[] { (string)a["id"]!, beam, pad, strip })
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));
     }
+
+    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
+
+    [Fact]
+    public async Task DrawnLineworkBecomesBeamsAndColumnsButACircleNoBeam()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var beams = (await c.Call("linework.convert", new() { ["viewId"] = "plan:storey", ["converter"] = "beams", ["kind"] = "polyline",
+            ["points"] = Pts([0, 0], [6, 0], [6, 5]), ["options"] = new JsonObject { ["topOffset"] = -0.1 } }))!["steps"]!.AsArray();
+        Assert.Equal(["A beam 6 m on Ground floor", "A beam 5 m on Ground floor"], beams.Select(s => (string)s!["label"]!));
+        var q = (await c.Call("quantities", new() { ["id"] = beams[1]!["result"]!["id"]!.DeepClone() }))!;
+        Assert.Equal(5, Quantity(q, "Length"), 9);
+        var column = (await c.Call("linework.convert", new() { ["viewId"] = "plan:storey", ["converter"] = "columns", ["kind"] = "line",
+            ["points"] = Pts([2, 2], [2, 4]) }))!["steps"]!.AsArray().Single()!;
+        Assert.Equal("A column at (2, 3) on Ground floor", (string?)column["label"]);
+        Assert.Contains("A circle has no straight pieces", await c.Refused("linework.convert", new() { ["viewId"] = "plan:storey", ["converter"] = "beams",
+            ["kind"] = "circle", ["points"] = Pts([0, 0], [1, 0], [0, 1]) }));
+    }
+
+    [Fact]
+    public void SectionsReadTheirKindAndRefuseWhatIsNone()
+    {
+        Assert.Null(Section.From(JsonNode.Parse("""{"kind":"polygon","diameter":0.4,"sides":2}""")));
+        Assert.Null(Section.From(JsonNode.Parse("""{"kind":"I","width":0.1,"depth":0.2,"web":0.1,"flange":0.01}""")));
+        var i = Section.From(JsonNode.Parse("""{"kind":"I","width":0.1,"depth":0.2,"web":0.01,"flange":0.02}"""))!;
+        // An I's body drawn plain is its bounding box: its real area is a fraction of it.
+        Assert.Equal(0.1 * 0.2 - 0.09 * 0.16, i.Area, 9);
+        Assert.Equal(i.Area / 0.02, i.RealRatio, 9);
+        var box = Section.From(JsonNode.Parse("""{"kind":"box","width":0.2,"depth":0.2,"web":0.01}"""))!;
+        // A box's hole is drawn, so its body is already real.
+        Assert.Equal(1, box.RealRatio, 9);
+        Assert.Equal("⌀40", Section.Circle(0.4).Label);
+    }
 }

@@ -1,0 +1,118 @@
+using System.Text.Json.Nodes;
+using Zensaren.Platform;
+using Zensaren.Rebar;
+
+namespace Zensaren.Tests;
+
+/// Rebar's jobs through the engine as the start joins it, then the rules they rest on.
+public class RebarTests
+{
+    [Fact]
+    public async Task AColumnTypesCageIsBuiltDrawnAndLabelled()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var column = (await c.Call("structure.addColumn", new() { ["x"] = 1, ["y"] = 1, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.4, ["depth"] = 0.4 } }))!;
+        Assert.Contains("2 to 20", await c.Refused("setColumnBars", new() { ["id"] = column["typeId"]!.DeepClone(), ["perFace"] = 1 }));
+        await c.Call("setColumnBars", new() { ["id"] = column["typeId"]!.DeepClone(), ["perFace"] = 3, ["diameter"] = 0.016 });
+        var bodies = (await c.Call("bodies", new() { ["ids"] = new JsonArray(column["id"]!.DeepClone()) }))!;
+        // Eight bars round the faces, each hooked under the top (no column stands on it): three points, 32 triangles.
+        Assert.Equal(8 * 32, (int)bodies["triangles"]!);
+        var mark = (await c.Call("view.marks"))!.AsArray().Single(m => (string?)m!["element"] == (string)column["id"]! + ":columnBars")!;
+        Assert.Equal(8, mark["fills"]!.AsArray().Count);
+        Assert.Contains(mark["texts"]!.AsArray(), t => (string?)t!["text"] == "8⌀16");
+    }
+
+    [Fact]
+    public async Task BarsDrawnInAViewAreScheduledAndWrittenForTheBender()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        Assert.Contains("There are no bars", await c.Refused("exportBvbs"));
+        Assert.Contains("not a bar shape", await c.Refused("addRebar", new() { ["viewId"] = "plan:storey", ["x"] = 0, ["y"] = 0, ["shape"] = "Z" }));
+        var straight = (await c.Call("addRebar", new()
+        {
+            ["viewId"] = "plan:storey", ["x"] = 0, ["y"] = 0, ["shape"] = "straight", ["params"] = new JsonObject { ["length"] = 4 },
+            ["diameter"] = 0.016, ["count"] = 4, ["array"] = new JsonObject { ["nx"] = 2, ["dx"] = 0.2 },
+        }))!;
+        Assert.Equal("8⌀16 L=4000", (string?)straight["label"]);
+        await c.Call("addRebar", new()
+        {
+            ["viewId"] = "plan:storey", ["x"] = 0, ["y"] = 1, ["shape"] = "L", ["params"] = new JsonObject { ["a"] = 0.5, ["b"] = 2 }, ["diameter"] = 0.012, ["count"] = 3,
+        });
+        Assert.Contains("more than nothing", await c.Refused("addRebarRun", new() { ["viewId"] = "plan:storey", ["x1"] = 0, ["y1"] = 0, ["x2"] = 3, ["y2"] = 0, ["step"] = 0 }));
+        var run = (await c.Call("addRebarRun", new()
+        {
+            ["viewId"] = "plan:storey", ["x1"] = 0, ["y1"] = 0, ["x2"] = 3, ["y2"] = 0, ["step"] = 0.15, ["params"] = new JsonObject { ["length"] = 2 }, ["diameter"] = 0.010,
+        }))!;
+        Assert.Equal(21, (int)run["bars"]!);
+
+        var rows = (await c.Call("bendingSchedule"))!["rows"]!.AsArray();
+        // Mark, Ø, shape, A, B, count, length, total, mass.
+        var first = rows[0]!.AsArray();
+        Assert.Equal([1, 16, 8, 4, 32], new[] { 0, 1, 5, 6, 7 }.Select(i => (double)first[i]!));
+        Assert.Equal(Math.Round(32 * 7850 * Math.PI * 0.016 * 0.016 / 4, 2), (double)first[8]!);
+        var l = rows[1]!.AsArray();
+        Assert.Equal([2, 12, 500, 2000, 3, 2.5], new[] { 0, 1, 3, 4, 5, 6 }.Select(i => (double)l[i]!));
+        Assert.Equal(21, (double)rows[2]![5]!);
+
+        var bvbs = (await c.Call("exportBvbs", new() { ["index"] = "A" }))!;
+        Assert.Equal(3, (int)bvbs["records"]!);
+        var records = ((string)bvbs["text"]!).Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        Assert.StartsWith("BF2D@Hj", records[0]);
+        Assert.Contains("@l4000@n8@", records[0]);
+        foreach (var r in records)
+        {
+            var at = r.LastIndexOf('C');
+            Assert.Equal(96 - r[..(at + 1)].Sum(ch => ch) % 32, int.Parse(r[(at + 1)..^1]));
+        }
+    }
+
+    [Fact]
+    public void ScheduleRowsTotalEachMarkDiameterAndPartition()
+    {
+        var rows = RebarSchedule.Rows([
+            new(1, 0.012, "Straight bar", 4, 2.5, Partition: "A"), new(1, 0.012, "Straight bar", 2, 2.5, Partition: "A"),
+            new(1, 0.016, "L bar", 2, 3, Partition: "B"), new(2, 0.0121, "Stirrup", 10, 1.2, true, "B"),
+        ], out var total, byPartition: true);
+        // Partition A's mark 1: six bars of 2.5 m in one row; each partition closes with its total.
+        Assert.Equal(["A", "1", "12", "Straight bar", "6", "2.50", "15.00"], rows[0].Take(7));
+        Assert.Equal("Total", rows[1][3]);
+        // 12.1 mm counts with the 12s in the diameters' totals: 15 m and 12 m.
+        Assert.Contains(rows, r => r[2] == "12" && r[3] == "Total" && r[6] == "27.00");
+        Assert.Equal(15 * RebarShapes.MassPerMetre(0.012) + 6 * RebarShapes.MassPerMetre(0.016) + 12 * RebarShapes.MassPerMetre(0.0121), total, 9);
+        Assert.Equal("Total", rows[^1][1]);
+        Assert.Empty(RebarSchedule.Rows([], out _));
+    }
+
+    [Fact]
+    public void BvbsLegsCountBendsAndTurnedBackHooks()
+    {
+        var l = new RebarSpec("L", new() { ["a"] = 0.5, ["b"] = 2 }, null, 0.012, null, null, 0, false, false, null);
+        // Each leg gains half a diameter at the bend, and turns left to the next.
+        Assert.Equal([(506, 90), (2006, 0)], RebarBvbs.Legs(l).Select(x => (Math.Round(x.Length), x.SwivelDeg)));
+        var hooked = l with { HookEnd = new Hook(180, 0.1) };
+        Assert.Equal((106, 0), RebarBvbs.Legs(hooked).Select(x => (Math.Round(x.Length), x.SwivelDeg)).Last());
+        var record = RebarBvbs.Record("P@1", "Plan\n", "", 3, l, 5, "B500B");
+        Assert.StartsWith("BF2D@HjP 1@rPlan@i@p3@l2500@n5@", record);
+        Assert.EndsWith("@", record);
+    }
+
+    [Fact]
+    public void LabelStylePatchesKeepWhatIsLeftAndRefuseWhatIsNot()
+    {
+        var now = LabelStyle.Patch(null, JsonNode.Parse("""{"parts":"count diameter step","side":"below","offset":10}"""))!;
+        Assert.Equal(3, now["parts"]!.AsArray().Count);
+        // A null field drops that override alone; yes for the leader is no entry at all.
+        var less = LabelStyle.Patch(now, JsonNode.Parse("""{"side":null,"leader":true}"""))!;
+        Assert.False(less.ContainsKey("side"));
+        Assert.False(less.ContainsKey("leader"));
+        Assert.Null(LabelStyle.Patch(now, null));
+        Assert.Throws<CommandException>(() => LabelStyle.Patch(now, JsonNode.Parse("""{"offset":200}""")));
+        Assert.Throws<CommandException>(() => LabelStyle.Patch(now, JsonNode.Parse("""{"parts":["count","weight"]}""")));
+        Assert.Throws<CommandException>(() => LabelStyle.Patch(now, JsonNode.Parse("""{"colour":"red"}""")));
+        var style = LabelStyle.Default("stirrups").Apply(now);
+        Assert.Equal("12⌀16/150", style.Text(new LabelFacts("12", 0.016, "150")));
+        Assert.Equal(30, LabelStyle.AngleOf("angle:30"));
+    }
+}

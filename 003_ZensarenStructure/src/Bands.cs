@@ -34,10 +34,12 @@ internal static class Bands
         double ab = chord, am = (p - a).Length, mb = (b - p).Length;
         var r = ab * am * mb / (2 * Math.Abs(side));
         var h = Math.Sqrt(Math.Max(0, r * r - ab * ab / 4));
-        // The arc holds m; it is the larger one when the circle's centre lies on m's side of the chord.
+        // Of the two centres as far from a as from b, the circle's is the one as far from m too; the arc
+        // holding m is the larger one when that centre lies on m's side of the chord.
         var mid = (a + b) * 0.5;
-        var centre = mid + (b - a).Normalized().Perp * (Math.Sign(side) * h);
-        var major = Vec2.Dot(p - mid, centre - mid) > 0;
+        var across = (b - a).Normalized().Perp * h;
+        var centre = Math.Abs((p - (mid + across)).Length - r) < Math.Abs((p - (mid - across)).Length - r) ? mid + across : mid - across;
+        var major = Vec2.Dot(p - mid, centre - mid) > 1e-12;
         // A positive rise bulges to the left of a→b, where m lies when side is positive.
         return new PathCurve(a, b, Math.Sign(side) * (major ? r + h : r - h));
     }

@@ -105,9 +105,9 @@ public static class RebarBvbs {
             // count.
             all.Add((Rebars.Mark(run), spec, xs.Count * Rebars.Count(run), run));
         }
-        // One record per mark, the counts summed.
-        return all.GroupBy(x => x.Item1).OrderBy(g => g.Key)
-            .Select(g => (g.Key, g.First().Item2, g.Sum(x => x.Item3), g.First().Item4)).ToList();
+        // One record per mark of a partition (marks count from 1 in each), the counts summed.
+        return all.GroupBy(x => (Rebars.Partition(x.Item4), x.Item1)).OrderBy(g => g.Key)
+            .Select(g => (g.Key.Item2, g.First().Item2, g.Sum(x => x.Item3), g.First().Item4)).ToList();
     }
 
     /// <summary>The label for the schedule's `Shape` column.</summary>

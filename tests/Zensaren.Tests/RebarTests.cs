@@ -43,9 +43,11 @@ public class RebarTests
         Assert.Contains("more than nothing", await c.Refused("addRebarRun", new() { ["viewId"] = "plan:storey", ["x1"] = 0, ["y1"] = 0, ["x2"] = 3, ["y2"] = 0, ["step"] = 0 }));
         var run = (await c.Call("addRebarRun", new()
         {
-            ["viewId"] = "plan:storey", ["x1"] = 0, ["y1"] = 0, ["x2"] = 3, ["y2"] = 0, ["step"] = 0.15, ["params"] = new JsonObject { ["length"] = 2 }, ["diameter"] = 0.010,
+            ["viewId"] = "plan:storey", ["x1"] = 0, ["y1"] = 0, ["x2"] = 3, ["y2"] = 0, ["step"] = 0.15, ["params"] = new JsonObject { ["length"] = 2 }, ["diameter"] = 0.010, ["partition"] = "walls",
         }))!;
         Assert.Equal(21, (int)run["bars"]!);
+        // Marks count from 1 in each partition: the run's is 1, kept apart from the bars' 1.
+        Assert.Equal(1, (int)run["mark"]!);
 
         var rows = (await c.Call("bendingSchedule"))!["rows"]!.AsArray();
         // Mark, Ø, shape, A, B, count, length, total, mass.

@@ -39,6 +39,9 @@ public class StructureTests
         Assert.Equal(0.9, Quantity((await c.Call("quantities", new() { ["id"] = pad }))!, "NetVolume"), 6);
         var strip = (string)(await c.Call("structure.addStripFooting", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 10, ["y2"] = 0 }))!["id"]!;
         Assert.Equal(10 * 0.6 * 0.4, Quantity((await c.Call("quantities", new() { ["id"] = strip }))!, "GrossVolume"), 6);
+        // An arc through a third point: 6 m across, rising 1 m, is part of a circle of 5 m.
+        var arc = (string)(await c.Call("structure.addStripFooting", new() { ["x1"] = 0, ["y1"] = -3, ["x2"] = 6, ["y2"] = -3, ["x3"] = 3, ["y3"] = -2 }))!["id"]!;
+        Assert.Equal(10 * Math.Asin(0.6), Quantity((await c.Call("quantities", new() { ["id"] = arc }))!, "Length"), 6);
         // Each came with its body, drawn in the change sent to the client.
         foreach (var id in new[] { (string)a["id"]!, beam, pad, strip })
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));

@@ -25,7 +25,7 @@ public static class Slabs
             .Select(p => new Vec2(Json.Number(p[0]) ?? 0, Json.Number(p[1]) ?? 0)).ToList();
     }
     public static double[] Rises(Entity e) =>
-        e.Attrs["arcs"] is JsonArray a ? ArcOutline.Rises(a, Corners(e).Count) : null;
+        e.Attrs["arcs"] is JsonArray a ? ArcOutline.Rises(a, Corners(e).Count)?.ToArray() : null;
 
     public static IReadOnlyList<Vec2> Contour(Entity slab)
     {
@@ -177,7 +177,7 @@ public static class Slabs
     /// <summary>Gives a floor a type and lays the type's layers out on it.</summary>
     public static void SetType(IEdit edit, Entity slab, Entity type)
     {
-        edit.Relate("IfcRelDefinesByType", type.Id, slab.Id);
+        edit.AddRelation(new Relation(edit.NewId(), "IfcRelDefinesByType", type.Id, new[] { slab.Id }));
         LayOut(edit, slab, type);
     }
 
@@ -328,7 +328,7 @@ public static class Slabs
         if (sections.Count == 0) sections.Add(pts);
         var layers = sections.Select(c => new PlanItem("outline", true, c, 0, 2)).ToList();
         layers.AddRange(outer.Concat(holes).Select(h => new PlanItem("outline", true, h, 0, 2)));
-        var built = new ElementGeometry(parts, layers, pts, problems.Count > 0 ? problems : null);
+        var built = new ElementGeometry(parts, layers, [.. pts.Select(p => new Vec3(p.X, p.Y, top))], problems.Count > 0 ? problems : null);
 
         var beamed = BeamBlock.Of(m, slab);
         return beamed == null ? built : BeamBlock.Apply(slab, built, m, services, beamed);

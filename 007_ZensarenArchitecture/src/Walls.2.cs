@@ -20,7 +20,7 @@ public static partial class Walls
         var start = Start(wall);
         var end = End(wall);
         if ((end - start).Length < MinLength)
-            return new ElementGeometry([], ErrorMarkers: ["The wall has no length."]);
+            return new ElementGeometry([], Diagnostics: ["The wall has no length."]);
         if (PathCurve.Of(wall).IsArc) return ArcGeometry(wall, PathCurve.Of(wall), m, services);
         var problems = new List<string>();
         if (WallTop.Problem(m, wall) is { } roofProblem) problems.Add(roofProblem);
@@ -49,7 +49,7 @@ public static partial class Walls
         int? CutLevels(Entity l)
         {
             var c = cutOrder?.Level(l);
-            return c == CutLevel.Reached ? c.Value.Level : null;
+            return c is { Reached: true } ? c.Value.Level : null;
         }
 
         var corners = pathElements is null ? new Func<Band, (double, double)>[2]
@@ -324,7 +324,7 @@ public static partial class Walls
             if (BareOpenings.Lining(m, o, frame, o.Along - shift2) is { } lining) parts.Add(lining);
         // Layer-extent cuts run last, after linings and lintels are in the part list.
         parts = LayerExtents.CutBy(wall, m, services, parts, problems);
-        return new ElementGeometry(parts, plan, [start, end],
+        return new ElementGeometry(parts, plan, [new Vec3(start.X, start.Y, z), new Vec3(end.X, end.Y, z)],
             problems.Count > 0 ? problems : null);
     }
 }

@@ -11,6 +11,7 @@ public static class CoreQueries
 {
     public static void Register(IModuleRegistry r, Session s)
     {
+        r.Command("move", "Move", Placement.Move);
         LineworkConversion.Register(r);
         r.Query("quantities", (q, a) =>
         {
@@ -61,6 +62,8 @@ public static class CoreQueries
                 ["when"] = f.Condition is { } w ? new JsonObject { ["key"] = w.Key, ["value"] = w.Value, ["not"] = w.Not } : null,
             })]),
         })]));
+
+        r.Query("export.mesh", MeshExport.Run);
 
         r.Query("catalog", (q, a) =>
         {

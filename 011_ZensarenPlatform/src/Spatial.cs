@@ -18,6 +18,8 @@ public static class Spatial
     public static Entity? StoreyOf(IModelView m, string id) =>
         m.Get(id) is { Class: Storey } self ? self : m.RelatingOf(id, Contains) is { Class: Storey } s ? s : null;
 
+    /// <summary>The level of the storey that holds the element; 0 where none does.</summary>
+    public static double Elevation(IModelView m, Entity e) => StoreyOf(m, e.Id)?.Num("elevation") ?? 0;
     /// <summary>The level an element stands on: its storey's elevation plus its own base offset.</summary>
     public static double Base(IModelView m, Entity e) => (StoreyOf(m, e.Id)?.Num("elevation") ?? 0) + e.Num("baseOffset");
 

@@ -73,9 +73,9 @@ public sealed class ForeignMembers : IIfcRecognizer
         }
         if (Footprints.Circle(plan) is var (ccenter, ccRadius))
         {
-            // The circle section is built from Round(ccRadius) while the polygon branch passes 2 *
-            // radius, so the Fits test decides whether this reading is kept.
-            var circle = Section.Circle(Round(ccRadius));
+            // A circle section is given by its diameter, as in the polygon branch; the Fits test then
+            // decides whether this reading is kept.
+            var circle = Section.Circle(Round(2 * ccRadius));
             if (Fits(circle))
                 return (circle, ccenter, 0);
         }

@@ -22,6 +22,20 @@ public static class StripFootings
         return t;
     }
 
+    /// <summary>Makes a strip type of layers across its width: its height above its middle and below it, and its bottom.</summary>
+    public static Entity CreateType(IEdit edit, string name, IReadOnlyList<LayerSpec> layers, double upper, double width, double lower,
+        double bottom, string material)
+    {
+        var t = CreateType(edit, name, width, upper + lower, bottom, material);
+        var attrs = t.CloneAttrs();
+        attrs["layers"] = new JsonArray([.. layers.Select(l => (JsonNode)new JsonObject
+        {
+            ["material"] = Materials.Ensure(edit, l.Material).Id, ["thickness"] = l.Thickness, ["core"] = l.Core,
+        })]);
+        edit.Replace(t = t.With(attrs: attrs));
+        return t;
+    }
+
     /// <summary>Gives the footing its type, in place of any it had.</summary>
     public static void SetType(IEdit edit, Entity footing, Entity type)
     {

@@ -21,6 +21,7 @@ public sealed class StructureModule : IZensarenModule
         r.Geometry("IfcFooting", (e, m, s) => e.PredefinedType == "STRIP_FOOTING" ? StripFootings.Geometry(e, m, s) : PadFootings.Geometry(e, m, s));
         r.Quantities("IfcFooting", (e, g, m) => e.PredefinedType == "STRIP_FOOTING" ? StripFootings.Quantities(e, g, m) : PadFootings.Quantities(e, g, m));
         r.Service<IIfcSweptBodies>(new FrameIfcBodies());
+        r.Service<IIfcRecognizer>(new ForeignMembers());
 
         r.Command("structure.addColumn", "Column", (ctx, a) =>
         {

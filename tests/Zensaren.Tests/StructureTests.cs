@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Zensaren.Geometry;
+using Zensaren.Host;
 using Zensaren.Platform;
 using Zensaren.Structure;
 
@@ -66,6 +68,34 @@ public class StructureTests
             ["kind"] = "circle", ["points"] = Pts([0, 0], [1, 0], [0, 1]) }));
     }
 
+    static JsonArray Ring(IEnumerable<(double X, double Y)> pts) => new([.. pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y, 0.0))]);
+
+    [Fact]
+    public async Task ForeignColumnsAreReadByTheirFootprints()
+    {
+        await using var engine = await Engine.Start(modules: [.. Program.Modules(), new Recognizing()]);
+        await using var c = await engine.Connect();
+        async Task<JsonNode> Read(string cls, IEnumerable<(double, double)> outline, double[] sweep) =>
+            (await c.Call("test.recognize", new() { ["class"] = cls, ["prisms"] = new JsonArray(new JsonObject { ["outer"] = Ring(outline), ["sweep"] = new JsonArray([.. sweep.Select(v => (JsonNode)v)]) }) }))!;
+        var up = new[] { 0, 0, 3.0 };
+        var turned = await Read("IfcColumn", [(0, 0), (0.3, 0.3), (0.0, 0.6), (-0.3, 0.3)], up);
+        Assert.NotNull((string?)turned["id"]);
+        var q = (await c.Call("quantities", new() { ["id"] = turned["id"]!.DeepClone() }))!;
+        // Sizes are kept to a tenth of a millimetre.
+        Assert.Equal(0.4243 * 0.4243, Quantity(q, "CrossSectionArea"), 6);
+        // Points on a circle unevenly spaced read as a round column of that diameter.
+        var round = await Read("IfcColumn", Enumerable.Range(0, 100).Select(i => 2 * Math.PI * (i + 0.3 * Math.Sin(i)) / 100).Select(t => (0.25 * Math.Cos(t), 0.25 * Math.Sin(t))), up);
+        Assert.Equal(Math.PI * 0.25 * 0.25, Quantity((await c.Call("quantities", new() { ["id"] = round["id"]!.DeepClone() }))!, "CrossSectionArea"), 6);
+        var hexagon = await Read("IfcColumn", Enumerable.Range(0, 6).Select(i => (0.2 * Math.Cos(i * Math.PI / 3), 0.2 * Math.Sin(i * Math.PI / 3))), up);
+        Assert.Equal(1.5 * Math.Sqrt(3) * 0.04, Quantity((await c.Call("quantities", new() { ["id"] = hexagon["id"]!.DeepClone() }))!, "CrossSectionArea"), 6);
+        var notch = await Read("IfcColumn", [(0, 0), (0.4, 0), (0.4, 0.4), (0.2, 0.4), (0.2, 0.2), (0, 0.2)], up);
+        Assert.Null((string?)notch["id"]);
+        Assert.Contains("not a rectangle, a regular polygon or a circle", (string)notch["notes"]![0]!);
+        // A footing more than four times as long as wide is a strip.
+        var strip = await Read("IfcFooting", [(0, 0), (5, 0), (5, 1), (0, 1)], [0, 0, 0.5]);
+        Assert.Equal(5, Quantity((await c.Call("quantities", new() { ["id"] = strip["id"]!.DeepClone() }))!, "Length"), 6);
+    }
+
     [Fact]
     public void SectionsReadTheirKindAndRefuseWhatIsNone()
     {
@@ -80,4 +110,22 @@ public class StructureTests
         Assert.Equal(1, box.RealRatio, 9);
         Assert.Equal("⌀40", Section.Circle(0.4).Label);
     }
+}
+
+/// Hands a foreign element, as an IFC import would, to the recognizers the modules registered.
+sealed class Recognizing : IZensarenModule
+{
+    public string Id => "test.recognize";
+    public string Name => "Recognizing";
+
+    static Vec3 P(JsonNode? n) => new((double)n![0]!, (double)n[1]!, (double)n[2]!);
+
+    public void Register(IModuleRegistry r) => r.Command("test.recognize", "Recognize", (ctx, a) =>
+    {
+        var e = new ForeignElement((string)a["class"]!, ctx.NewId(), null, "storey", null, (string?)a["typeName"],
+            [.. a["prisms"]!.AsArray().Select(p => new ShapePrism([.. p!["outer"]!.AsArray().Select(P)], [], P(p["sweep"]), "extrusion"))]);
+        var rc = new RecognitionContext(ctx.Services);
+        var id = ctx.Services.All<IIfcRecognizer>().First(x => x.Takes(e.IfcClass)).Recognize(ctx, e, rc);
+        return new JsonObject { ["id"] = id, ["notes"] = new JsonArray([.. rc.Notes.Select(n => (JsonNode)n)]) };
+    });
 }

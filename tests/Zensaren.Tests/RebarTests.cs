@@ -21,6 +21,10 @@ public class RebarTests
         var mark = (await c.Call("view.marks"))!.AsArray().Single(m => (string?)m!["element"] == (string)column["id"]! + ":columnBars")!;
         Assert.Equal(8, mark["fills"]!.AsArray().Count);
         Assert.Contains(mark["texts"]!.AsArray(), t => (string?)t!["text"] == "8⌀16");
+        // The bar bending schedule, as a document's table, lists the cage: eight hooked bars of 2.967 + 0.192 m.
+        var doc = (await c.Call("document.create", new() { ["template"] = new JsonObject { ["blocks"] = JsonNode.Parse("""[{"type":"table","source":"rebar"}]""") } }))!["id"]!;
+        var table = (await c.Call("document.preview", new() { ["id"] = doc.DeepClone() }))!["blocks"]!.AsArray().Single(b => (string?)b!["type"] == "table")!;
+        Assert.Equal(["1", "16", "L bar", "8", "3.16", "25.27"], table["rows"]![0]!.AsArray().Take(6).Select(x => (string)x!));
     }
 
     [Fact]

@@ -95,6 +95,6 @@ public sealed record AnalysisSettings(string Shells = "both", double MeshSize = 
         att.Remove(Key);
         if (o.Count > 0) att[Key] = o;
         // The whole project is replaced at once, which makes it a single undoable version.
-        ctx.Replace(proj.With(att: att));
+        ctx.Replace(proj.With(attrs: att));
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Zensaren.Alignments;
 using Zensaren.Drawing;
 using Zensaren.Geometry;
 using Zensaren.Model;
@@ -174,6 +175,8 @@ public static class SiteCommands
                 ? Analysis.Legend(result) : null;
         });
 
+        LandXml.AlignmentSources = [m => m.OfClass(AlignmentJson.Class)
+            .Select(e => AlignmentJson.Of(e) is { } al ? new LandXml.AlignmentOut(e.Id, e.Name, al) : null).OfType<LandXml.AlignmentOut>()];
         r.Query("landXml", (IQueryContext q, JsonObject a) =>
         {
             // Without "ids", everything is exported. Non-string entries are skipped. The same id

@@ -57,6 +57,7 @@ public static class CoreQueries
         })]));
 
         r.Query("export.mesh", MeshExport.Run);
+        r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
 
         r.Query("catalog", (q, a) =>
         {

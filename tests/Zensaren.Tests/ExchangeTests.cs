@@ -87,4 +87,57 @@ public class ExchangeTests
         }
         Assert.Contains("defaultPrim = \"_3_Usa\"", Encoding.UTF8.GetString(UsdWriter.Usda(scene)));
     }
+
+    /// An IFC4.3 file in millimetres and degrees with one alignment: a straight, an arc and the zero-length
+    /// segment that closes the layout, and a vertical layout of one gradient.
+    internal const string AlignmentFile = """
+        ISO-10303-21;
+        HEADER;FILE_DESCRIPTION((''),'2;1');FILE_NAME('a.ifc','',(''),(''),'','','');FILE_SCHEMA(('IFC4X3_ADD2'));ENDSEC;
+        DATA;
+        #1=IFCPROJECT('0Proj000000000000000000',$,'Road',$,$,$,$,$,#2);
+        #2=IFCUNITASSIGNMENT((#3,#4));
+        #3=IFCSIUNIT(*,.LENGTHUNIT.,.MILLI.,.METRE.);
+        #4=IFCCONVERSIONBASEDUNIT(#5,.PLANEANGLEUNIT.,'DEGREE',#6);
+        #5=IFCDIMENSIONALEXPONENTS(0,0,0,0,0,0,0);
+        #6=IFCMEASUREWITHUNIT(IFCPLANEANGLEMEASURE(0.0174532925199433),#7);
+        #7=IFCSIUNIT(*,.PLANEANGLEUNIT.,$,.RADIAN.);
+        #10=IFCALIGNMENT('1Algn000000000000000000',$,'Main \X2\0219\X0\osea',$,$,$,$,$);
+        #11=IFCALIGNMENTHORIZONTAL('2Hor0000000000000000000',$,$,$,$,$,$);
+        #12=IFCRELNESTS('3Nest000000000000000000',$,$,$,#10,(#11,#30));
+        #13=IFCRELNESTS('4Nest000000000000000000',$,$,$,#11,(#14,#16,#18));
+        #14=IFCALIGNMENTSEGMENT('5Seg0000000000000000000',$,$,$,$,$,$,#15);
+        #15=IFCALIGNMENTHORIZONTALSEGMENT($,$,#20,90.,0.,0.,100000.,$,.LINE.);
+        #16=IFCALIGNMENTSEGMENT('6Seg0000000000000000000',$,$,$,$,$,$,#17);
+        #17=IFCALIGNMENTHORIZONTALSEGMENT($,$,#21,90.,200000.,200000.,50000.,$,.CIRCULARARC.);
+        #18=IFCALIGNMENTSEGMENT('7Seg0000000000000000000',$,$,$,$,$,$,#19);
+        #19=IFCALIGNMENTHORIZONTALSEGMENT($,$,#22,104.3,0.,0.,0.,$,.LINE.);
+        #20=IFCCARTESIANPOINT((0.,0.));
+        #21=IFCCARTESIANPOINT((0.,100000.));
+        #22=IFCCARTESIANPOINT((-6.2,149.8));
+        #30=IFCALIGNMENTVERTICAL('8Ver0000000000000000000',$,$,$,$,$,$);
+        #31=IFCRELNESTS('9Nest000000000000000000',$,$,$,#30,(#32));
+        #32=IFCALIGNMENTSEGMENT('ASeg0000000000000000000',$,$,$,$,$,$,#33);
+        #33=IFCALIGNMENTVERTICALSEGMENT($,$,0.,150000.,12000.,0.02,0.02,$,.CONSTANTGRADIENT.);
+        ENDSEC;
+        END-ISO-10303-21;
+        """;
+
+    [Fact]
+    public async Task AnImportedIfcAlignmentKeepsItsSegmentsAndGoesOutAsLandXml()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        Assert.Contains("Not an IFC file", await c.Refused("import.ifc", new() { ["text"] = "<LandXML/>" }));
+        var done = (await c.Call("import.ifc", new() { ["text"] = AlignmentFile }))!;
+        Assert.Equal("IFC4X3_ADD2", (string?)done["schema"]);
+        var id = (string)done["ids"]![0]!;
+        Assert.Equal("1Algn000000000000000000", id);
+        var xml = (await c.Call("landXml", new() { ["ids"] = new JsonArray(id) }))!;
+        Assert.Equal("Main șosea.xml", (string?)xml["name"]);          // \X2\ decoded
+        string text = (string)xml["text"]!;
+        // The straight and the arc, in millimetres and degrees read as metres and radians; the closing segment is dropped.
+        Assert.Single(text.Split("<Line").Skip(1));
+        Assert.Single(text.Split("<Curve").Skip(1));
+        Assert.Contains("length=\"150", text);
+    }
 }

@@ -10,11 +10,18 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
     public void Register(IModuleRegistry r)
     {
         r.Service<IViewAnnotations>(this);
+        Views.Register(r);
+        DrawingKeys.Register(r);
         PointCloudLinks.Register(r);
+        Documents.Documents.Register(r);
+        Cde.CdeCommands.Register(r);
+        StandardsLibrary.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)
     {
+        foreach (var m in Views.Marks(c)) yield return m;
         foreach (var m in SitePlans.Marks(c)) yield return m;
+        foreach (var m in DrawingKeys.Marks(c)) yield return m;
     }
 }

@@ -13,8 +13,8 @@ public static class Polygon2
     }
 
     /// <summary>The ring, turned counter-clockwise where it was not.</summary>
-    public static IEnumerable<Vec2> EnsureCcw(IReadOnlyList<Vec2> ring) =>
-        SignedArea(ring) < 0 ? ring.Reverse() : ring;
+    public static IReadOnlyList<Vec2> EnsureCcw(IReadOnlyList<Vec2> ring) =>
+        SignedArea(ring) < 0 ? [.. ring.Reverse()] : ring;
 
     /// <summary>Whether the point lies inside the ring (even-odd rule).</summary>
     public static bool Contains(IReadOnlyList<Vec2> ring, Vec2 p)
@@ -27,5 +27,36 @@ public static class Polygon2
                 inside = !inside;
         }
         return inside;
+    }
+
+    /// <summary>The part of a ring inside a box grown by pad on every side (Sutherland–Hodgman).</summary>
+    public static IEnumerable<Vec2> ClipBox(IReadOnlyList<Vec2> ring, double x0, double y0, double x1, double y1, double pad)
+    {
+        IReadOnlyList<Vec2> pts = ring;
+        (Func<Vec2, double> Inside, bool OnX, double At)[] edges =
+        [
+            (p => p.X - (x0 - pad), true, x0 - pad), (p => (x1 + pad) - p.X, true, x1 + pad),
+            (p => p.Y - (y0 - pad), false, y0 - pad), (p => (y1 + pad) - p.Y, false, y1 + pad),
+        ];
+        foreach (var (inside, onX, at) in edges)
+        {
+            var next = new List<Vec2>();
+            for (int i = 0; i < pts.Count; i++)
+            {
+                Vec2 a = pts[i], b = pts[(i + 1) % pts.Count];
+                double da = inside(a), db = inside(b);
+                if (da >= 0) next.Add(a);
+                // The edge crosses the box's side: its crossing point joins the ring.
+                if ((da >= 0) != (db >= 0))
+                {
+                    double t = da / (da - db);
+                    var p = a + (b - a) * t;
+                    next.Add(onX ? new Vec2(at, p.Y) : new Vec2(p.X, at));
+                }
+            }
+            pts = next;
+            if (pts.Count == 0) break;
+        }
+        return pts;
     }
 }

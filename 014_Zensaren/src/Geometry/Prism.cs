@@ -9,34 +9,9 @@ public static class Prism
         double z, double height, string name)
     {
         if (outline.Count < 3 || !(height > 1e-12) || Math.Abs(Polygon2.SignedArea(outline)) < 1e-12) return null;
-        var rings = new List<Vec2[]> { Polygon2.EnsureCcw(outline).ToArray() };
-        foreach (var h in holes)
-            if (h.Count >= 3 && Math.Abs(Polygon2.SignedArea(h)) > 1e-12)
-                rings.Add([.. Polygon2.EnsureCcw(h).Reverse()]);
-        var verts = new List<Vec3>();
-        var bottom = new List<int[]>();
-        var top = new List<int[]>();
-        foreach (var ring in rings)
-        {
-            bottom.Add([.. ring.Select((p, i) => verts.Count + i)]);
-            verts.AddRange(ring.Select(p => new Vec3(p.X, p.Y, z)));
-            top.Add([.. ring.Select((p, i) => verts.Count + i)]);
-            verts.AddRange(ring.Select(p => new Vec3(p.X, p.Y, z + height)));
-        }
-        Vec3[] v = [.. verts];
-        var faces = new List<Face>
-        {
-            // The bottom looks down, so its loops run the other way round.
-            Face.Of(v, [.. bottom[0].Reverse()], [.. bottom.Skip(1).Select(l => l.Reverse().ToArray())]),
-            Face.Of(v, top[0], [.. top.Skip(1)]),
-        };
-        for (int r = 0; r < rings.Count; r++)
-            for (int i = 0; i < rings[r].Length; i++)
-            {
-                int j = (i + 1) % rings[r].Length;
-                faces.Add(Face.Of(v, [bottom[r][i], bottom[r][j], top[r][j], top[r][i]]));
-            }
-        return new Solid(v, [.. faces], name);
+        IReadOnlyList<Vec3> At(IReadOnlyList<Vec2> ring) => [.. ring.Select(p => new Vec3(p.X, p.Y, z))];
+        return Extrude(At(outline), [.. holes.Where(h => h.Count >= 3 && Math.Abs(Polygon2.SignedArea(h)) > 1e-12).Select(At)],
+            new Vec3(0, 0, height), name);
     }
 
     /// <summary>The footprint without holes, from z up by height.</summary>

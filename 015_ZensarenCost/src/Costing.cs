@@ -214,7 +214,7 @@ public static class Costing
                 if (!tie && rules.Count > 0)
                 {
                     var uncovered = sets.Where(x => x.Key != null && x.Material != null && !covered.Contains(x.Key)).ToList();
-                    var layerSets = CostLayers.BandsOf(m, e.Id);
+                    var layerSets = Zensaren.Platform.LayerSets.BandsOf(m, e.Id);
                     // With no core band, coreIdx is null and no layer counts as core, so such
                     // layers go to the finishes chapter.
                     int? coreIdx = layerSets?.FirstOrDefault(b => b.Core) is { Core: true } coreBand ? coreBand.Index : null;
@@ -395,7 +395,7 @@ public static class Costing
     private static bool IsCoreLayer(IModelView m, string id, string part)
     {
         if (Parts.LayerIndex(part) is not { } i) return false;
-        var band = CostLayers.BandsOf(m, id)?.FirstOrDefault(b => b.Index == i);
+        var band = Zensaren.Platform.LayerSets.BandsOf(m, id)?.FirstOrDefault(b => b.Index == i);
         return band is { Core: true };
     }
 

@@ -11,9 +11,10 @@ public static class Parts
     /// those of that material; else those keyed by the part, or by the part and more ("layer:2:…").</summary>
     public static IReadOnlyList<QuantitySet> Select(IModelView m, string id, IReadOnlyList<QuantitySet> sets, string? part)
     {
-        if (part is null || part == "core" && CostLayers.CoreIndex(m, id) is null)
+        var core = part == "core" ? LayerSets.BandsOf(m, id)?.FirstOrDefault(b => b.Core)?.Index : null;
+        if (part is null || part == "core" && core is null)
             return sets.Where(s => s.Key is null).ToList() is { Count: > 0 } own ? own : sets;
-        if (part == "core") part = "layer:" + CostLayers.CoreIndex(m, id);
+        if (part == "core") part = "layer:" + core;
         if (part.StartsWith("material:", StringComparison.Ordinal))
             return sets.Where(s => s.Material == part["material:".Length..]).ToList();
         return sets.Where(s => s.Key == part || s.Key?.StartsWith(part + ":", StringComparison.Ordinal) == true).ToList();

@@ -10,8 +10,8 @@ public class CostTests
     static byte[] Data(string name)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "tests", "Zensaren.Tests", "data", name))) dir = dir.Parent!;
-        return File.ReadAllBytes(Path.Combine(dir.FullName, "tests", "Zensaren.Tests", "data", name));
+        while (!File.Exists(Path.Combine(dir.FullName, "tests", "Zensaren.Tests", "Data", name))) dir = dir.Parent!;
+        return File.ReadAllBytes(Path.Combine(dir.FullName, "tests", "Zensaren.Tests", "Data", name));
     }
 
     static JsonArray RowsOf(Engine engine, string id) => (JsonArray)engine.Hub.Session.Data.Get(id)!.Attrs["rows"]!;
@@ -114,19 +114,25 @@ public class CostTests
             "AMP01;Amenajare spatiu verde;mp;12;6;1,5;0,5;;",
             "ZID;Zidarie compusa;mc;;;;;;",
             "R1;Caramida;buc;0,9;;;;ZID;400",
-            "R2;Zidar;ora;;35;;;ZID;4");
+            "R2;Zidar;ora;;35;;;ZID;4",
+            "TENC;Tencuiala;mp;15;25;;;;");
         var data = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", list.Select(r => string.Join(";", r)))));
         var guess = (await c.Call("cost.importPriceList", new() { ["name"] = "Lista", ["data"] = data }))!;
         await c.Call("cost.importPriceList", new() { ["name"] = "Lista", ["data"] = data, ["map"] = guess["map"]!.DeepClone() });
         await c.Call("addFlatTerrain", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 40, ["y2"] = 20 });
         var wall = (string)(await c.Call("addRetainingWall", new() { ["points"] = new JsonArray(new JsonArray(2, 5), new JsonArray(12, 5)), ["height"] = 1.5 }))!["id"]!;
+        // Architecture's layered wall: its brick core prices as walls, its plaster as a finish.
+        await c.Call("addWall", new() { ["points"] = new JsonArray(new JsonArray(0, 30), new JsonArray(6, 30)), ["height"] = 3, ["layers"] = new JsonArray(
+            new JsonObject { ["material"] = "Brick", ["thickness"] = 0.25, ["core"] = true }, new JsonObject { ["material"] = "Plaster", ["thickness"] = 0.02 }) });
         var planting = (string)(await c.Call("addPlanting", new() { ["points"] = new JsonArray(new JsonArray(2, 8), new JsonArray(12, 8), new JsonArray(12, 12)) }))!["id"]!;
         var id = (string)(await c.Call("cost.addEstimate", new()
         {
             ["name"] = "Deviz",
             ["settings"] = new JsonObject { ["rules"] = new JsonArray(
                 new JsonObject { ["material"] = "Reinforced concrete", ["code"] = "CA01A1" },
-                new JsonObject { ["material"] = "Earth", ["code"] = "AMP01", ["chapter"] = "Site works" }) },
+                new JsonObject { ["material"] = "Earth", ["code"] = "AMP01", ["chapter"] = "Site works" },
+                new JsonObject { ["material"] = "Brick", ["code"] = "ZID" },
+                new JsonObject { ["material"] = "Plaster", ["code"] = "TENC" }) },
         }))!["id"]!;
         await c.Call("cost.updateEstimate", new()
         {
@@ -138,19 +144,22 @@ public class CostTests
         });
         var r = (await c.Call("cost.estimate", new() { ["id"] = id }))!;
         var chapters = r["chapters"]!.AsArray();
-        Assert.Equal(["Foundations", "Site works", "Other"], chapters.Select(x => (string)x!["name"]!));
+        Assert.Equal(["Foundations", "Walls", "Finishes and insulation", "Site works", "Other"], chapters.Select(x => (string)x!["name"]!));
         // The wall's 7.8 m³ of concrete at 548, the terrain's 800 m² at 20.
         Assert.Equal(4274.4, (double)chapters[0]!["direct"]!);
         Assert.Equal([wall], chapters[0]!["lines"]![0]!["elements"]!.AsArray().Select(x => (string)x!));
-        Assert.Equal(16000, (double)chapters[1]!["direct"]!);
+        // 4.5 m³ of brick at 500, 18 m² of plaster at 40.
+        Assert.Equal(2250, (double)chapters[1]!["direct"]!);
+        Assert.Equal(720, (double)chapters[2]!["direct"]!);
+        Assert.Equal(16000, (double)chapters[3]!["direct"]!);
         // The composed article: 400 bricks at 0.90 and 4 hours at 35 a m³, two m³; and the pinned line.
-        var zid = chapters[2]!["lines"]!.AsArray().Single(l => (string?)l!["code"] == "ZID")!;
+        var zid = chapters[4]!["lines"]!.AsArray().Single(l => (string?)l!["code"] == "ZID")!;
         Assert.Equal((360.0, 140.0, 1000.0), ((double)zid["m"]!, (double)zid["l"]!, (double)zid["value"]!));
-        Assert.Equal(2700, (double)chapters[2]!["direct"]!);
-        Assert.Equal(22974.4, (double)r["totals"]!["net"]!);
-        Assert.Equal(4824.62, (double)r["totals"]!["vat"]!);
-        Assert.Equal(27799.02, (double)r["totals"]!["total"]!);
-        Assert.Equal(27799.02, chapters.Sum(x => (double)x!["total"]!), 6);
+        Assert.Equal(2700, (double)chapters[4]!["direct"]!);
+        Assert.Equal(25944.4, (double)r["totals"]!["net"]!);
+        Assert.Equal(5448.32, (double)r["totals"]!["vat"]!);
+        Assert.Equal(31392.72, (double)r["totals"]!["total"]!);
+        Assert.Equal(31392.72, chapters.Sum(x => (double)x!["total"]!), 6);
         // What nothing priced is said: the planting, and the code no list holds.
         Assert.Equal([planting], r["unpriced"]!.AsArray().SelectMany(u => u!["ids"]!.AsArray()).Select(x => (string)x!));
         Assert.Equal(["NU-EXISTA"], r["missing"]!.AsArray().Select(x => (string)x!));

@@ -64,6 +64,7 @@ public static class CoreQueries
         })]));
 
         r.Query("export.mesh", MeshExport.Run);
+        r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
 
         // Every rule check the modules registered, each finding with its module, element, severity and message.
         r.Query("rules.check", (q, a) => new JsonArray([.. q.Services.All<IRuleCheck>().SelectMany(x => x.Check(q)).Select(f => (JsonNode)new JsonObject

@@ -53,6 +53,46 @@ public class RoomFinishTests
         Assert.Equal(east, finish);
     }
 
+    /// The finish of that part laid last, as the diffs brought it.
+    static async Task<string> Finish(Engine.Client c, string part)
+    {
+        for (int i = 0; i < 100; i++, await Task.Delay(20))
+            lock (c.Diffs)
+                if (c.Diffs.SelectMany(d => d["nodes"]?.AsArray() ?? []).LastOrDefault(n => (string?)n!["class"] == RoomFinishes.Class && (string?)n["attrs"]!["part"] == part) is { } n)
+                    return (string)n["id"]!;
+        throw new Xunit.Sdk.XunitException("no finish of " + part);
+    }
+
+    static async Task<Dictionary<string, double>> Set(Engine.Client c, string id, string key) =>
+        (await c.Call("quantities", new() { ["id"] = id }))!.AsArray().First(s => (string?)s!["key"] == key || (string?)s["name"] == key)!["quantities"]!
+            .AsArray().ToDictionary(q => (string)q!["name"]!, q => (double)q!["value"]!);
+
+    [Fact]
+    public async Task FinishLayersAreCutByTheOpeningsAndLineTheirReveals()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var w = (await c.Call("addWall", new() { ["points"] = Pts([0, 0], [5, 0], [5, 5], [0, 5]), ["closed"] = true, ["thickness"] = 0.3, ["height"] = 3 }))!["ids"]!;
+        await c.Call("addDoor", new() { ["wallId"] = (string)w[0]!, ["along"] = 2, ["width"] = 0.9, ["height"] = 2.1 });
+        await c.Call("addWindow", new() { ["wallId"] = (string)w[1]!, ["along"] = 2.5, ["width"] = 1.2, ["height"] = 1, ["sill"] = 0.9 });
+        var room = (string)(await c.Call("addRoom", new() { ["x"] = 2.5, ["y"] = 2.5 }))!["id"]!;
+        var type = (string)(await c.Call("createRoomFinishType", new() { ["spec"] = JsonNode.Parse(
+            """{"name":"F","thresholds":true,"floor":[{"material":"Oak","thickness":0.02}],"walls":[{"material":"Plaster","thickness":0.02,"parts":[{"material":"Tiles","height":1.5}]}]}""") }))!["id"]!;
+        await c.Call("applyRoomFinish", new() { ["typeId"] = type, ["roomId"] = room });
+        // The floor runs into the doorway to the wall's line; the window's sill is too high for a threshold.
+        Assert.Equal(4.7 * 4.7 + 0.9 * 0.15, (await Set(c, await Finish(c, "floor"), "floor:0:Oak"))["NetArea"], 6);
+        var walls = await Finish(c, "walls");
+        // Each band loses what the openings take of it and gains the reveals it lines: the tiles up to 1.5 m take
+        // the door's lower part and the window's from its sill; the plaster above the rest.
+        var tiles = await Set(c, walls, "walls:0:Tiles");
+        var plaster = await Set(c, walls, "walls:0:Plaster");
+        Assert.Equal(4 * 4.7 * 1.5, tiles["GrossArea"], 6);
+        Assert.Equal(4 * 4.7 * 1.5 - 0.9 * 1.5 - 1.2 * 0.6, tiles["NetArea"] - tiles["RevealArea"], 6);
+        Assert.Equal(4 * 4.7 * 1.5 - 0.9 * 0.6 - 1.2 * 0.4, plaster["NetArea"] - plaster["RevealArea"], 6);
+        Assert.True(tiles["RevealArea"] > 0 && plaster["RevealArea"] > 0);
+        Assert.Equal(4 * 4.7 * 3, (await Set(c, walls, "Qto_CoveringBaseQuantities"))["GrossArea"], 6);
+    }
+
     [Fact]
     public void AnOutlineIsTheLeastFaceOfTheWallsRoundAPointWithItsIslandsAndInsetsStayInside()
     {

@@ -45,6 +45,7 @@ public sealed record RoomFinishSpec(string Name, IReadOnlyList<FinishLayer>? Flo
                 || (l.Parts ?? []).Any(p => p.Material is null || !(p.Height > 0) || p.Thickness is < 0 or > 0.5))
                 throw new CommandException($"„{l.Material}”: a finish layer is 0 to 0.5 m thick, and each of its parts has a height.");
         if (spec.WallHeight is not null and not > 0) throw new CommandException("The walls' finish height is above 0.");
+        if (spec.Slab is { Material: null or "" }) throw new CommandException("The finish's slab names its material.");
         return spec;
     }
 

@@ -122,7 +122,7 @@ public class RoomFinishTests
         Assert.Equal(["Tiles", "Mosaic"], spec.Materials());
         Assert.Equal(1, (double)spec.ToJson()["walls"]![0]!["parts"]![0]!["height"]!);
         foreach (var bad in new[] { """{"name":"N"}""", """{"walls":[{"material":"A","thickness":0.1}]}""", """{"name":"N","wallHeight":0,"walls":[{"material":"A","thickness":0.1}]}""",
-                     """{"name":"N","walls":[{"material":"A","thickness":0.1,"parts":[{"material":"B","height":0}]}]}""", """{"name":"N","walls":"plaster"}""" })
+                     """{"name":"N","walls":[{"material":"A","thickness":0.1,"parts":[{"material":"B","height":0}]}]}""", """{"name":"N","walls":"plaster"}""", """{"name":"N","slab":{},"floor":[{"material":"A","thickness":0.1}]}""" })
             Assert.Throws<Zensaren.Platform.CommandException>(() => RoomFinishSpec.From(JsonNode.Parse(bad)));
     }
 }

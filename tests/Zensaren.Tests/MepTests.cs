@@ -161,4 +161,102 @@ public class MepTests
         var classes = (await c.Call("classes"))!.AsArray();
         Assert.Equal("mep", (string)classes.First(x => (string?)x!["class"] == "IfcPipeSegment")!["module"]!);
     }
+
+    [Fact]
+    public void ALegSlidesAcrossItselfAndADetourTurnsOutWithRightAngles()
+    {
+        List<Vec2> l = [new(0, 0), new(4, 0), new(4, 3)];
+        // Only the part across the leg counts; at the run's start a step joins the old point, at a corner the neighbour is met.
+        Assert.Equal([new(0, 0), new(0, 2), new(4, 2), new(4, 3)], Runs.SlideLeg(l, 0, new Vec2(1, 2)));
+        Assert.Equal(l, Runs.SlideLeg(l, 0, new Vec2(3, 0)));
+        Assert.Contains("legs 0 to 1", Assert.Throws<Zensaren.Platform.CommandException>(() => Runs.SlideLeg(l, 2, new Vec2(0, 1))).Message);
+        List<Vec2> straight = [new(0, 0), new(10, 0)];
+        List<Vec2> detour = [new(0, 0), new(3, 0), new(3, 2), new(6, 2), new(6, 0), new(10, 0)];
+        Assert.Equal(detour, Runs.Detour(straight, new Vec2(3, 1), new Vec2(6, -1), 2));
+        Assert.Equal(detour, Runs.Detour(straight, new Vec2(6, 0), new Vec2(3, 0), 2));
+        // Points past the leg's end are held to it: the detour comes back on the end itself.
+        Assert.Equal([new(0, 0), new(8, 0), new(8, -1), new(10, -1), new(10, 0)], Runs.Detour(straight, new Vec2(8, 0), new Vec2(12, 0), -1));
+        Assert.Contains("two points apart", Assert.Throws<Zensaren.Platform.CommandException>(() => Runs.Detour(straight, new Vec2(3, 0), new Vec2(3.001, 0), 1)).Message);
+        Assert.Contains("How far", Assert.Throws<Zensaren.Platform.CommandException>(() => Runs.Detour(straight, new Vec2(3, 0), new Vec2(5, 0), 0)).Message);
+        Assert.True(Runs.SideOf(straight, new Vec2(3, 0), new Vec2(4, 2)) > 0);
+        Assert.True(Runs.SideOf(straight, new Vec2(3, 0), new Vec2(4, -2)) < 0);
+    }
+
+    [Fact]
+    public async Task RunEndsTakeTheFlowsTheirEndsWantAndJoinOnlyWhatTheyMay()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var heating = await System(c, "heating", [0, 0], [5, 0]);
+        var gas = await System(c, "gas", [0, 6], [5, 6]);
+        string run = (string)heating["runId"]!, boiler = (string)heating["sourceId"]!, radiator = (string)heating["endpointId"]!;
+        // The run leaves the boiler by its flow and comes into the radiator by its in.
+        Assert.Equal(("flow", "in"), (End(engine, run, "start")!.Port, End(engine, run, "end")!.Port));
+        Assert.Contains("no port „gas” for that service", await c.Refused("connect", new() { ["runId"] = run, ["end"] = "end", ["to"] = new JsonObject { ["nodeId"] = boiler, ["port"] = "gas" } }));
+        Assert.Contains("of its own system", await c.Refused("connect", new() { ["runId"] = run, ["end"] = "end", ["to"] = new JsonObject { ["runId"] = (string)gas["runId"]!, ["station"] = 1 } }));
+        Assert.Contains("cannot branch off itself", await c.Refused("connect", new() { ["runId"] = run, ["end"] = "end", ["to"] = new JsonObject { ["runId"] = run, ["station"] = 1 } }));
+        // An end moved from one port of a node to its other keeps the node; another run may not take a port held.
+        await c.Call("connect", new() { ["runId"] = run, ["end"] = "end", ["to"] = new JsonObject { ["nodeId"] = radiator, ["port"] = "out" } });
+        Assert.Equal("out", End(engine, run, "end")!.Port);
+        var other = (string)(await c.Call("drawRun", new() { ["systemId"] = (string)heating["id"]!, ["points"] = Pts([5, 3], [8, 3]) }))!["id"]!;
+        Assert.Contains("has a run on it already", await c.Refused("connect", new() { ["runId"] = other, ["end"] = "start", ["to"] = new JsonObject { ["nodeId"] = radiator, ["port"] = "in" } }));
+        // A station past the trunk's end is held at its end.
+        await c.Call("connect", new() { ["runId"] = other, ["end"] = "start", ["to"] = new JsonObject { ["runId"] = run, ["station"] = 99 } });
+        Assert.Equal(Pipes.Length(Points(engine, run)), End(engine, other, "start")!.Station, 6);
+    }
+
+    [Fact]
+    public async Task RunsFollowWhatTheirEndsMeet()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var sys = await System(c, "electrical", [0, 0], [4, 3]);
+        string run = (string)sys["runId"]!, panel = (string)sys["sourceId"]!, outlet = (string)sys["endpointId"]!;
+        // A cable goes as drawn: two points straight from a second board to a light, diagonal.
+        string board = (string)(await c.Call("placeNode", new() { ["systemId"] = (string)sys["id"]!, ["role"] = "panel", ["x"] = 0, ["y"] = 6 }))!["id"]!;
+        string light = (string)(await c.Call("placeNode", new() { ["systemId"] = (string)sys["id"]!, ["role"] = "light", ["x"] = 3, ["y"] = 9 }))!["id"]!;
+        var cable = (string)(await c.Call("drawRun", new()
+        {
+            ["systemId"] = (string)sys["id"]!, ["points"] = Pts([0, 6], [3, 9]),
+            ["start"] = new JsonObject { ["nodeId"] = board }, ["end"] = new JsonObject { ["nodeId"] = light },
+        }))!["id"]!;
+        Assert.Equal([new(0, 6), new(3, 9)], Runs.Followed(engine.Hub.Session.Data, Get(engine, cable)));
+        // Both boards moved: the runs leaving them start where they now stand, their far ends stay, a corner keeps square.
+        await c.Call("move", new() { ["ids"] = new JsonArray(panel, board), ["by"] = new JsonArray(0, -2) });
+        Assert.Equal([new(0, 4), new(3, 9)], Points(engine, cable));
+        Assert.Equal([new(0, -2), new(4, -2), new(4, 3)], Points(engine, run));
+        Assert.Equal(Nodes.Position(Get(engine, outlet)), Points(engine, run)[^1]);
+        // A rigid pipe between two points out of line turns a corner.
+        var water = await System(c, "coldWater", [0, 10], [4, 13]);
+        Assert.Equal(3, Runs.Followed(engine.Hub.Session.Data, Get(engine, (string)water["runId"]!)).Count);
+    }
+
+    [Fact]
+    public async Task ASplitRunHandsItsBranchesAndEndOnAndAFittingOnARunKeepsItsLevels()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var sys = await System(c, "fireWater", [0, 0], [10, 0]);
+        string id = (string)sys["id"]!, run = (string)sys["runId"]!;
+        var early = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([2, 0], [2, 3]), ["start"] = new JsonObject { ["runId"] = run, ["at"] = new JsonArray(2, 0) } }))!["id"]!;
+        var late = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([8, 0], [8, 3]), ["start"] = new JsonObject { ["runId"] = run, ["at"] = new JsonArray(8, 0) } }))!["id"]!;
+        double lateStation = End(engine, late, "start")!.Station;
+        Assert.Contains("between the ends", await c.Refused("split", new() { ["id"] = run, ["at"] = new JsonArray(0.4, 0) }));
+        Assert.Contains("is not split here", await c.Refused("split", new() { ["id"] = (string)sys["sourceId"]!, ["at"] = new JsonArray(0, 0) }));
+        var second = (string)(await c.Call("split", new() { ["id"] = run, ["at"] = new JsonArray(5, 0), ["coupling"] = false }))!["ids"]![1]!;
+        // Without a coupling the pieces stay apart; the branch past the cut moves with its station counted from it.
+        Assert.Null(End(engine, run, "end"));
+        Assert.Null(End(engine, second, "start"));
+        Assert.Equal((string)sys["endpointId"]!, End(engine, second, "end")!.NodeId);
+        Assert.Equal(run, End(engine, early, "start")!.RunId);
+        Assert.Equal((second, lateStation - Pipes.Length(Points(engine, run))), (End(engine, late, "start")!.RunId, End(engine, late, "start")!.Station));
+
+        // A valve dropped on a lifted run: both parts keep their heights, and the valve turns along the run.
+        var lifted = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([0, 6], [0, 10], [6, 10]), ["levels"] = new JsonArray(2, 3, 3) }))!["id"]!;
+        var valve = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "valve", ["x"] = 0.1, ["y"] = 8, ["onRunId"] = lifted }))!["id"]!;
+        Assert.Equal([2, 2.5], Runs.LevelsOf(Get(engine, lifted))!.Select(x => x!.Value));
+        var after = End(engine, lifted, "end")!.NodeId == valve ? Runs.OnNode(engine.Hub.Session.Data, valve).First(x => x.End == "start").Run : null;
+        Assert.Equal([2.5, 3, 3], Runs.LevelsOf(after!)!.Select(x => x!.Value));
+        Assert.Equal(90, Get(engine, valve).Num("rotation"), 6);
+    }
 }

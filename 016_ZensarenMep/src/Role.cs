@@ -28,7 +28,9 @@ public sealed class Role
     public string Flue { get; init; } = "";
     /// <summary>The service in which nodes of this role are chained one after the other (a detector loop).</summary>
     public string? Chain { get; init; }
-    public bool IsInline => Kind == "inline" || Ports.Any(p => p.Flow == Flow.In) && Ports.Any(p => p.Flow == Flow.Out) && Kind == "endpoint";
+    /// <summary>A fitting sits on a run, and so does a device with a way in and a way out that are not one
+    /// pair (a detector on its loop); a pair takes one paired run, so its node ends a run.</summary>
+    public bool IsInline => Kind == "inline" || Kind == "endpoint" && Ports.Any(p => p.Flow == Flow.In && p.Pair is null) && Ports.Any(p => p.Flow == Flow.Out && p.Pair is null);
     public bool IsRise => Kind == "rise";
 
     /// <summary>The role's kind in a service: an appliance is an endpoint of the fuel it burns.</summary>

@@ -37,7 +37,7 @@ public class MepTests
         Assert.Equal(run, Runs.EndOf(engine.Hub.Session.Data, Get(engine, (string)r2["runId"]!), "start")!.RunId);
         // A radiator standing free, and a valve dropped on the run: the run is split at it.
         var r3 = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1.5, ["y"] = 0 }))!["id"]!;
-        Assert.Contains("does not sit on a run", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "boiler", ["x"] = 1, ["y"] = 0, ["onRunId"] = run }));
+        Assert.Contains("A radiator does not sit on a run", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1, ["y"] = 0, ["onRunId"] = run }));
         await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "valve", ["x"] = 4.5, ["y"] = 0, ["onRunId"] = run });
         var net = (await c.Call("network", new() { ["systemId"] = id }))![0]!;
         Assert.Equal(5, net["nodes"]!.AsArray().Count);

@@ -49,6 +49,7 @@ public static partial class Runs
         (double station, double distance) = Pipes.Nearest(pts, Nodes.Position(node));
         if (distance > 0.5) throw new CommandException("The fitting must be dropped on the run.");
         (Vec2 At, int Leg, Vec2 Direction) mark = Pipes.AtStation(pts, station);
+        double onRun = ZAt(Centreline(ctx.Model, run, SettingOf(ctx.Model, run), out double floor), mark.At);
         // The split point closes the near part and opens the far part, so both halves keep the
         // stored vertices on their side and share one point.
         List<Vec2> near = [.. pts.Take(mark.Leg + 1), mark.At];
@@ -92,6 +93,9 @@ public static partial class Runs
         var placed = node.CloneAttrs();
         placed["x"] = Math.Round(mark.At.X, 9); placed["y"] = Math.Round(mark.At.Y, 9);
         placed["rotation"] = Math.Round(Math.Atan2(mark.Direction.Y, mark.Direction.X) * 180 / Math.PI, 6);
+        // Without an elevation of its own its ports sit at the run's height there, as a coupling's do.
+        if (node.NumOrNull("elevation") is null && Nodes.RoleOf(node)?.Ports.FirstOrDefault() is { } first)
+            placed["elevation"] = Math.Round(onRun - floor - first.At.Z, 9);
         ctx.Replace(node.With(attrs: placed));
         node = ctx.Model.Get(node.Id)!;
         // The fitting is taken to have a role; a port matching the service and flow is preferred,

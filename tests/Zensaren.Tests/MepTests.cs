@@ -258,5 +258,7 @@ public class MepTests
         var after = End(engine, lifted, "end")!.NodeId == valve ? Runs.OnNode(engine.Hub.Session.Data, valve).First(x => x.End == "start").Run : null;
         Assert.Equal([2.5, 3, 3], Runs.LevelsOf(after!)!.Select(x => x!.Value));
         Assert.Equal(90, Get(engine, valve).Num("rotation"), 6);
+        var data = engine.Hub.Session.Data;
+        Assert.Equal(2.5 + Zensaren.Platform.Spatial.Elevation(data, Get(engine, valve)), Nodes.Port(data, Get(engine, valve), "in")!.At.Z, 6);
     }
 }

@@ -65,6 +65,7 @@ public static class CoreQueries
 
         r.Query("export.mesh", MeshExport.Run);
         r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
+        r.Query("export.ifc", (q, a) => Zensaren.Ifc.IfcExport.Query(s, q, a));
 
         r.Query("catalog", (q, a) =>
         {

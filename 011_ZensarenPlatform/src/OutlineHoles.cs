@@ -15,6 +15,9 @@ public static class OutlineHoles
     public sealed record Hole(IReadOnlyList<Vec2> Corners, double[]? Rises)
     {
         public IReadOnlyList<Vec2> Built => ArcOutline.Points(Corners, Rises);
+
+        /// <summary>The hole's edges that are ellipse arcs, where it has any.</summary>
+        public IReadOnlyList<EllipseEdge?>? Ellipses { get; init; }
     }
 
     public static IReadOnlyList<Hole> Of(Entity e) => Read(e.Attrs[Key]);

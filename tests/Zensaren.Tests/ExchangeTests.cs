@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
+using Zensaren.Ifc;
 using Zensaren.Mesh;
 
 namespace Zensaren.Tests;
@@ -139,5 +140,57 @@ public class ExchangeTests
         Assert.Single(text.Split("<Line").Skip(1));
         Assert.Single(text.Split("<Curve").Skip(1));
         Assert.Contains("length=\"150", text);
+    }
+
+    [Fact]
+    public async Task TheModelExportsAsIfcWithItsStoreysQuantitiesAndStyleSheet()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        await Site(c);
+        await c.Call("structure.addColumn", new() { ["x"] = 5, ["y"] = 3, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.3, ["depth"] = 0.4 } });
+        await c.Call("structure.addBeam", new() { ["x1"] = 1, ["y1"] = 3, ["x2"] = 9, ["y2"] = 3 });
+        Assert.Contains("IFC4 or IFC4X3", await c.Refused("export.ifc", new() { ["schema"] = "IFC2X3" }));
+        foreach (var schema in new[] { "IFC4", "IFC4X3" })
+        {
+            var done = (await c.Call("export.ifc", new() { ["schema"] = schema }))!;
+            var f = StepFile.Parse((string)done["text"]!);
+            Assert.StartsWith(schema, f.Schema);
+            var column = f.OfType("IFCCOLUMN").Single();
+            Assert.Single(f.OfType("IFCBEAM"));
+            Assert.Equal(4, (int)done["elements"]!);                       // terrain, wall, column, beam
+            var storey = f.OfType("IFCBUILDINGSTOREY").Single();
+            var contained = f.OfType("IFCRELCONTAINEDINSPATIALSTRUCTURE").Single(r => f.Get(r[5]) == storey);
+            Assert.Contains(new StepRef(column.Id), ((List<object>)contained[4]!).Cast<StepRef>());
+            // The column is swept from its section, and measured.
+            Assert.Single(f.OfType("IFCRECTANGLEPROFILEDEF"), p => (double)p[3]! == 0.3 && (double)p[4]! == 0.4);
+            var volumes = f.OfType("IFCRELDEFINESBYPROPERTIES").Where(r => ((List<object>)r[4]!).Contains(new StepRef(column.Id)))
+                .Select(r => f.Get(r[5])!).Where(q => q.Type == "IFCELEMENTQUANTITY").SelectMany(q => ((List<object>)q[5]!).Select(f.Get))
+                .Where(q => q!.Type == "IFCQUANTITYVOLUME").Select(q => (double)q![3]!);
+            Assert.Contains(volumes, v => Math.Abs(v - 0.36) < 1e-9);
+            // The style sheet and its patterns go beside the file, and its property set names them.
+            Assert.Contains(".cut", (string)done["styles"]!["text"]!);
+            Assert.StartsWith("<svg", (string)done["patterns"]!["text"]!);
+            var sheet = f.OfType("IFCPROPERTYSET").Single(p => (string?)p[2] == BonsaiStyles.SetName);
+            Assert.Contains(((List<object>)sheet[4]!).Select(f.Get), v => (string?)v![0] == BonsaiStyles.StylesheetKey && (string?)v[2] == (string?)done["styles"]!["name"]);
+        }
+    }
+
+    [Fact]
+    public void StepTextEscapesWhatItCannotHoldAndReadsItBack()
+    {
+        // Quotes, backslashes, letters beyond ASCII and beyond the basic plane.
+        const string name = "Ușă 'A' \\ 😀";
+        string s = Step.S(name);
+        Assert.Equal("'U\\X2\\0219\\X0\\\\X2\\0103\\X0\\ ''A'' \\\\ \\X4\\0001F600\\X0\\'", s);
+        var f = StepFile.Parse($"ISO-10303-21;HEADER;FILE_SCHEMA(('IFC4'));ENDSEC;DATA;\n#1=IFCLABEL({s});\n#2=IFCX(1.,-2.5E-3,.T.,$,*,#1,(1,(2)),IFCLABEL('\\X\\E9t\\S\\a'));ENDSEC;");
+        Assert.Equal(name, f.Get(1)![0]);
+        var x = f.Get(new StepRef(2))!;
+        Assert.Equal([1.0, -0.0025, new StepEnum("T"), null, null, new StepRef(1)], x.Args.Take(6));
+        Assert.Equal("\u00e9t\u00e1", x[7]);
+        // Reals always carry their point.
+        Assert.Equal(["1.", "0.", "-2.5", "0.1"], new[] { 1, -1e-12, -2.5, 0.1 }.Select(Step.R));
+        Assert.Throws<InvalidDataException>(() => StepFile.Parse("ISO-10303-21;DATA;#1=IFCLABEL('open);ENDSEC;"));
+        Assert.Throws<InvalidDataException>(() => StepFile.Parse("<ifc/>"));
     }
 }

@@ -58,14 +58,14 @@ public static partial class IfcExport
                 {
                     // Where the section has no parametric IFC form, its polygon is written in its
                     // place under the section's name.
-                    profile = ProfileIfc.Parametric(f, s, 1.0) ?? Bin(s.Name);
+                    profile = ProfileIfc.Parametric(f, s, 1.0) ?? Bin(outer, w.Holes, s.Name);
                     // The unit context is created on first use and reused for every profile after
                     // it.
                     ProfileIfc.WriteProperties(f, s, profile, profileUnits ??= new(f));
                     profileDefs[key] = profile;
                 }
             }
-            else profile = Bin();
+            else profile = Bin(outer, w.Holes);
             var at = fr.Local(w.Origin);
             // The origin and directions are taken into the frame's coordinates, so the extrusion
             // runs along the placement's local Z.

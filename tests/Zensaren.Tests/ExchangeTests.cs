@@ -193,4 +193,34 @@ public class ExchangeTests
         Assert.Throws<InvalidDataException>(() => StepFile.Parse("ISO-10303-21;DATA;#1=IFCLABEL('open);ENDSEC;"));
         Assert.Throws<InvalidDataException>(() => StepFile.Parse("<ifc/>"));
     }
+
+    [Fact]
+    public async Task AnExportedFrameComesBackAsColumnsAndBeamsOfTheirTypes()
+    {
+        string text;
+        await using (var engine = await Engine.Start())
+        {
+            await using var c = await engine.Connect();
+            await c.Call("structure.addColumn", new() { ["x"] = 0, ["y"] = 0, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.3, ["depth"] = 0.4 } });
+            await c.Call("structure.addColumn", new() { ["x"] = 6, ["y"] = 5, ["rotation"] = 30, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.3, ["depth"] = 0.4 } });
+            await c.Call("structure.addColumn", new() { ["x"] = 6, ["y"] = 0, ["section"] = new JsonObject { ["kind"] = "circle", ["diameter"] = 0.4 } });
+            await c.Call("structure.addBeam", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 6, ["y2"] = 0 });
+            await c.Call("structure.addPadFooting", new() { ["x"] = 0, ["y"] = 0 });
+            text = (string)(await c.Call("export.ifc"))!["text"]!;
+        }
+        await using (var engine = await Engine.Start())
+        {
+            await using var c = await engine.Connect();
+            var done = (await c.Call("import.ifc", new() { ["text"] = text }))!;
+            var made = done["ids"]!.AsArray().Select(x => (string)x!).ToList();
+            var nodes = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Select(n => n!.AsObject()).ToList();
+            JsonObject Node(string id) => nodes.Last(n => (string?)n["id"] == id);
+            Assert.Equal(["IfcColumn", "IfcColumn", "IfcColumn", "IfcBeam"], made.Select(id => (string)Node(id)["class"]!));
+            // The columns keep their places and turns, and share a type by section.
+            Assert.Equal(30, (double)Node(made[1])["attrs"]!["rotation"]!, 6);
+            Assert.Equal(2, nodes.Where(n => (string?)n["class"] == "IfcColumnType").Select(n => (string?)n["id"]).Distinct().Count());
+            // The footing's body is faceted, which no member reads: it is noted.
+            Assert.Contains(done["notes"]!.AsArray(), n => ((string)n!).Contains("not an extrusion"));
+        }
+    }
 }

@@ -22,6 +22,9 @@ public static partial class IfcExport
         return new Result(w.f.File(options.Schema, name, DateTime.UtcNow), w.Elements, w.PartCount, w.Notes);
     }
 
+    /// <summary>The element classes the export knows, as IFC spells them.</summary>
+    public static IEnumerable<string> ClassNames => Writer.Classes.Keys.Union(Writer.Classes43.Keys);
+
     private sealed partial class Writer
     {
         public const string MirrorKey = "/mirrored";
@@ -126,12 +129,17 @@ public static partial class IfcExport
 
         /// <summary>An IFC GlobalId, quoted: the element's own where it is one, else one made from the id (and what
         /// the instance is of it), the same in every export.</summary>
-        private static string Gid(string id, string? suffix = null)
+        private string Gid(string id, string? suffix = null)
         {
-            if (suffix is null && GlobalId.IsValid(id)) return S(id);
-            var hash = MD5.HashData(Encoding.UTF8.GetBytes(suffix is null ? id : id + "/" + suffix));
-            return S(Compress(hash));
+            if (suffix is null && GlobalId.IsValid(id)) { issued.Add(id); return S(id); }
+            string key = suffix is null ? id : id + "/" + suffix, g;
+            // One made that an element keeps as its own (read from another project), or one given out already,
+            // is made again from the key once more.
+            do { g = Compress(MD5.HashData(Encoding.UTF8.GetBytes(key))); key += "+"; } while (m.Get(g) is not null || !issued.Add(g));
+            return S(g);
         }
+
+        private readonly HashSet<string> issued = [];
 
         /// <summary>128 bits in IFC's 22 characters: 2 bits, then 21 of 6 bits, high first.</summary>
         internal static string Compress(byte[] bits)
@@ -433,7 +441,7 @@ public static partial class IfcExport
         }
 
         /// <summary>IFC4's element classes and their predefined types (null: the class has none).</summary>
-        private static readonly Dictionary<string, string[]?> Classes = new()
+        public static readonly Dictionary<string, string[]?> Classes = new()
         {
             ["IfcWall"] = ["MOVABLE", "PARAPET", "PARTITIONING", "PLUMBINGWALL", "SHEAR", "SOLIDWALL", "STANDARD", "POLYGONAL", "ELEMENTEDWALL"],
             ["IfcSlab"] = ["FLOOR", "ROOF", "LANDING", "BASESLAB"],
@@ -463,7 +471,7 @@ public static partial class IfcExport
         };
 
         /// <summary>IFC4.3's own, where they differ from IFC4's: the civil classes and the types it adds.</summary>
-        private static readonly Dictionary<string, string[]?> Classes43 = new()
+        public static readonly Dictionary<string, string[]?> Classes43 = new()
         {
             ["IfcWall"] = ["MOVABLE", "PARAPET", "PARTITIONING", "PLUMBINGWALL", "SHEAR", "SOLIDWALL", "STANDARD", "POLYGONAL", "ELEMENTEDWALL", "RETAININGWALL", "WAVEWALL"],
             ["IfcSlab"] = ["FLOOR", "ROOF", "LANDING", "BASESLAB", "APPROACH_SLAB", "PAVING", "WEARING", "SIDEWALK", "TRACKSLAB"],

@@ -11,10 +11,12 @@ public class ExchangeTests
 {
     static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
-    /// A site with a terrain, a platform (which shapes the terrain, no body of its own) and a retaining wall.
+    /// A site with a terrain, a platform (which shapes the terrain, no body of its own), a path (which voids the
+    /// terrain and has a body) and a retaining wall.
     static async Task Site(Engine.Client c)
     {
         await c.Call("addTerrain", new() { ["points"] = Pts([0, 0, 10], [20, 0, 11], [20, 20, 13], [0, 20, 12], [10, 10, 14]), ["name"] = "Hill" });
+        await c.Call("addPath", new() { ["points"] = Pts([2, 15], [18, 15]) });
         await c.Call("addPlatform", new() { ["points"] = Pts([5, 5], [15, 5], [15, 15], [5, 15]), ["elevation"] = 12, ["name"] = "Pad" });
         await c.Call("addRetainingWall", new() { ["points"] = Pts([2, 5], [18, 5]), ["height"] = 1.5 });
     }
@@ -33,7 +35,7 @@ public class ExchangeTests
         var nodes = json.RootElement.GetProperty("nodes");
         // Project, building, the storey, then one node an element, each with its mesh.
         Assert.Equal(3 + (int)glb["elements"]!, nodes.GetArrayLength());
-        Assert.Equal(2, (int)glb["elements"]!);
+        Assert.Equal(3, (int)glb["elements"]!);
         Assert.Equal("Hill", nodes[3].GetProperty("name").GetString());
         Assert.True(nodes.EnumerateArray().Skip(3).All(n => n.TryGetProperty("mesh", out _)));
         Assert.Equal(json.RootElement.GetProperty("buffers")[0].GetProperty("byteLength").GetInt32(), bin.Length);
@@ -44,7 +46,7 @@ public class ExchangeTests
         var (_, usda) = await c.Download("export.mesh", new() { ["format"] = "usda" });
         string text = Encoding.UTF8.GetString(usda);
         Assert.StartsWith("#usda 1.0", text);
-        Assert.Equal(3, text.Split("zensaren:globalId").Length - 1);       // the storey's and each element's
+        Assert.Equal(4, text.Split("zensaren:globalId").Length - 1);       // the storey's and each element's
         Assert.Contains("def Mesh", text);
 
         var (_, usdz) = await c.Download("export.mesh", new() { ["format"] = "usdz" });
@@ -158,7 +160,9 @@ public class ExchangeTests
             Assert.StartsWith(schema, f.Schema);
             var column = f.OfType("IFCCOLUMN").Single();
             Assert.Single(f.OfType("IFCBEAM"));
-            Assert.Equal(4, (int)done["elements"]!);                       // terrain, wall, column, beam
+            Assert.Equal(5, (int)done["elements"]!);                       // terrain, path, wall, column, beam
+            Assert.Single(f.OfType(schema == "IFC4" ? "IFCSLAB" : "IFCPAVEMENT"));
+            Assert.Empty(f.OfType("IFCOPENINGELEMENT"));
             var storey = f.OfType("IFCBUILDINGSTOREY").Single();
             var contained = f.OfType("IFCRELCONTAINEDINSPATIALSTRUCTURE").Single(r => f.Get(r[5]) == storey);
             Assert.Contains(new StepRef(column.Id), ((List<object>)contained[4]!).Cast<StepRef>());
@@ -211,6 +215,9 @@ public class ExchangeTests
         await using (var engine = await Engine.Start())
         {
             await using var c = await engine.Connect();
+            // A column of this project's own takes the id that the first one's GlobalId was made from.
+            await c.Call("structure.addColumn", new() { ["x"] = 20, ["y"] = 0 });
+            c.Diffs.Clear();
             var done = (await c.Call("import.ifc", new() { ["text"] = text }))!;
             var made = done["ids"]!.AsArray().Select(x => (string)x!).ToList();
             var nodes = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Select(n => n!.AsObject()).ToList();
@@ -221,6 +228,10 @@ public class ExchangeTests
             Assert.Equal(2, nodes.Where(n => (string?)n["class"] == "IfcColumnType").Select(n => (string?)n["id"]).Distinct().Count());
             // The footing's body is faceted, which no member reads: it is noted.
             Assert.Contains(done["notes"]!.AsArray(), n => ((string)n!).Contains("not an extrusion"));
+            // Exported again, no GlobalId stands twice.
+            var again = StepFile.Parse((string)(await c.Call("export.ifc"))!["text"]!);
+            var gids = again.Entities.Where(x => x.Type.StartsWith("IFCREL") || x.Type is "IFCCOLUMN" or "IFCBEAM" or "IFCCOLUMNTYPE" or "IFCBEAMTYPE").Select(x => (string)x[0]!).ToList();
+            Assert.Equal(gids.Count, gids.Distinct().Count());
         }
     }
 }

@@ -319,7 +319,8 @@ public static partial class IfcExport
         /// <summary>The openings voiding the element: each its cut shape, and what fills it.</summary>
         private void Openings(Entity e, string product, string place, double floor, IVoidShapes voids)
         {
-            foreach (var opening in m.RelatedOf(e.Id, "IfcRelVoidsElement"))
+            // Only openings: a path or a platform that voids a terrain is an element of its own.
+            foreach (var opening in m.RelatedOf(e.Id, "IfcRelVoidsElement").Where(o => o.Class == "IfcOpeningElement"))
             {
                 if (written.ContainsKey(opening.Id) || voids.ShapeOf(opening) is not { } solid) continue;
                 var shape = f.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", L(BodyOf([Brep(solid, "#ffffff", Frame.AtZ(floor))])));

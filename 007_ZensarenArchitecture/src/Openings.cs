@@ -55,7 +55,7 @@ public static class Openings
         var fill = FillOf(m, opening.Id);
         var spec = fill is null ? null : SpecOf(m, fill.Id);
         double sill = opening.Num("sill");
-        return new Placed(opening, opening.Num("along"), opening.Num("width"), opening.Num("height"), sill, sill, spec, new OpeningShape("rectangle"), fill);
+        return new Placed(opening, opening.Num("along"), opening.Num("width"), opening.Num("height"), sill, sill, spec, new OpeningShape("rect"), fill);
     }
 
     public static Entity? OpeningOf(IModelView m, string fillId) => m.RelatingOf(fillId, Fills) is { Class: "IfcOpeningElement" } o ? o : null;

@@ -67,6 +67,12 @@ public static class CoreQueries
         r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
         r.Query("export.ifc", (q, a) => Zensaren.Ifc.IfcExport.Query(s, q, a));
 
+        // Every rule check the modules registered, each finding with its module, element, severity and message.
+        r.Query("rules.check", (q, a) => new JsonArray([.. q.Services.All<IRuleCheck>().SelectMany(x => x.Check(q)).Select(f => (JsonNode)new JsonObject
+        {
+            ["module"] = f.Module, ["id"] = f.Id, ["severity"] = f.Severity, ["message"] = f.Message,
+        })]));
+
         r.Query("catalog", (q, a) =>
         {
             string name = (string?)a["name"] ?? throw new CommandException("Which catalog? (name)");

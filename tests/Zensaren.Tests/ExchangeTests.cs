@@ -222,12 +222,11 @@ public class ExchangeTests
             var made = done["ids"]!.AsArray().Select(x => (string)x!).ToList();
             var nodes = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Select(n => n!.AsObject()).ToList();
             JsonObject Node(string id) => nodes.Last(n => (string?)n["id"] == id);
-            Assert.Equal(["IfcColumn", "IfcColumn", "IfcColumn", "IfcBeam"], made.Select(id => (string)Node(id)["class"]!));
+            // The footing's body is a faceted box, read as the prism it is.
+            Assert.Equal(["IfcColumn", "IfcColumn", "IfcColumn", "IfcBeam", "IfcFooting"], made.Select(id => (string)Node(id)["class"]!));
             // The columns keep their places and turns, and share a type by section.
             Assert.Equal(30, (double)Node(made[1])["attrs"]!["rotation"]!, 6);
             Assert.Equal(2, nodes.Where(n => (string?)n["class"] == "IfcColumnType").Select(n => (string?)n["id"]).Distinct().Count());
-            // The footing's body is faceted, which no member reads: it is noted.
-            Assert.Contains(done["notes"]!.AsArray(), n => ((string)n!).Contains("not an extrusion"));
             // Exported again, no GlobalId stands twice.
             var again = StepFile.Parse((string)(await c.Call("export.ifc"))!["text"]!);
             var gids = again.Entities.Where(x => x.Type.StartsWith("IFCREL") || x.Type is "IFCCOLUMN" or "IFCBEAM" or "IFCCOLUMNTYPE" or "IFCBEAMTYPE").Select(x => (string)x[0]!).ToList();

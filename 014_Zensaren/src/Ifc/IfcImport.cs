@@ -39,7 +39,8 @@ public static class IfcImport
         var storeys = new Dictionary<int, string>();
         foreach (var cls in IfcExport.ClassNames)
         {
-            if (recognizers.FirstOrDefault(r => r.Takes(cls)) is not { } recognizer) continue;
+            var takers = recognizers.Where(r => r.Takes(cls)).ToList();
+            if (takers.Count == 0) continue;
             foreach (var p in f.OfType(cls))
             {
                 var (prisms, note) = products.Prisms(p);
@@ -47,7 +48,8 @@ public static class IfcImport
                 // The element keeps its GlobalId as its id, where no element has it yet.
                 string gid = p[0] is string g && c.Model.Get(g) is null ? g : c.NewId();
                 var e = new ForeignElement(cls, gid, p[2] as string, storey, products.MaterialOf(p), products.TypeNameOf(p), prisms, note);
-                if (recognizer.Recognize(c, e, rc) is { } id) ids.Add(id);
+                // Each recognizer that takes the class is asked in turn, until one makes an element of it.
+                if (takers.Select(r => r.Recognize(c, e, rc)).FirstOrDefault(id => id is not null) is { } id) ids.Add(id);
             }
         }
         foreach (var r in recognizers) r.Finish(c, rc);

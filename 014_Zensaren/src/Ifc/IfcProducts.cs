@@ -42,6 +42,12 @@ public sealed class IfcProducts(StepFile f)
                 var solid = item;
                 // A clipped sweep is read as the sweep: the planes only trim its ends.
                 while (solid.Type is "IFCBOOLEANCLIPPINGRESULT" or "IFCBOOLEANRESULT" && f.Get(solid[1]) is { } first) solid = first;
+                if (solid.Type == "IFCFACETEDBREP")
+                {
+                    if (Brep(solid, world, product.Type is "IFCBEAM" or "IFCMEMBER") is not { } cast) return ([], "its body is a boundary that is not a prism");
+                    prisms.Add(cast);
+                    continue;
+                }
                 if (solid.Type != "IFCEXTRUDEDAREASOLID") return ([], $"its body is {solid.Type.ToLowerInvariant()[3..]}, not an extrusion");
                 if (Extrusion(solid, world) is not { } prism) return ([], "its profile is not one that is read");
                 prisms.Add(prism);
@@ -60,6 +66,36 @@ public sealed class IfcProducts(StepFile f)
         Vec3 P(Vec2 p) => at.Origin + at.X * p.X + at.Y * p.Y;
         return new ShapePrism([.. outer.Select(P)], [.. holes.Select(h => (IReadOnlyList<Vec3>)[.. h.Select(P)])],
             (at.X * dir.X + at.Y * dir.Y + at.Z * dir.Z) * depth, "extrusion");
+    }
+
+    /// <summary>A faceted boundary that is a prism: two faces of n corners, one the other moved by the sweep,
+    /// and n four-cornered faces between them; null where it is not one. A box is a prism three ways: a beam's
+    /// is read lying along its length, anything else's standing.</summary>
+    private ShapePrism? Brep(StepEntity brep, Frame world, bool lying)
+    {
+        var faces = new List<List<Vec3>>();
+        foreach (var face in (f.Get(brep[0])?[0] as List<object> ?? []).Select(f.Get))
+        {
+            var bounds = face?[0] as List<object> ?? [];
+            if (bounds.Count != 1 || f.Get(f.Get(bounds[0])?[0]) is not { Type: "IFCPOLYLOOP" } loop) return null;
+            faces.Add([.. (loop[0] as List<object> ?? []).Select(p => Point3(f.Get(p))).Select(p => world.Origin + world.X * p.X + world.Y * p.Y + world.Z * p.Z)]);
+        }
+        int n = faces.Count - 2;
+        if (n < 3 || faces.Count(x => x.Count == 4) < n) return null;
+        var caps = faces.Where(x => x.Count == n).ToList();
+        ShapePrism? best = null;
+        double score = double.MinValue;
+        foreach (var a in caps)
+            foreach (var b in caps)
+            {
+                var v = Centroid(b) - Centroid(a);
+                if (ReferenceEquals(a, b) || v.Length < 1e-9 || !a.All(p => b.Any(q => (p + v - q).Length < 1e-6))) continue;
+                double up = Math.Abs(v.Z) / v.Length, s = lying ? v.Length * (1 - up) : up;
+                if (s > score + 1e-9) (best, score) = (new ShapePrism(a, [], v, "brep"), s);
+            }
+        return best;
+
+        static Vec3 Centroid(List<Vec3> pts) => pts.Aggregate(default(Vec3), (s, p) => s + p) * (1.0 / pts.Count);
     }
 
     /// <summary>A profile's outline and holes in metres: a rectangle, a circle (64 sides), a closed polyline.</summary>

@@ -21,6 +21,7 @@ public static class Program
         new Zensaren.Studio.StudioModule(),
         new Zensaren.Structure.StructureModule(),
         new Zensaren.Cost.CostModule(),
+        new Zensaren.Drafting.DraftingModule(),
         new ScriptingModule(),
     ];
 

@@ -29,4 +29,7 @@ public sealed class ViewContext
 
     /// <summary>A plan point at a height, as the view sees it.</summary>
     public Vec2 Map(Vec2 p, double z = 0) => Frame.Map(new Vec3(p.X, p.Y, z));
+
+    /// <summary>A model point as the view sees it.</summary>
+    public Vec2 Map(Vec3 p) => Frame.Map(p);
 }

@@ -19,7 +19,7 @@ public static class DimensionKinds
 {
     public static readonly string[] Kinds = ["angular", "radial", "diameter", "arc", "slope", "level", "ordinate", "coordinate"];
 
-    private static Vec2 P(JsonNode? n) => Args.PointOf(n);
+    private static Vec2 P(JsonNode? n) => n is null ? default : Args.PointOf(n);
 
     private static JsonArray J(Vec2 p) => new JsonArray(p.X, p.Y);
 
@@ -106,7 +106,7 @@ public static class DimensionKinds
     /// which the dimension may overrule with its own.
     public static string LevelText(StyleBook book, Entity dim, double value, string unit)
     {
-        if (unit.IsImperial()) return Standards.FormatLevel(value, unit);
+        if (Standards.IsImperial(unit)) return Standards.FormatLevel(value, unit);
         // A fractional override is rounded to whole decimals, so 2.6 gives 3.
         var decimals = dim.NumOrNull("levelDecimals") is { } d ? (int)Math.Round(d) : book.LevelDecimals;
         // "keep" maps to false because the flag passed on means suppress. Any other stored value
@@ -115,7 +115,7 @@ public static class DimensionKinds
         {
             "keep" => false,
             "suppress" => true,
-            _ => book.SuppressesLevelZeros(),
+            _ => Standards.SuppressesLevelZeros(book),
         };
         return Standards.FormatLevel(value, decimals, zeros, false);
     }
@@ -140,8 +140,8 @@ public static class DimensionKinds
         foreach (var dim in c.Model.OfClass("IfcAnnotation").Where(x => x.PredefinedType == "DIMENSION"
             && x.Str("viewId") == c.View.Id && IsKind(x)))
         {
-            var style = c.Book.ResolveDim(Dimensions.ParamsOf(dim));
-            var text = c.Book.ResolveText(Dimensions.ParamsOf(dim));
+            var style = Standards.ResolveDim(c.Book, Dimensions.ParamsOf(dim));
+            var text = Standards.ResolveText(c.Book, Dimensions.ParamsOf(dim));
             var (value, driven) = Measure(c, c.Model, dim);
             var color = driven ? "#c0392b" : style.Color ?? "#000000";
             var mm = c.Mm;
@@ -149,8 +149,8 @@ public static class DimensionKinds
             var lineColor = driven ? color : style.DimLineColor ?? color;
             var extColor = driven ? color : style.ExtColor ?? color;
             var extWeight = style.ExtWeightOr(Pens.Default.Item4);
-            var dash = c.Book.DashOf(style.DimLineType);
-            var extDash = c.Book.DashOf(style.ExtLineType);
+            var dash = Standards.DashOf(c.Book, style.DimLineType);
+            var extDash = Standards.DashOf(c.Book, style.ExtLineType);
             var mk = new ViewMark(dim.Id);
             var corner = P(dim.Attrs["c"]);
             var a = P(dim.Attrs["a"]);

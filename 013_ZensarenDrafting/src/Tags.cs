@@ -275,22 +275,24 @@ public static partial class Tags
 
     public static void Register(IModuleRegistry r)
     {
-        r.Command("addTag", "Tag", c =>
+        r.Command("addTag", "Tag", (c, a) =>
         {
             var modelView = c.Model;
-            var kind = (string)c.Args["kind"] ?? "tag";
-            var field = Tags.CleanField((string)c.Args["field"]);
-            var tag = new Entity("IfcAnnotation", "TAG", new()
+            var kind = (string)a["kind"] ?? "tag";
+            var field = Tags.CleanField((string)a["field"]);
+            var tag = new Entity(c.NewId(), "IfcAnnotation", "Tag", new()
             {
-                ["viewId"] = c.View.Id,
-                ["element"] = (string)c.Args["element"],
+                ["viewId"] = (Views.Find(modelView, (string)a["viewId"] ?? "") ?? throw new CommandException("On which view? (viewId)")).Id,
+                ["at"] = a["at"]?.DeepClone(),
+                ["hold"] = Spot(modelView, (string)a["element"]),
+                ["element"] = (string)a["element"],
                 ["kind"] = kind,
-                ["matching"] = (string)c.Args["matching"],
+                ["matching"] = (string)a["matching"],
                 ["field"] = field,
-                ["data"] = (JsonObject)c.Args["data"] ?? new JsonObject(),
-                ["styleId"] = (string)c.Args["styleId"],
-                ["role"] = (string)c.Args["role"],
-            });
+                ["data"] = (JsonObject)a["data"] ?? new JsonObject(),
+                ["textStyle"] = (string)a["styleId"],
+                ["role"] = (string)a["role"],
+            }, "TAG");
             // Only a typed field looks up the booked set to see whether this kind already has a
             // remembered field.
             var wasArtist = field is not null ? modelView.Get(Set.Booked(modelView)) : null;
@@ -299,42 +301,42 @@ public static partial class Tags
             // side and view spread. Otherwise it is only added. A missing arrowSide makes the int
             // cast fail.
             if (was is null && field is not null)
-                AddMark(c, tag, (int)c.Args["arrowSide"], (bool?)c.Args["allViews"] ?? false);
+                AddMark(c, tag, (int)a["arrowSide"], (bool?)a["allViews"] ?? false);
             else
-                c.Model.Add(tag);
+                c.Add(tag);
 
             // A typed field is always remembered for the kind, whichever path added the tag.
-            if (field is not null) Setting.Remember(c.Model, wasArtist, Artist.Member(kind), field);
-            return new Result() { ["id"] = tag.Id };
+            if (field is not null) Setting.Remember(c, wasArtist, Artist.Member(kind), field);
+            return new JsonObject { ["id"] = tag.Id };
         });
 
-        r.Command("updateTag", "Change tag", c =>
+        r.Command("updateTag", "Change tag", (c, a) =>
         {
             var modelView = c.Model;
-            var e = modelView.Get((string)c.Args["id"]) ?? throw new CommandException("Which tag?");
-            var kind = c.Args["kind"] is { } k ? (string)k : e.Str("kind") ?? "tag";
+            var e = modelView.Get((string)a["id"]) ?? throw new CommandException("Which tag?");
+            var kind = a["kind"] is { } k ? (string)k : e.Str("kind") ?? "tag";
             var ags = e.Str("ags");
             // The edit goes into a deep copy that keeps the id and name, so the old entity stays
             // intact for the kind comparison below.
-            var next = new Entity(e.Class, e.PredefinedType, (JsonObject)e.Attrs.DeepClone()) { Id = e.Id, Name = e.Name };
+            var next = e.With(attrs: (JsonObject)e.Attrs.DeepClone());
             // Any argument but the id is written through. A null argument stores null rather than
             // removing the key.
-            foreach (var (key, v) in c.Args) if (key != "id") next.Attrs[key] = v is null ? null : v.DeepClone();
+            foreach (var (key, v) in a) if (key != "id") next.Attrs[key] = v is null ? null : v.DeepClone();
             // The AGS code is only filled in when the tag had none before the edit, so it is never
             // overwritten.
             if (ags is null && Zensaren.Platform.AgsClassification.CodeOf(next) is { } code) next.Attrs["ags"] = code;
-            c.Model.Replace(next);
+            c.Replace(next);
             // a change of kind makes the field this tag now shows the one remembered for that kind
-            if (c.Args.ContainsKey("kind") && e.Str("kind") != kind)
+            if (a.ContainsKey("kind") && e.Str("kind") != kind)
             {
                 var wasArtist = modelView.Get(Set.Booked(modelView));
                 var wasField = wasArtist?.Attrs["items"] is JsonObject wi ? (string)wi[kind] : null;
                 // The tag's current field is remembered for the new kind only when one is already
                 // recorded and it differs.
-                if (wasField is not null && next.Str("field") != wasField) Setting.Remember(c.Model, wasArtist, Artist.Member(kind), next.Str("field"));
+                if (wasField is not null && next.Str("field") != wasField) Setting.Remember(c, wasArtist, Artist.Member(kind), next.Str("field"));
             }
 
-            return new Result() { ["id"] = next.Id };
+            return new JsonObject { ["id"] = next.Id };
         });
 
         // a build-up tag's preview: its laid text, each entry's mid, and the sample's layers

@@ -1,0 +1,7 @@
+using Zensaren.Geometry;
+
+namespace Zensaren.Platform;
+
+/// <summary>A door's or window's hole in its wall: the ends of its frame along the wall's face, the
+/// frame's corners, its height and sill (metres) and the storey it stands on.</summary>
+public sealed record WallOpening(Vec3 Left, Vec3 Right, IEnumerable<Vec3> Corners, double Height, double Sill, string? StoreyId);

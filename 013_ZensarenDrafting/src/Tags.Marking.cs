@@ -1,0 +1,67 @@
+using System.Text.Json.Nodes;
+using Zensaren.Drawing;
+using Zensaren.Geometry;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Drafting;
+
+/// <summary>Tags, the piece that places a new tag beside its element and previews a tag type.</summary>
+public static partial class Tags
+{
+    /// <summary>The sides the arrow leaves a tag by: right, top, left, bottom.</summary>
+    static readonly Vec2[] Sides = [new(1, 0), new(0, 1), new(-1, 0), new(0, -1)];
+
+    /// <summary>Where the element stands, as a tag keeps it; null for an element with no place.</summary>
+    static JsonArray? Spot(IModelView m, string? element) =>
+        m.Get(element ?? "") is { } e && TagHold.PointOf(e) is { } p ? J(p) : null;
+
+    /// <summary>Adds the tag, placed (where it has no place yet) two paper centimetres off its element on
+    /// the side away from its arrow, the leader's end on the element; with <paramref name="allViews"/>
+    /// the same tag on every other plan of that storey too.</summary>
+    static void AddMark(ICommandContext c, Entity tag, int arrowSide, bool allViews)
+    {
+        if (arrowSide is < 0 or > 3) throw new CommandException("The arrow leaves the tag at its right (0), top (1), left (2) or bottom (3).");
+        var a = tag.CloneAttrs();
+        var view = Views.Find(c.Model, tag.Str("viewId") ?? "");
+        if (Pt(a["hold"]) is { } p && a["at"] is not JsonArray)
+        {
+            a["at"] = J(p - Sides[arrowSide] * (20 * (view?.NumOrNull("scale") ?? 100) / 1000));
+            a["end"] = J(p);
+        }
+        c.Add(tag.With(attrs: a));
+        if (!allViews) return;
+        foreach (var v in c.Model.OfClass(Views.Class).Where(v => v.Id != view?.Id && v.Str("kind") == "plan" && v.Str("storeyId") == view?.Str("storeyId")))
+        {
+            var o = (JsonObject)a.DeepClone();
+            o["viewId"] = v.Id;
+            c.Add(new Entity(c.NewId(), tag.Class, tag.Name, o, tag.PredefinedType));
+        }
+    }
+
+    /// <summary><c>drafting.tagPreview {tagType | entry, element?, template?, field?}</c>: the lines a tag
+    /// of the type writes on the element (else on the first element of the type's classes), and the
+    /// size of its box in paper mm.</summary>
+    static JsonNode? TagPreviewQ(IQueryContext q, JsonObject a)
+    {
+        var book = DraftingResources.Book(q.Model);
+        var type = a["entry"] is JsonObject entry
+            ? Standards.Read(new JsonObject { ["tagTypes"] = new JsonArray(entry.DeepClone()) }).TagTypes.FirstOrDefault()
+            : Standards.TagTypeOf(book, (string?)a["tagType"]);
+        if (type is null) throw new CommandException("Which tag type? (tagType, or its entry)");
+        var e = q.Model.Get((string?)a["element"] ?? "") ?? type.Classes.SelectMany(q.Model.OfClass).FirstOrDefault();
+        var tag = new Entity("", "IfcAnnotation", "Tag", new JsonObject { ["template"] = (string?)a["template"], ["field"] = CleanField((string?)a["field"]) }, "TAG");
+        var lines = LinesOf(q.Model, tag, e, type, book.Units);
+        var style = Standards.TextOf(book, type.TextStyle);
+        var box = Box("", lines, style, 1, default, null, null, false, "#000000");
+        var xs = box.Lines.SelectMany(l => new[] { l.A.X, l.B.X }).ToList();
+        var ys = box.Lines.SelectMany(l => new[] { l.A.Y, l.B.Y }).ToList();
+        return new JsonObject
+        {
+            ["sample"] = e is null ? null : new JsonObject { ["id"] = e.Id, ["name"] = e.Name, ["class"] = e.Class },
+            ["shape"] = type.Shape, ["lines"] = new JsonArray([.. lines.Select(l => (JsonNode)l)]),
+            ["textHeight"] = style.Height, ["bold"] = style.Bold,
+            ["width"] = Math.Round(xs.Max() - xs.Min(), 3), ["height"] = Math.Round(ys.Max() - ys.Min(), 3),
+        };
+    }
+}

@@ -1,0 +1,122 @@
+using System.Text.Json.Nodes;
+using Zensaren.Drafting;
+using Zensaren.Drafting.Cad;
+using Zensaren.Drawing;
+using Zensaren.Geometry;
+using Zensaren.Host;
+using Zensaren.Model;
+using Zensaren.Platform;
+
+namespace Zensaren.Tests;
+
+/// Drafting's jobs through the engine as the start joins it, then the rules they rest on.
+public class DraftingTests
+{
+    /// A drafted circle, which no command of the build draws: the test's own way in.
+    sealed class DraftCircle : IZensarenModule
+    {
+        public string Id => "test-draft";
+        public string Name => "Test draft";
+        public void Register(IModuleRegistry r) => r.Command("test.draftCircle", "Circle", (ctx, a) =>
+        {
+            var e = new Entity(ctx.NewId(), "IfcAnnotation", "Circle", new JsonObject
+            {
+                ["viewId"] = (string?)a["viewId"], ["shape"] = new Circle(new Vec2(20, 20), (double)a["r"]!).ToJson(),
+            }, "DRAFT");
+            ctx.Add(e);
+            return new JsonObject { ["id"] = e.Id };
+        });
+    }
+
+    static JsonArray P(double x, double y) => new(x, y);
+
+    static async Task<(string Wall1, string Wall2, string View)> Site(Engine.Client c)
+    {
+        var w1 = (string)(await c.Call("addRetainingWall", new() { ["points"] = new JsonArray(P(0, 0), P(10, 0)) }))!["id"]!;
+        var w2 = (string)(await c.Call("addRetainingWall", new() { ["points"] = new JsonArray(P(0, 5), P(0, 15)), ["height"] = 2 }))!["id"]!;
+        var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
+        return (w1, w2, view);
+    }
+
+    static async Task<JsonArray> Marks(Engine.Client c, string view) => (await c.Call("view.marks", new() { ["id"] = view }))!.AsArray();
+
+    static JsonObject Mark(JsonArray marks, string id) => (JsonObject)marks.Single(m => (string?)m!["element"] == id)!;
+
+    static IEnumerable<string> Texts(JsonObject mark) => mark["texts"]!.AsArray().Select(t => (string)t!["text"]!);
+
+    [Fact]
+    public async Task TagsArePlacedBesideTheirElementsFilledFromThemAndDrawnOnThePlan()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var (w1, w2, view) = await Site(c);
+        Assert.Contains("right (0)", await c.Refused("addTag", new() { ["viewId"] = view, ["element"] = w1, ["field"] = "{name}", ["arrowSide"] = 7 }));
+        // The kind's first field goes through AddMark: placed left of its wall, the leader on the wall.
+        var t1 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w1, ["field"] = "{name}", ["arrowSide"] = 0 }))!["id"]!;
+        var t2 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w2, ["field"] = "height", ["at"] = P(2, 10) }))!["id"]!;
+        await c.Call("updateTag", new() { ["id"] = t2, ["field"] = "name", ["leaderShape"] = "elbow" });
+        var fields = (await c.Call("drafting.tagFields", new() { ["element"] = w2 }))!.AsArray();
+        Assert.Equal("2000", (string?)fields.Single(f => (string?)f!["field"] == "height")!["value"]);
+        var preview = (await c.Call("drafting.tagPreview", new() { ["entry"] = new JsonObject { ["id"] = "t", ["name"] = "T", ["template"] = "{name}|{height}", ["shape"] = "box" }, ["element"] = w2 }))!;
+        Assert.Equal(["Retaining wall 2", "2000"], preview["lines"]!.AsArray().Select(l => (string)l!));
+        var marks = await Marks(c, view);
+        var m1 = Mark(marks, t1);
+        Assert.Equal(["Retaining wall 1"], Texts(m1));
+        Assert.Equal(3.0, (double)m1["data"]!["at"]![0]!, 6);
+        Assert.Equal(5.0, (double)m1["data"]!["end"]![0]!, 6);
+        var m2 = Mark(marks, t2);
+        Assert.Equal(["Retaining wall 2"], Texts(m2));
+        Assert.Equal("elbow", (string?)m2["data"]!["shape"]);
+    }
+
+    [Fact]
+    public async Task TextsAndDimensionsAreAddedDrawnAndARadiusDrivesItsCircle()
+    {
+        var modules = Program.Modules().Append(new DraftCircle()).ToArray();
+        await using var engine = await Engine.Start(modules: modules);
+        await using var c = await engine.Connect();
+        var (w1, _, view) = await Site(c);
+        Assert.Contains("What does the text say", await c.Refused("addText", new() { ["viewId"] = view, ["at"] = P(1, 3) }));
+        var text = (string)(await c.Call("addText", new() { ["viewId"] = view, ["at"] = P(1, 3), ["text"] = "See detail 4", ["leader"] = new JsonArray(P(0, 0), P(0.5, 2)) }))!["id"]!;
+        var linear = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(4, 0), P(10, 0)), ["refs"] = new JsonArray(w1, null, w1), ["at"] = P(0, -2) }))!["id"]!;
+        Assert.Contains("A radius needs", await c.Refused("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["c"] = P(20, 20) }));
+        var circle = (string)(await c.Call("test.draftCircle", new() { ["viewId"] = view, ["r"] = 3 }))!["id"]!;
+        var radial = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["shape"] = circle, ["at"] = P(24, 21) }))!["id"]!;
+        Assert.Contains("Only a radius", await c.Refused("updateDimension", new() { ["id"] = linear, ["value"] = 2 }));
+        await c.Call("updateDimension", new() { ["id"] = radial, ["value"] = 4.5 });
+        var marks = await Marks(c, view);
+        var t = Mark(marks, text);
+        Assert.Equal(["See detail 4"], Texts(t));
+        Assert.Single(t["fills"]!.AsArray());                                        // the leader's arrowhead
+        Assert.Equal(["4000", "6000"], Texts(Mark(marks, linear)));
+        Assert.Equal(["R4500"], Texts(Mark(marks, radial)));
+    }
+
+    [Fact]
+    public void TemplatesDropAnOptionalPartWhoseFieldIsEmptyAndBreakAtBars()
+    {
+        var e = new Entity("w", "IfcWall", "Wall A", new JsonObject { ["thickness"] = 0.24, ["FireRating"] = "EI 60" });
+        var m = ModelData.Empty.Put(e);
+        Assert.Equal("Wall A: 240", TagText.Fill("{name}[, λ = {lambda}]: {thickness}", m, e, null, "mm"));
+        Assert.Equal("Wall A, EI 60", TagText.Fill("{name}[, {fire rating}]", m, e, null, "mm"));
+        Assert.Equal(["Wall A", "24"], TagText.Lines("{name}|{thickness}", m, e, null, "cm"));
+        // The tag's own template wins; a template that writes nothing still shows a "?".
+        var tag = new Entity("t", "IfcAnnotation", "Tag", new JsonObject { ["template"] = "{nothing}" }, "TAG");
+        Assert.Equal(["?"], Tags.LinesOf(m, tag, e, null, "mm"));
+        Assert.Equal(["?"], Tags.LinesOf(m, tag, null, null, "mm"));
+    }
+
+    [Fact]
+    public void AKindDimensionIsCheckedAsItIsMade()
+    {
+        // These kinds check their arguments alone, with no model to read.
+        static JsonObject? Attrs(JsonObject a) => DimensionKinds.Attrs(null!, "plan:storey", a);
+        Assert.Null(Attrs(new() { ["dimKind"] = "linear" }));
+        Assert.Contains("not a kind", Assert.Throws<CommandException>(() => Attrs(new() { ["dimKind"] = "curly" })).Message);
+        Assert.Contains("written as", Assert.Throws<CommandException>(() => Attrs(new() { ["dimKind"] = "slope", ["a"] = P(0, 0), ["b"] = P(1, 1), ["format"] = "grade" })).Message);
+        Assert.Contains("0 to 4 decimals", Assert.Throws<CommandException>(() => Attrs(new() { ["dimKind"] = "level", ["a"] = P(0, 0), ["decimals"] = 7 })).Message);
+        Assert.Equal("y", (string?)Attrs(new() { ["dimKind"] = "ordinate", ["a"] = P(1, 2), ["axis"] = "y" })!["axis"]);
+        Assert.Equal("1:2", DimensionKinds.FormatSlope(0.5, "ratio"));
+        Assert.Equal("∞", DimensionKinds.FormatSlope(double.PositiveInfinity, "auto"));
+    }
+}

@@ -18,10 +18,12 @@ public static class Program
     [
         new PlatformModule(),
         new Zensaren.Civil.CivilModule(),
+        new Zensaren.Architecture.ArchitectureModule(),
         new Zensaren.Studio.StudioModule(),
         new Zensaren.Structure.StructureModule(),
         new Zensaren.Cost.CostModule(),
         new Zensaren.Drafting.DraftingModule(),
+        new Zensaren.Rebar.RebarModule(),
         new ScriptingModule(),
     ];
 

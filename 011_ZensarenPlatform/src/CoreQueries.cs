@@ -11,6 +11,7 @@ public static class CoreQueries
 {
     public static void Register(IModuleRegistry r, Session s)
     {
+        r.Command("move", "Move", Placement.Move);
         LineworkConversion.Register(r);
         r.Query("quantities", (q, a) =>
         {
@@ -63,6 +64,7 @@ public static class CoreQueries
         })]));
 
         r.Query("export.mesh", MeshExport.Run);
+        r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
 
         r.Query("catalog", (q, a) =>
         {

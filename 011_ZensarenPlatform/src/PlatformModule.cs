@@ -16,6 +16,7 @@ public sealed class PlatformModule : IZensarenModule, IViewAnnotations
         Documents.Documents.Register(r);
         Cde.CdeCommands.Register(r);
         StandardsLibrary.Register(r);
+        ParamFormulas.Register(r);
     }
 
     public IEnumerable<ViewMark> Marks(ViewContext c)

@@ -21,13 +21,13 @@ public static class BuildupText
         if (type.Header is { Length: > 0 } head) { lines.Add(head); roles.Add("header"); }
         foreach (var l in layers)
         {
-            var values = new JsonObject
+            var values = new Dictionary<string, string>
             {
                 ["description"] = l.Name, ["material"] = l.Name,
                 ["thickness"] = Standards.FormatDimension(l.Thickness, unit, -1, true),
             };
             var material = m.Get(l.Material) ?? new Entity(l.Material, Materials.Class, l.Name, []);
-            lines.Add(TagText.Fill(type.Template, m, material, values, units));
+            lines.Add(string.Join(" ", TagText.Lines(type.Template, m, material, values, units)));
             roles.Add("layer");
             entries.Add(new BuildupEntry(new JsonObject { ["index"] = l.Index, ["name"] = l.Name, ["thickness"] = l.Thickness, ["material"] = l.Material }));
         }

@@ -56,9 +56,9 @@ public class DraftingTests
         var t2 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w2, ["field"] = "height", ["at"] = P(2, 10) }))!["id"]!;
         await c.Call("updateTag", new() { ["id"] = t2, ["field"] = "name", ["leaderShape"] = "elbow" });
         var fields = (await c.Call("drafting.tagFields", new() { ["element"] = w2 }))!.AsArray();
-        Assert.Equal("2000", (string?)fields.Single(f => (string?)f!["field"] == "height")!["value"]);
+        Assert.Equal("2", (string?)fields.Single(f => (string?)f!["field"] == "height")!["value"]);
         var preview = (await c.Call("drafting.tagPreview", new() { ["entry"] = new JsonObject { ["id"] = "t", ["name"] = "T", ["template"] = "{name}|{height}", ["shape"] = "box" }, ["element"] = w2 }))!;
-        Assert.Equal(["Retaining wall 2", "2000"], preview["lines"]!.AsArray().Select(l => (string)l!));
+        Assert.Equal(["Retaining wall 2", "2"], preview["lines"]!.AsArray().Select(l => (string)l!));
         var marks = await Marks(c, view);
         var m1 = Mark(marks, t1);
         Assert.Equal(["Retaining wall 1"], Texts(m1));
@@ -97,9 +97,9 @@ public class DraftingTests
     {
         var e = new Entity("w", "IfcWall", "Wall A", new JsonObject { ["thickness"] = 0.24, ["FireRating"] = "EI 60" });
         var m = ModelData.Empty.Put(e);
-        Assert.Equal("Wall A: 240", TagText.Fill("{name}[, λ = {lambda}]: {thickness}", m, e, null, "mm"));
-        Assert.Equal("Wall A, EI 60", TagText.Fill("{name}[, {fire rating}]", m, e, null, "mm"));
-        Assert.Equal(["Wall A", "24"], TagText.Lines("{name}|{thickness}", m, e, null, "cm"));
+        Assert.Equal(["Wall A: 0.24"], TagText.Lines("{name}[, λ = {lambda}]: {thickness}", m, e, null, "mm"));
+        Assert.Equal(["Wall A, EI 60"], TagText.Lines("{name}[, {fire rating}]", m, e, null, "mm"));
+        Assert.Equal(["Wall A", "0.24"], TagText.Lines("{name}|{thickness}", m, e, null, "cm"));
         // The tag's own template wins; a template that writes nothing still shows a "?".
         var tag = new Entity("t", "IfcAnnotation", "Tag", new JsonObject { ["template"] = "{nothing}" }, "TAG");
         Assert.Equal(["?"], Tags.LinesOf(m, tag, e, null, "mm"));

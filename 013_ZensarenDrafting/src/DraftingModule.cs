@@ -15,6 +15,7 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
     {
         Tags.Register(r);
         r.Service<IViewAnnotations>(this);
+        r.Service<IElementPlacement>(new Cad.AnnotationPlacement());
         r.Command("addText", "Text", AddText);
         r.Command("addDimension", "Dimension", AddDimension);
         r.Command("updateDimension", "Change dimension", UpdateDimension);

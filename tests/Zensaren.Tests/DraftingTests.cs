@@ -119,4 +119,55 @@ public class DraftingTests
         Assert.Equal("1:2", DimensionKinds.FormatSlope(0.5, "ratio"));
         Assert.Equal("∞", DimensionKinds.FormatSlope(double.PositiveInfinity, "auto"));
     }
+
+    [Fact]
+    public async Task TagsTextsAndDimensionsMoveAndCopyThroughTheEnginesMove()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var (w1, _, view) = await Site(c);
+        var tag = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w1, ["field"] = "name", ["arrowSide"] = 0 }))!["id"]!;
+        var text = (string)(await c.Call("addText", new() { ["viewId"] = view, ["at"] = P(1, 3), ["text"] = "Note" }))!["id"]!;
+        var dim = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(10, 0)), ["refs"] = new JsonArray(w1, w1), ["at"] = P(0, -2) }))!["id"]!;
+        Assert.Contains("goes nowhere", await c.Refused("move", new() { ["ids"] = new JsonArray(tag) }));
+        await c.Call("move", new() { ["ids"] = new JsonArray(tag, text, dim), ["by"] = P(1, 2) });
+        var copies = (await c.Call("move", new() { ["ids"] = new JsonArray(tag, text, dim), ["by"] = P(0, -30), ["copy"] = true }))!["ids"]!.AsArray();
+        var marks = await Marks(c, view);
+        // The tag's end stays on its wall, which stays; the dimension's line slides across only.
+        Assert.Equal("[4,2]", Mark(marks, tag)["data"]!["at"]!.ToJsonString());
+        Assert.Equal("[5,0]", Mark(marks, tag)["data"]!["end"]!.ToJsonString());
+        Assert.Equal("[2,5]", Mark(marks, text)["texts"]![0]!["at"]!.ToJsonString());
+        Assert.Equal("[0,0]", Mark(marks, dim)["data"]!["at"]!.ToJsonString());
+        Assert.Equal("[2,-25]", Mark(marks, (string)copies[1]!)["texts"]![0]!["at"]!.ToJsonString());
+        Assert.Equal("[0,-30]", Mark(marks, (string)copies[2]!)["data"]!["at"]!.ToJsonString());
+        Assert.Equal(["10000"], Texts(Mark(marks, (string)copies[2]!)));
+    }
+
+    [Fact]
+    public void AnAnnotationIsCarriedRigidly()
+    {
+        var turn = Placement2D.Of(default, Math.PI / 2, default, false, 0);
+        var mirror = Placement2D.Of(default, 0, default, true, Math.PI / 2);
+        var m = ModelData.Empty;
+        // A text's point turns with the move and its angle turns by as much, in degrees.
+        var text = new Entity("t", "IfcAnnotation", "Text", new JsonObject { ["at"] = P(1, 0), ["angle"] = 10 }, "TEXT");
+        var a = AnnotationPlacement.Carry(m, text, turn, new HashSet<string>());
+        Assert.Equal(0, (double)a["at"]![0]!, 9);
+        Assert.Equal(100, (double)a["angle"]!, 9);
+        // A tag's end stays while its element stays, and goes along when the element does.
+        var tag = new Entity("g", "IfcAnnotation", "Tag", new JsonObject { ["element"] = "w", ["at"] = P(1, 1), ["end"] = P(2, 2) }, "TAG");
+        m = m.Put(new Entity("w", "IfcWall", "W", []));
+        Assert.Equal("[2,2]", AnnotationPlacement.Carry(m, tag, turn, new HashSet<string>())["end"]!.ToJsonString());
+        Assert.Equal(-2, (double)AnnotationPlacement.Carry(m, tag, turn, new HashSet<string> { "w" })["end"]![0]!, 9);
+        // A mirrored arc runs the other way round: its ends trade places.
+        var arc = (Arc)AnnotationPlacement.Map(new Arc(new Vec2(0, 0), 1, 0, Math.PI / 2), mirror);
+        Assert.Equal(Math.PI / 2, arc.Start, 9);
+        Assert.Equal(Math.PI, arc.End, 9);
+        Assert.Equal(Math.PI / 2, arc.Sweep, 9);
+        // An angle's vertex goes with its sides.
+        var angle = new Entity("d", "IfcAnnotation", "Dimension", new JsonObject { ["dimKind"] = "angular", ["c"] = P(1, 0), ["a"] = P(2, 0), ["b"] = P(1, 1), ["at"] = P(2, 1) }, "DIMENSION");
+        var vertex = Args.PointOf(AnnotationPlacement.Carry(m, angle, turn, new HashSet<string>())["c"]);
+        Assert.Equal(0, vertex.X, 9);
+        Assert.Equal(1, vertex.Y, 9);
+    }
 }

@@ -118,7 +118,7 @@ public sealed class AnnotationPlacement : IElementPlacement
                         .Select(o => o is { } v ? t.Dir(v) : (Vec2?)null).ToList());
                 }
                 else
-                    foreach (string key in new[] { "a", "b", "at" })
+                    foreach (string key in new[] { "a", "b", "c", "at" })
                         if (a[key] is JsonArray) a[key] = J(t.Point(P(a[key]!)));
                 break;
         }
@@ -150,7 +150,7 @@ public sealed class AnnotationPlacement : IElementPlacement
     {
         // A draft is checked before its attrs are rewritten.
         if (e.PredefinedType == "DRAFT") Drafts.Require(ctx.Model, e.Id);
-        ctx.Replace(e.With(a: Carry(ctx.Model, e, t, moving)));
+        ctx.Replace(e.With(attrs: Carry(ctx.Model, e, t, moving)));
     }
 
     public string Copy(ICommandContext ctx, Entity e, Placement2D t)

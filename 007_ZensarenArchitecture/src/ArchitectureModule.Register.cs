@@ -43,6 +43,7 @@ public sealed partial class ArchitectureModule
         r.Quantities("IfcDoor", (e, g, m) => FillQuantities(e, m, "Qto_DoorBaseQuantities"));
         r.Quantities("IfcWindow", (e, g, m) => FillQuantities(e, m, "Qto_WindowBaseQuantities"));
         r.Service<IElementPlacement>(new WallPlacement());
+        r.Service<IWallOpenings>(new WallOpenings());
         r.Service<IPathElements>(new WallPaths());
         r.Service<IViewAnnotations>(this);
 

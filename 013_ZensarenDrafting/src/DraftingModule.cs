@@ -71,13 +71,22 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
         return attrs;
     }
 
+    /// <summary>What a dimension keeps beside what its kind checks: its typed text, and its own style
+    /// overrides (<c>o.*</c>, which the style resolvers read).</summary>
+    static void Keep(JsonObject attrs, JsonObject a)
+    {
+        if ((string?)a["text"] is { Length: > 0 } text) attrs["text"] = text;
+        foreach (var (key, v) in a)
+            if (key.StartsWith("o.", StringComparison.Ordinal) && v is JsonValue) attrs[key] = v.DeepClone();
+    }
+
     /// <summary><c>addDimension {viewId, dimKind?, …}</c>: a linear or aligned one through its points, or one
     /// of the other kinds through what it measures.</summary>
     static JsonNode AddDimension(ICommandContext ctx, JsonObject a)
     {
         var view = View(ctx, a);
         var attrs = DimensionKinds.Attrs(ctx, view.Id, a) ?? Plain(ctx.Model, view.Id, a);
-        if ((string?)a["text"] is { Length: > 0 } text) attrs["text"] = text;
+        Keep(attrs, a);
         var e = new Entity(ctx.NewId(), "IfcAnnotation", "Dimension", attrs, "DIMENSION");
         ctx.Add(e);
         return new JsonObject { ["id"] = e.Id };
@@ -97,7 +106,7 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
             foreach (var (key, v) in given) merged[key] = v?.DeepClone();
             var viewId = dim.Str("viewId") ?? "";
             var attrs = DimensionKinds.Attrs(ctx, viewId, merged) ?? Plain(ctx.Model, viewId, merged);
-            if ((string?)merged["text"] is { Length: > 0 } text) attrs["text"] = text;
+            Keep(attrs, merged);
             dim = dim.With(attrs: attrs);
             ctx.Replace(dim);
         }

@@ -93,6 +93,28 @@ public class DraftingTests
     }
 
     [Fact]
+    public async Task ADimensionAcrossADoorShowsItsHeightAndABuildUpIsWrittenFromAWallTypesLayers()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var layers = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.24, ["core"] = true }, new JsonObject { ["material"] = "Insulation", ["thickness"] = 0.1 });
+        var wall = (string)(await c.Call("addWall", new() { ["points"] = new JsonArray(P(0, 0), P(10, 0)), ["layers"] = layers }))!["ids"]![0]!;
+        await c.Call("addDoor", new() { ["wallId"] = wall, ["along"] = 3, ["width"] = 1, ["height"] = 2.1 });
+        await c.Call("addWindow", new() { ["wallId"] = wall, ["along"] = 7, ["width"] = 1.2, ["height"] = 1.4, ["sill"] = 0.9 });
+        var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
+        var dim = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["at"] = P(0, -2), ["o.openingHeight"] = "hp",
+            ["points"] = new JsonArray(P(0, 0), P(2.5, 0), P(3.5, 0), P(6.4, 0), P(7.6, 0), P(10, 0)) }))!["id"]!;
+        var preview = (await c.Call("drafting.buildupPreview", new()))!;
+        Assert.Equal("IfcWallType", (string?)preview["sample"]!["class"]);
+        Assert.Equal(["EXTERIOR", "• Brick: 240 mm", "• Insulation: 100 mm", "INTERIOR"], preview["texts"]!.AsArray().Select(t => (string)t!["text"]!));
+        Assert.Equal(2, preview["mids"]!.AsArray().Count);
+        var tag = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = wall, ["kind"] = "buildup", ["at"] = P(5, 3) }))!["id"]!;
+        var marks = await Marks(c, view);
+        Assert.Equal(["2500", "1000", "h=2100", "2900", "1200", "h=1400", "p=900", "2400"], Texts(Mark(marks, dim)));
+        Assert.Contains("• Insulation: 100 mm", Texts(Mark(marks, tag)));
+    }
+
+    [Fact]
     public void TemplatesDropAnOptionalPartWhoseFieldIsEmptyAndBreakAtBars()
     {
         var e = new Entity("w", "IfcWall", "Wall A", new JsonObject { ["thickness"] = 0.24, ["FireRating"] = "EI 60" });

@@ -55,6 +55,7 @@ public class DraftingTests
         var t1 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w1, ["field"] = "{name}", ["arrowSide"] = 0 }))!["id"]!;
         var t2 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w2, ["field"] = "height", ["at"] = P(2, 10) }))!["id"]!;
         await c.Call("updateTag", new() { ["id"] = t2, ["field"] = "name", ["leaderShape"] = "elbow" });
+        Assert.Contains("Which element", await c.Refused("drafting.tagFields", new() { ["element"] = "nothing" }));
         var fields = (await c.Call("drafting.tagFields", new() { ["element"] = w2 }))!.AsArray();
         Assert.Equal("2", (string?)fields.Single(f => (string?)f!["field"] == "height")!["value"]);
         var preview = (await c.Call("drafting.tagPreview", new() { ["entry"] = new JsonObject { ["id"] = "t", ["name"] = "T", ["template"] = "{name}|{height}", ["shape"] = "box" }, ["element"] = w2 }))!;
@@ -180,7 +181,10 @@ public class DraftingTests
         var tag = new Entity("g", "IfcAnnotation", "Tag", new JsonObject { ["element"] = "w", ["at"] = P(1, 1), ["end"] = P(2, 2) }, "TAG");
         m = m.Put(new Entity("w", "IfcWall", "W", []));
         Assert.Equal("[2,2]", AnnotationPlacement.Carry(m, tag, turn, new HashSet<string>())["end"]!.ToJsonString());
-        Assert.Equal(-2, (double)AnnotationPlacement.Carry(m, tag, turn, new HashSet<string> { "w" })["end"]![0]!, 9);
+        tag = tag.With(attrs: new JsonObject { ["element"] = "w", ["at"] = P(1, 1), ["end"] = P(2, 2), ["hold"] = P(2, 2) });
+        var both = AnnotationPlacement.Carry(m, tag, turn, new HashSet<string> { "w" });
+        Assert.Equal(-2, (double)both["end"]![0]!, 9);
+        Assert.Equal(-2, (double)both["hold"]![0]!, 9);
         // A mirrored arc runs the other way round: its ends trade places.
         var arc = (Arc)AnnotationPlacement.Map(new Arc(new Vec2(0, 0), 1, 0, Math.PI / 2), mirror);
         Assert.Equal(Math.PI / 2, arc.Start, 9);

@@ -89,6 +89,9 @@ public sealed class AnnotationPlacement : IElementPlacement
                 // with no element, an element that moves, or one that no longer exists.
                 if (a["end"] is JsonArray && ((string?)a["element"] is not string te || TagHold.Moves(m, te, moving) || m.Get(te) == null))
                     a["end"] = J(t.Point(P(a["end"]!)));
+                // Where the element stood goes with it, so the tag doesn't follow it a second time.
+                if (a["hold"] is JsonArray && (string?)a["element"] is string he && TagHold.Moves(m, he, moving))
+                    a["hold"] = J(t.Point(P(a["hold"]!)));
                 break;
             case "SYMBOL":
                 SymbolInstances.Carry(a, OnPaper(m, a, t));

@@ -46,6 +46,7 @@ public sealed partial class ArchitectureModule
         r.Service<IWallOpenings>(new WallOpenings());
         r.Service<IPathElements>(new WallPaths());
         r.Service<IViewAnnotations>(this);
+        Stairs.StairsModule.Register(r); Stairs.StairRuleSection.Register(r); Rooms.Register(r); RoomFinishes.Register(r);
 
         r.Command("addWall", "Add walls", AddWalls);
         r.Command("updateWall", "Change a wall", UpdateWall);
@@ -65,7 +66,7 @@ public sealed partial class ArchitectureModule
         r.Command("addWindow", "Add a window", (ctx, a) => AddFill(ctx, a, "window"));
     }
 
-    public IEnumerable<ViewMark> Marks(ViewContext c) => [];
+    public IEnumerable<ViewMark> Marks(ViewContext c) => Stairs.StairMarks.Marks(c);
 
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");

@@ -185,6 +185,13 @@ public class DraftingTests
         var both = AnnotationPlacement.Carry(m, tag, turn, new HashSet<string> { "w" });
         Assert.Equal(-2, (double)both["end"]![0]!, 9);
         Assert.Equal(-2, (double)both["hold"]![0]!, 9);
+        // A tag whose wall moved on its own turns about where it is drawn, and holds the wall where it is now.
+        m = m.Put(new Entity("w", "IfcWall", "W", new JsonObject { ["start"] = P(0, 1), ["end"] = P(4, 1) }));
+        tag = tag.With(attrs: new JsonObject { ["element"] = "w", ["at"] = P(2, -1), ["hold"] = P(2, 0) });
+        var turned = AnnotationPlacement.Carry(m, tag, Placement2D.Of(default, Math.PI / 2, new Vec2(2, 1), false, 0), new HashSet<string>());
+        Assert.Equal(3, Args.PointOf(turned["at"]).X, 9);
+        Assert.Equal(1, Args.PointOf(turned["at"]).Y, 9);
+        Assert.Equal("[2,1]", turned["hold"]!.ToJsonString());
         // A mirrored arc runs the other way round: its ends trade places.
         var arc = (Arc)AnnotationPlacement.Map(new Arc(new Vec2(0, 0), 1, 0, Math.PI / 2), mirror);
         Assert.Equal(Math.PI / 2, arc.Start, 9);

@@ -83,6 +83,13 @@ public sealed class AnnotationPlacement : IElementPlacement
                     h["loops"] = new JsonArray([.. Drafts.HatchLoops(e).Select(l => (JsonNode)new JsonArray([.. l.Select(q => (JsonNode)J(t.Point(q)))]))]);
                 break;
             case "TAG" or "LEGEND":
+                // A tag that has followed its element since it was tagged moves from where it is drawn.
+                if ((string?)a["element"] is string fe && !TagHold.Moves(m, fe, moving) && m.Get(fe) is { } held
+                    && TagHold.Follow(m, e, held, new(1, 0, 0), new(0, 1, 0), true) is { } follow && TagHold.PointOf(held) is { } now)
+                {
+                    foreach (var key in new[] { "at", "elbow", "end" }) if (a[key] is JsonArray) a[key] = J(follow(P(a[key]!)));
+                    a["hold"] = J(now);
+                }
                 a["at"] = J(t.Point(P(a["at"]!)));
                 if (a["elbow"] is JsonArray) a["elbow"] = J(t.Point(P(a["elbow"]!)));
                 // An end tied to an element that stays put keeps its point; it is carried only

@@ -12,6 +12,7 @@ public static class GarageDoors
         int panels = Math.Max(1, (int)Math.Ceiling(spec.Height / PanelHeight - 1e-9));
         yield return ("PanelCount", panels, "COUNT");
         yield return ("PanelArea", spec.Width * spec.Height, "AREA");
-        yield return ("TrackLength", 2 * (spec.Height + spec.Height), "LENGTH");
+        // Two tracks up the jambs and two back under the ceiling, each as long as the door is high.
+        yield return ("TrackLength", 4 * spec.Height, "LENGTH");
     }
 }

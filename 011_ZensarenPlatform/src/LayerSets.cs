@@ -35,11 +35,16 @@ public static class LayerSets
         var bands = new List<Band>();
         if (e.Str("layerAxis") == "AXIS3")
         {
-            // Down from the top: layer 0 on top, each next one under it.
-            double to = offset;
-            for (int i = 0; i < layers.Count; i++) { bands.Add(new(i, to - layers[i].Thickness, to, layers[i].Core, layers[i].Material, layers[i].Name)); to -= layers[i].Thickness; }
-            bands.Reverse();
-            return bands;
+            // Down from the reference: layer 0 on top, each next one under it; laid upwards, layer 0 at the bottom.
+            bool down = e.Str("layerSense") != "up";
+            double at = offset;
+            for (int i = 0; i < layers.Count; i++)
+            {
+                double next = down ? at - layers[i].Thickness : at + layers[i].Thickness;
+                bands.Add(new(i, Math.Min(at, next), Math.Max(at, next), layers[i].Core, layers[i].Material, layers[i].Name));
+                at = next;
+            }
+            return [.. bands.OrderBy(b => b.From)];
         }
         // Across the axis, centred on it; a flip lays layer 0 on the left face.
         bool flip = e.Bool("layerFlip");
@@ -97,6 +102,7 @@ public static class LayerSets
         var a = e.CloneAttrs();
         a["layerAxis"] = axis;
         a["layerOffset"] = offset(e, type);
+        a["layerSense"] = down ? "down" : "up";
         edit.Replace(e.With(attrs: a));
     }
 }

@@ -45,7 +45,7 @@ public sealed record AnalysisSettings(string Shells = "both", double MeshSize = 
         string s = (string?)a["shells"] is { } v && ShellChoices.Contains(v) ? v : "both";
         // A mesh that is out of range, non-finite or not a number falls back to 0.50 m, so a bad
         // stored value never reaches the checks. For example, 0.04 or 6 reads as 0.5.
-        double e = a["meshSize"].Number() is { } g && double.IsFinite(g) && g is >= MinMesh and <= MaxMesh
+        double e = Json.Number(a["meshSize"]) is { } g && double.IsFinite(g) && g is >= MinMesh and <= MaxMesh
             ? g : DefaultMesh;
         return new(s, e);
     }
@@ -84,7 +84,7 @@ public sealed record AnalysisSettings(string Shells = "both", double MeshSize = 
         {
             // Bounds are inclusive: 0.05 and 5 are accepted.
             if (a["meshSize"] is null) o.Remove("meshSize");
-            else if (a["meshSize"].Number() is { } e && double.IsFinite(e) && e is >= MinMesh and <= MaxMesh)
+            else if (Json.Number(a["meshSize"]) is { } e && double.IsFinite(e) && e is >= MinMesh and <= MaxMesh)
                 o["meshSize"] = e;
             else throw new CommandException(
                 $"The mesh size is a length in metres from {MinMesh.ToString(CultureInfo.InvariantCulture)} to "

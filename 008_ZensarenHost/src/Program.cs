@@ -20,6 +20,7 @@ public static class Program
         new Zensaren.Civil.CivilModule(),
         new Zensaren.Studio.StudioModule(),
         new Zensaren.Structure.StructureModule(),
+        new Zensaren.Analysis.AnalysisModule(),
         new Zensaren.Cost.CostModule(),
         new ScriptingModule(),
     ];

@@ -12,6 +12,7 @@ public static class CoreQueries
     public static void Register(IModuleRegistry r, Session s)
     {
         LineworkConversion.Register(r);
+        TableImport.Register(r);
         r.Query("quantities", (q, a) =>
         {
             string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");

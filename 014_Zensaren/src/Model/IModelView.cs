@@ -16,4 +16,8 @@ public interface IModelView
     Entity? RelatingOf(string id, string kind);
     /// <summary>The elements related to the element by relations of that kind.</summary>
     IEnumerable<Entity> RelatedOf(string id, string kind);
+    /// <summary>How many times the view has changed in place: a cache of what was worked out from it
+    /// holds while this stays. A version that never changes (ModelData) keeps 0, since a change makes
+    /// another version.</summary>
+    long Revision => 0;
 }

@@ -7,7 +7,7 @@ namespace Zensaren.Model;
 public static class Json
 {
     /// <summary>A finite number, whether parsed or built in code, or null for anything else.</summary>
-    public static double? Number(this JsonNode? node)
+    public static double? Number(JsonNode? node)
     {
         if (node is not JsonValue v || v.GetValueKind() != JsonValueKind.Number) return null;
         double d = v.TryGetValue(out double x) ? x

@@ -37,6 +37,7 @@ public sealed class Session : IDeliveries
         Product = product;
         History.Clear(Data);
         Registry.Service<ISolidBooleans>(new SolidBooleans());
+        Registry.Service<IGeometryProducers>(Registry);
         CoreQueries.Register(Registry, this);
         foreach (IZensarenModule m in modules)
         {

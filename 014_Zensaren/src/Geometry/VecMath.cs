@@ -1,17 +1,15 @@
 namespace Zensaren.Geometry;
 
-/// <summary>Vector sums over a polygon in space.</summary>
+/// <summary>Vector sums over polygons in space.</summary>
 public static class VecMath
 {
-    /// <summary>Newell's normal of a polygon: its direction is the polygon's facing, its length
-    /// the polygon's area.</summary>
-    public static Vec3 NewellNormal(IReadOnlyList<Vec3> points)
+    /// <summary>The polygon's normal by Newell's sums, as long as the polygon's area.</summary>
+    public static Vec3 NewellNormal(IReadOnlyList<Vec3> ring)
     {
         double x = 0, y = 0, z = 0;
-        for (int i = 0; i < points.Count; i++)
+        for (int i = 0; i < ring.Count; i++)
         {
-            var a = points[i];
-            var b = points[(i + 1) % points.Count];
+            Vec3 a = ring[i], b = ring[(i + 1) % ring.Count];
             x += (a.Y - b.Y) * (a.Z + b.Z);
             y += (a.Z - b.Z) * (a.X + b.X);
             z += (a.X - b.X) * (a.Y + b.Y);

@@ -28,7 +28,7 @@ public sealed class StructureModule : IZensarenModule
             var at = Place.P(a, "x", "y");
             var section = SectionOf(a);
             var type = Place.TypeFor(ctx, a, "IfcColumnType",
-                () => Columns.CreateType(ctx, null, section ?? Section.Rectangle(0.3, 0.3), null), Fits(section));
+                () => Columns.CreateType(ctx, null, section ?? Section.Rectangle(0.3, 0.3), null, MaterialOf(a) ?? "Reinforced concrete"), Fits(section, ctx, a));
             var attrs = new JsonObject { ["at"] = Place.Json2(at), ["rotation"] = Json.Number(a["rotation"]) ?? 0 };
             if (Json.Number(a["height"]) is { } h)
                 attrs["height"] = h > 0 ? h : throw new CommandException("A column's height is more than nothing.");
@@ -42,7 +42,7 @@ public sealed class StructureModule : IZensarenModule
             var curve = CurveOf(a, "A beam");
             var section = SectionOf(a);
             var type = Place.TypeFor(ctx, a, "IfcBeamType",
-                () => Beams.CreateType(ctx, "", section ?? Section.Rectangle(0.3, 0.5), "Reinforced concrete"), Fits(section));
+                () => Beams.CreateType(ctx, "", section ?? Section.Rectangle(0.3, 0.5), MaterialOf(a) ?? "Reinforced concrete"), Fits(section, ctx, a));
             var attrs = Ends(curve);
             if (Json.Number(a["topOffset"]) is { } off) attrs["topOffset"] = off;
             return Add(ctx, storey, type, "IfcBeam", "BEAM", a, attrs);
@@ -85,6 +85,13 @@ public sealed class StructureModule : IZensarenModule
     /// <summary>A type fits a section asked for when it has that very section; without one, any type does.</summary>
     private static Func<Entity, bool>? Fits(Section? s) => s is null ? null
         : t => Section.From(t.Attrs["section"])?.ToJson().ToJsonString() == s.ToJson().ToJsonString();
+
+    /// <summary>The material a member is asked in, by its name (a class such as „Concrete C30/37” or „Steel S355” gives the analysis its values).</summary>
+    private static string? MaterialOf(JsonObject a) => ((string?)a["material"])?.Trim() is { Length: > 0 } m ? m : null;
+
+    /// <summary>A type fits the section and the material asked for, each when asked.</summary>
+    private static Func<Entity, bool>? Fits(Section? s, ICommandContext ctx, JsonObject a) => MaterialOf(a) is not { } material ? Fits(s)
+        : t => (Fits(s)?.Invoke(t) ?? true) && string.Equals(ctx.Model.Get(t.Str("material") ?? "")?.Name, material, StringComparison.OrdinalIgnoreCase);
 
     private static double Size(JsonObject a, string key, double or) =>
         Json.Number(a[key]) is not { } v ? or : v > 0 ? v : throw new CommandException($"The {key} is more than nothing.");

@@ -1,11 +1,109 @@
+using System.Text.Json.Nodes;
+using Zensaren.Analysis;
 using Zensaren.Analysis.Solver;
 using Zensaren.Geometry;
+using CommandException = Zensaren.Platform.CommandException;
+using TableImport = Zensaren.Platform.TableImport;
+using TableUnits = Zensaren.Platform.TableUnits;
 
 namespace Zensaren.Tests;
 
 /// The structural analysis: its factorizers, the frame solver's bars, the combinations.
 public class AnalysisTests
 {
+    static JsonObject Rect(double w, double d) => new() { ["kind"] = "rectangle", ["width"] = w, ["depth"] = d };
+
+    /// Two columns 3 m tall and a 6 m beam on them, of C30/37; a 20 kN point load at midspan in G1
+    /// (permanent) and 10 kN/m along the beam in Q1 (imposed, category A).
+    static async Task<(string Beam, string G, string Q)> Portal(Engine.Client c)
+    {
+        foreach (var x in new[] { 0, 6 })
+            await c.Call("structure.addColumn", new() { ["x"] = x, ["y"] = 0, ["section"] = Rect(0.3, 0.3), ["material"] = "Concrete C30/37" });
+        var beam = (string)(await c.Call("structure.addBeam", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 6, ["y2"] = 0, ["section"] = Rect(0.3, 0.5), ["material"] = "Concrete C30/37" }))!["id"]!;
+        var g = (string)(await c.Call("analysis.addCase", new() { ["code"] = "G1", ["name"] = "Finishes", ["actionType"] = "PERMANENT_G" }))!["id"]!;
+        var q = (string)(await c.Call("analysis.addCase", new() { ["code"] = "Q1", ["name"] = "Imposed", ["category"] = "A" }))!["id"]!;
+        Assert.Contains("already", await c.Refused("analysis.addCase", new() { ["code"] = "g1" }));
+        await c.Call("analysis.addPointLoad", new() { ["caseId"] = g, ["storeyId"] = "storey", ["value"] = 20, ["at"] = new JsonArray(3, 0), ["z"] = 3 });
+        await c.Call("analysis.addLineLoad", new() { ["caseName"] = "Q1", ["storeyId"] = "storey", ["value"] = 10, ["a"] = new JsonArray(0, 0), ["b"] = new JsonArray(6, 0), ["z"] = 3 });
+        return (beam, g, q);
+    }
+
+    [Fact]
+    public async Task APortalFramesCasesBalanceAndItsBeamGivesTheHandCalculationsMomentAndDeflection()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var (beam, g, q) = await Portal(c);
+        var run = (await c.Call("analysis.run"))!;
+        Assert.True((bool)run["ok"]!, run.ToJsonString());
+        foreach (var k in run["cases"]!.AsArray())
+            Assert.True((bool)k!["balanced"]!);
+        Assert.Equal(-20, (double)run["cases"]![0]!["sumLoads"]![2]!, 6);
+        Assert.Equal(60, (double)run["cases"]![1]!["sumReactions"]![2]!, 6);
+        // The beam's ends are pinned on the columns: a simple span. E = 33 GPa, G = E/2.4, shear area 5/6 A.
+        double ei = 33e6 * 0.3 * Math.Pow(0.5, 3) / 12, gas = 33e6 / 2.4 * 5 / 6 * 0.15;
+        var point = (await c.Call("analysis.results", new() { ["case"] = g, ["elementId"] = beam }))!["frames"]![0]!;
+        Assert.Equal(20 * 6 / 4.0, (double)point["stations"]![5]!["M3"]!, 4);
+        Assert.Equal(20 * 216 / (48 * ei) + 20 * 6 / (4 * gas), (double)point["deflection"]!["max"]!, 7);
+        var line = (await c.Call("analysis.results", new() { ["case"] = "Q1", ["elementId"] = beam }))!["frames"]![0]!;
+        Assert.Equal(10 * 36 / 8.0, (double)line["stations"]![5]!["M3"]!, 4);
+        Assert.Equal(5 * 10 * Math.Pow(6, 4) / (384 * ei) + 10 * 36 / (8 * gas), (double)line["deflection"]!["max"]!, 7);
+        Assert.Contains("no load case", await c.Refused("analysis.results", new() { ["case"] = "Q9" }));
+    }
+
+    [Fact]
+    public async Task TheCombinationsAreListedAndAnEnvelopeAndABeamsMomentDiagramRead()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var (beam, _, q) = await Portal(c);
+        var run = (await c.Call("analysis.run"))!;
+        Assert.Equal(["1.35 G1 + 1.5 Q1", "1.35 G1", "G1 + Q1", "G1 + 0.5 Q1", "G1 + 0.3 Q1"],
+            run["combinations"]!.AsArray().Select(x => (string)x!["name"]!));
+        // The ULS envelope's greatest midspan moment is 1.35·30 + 1.5·45.
+        var uls = (await c.Call("analysis.results", new() { ["envelope"] = "uls", ["elementId"] = beam }))!;
+        Assert.Equal(108, (double)uls["frames"]![0]!["extremes"]!["M3"]!["max"]!, 4);
+        Assert.Contains("„uls” or „sls”", await c.Refused("analysis.results", new() { ["envelope"] = "alr" }));
+        var diagram = (await c.Call("analysis.diagram", new() { ["combination"] = "slsc/" + q, ["quantity"] = "M3", ["elementId"] = beam }))!;
+        Assert.Equal(75, (double)diagram["max"]!, 4);
+        Assert.Equal("kN·m", (string?)diagram["unit"]);
+        Assert.Contains("not a quantity", await c.Refused("analysis.diagram", new() { ["case"] = q, ["quantity"] = "M9" }));
+    }
+
+    [Fact]
+    public async Task TheOptionsRefuseAMeshOutOfRangeAndTablesImportInAnotherLanguage()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        Assert.Contains("from 0.05 to 5", await c.Refused("analysis.options", new() { ["meshSize"] = 10 }));
+        Assert.Equal(1.0, (double)(await c.Call("analysis.options", new() { ["meshSize"] = 1, ["shells"] = "slabs" }))!["meshSize"]!);
+        // Romanian headings; the value's unit in its heading, another in a cell.
+        var cases = (await c.Call("table.import", new()
+        {
+            ["target"] = "analysis.cases",
+            ["rows"] = new JsonArray(new JsonArray("Caz", "Denumire", "Tip", "Sursă"), new JsonArray("G", "Permanentă", "permanentă", "greutate proprie"), new JsonArray("Z", "Zăpadă", "variabilă", "zăpadă")),
+        }))!;
+        Assert.Equal(2, cases["steps"]!.AsArray().Count);
+        Assert.Contains("Row 2", await c.Refused("table.import", new()
+        {
+            ["target"] = "analysis.loads",
+            ["rows"] = new JsonArray(new JsonArray("Tip", "Ipoteza", "Nivel", "x", "y", "Valoare [kN]", "Direcție"), new JsonArray("punct", "G", "Ground floor", "1", "2", "5", "stânga")),
+        }));
+        var loads = (await c.Call("table.import", new()
+        {
+            ["target"] = "analysis.loads",
+            ["rows"] = new JsonArray(
+                new JsonArray("Tip", "Ipoteza", "Nivel", "x (cm)", "y (cm)", "x1", "y1", "x2", "y2", "Valoare [kN]", "Direcție"),
+                new JsonArray("punct", "Z", "Ground floor", "250", "300", "", "", "", "", "12", "jos"),
+                new JsonArray("liniară", "U", "Ground floor", "", "", "0", "0", "6", "0", "450 daN/m", "")),
+        }))!;
+        var steps = loads["steps"]!.AsArray();
+        // The second row's case is new: made first, then its load takes it by name.
+        Assert.Equal(["analysis.addPointLoad", "analysis.addCase", "analysis.addLineLoad"], steps.Select(x => (string)x!["command"]!));
+        Assert.StartsWith("Point load 12 kN down at (2.5, 3)", (string)steps[0]!["label"]!);
+        Assert.StartsWith("Line load 4.5 kN/m down", (string)steps[2]!["label"]!);
+    }
+
     [Fact]
     public void BothFactorizersSolveAKnownSystemAndNameAZeroPivot()
     {
@@ -89,5 +187,49 @@ public class AnalysisTests
         var m = FrameSolver.Solve(loose);
         Assert.False(m.Ok);
         Assert.Equal("ux", FrameSolver.DofName(m.Mechanism!.Dof));
+    }
+
+    static LoadCase Case(string id, string type, string? source = null, string? exclusive = null, string? roofCpe = null, string? category = null) =>
+        new() { Id = id, Code = id, Name = id, ActionType = type, ActionSource = source, Exclusive = exclusive, RoofCpe = roofCpe,
+            Category = category ?? source switch { "SNOW_S" => "snow", "WIND_W" => "wind", _ => null } };
+
+    [Fact]
+    public void CombinationsTakeEachVariableInTurnAndExclusiveAlternativesOneAtATime()
+    {
+        LoadCase g = Case("G", "PERMANENT_G"), q = Case("Q", "VARIABLE_Q", category: "A"), empty = Case("E", "VARIABLE_Q"),
+            w1 = Case("W1", "VARIABLE_Q", "WIND_W", "wind"), w2 = Case("W2", "VARIABLE_Q", "WIND_W", "wind", roofCpe: "max");
+        var report = new LoadsReport
+        {
+            Model = new AnalyticalModel(), Cases = [g, q, empty, w1, w2],
+            Actions = [.. new[] { g, q, w1, w2 }.Select(c => new LoadAction("a" + c.Id, c.Id, "point", [Vec3.Zero], Vec3.UnitZ))],
+        };
+        var (list, notes) = Combinations.Of(report);
+        Assert.Contains(notes, n => n.StartsWith("„E” holds nothing"));
+        var uls = list.Where(c => c.Kind == "uls").ToDictionary(c => c.Key, c => c.Name);
+        // Q leads with each wind direction in turn; the two never act together.
+        Assert.Equal("1.35 G + 1.5 Q + 0.9 W1", uls["uls/Q+W1"]);
+        Assert.Equal("1.35 G + 1.5 Q + 0.9 W2", uls["uls/Q+W2"]);
+        Assert.Equal("1.35 G + 1.05 Q + 1.5 W1", uls["uls/W1"]);
+        Assert.DoesNotContain(list, c => c.Factors.Any(f => f.Case == w1) && c.Factors.Any(f => f.Case == w2));
+        // Only the wind that lifts takes G at its favourable 1.0.
+        Assert.Equal("G + 1.5 W1", uls["uls/wind-uplift"]);
+        Assert.Equal("G + 0.3 Q + 0.2 W1", list.Single(c => c.Key == "slsf/W1").Name);
+        // A companion at ψ2 = 0 acts in no frequent combination, so its alternatives make no second one.
+        Assert.Equal("G + 0.5 Q", list.Single(c => c.Key == "slsf/Q").Name);
+        Assert.Equal("G + 0.3 Q", list.Single(c => c.Key == "slsq").Name);
+    }
+
+    [Fact]
+    public void TableCellsReadTheirNumbersUnitsAndWords()
+    {
+        Assert.Equal((1.2, "kN/m²"), TableUnits.Split("1,2 kN/m²"));
+        Assert.Equal((-5, (string?)null), TableUnits.Split("-5"));
+        Assert.Null(TableUnits.Split("kN"));
+        Assert.Equal(("areaLoad", 0.01), TableUnits.Find("daN/m2") is { } u ? (u.Group, u.Def.Factor) : default);
+        Assert.Equal(0.01, TableUnits.Factor("length", "cm"));
+        Assert.Equal(1, TableUnits.Factor("length", "kN"));
+        Assert.Equal("flachenlast", TableImport.Norm("Flächen-Last"));
+        Assert.Equal([new Vec2(0, 0), new Vec2(6, 0), new Vec2(6, 0.5)], AnalysisTables.Points("(0 0); 600 0|600,50", 0.01));
+        Assert.Throws<CommandException>(() => AnalysisTables.Points("0 0; 6", 1));
     }
 }

@@ -40,7 +40,9 @@ public sealed partial class StructuralProblem
 		var opt     = AnalysisSettings.Of(m);
 		var problem = new FrameProblem();
 		var index   = new Dictionary<ANode, int>();
-		var materials = new Dictionary<string, StructuralMaterial>();
+		// Every material a bar or a panel names, with its values from the project or its name.
+		var materials = model.Frames.Select(f => f.Source.MaterialId).Concat(model.Shells.Select(s => s.Source.MaterialId))
+			.OfType<string>().Distinct().Select(id => m.Get(id)).OfType<Model.Entity>().ToDictionary(e => e.Id, e => StructuralMaterials.Of(m, e));
 		StructuralMaterial? Mat(string? id) => id is not null && materials.TryGetValue(id, out var x) ? x : null;
 
 		// The panels stand in for the nodes they hold, and a node of a panel is held in its plane.

@@ -71,6 +71,46 @@ public class AnalysisTests
     }
 
     [Fact]
+    public async Task ASlabOnFourColumnsIsMeshedAndItsContoursRead()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        // The columns' heads pinned, so the slab turns freely over them.
+        foreach (var (x, y) in new[] { (0, 0), (6, 0), (6, 6), (0, 6) })
+        {
+            var column = (await c.Call("structure.addColumn", new() { ["x"] = x, ["y"] = y, ["material"] = "Concrete C30/37" }))!["id"]!.DeepClone();
+            await c.Call("analysis.setReleases", new() { ["id"] = column, ["j"] = "pinned" });
+        }
+        Assert.Contains("six flags", await c.Refused("analysis.setReleases", new() { ["id"] = "z3", ["j"] = "loose" }));
+        var slab = (string)(await c.Call("addFloor", new()
+        {
+            ["points"] = new JsonArray(new JsonArray(0, 0), new JsonArray(6, 0), new JsonArray(6, 6), new JsonArray(0, 6)), ["offset"] = 3,
+            ["layers"] = new JsonArray(new JsonObject { ["material"] = "Concrete C30/37", ["thickness"] = 0.2, ["core"] = true }),
+        }))!["id"]!;
+        await c.Call("analysis.addCase", new() { ["code"] = "Q" });
+        await c.Call("analysis.addAreaLoad", new() { ["caseName"] = "Q", ["storeyId"] = "storey", ["value"] = 5, ["z"] = 3,
+            ["points"] = new JsonArray(new JsonArray(0, 0), new JsonArray(6, 0), new JsonArray(6, 6), new JsonArray(0, 6)) });
+        var run = (await c.Call("analysis.run"))!;
+        Assert.True((bool)run["ok"]!, run.ToJsonString());
+        Assert.Equal(144, (int)run["shells"]!["quads"]!);
+        var k = run["cases"]![0]!;
+        Assert.True((bool)k["balanced"]!);
+        Assert.Equal(-180, (double)k["sumLoads"]![2]!, 6);
+        // Held at its corners only, the slab sags most at its middle.
+        var w = (await c.Call("analysis.contours", new() { ["case"] = "Q", ["shellId"] = slab, ["quantity"] = "w" }))!;
+        var surface = w["surfaces"]![0]!;
+        Assert.Equal(169 * 3, surface["positions"]!.AsArray().Count);
+        var values = surface["values"]!.AsArray().Select(v => (double)v!).ToList();
+        var positions = surface["positions"]!.AsArray().Select(v => (double)v!).ToList();
+        int lowest = values.IndexOf(values.Min());
+        Assert.Equal((3.0, 3.0), (positions[3 * lowest], positions[3 * lowest + 1]));
+        // A square plate on its corners: w ≈ 0.0258·q·a⁴/D at its middle (Timoshenko's plates).
+        double d = 33e6 * 0.008 / (12 * (1 - 0.04));
+        Assert.Equal(0.0258 * 5 * Math.Pow(6, 4) / d, -values.Min(), 0.0004);
+        Assert.Contains("Say the quantity", await c.Refused("analysis.contours", new() { ["case"] = "Q", ["quantity"] = "wz" }));
+    }
+
+    [Fact]
     public async Task TheOptionsRefuseAMeshOutOfRangeAndTablesImportInAnotherLanguage()
     {
         await using var engine = await Engine.Start();

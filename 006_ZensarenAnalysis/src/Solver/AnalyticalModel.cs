@@ -1,5 +1,7 @@
+using Zensaren.Architecture;
 using Zensaren.Geometry;
 using Zensaren.Model;
+using Zensaren.Platform;
 using Zensaren.Structure;
 
 namespace Zensaren.Analysis.Solver;
@@ -9,7 +11,8 @@ namespace Zensaren.Analysis.Solver;
 /// column runs from its base to its top; a beam along its span at its top's level, its axis hung
 /// half its depth under it by rigid arms; a beam's end on a column's head shares the column's joint,
 /// and joints closer than a millimetre are one. A column's foot that stands on no other bar is
-/// fixed. Slabs and walls (Architecture's) join it as panels once that part is in the build.
+/// fixed. Architecture's floors are panels at their top's level, as thick as their core layer and of
+/// its material.
 /// </summary>
 public sealed class AnalyticalModel
 {
@@ -97,6 +100,17 @@ public sealed class AnalyticalModel
                     Source = new FrameSource(b.Name, b.Id, "beam", material, b.Bool("flipped"), new ASection(section.Name, section)),
                 });
             }
+        }
+        foreach (var slab in m.OfClass("IfcSlab"))
+        {
+            var outline = Slabs.Contour(slab);
+            if (outline.Count < 3) continue;
+            var top = Slabs.Top(m, slab);
+            var bands = LayerSets.BandsOf(m, slab.Id);
+            var core = bands?.FirstOrDefault(b => b.Core) ?? bands?.MaxBy(b => b.To - b.From);
+            var thickness = core is null ? slab.Num("thickness", 0.2) : core.To - core.From;
+            model.ShellList.Add(new AShell([.. outline.Select(p => model.NodeAt(new Vec3(p.X, p.Y, top)))],
+                new ShellSource("slab", slab.Id, core?.Material, thickness, slab.Name)));
         }
         // A foot that is no other bar's end stands on the ground, fixed.
         var ends = model.FrameList.Where(f => f.Source.Kind != "column").SelectMany(f => new[] { f.I, f.J })

@@ -4,9 +4,10 @@ namespace Zensaren.Analysis.Solver;
 
 /// <summary>
 /// A flat shell of three or four nodes (kN, m): a membrane and a Mindlin plate on the bilinear
-/// quadrilateral (a triangle as a quadrilateral whose last corner repeats), the bending by 2×2
-/// Gauss points and the transverse shear by one, so a thin plate does not lock; a small spring
-/// holds the turn about the normal that the plane itself does not stiffen.
+/// quadrilateral (a triangle as a quadrilateral whose last corner repeats), by 2×2 Gauss points;
+/// the transverse shear is tied to the sides' midpoints (MITC4), so a thin plate neither locks
+/// nor has modes that take no energy. A small spring holds the turn about the normal that the
+/// plane itself does not stiffen.
 /// </summary>
 public sealed class ShellElement
 {
@@ -49,8 +50,8 @@ public sealed class ShellElement
         _kl = LocalStiffness();
     }
 
-    // The shape functions, their x and y derivatives and the Jacobian's determinant at (ξ, η).
-    private (double[] N, double[] Dx, double[] Dy, double Det) Shape(double xi, double eta)
+    // The shape functions, their ξ, η, x and y derivatives, and the Jacobian at (ξ, η).
+    private (double[] N, double[] Dxi, double[] Deta, double[] Dx, double[] Dy, double Det, double[] J) Shape(double xi, double eta)
     {
         var n = new double[4];
         var dxi = new double[4];
@@ -75,7 +76,24 @@ public sealed class ShellElement
             dx[c] = (j22 * dxi[c] - j12 * deta[c]) / det;
             dy[c] = (-j21 * dxi[c] + j11 * deta[c]) / det;
         }
-        return (n, dx, dy, det);
+        return (n, dxi, deta, dx, dy, det, [j11, j12, j21, j22]);
+    }
+
+    // A covariant transverse shear at (ξ, η), along ξ or along η: ∂w/∂s + x_s·βx + y_s·βy, where
+    // the normal turns by βx = θy and βy = −θx.
+    private double[] Covariant(double xi, double eta, bool alongXi)
+    {
+        var (n, dxi, deta, _, _, _, j) = Shape(xi, eta);
+        var row = new double[Size];
+        double xs = alongXi ? j[0] : j[2], ys = alongXi ? j[1] : j[3];
+        for (int c = 0; c < 4; c++)
+        {
+            int at = 6 * _corner[c];
+            row[at + 2] += alongXi ? dxi[c] : deta[c];
+            row[at + 4] += n[c] * xs;
+            row[at + 3] -= n[c] * ys;
+        }
+        return row;
     }
 
     private double[,] Plane(double k)
@@ -87,7 +105,7 @@ public sealed class ShellElement
     // The strains at (ξ, η), rows: εx, εy, γxy, κx, κy, κxy, γxz, γyz; columns: the local degrees.
     private double[,] Strains(double xi, double eta)
     {
-        var (n, dx, dy, _) = Shape(xi, eta);
+        var (_, _, _, dx, dy, det, j) = Shape(xi, eta);
         var b = new double[8, Size];
         for (int c = 0; c < 4; c++)
         {
@@ -99,8 +117,17 @@ public sealed class ShellElement
             b[3, at + 4] += dx[c];
             b[4, at + 3] -= dy[c];
             b[5, at + 4] += dy[c]; b[5, at + 3] -= dx[c];
-            b[6, at + 2] += dx[c]; b[6, at + 4] += n[c];
-            b[7, at + 2] += dy[c]; b[7, at + 3] -= n[c];
+        }
+        // MITC4: γξ from the midpoints of the sides η = ∓1, γη from those of ξ = ∓1, then turned to
+        // x and y by the inverse Jacobian.
+        var (gb, gd) = (Covariant(0, -1, true), Covariant(0, 1, true));
+        var (ga, gc) = (Covariant(-1, 0, false), Covariant(1, 0, false));
+        for (int s = 0; s < Size; s++)
+        {
+            double gx = 0.5 * (1 - eta) * gb[s] + 0.5 * (1 + eta) * gd[s];
+            double ge = 0.5 * (1 - xi) * ga[s] + 0.5 * (1 + xi) * gc[s];
+            b[6, s] = (j[3] * gx - j[1] * ge) / det;
+            b[7, s] = (-j[2] * gx + j[0] * ge) / det;
         }
         return b;
     }
@@ -137,8 +164,7 @@ public sealed class ShellElement
                 }
         }
         double g = 1 / Math.Sqrt(3);
-        foreach (var (xi, eta) in new[] { (-g, -g), (g, -g), (g, g), (-g, g) }) Add(xi, eta, 1, 0, 6);
-        Add(0, 0, 4, 6, 8);
+        foreach (var (xi, eta) in new[] { (-g, -g), (g, -g), (g, g), (-g, g) }) Add(xi, eta, 1, 0, 8);
         // The turn about the normal: a spring a thousandth of the membrane's own stiffness.
         double drill = 1e-3 * E * Thickness * Area;
         for (int a = 0; a < Count; a++) k[(6 * a + 5) * size + 6 * a + 5] += drill;
@@ -194,7 +220,7 @@ public sealed class ShellElement
         double g = 1 / Math.Sqrt(3);
         foreach (var (xi, eta) in new[] { (-g, -g), (g, -g), (g, g), (-g, g) })
         {
-            var (n, _, _, det) = Shape(xi, eta);
+            var (n, _, _, _, _, det, _) = Shape(xi, eta);
             for (int c = 0; c < 4; c++)
             {
                 int at = 6 * _corner[c];
@@ -208,8 +234,7 @@ public sealed class ShellElement
 
     public double[] ToLocal(double[] global) => Turn(global, false);
 
-    /// <summary>The resultants at the centre and at each corner; the shear is the centre's, the
-    /// one place the reduced rule reads it well.</summary>
+    /// <summary>The resultants at the centre and at each corner.</summary>
     public (ShellForces Mean, ShellForces[] Points) Resultants(double[] local)
     {
         var d = Rigidity();
@@ -228,10 +253,7 @@ public sealed class ShellElement
         var points = new ShellForces[Count];
         for (int c = 0; c < Count; c++)
         {
-            var f = At(Xi[c], Eta[c]);
-            f[6] = centre[6];
-            f[7] = centre[7];
-            points[c] = new ShellForces(f);
+            points[c] = new ShellForces(At(Xi[c], Eta[c]));
         }
         return (new ShellForces(centre), points);
     }

@@ -85,7 +85,8 @@ public sealed partial class StructuralProblem
 		int NodeAt(Vec3 v)
 		{
 			if (at.TryGetValue(Grid(v), out var n)) return n;
-			n = p.AddNode(v, "m" + (p.Nodes.Count + 1), [true, true, true, false, false, false]);
+			// A node the mesh adds is free: the panel carries it, held where the model's own joints are.
+			n = p.AddNode(v, "m" + (p.Nodes.Count + 1), null);
 			at[Grid(v)] = n;
 			return n;
 		}
@@ -322,9 +323,16 @@ public sealed partial class StructuralProblem
 	{
 		if (pc.Faces is { Count: > 0 } faces)
 		{
-			double total = shares.Sum(s => s.Area);
-			double each = faces.Sum(f => Problem.Shells[f.Shell].Area) is var all && all > 0 ? total / all : 0;
-			foreach (var f in faces) mc.Loads.Surface.Add((f.Shell, pressure * each));
+			// Each share goes to the element whose centre is nearest, as a pressure over that element.
+			var centres = faces.Select(f => Problem.Shells[f.Shell].Nodes.Aggregate(new Vec2(0, 0), (c, n) => c + Problem.Nodes[n].Xy) / Problem.Shells[f.Shell].Count).ToList();
+			var onFace = new Dictionary<int, double>();
+			foreach (var (at, area) in shares)
+			{
+				int best = Enumerable.Range(0, faces.Count).MinBy(i => (centres[i] - at).Length);
+				onFace[faces[best].Shell] = onFace.GetValueOrDefault(faces[best].Shell) + area;
+			}
+			foreach (var (shell, area) in onFace)
+				mc.Loads.Surface.Add((shell, pressure * (area / VecMath.NewellNormal([.. Problem.Shells[shell].Nodes.Select(n => Problem.Nodes[n])]).Length)));
 			return;
 		}
 		var sides = pc.Sides.Where(s => s.Supported).ToList();

@@ -13,6 +13,7 @@ public static class CoreQueries
     {
         r.Command("move", "Move", Placement.Move);
         LineworkConversion.Register(r);
+        TableImport.Register(r);
         r.Query("quantities", (q, a) =>
         {
             string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");

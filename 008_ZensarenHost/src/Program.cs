@@ -25,6 +25,7 @@ public static class Program
         new Zensaren.Cost.CostModule(),
         new Zensaren.Drafting.DraftingModule(),
         new Zensaren.Rebar.RebarModule(),
+        new Zensaren.Mep.MepModule(),
         new ScriptingModule(),
     ];
 

@@ -21,8 +21,11 @@ public static class Program
         new Zensaren.Architecture.ArchitectureModule(),
         new Zensaren.Studio.StudioModule(),
         new Zensaren.Structure.StructureModule(),
+        new Zensaren.Analysis.AnalysisModule(),
         new Zensaren.Cost.CostModule(),
+        new Zensaren.Drafting.DraftingModule(),
         new Zensaren.Rebar.RebarModule(),
+        new Zensaren.Mep.MepModule(),
         new ScriptingModule(),
     ];
 

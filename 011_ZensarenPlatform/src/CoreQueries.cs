@@ -12,7 +12,9 @@ public static class CoreQueries
     public static void Register(IModuleRegistry r, Session s)
     {
         r.Command("move", "Move", Placement.Move);
+        r.Command("split", "Split", PolylineEdits.Split);
         LineworkConversion.Register(r);
+        TableImport.Register(r);
         r.Query("quantities", (q, a) =>
         {
             string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");

@@ -14,6 +14,7 @@ public static class CoreQueries
         r.Command("move", "Move", Placement.Move);
         r.Command("split", "Split", PolylineEdits.Split);
         LineworkConversion.Register(r);
+        TableImport.Register(r);
         r.Query("quantities", (q, a) =>
         {
             string id = (string?)a["id"] ?? throw new CommandException("Which element? (id)");
@@ -66,6 +67,7 @@ public static class CoreQueries
 
         r.Query("export.mesh", MeshExport.Run);
         r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
+        r.Query("export.ifc", (q, a) => Zensaren.Ifc.IfcExport.Query(s, q, a));
 
         // Every rule check the modules registered, each finding with its module, element, severity and message.
         r.Query("rules.check", (q, a) => new JsonArray([.. q.Services.All<IRuleCheck>().SelectMany(x => x.Check(q)).Select(f => (JsonNode)new JsonObject

@@ -83,12 +83,22 @@ public sealed class AnnotationPlacement : IElementPlacement
                     h["loops"] = new JsonArray([.. Drafts.HatchLoops(e).Select(l => (JsonNode)new JsonArray([.. l.Select(q => (JsonNode)J(t.Point(q)))]))]);
                 break;
             case "TAG" or "LEGEND":
+                // A tag that has followed its element since it was tagged moves from where it is drawn.
+                if ((string?)a["element"] is string fe && !TagHold.Moves(m, fe, moving) && m.Get(fe) is { } held
+                    && TagHold.Follow(m, e, held, new(1, 0, 0), new(0, 1, 0), true) is { } follow && TagHold.PointOf(held) is { } now)
+                {
+                    foreach (var key in new[] { "at", "elbow", "end" }) if (a[key] is JsonArray) a[key] = J(follow(P(a[key]!)));
+                    a["hold"] = J(now);
+                }
                 a["at"] = J(t.Point(P(a["at"]!)));
                 if (a["elbow"] is JsonArray) a["elbow"] = J(t.Point(P(a["elbow"]!)));
                 // An end tied to an element that stays put keeps its point; it is carried only
                 // with no element, an element that moves, or one that no longer exists.
                 if (a["end"] is JsonArray && ((string?)a["element"] is not string te || TagHold.Moves(m, te, moving) || m.Get(te) == null))
                     a["end"] = J(t.Point(P(a["end"]!)));
+                // Where the element stood goes with it, so the tag doesn't follow it a second time.
+                if (a["hold"] is JsonArray && (string?)a["element"] is string he && TagHold.Moves(m, he, moving))
+                    a["hold"] = J(t.Point(P(a["hold"]!)));
                 break;
             case "SYMBOL":
                 SymbolInstances.Carry(a, OnPaper(m, a, t));
@@ -118,7 +128,7 @@ public sealed class AnnotationPlacement : IElementPlacement
                         .Select(o => o is { } v ? t.Dir(v) : (Vec2?)null).ToList());
                 }
                 else
-                    foreach (string key in new[] { "a", "b", "at" })
+                    foreach (string key in new[] { "a", "b", "c", "at" })
                         if (a[key] is JsonArray) a[key] = J(t.Point(P(a[key]!)));
                 break;
         }
@@ -150,7 +160,7 @@ public sealed class AnnotationPlacement : IElementPlacement
     {
         // A draft is checked before its attrs are rewritten.
         if (e.PredefinedType == "DRAFT") Drafts.Require(ctx.Model, e.Id);
-        ctx.Replace(e.With(a: Carry(ctx.Model, e, t, moving)));
+        ctx.Replace(e.With(attrs: Carry(ctx.Model, e, t, moving)));
     }
 
     public string Copy(ICommandContext ctx, Entity e, Placement2D t)

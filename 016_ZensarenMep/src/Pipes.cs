@@ -1,4 +1,5 @@
 using Zensaren.Geometry;
+using Zensaren.Platform;
 
 namespace Zensaren.Mep;
 
@@ -36,22 +37,8 @@ public static class Pipes
     }
 
     /// <summary>The station along the route of the point nearest to p, and how far p is from it.</summary>
-    public static (double Station, double Distance) Nearest(IReadOnlyList<Vec2> pts, Vec2 p)
-    {
-        if (pts.Count == 1) return (0, (pts[0] - p).Length);
-        (double s, double d) best = (0, double.PositiveInfinity);
-        double before = 0;
-        for (int i = 1; i < pts.Count; i++)
-        {
-            Vec2 a = pts[i - 1], leg = pts[i] - a;
-            double l = leg.Length;
-            double t = l < 1e-12 ? 0 : Math.Clamp(Vec2.Dot(p - a, leg) / (l * l), 0, 1);
-            double d = (a + leg * t - p).Length;
-            if (d < best.d - 1e-12) best = (before + t * l, d);
-            before += l;
-        }
-        return best;
-    }
+    public static (double Station, double Distance) Nearest(IReadOnlyList<Vec2> pts, Vec2 p) =>
+        pts.Count == 1 ? (0, (pts[0] - p).Length) : new PolylineEdits.Line([.. pts], null).Nearest(p);
 
     /// <summary>The point at a station, the leg it lies on, and that leg's direction; clamped to the route.</summary>
     public static (Vec2 At, int Leg, Vec2 Direction) AtStation(IReadOnlyList<Vec2> pts, double station)
@@ -73,8 +60,7 @@ public static class Pipes
         return (pts[^1], pts.Count - 2, new Vec2(1, 0));
     }
 
-    public static double Length(IReadOnlyList<Vec2> pts) =>
-        Enumerable.Range(1, Math.Max(0, pts.Count - 1)).Sum(i => (pts[i] - pts[i - 1]).Length);
+    public static double Length(IReadOnlyList<Vec2> pts) => new PolylineEdits.Line([.. pts], null).Length;
 
     /// <summary>A line with its corners rounded: the straight pieces between the bends, and the points of
     /// each bend's arc. A bend's radius shrinks where a leg is too short to hold it.</summary>

@@ -51,8 +51,8 @@ public static partial class Runs
     /// followed again and their stations moved to the same spots on the new route.</summary>
     public static void SetRoute(ICommandContext ctx, Entity run, IReadOnlyList<Vec2> points, JsonArray? levels = null)
     {
-        // Taken before the edit; branch stations are measured along this laid route.
-        List<Vec2> old = Followed(ctx.Model, run);     // the route as laid before the edit
+        // Taken before the edit; branch stations are measured along the stored route, as everywhere else.
+        List<Vec2> old = Points(run);     // the route as stored before the edit
         Setting s = SettingOf(ctx.Model, run);
         List<Vec2> newPts = Lay(s.Service, s.Material, points);
         var attrs = run.CloneAttrs();

@@ -229,6 +229,13 @@ public class MepTests
         // A rigid pipe between two points out of line turns a corner.
         var water = await System(c, "coldWater", [0, 10], [4, 13]);
         Assert.Equal(3, Runs.Followed(engine.Hub.Session.Data, Get(engine, (string)water["runId"]!)).Count);
+        // A trunk drawn from a meter's side starts on its port; a branch keeps its spot when the trunk is set again.
+        string meter = (string)(await c.Call("placeNode", new() { ["systemId"] = (string)water["id"]!, ["role"] = "waterMeter", ["x"] = 0, ["y"] = 20 }))!["id"]!;
+        var trunk = (string)(await c.Call("drawRun", new() { ["systemId"] = (string)water["id"]!, ["points"] = Pts([0, 20], [10, 20]), ["start"] = new JsonObject { ["nodeId"] = meter } }))!["id"]!;
+        var branch = (string)(await c.Call("drawRun", new() { ["systemId"] = (string)water["id"]!, ["points"] = Pts([4, 20], [4, 23]), ["start"] = new JsonObject { ["runId"] = trunk, ["at"] = new JsonArray(4, 20) } }))!["id"]!;
+        await c.Call("setRunPoints", new() { ["id"] = trunk, ["points"] = Pts([0, 20], [10, 20]) });
+        Assert.Equal(new Vec2(0.1, 20), Points(engine, trunk)[0]);
+        Assert.Equal(4, Runs.Followed(engine.Hub.Session.Data, Get(engine, branch))[0].X, 6);
     }
 
     [Fact]

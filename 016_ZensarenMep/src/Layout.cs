@@ -79,11 +79,11 @@ public static class Layout
         }
         from ??= others.Where(x => Nodes.RoleOf(x)!.KindIn(service) == "source" && FreePort(m, x, service, Flow.Out) is not null).FirstOrDefault();
         if (from is null) return null;
-        var out_ = FreePort(m, from, service, Flow.Out)!;
+        var exit = FreePort(m, from, service, Flow.Out)!;
         return Runs.Draw(ctx, system, storey.Id, new JsonObject
         {
-            ["points"] = Route(Nodes.Port(m, from, out_.Key)!.At.Xy, port),
-            ["start"] = new JsonObject { ["nodeId"] = from.Id, ["port"] = out_.Key },
+            ["points"] = Route(Nodes.Port(m, from, exit.Key)!.At.Xy, port),
+            ["start"] = new JsonObject { ["nodeId"] = from.Id, ["port"] = exit.Key },
             ["end"] = new JsonObject { ["nodeId"] = node.Id, ["port"] = to.Key },
         });
     }

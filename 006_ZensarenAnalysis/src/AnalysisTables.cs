@@ -137,7 +137,9 @@ public static class AnalysisTables
         var dt = row.Text("direction");
         var dir = dt == null
             ? "down"
-            : UserLoads.Directions.FirstOrDefault(d => TableImport.Norm(d) == TableImport.Norm(dt) || d == dt.Trim().ToLowerInvariant())
+            // The exact word first: the folded one drops the sign, so "-x" would read as "+x".
+            : UserLoads.Directions.FirstOrDefault(d => d == dt.Trim().ToLowerInvariant())
+              ?? UserLoads.Directions.FirstOrDefault(d => TableImport.Norm(d) == TableImport.Norm(dt))
               ?? (TableImport.Norm(dt) is "jos" or "unten" or "bas" or "gravity" or "z" ? "down"
                   : TableImport.Norm(dt) is "sus" or "oben" or "haut" ? "up"
                   : throw new CommandException($"„{dt}” is not a direction ({string.Join(", ", UserLoads.Directions)})."));

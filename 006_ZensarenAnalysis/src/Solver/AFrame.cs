@@ -13,7 +13,8 @@ public sealed class AFrame
     public Vec3 OffJ { get; init; }
     /// <summary>The section's turn about the bar's axis, degrees.</summary>
     public double RotationDeg { get; init; }
-    /// <summary>How far the member's axis lies under the level its joints stand at (a beam hangs its depth's half under its top).</summary>
+    /// <summary>How far the member's axis lies under the level its joints stand at, beyond its arms:
+    /// none for Structure's beams, whose arms already hang them half their depth under their top.</summary>
     public double OffsetZ { get; init; }
     /// <summary>The piece's place along its member, from 0.</summary>
     public int Piece { get; init; }

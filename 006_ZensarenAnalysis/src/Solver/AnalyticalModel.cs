@@ -96,7 +96,7 @@ public sealed class AnalyticalModel
                 if (heads.Contains(j) && k == pieces - 1) model.LevelJoins++;
                 model.FrameList.Add(new AFrame
                 {
-                    Id = pieces == 1 ? b.Id : b.Id + "/" + (k + 1), I = i, J = j, OffI = down, OffJ = down, OffsetZ = -section.Depth / 2, Piece = k,
+                    Id = pieces == 1 ? b.Id : b.Id + "/" + (k + 1), I = i, J = j, OffI = down, OffJ = down, Piece = k,
                     Source = new FrameSource(b.Name, b.Id, "beam", material, b.Bool("flipped"), new ASection(section.Name, section)),
                 });
             }

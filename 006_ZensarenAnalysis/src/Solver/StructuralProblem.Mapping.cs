@@ -236,12 +236,21 @@ public sealed partial class StructuralProblem
 				double lo = Math.Max(0, Math.Min(ta, tb)), hi = Math.Min(1, Math.Max(ta, tb));
 				if (hi - lo < 1e-9) continue;
 				double barLength = (nb + e.OffJ - (na + e.OffI)).Length;
-				// The stretch is given back on the load's own length: the part of it over this bar.
+				// The stretch on the load's own length (s from 0 to 1) that this bar takes: what no bar
+				// before it took, so two bars along one line do not carry it twice.
 				double sa = (ta - lo) / (ta - tb), sb = (ta - hi) / (ta - tb);
-				covered.Add((Math.Min(sa, sb), Math.Max(sa, sb)));
-				// The force per metre of load becomes per metre of bar: a load drawn askew keeps its total.
-				double scale = length * Math.Abs(sb - sa) / (barLength * (hi - lo));
-				mc.Loads.Span.Add((k, SpanLoad.Uniform(lo * barLength, hi * barLength, a.Force * scale)));
+				var free = new List<(double, double)> { (Math.Min(sa, sb), Math.Max(sa, sb)) };
+				foreach (var (c0, c1) in covered)
+					free = [.. free.SelectMany(f => new[] { (f.Item1, Math.Min(f.Item2, c0)), (Math.Max(f.Item1, c1), f.Item2) }).Where(f => f.Item2 - f.Item1 > 1e-9)];
+				foreach (var (f0, f1) in free)
+				{
+					covered.Add((f0, f1));
+					// Back on the bar: s runs from ta to tb along it.
+					double x0 = (ta + (tb - ta) * f0) * barLength, x1 = (ta + (tb - ta) * f1) * barLength;
+					// The force per metre of load becomes per metre of bar: a load drawn askew keeps its total.
+					double scale = length * (f1 - f0) / Math.Abs(x1 - x0);
+					mc.Loads.Span.Add((k, SpanLoad.Uniform(x0, x1, a.Force * scale)));
+				}
 			}
 			// What no bar carries goes to the slab under it, else it is left out.
 			covered.Sort();

@@ -23,7 +23,9 @@ public static class Program
         new Zensaren.Structure.StructureModule(),
         new Zensaren.Analysis.AnalysisModule(),
         new Zensaren.Cost.CostModule(),
+        new Zensaren.Drafting.DraftingModule(),
         new Zensaren.Rebar.RebarModule(),
+        new Zensaren.Mep.MepModule(),
         new ScriptingModule(),
     ];
 

@@ -12,6 +12,7 @@ public static class CoreQueries
     public static void Register(IModuleRegistry r, Session s)
     {
         r.Command("move", "Move", Placement.Move);
+        r.Command("split", "Split", PolylineEdits.Split);
         LineworkConversion.Register(r);
         TableImport.Register(r);
         r.Query("quantities", (q, a) =>
@@ -66,6 +67,13 @@ public static class CoreQueries
 
         r.Query("export.mesh", MeshExport.Run);
         r.Command("import.ifc", "Import IFC", Zensaren.Ifc.IfcImport.Run);
+        r.Query("export.ifc", (q, a) => Zensaren.Ifc.IfcExport.Query(s, q, a));
+
+        // Every rule check the modules registered, each finding with its module, element, severity and message.
+        r.Query("rules.check", (q, a) => new JsonArray([.. q.Services.All<IRuleCheck>().SelectMany(x => x.Check(q)).Select(f => (JsonNode)new JsonObject
+        {
+            ["module"] = f.Module, ["id"] = f.Id, ["severity"] = f.Severity, ["message"] = f.Message,
+        })]));
 
         r.Query("catalog", (q, a) =>
         {

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
+using Zensaren.Ifc;
 using Zensaren.Mesh;
 
 namespace Zensaren.Tests;
@@ -10,10 +11,12 @@ public class ExchangeTests
 {
     static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
-    /// A site with a terrain, a platform (which shapes the terrain, no body of its own) and a retaining wall.
+    /// A site with a terrain, a platform (which shapes the terrain, no body of its own), a path (which voids the
+    /// terrain and has a body) and a retaining wall.
     static async Task Site(Engine.Client c)
     {
         await c.Call("addTerrain", new() { ["points"] = Pts([0, 0, 10], [20, 0, 11], [20, 20, 13], [0, 20, 12], [10, 10, 14]), ["name"] = "Hill" });
+        await c.Call("addPath", new() { ["points"] = Pts([2, 15], [18, 15]) });
         await c.Call("addPlatform", new() { ["points"] = Pts([5, 5], [15, 5], [15, 15], [5, 15]), ["elevation"] = 12, ["name"] = "Pad" });
         await c.Call("addRetainingWall", new() { ["points"] = Pts([2, 5], [18, 5]), ["height"] = 1.5 });
     }
@@ -32,7 +35,7 @@ public class ExchangeTests
         var nodes = json.RootElement.GetProperty("nodes");
         // Project, building, the storey, then one node an element, each with its mesh.
         Assert.Equal(3 + (int)glb["elements"]!, nodes.GetArrayLength());
-        Assert.Equal(2, (int)glb["elements"]!);
+        Assert.Equal(3, (int)glb["elements"]!);
         Assert.Equal("Hill", nodes[3].GetProperty("name").GetString());
         Assert.True(nodes.EnumerateArray().Skip(3).All(n => n.TryGetProperty("mesh", out _)));
         Assert.Equal(json.RootElement.GetProperty("buffers")[0].GetProperty("byteLength").GetInt32(), bin.Length);
@@ -43,7 +46,7 @@ public class ExchangeTests
         var (_, usda) = await c.Download("export.mesh", new() { ["format"] = "usda" });
         string text = Encoding.UTF8.GetString(usda);
         Assert.StartsWith("#usda 1.0", text);
-        Assert.Equal(3, text.Split("zensaren:globalId").Length - 1);       // the storey's and each element's
+        Assert.Equal(4, text.Split("zensaren:globalId").Length - 1);       // the storey's and each element's
         Assert.Contains("def Mesh", text);
 
         var (_, usdz) = await c.Download("export.mesh", new() { ["format"] = "usdz" });
@@ -139,5 +142,96 @@ public class ExchangeTests
         Assert.Single(text.Split("<Line").Skip(1));
         Assert.Single(text.Split("<Curve").Skip(1));
         Assert.Contains("length=\"150", text);
+    }
+
+    [Fact]
+    public async Task TheModelExportsAsIfcWithItsStoreysQuantitiesAndStyleSheet()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        await Site(c);
+        await c.Call("structure.addColumn", new() { ["x"] = 5, ["y"] = 3, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.3, ["depth"] = 0.4 } });
+        await c.Call("structure.addBeam", new() { ["x1"] = 1, ["y1"] = 3, ["x2"] = 9, ["y2"] = 3 });
+        Assert.Contains("IFC4 or IFC4X3", await c.Refused("export.ifc", new() { ["schema"] = "IFC2X3" }));
+        foreach (var schema in new[] { "IFC4", "IFC4X3" })
+        {
+            var done = (await c.Call("export.ifc", new() { ["schema"] = schema }))!;
+            var f = StepFile.Parse((string)done["text"]!);
+            Assert.StartsWith(schema, f.Schema);
+            var column = f.OfType("IFCCOLUMN").Single();
+            Assert.Single(f.OfType("IFCBEAM"));
+            Assert.Equal(5, (int)done["elements"]!);                       // terrain, path, wall, column, beam
+            Assert.Single(f.OfType(schema == "IFC4" ? "IFCSLAB" : "IFCPAVEMENT"));
+            Assert.Empty(f.OfType("IFCOPENINGELEMENT"));
+            var storey = f.OfType("IFCBUILDINGSTOREY").Single();
+            var contained = f.OfType("IFCRELCONTAINEDINSPATIALSTRUCTURE").Single(r => f.Get(r[5]) == storey);
+            Assert.Contains(new StepRef(column.Id), ((List<object>)contained[4]!).Cast<StepRef>());
+            // The column is swept from its section, and measured.
+            Assert.Single(f.OfType("IFCRECTANGLEPROFILEDEF"), p => (double)p[3]! == 0.3 && (double)p[4]! == 0.4);
+            var volumes = f.OfType("IFCRELDEFINESBYPROPERTIES").Where(r => ((List<object>)r[4]!).Contains(new StepRef(column.Id)))
+                .Select(r => f.Get(r[5])!).Where(q => q.Type == "IFCELEMENTQUANTITY").SelectMany(q => ((List<object>)q[5]!).Select(f.Get))
+                .Where(q => q!.Type == "IFCQUANTITYVOLUME").Select(q => (double)q![3]!);
+            Assert.Contains(volumes, v => Math.Abs(v - 0.36) < 1e-9);
+            // The style sheet and its patterns go beside the file, and its property set names them.
+            Assert.Contains(".cut", (string)done["styles"]!["text"]!);
+            Assert.StartsWith("<svg", (string)done["patterns"]!["text"]!);
+            var sheet = f.OfType("IFCPROPERTYSET").Single(p => (string?)p[2] == BonsaiStyles.SetName);
+            Assert.Contains(((List<object>)sheet[4]!).Select(f.Get), v => (string?)v![0] == BonsaiStyles.StylesheetKey && (string?)v[2] == (string?)done["styles"]!["name"]);
+        }
+    }
+
+    [Fact]
+    public void StepTextEscapesWhatItCannotHoldAndReadsItBack()
+    {
+        // Quotes, backslashes, letters beyond ASCII and beyond the basic plane.
+        const string name = "Ușă 'A' \\ 😀";
+        string s = Step.S(name);
+        Assert.Equal("'U\\X2\\0219\\X0\\\\X2\\0103\\X0\\ ''A'' \\\\ \\X4\\0001F600\\X0\\'", s);
+        var f = StepFile.Parse($"ISO-10303-21;HEADER;FILE_SCHEMA(('IFC4'));ENDSEC;DATA;\n#1=IFCLABEL({s});\n#2=IFCX(1.,-2.5E-3,.T.,$,*,#1,(1,(2)),IFCLABEL('\\X\\E9t\\S\\a'));ENDSEC;");
+        Assert.Equal(name, f.Get(1)![0]);
+        var x = f.Get(new StepRef(2))!;
+        Assert.Equal([1.0, -0.0025, new StepEnum("T"), null, null, new StepRef(1)], x.Args.Take(6));
+        Assert.Equal("\u00e9t\u00e1", x[7]);
+        // Reals always carry their point.
+        Assert.Equal(["1.", "0.", "-2.5", "0.1"], new[] { 1, -1e-12, -2.5, 0.1 }.Select(Step.R));
+        Assert.Throws<InvalidDataException>(() => StepFile.Parse("ISO-10303-21;DATA;#1=IFCLABEL('open);ENDSEC;"));
+        Assert.Throws<InvalidDataException>(() => StepFile.Parse("<ifc/>"));
+    }
+
+    [Fact]
+    public async Task AnExportedFrameComesBackAsColumnsAndBeamsOfTheirTypes()
+    {
+        string text;
+        await using (var engine = await Engine.Start())
+        {
+            await using var c = await engine.Connect();
+            await c.Call("structure.addColumn", new() { ["x"] = 0, ["y"] = 0, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.3, ["depth"] = 0.4 } });
+            await c.Call("structure.addColumn", new() { ["x"] = 6, ["y"] = 5, ["rotation"] = 30, ["section"] = new JsonObject { ["kind"] = "rectangle", ["width"] = 0.3, ["depth"] = 0.4 } });
+            await c.Call("structure.addColumn", new() { ["x"] = 6, ["y"] = 0, ["section"] = new JsonObject { ["kind"] = "circle", ["diameter"] = 0.4 } });
+            await c.Call("structure.addBeam", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 6, ["y2"] = 0 });
+            await c.Call("structure.addPadFooting", new() { ["x"] = 0, ["y"] = 0 });
+            text = (string)(await c.Call("export.ifc"))!["text"]!;
+        }
+        await using (var engine = await Engine.Start())
+        {
+            await using var c = await engine.Connect();
+            // A column of this project's own takes the id that the first one's GlobalId was made from.
+            await c.Call("structure.addColumn", new() { ["x"] = 20, ["y"] = 0 });
+            c.Diffs.Clear();
+            var done = (await c.Call("import.ifc", new() { ["text"] = text }))!;
+            var made = done["ids"]!.AsArray().Select(x => (string)x!).ToList();
+            var nodes = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Select(n => n!.AsObject()).ToList();
+            JsonObject Node(string id) => nodes.Last(n => (string?)n["id"] == id);
+            Assert.Equal(["IfcColumn", "IfcColumn", "IfcColumn", "IfcBeam"], made.Select(id => (string)Node(id)["class"]!));
+            // The columns keep their places and turns, and share a type by section.
+            Assert.Equal(30, (double)Node(made[1])["attrs"]!["rotation"]!, 6);
+            Assert.Equal(2, nodes.Where(n => (string?)n["class"] == "IfcColumnType").Select(n => (string?)n["id"]).Distinct().Count());
+            // The footing's body is faceted, which no member reads: it is noted.
+            Assert.Contains(done["notes"]!.AsArray(), n => ((string)n!).Contains("not an extrusion"));
+            // Exported again, no GlobalId stands twice.
+            var again = StepFile.Parse((string)(await c.Call("export.ifc"))!["text"]!);
+            var gids = again.Entities.Where(x => x.Type.StartsWith("IFCREL") || x.Type is "IFCCOLUMN" or "IFCBEAM" or "IFCCOLUMNTYPE" or "IFCBEAMTYPE").Select(x => (string)x[0]!).ToList();
+            Assert.Equal(gids.Count, gids.Distinct().Count());
+        }
     }
 }

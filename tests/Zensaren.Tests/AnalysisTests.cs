@@ -52,6 +52,25 @@ public class AnalysisTests
     }
 
     [Fact]
+    public async Task ABeamBorneOnAnothersMiddleSplitsItAndLoadsItThere()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        foreach (var (x, y) in new[] { (0, 0), (6, 0), (3, 4) })
+            await c.Call("structure.addColumn", new() { ["x"] = x, ["y"] = y, ["material"] = "Steel S355", ["section"] = new JsonObject { ["kind"] = "I", ["width"] = 0.2, ["depth"] = 0.3, ["web"] = 0.01, ["flange"] = 0.015 } });
+        var primary = (await c.Call("structure.addBeam", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 6, ["y2"] = 0, ["material"] = "Steel S355" }))!["id"]!.DeepClone();
+        var secondary = (await c.Call("structure.addBeam", new() { ["x1"] = 3, ["y1"] = 0, ["x2"] = 3, ["y2"] = 4, ["material"] = "Steel S355" }))!["id"]!.DeepClone();
+        await c.Call("analysis.setReleases", new() { ["id"] = secondary, ["i"] = "pinned" });
+        await c.Call("analysis.addCase", new() { ["code"] = "Q" });
+        await c.Call("analysis.addPointLoad", new() { ["caseName"] = "Q", ["storeyId"] = "storey", ["value"] = 10, ["at"] = new JsonArray(3, 2), ["z"] = 3 });
+        // The secondary beam gives half its load to the primary's middle: 5 kN over 6 m, 7.5 kN·m there.
+        var frame = (await c.Call("analysis.results", new() { ["case"] = "Q", ["elementId"] = primary }))!["frames"]!.AsArray().Single()!;
+        Assert.Equal(6, (double)frame["length"]!, 9);
+        Assert.Equal(7.5, (double)frame["stations"]![5]!["M3"]!, 4);
+        Assert.Equal(7.5, (double)frame["extremes"]!["M3"]!["max"]!, 4);
+    }
+
+    [Fact]
     public async Task TheCombinationsAreListedAndAnEnvelopeAndABeamsMomentDiagramRead()
     {
         await using var engine = await Engine.Start();

@@ -64,9 +64,15 @@ public sealed partial class ArchitectureModule
         r.Command("updateRoof", "Change a roof", UpdateRoof);
         r.Command("addDoor", "Add a door", (ctx, a) => AddFill(ctx, a, "door"));
         r.Command("addWindow", "Add a window", (ctx, a) => AddFill(ctx, a, "window"));
+        r.Command("tagOpenings", "Tag doors and windows", (ctx, a) =>
+        {
+            var view = ctx.Model.Get((string?)a["viewId"] ?? "") is { Class: "ZensarenView" } v ? v : throw new CommandException("Which view? (viewId)");
+            if ((view.Str("kind") ?? "plan") != "plan" || view.Str("storeyId") is null) throw new CommandException("Doors and windows are tagged in a storey's plan.");
+            return new JsonObject { ["tagged"] = OpeningMarkers.TagAll(ctx, view, (string?)a["doorType"], (string?)a["windowType"]) };
+        });
     }
 
-    public IEnumerable<ViewMark> Marks(ViewContext c) => Stairs.StairMarks.Marks(c);
+    public IEnumerable<ViewMark> Marks(ViewContext c) => OpeningMarkers.Marks(c).Concat(Stairs.StairMarks.Marks(c));
 
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");

@@ -100,6 +100,26 @@ public class ArchitectureTests
     }
 
     [Fact]
+    public async Task DoorsAndWindowsAreTaggedInAPlanAndItsMarksShowTheirSizes()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var w = await House4(c);
+        var door = (string)(await c.Call("addDoor", new() { ["wallId"] = w[0], ["along"] = 2 }))!["id"]!;
+        var window = (string)(await c.Call("addWindow", new() { ["wallId"] = w[1], ["along"] = 3 }))!["id"]!;
+        var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
+        Assert.Contains("Which view", await c.Refused("tagOpenings", new() { ["viewId"] = door }));
+        Assert.Equal(2, (int)(await c.Call("tagOpenings", new() { ["viewId"] = view }))!["tagged"]!);
+        Assert.Equal(0, (int)(await c.Call("tagOpenings", new() { ["viewId"] = view }))!["tagged"]!);
+        var marks = (await c.Call("view.marks", new() { ["id"] = view }))!.AsArray().Where(m => m!["data"]?["marker"] is not null).ToList();
+        JsonNode Of(string fill) => marks.Single(m => (string?)m!["data"]!["of"] == fill)!;
+        // The door's line straddles its wall at its middle; its inner text writes width/height in cm.
+        Assert.Equal("[2,0.75]", Of(door)["lines"]![0]!["a"]!.ToJsonString());
+        Assert.Contains(Of(door)["texts"]!.AsArray(), t => (string?)t!["text"] == "90/210");
+        Assert.Contains(Of(window)["texts"]!.AsArray(), t => (string?)t!["text"] == "sill 90");
+    }
+
+    [Fact]
     public async Task CornersRunThroughByTheirStyle()
     {
         await using var engine = await Engine.Start();

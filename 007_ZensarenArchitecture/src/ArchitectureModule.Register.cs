@@ -23,6 +23,8 @@ public sealed partial class ArchitectureModule
         new("rafterSpacing", "Rafter spacing", "length", 0.3, 2), new("timberGrade", "Grade", "choice", Options: Roof.TimberGrades),
         new("gutterProfile", "Gutter", "choice", Options: ["half-round", "box"]), new("gutterMaterial", "Gutter material", "choice", Options: ["zinc_titanium", "copper", "painted", "steel"]),
         new("snowGuards", "Snow guards", "choice", Options: ["True", "False"]), new("shedFlip", "Flip the shed", "bool"),
+        new("upperPitch", "Upper pitch", "angle", 0, 80), new("mansardInset", "Mansard inset", "length", 0.1, 10), new("rise", "Rise", "length", 0, 20),
+        new("deckMaterial", "Deck", "text"),
         new("style", "Style", "text", ReadOnly: true),
     ], "#a0522d", "element");
 

@@ -189,6 +189,12 @@ public class ArchitectureTests
         Assert.Equal(2, cw.Planes.Count);
         Assert.Equal(2, cw.Gables.Count);
         Assert.Equal(["Eave", "Gable", "Eave", "Gable"], Roof.Kinds("gable", rect, "x").Select(k => k.ToString()));
+        // A mansard: steep planes up to its break a metre in, a hip over the break.
+        var mansard = RoofSolver.Solve(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 60, 0), 4)], new Mansard(30, Math.Tan(Math.PI / 3)));
+        Assert.Equal(8, mansard.Planes.Count);
+        Assert.Equal(2 * (8 + 4), mansard.Lines.Where(l => l.Kind == LineKind.Break).Sum(l => l.Length), 6);
+        Assert.Equal(4, mansard.Lines.Where(l => l.Kind == LineKind.Ridge).Sum(l => l.Length), 6);
+        Assert.Throws<ArgumentException>(() => RoofSolver.Solve(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 60, 0), 4)], new Mansard(30, 3 * Math.Tan(Math.PI / 3))));
         var ell = new List<Vec2> { new(0, 0), new(10, 0), new(10, 10), new(5, 10), new(5, 5), new(0, 5) };
         Assert.Contains("re-entrant", RoofSolver.Problem(ell, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 30, 0.5), 6)]));
         Assert.Contains("at least one eave", RoofSolver.Problem(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Gable, 30, 0.5), 4)]));

@@ -56,25 +56,56 @@ public static class RoofSolver
     public static RoofShape SolveBarrel(IReadOnlyList<Vec2> outline, IReadOnlyList<EdgeRule> rules, double? rise, double step) =>
         throw new ArgumentException(BarrelProblem(outline, rules, rise));
 
-    /// <summary>The roof's planes, gables and lines from z = 0 at the plates.</summary>
+    /// <summary>The roof's planes, gables and lines from z = 0 at the plates. A mansard's lower planes
+    /// rise at the eaves' pitch to its break; over the break, its upper planes rise at their own.</summary>
     public static RoofShape Solve(IReadOnlyList<Vec2> outline, IReadOnlyList<EdgeRule> rules, Mansard? mansard)
     {
         if (Problem(outline, rules) is { } problem) throw new ArgumentException(problem);
-        if (mansard is not null) throw new ArgumentException("A mansard is not solved in this build.");
+        if (mansard is not null && !(mansard.UpperPitch > 0 && mansard.UpperPitch <= 80 && mansard.Height > 0))
+            throw new ArgumentException("A mansard's upper pitch is between 0 and 80°, and its break above the eaves.");
         var (sides, oriented) = Orient(outline, rules);
         int n = sides.Count;
         var eaves = OffsetEdges(sides, [.. oriented.Select(r => r.Overhang)]);
         var eave = Enumerable.Range(0, n).Where(i => oriented[i].Kind == EdgeKind.Eave).ToList();
-        // The height of eave i's plane over a plan point: its pitch times how far in from the eave line.
-        double H(int i, Vec2 p) => Math.Tan(oriented[i].Pitch * Math.PI / 180) * Vec2.Dot(p - sides[i], (sides[(i + 1) % n] - sides[i]).Normalized().Perp);
-        double Low(Vec2 p) => eave.Min(i => H(i, p));
+        double Tan(double deg) => Math.Tan(deg * Math.PI / 180);
+        // How far in from eave i's line a plan point lies, and the height of its lower and upper planes there.
+        double D(int i, Vec2 p) => Vec2.Dot(p - sides[i], (sides[(i + 1) % n] - sides[i]).Normalized().Perp);
+        double H(int i, Vec2 p) => Tan(oriented[i].Pitch) * D(i, p);
+        double brk = mansard?.Height ?? double.PositiveInfinity;
+        double U(int i, Vec2 p) => brk + Tan(mansard!.UpperPitch) * (D(i, p) - brk / Tan(oriented[i].Pitch));
+        var heights = eave.Select(i => (Func<Vec2, double>)(p => H(i, p))).ToList();
+        if (mansard is not null) heights.AddRange([.. eave.Select(i => (Func<Vec2, double>)(p => U(i, p))), _ => brk]);
+        double Low(Vec2 p)
+        {
+            double low = eave.Min(i => H(i, p));
+            return mansard is null || low <= brk ? low : eave.Min(i => U(i, p));
+        }
         var planes = new List<RoofShape.Plane>();
+        var upper = new List<bool>();
+        void Add(IReadOnlyList<Vec2> region, Func<Vec2, double> z, double pitch, bool up)
+        {
+            if (region.Count < 3 || Math.Abs(Polygon2.SignedArea(region)) <= 1e-6) return;
+            planes.Add(new RoofShape.Plane([.. Dedupe(region).Select(p => new Vec3(p.X, p.Y, z(p)))], pitch));
+            upper.Add(up);
+        }
         foreach (int i in eave)
         {
             IReadOnlyList<Vec2> region = eaves;
             foreach (int j in eave.Where(j => j != i)) region = Polygon2.ClipHalf(region, p => H(j, p) - H(i, p));
-            if (region.Count >= 3 && Math.Abs(Polygon2.SignedArea(region)) > 1e-6)
-                planes.Add(new RoofShape.Plane([.. Dedupe(region).Select(p => new Vec3(p.X, p.Y, H(i, p)))], oriented[i].Pitch));
+            if (mansard is not null) region = Polygon2.ClipHalf(region, p => brk - H(i, p));
+            Add(region, p => H(i, p), oriented[i].Pitch, false);
+        }
+        if (mansard is not null)
+        {
+            IReadOnlyList<Vec2> inset = eaves;
+            foreach (int j in eave) inset = Polygon2.ClipHalf(inset, p => H(j, p) - brk);
+            if (inset.Count < 3 || Math.Abs(Polygon2.SignedArea(inset)) <= 1e-6) throw new ArgumentException("The mansard's break leaves no room for its upper roof.");
+            foreach (int i in eave)
+            {
+                IReadOnlyList<Vec2> region = inset;
+                foreach (int j in eave.Where(j => j != i)) region = Polygon2.ClipHalf(region, p => U(j, p) - U(i, p));
+                Add(region, p => U(i, p), mansard.UpperPitch, true);
+            }
         }
         // The gables: under the roof, over each gable edge at the plates.
         var gables = new List<(string, Vec3[])>();
@@ -83,10 +114,10 @@ public static class RoofSolver
             if (oriented[i].Kind != EdgeKind.Gable) continue;
             Vec2 a = sides[i], b = sides[(i + 1) % n];
             var ts = new SortedSet<double> { 0, 1 };
-            foreach (int j in eave)
-                foreach (int k in eave.Where(k => k > j))
+            for (int j = 0; j < heights.Count; j++)
+                for (int k = j + 1; k < heights.Count; k++)
                 {
-                    double fa = H(j, a) - H(k, a), fb = H(j, b) - H(k, b);
+                    double fa = heights[j](a) - heights[k](a), fb = heights[j](b) - heights[k](b);
                     if (Math.Abs(fa - fb) > 1e-12 && fa / (fa - fb) is var t && t > 1e-9 && t < 1 - 1e-9) ts.Add(t);
                 }
             var top = ts.Reverse().Select(t => a + (b - a) * t).Select(p => new Vec3(p.X, p.Y, Low(p))).Where(p => p.Z > 1e-9);
@@ -94,16 +125,19 @@ public static class RoofSolver
             face.AddRange(top);
             if (face.Count >= 3) gables.Add(($"gable:{i}", [.. face]));
         }
-        // The lines: the planes' edges, shared ones a ridge (level) or a hip, the others on the outline.
+        // The lines: the planes' edges, shared ones a break (between a lower and an upper plane), a
+        // ridge (level) or a hip, the others on the outline.
         var lines = new List<RoofShape.Line>();
-        var edges = planes.SelectMany(p => p.Points.Select((a, k) => (A: a, B: p.Points[(k + 1) % p.Points.Count]))).ToList();
-        foreach (var (a, b) in edges)
+        var edges = planes.SelectMany((p, k) => p.Points.Select((a, i) => (A: a, B: p.Points[(i + 1) % p.Points.Count], Up: upper[k]))).ToList();
+        foreach (var (a, b, up) in edges)
         {
             if ((b - a).Length < 1e-6) continue;
-            bool shared = edges.Any(e => (e.A - b).Length < 1e-6 && (e.B - a).Length < 1e-6);
-            if (shared)
+            var twin = edges.FirstOrDefault(e => (e.A - b).Length < 1e-6 && (e.B - a).Length < 1e-6);
+            if (twin != default)
             {
-                if (Compare(a, b) < 0) lines.Add(new(a, b, Math.Abs(a.Z - b.Z) < 1e-6 ? LineKind.Ridge : LineKind.Hip));
+                // A shared edge is met from both its planes: it is drawn once.
+                if (!lines.Any(l => (l.A - b).Length < 1e-6 && (l.B - a).Length < 1e-6))
+                    lines.Add(new(a, b, twin.Up != up ? LineKind.Break : Math.Abs(a.Z - b.Z) < 1e-6 ? LineKind.Ridge : LineKind.Hip));
                 continue;
             }
             // An outer edge lies on the pushed-out outline: along an eave, or up a gable's verge.
@@ -112,8 +146,6 @@ public static class RoofSolver
         }
         return new RoofShape(planes, gables, lines, sides, oriented, null);
     }
-
-    private static int Compare(Vec3 a, Vec3 b) => a.X != b.X ? a.X.CompareTo(b.X) : a.Y != b.Y ? a.Y.CompareTo(b.Y) : a.Z.CompareTo(b.Z);
 
     private static bool OnSegment(Vec2 p, Vec2 a, Vec2 b) =>
         Math.Abs(Vec2.Cross(b - a, p - a)) <= 1e-6 * Math.Max(1, (b - a).Length) && Vec2.Dot(p - a, b - a) >= -1e-9 && Vec2.Dot(p - b, a - b) >= -1e-9;

@@ -23,6 +23,8 @@ public sealed partial class ArchitectureModule
         new("rafterSpacing", "Rafter spacing", "length", 0.3, 2), new("timberGrade", "Grade", "choice", Options: Roof.TimberGrades),
         new("gutterProfile", "Gutter", "choice", Options: ["half-round", "box"]), new("gutterMaterial", "Gutter material", "choice", Options: ["zinc_titanium", "copper", "painted", "steel"]),
         new("snowGuards", "Snow guards", "choice", Options: ["True", "False"]), new("shedFlip", "Flip the shed", "bool"),
+        new("upperPitch", "Upper pitch", "angle", 0, 80), new("mansardInset", "Mansard inset", "length", 0.1, 10), new("rise", "Rise", "length", 0, 20),
+        new("deckMaterial", "Deck", "text"),
         new("style", "Style", "text", ReadOnly: true),
     ], "#a0522d", "element");
 
@@ -64,9 +66,15 @@ public sealed partial class ArchitectureModule
         r.Command("updateRoof", "Change a roof", UpdateRoof);
         r.Command("addDoor", "Add a door", (ctx, a) => AddFill(ctx, a, "door"));
         r.Command("addWindow", "Add a window", (ctx, a) => AddFill(ctx, a, "window"));
+        r.Command("tagOpenings", "Tag doors and windows", (ctx, a) =>
+        {
+            var view = ctx.Model.Get((string?)a["viewId"] ?? "") is { Class: "ZensarenView" } v ? v : throw new CommandException("Which view? (viewId)");
+            if ((view.Str("kind") ?? "plan") != "plan" || view.Str("storeyId") is null) throw new CommandException("Doors and windows are tagged in a storey's plan.");
+            return new JsonObject { ["tagged"] = OpeningMarkers.TagAll(ctx, view, (string?)a["doorType"], (string?)a["windowType"]) };
+        });
     }
 
-    public IEnumerable<ViewMark> Marks(ViewContext c) => Stairs.StairMarks.Marks(c);
+    public IEnumerable<ViewMark> Marks(ViewContext c) => OpeningMarkers.Marks(c).Concat(Stairs.StairMarks.Marks(c));
 
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Zensaren.Architecture.Roofs;
 using Zensaren.Geometry;
+using Zensaren.Ifc;
 using Zensaren.Model;
 using Zensaren.Platform;
 
@@ -44,6 +45,9 @@ public sealed partial class ArchitectureModule
         r.Quantities("IfcRoof", Roof.Quantities);
         r.Quantities("IfcDoor", (e, g, m) => FillQuantities(e, m, "Qto_DoorBaseQuantities"));
         r.Quantities("IfcWindow", (e, g, m) => FillQuantities(e, m, "Qto_WindowBaseQuantities"));
+        r.Geometry("IfcDoor", JoineryBodies.Geometry);
+        r.Geometry("IfcWindow", JoineryBodies.Geometry);
+        r.Service<IJoineryIfc>(new JoineryIfc());
         r.Service<IElementPlacement>(new WallPlacement());
         r.Service<IWallOpenings>(new WallOpenings());
         r.Service<IPathElements>(new WallPaths());

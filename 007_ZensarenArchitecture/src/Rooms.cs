@@ -24,6 +24,9 @@ public static class Rooms
     public static void Register(IModuleRegistry r)
     {
         r.Class(new ClassDescriptor(Class, "Room", [new("height", "Clear height", "length", 0.1, 100)], "#e3ecc9", "element"));
+        // The room's outline in plan, as its walls close it now: the IFC export reads it under these kinds.
+        r.Geometry(Class, (e, m, s) => Live(e, m, s) is { } o
+            ? new ElementGeometry([], [new PlanItem("room", true, o.Outer), .. o.Islands.Select(i => new PlanItem("roomIsland", true, i))]) : null);
         r.Command("addRoom", "Add a room", (ctx, a) =>
         {
             var m = ctx.Model;

@@ -181,6 +181,29 @@ public class ExchangeTests
     }
 
     [Fact]
+    public async Task DoorsAndWindowsExportInTheirWallsOpeningsWithTheirTypes()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var walls = (await c.Call("addWall", new() { ["points"] = Pts([0, 0], [6, 0], [6, 4], [0, 4]), ["closed"] = true }))!["ids"]!.AsArray();
+        await c.Call("addDoor", new() { ["wallId"] = (string?)walls[0], ["along"] = 2, ["width"] = 0.9, ["height"] = 2.1 });
+        await c.Call("addWindow", new() { ["wallId"] = (string?)walls[1], ["along"] = 2 });
+        await c.Call("addRoom", new() { ["x"] = 3, ["y"] = 2 });
+        var f = StepFile.Parse((string)(await c.Call("export.ifc"))!["text"]!);
+        // The door stands in its opening at its size (height, then width), of its type, which says how it opens.
+        var door = f.OfType("IFCDOOR").Single();
+        Assert.Equal([2.1, 0.9, new StepEnum("DOOR"), new StepEnum("SINGLE_SWING_LEFT")], door.Args.Skip(8).Take(4));
+        var fills = f.OfType("IFCRELFILLSELEMENT").Select(r => (f.Get(r[4])!.Type, f.Get(r[5])!.Type)).Order().ToList();
+        Assert.Equal([("IFCOPENINGELEMENT", "IFCDOOR"), ("IFCOPENINGELEMENT", "IFCWINDOW")], fills);
+        Assert.All(f.OfType("IFCRELVOIDSELEMENT"), r => Assert.Equal("IFCWALL", f.Get(r[4])!.Type));
+        var typed = f.OfType("IFCRELDEFINESBYTYPE").Single(r => f.Get(r[5])!.Type == "IFCDOORTYPE");
+        Assert.Equal([new StepRef(door.Id)], ((List<object>)typed[4]!).Cast<StepRef>());
+        Assert.Equal(new StepEnum("SINGLE_PANEL"), f.OfType("IFCWINDOWTYPE").Single()[10]);
+        // The room's outline, as its walls close it, makes the space.
+        Assert.Single(f.OfType("IFCSPACE"));
+    }
+
+    [Fact]
     public void StepTextEscapesWhatItCannotHoldAndReadsItBack()
     {
         // Quotes, backslashes, letters beyond ASCII and beyond the basic plane.

@@ -3,8 +3,9 @@ using Zensaren.Model;
 
 namespace Zensaren.Ifc;
 
-/// <summary>The shape an opening cuts out of its host, as the export writes it.</summary>
+/// <summary>The shape an opening cuts out of its host, as the export writes it: a module's answer for the openings it
+/// makes.</summary>
 public interface IVoidShapes
 {
-    Solid? ShapeOf(Entity opening);
+    Solid? ShapeOf(IModelView m, Entity opening);
 }

@@ -243,9 +243,12 @@ public static partial class IfcExport
                 f.Add("IFCPOLYLINE", L((l.Closed ? l.Points.Append(l.Points[0]) : l.Points).Select(P2))))));
         }
 
-        /// <summary>A door's or window's overall width and height, its own or its type's.</summary>
-        private static (double? Width, double? Height) Overall(Entity e, Entity? type) =>
-            (e.NumOrNull("width") ?? type?.NumOrNull("width"), e.NumOrNull("height") ?? type?.NumOrNull("height"));
+        /// <summary>A door's or window's overall width and height: its own, the opening's it fills, or its type's.</summary>
+        private (double? Width, double? Height) Overall(Entity e, Entity? type)
+        {
+            var o = m.RelatingOf(e.Id, "IfcRelFillsElement");
+            return (e.NumOrNull("width") ?? o?.NumOrNull("width") ?? type?.NumOrNull("width"), e.NumOrNull("height") ?? o?.NumOrNull("height") ?? type?.NumOrNull("height"));
+        }
 
         /// <summary>The element's type, written once (once more for its mirror image), with the elements of it.</summary>
         private void TypeOf(Entity type, Kind k, string product, bool mirrored, IfcJoineryType? joinery)
@@ -322,7 +325,7 @@ public static partial class IfcExport
             // Only openings: a path or a platform that voids a terrain is an element of its own.
             foreach (var opening in m.RelatedOf(e.Id, "IfcRelVoidsElement").Where(o => o.Class == "IfcOpeningElement"))
             {
-                if (written.ContainsKey(opening.Id) || voids.ShapeOf(opening) is not { } solid) continue;
+                if (written.ContainsKey(opening.Id) || voids.ShapeOf(m, opening) is not { } solid) continue;
                 var shape = f.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", L(BodyOf([Brep(solid, "#ffffff", Frame.AtZ(floor))])));
                 var r = f.Add("IFCOPENINGELEMENT", Gid(opening.Id), "$", S(opening.Name), "$", "$", Place(place), shape, S(opening.Id), E("OPENING"));
                 written[opening.Id] = r;
@@ -435,10 +438,12 @@ public static partial class IfcExport
                 : f.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", E("AREA"), S(name), ahf(outer),
                     L(holes.Select(h => ahf(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList()))));
 
-        /// <summary>The openings' shapes as their geometry gives them.</summary>
+        /// <summary>The openings' shapes as the modules cut them, else as their geometry gives them.</summary>
         private sealed class Voids(ExportSource source) : IVoidShapes
         {
-            public Solid? ShapeOf(Entity opening) => source.Geometry(opening.Id)?.Parts.FirstOrDefault()?.Solid;
+            public Solid? ShapeOf(IModelView m, Entity opening) =>
+                source.Catalog.All<IVoidShapes>().Select(v => v.ShapeOf(m, opening)).FirstOrDefault(s => s is not null)
+                ?? source.Geometry(opening.Id)?.Parts.FirstOrDefault()?.Solid;
         }
 
         /// <summary>IFC4's element classes and their predefined types (null: the class has none).</summary>

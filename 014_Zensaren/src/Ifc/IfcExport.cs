@@ -152,7 +152,7 @@ public static partial class IfcExport
             // product is built.
             var product = self is not null ? Carried(self, e, placed, shape) : null;
             product ??= Product(k, Gid(e.Id), e.Name, k.ObjectType ?? type?.Name, placed,
-                shape, e.Id, width, height, joineryType, null, type?.Str("ifcOperation"));
+                shape, e.Id, height, width, joineryType, null, type?.Str("ifcOperation"));
             written[e.Id] = product;
             // Joinery placements are relative to the opening, so they are not recorded for reuse.
             if (jplace is null) placeOf[e.Id] = (placed, floor);

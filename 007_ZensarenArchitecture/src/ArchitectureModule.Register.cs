@@ -249,5 +249,7 @@ public sealed partial class ArchitectureModule
     {
         var covering = RoofCatalog.CoveringOf(roof.Str("covering"));
         Materials.Ensure(ctx, RoofCoverings.NameOf(roof), covering.Color);
+        // An unframed roof's body is its deck, measured by its material too.
+        if (Roof.Resolve(roof, ctx.Model) is { Framed: false }) Materials.Ensure(ctx, RoofCoverings.DeckNameOf(roof), "#c8a27a");
     }
 }

@@ -195,6 +195,12 @@ public class ArchitectureTests
         Assert.Equal(2 * (8 + 4), mansard.Lines.Where(l => l.Kind == LineKind.Break).Sum(l => l.Length), 6);
         Assert.Equal(4, mansard.Lines.Where(l => l.Kind == LineKind.Ridge).Sum(l => l.Length), 6);
         Assert.Throws<ArgumentException>(() => RoofSolver.Solve(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 60, 0), 4)], new Mansard(30, 3 * Math.Tan(Math.PI / 3))));
+        // A barrel vault: a 1.5 m rise over a 6 m span (radius 3.75 m), its facets no more than 7.5° each.
+        var vault = RoofSolver.SolveBarrel(rect, [new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0), new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0)], 1.5, 7.5);
+        Assert.NotNull(vault.Arc);
+        Assert.Equal(10 * 3.75 * 2 * Math.Asin(0.8), vault.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length), 1);
+        Assert.Equal(1.5, vault.Planes.Max(p => p.Points.Max(q => q.Z)), 6);
+        Assert.Contains("at most half its span", RoofSolver.BarrelProblem(rect, [new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0), new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0)], 4));
         var ell = new List<Vec2> { new(0, 0), new(10, 0), new(10, 10), new(5, 10), new(5, 5), new(0, 5) };
         Assert.Contains("re-entrant", RoofSolver.Problem(ell, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 30, 0.5), 6)]));
         Assert.Contains("at least one eave", RoofSolver.Problem(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Gable, 30, 0.5), 4)]));

@@ -23,6 +23,7 @@ public static class RoofCatalog
         new("hip", "hip", 30, 0.5, 0.3, "tiles", "half-round", "zinc_titanium", ""),
         new("shed", "shed", 15, 0.4, 0.3, "metal", "box", "painted", "#3c4247"),
         new("mansard", "mansard", 60, 0.3, 0.3, "slate", "box", "zinc_titanium", "", UpperPitch: 30, MansardInset: 1),
+        new("barrel", "barrel", 30, 0.3, 0.3, "metal", "box", "painted", "#3c4247", false, "none", BarrelRise: 0.25),
         new("flat", "flat", 0, 0.3, 0.3, "membrane", "box", "painted", "", false, "none"),
     ];
 

@@ -24,13 +24,15 @@ public sealed record RoofShape(IReadOnlyList<RoofShape.Plane> Planes, IReadOnlyL
         public double Length => (B - A).Length;
     }
 
-    /// <summary>A vault's arc: the height of its centre and how a point on it is set off outwards.</summary>
+    /// <summary>A vault's arc: the height of its axis, a point of the axis in plan and the unit across
+    /// the span; a point on the vault is set off square to it, away from the axis.</summary>
     public sealed record Vault(double Zc, Vec2 Centre, Vec2 Across)
     {
         public Vec3 Out(Vec3 p, double by)
         {
-            var c = new Vec3(Centre.X + Across.X * Vec2.Dot(p.Xy - Centre, Across), Centre.Y + Across.Y * Vec2.Dot(p.Xy - Centre, Across), Zc);
-            var d = (p - c).Normalized();
+            var along = Across.Perp;
+            var c = Centre + along * Vec2.Dot(p.Xy - Centre, along);
+            var d = (p - new Vec3(c.X, c.Y, Zc)).Normalized();
             return p + d * by;
         }
     }

@@ -49,12 +49,67 @@ public static class RoofSolver
         return null;
     }
 
-    /// <summary>Barrel vaults are not solved here: the problem says so.</summary>
-    public static string? BarrelProblem(IReadOnlyList<Vec2> outline, IReadOnlyList<EdgeRule> rules, double? rise) =>
-        "A barrel vault is not solved in this build.";
+    /// <summary>Why the outline takes no vault: a vault stands on four sides, its two eaves opposite and
+    /// parallel, its rise above zero and no more than half its span.</summary>
+    public static string? BarrelProblem(IReadOnlyList<Vec2> outline, IReadOnlyList<EdgeRule> rules, double? rise)
+    {
+        if (outline.Count != 4) return "A barrel vault stands on four sides.";
+        var eaves = Enumerable.Range(0, 4).Where(k => rules[k].Kind == EdgeKind.Eave).ToList();
+        if (eaves.Count != 2 || eaves[1] - eaves[0] != 2) return "A barrel vault has two eaves across from each other, and gables at its ends.";
+        Vec2 a = outline[eaves[0]], b = outline[eaves[0] + 1], c = outline[eaves[1]], d = outline[(eaves[1] + 1) % 4];
+        if (Math.Abs(Vec2.Cross((b - a).Normalized(), (d - c).Normalized())) > 1e-6) return "A barrel vault's eaves run parallel.";
+        double span = Math.Abs(Vec2.Dot(c - a, (b - a).Normalized().Perp));
+        if (rise is { } r && !(r > 0 && r <= span / 2 + 1e-9)) return $"A barrel vault's rise is above zero and at most half its span ({span / 2:0.###} m).";
+        return null;
+    }
 
-    public static RoofShape SolveBarrel(IReadOnlyList<Vec2> outline, IReadOnlyList<EdgeRule> rules, double? rise, double step) =>
-        throw new ArgumentException(BarrelProblem(outline, rules, rise));
+    /// <summary>A barrel vault: a circular arc of the rise over the span between the eaves, in facets of
+    /// at most step degrees, run from gable to gable.</summary>
+    public static RoofShape SolveBarrel(IReadOnlyList<Vec2> outline, IReadOnlyList<EdgeRule> rules, double? rise, double step)
+    {
+        var (sides, oriented) = Orient(outline, rules);
+        if (BarrelProblem(sides, oriented, rise) is { } problem) throw new ArgumentException(problem);
+        int e = Enumerable.Range(0, 4).First(k => oriented[k].Kind == EdgeKind.Eave);
+        Vec2 a = sides[e], b = sides[e + 1], dir = (b - a).Normalized(), across = dir.Perp;
+        double span = Vec2.Dot(sides[(e + 2) % 4] - a, across), r = rise ?? span / 4;
+        double radius = (span * span / 4 + r * r) / (2 * r), zc = r - radius;
+        var centre = a + across * (span / 2);
+        // The eave outline: the plates pushed out by the overhangs, the arc carried on past the eaves.
+        var outer = OffsetEdges(sides, [.. oriented.Select(x => x.Overhang)]);
+        double lo = outer.Min(p => Vec2.Dot(p - a, dir)), hi = outer.Max(p => Vec2.Dot(p - a, dir));
+        double w0 = outer.Min(p => Vec2.Dot(p - centre, across)), w1 = outer.Max(p => Vec2.Dot(p - centre, across));
+        double t0 = Math.Asin(Math.Clamp(w0 / radius, -1, 1)), t1 = Math.Asin(Math.Clamp(w1 / radius, -1, 1));
+        // An even count, so a vault with like overhangs has its crown on a facet's edge.
+        int n = Math.Max(2, (int)Math.Ceiling((t1 - t0) / (step * Math.PI / 180)));
+        n += n % 2;
+        Vec3 At(double along, double t)
+        {
+            var p = centre + dir * (along - Vec2.Dot(centre - a, dir)) + across * (radius * Math.Sin(t));
+            return new Vec3(p.X, p.Y, zc + radius * Math.Cos(t));
+        }
+        var planes = new List<RoofShape.Plane>();
+        for (int k = 0; k < n; k++)
+        {
+            double ta = t0 + (t1 - t0) * k / n, tb = t0 + (t1 - t0) * (k + 1) / n;
+            planes.Add(new RoofShape.Plane([At(lo, ta), At(hi, ta), At(hi, tb), At(lo, tb)], Math.Abs((ta + tb) / 2) * 180 / Math.PI));
+        }
+        var lines = new List<RoofShape.Line> { new(At(lo, t0), At(hi, t0), LineKind.Eave), new(At(hi, t1), At(lo, t1), LineKind.Eave) };
+        for (int k = 0; k < n; k++)
+        {
+            double ta = t0 + (t1 - t0) * k / n, tb = t0 + (t1 - t0) * (k + 1) / n;
+            lines.Add(new(At(lo, ta), At(lo, tb), LineKind.Verge));
+            lines.Add(new(At(hi, ta), At(hi, tb), LineKind.Verge));
+        }
+        var gables = new List<(string, Vec3[])>();
+        foreach (var g in Enumerable.Range(0, 4).Where(k => oriented[k].Kind == EdgeKind.Gable))
+        {
+            double along = Vec2.Dot(sides[g] - a, dir);
+            var face = new List<Vec3> { At(along, Math.Asin(-span / 2 / radius)) with { Z = 0 }, At(along, Math.Asin(span / 2 / radius)) with { Z = 0 } };
+            face.AddRange(Enumerable.Range(0, n + 1).Select(k => Math.Asin(span / 2 / radius) - 2 * Math.Asin(span / 2 / radius) * k / n).Select(t => At(along, t)));
+            gables.Add(($"gable:{g}", [.. face.Where((p, i) => i < 2 || p.Z > 1e-9)]));
+        }
+        return new RoofShape(planes, gables, lines, sides, oriented, new RoofShape.Vault(zc, centre, across));
+    }
 
     /// <summary>The roof's planes, gables and lines from z = 0 at the plates. A mansard's lower planes
     /// rise at the eaves' pitch to its break; over the break, its upper planes rise at their own.</summary>

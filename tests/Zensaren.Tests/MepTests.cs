@@ -37,7 +37,7 @@ public class MepTests
         Assert.Equal(run, Runs.EndOf(engine.Hub.Session.Data, Get(engine, (string)r2["runId"]!), "start")!.RunId);
         // A radiator standing free, and a valve dropped on the run: the run is split at it.
         var r3 = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1.5, ["y"] = 0 }))!["id"]!;
-        Assert.Contains("does not sit on a run", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "boiler", ["x"] = 1, ["y"] = 0, ["onRunId"] = run }));
+        Assert.Contains("A radiator does not sit on a run", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1, ["y"] = 0, ["onRunId"] = run }));
         await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "valve", ["x"] = 4.5, ["y"] = 0, ["onRunId"] = run });
         var net = (await c.Call("network", new() { ["systemId"] = id }))![0]!;
         Assert.Equal(5, net["nodes"]!.AsArray().Count);
@@ -229,6 +229,13 @@ public class MepTests
         // A rigid pipe between two points out of line turns a corner.
         var water = await System(c, "coldWater", [0, 10], [4, 13]);
         Assert.Equal(3, Runs.Followed(engine.Hub.Session.Data, Get(engine, (string)water["runId"]!)).Count);
+        // A trunk drawn from a meter's side starts on its port; a branch keeps its spot when the trunk is set again.
+        string meter = (string)(await c.Call("placeNode", new() { ["systemId"] = (string)water["id"]!, ["role"] = "waterMeter", ["x"] = 0, ["y"] = 20 }))!["id"]!;
+        var trunk = (string)(await c.Call("drawRun", new() { ["systemId"] = (string)water["id"]!, ["points"] = Pts([0, 20], [10, 20]), ["start"] = new JsonObject { ["nodeId"] = meter } }))!["id"]!;
+        var branch = (string)(await c.Call("drawRun", new() { ["systemId"] = (string)water["id"]!, ["points"] = Pts([4, 20], [4, 23]), ["start"] = new JsonObject { ["runId"] = trunk, ["at"] = new JsonArray(4, 20) } }))!["id"]!;
+        await c.Call("setRunPoints", new() { ["id"] = trunk, ["points"] = Pts([0, 20], [10, 20]) });
+        Assert.Equal(new Vec2(0.1, 20), Points(engine, trunk)[0]);
+        Assert.Equal(4, Runs.Followed(engine.Hub.Session.Data, Get(engine, branch))[0].X, 6);
     }
 
     [Fact]
@@ -258,5 +265,7 @@ public class MepTests
         var after = End(engine, lifted, "end")!.NodeId == valve ? Runs.OnNode(engine.Hub.Session.Data, valve).First(x => x.End == "start").Run : null;
         Assert.Equal([2.5, 3, 3], Runs.LevelsOf(after!)!.Select(x => x!.Value));
         Assert.Equal(90, Get(engine, valve).Num("rotation"), 6);
+        var data = engine.Hub.Session.Data;
+        Assert.Equal(2.5 + Zensaren.Platform.Spatial.Elevation(data, Get(engine, valve)), Nodes.Port(data, Get(engine, valve), "in")!.At.Z, 6);
     }
 }

@@ -211,7 +211,7 @@ public static class Slabs
             return bands.Select(b => (b.From, b.To, b.Material, b.Name, b.Index)).ToList();
         // Without a layer set the body is a single band from minus the stored thickness, 0.2 when
         // none, up to 0.
-        return new[] { (-slab.NumOrNull("thickness") ?? 0.2, 0.0, null as string, slab.Name, 0) };
+        return new[] { (-(slab.NumOrNull("thickness") ?? 0.2), 0.0, null as string, slab.Name, 0) };
     }
 
     /// <summary>A floor's body: one part per non-empty layer, its edges pulled back where extents

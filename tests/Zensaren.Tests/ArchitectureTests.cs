@@ -169,6 +169,9 @@ public class ArchitectureTests
         Assert.True(Polygon2.SignedArea(ring) > 0);
         Assert.Contains("three corners", Assert.Throws<CommandException>(() => Slabs.CheckContour([new(0, 0), new(1, 0), new(0, 0)])).Message);
         Assert.Contains("encloses nothing", Assert.Throws<CommandException>(() => Slabs.CheckContour([new(0, 0), new(1, 0), new(2, 0)])).Message);
+        // A floor of no type is one slab of its thickness (0.2 m where it has none) under its top.
+        var bare = new Entity("s", "IfcSlab", "S", new JsonObject { ["contour"] = Pts([0, 0], [4, 0], [4, 5], [0, 5]) });
+        Assert.Equal(4, Measure.Volume(Slabs.Geometry(bare, ModelData.Empty.Put(bare)).Parts.Single().Solid), 9);
         // Extents move a floor layer's edges out (or in); too far in leaves no outline.
         var square = new List<Vec2> { new(0, 0), new(4, 0), new(4, 4), new(0, 4) };
         var moved = LayerExtents.SlabContour(square, [new(0, "edge", 0, 0.5, false)], 0, x => x.Offset)!;

@@ -79,7 +79,9 @@ public static class Placement
         var copy = new Entity(ctx.NewId(), e.Class, e.Name, Carried(e, t), e.PredefinedType);
         ctx.Add(copy);
         if (Spatial.StoreyOf(m, e.Id) is { } storey && storey.Id != e.Id) Spatial.Contain(ctx, storey.Id, copy.Id);
-        foreach (var r in m.Relations.Where(r => r.Related.Contains(e.Id) && r.Kind is not (Spatial.Contains or Assemblies.Aggregates or "IfcRelVoidsElement" or "IfcRelFillsElement")).ToList())
+        // The copy is of the original's type and materials; what the original is joined to, it is not.
+        foreach (var r in m.Relations.Where(r => r.Related.Contains(e.Id) && r.Kind is not (Spatial.Contains or Assemblies.Aggregates or "IfcRelVoidsElement" or "IfcRelFillsElement")
+                                               && !r.Kind.StartsWith("IfcRelConnects", StringComparison.Ordinal)).ToList())
             ctx.ReplaceRelation(r with { Related = [.. r.Related, copy.Id] });
         foreach (var r in m.Relations.Where(r => r.Relating == e.Id && r.Kind is "IfcRelVoidsElement" or "IfcRelFillsElement").ToList())
         {

@@ -133,6 +133,10 @@ public class ArchitectureTests
         Assert.Equal((4.1 * 0.6, 2.9 * 0.6), await Corner("standard"), Close);
         Assert.Equal((3.9 * 0.6, 3.1 * 0.6), await Corner("butt"), Close);
         Assert.Equal((4 * 0.6, 3 * 0.6), await Corner("mitre"), Close);
+        // A copy of a joined wall stands on its own: it is as long as its axis.
+        var first = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2 }))!["ids"]![1]!;
+        var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(20, 0), ["copy"] = true }))!["ids"]![0]!;
+        Assert.Equal(3 * 0.6, await Q(c, copy, "Qto_WallBaseQuantities", "NetVolume"), 6);
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));
     }

@@ -133,6 +133,10 @@ public class ArchitectureTests
         Assert.Equal((4.1 * 0.6, 2.9 * 0.6), await Corner("standard"), Close);
         Assert.Equal((3.9 * 0.6, 3.1 * 0.6), await Corner("butt"), Close);
         Assert.Equal((4 * 0.6, 3 * 0.6), await Corner("mitre"), Close);
+        // A copy of a joined wall stands on its own: it is as long as its axis.
+        var first = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2 }))!["ids"]![1]!;
+        var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(20, 0), ["copy"] = true }))!["ids"]![0]!;
+        Assert.Equal(3 * 0.6, await Q(c, copy, "Qto_WallBaseQuantities", "NetVolume"), 6);
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));
     }
@@ -169,6 +173,9 @@ public class ArchitectureTests
         Assert.True(Polygon2.SignedArea(ring) > 0);
         Assert.Contains("three corners", Assert.Throws<CommandException>(() => Slabs.CheckContour([new(0, 0), new(1, 0), new(0, 0)])).Message);
         Assert.Contains("encloses nothing", Assert.Throws<CommandException>(() => Slabs.CheckContour([new(0, 0), new(1, 0), new(2, 0)])).Message);
+        // A floor of no type is one slab of its thickness (0.2 m where it has none) under its top.
+        var bare = new Entity("s", "IfcSlab", "S", new JsonObject { ["contour"] = Pts([0, 0], [4, 0], [4, 5], [0, 5]) });
+        Assert.Equal(4, Measure.Volume(Slabs.Geometry(bare, ModelData.Empty.Put(bare)).Parts.Single().Solid), 9);
         // Extents move a floor layer's edges out (or in); too far in leaves no outline.
         var square = new List<Vec2> { new(0, 0), new(4, 0), new(4, 4), new(0, 4) };
         var moved = LayerExtents.SlabContour(square, [new(0, "edge", 0, 0.5, false)], 0, x => x.Offset)!;
@@ -195,6 +202,12 @@ public class ArchitectureTests
         Assert.Equal(2 * (8 + 4), mansard.Lines.Where(l => l.Kind == LineKind.Break).Sum(l => l.Length), 6);
         Assert.Equal(4, mansard.Lines.Where(l => l.Kind == LineKind.Ridge).Sum(l => l.Length), 6);
         Assert.Throws<ArgumentException>(() => RoofSolver.Solve(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 60, 0), 4)], new Mansard(30, 3 * Math.Tan(Math.PI / 3))));
+        // A barrel vault: a 1.5 m rise over a 6 m span (radius 3.75 m), its facets no more than 7.5° each.
+        var vault = RoofSolver.SolveBarrel(rect, [new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0), new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0)], 1.5, 7.5);
+        Assert.NotNull(vault.Arc);
+        Assert.Equal(10 * 3.75 * 2 * Math.Asin(0.8), vault.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length), 1);
+        Assert.Equal(1.5, vault.Planes.Max(p => p.Points.Max(q => q.Z)), 6);
+        Assert.Contains("at most half its span", RoofSolver.BarrelProblem(rect, [new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0), new(EdgeKind.Eave, 30, 0), new(EdgeKind.Gable, 30, 0)], 4));
         var ell = new List<Vec2> { new(0, 0), new(10, 0), new(10, 10), new(5, 10), new(5, 5), new(0, 5) };
         Assert.Contains("re-entrant", RoofSolver.Problem(ell, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Eave, 30, 0.5), 6)]));
         Assert.Contains("at least one eave", RoofSolver.Problem(rect, [.. Enumerable.Repeat(new EdgeRule(EdgeKind.Gable, 30, 0.5), 4)]));

@@ -22,6 +22,7 @@ public sealed class StructureModule : IZensarenModule
         r.Quantities("IfcFooting", (e, g, m) => e.PredefinedType == "STRIP_FOOTING" ? StripFootings.Quantities(e, g, m) : PadFootings.Quantities(e, g, m));
         r.Service<IIfcSweptBodies>(new FrameIfcBodies());
         r.Service<IIfcRecognizer>(new ForeignMembers());
+        r.Service<IElementPlacement>(new MemberPlacement());
 
         r.Command("structure.addColumn", "Column", (ctx, a) =>
         {

@@ -12,12 +12,13 @@ public static class TagHold
     /// <summary>Whether the tag's element moves with this move.</summary>
     public static bool Moves(IModelView m, string element, IReadOnlySet<string> moving) => moving.Contains(element);
 
-    /// <summary>An element's place in plan: the middle of its start and end, its own point, or the middle of its points.</summary>
+    /// <summary>An element's place in plan: the middle of its start and end, its own point (at, or x and y), or the middle of its points.</summary>
     public static Vec2? PointOf(Entity e)
     {
         if (e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray) return (Args.PointOf(e.Attrs["start"]) + Args.PointOf(e.Attrs["end"])) * 0.5;
         foreach (var key in new[] { "at", "position", "location", "point" })
             if (Args.TryPoint(e.Attrs[key]) is { } p) return p;
+        if (Json.Number(e.Attrs["x"]) is { } x && Json.Number(e.Attrs["y"]) is { } y) return new Vec2(x, y);
         foreach (var key in new[] { "points", "path", "contour", "parcel", "outline" })
             if (e.Attrs[key] is JsonArray { Count: > 0 } a && a.Select(Args.TryPoint).OfType<Vec2>().ToList() is { Count: > 0 } pts)
                 return new Vec2((pts.Min(q => q.X) + pts.Max(q => q.X)) / 2, (pts.Min(q => q.Y) + pts.Max(q => q.Y)) / 2);

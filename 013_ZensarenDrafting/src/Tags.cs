@@ -298,12 +298,12 @@ public static partial class Tags
             var wasArtist = field is not null ? modelView.Get(Set.Booked(modelView)) : null;
             var was = wasArtist?.Attrs["items"] is JsonObject wi ? wi[kind] : null;
             // With no field remembered for the kind, the tag goes through AddMark with its arrow
-            // side and view spread. Otherwise it is only added. A missing arrowSide makes the int
-            // cast fail.
+            // side (the right where none is given) and view spread. Otherwise it is only placed
+            // beside its element where it has no place yet.
             if (was is null && field is not null)
-                AddMark(c, tag, (int)a["arrowSide"], (bool?)a["allViews"] ?? false);
+                AddMark(c, tag, (int?)a["arrowSide"] ?? 0, (bool?)a["allViews"] ?? false);
             else
-                c.Add(tag);
+                AddMark(c, tag, (int?)a["arrowSide"] ?? 0, false);
 
             // A typed field is always remembered for the kind, whichever path added the tag.
             if (field is not null) Setting.Remember(c, wasArtist, Artist.Member(kind), field);

@@ -1,0 +1,34 @@
+using System.Text.Json.Nodes;
+
+namespace Zensaren.Tests;
+
+/// Jobs that run across the modules now joined: one module's command on another's elements.
+public class JoinedTests
+{
+    static JsonArray P(double x, double y) => new(x, y);
+
+    [Fact]
+    public async Task AColumnAndARadiatorAreTaggedBesideThemAndMoveWithTheirTags()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var column = (await c.Call("structure.addColumn", new() { ["x"] = 20, ["y"] = 0 }))!;
+        var sys = (await c.Call("placeSystem", new() { ["service"] = "heating", ["x"] = 0, ["y"] = 0, ["to"] = P(4, 0) }))!;
+        var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
+        await c.Call("addTag", new() { ["viewId"] = view, ["element"] = (string)sys["sourceId"]!, ["field"] = "{name}" });
+        // The kind's field is remembered now: these two are placed all the same, two paper centimetres left of their element.
+        var onColumn = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = (string)column["id"]!, ["field"] = "{name}" }))!["id"]!;
+        var onRadiator = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = (string)sys["endpointId"]!, ["field"] = "{name}" }))!["id"]!;
+        async Task<string> At(string tag) => (await c.Call("view.marks", new() { ["id"] = view }))!.AsArray()
+            .Single(m => (string?)m!["element"] == tag)!["texts"]![0]!["at"]!.ToJsonString();
+        Assert.Equal("[18,0]", await At(onColumn));
+        Assert.Equal("[2,0]", await At(onRadiator));
+
+        await c.Call("move", new() { ["ids"] = new JsonArray(column["id"]!.DeepClone()), ["by"] = P(0, 1) });
+        Assert.Equal("[18,1]", await At(onColumn));
+        await c.Call("move", new() { ["ids"] = new JsonArray(onRadiator), ["by"] = P(0, 1) });
+        var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(column["id"]!.DeepClone()), ["by"] = P(3, 0), ["copy"] = true }))!["ids"]![0]!;
+        var q = (await c.Call("quantities", new() { ["id"] = copy }))![0]!["quantities"]![0]!;
+        Assert.Equal(3, (double)q["value"]!);
+    }
+}

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Zensaren.Platform;
 
 namespace Zensaren.Tests;
 
@@ -30,5 +31,23 @@ public class JoinedTests
         var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(column["id"]!.DeepClone()), ["by"] = P(3, 0), ["copy"] = true }))!["ids"]![0]!;
         var q = (await c.Call("quantities", new() { ["id"] = copy }))![0]!["quantities"]![0]!;
         Assert.Equal(3, (double)q["value"]!);
+    }
+
+    [Fact]
+    public async Task AnArchedBeamMirroredStillBowsAwayFromItsChord()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var beam = (await c.Call("structure.addBeam", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 6, ["y2"] = 0, ["x3"] = 3, ["y3"] = 1 }))!["id"]!.DeepClone();
+        await c.Call("move", new() { ["ids"] = new JsonArray(beam.DeepClone()), ["mirror"] = true, ["about"] = P(10, 0) });
+        var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(beam.DeepClone()), ["mirror"] = true, ["about"] = P(0, 0), ["copy"] = true }))!["ids"]![0]!;
+        MidIs(engine, (string)beam!, 17, 1);
+        MidIs(engine, copy, -17, 1);
+    }
+
+    static void MidIs(Engine engine, string id, double x, double y)
+    {
+        var mid = PathCurve.Of(engine.Hub.Session.Data.Get(id)!).PointAt(0.5);
+        Assert.Equal((x, y), (Math.Round(mid.X, 6), Math.Round(mid.Y, 6)));
     }
 }

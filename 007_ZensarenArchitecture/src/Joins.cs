@@ -79,6 +79,12 @@ public static class Joins
             var (o0, o1) = paths.Axis(m, other);
             var od = (o1 - o0).Normalized();
             var (from, to) = paths.Width(m, other);
+            // A wall moved away from the one it was joined to keeps its own end.
+            if (Polyline2.SegmentDistance(at == 0 ? s : t, o0, o1) > to - from + 0.01)
+            {
+                problems.Add($"The end of „{e.Name}” no longer meets „{other.Name}”: it is left as drawn.");
+                continue;
+            }
             // Where this axis crosses a line along the other's, set off across it.
             double U(double w) => Vec2.Cross(o0 + od.Perp * w - s, od) / Vec2.Cross(dir, od);
             double uFrom = U(from), uTo = U(to);

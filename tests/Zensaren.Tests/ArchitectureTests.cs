@@ -137,6 +137,9 @@ public class ArchitectureTests
         var first = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2 }))!["ids"]![1]!;
         var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(20, 0), ["copy"] = true }))!["ids"]![0]!;
         Assert.Equal(3 * 0.6, await Q(c, copy, "Qto_WallBaseQuantities", "NetVolume"), 6);
+        // Moved away from its corner, a joined wall keeps its own end.
+        await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(0, 5) });
+        Assert.Equal(3 * 0.6, await Q(c, first, "Qto_WallBaseQuantities", "NetVolume"), 6);
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));
     }

@@ -75,6 +75,10 @@ public class ArchitectureTests
         await c.Call("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW1", ["x"] = 5, ["y"] = 1.5 }) });
         Assert.Equal(1, await Q(c, gable, "Zensaren_RoofOpeningQuantities", "RoofWindowCount"));
         Assert.True(await Q(c, gable, "Qto_RoofBaseQuantities", "NetArea") < await Q(c, gable, "Qto_RoofBaseQuantities", "GrossArea") - 0.8);
+        // A dormer stands over its hole with a roof of its own, measured with the roof's covering.
+        await c.Call("updateRoof", new() { ["id"] = hip, ["openings"] = new JsonArray(new JsonObject { ["name"] = "D1", ["kind"] = "dormer", ["x"] = 25, ["y"] = 1.5, ["width"] = 2, ["height"] = 1.5 }) });
+        Assert.Equal(1, await Q(c, hip, "Zensaren_RoofDormerCoveringQuantities", "Count"));
+        Assert.Equal(2 * 1.5 * Math.Cos(Math.PI / 6), await Q(c, hip, "Zensaren_RoofDormerCoveringQuantities", "GrossArea"), 6);
         Assert.Contains("does not stand over the roof", await c.Refused("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW2", ["x"] = 50, ["y"] = 1 }) }));
     }
 

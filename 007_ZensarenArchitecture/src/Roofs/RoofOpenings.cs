@@ -30,7 +30,7 @@ public static class RoofOpenings
         var placed = new List<Placed>();
         foreach (var o in Of(roof))
         {
-            if (o.Kind != "window") { notes.Add($"„{o.Name}”: dormers are not built in this build."); continue; }
+            if (o.Kind is not ("window" or "dormer")) { notes.Add($"„{o.Name}” is a roof window or a dormer."); continue; }
             var at = new Vec2(o.X, o.Y);
             int index = Enumerable.Range(0, shape.Planes.Count).FirstOrDefault(i => Polygon2.Contains([.. shape.Planes[i].Points.Select(p => p.Xy)], at), -1);
             if (index < 0) { notes.Add($"„{o.Name}” does not stand over the roof."); continue; }
@@ -71,18 +71,55 @@ public static class RoofOpenings
         return [.. ring.Select(q => q + (c - q).Normalized() * by * Math.Sqrt(2))];
     }
 
-    /// <summary>Dormers are not built here: none has walls, roofs or panes.</summary>
-    public static (List<Solid> Walls, List<Solid> Roofs, List<Solid> Panes, PlanItem Plan) DormerGeometry(Placed p, double thickness) =>
-        ([], [], [], new PlanItem("dormer", true, [.. p.Hole.Select(q => q.Xy)]));
+    /// <summary>The wall a dormer is built of, and its window's frame inset.</summary>
+    const double DormerWall = 0.12, DormerFrame = 0.08;
+
+    /// <summary>A box dormer over the hole: a front standing up from its lower edge to the level of its
+    /// upper edge, a cheek each side, a flat roof of the covering's thickness over it, and glass in
+    /// its front.</summary>
+    public static (List<Solid> Walls, List<Solid> Roofs, List<Solid> Panes, PlanItem Plan) DormerGeometry(Placed p, double thickness)
+    {
+        Vec3 c0 = p.Hole[0], c1 = p.Hole[1], c2 = p.Hole[2], c3 = p.Hole[3];
+        double top = Math.Max(c2.Z, c3.Z);
+        var up = (c3 - c0) with { Z = 0 };
+        var inward = up.Normalized() * DormerWall;
+        var across = (c1 - c0).Normalized() * DormerWall;
+        var walls = new List<Solid>();
+        // The front, square to the slope in plan, from the plane up to the top.
+        if (Prism.Extrude([c0, c1, c1 with { Z = top }, c0 with { Z = top }], [], inward, "dormer-front") is { } front) walls.Add(front);
+        // The cheeks: the triangles between the plane and the top along each side.
+        if (Prism.Extrude([c0, c3, c0 with { Z = top }], [], across, "dormer-cheek") is { } left) walls.Add(left);
+        if (Prism.Extrude([c1, c1 with { Z = top }, c2], [], across * -1, "dormer-cheek") is { } right) walls.Add(right);
+        var roofs = new List<Solid>();
+        if (Prism.Extrude([.. p.Hole.Select(q => q with { Z = top })], [], Vec3.UnitZ * Math.Max(thickness, 0.02), "dormer-roof") is { } roof) roofs.Add(roof);
+        var panes = new List<Solid>();
+        var f = DormerFrame;
+        var dir = (c1 - c0).Normalized();
+        Vec3 g0 = c0 + dir * (DormerWall + f) + Vec3.UnitZ * f, g1 = c1 - dir * (DormerWall + f) + Vec3.UnitZ * f;
+        if ((g1 - g0).Length > f && top - c0.Z > 3 * f && Prism.Extrude([g0, g1, g1 with { Z = top - f }, g0 with { Z = top - f }], [], inward * 0.2, "pane") is { } pane) panes.Add(pane);
+        return (walls, roofs, panes, new PlanItem("dormer", true, [.. p.Hole.Select(q => q.Xy)]));
+    }
 
     /// <summary>How many dormers have a roof of their own, and its area.</summary>
-    public static (int, double) DormerRoofs(IReadOnlyList<Placed> list) => (list.Count(p => p.Opening.Kind == "dormer"), 0);
+    public static (int, double) DormerRoofs(IReadOnlyList<Placed> list)
+    {
+        var dormers = list.Where(p => p.Opening.Kind == "dormer").ToList();
+        return (dormers.Count, dormers.Sum(p => Math.Abs(Polygon2.SignedArea([.. p.Hole.Select(q => q.Xy)]))));
+    }
 
     public static IEnumerable<Quantity> Quantities(IReadOnlyList<Placed> list)
     {
         var windows = list.Where(p => p.Opening.Kind == "window").ToList();
-        if (windows.Count == 0) yield break;
-        yield return new("RoofWindowCount", windows.Count, "COUNT", "Roof windows");
-        yield return new("RoofWindowArea", windows.Sum(w => w.Opening.Width * w.Opening.Height), "AREA", "Roof windows, area");
+        if (windows.Count > 0)
+        {
+            yield return new("RoofWindowCount", windows.Count, "COUNT", "Roof windows");
+            yield return new("RoofWindowArea", windows.Sum(w => w.Opening.Width * w.Opening.Height), "AREA", "Roof windows, area");
+        }
+        var dormers = list.Where(p => p.Opening.Kind == "dormer").ToList();
+        if (dormers.Count > 0)
+        {
+            yield return new("DormerCount", dormers.Count, "COUNT", "Dormers");
+            yield return new("DormerFrontArea", dormers.Sum(d => (d.Hole[1] - d.Hole[0]).Length * (Math.Max(d.Hole[2].Z, d.Hole[3].Z) - d.Hole[0].Z)), "AREA", "Dormer fronts");
+        }
     }
 }

@@ -83,7 +83,7 @@ public sealed partial class ArchitectureModule
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");
 
-    /// <summary><c>addWall {points | x1, y1, …, closed?, storeyId?, typeId? | layers? | thickness?, height?,
+    /// <summary><c>addWall {points | x1, y1, …, arcs?, closed?, storeyId?, typeId? | layers? | thickness?, height?,
     /// baseOffset?, join?, reference?}</c>: a wall along each stretch of the path, each joined to the next
     /// at the corner (and the last to the first when closed).</summary>
     static JsonNode AddWalls(ICommandContext ctx, JsonObject a)
@@ -112,6 +112,12 @@ public sealed partial class ArchitectureModule
             Vec2 p = pts[i], q = pts[(i + 1) % pts.Count];
             if ((q - p).Length < Walls.MinLength) throw new CommandException($"Wall {i + 1} is shorter than {Walls.MinLength * 100:0} cm.");
             var attrs = new JsonObject { ["start"] = new JsonArray(p.X, p.Y), ["end"] = new JsonArray(q.X, q.Y) };
+            // A stretch with a rise is an arc over it (see PathCurve).
+            if (a["arcs"] is JsonArray arcs && i < arcs.Count && Json.Number(arcs[i]) is { } rise && rise != 0)
+            {
+                if (Math.Abs(rise) > (q - p).Length / 2 + 1e-9) throw new CommandException($"Wall {i + 1}'s arc rises at most half its chord.");
+                attrs["arc"] = rise;
+            }
             foreach (var key in new[] { "height", "thickness", "baseOffset" })
                 if (Json.Number(a[key]) is { } v) attrs[key] = v;
             if (Json.Number(a["thickness"]) is <= 0) throw new CommandException("A wall's thickness is above zero.");

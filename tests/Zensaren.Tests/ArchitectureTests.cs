@@ -144,6 +144,11 @@ public class ArchitectureTests
         // Moved away from its corner, a joined wall keeps its own end.
         await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(0, 5) });
         Assert.Equal(3 * 0.6, await Q(c, first, "Qto_WallBaseQuantities", "NetVolume"), 6);
+        // An arc wall: a half circle of radius 2 over a 4 m chord, its body swept along the arc.
+        var arc = (string)(await c.Call("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(2), ["thickness"] = 0.2 }))!["ids"]![0]!;
+        Assert.Equal(2 * Math.PI, await Q(c, arc, "Qto_WallBaseQuantities", "Length"), 6);
+        Assert.Equal(2 * Math.PI * 0.2 * 3, await Q(c, arc, "Qto_WallBaseQuantities", "NetVolume"), 2);
+        Assert.Contains("at most half its chord", await c.Refused("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(3) }));
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));
     }

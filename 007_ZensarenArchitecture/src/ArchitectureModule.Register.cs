@@ -37,8 +37,10 @@ public sealed partial class ArchitectureModule
         r.Class(RoofClass!);
         r.Class(new ClassDescriptor("IfcDoor", "Door", [new("flipHand", "Hand flipped", "bool"), new("flipSide", "Side flipped", "bool")], "#8a6a4a", "element"));
         r.Class(new ClassDescriptor("IfcWindow", "Window", [new("flipHand", "Hand flipped", "bool"), new("flipSide", "Side flipped", "bool")], "#9cc7e6", "element"));
-        r.Geometry("IfcWall", Walls.Geometry);
-        r.Quantities("IfcWall", Walls.Quantities);
+        // A wall kept as its file gave it has that body; one with no axis has none of its own.
+        r.Geometry("IfcWall", (e, m, s) => StoredBodies.Has(e) ? StoredBodies.Geometry(e, m, s)
+            : e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray ? Walls.Geometry(e, m, s) : null);
+        r.Quantities("IfcWall", (e, g, m) => e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray ? Walls.Quantities(e, g, m) : []);
         r.Geometry("IfcSlab", Slabs.Geometry);
         r.Quantities("IfcSlab", Slabs.Quantities);
         r.Geometry("IfcRoof", Roof.Geometry);

@@ -15,9 +15,6 @@ public static class LayerSets
     /// <summary>One layer of a type.</summary>
     public sealed record Layer(string? Material, string Name, double Thickness, bool Core, bool? ExtendDown = null, bool? ExtendUp = null);
 
-    /// <summary>One layer laid out on an element: from and to across its axis.</summary>
-    public sealed record Band(int Index, double From, double To, bool Core, string? Material, string Name);
-
     public static IReadOnlyList<Layer> LayersOf(IModelView m, string typeId) =>
         m.Get(typeId)?.Attrs["layers"] is JsonArray a
             ? [.. a.OfType<JsonObject>().Select(l => new Layer((string?)l["material"], (string?)l["name"] ?? "Layer",
@@ -26,13 +23,13 @@ public static class LayerSets
             : [];
 
     /// <summary>The element's layers as laid out, or null when its type has none.</summary>
-    public static IReadOnlyList<Band>? BandsOf(IModelView m, string id)
+    public static IReadOnlyList<LayerBand>? BandsOf(IModelView m, string id)
     {
         if (m.Get(id) is not { } e || m.RelatingOf(id, "IfcRelDefinesByType") is not { } type) return null;
         var layers = LayersOf(m, type.Id);
         if (layers.Count == 0) return null;
         double total = layers.Sum(l => l.Thickness), offset = e.Num("layerOffset");
-        var bands = new List<Band>();
+        var bands = new List<LayerBand>();
         if (e.Str("layerAxis") == "AXIS3")
         {
             // Down from the reference: layer 0 on top, each next one under it; laid upwards, layer 0 at the bottom.
@@ -67,7 +64,7 @@ public static class LayerSets
     }
 
     /// <summary>The surface layer a band is drawn on in plan: its material's name.</summary>
-    public static string? SubOf(IModelView m, Band band) => band.Material is { } id ? m.Get(id)?.Name : null;
+    public static string? SubOf(IModelView m, LayerBand band) => band.Material is { } id ? m.Get(id)?.Name : null;
 
     public static void Validate(IReadOnlyList<LayerSpec>? layers, string what)
     {

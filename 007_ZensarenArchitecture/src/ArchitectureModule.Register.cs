@@ -37,8 +37,10 @@ public sealed partial class ArchitectureModule
         r.Class(RoofClass!);
         r.Class(new ClassDescriptor("IfcDoor", "Door", [new("flipHand", "Hand flipped", "bool"), new("flipSide", "Side flipped", "bool")], "#8a6a4a", "element"));
         r.Class(new ClassDescriptor("IfcWindow", "Window", [new("flipHand", "Hand flipped", "bool"), new("flipSide", "Side flipped", "bool")], "#9cc7e6", "element"));
-        r.Geometry("IfcWall", Walls.Geometry);
-        r.Quantities("IfcWall", Walls.Quantities);
+        // A wall kept as its file gave it has that body; one with no axis has none of its own.
+        r.Geometry("IfcWall", (e, m, s) => StoredBodies.Has(e) ? StoredBodies.Geometry(e, m, s)
+            : e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray ? Walls.Geometry(e, m, s) : null);
+        r.Quantities("IfcWall", (e, g, m) => e.Attrs["start"] is JsonArray && e.Attrs["end"] is JsonArray ? Walls.Quantities(e, g, m) : []);
         r.Geometry("IfcSlab", Slabs.Geometry);
         r.Quantities("IfcSlab", Slabs.Quantities);
         r.Geometry("IfcRoof", Roof.Geometry);
@@ -83,7 +85,7 @@ public sealed partial class ArchitectureModule
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");
 
-    /// <summary><c>addWall {points | x1, y1, …, closed?, storeyId?, typeId? | layers? | thickness?, height?,
+    /// <summary><c>addWall {points | x1, y1, …, arcs?, closed?, storeyId?, typeId? | layers? | thickness?, height?,
     /// baseOffset?, join?, reference?}</c>: a wall along each stretch of the path, each joined to the next
     /// at the corner (and the last to the first when closed).</summary>
     static JsonNode AddWalls(ICommandContext ctx, JsonObject a)
@@ -112,6 +114,12 @@ public sealed partial class ArchitectureModule
             Vec2 p = pts[i], q = pts[(i + 1) % pts.Count];
             if ((q - p).Length < Walls.MinLength) throw new CommandException($"Wall {i + 1} is shorter than {Walls.MinLength * 100:0} cm.");
             var attrs = new JsonObject { ["start"] = new JsonArray(p.X, p.Y), ["end"] = new JsonArray(q.X, q.Y) };
+            // A stretch with a rise is an arc over it (see PathCurve).
+            if (a["arcs"] is JsonArray arcs && i < arcs.Count && Json.Number(arcs[i]) is { } rise && rise != 0)
+            {
+                if (Math.Abs(rise) > (q - p).Length / 2 + 1e-9) throw new CommandException($"Wall {i + 1}'s arc rises at most half its chord.");
+                attrs["arc"] = rise;
+            }
             foreach (var key in new[] { "height", "thickness", "baseOffset" })
                 if (Json.Number(a[key]) is { } v) attrs[key] = v;
             if (Json.Number(a["thickness"]) is <= 0) throw new CommandException("A wall's thickness is above zero.");

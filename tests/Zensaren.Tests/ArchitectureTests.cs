@@ -75,6 +75,10 @@ public class ArchitectureTests
         await c.Call("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW1", ["x"] = 5, ["y"] = 1.5 }) });
         Assert.Equal(1, await Q(c, gable, "Zensaren_RoofOpeningQuantities", "RoofWindowCount"));
         Assert.True(await Q(c, gable, "Qto_RoofBaseQuantities", "NetArea") < await Q(c, gable, "Qto_RoofBaseQuantities", "GrossArea") - 0.8);
+        // A dormer stands over its hole with a roof of its own, measured with the roof's covering.
+        await c.Call("updateRoof", new() { ["id"] = hip, ["openings"] = new JsonArray(new JsonObject { ["name"] = "D1", ["kind"] = "dormer", ["x"] = 25, ["y"] = 1.5, ["width"] = 2, ["height"] = 1.5 }) });
+        Assert.Equal(1, await Q(c, hip, "Zensaren_RoofDormerCoveringQuantities", "Count"));
+        Assert.Equal(2 * 1.5 * Math.Cos(Math.PI / 6), await Q(c, hip, "Zensaren_RoofDormerCoveringQuantities", "GrossArea"), 6);
         Assert.Contains("does not stand over the roof", await c.Refused("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW2", ["x"] = 50, ["y"] = 1 }) }));
     }
 
@@ -137,6 +141,14 @@ public class ArchitectureTests
         var first = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2 }))!["ids"]![1]!;
         var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(20, 0), ["copy"] = true }))!["ids"]![0]!;
         Assert.Equal(3 * 0.6, await Q(c, copy, "Qto_WallBaseQuantities", "NetVolume"), 6);
+        // Moved away from its corner, a joined wall keeps its own end.
+        await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(0, 5) });
+        Assert.Equal(3 * 0.6, await Q(c, first, "Qto_WallBaseQuantities", "NetVolume"), 6);
+        // An arc wall: a half circle of radius 2 over a 4 m chord, its body swept along the arc.
+        var arc = (string)(await c.Call("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(2), ["thickness"] = 0.2 }))!["ids"]![0]!;
+        Assert.Equal(2 * Math.PI, await Q(c, arc, "Qto_WallBaseQuantities", "Length"), 6);
+        Assert.Equal(2 * Math.PI * 0.2 * 3, await Q(c, arc, "Qto_WallBaseQuantities", "NetVolume"), 2);
+        Assert.Contains("at most half its chord", await c.Refused("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(3) }));
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));
     }

@@ -23,6 +23,7 @@ public sealed class StructureModule : IZensarenModule
         r.Service<IIfcSweptBodies>(new FrameIfcBodies());
         r.Service<IIfcRecognizer>(new ForeignMembers());
         r.Service<IElementPlacement>(new MemberPlacement());
+        r.Service<IPolylinePieces>(new BeamPieces());
 
         r.Command("structure.addColumn", "Column", (ctx, a) =>
         {

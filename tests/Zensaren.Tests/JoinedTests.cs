@@ -45,6 +45,24 @@ public class JoinedTests
         MidIs(engine, copy, -17, 1);
     }
 
+    [Fact]
+    public async Task ABeamSplitHandsItsBarsToThePiecesTheyLieIn()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var beam = (string)(await c.Call("structure.addBeam", new() { ["x1"] = 20, ["y1"] = 0, ["x2"] = 26, ["y2"] = 0 }))!["id"]!;
+        async Task<string> Bar(double x) => (string)(await c.Call("addRebar", new()
+        {
+            ["viewId"] = "plan:storey", ["x"] = x, ["y"] = 0, ["params"] = new JsonObject { ["length"] = 0.8 }, ["diameter"] = 0.012, ["host"] = beam,
+        }))!["id"]!;
+        var (near, far) = (await Bar(21), await Bar(25));
+        var ids = (await c.Call("split", new() { ["id"] = beam, ["at"] = P(23, 0.1) }))!["ids"]!.AsArray().Select(x => (string)x!).ToList();
+        var m = engine.Hub.Session.Data;
+        Assert.Equal([beam, ids[1]], [m.Get(near)!.Str("host")!, m.Get(far)!.Str("host")!]);
+        // The second piece is of the beam's type: 3 m of its 30 × 50 section.
+        Assert.Equal(0.45, (double)(await c.Call("quantities", new() { ["id"] = ids[1] }))![0]!["quantities"]![3]!["value"]!, 9);
+    }
+
     static void MidIs(Engine engine, string id, double x, double y)
     {
         var mid = PathCurve.Of(engine.Hub.Session.Data.Get(id)!).PointAt(0.5);

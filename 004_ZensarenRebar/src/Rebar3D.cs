@@ -42,10 +42,16 @@ public static class Rebar3D
             case "plan":
                 var z = (view.Str("storeyId") is { } s ? m.Get(s)?.Num("elevation") : null) ?? 0;
                 return new Plane(new Vec3(0, 0, z), new Vec3(1, 0, 0), new Vec3(0, 1, 0));
-            case "section" or "elevation" or "plane":
-                var b = view.Num("bearing") * Math.PI / 180;
-                var look = new Vec3(Math.Cos(b), Math.Sin(b), 0);
-                return new Plane(new Vec3(view.Num("x"), view.Num("y"), view.Num("z")), new Vec3(look.Y, -look.X, 0), Vec3.UnitZ);
+            case "section" or "elevation":
+                // As the view draws: looking along its look, across from its line's start (an elevation's from the origin).
+                if (Views.Look(view) is not { } look) return null;
+                var from = SectionPaths.LineOf(view)?.Path[0] ?? default;
+                return new Plane(new Vec3(from.X, from.Y, 0), new Vec3(look.Y, -look.X, 0).Normalized(), Vec3.UnitZ);
+            case "plane":
+                var (origin, normal) = RefPlanes.Of(view);
+                var n = normal.Normalized();
+                var up = Math.Abs(n.Z) > 0.999 ? new Vec3(0, 1, 0) : (Vec3.UnitZ - n * n.Z).Normalized();
+                return new Plane(origin, Vec3.Cross(n, up), up);
             default:
                 return null;
         }

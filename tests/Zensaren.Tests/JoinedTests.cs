@@ -51,11 +51,13 @@ public class JoinedTests
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
         var beam = (string)(await c.Call("structure.addBeam", new() { ["x1"] = 20, ["y1"] = 0, ["x2"] = 26, ["y2"] = 0 }))!["id"]!;
-        async Task<string> Bar(double x) => (string)(await c.Call("addRebar", new()
+        // One bar drawn in the plan, one in a section along the beam, 7 m from the section line's start.
+        var section = (string)(await c.Call("view.create", new() { ["kind"] = "section", ["line"] = new JsonArray(P(18, 0), P(28, 0)) }))!["id"]!;
+        async Task<string> Bar(string view, double x, double y) => (string)(await c.Call("addRebar", new()
         {
-            ["viewId"] = "plan:storey", ["x"] = x, ["y"] = 0, ["params"] = new JsonObject { ["length"] = 0.8 }, ["diameter"] = 0.012, ["host"] = beam,
+            ["viewId"] = view, ["x"] = x, ["y"] = y, ["params"] = new JsonObject { ["length"] = 0.8 }, ["diameter"] = 0.012, ["host"] = beam,
         }))!["id"]!;
-        var (near, far) = (await Bar(21), await Bar(25));
+        var (near, far) = (await Bar("plan:storey", 21, 0), await Bar(section, 7, 2.8));
         var ids = (await c.Call("split", new() { ["id"] = beam, ["at"] = P(23, 0.1) }))!["ids"]!.AsArray().Select(x => (string)x!).ToList();
         var m = engine.Hub.Session.Data;
         Assert.Equal([beam, ids[1]], [m.Get(near)!.Str("host")!, m.Get(far)!.Str("host")!]);

@@ -16,6 +16,12 @@ public static partial class Tags
     static JsonArray? Spot(IModelView m, string? element) =>
         m.Get(element ?? "") is { } e && TagHold.PointOf(e) is { } p ? J(p) : null;
 
+    /// <summary>A plan point as the view draws it: a section or an elevation writes it across from its line's
+    /// start (an elevation's from the origin), at the height given.</summary>
+    static Vec2 InView(IModelView m, Entity? view, Vec2 p, double z) => view is not null && Views.Look(view) is { } look
+        ? new(Vec2.Dot(p - (view.Str("kind") == "section" ? SectionPaths.LineOf(view)?.Path[0] ?? default : default), new Vec2(look.Y, -look.X)), z)
+        : p;
+
     /// <summary>Adds the tag, placed (where it has no place yet) two paper centimetres off its element on
     /// the side away from its arrow, the leader's end on the element; with <paramref name="allViews"/>
     /// the same tag on every other plan of that storey too.</summary>
@@ -24,8 +30,9 @@ public static partial class Tags
         if (arrowSide is < 0 or > 3) throw new CommandException("The arrow leaves the tag at its right (0), top (1), left (2) or bottom (3).");
         var a = tag.CloneAttrs();
         var view = Views.Find(c.Model, tag.Str("viewId") ?? "");
-        if (Pt(a["hold"]) is { } p && a["at"] is not JsonArray)
+        if (Pt(a["hold"]) is { } hold && a["at"] is not JsonArray)
         {
+            var p = InView(c.Model, view, hold, Spatial.StoreyOf(c.Model, tag.Str("element") ?? "")?.Num("elevation") ?? 0);
             a["at"] = J(p - Sides[arrowSide] * (20 * (view?.NumOrNull("scale") ?? 100) / 1000));
             a["end"] = J(p);
         }

@@ -34,6 +34,19 @@ public class JoinedTests
     }
 
     [Fact]
+    public async Task AColumnTaggedInASectionIsTaggedWhereTheSectionDrawsIt()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var column = (string)(await c.Call("structure.addColumn", new() { ["x"] = 20, ["y"] = 0 }))!["id"]!;
+        var section = (string)(await c.Call("view.create", new() { ["kind"] = "section", ["line"] = new JsonArray(P(8, -2), P(28, -2)) }))!["id"]!;
+        var tag = (string)(await c.Call("addTag", new() { ["viewId"] = section, ["element"] = column, ["field"] = "{name}" }))!["id"]!;
+        var mark = (await c.Call("view.marks", new() { ["id"] = section }))!.AsArray().Single(m => (string?)m!["element"] == tag)!;
+        // 12 m along the section's line, at the storey's level; the tag two paper centimetres to its left.
+        Assert.Equal("[10,0]", mark["texts"]![0]!["at"]!.ToJsonString());
+    }
+
+    [Fact]
     public async Task AnArchedBeamMirroredStillBowsAwayFromItsChord()
     {
         await using var engine = await Engine.Start();

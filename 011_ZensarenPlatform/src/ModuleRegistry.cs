@@ -4,7 +4,7 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>What the modules registered, kept by the session.</summary>
-public sealed class ModuleRegistry : IModuleRegistry, IServices, IGeometryProducers
+public sealed class ModuleRegistry : IModuleRegistry, IServices, IGeometryProducers, ICutters
 {
     public Dictionary<string, (string Label, Func<ICommandContext, JsonObject, JsonNode?> Run)> Commands { get; } = [];
     public Dictionary<string, Func<IQueryContext, JsonObject, JsonNode?>> Queries { get; } = [];
@@ -36,6 +36,8 @@ public sealed class ModuleRegistry : IModuleRegistry, IServices, IGeometryProduc
     GeometryProducer? IGeometryProducers.Geometry(string cls) => Geometries.GetValueOrDefault(cls) is { } make ? new GeometryProducer(make) : null;
     public void Catalog(string name, JsonNode items) => Catalogs[name] = items;
     public void Cutter(string cls, int priority) => Cutters[cls] = priority;
+    /// <summary>An element's place in the order of what cuts what: its class's priority, where one was registered.</summary>
+    CutLevel? ICutters.Level(Entity e) => Cutters.TryGetValue(e.Class, out var p) ? new CutLevel(p, true) : null;
 
     /// <summary>A service; one object registered twice (a module that is also its own service) counts once.</summary>
     public void Service<T>(T service) where T : class { if (!_services.Contains(service)) _services.Add(service); }

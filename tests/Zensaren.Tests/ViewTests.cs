@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Zensaren.Drawing;
+using Zensaren.Drawing.Hatch;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
@@ -317,5 +319,15 @@ public class ViewTests
         Assert.DoesNotContain(d.Lines, l => l.Element == "d");
         d = Generator.Draw([new(Box(6, 0, 0, 1, 2), "d", "IfcDoor", "body", null, CutInPlan: true)], plan);
         Assert.Single(d.Cuts);
+    }
+
+    [Fact]
+    public void EveryHatchTheMaterialsNamesGiveIsOneTheLibraryDraws()
+    {
+        // Architecture's brick and plaster layers, tiled roofs, steel members and claddings.
+        foreach (var name in new[] { "Brick", "Plaster", "Roof tiles", "Steel S355", "Sand", "Plywood", "Concrete block", "EPS" })
+            Assert.NotNull(HatchLibrary.Find(MaterialGraphics.FromName(name).Pattern, null));
+        foreach (var name in new[] { "Brick", "Stone", "Timber siding", "Zinc cladding", "Clay tile" })
+            Assert.NotNull(HatchLibrary.Find(MaterialGraphics.ElevationFromName(name), null));
     }
 }

@@ -34,6 +34,38 @@ public static class HatchLibrary
         *BRICK, Brick
         0, 0,0, 0,6.35
         90, 0,0, 6.35,6.35, 6.35,-6.35
+        *MASONRY, Brick, stone masonry
+        45, 0,0, 0,3.175
+        *BLOCK, Blockwork
+        45, 0,0, 0,6.35
+        135, 0,0, 0,6.35
+        *RIGID, Rigid insulation
+        45, 0,0, 0,1.5875
+        135, 0,0, 0,1.5875
+        *WOODCROSS, Plywood, OSB
+        0, 0,0, 0,1.5875
+        90, 0,0, 0,6.35
+        *STEEL, Steel
+        45, 0,0, 0,9.525
+        45, 4.49013,0, 0,9.525
+        *SAND, Sand
+        0, 0,0, 1.5875,1.5875, 0.1,-1.4875
+        *GYPSUM, Plaster, gypsum
+        0, 0,0, 0.79375,0.79375, 0.1,-0.69375
+        *TILES, Tiles
+        0, 0,0, 0,3.175
+        90, 0,0, 0,3.175
+        *HORIZONTAL, Horizontal lines
+        0, 0,0, 0,3.175
+        *VERTICAL, Vertical lines
+        90, 0,0, 0,3.175
+        *LINES45, Lines at 45°
+        45, 0,0, 0,3.175
+        *STONE, Stone
+        0, 0,0, 0,6.35
+        90, 0,0, 6.35,6.35, 3.175,-9.525
+        *BOARDS, Boards
+        0, 0,0, 0,2.54
         """;
 
     public static readonly IReadOnlyList<HatchPattern> Patterns = [.. Pat.Parse(BuiltIn).Patterns, BattHatch.Pattern];

@@ -125,7 +125,7 @@ public static partial class Views
     {
         var hidden = ViewHiding.Hidden(view);
         var symbols = new List<DrawSymbol>();
-        foreach (var e in q.Model.Entities.Where(e => Generator.SymbolicInPlan.Contains(e.Class) && !hidden.Contains(e.Id)))
+        foreach (var e in q.Model.Entities.Where(e => Generator.SymbolicInPlan.Contains(e.Class) && !hidden.Contains(e.Id) && ViewStyles.Shows(view, LineStyles.CategoryOf(e.Class) ?? e.Class)))
             foreach (var item in q.Geometry(e.Id)?.Plan ?? [])
                 if (item.Points.Count >= 2)
                     symbols.Add(new DrawSymbol(null, item.Points, item.Closed,

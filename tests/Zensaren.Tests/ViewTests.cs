@@ -165,6 +165,9 @@ public class ViewTests
         var drawn = (await c.Call("view.drawing", new() { ["id"] = plan }))!;
         Assert.Contains((new Vec2(10, 10), new Vec2(30, 10)), Segments(drawn, "CUT"));
         Assert.NotEmpty(Segments(drawn, "SEEN"));
+        // A plan that hides the site's layer draws none of its lines.
+        var bare = await Make(c, "view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey", ["cutHeight"] = 12.5, ["layers"] = new JsonArray("site") });
+        Assert.All((await c.Call("view.drawing", new() { ["id"] = bare }))!["pens"]!.AsArray(), p => Assert.Empty(p!["segments"]!.AsArray()));
         // A section along y = 20 cuts the ground, its platform level at 12 between x 10 and 30, and
         // sees the terrain's edges beyond.
         var section = (await c.Call("view.drawing", new() { ["id"] = await Section(c, 20) }))!;

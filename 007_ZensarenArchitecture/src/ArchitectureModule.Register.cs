@@ -219,7 +219,7 @@ public sealed partial class ArchitectureModule
         var attrs = Roof.Attrs(style ?? RoofCatalog.Styles[0], contour);
         var args = (JsonObject)a.DeepClone();
         args["style"] = key;
-        var roof = RoofDraft(m, new Entity(ctx.NewId(), "IfcRoof", (string?)a["name"] ?? "Roof", attrs, "NOTDEFINED"), args);
+        var roof = RoofDraft(m, new Entity(ctx.NewId(), "IfcRoof", (string?)a["name"] ?? "Roof", attrs), args);
         CheckRoof(m, roof);
         ctx.Add(roof);
         Spatial.Contain(ctx, StoreyArg(m, a), roof.Id);

@@ -19,7 +19,7 @@ public static partial class RoomFinishes
         foreach (var (part, layers, kind) in new[] { ("floor", spec.Floor, "FLOORING"), ("walls", spec.Walls, "CLADDING"), ("ceiling", spec.Ceiling, "CEILING") })
         {
             if (layers is not { Count: > 0 }) continue;
-            var finish = new Entity(ctx.NewId(), Class, $"{type.Name} ({part})", new JsonObject { ["roomId"] = room.Id, ["part"] = part }, kind);
+            var finish = new Entity(ctx.NewId(), Class, $"{type.Name} ({part})", new JsonObject { ["roomId"] = room.Id, ["part"] = part, ["exportAs"] = "IfcCovering" }, kind);
             ctx.Add(finish);
             if (storeyId is not null) Spatial.Contain(ctx, storeyId, finish.Id);
             ctx.AddRelation(new Relation(ctx.NewId(), "IfcRelDefinesByType", type.Id, [finish.Id]));

@@ -27,6 +27,8 @@ public static class Rooms
         // The room's outline in plan, as its walls close it now: the IFC export reads it under these kinds.
         r.Geometry(Class, (e, m, s) => Live(e, m, s) is { } o
             ? new ElementGeometry([], [new PlanItem("room", true, o.Outer), .. o.Islands.Select(i => new PlanItem("roomIsland", true, i))]) : null);
+        // Its area as its walls close it now: a stamp's {area} and the IFC export read it.
+        r.Quantities(Class, (e, g, m) => Live(e, m) is { } o ? [new QuantitySet("Qto_SpaceBaseQuantities", [new("GrossArea", o.GrossArea, "AREA", "Gross area")])] : []);
         r.Command("addRoom", "Add a room", (ctx, a) =>
         {
             var m = ctx.Model;

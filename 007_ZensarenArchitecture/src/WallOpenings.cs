@@ -16,5 +16,5 @@ internal sealed class WallOpenings : IWallOpenings
         let a1 = p.Along + p.Width / 2
         select new WallOpening(f.At(a0, f.Centre, p.Sill), f.At(a1, f.Centre, p.Sill),
             from along in new[] { a0, a1 } from y in new[] { f.YMin, f.YMax } from z in new[] { p.Sill, p.Sill + p.Height } select f.At(along, y, z),
-            p.Height, p.Sill, Spatial.StoreyOf(m, wall.Id)?.Id);
+            p.Height, p.Sill, Spatial.StoreyOf(m, wall.Id)?.Id, p.Fill?.Id);
 }

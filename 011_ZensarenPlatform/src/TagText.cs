@@ -76,18 +76,19 @@ public static class TagText
 
     /// <summary>A template's lines (a "|" breaks the line), each filled; a bracketed part
     /// ("[, λ = {λ}]") is written only when every field in it writes something.</summary>
-    public static IEnumerable<string> Lines(string template, IModelView m, Entity e, IReadOnlyDictionary<string, string>? values, string units) =>
+    public static IEnumerable<string> Lines(string template, IModelView m, Entity e, IReadOnlyDictionary<string, string>? values, string units,
+        Func<string, double?>? more = null) =>
         template.Split('|').Select(line =>
         {
             var sb = new System.Text.StringBuilder();
             for (int at = 0; at < line.Length;)
             {
                 int open = line.IndexOf('[', at), close = open < 0 ? -1 : line.IndexOf(']', open);
-                if (close < 0) { sb.Append(Fill(line[at..], m, e, values, units, null)); break; }
-                sb.Append(Fill(line[at..open], m, e, values, units, null));
+                if (close < 0) { sb.Append(Fill(line[at..], m, e, values, units, more)); break; }
+                sb.Append(Fill(line[at..open], m, e, values, units, more));
                 var part = line[(open + 1)..close];
                 var fields = part.Split('{').Skip(1).Select(f => f.Split('}')[0]);
-                if (fields.All(f => Value(m, e, f, values, units, null).Trim() is { Length: > 0 } v && v != "?")) sb.Append(Fill(part, m, e, values, units, null));
+                if (fields.All(f => Value(m, e, f, values, units, more).Trim() is { Length: > 0 } v && v != "?")) sb.Append(Fill(part, m, e, values, units, more));
                 at = close + 1;
             }
             return sb.ToString().Trim();

@@ -13,8 +13,12 @@ public static partial class Tags
     static readonly Vec2[] Sides = [new(1, 0), new(0, 1), new(-1, 0), new(0, -1)];
 
     /// <summary>Where the element stands, as a tag keeps it; null for an element with no place.</summary>
-    static JsonArray? Spot(IModelView m, string? element) =>
-        m.Get(element ?? "") is { } e && TagHold.PointOf(e) is { } p ? J(p) : null;
+    static JsonArray? Spot(IModelView m, string? element, IServices? services = null) =>
+        m.Get(element ?? "") is { } e && (TagHold.PointOf(e) ?? FillPoint(m, e, services)) is { } p ? J(p) : null;
+
+    /// <summary>A door's or window's place: the middle of the hole it fills, as the walls' openings give it.</summary>
+    static Vec2? FillPoint(IModelView m, Entity e, IServices? services) =>
+        services?.All<IWallOpenings>().SelectMany(s => s.Openings(m)).FirstOrDefault(o => o.FillId == e.Id) is { } o ? ((o.Left + o.Right) * 0.5).Xy : null;
 
     /// <summary>A plan point as the view draws it: a section or an elevation writes it across from its line's
     /// start (an elevation's from the origin), at the height given.</summary>

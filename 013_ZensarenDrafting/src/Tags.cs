@@ -48,7 +48,8 @@ public static partial class Tags
 
     /// <summary>The tag's lines -- its own template, else the type's, else its field.
     /// A missing element still shows a "?" -- the tag leaves things readable.</summary>
-    public static IReadOnlyList<string> LinesOf(IModelView m, Entity tag, Entity e, Zensaren.Drawing.TagType type, string units)
+    public static IReadOnlyList<string> LinesOf(IModelView m, Entity tag, Entity e, Zensaren.Drawing.TagType type, string units,
+        Func<string, double?> more = null)
     {
         // A missing element short-circuits before any template is read, so a tag is never empty.
         if (e is null) return new[] { "?" };
@@ -56,7 +57,7 @@ public static partial class Tags
         var template = tag.Str("template") is { Length: > 0 } t ? t : type?.Template;
         var lines = (template is null
                 ? new[] { Text(m, e, tag.Str("field") ?? "mark", units) ?? "" }
-                : TagText.Lines(template, m, e, null, units))
+                : TagText.Lines(template, m, e, null, units, more))
             .Where(l => l.Length > 0).ToList();
         // Lines that are blank after templating are dropped. If all of them drop, "?" is shown so
         // the box still has a width.
@@ -239,7 +240,7 @@ public static partial class Tags
         if (type?.Shape == "buildup") return BuildupTags.Mark(c, t, e, type, style, follow);
         var at = Followed(Pt(t.Attrs["at"])) ?? new(0, 0);                      // the basepoint: where the tag's laid place holds it
         var swing = AngleOf(c, t, e) * Math.PI / 180;                           // its turn, read upright, in radians
-        var lines = LinesOf(c.Model, t, e, type, c.Book.Units);
+        var lines = LinesOf(c.Model, t, e, type, c.Book.Units, c.Query is { } q && e is not null ? ParamFormulas.Quantities(q, e.Id) : null);
         var color = e is not null ? style.Color ?? "#000000" : "#c0392b";       // red: a tag whose element is gone
         // A leader is on unless "leader" is a readable false. A missing or non-bool value both
         // count as on.
@@ -284,7 +285,7 @@ public static partial class Tags
             {
                 ["viewId"] = (Views.Find(modelView, (string)a["viewId"] ?? "") ?? throw new CommandException("On which view? (viewId)")).Id,
                 ["at"] = a["at"]?.DeepClone(),
-                ["hold"] = Spot(modelView, (string)a["element"]),
+                ["hold"] = Spot(modelView, (string)a["element"], c.Services),
                 ["element"] = (string)a["element"],
                 ["kind"] = kind,
                 ["matching"] = (string)a["matching"],

@@ -80,6 +80,10 @@ public class ArchitectureTests
         Assert.Equal(1, await Q(c, hip, "Zensaren_RoofDormerCoveringQuantities", "Count"));
         Assert.Equal(2 * 1.5 * Math.Cos(Math.PI / 6), await Q(c, hip, "Zensaren_RoofDormerCoveringQuantities", "GrossArea"), 6);
         Assert.Contains("does not stand over the roof", await c.Refused("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray(new JsonObject { ["name"] = "RW2", ["x"] = 50, ["y"] = 1 }) }));
+        // Each goes to IFC as the roof its shape makes.
+        var ifc = (string)(await c.Call("export.ifc", new()))!["text"]!;
+        Assert.Contains(".GABLE_ROOF.", ifc);
+        Assert.Contains(".HIP_ROOF.", ifc);
     }
 
     [Fact]
@@ -121,6 +125,10 @@ public class ArchitectureTests
         Assert.Equal("[2,0.75]", Of(door)["lines"]![0]!["a"]!.ToJsonString());
         Assert.Contains(Of(door)["texts"]!.AsArray(), t => (string?)t!["text"] == "90/210");
         Assert.Contains(Of(window)["texts"]!.AsArray(), t => (string?)t!["text"] == "sill 90");
+        // A tag added on a door holds it where the door stands, so it moves.
+        var tag = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = door }))!["id"]!;
+        await c.Call("move", new() { ["ids"] = new JsonArray(tag), ["by"] = new JsonArray(2, 1) });
+        Assert.Equal("[2,1]", c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["id"] == tag)!["attrs"]!["at"]!.ToJsonString());
     }
 
     [Fact]

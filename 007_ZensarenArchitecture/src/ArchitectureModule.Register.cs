@@ -52,6 +52,7 @@ public sealed partial class ArchitectureModule
         r.Service<IJoineryIfc>(new JoineryIfc());
         r.Service<IElementPlacement>(new WallPlacement());
         r.Service<IWallOpenings>(new WallOpenings());
+        r.Service<IBuildUps>(new ElementBuildUps());
         r.Service<IPathElements>(new WallPaths());
         r.Service<IViewAnnotations>(this);
         Stairs.StairsModule.Register(r); Stairs.StairRuleSection.Register(r); Rooms.Register(r); RoomFinishes.Register(r);

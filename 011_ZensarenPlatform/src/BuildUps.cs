@@ -3,7 +3,8 @@ using Zensaren.Model;
 
 namespace Zensaren.Platform;
 
-/// <summary>The build-up of a layered type (its <c>layers</c>: material, name, thickness), or of an element through its own layers or its type's.</summary>
+/// <summary>The build-up of a layered type (its <c>layers</c>: material, name, thickness), or of an element through its own layers or its type's,
+/// else as a module's <see cref="IBuildUps"/> gives it.</summary>
 public static class BuildUps
 {
     public static BuildUp? OfType(IModelView m, Entity type) =>
@@ -14,5 +15,6 @@ public static class BuildUps
             : null;
 
     public static BuildUp? Of(IModelView m, Entity e, IServices? services) =>
-        OfType(m, e) ?? (m.RelatingOf(e.Id, "IfcRelDefinesByType") is { } type ? OfType(m, type) : null);
+        OfType(m, e) ?? (m.RelatingOf(e.Id, "IfcRelDefinesByType") is { } type ? OfType(m, type) : null)
+        ?? services?.All<IBuildUps>().Select(s => s.Of(m, e)).FirstOrDefault(u => u is not null);
 }

@@ -18,6 +18,9 @@ public class ArchitectureTests
         (double)(await c.Call("quantities", new() { ["id"] = id }))!.AsArray().First(s => (string?)s!["name"] == set)!["quantities"]!
             .AsArray().First(q => (string?)q!["name"] == name)!["value"]!;
 
+    static async Task<IEnumerable<string>> BuildUp(Engine.Client c, string id) =>
+        (await c.Call("drafting.buildupPreview", new() { ["element"] = id }))!["texts"]!.AsArray().Select(t => (string)t!["text"]!);
+
     static async Task<string[]> House4(Engine.Client c, JsonObject? extra = null)
     {
         var a = new JsonObject { ["points"] = House, ["closed"] = true, ["thickness"] = 0.3, ["height"] = 3 };
@@ -38,6 +41,8 @@ public class ArchitectureTests
         Assert.Equal(10 * 3 * 0.3 - 1 * 2.1 * 0.3, await Q(c, w[0], "Qto_WallBaseQuantities", "NetVolume"), 6);
         Assert.Equal(6 * 3 - 1.5 * 1.2, await Q(c, w[1], "Qto_WallBaseQuantities", "NetSideArea"), 6);
         Assert.Equal(9, await Q(c, w[2], "Qto_WallBaseQuantities", "NetVolume"), 6);
+        // A wall of a thickness and no layers builds up as one layer.
+        Assert.Contains("• Wall: 300 mm", await BuildUp(c, w[0]));
         // Under a gable roof ridged along x, the short walls rise to the roof's underside; the long ones keep their top.
         await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x", ["pitch"] = 30 } });
         // Its gable: half of 6 m by 3 m × tan 30°, over the plates' 0.14 m.
@@ -84,6 +89,8 @@ public class ArchitectureTests
         var ifc = (string)(await c.Call("export.ifc", new()))!["text"]!;
         Assert.Contains(".GABLE_ROOF.", ifc);
         Assert.Contains(".HIP_ROOF.", ifc);
+        // Its build-up: the covering over the rafters and their battens.
+        Assert.Equal(["EXTERIOR", "• tiles: 50 mm", "• Rafters and battens: 200 mm", "INTERIOR"], await BuildUp(c, gable));
     }
 
     [Fact]

@@ -93,6 +93,7 @@ public class RoomFinishTests
         Assert.Equal(4 * 4.7 * 3, (await Set(c, walls, "Qto_CoveringBaseQuantities"))["GrossArea"], 6);
         // The finishes go to IFC as coverings; the room's stamp writes its area.
         Assert.Contains("IFCCOVERING(", (string)(await c.Call("export.ifc", new()))!["text"]!);
+        Assert.Contains((await c.Call("drafting.buildupPreview", new() { ["element"] = walls }))!["texts"]!.AsArray(), t => (string?)t!["text"] == "• Plaster: 20 mm");
         var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
         var stamp = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = room, ["kind"] = "room", ["at"] = new JsonArray(2.5, 2.5) }))!["id"]!;
         Assert.Contains((await c.Call("view.marks", new() { ["id"] = view }))!.AsArray().Single(m => (string?)m!["element"] == stamp)!["texts"]!.AsArray(), t => (string?)t!["text"] == "22.09");

@@ -52,6 +52,7 @@ public sealed partial class ArchitectureModule
         r.Service<IJoineryIfc>(new JoineryIfc());
         r.Service<IElementPlacement>(new WallPlacement());
         r.Service<IWallOpenings>(new WallOpenings());
+        r.Service<IBuildUps>(new ElementBuildUps());
         r.Service<IPathElements>(new WallPaths());
         r.Service<IViewAnnotations>(this);
         Stairs.StairsModule.Register(r); Stairs.StairRuleSection.Register(r); Rooms.Register(r); RoomFinishes.Register(r);
@@ -219,7 +220,7 @@ public sealed partial class ArchitectureModule
         var attrs = Roof.Attrs(style ?? RoofCatalog.Styles[0], contour);
         var args = (JsonObject)a.DeepClone();
         args["style"] = key;
-        var roof = RoofDraft(m, new Entity(ctx.NewId(), "IfcRoof", (string?)a["name"] ?? "Roof", attrs, "NOTDEFINED"), args);
+        var roof = RoofDraft(m, new Entity(ctx.NewId(), "IfcRoof", (string?)a["name"] ?? "Roof", attrs), args);
         CheckRoof(m, roof);
         ctx.Add(roof);
         Spatial.Contain(ctx, StoreyArg(m, a), roof.Id);

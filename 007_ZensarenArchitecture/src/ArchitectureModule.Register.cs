@@ -225,7 +225,18 @@ public sealed partial class ArchitectureModule
         ctx.Add(roof);
         Spatial.Contain(ctx, StoreyArg(m, a), roof.Id);
         EnsureCoverings(ctx, roof);
+        Redraw(ctx, WallsUnder(ctx.Model, roof.Id));
         return new JsonObject { ["id"] = roof.Id };
+    }
+
+    /// <summary>The walls whose top follows the roof (WallTops): no relation links them to it, so a
+    /// change of the roof draws them again by changing them too.</summary>
+    static IEnumerable<string> WallsUnder(IModelView m, string roofId) => m.OfClass("IfcWall").Where(w => (w.Str("roofTop") ?? "auto") switch
+        { "none" => false, "attach" => true, _ => RoofTop.RoofsOver(w.Id, m).Any(r => r.Id == roofId) }).Select(w => w.Id);
+
+    static void Redraw(ICommandContext ctx, IEnumerable<string> ids)
+    {
+        foreach (var id in ids.Distinct().ToList()) ctx.Replace(ctx.Model.Get(id)!);
     }
 
     /// <summary><c>updateRoof {id, style?, attrs?, points?, edges?, openings?}</c>: a new style, fields,
@@ -233,6 +244,7 @@ public sealed partial class ArchitectureModule
     static JsonNode? UpdateRoof(ICommandContext ctx, JsonObject a)
     {
         var roof = Spatial.Require(ctx.Model, (string?)a["id"], "IfcRoof");
+        var under = WallsUnder(ctx.Model, roof.Id).ToList();
         var next = RoofDraft(ctx.Model, roof, a);
         CheckRoof(ctx.Model, next);
         if (a["openings"] is JsonArray list)
@@ -254,6 +266,7 @@ public sealed partial class ArchitectureModule
             ctx.Replace(next);
         }
         EnsureCoverings(ctx, ctx.Model.Get(roof.Id)!);
+        Redraw(ctx, under.Concat(WallsUnder(ctx.Model, roof.Id)));
         return null;
     }
 

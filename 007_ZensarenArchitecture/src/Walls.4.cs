@@ -70,14 +70,19 @@ public static partial class Walls
         // Net volume sums all parts, lintels and zones included, since every part is grouped by
         // key or name.
         var netVolume = volumes.Values.Sum();
+        // Under a roof the wall is built up to the roof's profile (see Geometry): the gross figures take its mean height.
+        Vec2 axis = End(wall) - Start(wall);
+        var top = PathCurve.Of(wall).IsArc ? null : WallTops.Profile(wall, new Roofs.RoofTop.WallAxis(Start(wall), axis.Normalized(), axis.Length,
+            (Spatial.StoreyOf(m, wall.Id)?.Num("elevation", 0) ?? 0) + wall.Num("baseOffset", 0), height, width), m, null);
+        var grossHeight = top is null ? height : top.Zip(top.Skip(1), (p, q) => (q.X - p.X) * (p.H + q.H) / 2).Sum() / axis.Length;
         yield return new QuantitySet("Qto_WallBaseQuantities", new[]
         {
             new Quantity("Length", length, "LENGTH"),
             new Quantity("Width", width, "LENGTH"),
             new Quantity("Height", height, "LENGTH"),
-            new Quantity("GrossSideArea", length * height, "AREA", "Gross side area"),
+            new Quantity("GrossSideArea", length * grossHeight, "AREA", "Gross side area"),
             new Quantity("NetSideArea", width > 0 ? netVolume / width : 0, "AREA", "Net side area"),
-            new Quantity("GrossVolume", length * height * width, "VOLUME", "Gross volume"),
+            new Quantity("GrossVolume", length * grossHeight * width, "VOLUME", "Gross volume"),
             new Quantity("NetVolume", netVolume, "VOLUME", "Net volume"),
         });
         // With no core band this is the default Band, so the zone thickness below becomes 0.

@@ -51,6 +51,22 @@ public class ArchitectureTests
     }
 
     [Fact]
+    public async Task ARoofDrawsTheWallsUnderItAgainAndTheirGrossFiguresTakeTheGable()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var w = await House4(c);
+        bool Drawn(string id) => c.Diffs[^1]["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id);
+        var roof = (string)(await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x" } }))!["id"]!;
+        Assert.True(Drawn(w[3]));
+        // The gable wall's gross side area holds its gable as its net one does: 6 m × 3 m and more, at least the net.
+        double gross = await Q(c, w[3], "Qto_WallBaseQuantities", "GrossSideArea");
+        Assert.True(gross > 18 && gross >= await Q(c, w[3], "Qto_WallBaseQuantities", "NetSideArea") - 1e-6, $"{gross}");
+        await c.Call("updateRoof", new() { ["id"] = roof, ["attrs"] = new JsonObject { ["pitch"] = 40 } });
+        Assert.True(Drawn(w[1]));
+    }
+
+    [Fact]
     public async Task AFloorWithAnOpeningMeasuresItsLayers()
     {
         await using var engine = await Engine.Start();

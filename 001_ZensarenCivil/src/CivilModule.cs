@@ -403,7 +403,9 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
     {
         if (c.Kind != "plan") yield break;
         var storey = c.View.Str("storeyId");
-        foreach (var o in c.Model.OfClass("ZensarenOrthophoto"))
+        // What the view hides (its elements, layers and graphics set) gets no marks, as it gets no lines.
+        var graphics = VisibilityGraphics.Of(c.Model, c.View);
+        foreach (var o in c.Model.OfClass("ZensarenOrthophoto").Where(o => !graphics.Hides(o)))
         {
             // Outside a site plan, a photo shows only on its own storey's plan; a photo in no
             // storey shows on every plan.
@@ -419,7 +421,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             yield return mark;
         }
         var text = Zensaren.Drawing.Standards.ResolveText(c.Book, new JsonObject());
-        foreach (var e in c.Model.OfClass("IfcGeographicElement"))
+        foreach (var e in c.Model.OfClass("IfcGeographicElement").Where(e => !graphics.Hides(e)))
         {
             // Outside a site plan, a terrain shows only on its own storey's plan, unlike a photo;
             // one in no storey is never drawn there.
@@ -453,7 +455,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
                 m.Text(new PenText((a + b) * 0.5, Zensaren.Drawing.Standards.FormatLevel(z, c.Book), text.Height * 0.8, deg, "middle", "middle", false, text.Font), "#5d7a3e");
             }
             // A platform carries its level.
-            foreach (var pad in Terrains.Pads(c.Model, e.Id))
+            foreach (var pad in Terrains.Pads(c.Model, e.Id).Where(p => !graphics.Hides(p)))
             {
                 var pts = Zensaren.Platform.ArcOutline.BuiltOf(pad);
                 if (pts.Count < 3) continue;

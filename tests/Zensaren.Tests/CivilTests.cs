@@ -145,6 +145,9 @@ public class CivilTests
         var texts = marks.Where(m => (string?)m!["element"] == terrain).SelectMany(m => m!["texts"]!.AsArray()).Select(t => (string?)t!["text"]).ToList();
         Assert.Contains("Pad +12.00", texts);
         Assert.Contains("+12.50", texts);
+        // A plan that hides the site's layer marks neither the terrain nor its platform.
+        var bare = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey", ["layers"] = new JsonArray("site") }))!["id"]!;
+        Assert.DoesNotContain((await c.Call("view.marks", new() { ["id"] = bare }))!.AsArray(), m => (string?)m!["element"] == terrain);
     }
 
     [Fact]

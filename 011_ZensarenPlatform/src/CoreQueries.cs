@@ -39,6 +39,8 @@ public static class CoreQueries
                     ["storeyId"] = (string?)a["storeyId"] ?? Spatial.Storeys(q.Model).FirstOrDefault()?.Id,
                     ["scale"] = Zensaren.Model.Json.Number(a["scale"]) ?? 100,
                 });
+            // What the request hides is left out of its marks too, as of its drawing.
+            view = ViewHiding.Temporary(q.Model, view, a);
             // The marks are drawn against the view's own drawing: its frame, and the extent of its line-work.
             Views.Drawn? drawn = null;
             if (view.Str("kind") is not "3d" && !PaperViews.Is(view))

@@ -148,6 +148,7 @@ public class CivilTests
         // A plan that hides the site's layer marks neither the terrain nor its platform.
         var bare = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey", ["layers"] = new JsonArray("site") }))!["id"]!;
         Assert.DoesNotContain((await c.Call("view.marks", new() { ["id"] = bare }))!.AsArray(), m => (string?)m!["element"] == terrain);
+        Assert.DoesNotContain((await c.Call("view.marks", new() { ["hide"] = new JsonArray(terrain) }))!.AsArray(), m => (string?)m!["element"] == terrain);
     }
 
     [Fact]

@@ -38,6 +38,19 @@ public class StairTests
         Assert.Contains("STAIR-OVERHEAD", layers);
     }
 
+    [Fact]
+    public async Task AStairHasABodyOfItsStepsAndExportsItsFlight()
+    {
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        var id = (string)(await c.Call("addStair", new() { ["x"] = 1, ["y"] = 1, ["width"] = 1, ["height"] = 3 }))!["id"]!;
+        var flight = (await c.Call("quantities", new() { ["id"] = id }))!.AsArray().Single(s => (string?)s!["name"] == "Qto_StairFlightBaseQuantities")!;
+        // 17 steps of 3/17 m by 0.28 m, 1 m wide: the side holds 1 + 2 + … + 17 = 153 of those rectangles.
+        Assert.Equal(153 * 0.28 * 3 / 17, (double)flight["quantities"]!.AsArray().Single(q => (string?)q!["name"] == "GrossVolume")!["value"]!, 4);
+        var ifc = (string)(await c.Call("export.ifc", new() { ["grouped"] = true }))!["text"]!;
+        Assert.Contains($"'{id}/flight:0',17,17,0.1764705882,0.28,.STRAIGHT.);", ifc);
+    }
+
     static Resolved Straight(int risers, double riser, double tread = 0.28, double width = 1) =>
         new(new StairSpec("straight", width, tread, StairRules.Residential),
             [new Flight(new Vec2(0, 0), new Vec2(1, 0), new Vec2(0, 1), risers, 0)], width, tread, riser, risers);

@@ -19,6 +19,8 @@ public static class StairsModule
         r.Class(new ClassDescriptor(TypeClass, "Stair type", [], "#cfc6b8", "type"));
         r.Class(new ClassDescriptor(Class, "Stair", [new("height", "Height", "length", 0.1, 20), new("angle", "Angle", "angle"),
             new("railings", "Railings", "choice", Options: ["none", "left", "right", "both"])], "#b9a98f", "element"));
+        r.Geometry(Class, StairBodies.Geometry);
+        r.Quantities(Class, StairBodies.Quantities);
         r.Service<IRuleCheck>(new StairChecks());
         r.Command("addStair", "Add a stair", Add);
     }

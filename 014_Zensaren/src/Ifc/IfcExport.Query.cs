@@ -6,7 +6,8 @@ namespace Zensaren.Ifc;
 
 public static partial class IfcExport
 {
-    /// <summary>export.ifc {schema?: IFC4 | IFC4X3}: the model as IFC text, with the style sheet and its patterns
+    /// <summary>export.ifc {schema?: IFC4 | IFC4X3, grouped?}: the model as IFC text (grouped: elements of several
+    /// parts, stairs with their flights, as assemblies of them), with the style sheet and its patterns
     /// that Bonsai reads beside it.</summary>
     public static JsonObject Query(Session s, IQueryContext q, JsonObject a)
     {
@@ -19,7 +20,7 @@ public static partial class IfcExport
         };
         string name = Zensaren.Mesh.UsdWriter.Identifier(Spatial.Project(q.Model)?.Name ?? "project") + ".ifc";
         var source = new ExportSource(Geometry, q.Quantities, new ExportSource.Services(q.Services, q.Model));
-        var result = Export(q.Model, source, new ExportOptions(ifc43), name);
+        var result = Export(q.Model, source, new ExportOptions(ifc43, (bool?)a["grouped"] ?? false), name);
         var sheet = BonsaiStyles.Of(q.Model);
         var (css, patterns) = BonsaiStyles.FileNames(name);
         return new JsonObject

@@ -310,7 +310,10 @@ public static partial class IfcExport
                 var p = parts[i];
                 var item = items?[i] ?? Brep(p.Solid, StyleKey(p), frame);
                 var shape = f.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", L(BodyOf([item])));
-                var part = f.Add("IFCBUILDINGELEMENTPART", Gid(e.Id, p.Key), "$", S(p.Name), "$", "$", Place(place), shape, S(e.Id + "/" + p.Key), E("NOTDEFINED"));
+                var part = k.Class == "IfcStair" && p.Key.StartsWith("flight:", StringComparison.Ordinal)
+                    ? Product(new("IfcStairFlight", "STRAIGHT", null), Gid(e.Id, p.Key), p.Name, null, Place(place), shape, e.Id + "/" + p.Key,
+                        flight: FlightOf(e, "Qto_StairFlightBaseQuantities"))
+                    : f.Add("IFCBUILDINGELEMENTPART", Gid(e.Id, p.Key), "$", S(p.Name), "$", "$", Place(place), shape, S(e.Id + "/" + p.Key), E("NOTDEFINED"));
                 if (p.Material is not null) UseMaterial(p.Material, part);
                 partRefs[(e.Id, p.Key)] = part;
                 children.Add(part);

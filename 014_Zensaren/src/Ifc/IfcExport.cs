@@ -80,13 +80,13 @@ public static partial class IfcExport
             var k = KindOf(e);
             var type = m.RelatingOf(e.Id, "IfcRelDefinesByType");
             // Grouped export splits an element into parts only for these classes, only with more
-            // than one part, and never when every part is a plain layer.
+            // than one part (a stair even with one flight), and never when every part is a plain layer.
             var byParts = agj.Grouped
                 && (k.Class is "IfcWall" or "IfcRoof" or "IfcRamp" or "IfcFooting" or "IfcCurtainWall" or "IfcStair" or "IfcElementAssembly"
                     || k.Class == "IfcSlab" && ownParts.Any(p => p.Key?.StartsWith("clt:", StringComparison.Ordinal) == true
                         || p.Key?.StartsWith("wood:", StringComparison.Ordinal) == true
                         || p.Key?.StartsWith("bb-", StringComparison.Ordinal) == true))
-                && ownParts.Count > 1
+                && (ownParts.Count > 1 || k.Class == "IfcStair")
                 && !ownParts.All(p => (p.Key ?? "").StartsWith("layer:", StringComparison.Ordinal));
             var joinery = e.Class is "IfcDoor" or "IfcWindow" && !byParts ? agi.Catalog.Get<IJoineryIfc>() : null;
             var jplace = joinery?.Place(m, e);

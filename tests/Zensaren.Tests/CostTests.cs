@@ -17,7 +17,7 @@ public class CostTests
     static JsonArray RowsOf(Engine engine, string id) => (JsonArray)engine.Hub.Session.Data.Get(id)!.Attrs["rows"]!;
 
     [Fact]
-    public async Task APriceListImportsFromCsvOrXlsxAfterItsHeadingsAreConfirmed()
+    public async Task APriceListImportsFromCsvOrXlsxOrTheTemplateAfterItsHeadingsAreConfirmed()
     {
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
@@ -47,17 +47,11 @@ public class CostTests
         {
             ["name"] = "Fără cod", ["data"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("Denumire;Preț\nBeton;420\n")),
         }));
-    }
-
-    [Fact]
-    public async Task TheTemplateImportsBackWithItsEighteenRows()
-    {
-        await using var engine = await Engine.Start();
-        await using var c = await engine.Connect();
+        // The template imports back with its eighteen rows.
         var text = (string)(await c.Call("cost.priceListTemplate"))!["text"]!;
         var data = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-        var guess = (await c.Call("cost.importPriceList", new() { ["name"] = "Template", ["data"] = data }))!;
-        var made = (await c.Call("cost.importPriceList", new() { ["name"] = "Template", ["data"] = data, ["map"] = guess["map"]!.DeepClone() }))!;
+        var templateGuess = (await c.Call("cost.importPriceList", new() { ["name"] = "Template", ["data"] = data }))!;
+        var made = (await c.Call("cost.importPriceList", new() { ["name"] = "Template", ["data"] = data, ["map"] = templateGuess["map"]!.DeepClone() }))!;
         Assert.Equal(18, (int)made["rows"]!);
         Assert.Equal(18, RowsOf(engine, (string)made["id"]!).Count);
         Assert.Equal(6.5, (double)RowsOf(engine, (string)made["id"]!)[13]!["material"]!);

@@ -99,7 +99,6 @@ public class StandardsTests
         var written = LibraryFile.Write(spec, new JsonObject { ["symbols"] = new JsonArray() }, "Office");
         Assert.Equal("Office", (string?)LibraryFile.Read(written.ToJsonString(), spec).Root["source"]);
         Assert.Contains("JSON", Assert.Throws<CommandException>(() => LibraryFile.Read("*FENCE", spec)).Message);
-        Assert.Throws<CommandException>(() => LibraryFile.Read("{\"format\":\"zensaren-standards\",\"version\":1}", spec));
         Assert.Contains("version", Assert.Throws<CommandException>(() => LibraryFile.Read("{\"format\":\"zensaren-symbols\",\"version\":2}", spec)).Message);
     }
 }

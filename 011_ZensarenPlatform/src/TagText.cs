@@ -36,12 +36,12 @@ public static class TagText
         _ => v.ToJsonString(),
     };
 
-    /// <summary>The element's mark: its own, else its type's, else its name.</summary>
     /// <summary>A length as a tag writes it: in the tag's unit, or the project's where it says "project";
     /// nothing where there is no length.</summary>
     public static string Length(double? metres, string unit, string units) =>
         metres is { } v ? Zensaren.Drawing.Standards.FormatDimension(v, unit is "project" or "" ? units : unit, -1, suppressZeros: true) : "";
 
+    /// <summary>The element's mark: its own, else its type's, else its name.</summary>
     public static string Mark(IModelView m, Entity e) =>
         e.Str("mark") ?? m.RelatingOf(e.Id, "IfcRelDefinesByType")?.Str("mark") ?? e.Name;
 

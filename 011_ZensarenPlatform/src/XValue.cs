@@ -28,7 +28,7 @@ public readonly record struct XValue
     public bool IsNumericText => _text is not null && TryNumber(_text, out _);
 
     /// <summary>The text of a text, else the value written out.</summary>
-    public string Text => _text ?? AsText;
+    public string Text => AsText;
 
     /// <summary>The value written out: a number without trailing zeros, a truth as true or false.</summary>
     public string AsText => _text ?? (_truth is { } b ? (b ? "true" : "false")

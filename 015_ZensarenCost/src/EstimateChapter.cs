@@ -4,7 +4,5 @@ namespace Zensaren.Cost;
 public sealed record EstimateChapter(string Name, int Order, IReadOnlyList<EstimateLine> Lines)
 {
     /// <summary>What the chapter's lines add up to.</summary>
-    public Sums Sums => _sums ??= Sums.Of(Lines);
-
-    private Sums? _sums;
+    public Sums Sums { get; } = Sums.Of(Lines);
 }

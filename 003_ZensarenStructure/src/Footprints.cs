@@ -7,14 +7,7 @@ namespace Zensaren.Structure;
 public static class Footprints
 {
     /// <summary>The outline seen from above, each corner once.</summary>
-    public static IReadOnlyList<Vec2> Plan(IReadOnlyList<Vec3> outer)
-    {
-        var pts = new List<Vec2>();
-        foreach (var p in outer.Select(p => p.Xy))
-            if (pts.Count == 0 || (pts[^1] - p).Length > 1e-6) pts.Add(p);
-        if (pts.Count > 1 && (pts[0] - pts[^1]).Length <= 1e-6) pts.RemoveAt(pts.Count - 1);
-        return pts;
-    }
+    public static IReadOnlyList<Vec2> Plan(IReadOnlyList<Vec3> outer) => Polyline2.Dedupe([.. outer.Select(p => p.Xy)], true);
 
     /// <summary>The corners, those on a straight run between two others left out.</summary>
     private static List<Vec2> Corners(IReadOnlyList<Vec2> plan)

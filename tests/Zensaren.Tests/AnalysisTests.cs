@@ -29,7 +29,7 @@ public class AnalysisTests
     }
 
     [Fact]
-    public async Task APortalFramesCasesBalanceAndItsBeamGivesTheHandCalculationsMomentAndDeflection()
+    public async Task APortalFramesCasesBalanceItsBeamGivesTheHandCalculationsAndItsCombinationsEnvelopeAndDiagramRead()
     {
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
@@ -49,6 +49,16 @@ public class AnalysisTests
         Assert.Equal(10 * 36 / 8.0, (double)line["stations"]![5]!["M3"]!, 4);
         Assert.Equal(5 * 10 * Math.Pow(6, 4) / (384 * ei) + 10 * 36 / (8 * gas), (double)line["deflection"]!["max"]!, 7);
         Assert.Contains("no load case", await c.Refused("analysis.results", new() { ["case"] = "Q9" }));
+        Assert.Equal(["1.35 G1 + 1.5 Q1", "1.35 G1", "G1 + Q1", "G1 + 0.5 Q1", "G1 + 0.3 Q1"],
+            run["combinations"]!.AsArray().Select(x => (string)x!["name"]!));
+        // The ULS envelope's greatest midspan moment is 1.35·30 + 1.5·45.
+        var uls = (await c.Call("analysis.results", new() { ["envelope"] = "uls", ["elementId"] = beam }))!;
+        Assert.Equal(108, (double)uls["frames"]![0]!["extremes"]!["M3"]!["max"]!, 4);
+        Assert.Contains("„uls” or „sls”", await c.Refused("analysis.results", new() { ["envelope"] = "alr" }));
+        var diagram = (await c.Call("analysis.diagram", new() { ["combination"] = "slsc/" + q, ["quantity"] = "M3", ["elementId"] = beam }))!;
+        Assert.Equal(75, (double)diagram["max"]!, 4);
+        Assert.Equal("kN·m", (string?)diagram["unit"]);
+        Assert.Contains("not a quantity", await c.Refused("analysis.diagram", new() { ["case"] = q, ["quantity"] = "M9" }));
     }
 
     [Fact]
@@ -68,25 +78,6 @@ public class AnalysisTests
         Assert.Equal(6, (double)frame["length"]!, 9);
         Assert.Equal(7.5, (double)frame["stations"]![5]!["M3"]!, 4);
         Assert.Equal(7.5, (double)frame["extremes"]!["M3"]!["max"]!, 4);
-    }
-
-    [Fact]
-    public async Task TheCombinationsAreListedAndAnEnvelopeAndABeamsMomentDiagramRead()
-    {
-        await using var engine = await Engine.Start();
-        await using var c = await engine.Connect();
-        var (beam, _, q) = await Portal(c);
-        var run = (await c.Call("analysis.run"))!;
-        Assert.Equal(["1.35 G1 + 1.5 Q1", "1.35 G1", "G1 + Q1", "G1 + 0.5 Q1", "G1 + 0.3 Q1"],
-            run["combinations"]!.AsArray().Select(x => (string)x!["name"]!));
-        // The ULS envelope's greatest midspan moment is 1.35·30 + 1.5·45.
-        var uls = (await c.Call("analysis.results", new() { ["envelope"] = "uls", ["elementId"] = beam }))!;
-        Assert.Equal(108, (double)uls["frames"]![0]!["extremes"]!["M3"]!["max"]!, 4);
-        Assert.Contains("„uls” or „sls”", await c.Refused("analysis.results", new() { ["envelope"] = "alr" }));
-        var diagram = (await c.Call("analysis.diagram", new() { ["combination"] = "slsc/" + q, ["quantity"] = "M3", ["elementId"] = beam }))!;
-        Assert.Equal(75, (double)diagram["max"]!, 4);
-        Assert.Equal("kN·m", (string?)diagram["unit"]);
-        Assert.Contains("not a quantity", await c.Refused("analysis.diagram", new() { ["case"] = q, ["quantity"] = "M9" }));
     }
 
     [Fact]

@@ -15,5 +15,5 @@ public static class Categories
     public static readonly Psi Default = Table["A"];
 
     /// <summary>The category's ψ, or null for a category the table does not know.</summary>
-    public static object? TableOf(string? category) => category is not null && Table.TryGetValue(category, out var psi) ? psi : null;
+    public static Psi? TableOf(string? category) => category is not null && Table.TryGetValue(category, out var psi) ? psi : null;
 }

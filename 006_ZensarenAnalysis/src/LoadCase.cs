@@ -22,7 +22,7 @@ public sealed class LoadCase
     public bool Permanent => ActionType == "PERMANENT_G";
     public bool Variable => ActionType == "VARIABLE_Q";
     public bool Wind => ActionSource == "WIND_W";
-    public Psi? Psi => OwnPsi ?? Categories.TableOf(Category) as Psi ?? (Variable ? Categories.Default : null);
+    public Psi? Psi => OwnPsi ?? Categories.TableOf(Category) ?? (Variable ? Categories.Default : null);
 
     public static LoadCase From(Entity e)
     {

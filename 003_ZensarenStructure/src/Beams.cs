@@ -45,7 +45,7 @@ public static class Beams
         var (section, material) = Spec(m, e);
         var top = Top(m, e);
         Solid? body;
-        IReadOnlyList<Vec2> foot;
+        var foot = Bands.Of(span.Curve, section.Width);
         if (!span.Curve.IsArc)
         {
             // The section stands square to the span, its middle half its depth under the top; a flipped beam's
@@ -57,12 +57,10 @@ public static class Beams
             IReadOnlyList<Vec3> Ring(IReadOnlyList<Vec2> r) => [.. r.Select(p => origin + across * p.X + Vec3.UnitZ * (flip * p.Y))];
             var (ring, holes) = services?.Get<GeometryOptions>()?.Fine == true ? section.Real() : (section.Outline(), section.Holes());
             body = Prism.Extrude(Ring(ring), [.. holes.Select(Ring)], (span.End - span.Start).At(0), "beam");
-            foot = Bands.Of(span.Curve, section.Width);
         }
         else
         {
             // An arc is its band in plan, as deep as the section.
-            foot = Bands.Of(span.Curve, section.Width);
             body = Prism.ExtrudeFootprint(foot, top - section.Depth, section.Depth, "beam");
         }
         if (body is null) return new([], null, null, ["The beam has no section."]);

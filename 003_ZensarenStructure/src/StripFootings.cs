@@ -36,17 +36,8 @@ public static class StripFootings
         return t;
     }
 
-    /// <summary>Gives the footing its type, in place of any it had.</summary>
-    public static void SetType(IEdit edit, Entity footing, Entity type)
-    {
-        foreach (var r in edit.Model.Relations.Where(r => r.Kind == "IfcRelDefinesByType" && r.Related.Contains(footing.Id)).ToList())
-        {
-            var rest = r.Related.Where(x => x != footing.Id).ToList();
-            if (rest.Count == 0) edit.RemoveRelation(r.Id);
-            else edit.ReplaceRelation(r with { Related = rest });
-        }
-        edit.Relate("IfcRelDefinesByType", type.Id, footing.Id);
-    }
+    /// <summary>Gives a new footing its type.</summary>
+    public static void SetType(IEdit edit, Entity footing, Entity type) => edit.Relate("IfcRelDefinesByType", type.Id, footing.Id);
 
     /// <summary>A type's width and height; one that says nothing is 0.6 wide and 0.4 high.</summary>
     public static (double Width, double Height) Size(Entity? type) =>

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -20,8 +19,6 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
 
     /// <summary>Where the running request reports its progress, if its caller listens.</summary>
     public Action<JsonNode?>? Progress { get; set; }
-
-    private readonly List<byte[]> _callerFrames = [];
 
     public Task<(byte[] Reply, Diff? Diff)> HandleAsync(string text, Caller caller)
     {
@@ -129,11 +126,6 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
         return BinaryFrame.Encode(header, payload.ToArray());
     }
 
-    /// <summary>Frames the last request left for its caller alone.</summary>
-    public IEnumerable<byte[]> TakeCallerFrames()
-    {
-        byte[][] frames = [.. _callerFrames];
-        _callerFrames.Clear();
-        return frames;
-    }
+    /// <summary>Frames the last request left for its caller alone: no request of this build leaves any.</summary>
+    public IEnumerable<byte[]> TakeCallerFrames() => [];
 }

@@ -41,12 +41,8 @@ public static class ArcOutline
     public static PathCurve Edge(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, int i) =>
         new(corners[i], corners[(i + 1) % corners.Count], rises is { } r && i < r.Count ? r[i] : 0);
 
-    /// <summary>The outline's points, each arc widened into steps.</summary>
-    public static List<Vec2> Points(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises) =>
-        [.. Enumerable.Range(0, corners.Count).SelectMany(i => Edge(corners, rises, i).Widened())];
-
-    /// <summary>The outline's points with its elliptical edges drawn out too; which edge each point
-    /// came from goes into the map.</summary>
+    /// <summary>The outline's points, each arc widened into steps, with its elliptical edges drawn out
+    /// too; which edge each point came from goes into the map.</summary>
     public static List<Vec2> Points(IReadOnlyList<Vec2> corners, IReadOnlyList<double>? rises, List<int>? map = null, IReadOnlyList<EllipseEdge?>? ellipses = null)
     {
         var pts = new List<Vec2>();
@@ -100,8 +96,7 @@ public static class ArcOutline
     public static double PerimeterOf(Entity e, string key, string arcsKey)
     {
         var corners = CornersOf(e, key);
-        var rises = Rises(e.Attrs[arcsKey], corners.Count);
-        return corners.Count < 2 ? 0 : Enumerable.Range(0, corners.Count).Sum(i => Edge(corners, rises, i).Length);
+        return Perimeter(corners, Rises(e.Attrs[arcsKey], corners.Count), null);
     }
 
     /// <summary>

@@ -20,10 +20,7 @@ public static class Args
             : throw new CommandException($"Where? Give {xKey} and {yKey} as numbers.");
 
     /// <summary>A point given as [x, y].</summary>
-    public static Vec2 PointOf(JsonNode? n) =>
-        n is JsonArray { Count: >= 2 } p && Json.Number(p[0]) is { } x && Json.Number(p[1]) is { } y
-            ? new Vec2(x, y)
-            : throw new CommandException("A point is [x, y].");
+    public static Vec2 PointOf(JsonNode? n) => TryPoint(n) ?? throw new CommandException("A point is [x, y].");
 
     /// <summary>A point given as [x, y], or null where it is not one.</summary>
     public static Vec2? TryPoint(JsonNode? n) =>

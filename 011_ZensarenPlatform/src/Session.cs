@@ -172,22 +172,13 @@ public sealed class Session : IDeliveries
 
     // ── work steps ──────────────────────────────────────────────────────
 
-    private (object Key, ModelData Start, HashSet<string> Touched)? _step;
+    // No command of this build opens a work step (a connection's changes kept or undone together),
+    // so none is ever open, and a connection that leaves has none to undo.
+    public bool StepOpen => false;
 
-    /// <summary>Whether a connection holds a work step open: its changes are one, kept or undone together.</summary>
-    public bool StepOpen => _step is not null;
+    public bool OwnsStep(object key) => false;
 
-    public bool OwnsStep(object key) => _step is { } s && ReferenceEquals(s.Key, key);
-
-    /// <summary>Undoes the open step of a connection that left without closing it.</summary>
-    public Diff? RollbackFor(object key)
-    {
-        if (_step is not { } s || !ReferenceEquals(s.Key, key)) return null;
-        _step = null;
-        Data = s.Start;
-        History.Add("Undone", "me", Data);
-        return DiffOf(s.Touched);
-    }
+    public Diff? RollbackFor(object key) => null;
 
     // ── deliveries ──────────────────────────────────────────────────────
 

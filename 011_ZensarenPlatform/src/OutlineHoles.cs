@@ -71,8 +71,7 @@ public static class OutlineHoles
     /// attributes' own contour; a request without holes clears them.</summary>
     public static void Apply(JsonObject attrs, JsonObject args)
     {
-        var corners = ArcOutline.CornersOf(new Entity("", "", "", attrs), "contour");
-        var outline = corners.Count >= 3 ? ArcOutline.Points(corners, ArcOutline.Rises(attrs["arcs"], corners.Count)) : corners;
+        var outline = ArcOutline.BuiltOf(new Entity("", "", "", attrs));
         var holes = args[Key] is JsonArray a
             ? a.Select(h => h is JsonObject o ? o : new JsonObject { ["points"] = h?.DeepClone() })
                 .Select(o => (Points: Args.Points(o), Arcs: o["arcs"]))

@@ -43,19 +43,8 @@ public static class FaceTriangles
         return Clip(ring, P);
     }
 
-    /// <summary>The loop's normal by Newell's method.</summary>
-    public static Vec3 Normal(Vec3[] v, IReadOnlyList<int> loop)
-    {
-        double x = 0, y = 0, z = 0;
-        for (int i = 0; i < loop.Count; i++)
-        {
-            Vec3 a = v[loop[i]], b = v[loop[(i + 1) % loop.Count]];
-            x += (a.Y - b.Y) * (a.Z + b.Z);
-            y += (a.Z - b.Z) * (a.X + b.X);
-            z += (a.X - b.X) * (a.Y + b.Y);
-        }
-        return new Vec3(x, y, z).Normalized();
-    }
+    /// <summary>The loop's unit normal by Newell's method.</summary>
+    public static Vec3 Normal(Vec3[] v, IReadOnlyList<int> loop) => VecMath.NewellNormal([.. loop.Select(i => v[i])]).Normalized();
 
     private static double Area(List<int> ring, Func<int, Vec2> p)
     {

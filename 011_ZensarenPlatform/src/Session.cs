@@ -97,8 +97,7 @@ public sealed class Session : IDeliveries
         Path = path;
         _opened++;
         History.Clear(Data);
-        var diff = DiffOf(data.Ids, reset: true);
-        return diff;
+        return DiffOf(data.Ids, reset: true);
     }
 
     /// <summary>A new project: the project, its site and building, and one storey at ±0.00.</summary>

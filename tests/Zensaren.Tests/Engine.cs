@@ -19,6 +19,9 @@ public sealed class Engine : IAsyncDisposable
 
     private Engine(EngineHub hub, string userDir) { Hub = hub; UserDir = userDir; }
 
+    /// Points as a request gives them: [[x, y(, z)], …].
+    public static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
+
     public static async Task<Engine> Start(string? userDir = null, IZensarenModule[]? modules = null)
     {
         userDir ??= Directory.CreateTempSubdirectory("zensaren-test").FullName;

@@ -5,15 +5,13 @@ namespace Zensaren.Tests;
 /// Live measures and watches: defined by a client, recomputed when the model changes.
 public class MeasureTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
-
     [Fact]
     public async Task MeasuresFollowTheirElementAndWatchesReportItsChanges()
     {
         await using var engine = await Engine.Start();
         await using var owner = await engine.Connect();
         await using var editor = await engine.Connect();
-        var t = (string)(await editor.Call("addTerrain", new() { ["points"] = Pts([0, 0, 1], [10, 0, 1], [0, 10, 3]), ["depth"] = 2 }))!["id"]!;
+        var t = (string)(await editor.Call("addTerrain", new() { ["points"] = Engine.Pts([0, 0, 1], [10, 0, 1], [0, 10, 3]), ["depth"] = 2 }))!["id"]!;
         var box = (await owner.Call("measure.define", new() { ["name"] = $"element.{t}.bbox" }))!;
         Assert.Equal(3, (double)box["value"]![1]![2]!);
         Assert.Equal(-1, (double)box["value"]![0]![2]!);

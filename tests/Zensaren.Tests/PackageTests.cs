@@ -7,14 +7,12 @@ namespace Zensaren.Tests;
 /// Saving and opening a project (.zensaren) through the engine, and the rules of the format.
 public class PackageTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
-
     static async Task<(Engine, Engine.Client)> WithTerrain()
     {
         var engine = await Engine.Start();
         var c = await engine.Connect();
-        await c.Call("addTerrain", new() { ["points"] = Pts([0, 0, 10], [20, 0, 11], [20, 20, 13], [0, 20, 12], [10, 10, 14]), ["name"] = "Hill" });
-        await c.Call("addPlatform", new() { ["points"] = Pts([5, 5], [15, 5], [15, 15], [5, 15]), ["elevation"] = 12 });
+        await c.Call("addTerrain", new() { ["points"] = Engine.Pts([0, 0, 10], [20, 0, 11], [20, 20, 13], [0, 20, 12], [10, 10, 14]), ["name"] = "Hill" });
+        await c.Call("addPlatform", new() { ["points"] = Engine.Pts([5, 5], [15, 5], [15, 15], [5, 15]), ["elevation"] = 12 });
         return (engine, c);
     }
 

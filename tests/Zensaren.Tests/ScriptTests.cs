@@ -6,8 +6,6 @@ namespace Zensaren.Tests;
 /// Python scripts run by the engine's kernel, as the window asks for them.
 public class ScriptTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
-
     [Fact]
     public async Task AScriptPrintsRaisesAndIsStopped()
     {
@@ -86,7 +84,7 @@ public class ScriptTests
     {
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
-        var terrain = (string)(await c.Call("addTerrain", new() { ["points"] = Pts([0, 0, 1], [5, 0, 1], [0, 5, 2]) }))!["id"]!;
+        var terrain = (string)(await c.Call("addTerrain", new() { ["points"] = Engine.Pts([0, 0, 1], [5, 0, 1], [0, 5, 2]) }))!["id"]!;
         const string code = "print('again')";
         var script = (await c.Call("addScript", new() { ["name"] = "follow.py", ["code"] = code, ["watch"] = new JsonObject { ["ids"] = new JsonArray(terrain) } }))!;
         var sha = (string)script["sha256"]!;

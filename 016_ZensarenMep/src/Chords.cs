@@ -6,6 +6,5 @@ namespace Zensaren.Mep;
 public static class Chords
 {
     /// <summary>A circle of 24 chords about the centre.</summary>
-    public static IEnumerable<Vec2> Ring(Vec2 centre, double r) =>
-        Enumerable.Range(0, 24).Select(k => centre + new Vec2(Math.Cos(2 * Math.PI * k / 24), Math.Sin(2 * Math.PI * k / 24)) * r);
+    public static IEnumerable<Vec2> Ring(Vec2 centre, double r) => Zensaren.Platform.ViewMark.Circle(centre, r);
 }

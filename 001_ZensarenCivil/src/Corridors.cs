@@ -11,11 +11,10 @@ public static class Corridors
     public static Chain ChainOf(Entity e) => new(PointLists.Xy(e.Attrs["path"]), CorridorSpec.Of(e).StationStart);
 }
 
-/// <summary>What a road's template sets: the station its start stands at, its lanes and their width.</summary>
-public sealed record CorridorSpec(double StationStart, int Lanes, double LaneWidth)
+/// <summary>What a road's template sets that its centre line reads: the station its start stands at.</summary>
+public sealed record CorridorSpec(double StationStart)
 {
-    public static CorridorSpec Of(Entity e) =>
-        new(e.NumOrNull("stationStart") ?? 0, (int)Math.Max(1, e.NumOrNull("lanes") ?? 2), e.NumOrNull("laneWidth") ?? 3.5);
+    public static CorridorSpec Of(Entity e) => new(e.NumOrNull("stationStart") ?? 0);
 }
 
 /// <summary>A centre line measured in stations: its points, its length, and the point and direction

@@ -22,8 +22,5 @@ public static class PointLists
     }
 
     /// <summary>The plan points; entries that are not two numbers are skipped.</summary>
-    public static IReadOnlyList<Vec2> Xy(JsonNode? node) =>
-        [.. (node as JsonArray ?? []).OfType<JsonArray>()
-            .Where(p => p.Count >= 2 && Json.Number(p[0]) is not null && Json.Number(p[1]) is not null)
-            .Select(p => new Vec2(Json.Number(p[0])!.Value, Json.Number(p[1])!.Value))];
+    public static IReadOnlyList<Vec2> Xy(JsonNode? node) => [.. (node as JsonArray ?? []).Select(Args.TryPoint).OfType<Vec2>()];
 }

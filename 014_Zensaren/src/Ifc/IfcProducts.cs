@@ -105,7 +105,7 @@ public sealed class IfcProducts(StepFile f)
         List<Vec2>? outer = p.Type switch
         {
             "IFCRECTANGLEPROFILEDEF" => Box(IfcModel.Num(p[3]) * u, IfcModel.Num(p[4]) * u),
-            "IFCCIRCLEPROFILEDEF" => [.. Enumerable.Range(0, 64).Select(i => new Vec2(Math.Cos(i * Math.PI / 32), Math.Sin(i * Math.PI / 32)) * (IfcModel.Num(p[3]) * u))],
+            "IFCCIRCLEPROFILEDEF" => [.. ViewMark.Circle(default, IfcModel.Num(p[3]) * u, 64)],
             "IFCARBITRARYCLOSEDPROFILEDEF" or "IFCARBITRARYPROFILEDEFWITHVOIDS" => Curve(f.Get(p[2])),
             _ => null,
         };

@@ -8,8 +8,6 @@ public sealed class StepWriter
     private readonly StringBuilder _data = new();
     private int _next;
 
-    public int Count => _next;
-
     /// <summary>Writes one instance of the type (in capitals) with its parameters, already as STEP text
     /// (null is $), and gives its reference.</summary>
     public string Add(string entity, params string?[] args)

@@ -169,12 +169,7 @@ public static partial class IfcExport
                 f.Add("IFCCARTESIANPOINT", L(R(j.Origin.X), R(j.Origin.Y), R(j.Origin.Z - floor))), Bim(j.Z), Bim(j.X)));
 
         /// <summary>A model point in a door's or window's own placement.</summary>
-        private static Vec3 Local(JoineryPlacement j, Vec3 v)
-        {
-            var y = Vec3.Cross(j.Z, j.X);
-            var d = v - j.Origin;
-            return new(Vec3.Dot(d, j.X), Vec3.Dot(d, y), Vec3.Dot(d, j.Z));
-        }
+        private static Vec3 Local(JoineryPlacement j, Vec3 v) => new Frame(j.Origin, j.X, Vec3.Cross(j.Z, j.X), j.Z).Local(v);
 
         /// <summary>The type's representation map, where the type has a shared body: none here, the modules giving
         /// each element its own body.</summary>

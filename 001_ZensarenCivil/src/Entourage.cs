@@ -56,8 +56,7 @@ public static class Entourage
             string kind = (string?)a["kind"] ?? "person";
             if (!Kinds.Any(k => k.Key == kind) && ctx.Model.Get(kind) is not { Class: KindClass })
                 throw new CommandException("Which kind? One of the catalogue's, or the project's own.");
-            string storey = (string?)a["storeyId"] ?? Spatial.Storeys(ctx.Model).FirstOrDefault()?.Id
-                ?? throw new CommandException("The project has no storey.");
+            string storey = SiteCommands.StoreyId(ctx.Model, a);
             var attrs = new JsonObject { ["kind"] = kind, ["at"] = new JsonArray(p.X, p.Y), ["rotation"] = Json.Number(a["rotation"]) ?? 0 };
             foreach (var key in new[] { "height", "offset" }) if (Json.Number(a[key]) is { } v) attrs[key] = v;
             if ((string?)a["color"] is { } color) attrs["color"] = color;

@@ -30,8 +30,7 @@ public static class LineworkElements
             var pts = PointLists.Xyz(a["points"], false);
             var plan = Polyline2.Dedupe([.. pts.Select(p => p.Xy)], kind is "parcel" or "area");
             if (plan.Count < (kind == "point" ? 1 : 2)) throw new CommandException("The linework needs its points: [[x, y, z], …].");
-            string storey = (string?)a["storeyId"] ?? Spatial.Storeys(ctx.Model).FirstOrDefault()?.Id
-                ?? throw new CommandException("The project has no storey.");
+            string storey = SiteCommands.StoreyId(ctx.Model, a);
             var heights = plan.Select(p => pts.First(q => (q.Xy - p).Length <= 1e-6).Z).ToList();
             string name = ((string?)a["name"])?.Trim() is { Length: > 0 } n ? n : kind;
             return make(ctx, a, storey, name, (string?)a["layer"] ?? "0", plan, heights);

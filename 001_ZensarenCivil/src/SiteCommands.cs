@@ -364,7 +364,7 @@ public static class SiteCommands
         });
     }
 
-    private static string StoreyId(IModelView m, JsonObject a) =>
+    internal static string StoreyId(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id
         ?? throw new CommandException("The project has no storey.");
 

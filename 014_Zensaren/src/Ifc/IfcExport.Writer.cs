@@ -142,12 +142,11 @@ public static partial class IfcExport
         private readonly HashSet<string> issued = [];
 
         /// <summary>128 bits in IFC's 22 characters: 2 bits, then 21 of 6 bits, high first.</summary>
-        internal static string Compress(byte[] bits)
+        private static string Compress(byte[] bits)
         {
-            const string alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
             var n = new System.Numerics.BigInteger(bits, isUnsigned: true, isBigEndian: true);
             var c = new char[22];
-            for (int i = 21; i >= 0; i--) { c[i] = alphabet[(int)(n % 64)]; n /= 64; }
+            for (int i = 21; i >= 0; i--) { c[i] = GlobalId.Alphabet[(int)(n % 64)]; n /= 64; }
             return new string(c);
         }
 

@@ -70,23 +70,21 @@ public static class Layout
             var trunk = runs.OrderBy(r => Pipes.Nearest(Runs.Points(r), port).Distance).First();
             var (station, _) = Pipes.Nearest(Runs.Points(trunk), port);
             Vec2 foot = Pipes.AtStation(Runs.Points(trunk), station).At;
-            return Runs.Draw(ctx, system, storey.Id, new JsonObject
-            {
-                ["points"] = Route(foot, port),
-                ["start"] = new JsonObject { ["runId"] = trunk.Id, ["station"] = station },
-                ["end"] = new JsonObject { ["nodeId"] = node.Id, ["port"] = to.Key },
-            });
+            return Link(ctx, system, storey.Id, Route(foot, port), new JsonObject { ["runId"] = trunk.Id, ["station"] = station }, node, to.Key);
         }
         from ??= others.Where(x => Nodes.RoleOf(x)!.KindIn(service) == "source" && FreePort(m, x, service, Flow.Out) is not null).FirstOrDefault();
         if (from is null) return null;
         var exit = FreePort(m, from, service, Flow.Out)!;
-        return Runs.Draw(ctx, system, storey.Id, new JsonObject
-        {
-            ["points"] = Route(Nodes.Port(m, from, exit.Key)!.At.Xy, port),
-            ["start"] = new JsonObject { ["nodeId"] = from.Id, ["port"] = exit.Key },
-            ["end"] = new JsonObject { ["nodeId"] = node.Id, ["port"] = to.Key },
-        });
+        return Link(ctx, system, storey.Id, Route(Nodes.Port(m, from, exit.Key)!.At.Xy, port),
+            new JsonObject { ["nodeId"] = from.Id, ["port"] = exit.Key }, node, to.Key);
     }
+
+    /// <summary>A run drawn along the route from its start (a node's port, or a run's station) to the node's port.</summary>
+    private static Entity Link(ICommandContext ctx, Entity system, string storeyId, JsonArray route, JsonObject start, Entity to, string port,
+        string? name = null) => Runs.Draw(ctx, system, storeyId, new JsonObject
+        {
+            ["points"] = route, ["name"] = name, ["start"] = start, ["end"] = new JsonObject { ["nodeId"] = to.Id, ["port"] = port },
+        });
 
     /// <summary>A free port of the node for the service, of that flow (or either way).</summary>
     private static RolePort? FreePort(IModelView m, Entity node, string service, Flow flow) =>
@@ -112,13 +110,8 @@ public static class Layout
         if (open is null) return null;
         var from = FreePort(m, open, service, Flow.Out)!;
         var storey = Spatial.StoreyOf(m, open.Id) ?? throw new CommandException("The device stands on no storey.");
-        return Runs.Draw(ctx, system, storey.Id, new JsonObject
-        {
-            ["points"] = Route(Nodes.Port(m, open, from.Key)!.At.Xy, Nodes.Port(m, panel, back.Key)!.At.Xy),
-            ["name"] = "Loop return",
-            ["start"] = new JsonObject { ["nodeId"] = open.Id, ["port"] = from.Key },
-            ["end"] = new JsonObject { ["nodeId"] = panel.Id, ["port"] = back.Key },
-        });
+        return Link(ctx, system, storey.Id, Route(Nodes.Port(m, open, from.Key)!.At.Xy, Nodes.Port(m, panel, back.Key)!.At.Xy),
+            new JsonObject { ["nodeId"] = open.Id, ["port"] = from.Key }, panel, back.Key, "Loop return");
     }
 
     /// <summary>A new point on the run where it passes nearest to <paramref name="at"/>, to drag later.</summary>

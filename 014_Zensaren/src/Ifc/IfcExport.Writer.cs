@@ -142,12 +142,11 @@ public static partial class IfcExport
         private readonly HashSet<string> issued = [];
 
         /// <summary>128 bits in IFC's 22 characters: 2 bits, then 21 of 6 bits, high first.</summary>
-        internal static string Compress(byte[] bits)
+        private static string Compress(byte[] bits)
         {
-            const string alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
             var n = new System.Numerics.BigInteger(bits, isUnsigned: true, isBigEndian: true);
             var c = new char[22];
-            for (int i = 21; i >= 0; i--) { c[i] = alphabet[(int)(n % 64)]; n /= 64; }
+            for (int i = 21; i >= 0; i--) { c[i] = GlobalId.Alphabet[(int)(n % 64)]; n /= 64; }
             return new string(c);
         }
 
@@ -169,12 +168,7 @@ public static partial class IfcExport
                 f.Add("IFCCARTESIANPOINT", L(R(j.Origin.X), R(j.Origin.Y), R(j.Origin.Z - floor))), Bim(j.Z), Bim(j.X)));
 
         /// <summary>A model point in a door's or window's own placement.</summary>
-        private static Vec3 Local(JoineryPlacement j, Vec3 v)
-        {
-            var y = Vec3.Cross(j.Z, j.X);
-            var d = v - j.Origin;
-            return new(Vec3.Dot(d, j.X), Vec3.Dot(d, y), Vec3.Dot(d, j.Z));
-        }
+        private static Vec3 Local(JoineryPlacement j, Vec3 v) => new Frame(j.Origin, j.X, Vec3.Cross(j.Z, j.X), j.Z).Local(v);
 
         /// <summary>The type's representation map, where the type has a shared body: none here, the modules giving
         /// each element its own body.</summary>

@@ -31,7 +31,7 @@ public static class SectionMarkers
         var text = Standards.ResolveText(c.Book, new JsonObject());
         foreach (var other in c.Model.OfClass(Views.Class).Where(v => v.Id != c.View.Id && v.Str("kind") == "section"))
         {
-            if (SectionPaths.Resolve(c.Model, c.Services, other).Path is not { } path) continue;
+            if (SectionPaths.LineOf(other)?.Path is not { } path) continue;
             foreach (var piece in SectionPaths.Pieces(path))
             {
                 double da = c.Frame.Depth(new Vec3(piece.A.X, piece.A.Y, c.Frame.Origin.Z)), db = c.Frame.Depth(new Vec3(piece.B.X, piece.B.Y, c.Frame.Origin.Z));

@@ -228,8 +228,7 @@ public static partial class Views
     public static double? ModelFront(IQueryContext q, Entity view)
     {
         if (Look(view) is not { } d) return null;
-        var front = Bodies(q, view).SelectMany(p => p.Solid.Vertices).Select(v => (double?)Vec2.Dot(v.Xy, d)).Min();
-        return front;
+        return Bodies(q, view).SelectMany(p => p.Solid.Vertices).Select(v => (double?)Vec2.Dot(v.Xy, d)).Min();
     }
 
     /// <summary>The key under which faces of a material join, across elements: the material's seam key

@@ -126,7 +126,7 @@ public class CivilTests
         // The ditch and the path are dug out of the terrain: its cut is theirs.
         var t = (await c.Call("quantities", new() { ["id"] = terrain }))!;
         Assert.True(Quantity(t, "Zensaren_TerrainQuantities", "CutVolume") > 26 * 0.4 * 1);
-        foreach (var id in new[] { ditch, path, wall, zone, tree }.Where(x => x != ditch))
+        foreach (var id in new[] { path, wall, zone, tree })
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));
     }
 
@@ -157,11 +157,8 @@ public class CivilTests
         var pts = new List<Vec3> { new(0, 0, 0), new(10, 0, 0), new(10, 10, 0), new(0, 10, 0), new(5, 4, 1), new(5, 4, 3), new(2, 7, 0) };
         var tin = Tin.Delaunay(pts, []);
         Assert.DoesNotContain(tin.Triangles, t => t.A == 5 || t.B == 5 || t.C == 5);
-        foreach (var (a, b, c) in tin.Triangles)
-        {
-            Assert.True(Vec2.Cross(pts[b].Xy - pts[a].Xy, pts[c].Xy - pts[a].Xy) > 0);
-            Assert.Equal(100, tin.Triangles.Sum(t => Vec2.Cross(pts[t.B].Xy - pts[t.A].Xy, pts[t.C].Xy - pts[t.A].Xy) / 2), 6);
-        }
+        Assert.All(tin.Triangles, t => Assert.True(Vec2.Cross(pts[t.B].Xy - pts[t.A].Xy, pts[t.C].Xy - pts[t.A].Xy) > 0));
+        Assert.Equal(100, tin.Triangles.Sum(t => Vec2.Cross(pts[t.B].Xy - pts[t.A].Xy, pts[t.C].Xy - pts[t.A].Xy) / 2), 6);
         var forced = Tin.Delaunay(pts, [(0, 2)]);
         Assert.Contains(forced.Triangles, t => new[] { t.A, t.B, t.C }.Contains(0) && new[] { t.A, t.B, t.C }.Contains(2));
         Assert.False(Tin.Spans([new(0, 0, 0), new(1, 1, 5), new(3, 3, 2)]));

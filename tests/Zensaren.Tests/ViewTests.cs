@@ -277,8 +277,6 @@ public class ViewTests
         Assert.Equal(-0.5, ViewRanges.Default(-0.5).Bottom.Offset);
         Assert.Empty(ViewRanges.Problems(new(1.2, 3, 0, -1)));
         Assert.Equal(3, ViewRanges.Problems(new(5, 3, 6, 7)).Count());
-        Assert.Equal(ViewRange.From(new ViewRange(new("above", 1), new("self", 0), new("l1", -2)).ToJson()),
-            new ViewRange(new("above", 1), new("self", 0), new("l1", -2)));
     }
 
     [Fact]

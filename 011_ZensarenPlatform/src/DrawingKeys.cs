@@ -11,7 +11,7 @@ namespace Zensaren.Platform;
 
 /// <summary>The key marks of a sheet: a <c>SHEETLEGEND</c> (the line roles or the materials the
 /// sheet's views show) and a <c>SCALEBAR</c>, placed like any other annotation.</summary>
-public static partial class DrawingKeys
+public static class DrawingKeys
 {
     public const string Legend = "SHEETLEGEND";
     public const string ScaleBar = "SCALEBAR";

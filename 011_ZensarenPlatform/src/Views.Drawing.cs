@@ -47,14 +47,14 @@ public static partial class Views
         return new Drawn(kind, scale, spec, drawing, pens);
     }
 
-    /// <summary>The bodies of the elements a view shows: all but those it hides, or whose layer it hides.</summary>
+    /// <summary>The bodies of the elements a view shows: all but those its visibility hides.</summary>
     public static List<DrawPart> Bodies(IQueryContext q, Entity view)
     {
-        var hidden = ViewHiding.Hidden(view);
+        var vis = VisibilityGraphics.Of(q.Model, view);
         var parts = new List<DrawPart>();
         foreach (var e in q.Model.Entities)
         {
-            if (e.Class is Class or "IfcAnnotation" || hidden.Contains(e.Id) || !ViewStyles.Shows(view, LineStyles.CategoryOf(e.Class) ?? e.Class)) continue;
+            if (e.Class is Class or "IfcAnnotation" || vis.Hides(e)) continue;
             if (q.Geometry(e.Id) is not { } g) continue;
             // A terrain is a smooth surface: its soft edges between triangles are not lines.
             foreach (var p in g.Parts)
@@ -123,9 +123,9 @@ public static partial class Views
     /// <summary>What the elements drawn as symbols in a plan draw of themselves: their plan lines.</summary>
     private static List<DrawSymbol> Symbols(IQueryContext q, Entity view)
     {
-        var hidden = ViewHiding.Hidden(view);
+        var vis = VisibilityGraphics.Of(q.Model, view);
         var symbols = new List<DrawSymbol>();
-        foreach (var e in q.Model.Entities.Where(e => Generator.SymbolicInPlan.Contains(e.Class) && !hidden.Contains(e.Id) && ViewStyles.Shows(view, LineStyles.CategoryOf(e.Class) ?? e.Class)))
+        foreach (var e in q.Model.Entities.Where(e => Generator.SymbolicInPlan.Contains(e.Class) && !vis.Hides(e)))
             foreach (var item in q.Geometry(e.Id)?.Plan ?? [])
                 if (item.Points.Count >= 2)
                     symbols.Add(new DrawSymbol(null, item.Points, item.Closed,

@@ -2,13 +2,13 @@ using System.Text.Json.Nodes;
 using Zensaren.Civil;
 using Zensaren.Geometry;
 using Zensaren.Platform;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
 /// Civil's jobs through the engine as the start joins it, then the rules they rest on.
 public class CivilTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     static double Quantity(JsonNode sets, string set, string name) =>
         (double)sets.AsArray().First(s => (string?)s!["name"] == set)!["quantities"]!.AsArray().First(q => (string?)q!["name"] == name)!["value"]!;

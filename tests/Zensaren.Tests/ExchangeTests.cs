@@ -3,13 +3,13 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Zensaren.Ifc;
 using Zensaren.Mesh;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
 /// The exchanges through the engine (mesh files, IFC out and in), then the rules they rest on.
 public class ExchangeTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     /// A site with a terrain, a platform (which shapes the terrain, no body of its own), a path (which voids the
     /// terrain and has a body) and a retaining wall.

@@ -2,13 +2,13 @@ using System.Text.Json.Nodes;
 using Zensaren.Geometry;
 using Zensaren.Mep;
 using Zensaren.Model;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
 /// MEP's jobs through the engine as the start joins it, then the rules they rest on.
 public class MepTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     static Entity Get(Engine engine, string id) => engine.Hub.Session.Data.Get(id)!;
 

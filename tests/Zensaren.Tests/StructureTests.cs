@@ -3,6 +3,7 @@ using Zensaren.Geometry;
 using Zensaren.Host;
 using Zensaren.Platform;
 using Zensaren.Structure;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
@@ -49,7 +50,6 @@ public class StructureTests
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));
     }
 
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     [Fact]
     public async Task DrawnLineworkBecomesBeamsAndColumnsButACircleNoBeam()

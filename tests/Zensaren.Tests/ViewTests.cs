@@ -5,6 +5,7 @@ using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
@@ -12,7 +13,6 @@ namespace Zensaren.Tests;
 /// ranges, section lines, and the generator's cut and seen lines.
 public class ViewTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     static async Task<string> Make(Engine.Client c, string method, JsonObject p) => (string)(await c.Call(method, p))!["id"]!;
 

@@ -85,8 +85,8 @@ public static class OpeningMarkers
         var symbolId = type.Symbol;
         if (symbolId == null || !Symbol(c, mark, data, symbolId, fill, values, outerEnd,
             outward, along, alongLine, parts, color))
-            Write("o", outerEnd, outward, TagText.Lines(type.Template, c.Model, fill, values, c.Book.Units).ToList());
-        Write("i", outerStart, outward * -1, TagText.Lines(type.Inner, c.Model, fill, values, c.Book.Units).ToList());
+            Write("o", outerEnd, outward, TagText.Lines(type.Template, c.Model, fill, values, c.Book.Units));
+        Write("i", outerStart, outward * -1, TagText.Lines(type.Inner, c.Model, fill, values, c.Book.Units));
         // The part data is kept on the mark so a later drag can be matched to its piece by key.
         mark.Data = new JsonObject { ["of"] = fill.Id, ["marker"] = true, ["parts"] = data };
         mark.Snaps.Add(outerStart);
@@ -140,9 +140,9 @@ public static class OpeningMarkers
         var rot = LabelParts.Upright(LabelParts.AngleOf(alongLine ? outward : along));
         var deg = part.Rot is { } r ? LabelParts.Upright(rot + r) : rot;
         var ang = deg * Math.PI / 180;
-        if (TagSymbols.Lay(c, symbolId, b, ang, fill) is not (var drawing, var xf)) return false;
+        if (TagSymbols.Lay(c, symbolId, b, ang, fill, values) is not (var drawing, var xf)) return false;
         var (lo, hi) = drawing.Bounds();
-        var u = xf.Mm;
+        var u = xf.Unit;
         var bcx = (lo.X + hi.X) / 2 * u; var bcy = (lo.Y + hi.Y) / 2 * u;
         var halfx = Math.Max((hi.X - lo.X) / 2 * u, mm);
         var halfy = Math.Max((hi.Y - lo.Y) / 2 * u, mm);

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Zensaren.Drawing.Views;
 using Zensaren.Geometry;
 using Zensaren.Model;
@@ -9,7 +8,7 @@ namespace Zensaren.Platform;
 public static class TagSymbols
 {
     /// <summary>The symbol laid at the point, turned; null when the project has no such symbol with strokes.</summary>
-    public static (SymbolDrawing, SymbolXf)? Lay(ViewContext c, string symbol, Vec2 at, double rad, Entity e, JsonObject? values = null)
+    public static (SymbolDrawing, SymbolXf)? Lay(ViewContext c, string symbol, Vec2 at, double rad, Entity e, IReadOnlyDictionary<string, string>? values = null)
     {
         var s = c.Model.Get(symbol) is { Class: SymbolSlots.SymbolClass } byId ? byId
             : c.Model.OfClass(SymbolSlots.SymbolClass).FirstOrDefault(x => x.Name.Equals(symbol, StringComparison.OrdinalIgnoreCase));

@@ -76,9 +76,9 @@ public static class TagText
 
     /// <summary>A template's lines (a "|" breaks the line), each filled; a bracketed part
     /// ("[, λ = {λ}]") is written only when every field in it writes something.</summary>
-    public static IEnumerable<string> Lines(string template, IModelView m, Entity e, IReadOnlyDictionary<string, string>? values, string units,
+    public static IReadOnlyList<string> Lines(string template, IModelView m, Entity e, IReadOnlyDictionary<string, string>? values, string units,
         Func<string, double?>? more = null) =>
-        template.Split('|').Select(line =>
+        [.. template.Split('|').Select(line =>
         {
             var sb = new System.Text.StringBuilder();
             for (int at = 0; at < line.Length;)
@@ -92,5 +92,5 @@ public static class TagText
                 at = close + 1;
             }
             return sb.ToString().Trim();
-        });
+        })];
 }

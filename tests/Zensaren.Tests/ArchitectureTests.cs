@@ -44,21 +44,13 @@ public class ArchitectureTests
         // A wall of a thickness and no layers builds up as one layer.
         Assert.Contains("• Wall: 300 mm", await BuildUp(c, w[0]));
         // Under a gable roof ridged along x, the short walls rise to the roof's underside; the long ones keep their top.
-        await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x", ["pitch"] = 30 } });
+        // A new or changed roof draws the walls under it again.
+        bool Drawn(string id) => c.Diffs[^1]["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id);
+        var roof = (string)(await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x", ["pitch"] = 30 } }))!["id"]!;
+        Assert.True(Drawn(w[3]));
         // Its gable: half of 6 m by 3 m × tan 30°, over the plates' 0.14 m.
         Assert.Equal(5.4 + 0.3 * (0.5 * 6 * 3 * Math.Tan(Math.PI / 6) + 6 * 0.14), await Q(c, w[3], "Qto_WallBaseQuantities", "NetVolume"), 1);
         Assert.Equal(9, await Q(c, w[2], "Qto_WallBaseQuantities", "NetVolume"), 6);
-    }
-
-    [Fact]
-    public async Task ARoofDrawsTheWallsUnderItAgainAndTheirGrossFiguresTakeTheGable()
-    {
-        await using var engine = await Engine.Start();
-        await using var c = await engine.Connect();
-        var w = await House4(c);
-        bool Drawn(string id) => c.Diffs[^1]["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id);
-        var roof = (string)(await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x" } }))!["id"]!;
-        Assert.True(Drawn(w[3]));
         // The gable wall's gross side area holds its gable as its net one does: 6 m × 3 m and more, at least the net.
         double gross = await Q(c, w[3], "Qto_WallBaseQuantities", "GrossSideArea");
         Assert.True(gross > 18 && gross >= await Q(c, w[3], "Qto_WallBaseQuantities", "NetSideArea") - 1e-6, $"{gross}");
@@ -270,18 +262,4 @@ public class ArchitectureTests
         var sets = (await c.Call("quantities", new() { ["id"] = win }))!.AsArray();
         Assert.Equal(1.44, (double)sets[0]!["quantities"]![2]!["value"]!, 6);
     }
-
-    [Fact]
-    public void APlacementTurnsAndMirrorsAboutItsPoint()
-    {
-        var turn = Placement2D.Of(new Vec2(1, 0), Math.PI / 2, new Vec2(1, 1), false, 0);
-        Assert.Equal(new Vec2(2, 2), Round(turn.Point(new Vec2(2, 1))));
-        Assert.Equal(Math.PI / 2, turn.Angle(0), 9);
-        var mirror = Placement2D.Of(default, 0, new Vec2(10, 0), true, Math.PI / 2);
-        Assert.Equal(new Vec2(18, 3), Round(mirror.Point(new Vec2(2, 3))));
-        Assert.Equal(new Vec2(-1, 0), Round(mirror.Dir(new Vec2(1, 0))));
-        Assert.Equal(Math.PI, mirror.Angle(0), 9);
-    }
-
-    static Vec2 Round(Vec2 p) => new(Math.Round(p.X, 9), Math.Round(p.Y, 9));
 }

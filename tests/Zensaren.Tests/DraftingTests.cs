@@ -197,6 +197,8 @@ public class DraftingTests
         Assert.Equal(Math.PI / 2, arc.Start, 9);
         Assert.Equal(Math.PI, arc.End, 9);
         Assert.Equal(Math.PI / 2, arc.Sweep, 9);
+        // A direction mirrored about the upright axis turns over: a mirrored ellipse's major axis with it.
+        Assert.Equal(-1, mirror.Dir(new Vec2(1, 0)).X, 9);
         // An angle's vertex goes with its sides.
         var angle = new Entity("d", "IfcAnnotation", "Dimension", new JsonObject { ["dimKind"] = "angular", ["c"] = P(1, 0), ["a"] = P(2, 0), ["b"] = P(1, 1), ["at"] = P(2, 1) }, "DIMENSION");
         var vertex = Args.PointOf(AnnotationPlacement.Carry(m, angle, turn, new HashSet<string>())["c"]);

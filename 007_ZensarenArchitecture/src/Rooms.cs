@@ -60,8 +60,7 @@ public static class Rooms
     }
 
     /// <summary>The room's clear height: its own, else its storey's.</summary>
-    public static double HeightOf(Entity room, IModelView m) =>
-        room.NumOrNull("height") ?? Spatial.StoreyOf(m, room.Id)?.NumOrNull("height") ?? 3;
+    public static double HeightOf(Entity room, IModelView m) => Walls.HeightOf(m, room);
 
     /// <summary>The space the storey's walls close around a point: the least face of the walls' faces that
     /// holds it, with the walls standing free in it as islands.</summary>

@@ -4,13 +4,13 @@ using Zensaren.Architecture.Roofs;
 using Zensaren.Geometry;
 using Zensaren.Model;
 using Zensaren.Platform;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
 /// Architecture's jobs through the engine as the start joins it, then the rules they rest on.
 public class ArchitectureTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     static JsonArray House => Pts([0, 0], [10, 0], [10, 6], [0, 6]);
 

@@ -2,13 +2,13 @@ using System.Text.Json.Nodes;
 using Zensaren.Architecture;
 using Zensaren.Geometry;
 using Zensaren.Model;
+using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
 
 /// Rooms and their finishes through the engine, then the rules their bodies and outlines rest on.
 public class RoomFinishTests
 {
-    static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
     [Fact]
     public async Task TwoRoomsAreFinishedTheirDoorsRevealLinedAndScheduled()

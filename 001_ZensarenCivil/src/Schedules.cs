@@ -71,7 +71,17 @@ internal sealed class CorridorPieces : IPolylinePieces
     }
     public void Piece(IModelView m, Entity e, System.Text.Json.Nodes.JsonObject attrs, PolySlice slice, bool newStart, bool newEnd) =>
         attrs["path"] = new System.Text.Json.Nodes.JsonArray([.. slice.Points.Select(p => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonArray(p.X, p.Y))]);
-    public void Rehost(ICommandContext ctx, Entity e, IReadOnlyList<PathPiece> pieces, System.Text.Json.Nodes.JsonObject args) { }
+    /// <summary>A piece from the split on starts at the road's start station plus the split's station.</summary>
+    public void Rehost(ICommandContext ctx, Entity e, IReadOnlyList<PathPiece> pieces, System.Text.Json.Nodes.JsonObject args)
+    {
+        foreach (var piece in pieces.Where(p => p.S0 > 0))
+        {
+            var x = ctx.Model.Get(piece.Id)!;
+            var attrs = x.CloneAttrs();
+            attrs["stationStart"] = CorridorSpec.Of(e).StationStart + piece.S0;
+            ctx.Replace(x.With(attrs: attrs));
+        }
+    }
 }
 internal sealed class PlatformPieces : IOutlinePieces;
 internal sealed class ParcelPieces : IOutlinePieces;

@@ -56,6 +56,8 @@ public static class Layout
         if (!role.Ports.Any(p => p.Takes(service) && !Runs.PortTaken(m, node, p.Key))) return null;
         var to = Runs.PickPort(m, node, service, "end", null);
         Vec2 port = Nodes.Port(m, node, to.Key)!.At.Xy;
+        // A paired run's end is laid halfway between the pair's two ports: the run is aimed there.
+        if (Systems.Of(system).Pair && to.Pair is { } pair && Nodes.Port(m, node, pair) is { } other) port = (port + other.At.Xy) * 0.5;
         var storey = Spatial.StoreyOf(m, node.Id) ?? throw new CommandException("The node stands on no storey.");
         var others = Nodes.Of(m, system.Id).Where(x => x.Id != node.Id).ToList();
 

@@ -119,6 +119,10 @@ public class CivilTests
         var zone = (string)(await c.Call("addPlanting", new() { ["points"] = Pts([2, 8], [12, 8], [12, 12], [2, 12]), ["density"] = 50, ["seed"] = 3 }))!["id"]!;
         await c.Call("updatePlanting", new() { ["id"] = zone, ["density"] = 100 });
         var tree = (string)(await c.Call("addPlanting", new() { ["x"] = 20, ["y"] = 10, ["species"] = new JsonArray("Oak") }))!["id"]!;
+        // A road split in two: its second piece starts at the road's start station plus the split's station.
+        var road = (string)(await c.Call("addRoad", new() { ["points"] = Pts([2, 20], [28, 20]), ["stationStart"] = 100 }))!["id"]!;
+        var second = (string)(await c.Call("split", new() { ["id"] = road, ["at"] = new JsonArray(12, 20) }))!["ids"]![1]!;
+        Assert.Contains("from station 110 to 126", await c.Refused("view.create", new() { ["kind"] = "section", ["across"] = second, ["station"] = 105 }));
 
         Assert.Equal(52, Quantity((await c.Call("quantities", new() { ["id"] = path }))!, "Qto_PavementBaseQuantities", "GrossArea"), 6);
         Assert.Equal(26, Quantity((await c.Call("quantities", new() { ["id"] = wall }))!, "Qto_WallBaseQuantities", "Length"), 6);

@@ -142,6 +142,21 @@ public class ExchangeTests
         Assert.Single(text.Split("<Line").Skip(1));
         Assert.Single(text.Split("<Curve").Skip(1));
         Assert.Contains("length=\"150", text);
+        // Two grades around a parabolic arc give one curve; a vertical circular arc goes out as a CircCurve.
+        foreach (var (kind, curve) in new[] { ("PARABOLICARC", "<ParaCurve length=\"60\">80 11.6<"), ("CIRCULARARC", "<CircCurve length=\"60\" radius=\"2000\">80 11.6<") })
+        {
+            var file = AlignmentFile.Replace("(#32)", "(#32,#34,#36)").Replace("0.,150000.,12000.,0.02,0.02,$,.CONSTANTGRADIENT.);", $"""
+                0.,50000.,10000.,0.02,0.02,$,.CONSTANTGRADIENT.);
+                #34=IFCALIGNMENTSEGMENT('BSeg0000000000000000000',$,$,$,$,$,$,#35);
+                #35=IFCALIGNMENTVERTICALSEGMENT($,$,50000.,60000.,11000.,0.02,-0.01,-2000000.,.{kind}.);
+                #36=IFCALIGNMENTSEGMENT('CSeg0000000000000000000',$,$,$,$,$,$,#37);
+                #37=IFCALIGNMENTVERTICALSEGMENT($,$,110000.,40000.,11300.,-0.01,-0.01,$,.CONSTANTGRADIENT.);
+                """);
+            var ids = (await c.Call("import.ifc", new() { ["text"] = file }))!["ids"]!.DeepClone();
+            string profile = (string)(await c.Call("landXml", new() { ["ids"] = ids }))!["text"]!;
+            Assert.Single(profile.Split("Curve length=").Skip(1));
+            Assert.Contains(curve, profile);
+        }
     }
 
     [Fact]

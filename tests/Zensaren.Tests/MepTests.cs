@@ -35,6 +35,8 @@ public class MepTests
         // A radiator connected off the run branches from where the run passes nearest.
         var r2 = (await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 3, ["y"] = 4, ["connect"] = true }))!;
         Assert.Equal(run, Runs.EndOf(engine.Hub.Session.Data, Get(engine, (string)r2["runId"]!), "start")!.RunId);
+        // The paired branch is aimed where its end is laid, halfway between the radiator's ports: 4 m square to the run, 0.05 m up.
+        Assert.Equal(4.05, await Q(c, (string)r2["runId"]!, "Length"), 6);
         // A radiator standing free, and a valve dropped on the run: the run is split at it.
         var r3 = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1.5, ["y"] = 0 }))!["id"]!;
         Assert.Contains("A radiator does not sit on a run", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1, ["y"] = 0, ["onRunId"] = run }));

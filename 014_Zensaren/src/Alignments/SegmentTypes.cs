@@ -3,8 +3,9 @@ namespace Zensaren.Alignments;
 /// <summary>The kinds of horizontal segment, as IFC 4.3's IfcAlignmentHorizontalSegmentTypeEnum.</summary>
 public enum HorizontalType { Line, Tangent, CircularArc, ClothoidSpiral, CubicParabola, BlossSpiral, CosineSpiral, SinusoidSpiral, BiquadraticParabola, Bessel3Spiral, HelmertCurve, VienneseBend }
 
-/// <summary>The kinds of vertical segment, as IfcAlignmentVerticalSegmentTypeEnum.</summary>
-public enum VerticalType { Line, ConstantGradient, ParabolicArc, CircularArc, Clothoid, PowerCurve }
+/// <summary>The kinds of vertical segment, as IfcAlignmentVerticalSegmentTypeEnum; a grade is a Line and a
+/// circular arc a PowerCurve, as the LandXML writer names them.</summary>
+public enum VerticalType { Line, ConstantGradient = Line, ParabolicArc, CircularArc, Clothoid, PowerCurve = CircularArc }
 
 /// <summary>The kinds of cant segment, as IfcAlignmentCantSegmentTypeEnum.</summary>
 public enum CantType { ConstantCant, LinearTransition, LinearClothoid, LinearBlossCurve, LinearCosineCurve, LinearSinusoidCurve, LinearBiquadraticParabola, LinearBessel3Spiral, HelmertCurve, VienneseBend }

@@ -6,20 +6,24 @@ using Zensaren.Model;
 namespace Zensaren.Platform;
 
 /// <summary>
-/// export.mesh {format: glb|gltf|usda|usdz}: the session's elements as one mesh file, in the
-/// project's, the building's and the storeys' order (what no storey holds goes under the site).
+/// export.mesh {format: glb|gltf|usda|usdz, viewId? | storeyIds?}: the session's elements as one mesh
+/// file, in the project's, the building's and the storeys' order (what no storey holds goes under the
+/// site), with its shown point clouds; or only what a 3D view shows, or only some storeys' elements.
 /// The file is the reply's payload; the result names it.
 /// </summary>
 public static class MeshExport
 {
     private static readonly string[] SpatialClasses = ["IfcProject", "IfcSite", "IfcBuilding", Spatial.Storey];
 
+    /// <summary>About the most points a cloud gives the file: its coarsest levels that fit.</summary>
+    public const int CloudPoints = 2_000_000;
+
     public static JsonObject Run(IQueryContext q, JsonObject a)
     {
         string format = ((string?)a["format"] ?? "glb").Trim().ToLowerInvariant();
         if (format is not ("glb" or "gltf" or "usda" or "usdz"))
             throw new CommandException($"A mesh is exported as glb, gltf, usda or usdz, not „{format}”.");
-        MeshScene scene = Scene(q);
+        MeshScene scene = Scene(q, a);
         byte[] file = format switch
         {
             "glb" => GltfWriter.Glb(scene),
@@ -32,14 +36,17 @@ public static class MeshExport
             ["format"] = format,
             ["name"] = $"{UsdWriter.Identifier(scene.Project)}.{format}",
             ["elements"] = scene.Groups.Sum(g => g.Elements.Sum(e => e.Flatten().Count())),
+            ["points"] = scene.Clouds.Sum(c => c.Positions.Length / 3),
             ["payload"] = JsonValue.Create(file),
         };
     }
 
-    /// <summary>The model as a mesh scene: each element with its bodies, edges and the elements it is made of.</summary>
-    public static MeshScene Scene(IQueryContext q)
+    /// <summary>The model, or the part of it a request picks, as a mesh scene: each element with its
+    /// bodies, edges and the elements it is made of, and each shown, indexed point cloud.</summary>
+    public static MeshScene Scene(IQueryContext q, JsonObject? a = null)
     {
         IModelView m = q.Model;
+        var (keeps, graphics, clouds) = Selection(m, a);
         var survey = Location.Survey(m);
         var scene = new MeshScene
         {
@@ -58,13 +65,17 @@ public static class MeshExport
         {
             if (SpatialClasses.Contains(e.Class) || m.RelatingOf(e.Id, Assemblies.Aggregates) is { } parent && !SpatialClasses.Contains(parent.Class))
                 continue;                                    // a part: its assembly writes it
-            if (Element(e) is not { } element) continue;
-            var group = Spatial.StoreyOf(m, e.Id) is { } s ? groups[s.Id]
+            var storey = Spatial.StoreyOf(m, e.Id);
+            if (!keeps(e, storey) || Element(e) is not { } element) continue;
+            var group = storey is { } s ? groups[s.Id]
                 : site ??= m.OfClass("IfcSite").FirstOrDefault() is { } st ? new MeshGroup(st.Name, st.GlobalId, st.Class, 0) : new MeshGroup("Site", "site", "IfcSite", 0);
             group.Elements.Add(element);
         }
         if (site is not null) scene.Groups.Add(site);
         scene.Groups.AddRange(groups.Values.Where(g => g.Elements.Count > 0));
+        foreach (Entity link in clouds ? PointCloudLinks.All(m) : [])
+            if (PointCloudLinks.LookIn(graphics, link) is { Shown: true } look && PointCloudLinks.Sample(m, link, look, CloudPoints) is { P.Length: > 0 } cloud)
+                scene.Clouds.Add(new MeshCloud(link.Name, cloud.P, cloud.Col));
         return scene;
 
         MeshElement? Element(Entity e)
@@ -122,5 +133,26 @@ public static class MeshExport
             }
             return new MeshPart([.. positions], [.. normals], [.. indices], index);
         }
+    }
+
+    /// <summary>Which elements go in (by the element and its storey) and how the clouds are seen: what a
+    /// 3D view shows (its storeys, what it does not hide; what no storey holds stays), only the elements
+    /// of some storeys (no cloud), else all.</summary>
+    static (Func<Entity, Entity?, bool> Keeps, JsonObject? Graphics, bool Clouds) Selection(IModelView m, JsonObject? a)
+    {
+        if ((string?)a?["viewId"] is { } id)
+        {
+            var view = Views.Find(m, id) is { } v && v.Str("kind") == "3d" ? v : throw new CommandException($"There is no 3D view {id}.");
+            var seen = VisibilityGraphics.Of(m, view);
+            var set = GraphicsSets.Of(m, view);
+            var shown = Views.StoreyDisplay.From(set?["storeys"]);
+            return ((e, s) => !seen.Hides(e) && (shown.Mode != "some" || s is null || shown.Storeys.Contains(s.Id)), set, true);
+        }
+        if (a?["storeyIds"] is JsonArray ids)
+        {
+            var picked = ids.Select(n => Spatial.Require(m, (string?)n, Spatial.Storey).Id).ToHashSet();
+            return ((_, s) => s is not null && picked.Contains(s.Id), null, false);
+        }
+        return ((_, _) => true, null, true);
     }
 }

@@ -65,7 +65,7 @@ public static class GltfWriter
                 // Cloud colours come as bytes 0..255; e.g. 128 becomes 0.502 in sRGB and about
                 // 0.216 in linear light.
                 for (int i = 0; i < colors.Length; i++) colors[i] = Linear(c.Colors[i] / 255f);
-                return (c.Name, Pos: buffers.Vec3(c.Positions, bounds: true), Col: buffers.Vec3(colors, false));
+                return (c.Name, Pos: buffers.Vec3(c.Positions, bounds: true), Col: buffers.Vec3(colors, false, turn: false));
             }).ToList();
         // Textures the model's materials reference.
         var textured = new List<MeshTexture>();
@@ -393,14 +393,14 @@ public static class GltfWriter
             return Views.Count - 1;
         }
 
-        /// Z-up triples written Y-up as a VEC3 accessor, with min/max if bounds.
-        public int Vec3(float[] zUp, bool bounds)
+        /// Z-up triples written Y-up as a VEC3 accessor, with min/max if bounds; colours (not turn) as they are.
+        public int Vec3(float[] zUp, bool bounds, bool turn = true)
         {
             int n = zUp.Length / 3;
             var yup = new float[n * 3];
             for (int i = 0; i < n; i++)
             {
-                var (x, y, z) = MeshMath.ToYUp(zUp[i * 3], zUp[i * 3 + 1], zUp[i * 3 + 2]);
+                var (x, y, z) = turn ? MeshMath.ToYUp(zUp[i * 3], zUp[i * 3 + 1], zUp[i * 3 + 2]) : (zUp[i * 3], zUp[i * 3 + 1], zUp[i * 3 + 2]);
                 yup[i * 3] = (float)x; yup[i * 3 + 1] = (float)y; yup[i * 3 + 2] = (float)z;
             }
             // Min/max are each component's own, not a corner of the box.

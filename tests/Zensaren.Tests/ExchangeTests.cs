@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using Zensaren.Ifc;
@@ -28,13 +29,26 @@ public class ExchangeTests
         await using var c = await engine.Connect();
         await Site(c);
         Assert.Contains("glb, gltf, usda or usdz", await c.Refused("export.mesh", new() { ["format"] = "obj" }));
+        var cloud = (string)(await c.Call("pointcloud.link", new() { ["path"] = PointCloudTests.RoomFile() }))!["id"]!;
+        await PointCloudTests.Indexed(c, cloud);
 
         var (glb, file) = await c.Download("export.mesh", new() { ["format"] = "glb" });
         Assert.Equal(file.Length, (int)glb!["payload"]!);
         var (json, bin) = GltfWriter.ReadGlb(file);
         var nodes = json.RootElement.GetProperty("nodes");
-        // Project, building, the storey, then one node an element, each with its mesh.
-        Assert.Equal(3 + (int)glb["elements"]!, nodes.GetArrayLength());
+        // Project, building, the storey, then one node an element, each with its mesh, and the cloud's.
+        Assert.Equal(3 + (int)glb["elements"]! + 1, nodes.GetArrayLength());
+        // The cloud is its sample, placed by its centre: a mesh of points, coloured as stored (in linear light).
+        Assert.Equal(3000, (int)glb["points"]!);
+        var points = json.RootElement.GetProperty("meshes").EnumerateArray().Last().GetProperty("primitives")[0];
+        Assert.Equal(0, points.GetProperty("mode").GetInt32());
+        var accessors = json.RootElement.GetProperty("accessors");
+        var at = accessors[points.GetProperty("attributes").GetProperty("POSITION").GetInt32()];
+        Assert.Equal(3000, at.GetProperty("count").GetInt32());
+        Assert.Equal([-5, 0, -6.5f, 5, 3.5f, 6.5f], at.GetProperty("min").EnumerateArray().Concat(at.GetProperty("max").EnumerateArray()).Select(v => MathF.Round(v.GetSingle(), 4)));
+        var view = json.RootElement.GetProperty("bufferViews")[accessors[points.GetProperty("attributes").GetProperty("COLOR_0").GetInt32()].GetProperty("bufferView").GetInt32()];
+        var colours = MemoryMarshal.Cast<byte, float>(bin.AsSpan(view.GetProperty("byteOffset").GetInt32(), view.GetProperty("byteLength").GetInt32())).ToArray();
+        Assert.Contains(colours.Chunk(3), c => c.SequenceEqual([GltfWriter.Linear(200 / 255f), GltfWriter.Linear(60 / 255f), GltfWriter.Linear(50 / 255f)]));
         Assert.Equal(3, (int)glb["elements"]!);
         Assert.Equal("Hill", nodes[3].GetProperty("name").GetString());
         Assert.True(nodes.EnumerateArray().Skip(3).All(n => n.TryGetProperty("mesh", out _)));
@@ -54,6 +68,34 @@ public class ExchangeTests
         Assert.Equal(UsdWriter.LayerName, zip.Entries[0].FullName);
         using var layer = new StreamReader(zip.Entries[0].Open());
         Assert.Equal(text, layer.ReadToEnd());
+    }
+
+    [Fact]
+    public async Task A3dViewOrSomeStoreysExportOnlyWhatTheyShow()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "two.json");
+        File.WriteAllText(file, """
+            {"format":"zensaren-workspace","entities":[{"id":"project","class":"IfcProject","name":"Project","attrs":{}},
+             {"id":"l0","class":"IfcBuildingStorey","name":"Ground","attrs":{"elevation":0}},
+             {"id":"l1","class":"IfcBuildingStorey","name":"First","attrs":{"elevation":3}}]}
+            """);
+        await using var engine = await Engine.Start();
+        await using var c = await engine.Connect();
+        await c.Call("project.open", new() { ["path"] = file });
+        foreach (var storey in new[] { "l0", "l1" })
+        {
+            await c.Call("addWall", new() { ["points"] = Pts([0, 0], [6, 0]), ["storeyId"] = storey });
+            await c.Call("structure.addColumn", new() { ["x"] = 3, ["y"] = 2, ["storeyId"] = storey });
+        }
+        var view = (string)(await c.Call("view.create", new() { ["kind"] = "3d", ["layers"] = new JsonArray("columns") }))!["id"]!;
+        await c.Call("view.setStoreys", new() { ["id"] = view, ["mode"] = "some", ["ids"] = new JsonArray("l1") });
+        // Each element's node says its storey and class.
+        async Task<string[]> Exported(JsonObject part) => [.. GltfWriter.ReadGlb((await c.Download("export.mesh", part)).File).Json.RootElement.GetProperty("nodes")
+            .EnumerateArray().Select(n => n.TryGetProperty("extras", out var x) && x.TryGetProperty("storey", out var s) ? $"{s} {x.GetProperty("ifcClass")}" : null).OfType<string>()];
+        Assert.Equal(["First IfcWall"], await Exported(new() { ["viewId"] = view }));
+        Assert.Equal(["Ground IfcWall", "Ground IfcColumn"], await Exported(new() { ["storeyIds"] = new JsonArray("l0") }));
+        Assert.Contains("no 3D view", await c.Refused("export.mesh", new() { ["viewId"] = "plan:l0" }));
+        Assert.Contains("no such IfcBuildingStorey", await c.Refused("export.mesh", new() { ["storeyIds"] = new JsonArray("l0", "nowhere") }));
     }
 
     [Fact]

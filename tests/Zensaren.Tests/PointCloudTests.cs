@@ -14,14 +14,14 @@ public class PointCloudTests
 
     static byte[] Room() => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "two-scans.e57"));
 
-    static string RoomFile()
+    internal static string RoomFile()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("zensaren-cloud").FullName, "room.e57");
         File.WriteAllBytes(path, Room());
         return path;
     }
 
-    static async Task<JsonNode> Indexed(Engine.Client c, string id)
+    internal static async Task<JsonNode> Indexed(Engine.Client c, string id)
     {
         for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
             if (await c.Call("pointcloud.status", new() { ["id"] = id }) is { } s && (string?)s["state"] != "indexing") return s;

@@ -111,13 +111,47 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations
         return e;
     }
 
-    /// <summary>The column cages' marks in the view, and their labels placed.</summary>
+    /// <summary>The column cages' and the drawn bars' marks in the view, and their labels placed.</summary>
     public IEnumerable<ViewMark> Marks(ViewContext c)
     {
         var st = RebarSettings.Of(c.Model);
         var labels = new List<LabelRequest>();
-        var marks = ColumnBars.Marks(c, st, labels).ToList();
+        var marks = ColumnBars.Marks(c, st, labels).Concat(Drawn(c, st, labels)).ToList();
         RebarLabels.Place(c, st, labels);
         return marks;
+    }
+
+    /// <summary>The bars and runs laid in this view, where they were laid: a bar's shape at its point and at its
+    /// array's copies, a run's at each of its bars' places along its path; a bar seen end on is a dot.</summary>
+    private static IEnumerable<ViewMark> Drawn(ViewContext c, RebarSettings st, List<LabelRequest> labels)
+    {
+        if (!Rebar3D.Shows(c, out var limit, out _)) yield break;
+        if ((c.View.Attrs["hiddenLayers"] as JsonArray)?.Any(x => (string?)x == "Bare_Longitudinale") == true) yield break;
+        // A plan asked for by its storey alone is that storey's own plan.
+        var viewId = c.View.Id.Length == 0 && c.View.Str("storeyId") is { } s ? Views.Find(c.Model, "plan:" + s)?.Id : c.View.Id;
+        foreach (var e in Rebars.On(c.Model, viewId ?? "", Rebars.Class).Concat(Rebars.On(c.Model, viewId ?? "", Rebars.RunClass)))
+        {
+            var spec = Rebars.SpecOf(e);
+            var run = e.Class == Rebars.RunClass ? Rebars.RunOf(e, spec) : default;
+            var (nx, dx, ny, dy) = Rebars.Array(e);
+            List<Vec2> places = run.Path is { } path
+                ? [.. run.Positions.Select(x => path.PointAt(path.Length > 0 ? x / path.Length : 0))]
+                : [.. from i in Enumerable.Range(0, nx) from j in Enumerable.Range(0, ny) select Rebars.At(e) + new Vec2(i * dx, j * dy)];
+            var line = RebarBodies.Sample(RebarShapes.Segments(spec));
+            var (dots, ends) = (new List<Vec2>(), new List<(Vec2 A, Vec2 B)>());
+            foreach (var p in places.TakeWhile(_ => dots.Count + ends.Count < limit))
+                if (spec.Shape == "dot") dots.Add(p);
+                else for (int i = 0; i + 1 < line.Count; i++) ends.Add((p + line[i], p + line[i + 1]));
+            var mark = new ViewMark(e.Id);
+            var layer = Rebar3D.Draw(mark, c, st, dots, ends, spec.Diameter, "Bare_Longitudinale");
+            var kind = run.Path is not null ? "runs" : spec.Shape == "stirrup" ? "stirrups" : "bars";
+            var count = run.Path is not null ? run.Positions.Count * Rebars.Count(e) : Rebars.Pieces(e);
+            var style = LabelStyle.Resolve(kind, st);
+            var note = style.Text(new LabelFacts(count.ToString(System.Globalization.CultureInfo.InvariantCulture), spec.Diameter,
+                run.Plan ?? RebarShapes.Mm(e.NumOrNull("step") ?? 0.15), RebarShapes.Length(spec), Rebars.Mark(e), e.Str("steel") ?? st.Steel));
+            labels.Add(new LabelRequest(mark, e.Id, kind, style, note, Rebars.Mark(e), layer, ends, dots,
+                RebarLabels.AlongOf(ends), Rebars.LabelPlaceOf(e) ?? RebarLabels.PlacedOn(c.View, e.Id, kind)));
+            yield return mark;
+        }
     }
 }

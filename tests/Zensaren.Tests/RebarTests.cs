@@ -72,6 +72,23 @@ public class RebarTests
             var at = r.LastIndexOf('C');
             Assert.Equal(96 - r[..(at + 1)].Sum(ch => ch) % 32, int.Parse(r[(at + 1)..^1]));
         }
+        // A row of three bars seen end on and stirrups, drawn in a section.
+        var section = (await c.Call("view.create", new() { ["kind"] = "section", ["line"] = Engine.Pts([0, -1], [6, -1]) }))!["id"]!;
+        var row = (string)(await c.Call("addRebar", new() { ["viewId"] = section.DeepClone(), ["x"] = 1, ["y"] = 0.05, ["shape"] = "dot", ["diameter"] = 0.02, ["array"] = new JsonObject { ["nx"] = 3, ["dx"] = 0.1 } }))!["id"]!;
+        var ties = (string)(await c.Call("addRebar", new() { ["viewId"] = section.DeepClone(), ["x"] = 1, ["y"] = 0, ["shape"] = "stirrup", ["diameter"] = 0.008, ["count"] = 20, ["step"] = 0.15 }))!["id"]!;
+        // Each bar and run is drawn in the view it was laid in, with its label, and in no other.
+        var inPlan = (await c.Call("view.marks", new() { ["id"] = "plan:storey" }))!.AsArray();
+        var inSection = (await c.Call("view.marks", new() { ["id"] = section.DeepClone() }))!.AsArray();
+        JsonNode[] Of(JsonArray marks, string id) => [.. marks.Where(m => (string?)m!["element"] == id).Select(m => m!)];
+        string[] Texts(JsonArray marks, string id) => [.. Of(marks, id).SelectMany(m => m["texts"]!.AsArray().Select(t => (string)t!["text"]!))];
+        Assert.Equal(2, Of(inPlan, (string)straight["id"]!).Single()["lines"]!.AsArray().Count(x => (double)x!["width"]! == 0.35));
+        Assert.Contains("8⌀16 L=4000", Texts(inPlan, (string)straight["id"]!));
+        Assert.Contains("21⌀10/150", Texts(inPlan, (string)run["id"]!));
+        Assert.Equal(3, Of(inSection, row).Single()["fills"]!.AsArray().Count);
+        Assert.Contains("3⌀20 L=3000", Texts(inSection, row));
+        Assert.Contains("20⌀8/150", Texts(inSection, ties));
+        Assert.Empty(Of(inPlan, row));
+        Assert.Empty(Of(inSection, (string)run["id"]!));
     }
 
     [Fact]

@@ -118,6 +118,22 @@ public class AnalysisTests
         double d = 33e6 * 0.008 / (12 * (1 - 0.04));
         Assert.Equal(0.0258 * 5 * Math.Pow(6, 4) / d, -values.Min(), 0.0004);
         Assert.Contains("Say the quantity", await c.Refused("analysis.contours", new() { ["case"] = "Q", ["quantity"] = "wz" }));
+        // Four timber walls under its edges: wall panels when the options take walls, their own weight (ρ 420) in the reactions or the notes.
+        var wall = (await c.Call("addWall", new() { ["points"] = Engine.Pts([0, 0], [6, 0], [6, 6], [0, 6]), ["closed"] = true, ["height"] = 3,
+            ["layers"] = new JsonArray(new JsonObject { ["material"] = "Timber C24", ["thickness"] = 0.2, ["core"] = true }) }))!["ids"]![0]!;
+        await c.Call("analysis.addCase", new() { ["code"] = "G", ["actionType"] = "PERMANENT_G", ["actionSource"] = "DEAD_LOAD_G" });
+        double own = 4 * 6 * 3 * 0.2 * 420 * 9.80665 / 1e3;
+        foreach (var (shells, walls) in new[] { ("both", 4), ("slabs", 0), ("walls", 4) })
+        {
+            await c.Call("analysis.options", new() { ["shells"] = shells });
+            var r = (await c.Call("analysis.run"))!;
+            Assert.Equal(walls, r["shells"]!["list"]!.AsArray().Count(x => (string?)x!["kind"] == "wall"));
+            var g = r["cases"]!.AsArray().Single(x => (string?)x!["code"] == "G")!;
+            Assert.Equal(walls > 0 ? own : 0, (double)g["sumReactions"]![2]!, 6);
+            if (walls == 0) Assert.Contains(r["notes"]!.AsArray(), n => ((string)n!).Contains("walls' own weight (59.31 kN)"));
+            // A wall takes the slab's load only where the slab is meshed on it.
+            else Assert.Equal(shells == "both", (double)(await c.Call("analysis.results", new() { ["case"] = "Q", ["shellId"] = wall.DeepClone() }))!["shells"]![0]!["extremes"]!["nx"]!["min"]! < -1);
+        }
     }
 
     [Fact]

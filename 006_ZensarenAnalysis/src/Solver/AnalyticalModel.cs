@@ -11,8 +11,8 @@ namespace Zensaren.Analysis.Solver;
 /// column runs from its base to its top; a beam along its span at its top's level, its axis hung
 /// half its depth under it by rigid arms; a beam's end on a column's head shares the column's joint,
 /// and joints closer than a millimetre are one. A column's foot that stands on no other bar is
-/// fixed. Architecture's floors are panels at their top's level, as thick as their core layer and of
-/// its material.
+/// fixed. Architecture's floors are panels at their top's level, and its walls upright panels from their
+/// base to their top along their axis, each as thick as its core layer and of its material.
 /// </summary>
 public sealed class AnalyticalModel
 {
@@ -111,6 +111,17 @@ public sealed class AnalyticalModel
             var thickness = core is null ? slab.Num("thickness", 0.2) : core.To - core.From;
             model.ShellList.Add(new AShell([.. outline.Select(p => model.NodeAt(new Vec3(p.X, p.Y, top)))],
                 new ShellSource("slab", slab.Id, core?.Material, thickness, slab.Name)));
+        }
+        foreach (var wall in m.OfClass("IfcWall"))
+        {
+            var (a, e) = (Walls.Start(wall), Walls.End(wall));
+            if ((e - a).Length < Walls.MinLength) continue;
+            var z = (Spatial.StoreyOf(m, wall.Id)?.Num("elevation", 0) ?? 0) + wall.Num("baseOffset", 0);
+            var top = z + Walls.HeightOf(m, wall);
+            var bands = Walls.Section(m, wall);
+            var core = bands.Where(b => b.Core).DefaultIfEmpty(bands.MaxBy(b => b.To - b.From)).First();
+            model.ShellList.Add(new AShell([model.NodeAt(new Vec3(a.X, a.Y, z)), model.NodeAt(new Vec3(e.X, e.Y, z)), model.NodeAt(new Vec3(e.X, e.Y, top)), model.NodeAt(new Vec3(a.X, a.Y, top))],
+                new ShellSource("wall", wall.Id, core.Material is { Length: > 0 } mat ? mat : null, core.To - core.From, wall.Name)));
         }
         // A foot that is no other bar's end stands on the ground, fixed.
         var ends = model.FrameList.Where(f => f.Source.Kind != "column").SelectMany(f => new[] { f.I, f.J })

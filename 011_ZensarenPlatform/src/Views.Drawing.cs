@@ -29,7 +29,9 @@ public static partial class Views
         var scale = view.NumOrNull("scale") ?? 100;
         var parts = Bodies(q, view);
         var spec = SpecOf(q, view, parts);
-        var drawing = Generator.Draw(parts, spec, kind == "plan" ? Symbols(q, view) : null);
+        var specs = kind == "section" ? Laid(view, spec) : [spec];
+        var drawn = specs.Select(s => Generator.Draw(parts, s, kind == "plan" ? Symbols(q, view) : null)).ToList();
+        var drawing = drawn.Count == 1 ? drawn[0] : new ViewDrawing([.. drawn.SelectMany(d => d.Cuts)], [.. drawn.SelectMany(d => d.Lines)], null, null, null);
         var project = Spatial.Project(m);
         var book = DraftingResources.Book(m);
         var table = LineStyles.ReadTable(project?.Attrs["penTable"]);
@@ -40,7 +42,7 @@ public static partial class Views
         var pens = Pens.Of(drawing, Materials(q, drawing, kind == "plan" ? "plan" : "section"), options);
         if (kind is "elevation" or "section")
         {
-            var pieces = new[] { new SurfaceHatches.Piece(spec, 0, () => new ViewFaces(spec.Frame, [.. parts.Select((p, i) => (p.Solid, i))], spec.Cut, spec.Below)) };
+            var pieces = specs.Select((s, k) => new SurfaceHatches.Piece(s, 0, () => new ViewFaces(s.Frame, [.. parts.Select((p, i) => (p.Solid, i))], s.Cut, s.Below), k)).ToList();
             // The surfaces' hatches lie under everything the drawing strokes.
             pens.InsertRange(0, SurfaceHatches.PensOf(m, view, pieces, parts, options, []));
         }
@@ -102,6 +104,25 @@ public static partial class Views
             default:
                 throw new CommandException("A view is a plan, a section, an elevation, a reference plane or a 3D view.");
         }
+    }
+
+    /// <summary>A section drawn a piece of its line at a time: each piece cuts on its own plane, looking
+    /// to the same side of its run as the first, within its own reach, laid after the one before it.</summary>
+    private static List<ViewSpec> Laid(Entity view, ViewSpec first)
+    {
+        var (path, _) = SectionPaths.LineOf(view)!.Value;
+        var specs = new List<ViewSpec>();
+        double x = 0;
+        foreach (var piece in SectionPaths.Pieces(path))
+        {
+            var look = (piece.B - piece.A).Normalized().Perp * (view.Bool("flip") ? -1 : 1);
+            var frame = Upright(new Vec3(piece.A.X, piece.A.Y, 0), new Vec3(look.X, look.Y, 0));
+            frame = frame with { Origin = frame.Origin - frame.Right * x };
+            var end = frame.Map(new Vec3(piece.B.X, piece.B.Y, 0)).X;
+            specs.Add(first with { Frame = frame, Span = (Math.Min(x, end), Math.Max(x, end)) });
+            x = end;
+        }
+        return specs;
     }
 
     /// <summary>A frame looking along <paramref name="dir"/> with up as near to up as it goes.</summary>

@@ -36,7 +36,7 @@ public static class HiddenLines
             var (solid, owner) = solids[k];
             var d = solid.Vertices.Select(frame.Depth).ToArray();
             if (d.Length == 0 || d.Min() > depth + 1e-9 || (cut && d.Max() < -1e-9)) continue;
-            if (cut && d.Min() < 0 && d.Max() > 0 && Section(solid, d, frame) is { Count: > 0 } loops)
+            if (cut && d.Min() < 0 && d.Max() > 0 && Held(Section(solid, d, frame), span, rise) is { Count: > 0 } loops)
                 result.Cut.Add(new CutLoops(owner, loops));
             Edges(solid, d, frame, cut, depth, hidden, span, rise, k < smooth.Count && smooth[k], owner, result);
         }
@@ -69,6 +69,11 @@ public static class HiddenLines
         }
         return Chain(segments);
     }
+
+    /// <summary>The cut loops held to the view's window, as its edges are.</summary>
+    private static List<Vec2[]> Held(List<Vec2[]> loops, (double Min, double Max)? span, (double Min, double Max)? rise) =>
+        span is null && rise is null ? loops : [.. loops.Select(l => Polygon2.ClipBox(l, span?.Min ?? double.NegativeInfinity, rise?.Min ?? double.NegativeInfinity,
+            span?.Max ?? double.PositiveInfinity, rise?.Max ?? double.PositiveInfinity, 0).ToArray()).Where(l => l.Length >= 3)];
 
     /// <summary>Segments joined end to end into loops.</summary>
     private static List<Vec2[]> Chain(List<(Vec2 A, Vec2 B)> segments)

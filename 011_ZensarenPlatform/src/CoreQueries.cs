@@ -50,7 +50,7 @@ public static class CoreQueries
                 Frame = drawn?.Spec.Frame ?? Zensaren.Drawing.Views.ViewFrame.Plan, Drawing = drawn?.Generated ?? new([], [], null, null, null),
                 Model = q.Model, View = view, Kind = PaperViews.Is(view) ? "sheet" : view.Str("kind") ?? "plan",
                 Book = DraftingResources.Book(q.Model),
-                Scale = view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
+                Scale = PaperViews.Is(view) ? 1 : view.NumOrNull("scale") ?? 100, Args = a, Services = q.Services, Query = q, Geometry = s.Geometry,
             };
             return new JsonArray([.. q.Services.All<IViewAnnotations>().SelectMany(x => x.Marks(c)).Select(ToJson)]);
         });

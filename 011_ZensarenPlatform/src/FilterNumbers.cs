@@ -233,8 +233,48 @@ public static class ElevationMarkers
         }
     }
 
+    /// Hands an elevation to the engine's move: its marker goes where the placement takes it in plan;
+    /// a copy is the view duplicated, its marker so moved.
+    sealed class MarkerPlacement : IElementPlacement
+    {
+        public bool Handles(Entity e) => e.Class == Views.Class && e.Str("kind") == "elevation";
+
+        public void Transform(ICommandContext ctx, Entity e, Placement2D t, IReadOnlySet<string> moving)
+        {
+            Pins.Refuse([e]);
+            ctx.Replace(Moved(new Reading(ctx), e, By(e, t)));
+        }
+
+        public string Copy(ICommandContext ctx, Entity e, Placement2D t)
+        {
+            var copy = Views.Duplicate(ctx, e.Id, null, null, false).Copy;
+            ctx.Replace(Moved(new Reading(ctx), copy, By(e, t)));
+            return copy.Id;
+        }
+
+        /// How far the placement takes the marker's stored place.
+        static Vec2 By(Entity e, Placement2D t)
+        {
+            var (d, right) = Axes(e);
+            var at = d * (Placed(e).Depth ?? 0) + right * Placed(e).Along;
+            return t.Point(at) - at;
+        }
+    }
+
+    /// A command's model read as a query: the bodies its classes make, for the model's front.
+    sealed class Reading(ICommandContext ctx) : IQueryContext
+    {
+        public IModelView Model => ctx.Model;
+        public IServices Services => ctx.Services;
+        public ElementGeometry? Geometry(string id) =>
+            ctx.Model.Get(id) is { } e ? ctx.Services.Get<IGeometryProducers>()?.Geometry(e.Class)?.Invoke(e, ctx.Model, ctx.Services) : null;
+        public IReadOnlyList<QuantitySet> Quantities(string id) => [];
+        public ClassDescriptor? Describe(string cls) => null;
+    }
+
     public static void Register(IModuleRegistry r)
     {
+        r.Service<IElementPlacement>(new MarkerPlacement());
         r.Command("view.moveMarker", "Move elevation marker", (ctx, a) => {
             var e = ctx.Model.Get((string?)a["id"] ?? "") is { Class: "ZensarenView" } v && v.Str("kind") == "elevation" ? v
                 : throw new CommandException("Only an elevation's marker is moved this way.");

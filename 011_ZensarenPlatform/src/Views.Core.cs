@@ -198,15 +198,15 @@ public static partial class Views
     }
 
     /// <summary>An edge of a view range from a request: {level, offset}, or an offset alone from the
-    /// edge's level; the edge as it is where the request leaves it out.</summary>
-    public static RangeEdge NamedEdge(JsonNode? n, RangeEdge edge)
+    /// edge's level (self, above, below or a storey of the model); the edge as it is where the request leaves it out.</summary>
+    public static RangeEdge NamedEdge(JsonNode? n, RangeEdge edge, IModelView m)
     {
         switch (n)
         {
             case null: return edge;
             case JsonObject o:
                 var level = (string?)o["level"] ?? edge.Level;
-                if (level is not ("self" or "above" or "below") && level.Length == 0) throw new CommandException("A range's edge is at self, above, below or a storey.");
+                if (level is not ("self" or "above" or "below") && m.Get(level) is not { Class: Spatial.Storey }) throw new CommandException("A range's edge is at self, above, below or a storey.");
                 return new RangeEdge(level, o["offset"] is null ? edge.Offset : Json.Number(o["offset"]) ?? throw new CommandException("An edge's offset is a length."));
             default:
                 return Json.Number(n) is { } offset ? edge with { Offset = offset } : throw new CommandException("A range's edge is {level, offset} or an offset.");

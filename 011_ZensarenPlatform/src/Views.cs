@@ -403,9 +403,9 @@ public static partial class Views
                 // this value.
                 var edges = ViewRange.From(attrs["viewRange"]) ?? new ViewRange(new RangeEdge("above", 0), new RangeEdge("self", 0), new RangeEdge("self", 0));
                 attrs["viewRange"] = new ViewRange(
-                    NamedEdge(a["top"], edges.Top),
-                    NamedEdge(a["bottom"], edges.Bottom),
-                    NamedEdge(a["depth"], edges.Depth)).ToJson();
+                    NamedEdge(a["top"], edges.Top, ctx.Model),
+                    NamedEdge(a["bottom"], edges.Bottom, ctx.Model),
+                    NamedEdge(a["depth"], edges.Depth, ctx.Model)).ToJson();
             }
             if (Number(a["cutHeight"]) is { } cut) attrs["cutHeight"] = cut;
             if ((string?)a["look"] is { } look)

@@ -78,6 +78,7 @@ public class ViewTests
         await using var c = await engine.Connect();
         var plan = await Make(c, "view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" });
         await c.Call("view.setRange", new() { ["id"] = plan, ["top"] = new JsonObject { ["level"] = "above", ["offset"] = 0.5 }, ["cutHeight"] = 1.5 });
+        Assert.Contains("or a storey", await c.Refused("view.setRange", new() { ["id"] = plan, ["top"] = new JsonObject { ["level"] = "nope", ["offset"] = 5 } }));
         var range = (await c.Call("view.range", new() { ["id"] = plan }))!;
         // No storey stands above: the storey's own height (3 m) stands in.
         Assert.Equal(3.5, (double)range["resolved"]!["top"]!, 9);
@@ -176,6 +177,12 @@ public class ViewTests
         Assert.Contains(cut, s => Math.Abs(s.A.Y - 12) < 1e-6 && Math.Abs(s.B.Y - 12) < 1e-6 && Math.Abs(Math.Abs(s.B.X - s.A.X) - 20) < 1e-6);
         Assert.All(cut, s => Assert.InRange(s.A.X, 0, 50));
         Assert.NotEmpty(Segments(section, "SEEN"));
+        // A short section cuts within its line's reach; a jogged one cuts each piece on its own
+        // plane, laid after the one before: the last at y = 25 ends at x 40, 55 along its line.
+        var line = await Make(c, "view.create", new() { ["kind"] = "section", ["line"] = Pts([12, 20], [18, 20]) });
+        Assert.All(Segments((await c.Call("view.drawing", new() { ["id"] = line }))!, "CUT"), s => Assert.InRange(Math.Max(s.A.X, s.B.X), 0, 6));
+        var jog = await Make(c, "view.create", new() { ["kind"] = "section", ["line"] = Pts([-5, 15], [15, 15], [15, 25], [45, 25]) });
+        Assert.Contains((new Vec2(55, 8), new Vec2(55, 12.25)), Segments((await c.Call("view.drawing", new() { ["id"] = jog }))!, "CUT"));
         Assert.Contains("renderer", await c.Refused("view.drawing", new() { ["id"] = "3d" }));
     }
 
@@ -196,6 +203,10 @@ public class ViewTests
         // Looking south, the marker stands north of the terrain: 1.5 markers and 25 mm of paper beyond it.
         var marker = marks.First(m => (string?)m!["element"] == elevation)!;
         Assert.Equal(-44, (double)marker["data"]!["depth"]!, 6);
+        // Dragged on the plan, it comes nearer along its look and goes across it.
+        await c.Call("move", new() { ["ids"] = new JsonArray(elevation), ["by"] = new JsonArray(2, -3) });
+        marker = (await c.Call("view.marks", new() { ["id"] = plan }))!.AsArray().First(m => (string?)m!["element"] == elevation)!;
+        Assert.Equal((-41.0, -2.0), ((double)marker["data"]!["depth"]!, (double)marker["data"]!["along"]!));
         await c.Call("view.moveMarker", new() { ["id"] = elevation, ["depth"] = -50, ["along"] = 2 });
         Assert.Contains("Only an elevation's marker", await c.Refused("view.moveMarker", new() { ["id"] = plan, ["depth"] = -8 }));
         await c.Call("view.setExtent", new() { ["id"] = elevation, ["min"] = -30, ["max"] = 0 });
@@ -237,6 +248,10 @@ public class ViewTests
         Assert.Contains("Seen · continuous · 0.25 mm", rows);
         var scale = marks.First(m => (string?)m!["element"] == bar)!["data"]!;
         Assert.Equal((100.0, 10.0), ((double)scale["scale"]!, (double)scale["length"]!));
+        // On paper: 10 m at 1:100 in five blocks of 0.02 by 2 mm, the legend's title 3.5 mm under its place.
+        var block = marks.First(m => (string?)m!["element"] == bar)!["fills"]![0]!["rings"]![0]!.AsArray().Select(p => new Vec2((double)p![0]!, (double)p[1]!)).ToList();
+        Assert.Equal((0.02, 0.002), (Math.Round(block[2].X - block[0].X, 9), Math.Round(block[2].Y - block[0].Y, 9)));
+        Assert.Equal(280 - 0.0035, (double)marks.First(m => (string?)m!["element"] == legend)!["texts"]![0]!["at"]![1]!, 9);
     }
 
     [Fact]
@@ -251,7 +266,8 @@ public class ViewTests
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
         await c.Call("project.open", new() { ["path"] = file });
-        var drawing = (await c.Call("view.drawing", new() { ["id"] = await Section(c, 20) }))!;
+        var section = await Make(c, "view.create", new() { ["kind"] = "section", ["line"] = Pts([-5, 20], [95, 20]) });
+        var drawing = (await c.Call("view.drawing", new() { ["id"] = section }))!;
         // Of the two cuts only the mass is filled white; the void keeps its material's look.
         var fill = drawing["pens"]!.AsArray().Single(p => (string?)p!["layer"] == "FILL")!;
         Assert.Equal("#ffffff", (string?)fill["fill"]);

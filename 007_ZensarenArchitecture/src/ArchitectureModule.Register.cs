@@ -81,7 +81,7 @@ public sealed partial class ArchitectureModule
         });
     }
 
-    public IEnumerable<ViewMark> Marks(ViewContext c) => OpeningMarkers.Marks(c).Concat(Stairs.StairMarks.Marks(c));
+    public IEnumerable<ViewMark> Marks(ViewContext c) => OpeningMarkers.Marks(c).Concat(Stairs.StairMarks.Marks(c)).Concat(RoomFinishes.Marks(c));
 
     static string StoreyArg(IModelView m, JsonObject a) =>
         (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");

@@ -471,6 +471,31 @@ public static partial class RoomFinishes
         return regions;
     }
 
+    /// <summary>The finishes a storey's plan hatches, under the model's cuts: each floor finish's hatch over its
+    /// regions, or on a plan that looks up each ceiling finish's.</summary>
+    public static IEnumerable<ViewMark> Marks(ViewContext c)
+    {
+        if (c.Kind != "plan") yield break;
+        var m = c.Model;
+        var part = c.View.Str("look") == "up" ? "ceiling" : "floor";
+        foreach (var fin in m.OfClass(Class).Where(e => e.Str("part") == part && Spatial.StoreyOf(m, e.Id)?.Id == c.View.Str("storeyId")))
+        {
+            if (m.Get(fin.Str("roomId") ?? "") is not { Class: "IfcSpace" } room || Rooms.Live(room, m, c.Services) is not { } o
+                || SpecOf(m, fin) is not { } spec || HatchOf(m, spec, part) is not { } hatch
+                || Zensaren.Drawing.Hatch.HatchLibrary.Find(hatch.Pattern, DraftingResources.Patterns(m)) is not { } pattern) continue;
+            var mark = new ViewMark(fin.Id) { Under = true };
+            foreach (var region in PlanRegions(m, room, o, spec, part))
+            {
+                var loops = region.Select(l => (IReadOnlyList<Vec2>)[.. l.Select(p => c.Map(p))]).ToList();
+                if (pattern.Solid) mark.Fills.Add((loops, hatch.Color));
+                else
+                    foreach (var s in Zensaren.Drawing.Hatch.HatchFill.Segments(loops, pattern, new(hatch.Scale * c.Mm, hatch.Angle, null, 20000)).lines)
+                        mark.Line(s.A, s.B, "HATCH", Zensaren.Drawing.Views.Pens.Default.Overhead, hatch.Color);
+            }
+            yield return mark;
+        }
+    }
+
     private static Solid Slab(IReadOnlyList<Vec2> outer, IReadOnlyList<IReadOnlyList<Vec2>> holes, double z0, double t, string tag) =>
         Prism.Extrude(outer.Select(p => p.At(z0)).ToArray(),
             holes.Select(h => h.Select(p => p.At(z0)).ToArray()).ToList(),

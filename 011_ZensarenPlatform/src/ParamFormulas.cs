@@ -300,7 +300,7 @@ public static class ParamFormulas
 		r.Query("params.fields", (q, a) =>
 		{
 			var e = q.Model.Get((string?)a["id"] ?? "") ?? throw new CommandException("Which element?");
-			return TagText.Fields(q.Model, e, DraftingResources.Book(q.Model).Units);
+			return TagText.Fields(q.Model, e, DraftingResources.Book(q.Model).Units, q);
 		});
 		// What a formula text can mean on this element: the scopes it can read, and the
 		// functions — the reader's own lists (`ParamScopes.Names`, `Expr.FunctionNames`), so a

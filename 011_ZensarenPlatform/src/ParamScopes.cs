@@ -23,7 +23,7 @@ public static class ParamScopes
     /// <summary>The element of that scope for this element.</summary>
     public static Entity? Of(IModelView m, Entity e, string scope)
     {
-        Entity? storey = Spatial.StoreyOf(m, e.Id);
+        Entity? storey = Spatial.StoreyOf(m, e.Id) ?? HostStorey(m, e);
         return scope switch
         {
             "type" => m.RelatingOf(e.Id, "IfcRelDefinesByType"),
@@ -34,6 +34,12 @@ public static class ParamScopes
             _ => null,
         };
     }
+
+    /// <summary>The storey of what the element stands in: the wall an opening it fills voids, else what it voids
+    /// (a platform's terrain), as the IFC export places it.</summary>
+    static Entity? HostStorey(IModelView m, Entity e) =>
+        (m.RelatingOf(e.Id, "IfcRelFillsElement") is { } f ? m.RelatingOf(f.Id, "IfcRelVoidsElement") : m.RelatingOf(e.Id, "IfcRelVoidsElement")) is { } h
+            ? Spatial.StoreyOf(m, h.Id) : null;
 
     /// <summary>The nearest assembly of that class above the element (itself included).</summary>
     static Entity? Up(IModelView m, Entity e, string cls) =>

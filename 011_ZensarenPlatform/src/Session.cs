@@ -104,7 +104,10 @@ public sealed class Session : IDeliveries
     private static ModelData NewProject()
     {
         var data = ModelData.Empty
-            .Put(new Entity("project", "IfcProject", "Project", []))
+            .Put(new Entity("project", "IfcProject", "Project", new JsonObject { ["drafting"] = new JsonObject { ["dimStyles"] = new JsonArray(new JsonObject
+            {
+                ["id"] = Zensaren.Drawing.Standards.Standard, ["openingHeight"] = Zensaren.Drawing.Standards.NewProjectOpeningHeight,
+            }) } }))
             .Put(new Entity("site", "IfcSite", "Site", []))
             .Put(new Entity("building", "IfcBuilding", "Building", []))
             .Put(new Entity("storey", Spatial.Storey, "Ground floor", new JsonObject { ["elevation"] = 0.0, ["height"] = 3.0 }));

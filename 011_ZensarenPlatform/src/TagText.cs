@@ -56,17 +56,20 @@ public static class TagText
             : ParamFormulas.Read(m, e, type, more, name) ?? XValue.Of(""), []);
     }
 
-    /// <summary>The fields a label can write of the element, each with its value as written out.</summary>
-    public static JsonNode Fields(IModelView m, Entity e, string units)
+    /// <summary>The fields a label can write of the element, each with its value as written out; with a
+    /// query, its quantities too (by their names, and without their Net or Gross).</summary>
+    public static JsonNode Fields(IModelView m, Entity e, string units, IQueryContext? q = null)
     {
         var type = m.RelatingOf(e.Id, "IfcRelDefinesByType");
+        var more = q is null ? null : ParamFormulas.Quantities(q, e.Id);
         var names = Builtin.Concat(DerivedFields.Names)
             .Concat(new[] { e, type }.SelectMany(h => h?.Attrs["params"] as JsonArray ?? []).OfType<JsonObject>().Select(p => (string?)p["name"]).OfType<string>())
             .Concat(e.Attrs.Where(kv => kv.Value is JsonValue).Select(kv => kv.Key))
+            .Concat((q?.Quantities(e.Id) ?? []).SelectMany(s => s.Quantities).SelectMany(x => new[] { System.Text.RegularExpressions.Regex.Replace(x.Name, "^(Net|Gross)", ""), x.Name }))
             .DistinctBy(Squash);
         return new JsonArray([.. names.Select(n => (JsonNode)new JsonObject
         {
-            ["field"] = n, ["value"] = ParamFormulas.Read(m, e, type, null, n)?.AsText,
+            ["field"] = n, ["value"] = ParamFormulas.Read(m, e, type, more, n)?.AsText,
         })]);
     }
 

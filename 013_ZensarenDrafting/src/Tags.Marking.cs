@@ -62,7 +62,7 @@ public static partial class Tags
         if (type is null) throw new CommandException("Which tag type? (tagType, or its entry)");
         var e = q.Model.Get((string?)a["element"] ?? "") ?? type.Classes.SelectMany(q.Model.OfClass).FirstOrDefault();
         var tag = new Entity("", "IfcAnnotation", "Tag", new JsonObject { ["template"] = (string?)a["template"], ["field"] = CleanField((string?)a["field"]) }, "TAG");
-        var lines = LinesOf(q.Model, tag, e, type, book.Units);
+        var lines = LinesOf(q.Model, tag, e, type, book.Units, e is not null ? ParamFormulas.Quantities(q, e.Id) : null);
         var style = Standards.TextOf(book, type.TextStyle);
         var box = Box("", lines, style, 1, default, null, null, false, "#000000");
         var xs = box.Lines.SelectMany(l => new[] { l.A.X, l.B.X }).ToList();

@@ -388,7 +388,7 @@ public static partial class Tags
         r.Query("drafting.tagFields", (q, a) =>
         {
             var e = q.Model.Get((string)a["element"] ?? "") ?? throw new CommandException("Which element?");
-            return TagText.Fields(q.Model, e, DraftingResources.Book(q.Model).Units);
+            return TagText.Fields(q.Model, e, DraftingResources.Book(q.Model).Units, q);
         });
     }
 

@@ -58,6 +58,7 @@ public class DraftingTests
         Assert.Contains("Which element", await c.Refused("drafting.tagFields", new() { ["element"] = "nothing" }));
         var fields = (await c.Call("drafting.tagFields", new() { ["element"] = w2 }))!.AsArray();
         Assert.Equal("2", (string?)fields.Single(f => (string?)f!["field"] == "height")!["value"]);
+        Assert.Equal("10", (string?)fields.Single(f => (string?)f!["field"] == "Length")!["value"]);   // its quantities too
         var preview = (await c.Call("drafting.tagPreview", new() { ["entry"] = new JsonObject { ["id"] = "t", ["name"] = "T", ["template"] = "{name}|{height}", ["shape"] = "box" }, ["element"] = w2 }))!;
         Assert.Equal(["Retaining wall 2", "2"], preview["lines"]!.AsArray().Select(l => (string)l!));
         var marks = await Marks(c, view);
@@ -110,8 +111,11 @@ public class DraftingTests
         Assert.Equal(["EXTERIOR", "• Brick: 240 mm", "• Insulation: 100 mm", "INTERIOR"], preview["texts"]!.AsArray().Select(t => (string)t!["text"]!));
         Assert.Equal(2, preview["mids"]!.AsArray().Count);
         var tag = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = wall, ["kind"] = "buildup", ["at"] = P(5, 3) }))!["id"]!;
+        // A new project's dimensions write an opening's height under its width.
+        var plain = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["at"] = P(0, -4), ["points"] = new JsonArray(P(2.5, 0), P(3.5, 0), P(6.4, 0), P(7.6, 0)) }))!["id"]!;
         var marks = await Marks(c, view);
         Assert.Equal(["2500", "1000", "h=2100", "2900", "1200", "h=1400", "p=900", "2400"], Texts(Mark(marks, dim)));
+        Assert.Equal(["1000", "2100", "2900", "1200", "1400"], Texts(Mark(marks, plain)));
         Assert.Contains("• Insulation: 100 mm", Texts(Mark(marks, tag)));
     }
 

@@ -43,8 +43,16 @@ public class FormulaTests
         Assert.Equal("A bracket is not closed.", (string?)(await c.Call("params.tryFormula", new() { ["id"] = id, ["formula"] = "GrossArea * (2" }))!["error"]);
         var fields = (await c.Call("params.fields", new() { ["id"] = id }))!.AsArray();
         Assert.Contains(fields, f => (string?)f!["field"] == "storey" && (string?)f["value"] == "Ground");
+        // The fields read the quantities as the evaluation does, and list them.
+        Assert.Contains(fields, f => (string?)f!["field"] == "Cost" && (string?)f["value"] == "375");
+        Assert.Contains(fields, f => (string?)f!["field"] == "Label" && (string?)f["value"] == $"{path["name"]}: 30 m² on Ground");
+        Assert.Contains(fields, f => (string?)f!["field"] == "Area" && (string?)f["value"] == "30");
         var scopes = (await c.Call("params.scopes", new() { ["id"] = id }))!;
         Assert.Equal("project", (string?)scopes["scopes"]!.AsArray().Single(s => (string?)s!["scope"] == "project")!["id"]);
+        // A platform stands in its terrain, on the terrain's storey.
+        await c.Call("addTerrain", new() { ["points"] = new JsonArray(new JsonArray(0, 0, 0), new JsonArray(30, 0, 1), new JsonArray(30, 30, 2)) });
+        var pad = (string)(await c.Call("addPlatform", new() { ["points"] = new JsonArray(new JsonArray(5, 5), new JsonArray(10, 5), new JsonArray(10, 10)) }))!["id"]!;
+        Assert.Equal("storey", (string?)(await c.Call("params.scopes", new() { ["id"] = pad }))!["scopes"]!.AsArray().Single(s => (string?)s!["scope"] == "storey")!["id"]);
         Assert.Contains("if", scopes["functions"]!.AsArray().Select(f => (string?)f));
     }
 

@@ -30,6 +30,8 @@ public class RoomFinishTests
         Assert.False((bool)(await c.Call("roomFinishTypeFromLibrary", new() { ["name"] = "Tiled bathroom" }))!["created"]!);
         Assert.Equal(2, (await c.Call("applyRoomFinish", new() { ["typeId"] = plain, ["roomIds"] = new JsonArray((string)west["id"]!, east) }))!["rooms"]!.AsArray().Count);
         Assert.Contains("No room there", await c.Refused("applyRoomFinish", new() { ["typeId"] = plain, ["storeyId"] = "storey", ["x"] = 30, ["y"] = 3 }));
+        // Each floor is hatched on the storey's plan over its own room.
+        Assert.Equal([(0.15, 3.95), (4.05, 9.85)], (await Hatched(c, "plan:storey")).Order());
 
         // The schedule lists each room's layers; the east room's plaster runs round 5.8 × 5.7 up 3 m, less the door, plus its reveal.
         var doc = (string)(await c.Call("document.create", new() { ["template"] = new JsonObject { ["blocks"] = JsonNode.Parse("""[{"type":"table","source":"roomFinishes"}]""") } }))!["id"]!;
@@ -51,7 +53,16 @@ public class RoomFinishTests
         Assert.DoesNotContain(await Rows(), r => (string?)r![0] == "Room 2");
         var finish = (string)(await c.Call("applyRoomFinish", new() { ["typeId"] = (string)bath["id"]!, ["roomId"] = east }))!["rooms"]![0]!;
         Assert.Equal(east, finish);
+        // Its ceiling is hatched on a plan that looks up.
+        var up = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
+        await c.Call("view.setRange", new() { ["id"] = up, ["look"] = "up" });
+        Assert.Equal([(4.05, 9.85)], await Hatched(c, up));
     }
+
+    /// The hatches a view's marks draw, each by how far across it reaches.
+    static async Task<List<(double, double)>> Hatched(Engine.Client c, string view) =>
+        [.. (await c.Call("view.marks", new() { ["id"] = view }))!.AsArray().Select(m => m!["lines"]!.AsArray().Where(l => (string?)l!["layer"] == "HATCH")
+            .SelectMany(l => new[] { (double)l!["a"]![0]!, (double)l["b"]![0]! }).ToList()).Where(xs => xs.Count > 0).Select(xs => (Math.Round(xs.Min(), 6), Math.Round(xs.Max(), 6)))];
 
     /// The finish of that part laid last, as the diffs brought it.
     static async Task<string> Finish(Engine.Client c, string part)
@@ -77,8 +88,14 @@ public class RoomFinishTests
         await c.Call("addWindow", new() { ["wallId"] = (string)w[1]!, ["along"] = 2.5, ["width"] = 1.2, ["height"] = 1, ["sill"] = 0.9 });
         var room = (string)(await c.Call("addRoom", new() { ["x"] = 2.5, ["y"] = 2.5 }))!["id"]!;
         var type = (string)(await c.Call("createRoomFinishType", new() { ["spec"] = JsonNode.Parse(
-            """{"name":"F","thresholds":true,"floor":[{"material":"Oak","thickness":0.02}],"walls":[{"material":"Plaster","thickness":0.02,"parts":[{"material":"Tiles","height":1.5}]}]}""") }))!["id"]!;
+            """{"name":"F","thresholds":true,"floor":[{"material":"Oak","thickness":0.02}],"walls":[{"material":"Plaster","thickness":0.02,"parts":[{"material":"Tiles","height":1.5}]}],"slab":{"material":"Concrete","thickness":0.2},"floorHatch":{"mode":"own","pattern":"LINES45","scale":1,"angle":0}}""") }))!["id"]!;
         await c.Call("applyRoomFinish", new() { ["typeId"] = type, ["roomId"] = room });
+        // The slab is laid under the room's floor for it; the hatch runs into the doorway to the wall's line.
+        var slab = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["class"] == "IfcSlab")!;
+        Assert.Equal(room, (string?)slab["attrs"]!["finishOf"]);
+        Assert.Equal(4.7 * 4.7 * 0.2, (await Set(c, (string)slab["id"]!, "Qto_SlabBaseQuantities"))["NetVolume"], 6);
+        Assert.Equal(-0.02, (double)slab["attrs"]!["offset"]!, 9);   // its top under the floor's 20 mm
+        Assert.Contains((await c.Call("view.marks", new() { ["id"] = "plan:storey" }))!.AsArray().SelectMany(m => m!["lines"]!.AsArray()), l => (double)l!["a"]![1]! < 0.1);
         // The floor runs into the doorway to the wall's line; the window's sill is too high for a threshold.
         Assert.Equal(4.7 * 4.7 + 0.9 * 0.15, (await Set(c, await Finish(c, "floor"), "floor:0:Oak"))["NetArea"], 6);
         var walls = await Finish(c, "walls");
@@ -97,6 +114,11 @@ public class RoomFinishTests
         var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
         var stamp = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = room, ["kind"] = "room", ["at"] = new JsonArray(2.5, 2.5) }))!["id"]!;
         Assert.Contains((await c.Call("view.marks", new() { ["id"] = view }))!.AsArray().Single(m => (string?)m!["element"] == stamp)!["texts"]!.AsArray(), t => (string?)t!["text"] == "22.09");
+        Assert.Equal(["Room 1", "22.09"], (await c.Call("drafting.tagPreview", new() { ["tagType"] = "room", ["element"] = room }))!["lines"]!.AsArray().Select(l => (string)l!));
+        Assert.Contains((await c.Call("drafting.tagFields", new() { ["element"] = room }))!.AsArray(), f => (string?)f!["field"] == "Area" && (string?)f["value"] == "22.09");
+        // The slab goes with the finish.
+        await c.Call("removeRoomFinish", new() { ["roomId"] = room });
+        Assert.Contains((string?)slab["id"], c.Diffs.SelectMany(d => d["removed"]!.AsArray()).Select(r => (string?)r));
     }
 
     [Fact]

@@ -1,12 +1,13 @@
 using System.Text.Json.Nodes;
 using Zensaren.Geometry;
 using Zensaren.Mesh;
+using Zensaren.Mesh.Fragments;
 using Zensaren.Model;
 
 namespace Zensaren.Platform;
 
 /// <summary>
-/// export.mesh {format: glb|gltf|usda|usdz}: the session's elements as one mesh file, in the
+/// export.mesh {format: glb|gltf|usda|usdz|frag}: the session's elements as one mesh file, in the
 /// project's, the building's and the storeys' order (what no storey holds goes under the site).
 /// The file is the reply's payload; the result names it.
 /// </summary>
@@ -17,14 +18,15 @@ public static class MeshExport
     public static JsonObject Run(IQueryContext q, JsonObject a)
     {
         string format = ((string?)a["format"] ?? "glb").Trim().ToLowerInvariant();
-        if (format is not ("glb" or "gltf" or "usda" or "usdz"))
-            throw new CommandException($"A mesh is exported as glb, gltf, usda or usdz, not „{format}”.");
+        if (format is not ("glb" or "gltf" or "usda" or "usdz" or "frag"))
+            throw new CommandException($"A mesh is exported as glb, gltf, usda, usdz or frag, not „{format}”.");
         MeshScene scene = Scene(q);
         byte[] file = format switch
         {
             "glb" => GltfWriter.Glb(scene),
             "gltf" => GltfWriter.Gltf(scene),
             "usda" => UsdWriter.Usda(scene),
+            "frag" => FragmentsWriter.Frag(scene),
             _ => UsdWriter.Usdz(scene),
         };
         return new JsonObject

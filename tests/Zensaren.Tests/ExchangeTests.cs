@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Zensaren.Ifc;
 using Zensaren.Mesh;
+using Zensaren.Mesh.Fragments;
 using static Zensaren.Tests.Engine;
 
 namespace Zensaren.Tests;
@@ -27,7 +28,7 @@ public class ExchangeTests
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
         await Site(c);
-        Assert.Contains("glb, gltf, usda or usdz", await c.Refused("export.mesh", new() { ["format"] = "obj" }));
+        Assert.Contains("glb, gltf, usda, usdz or frag", await c.Refused("export.mesh", new() { ["format"] = "obj" }));
 
         var (glb, file) = await c.Download("export.mesh", new() { ["format"] = "glb" });
         Assert.Equal(file.Length, (int)glb!["payload"]!);
@@ -54,6 +55,25 @@ public class ExchangeTests
         Assert.Equal(UsdWriter.LayerName, zip.Entries[0].FullName);
         using var layer = new StreamReader(zip.Entries[0].Open());
         Assert.Equal(text, layer.ReadToEnd());
+
+        // The Fragments model read back through its FlatBuffers offsets: an item each for the project, the
+        // building, the storey and each element, with the glTF's GlobalIds; a sample and a shell a body.
+        var (_, frag) = await c.Download("export.mesh", new() { ["format"] = "frag" });
+        var raw = new MemoryStream();
+        new ZLibStream(new MemoryStream(frag), CompressionMode.Decompress).CopyTo(raw);
+        byte[] f = raw.ToArray();
+        int I(int at) => BitConverter.ToInt32(f, at);
+        int Field(int table, int slot) { int vt = table - I(table), o = BitConverter.ToUInt16(f, vt + 4 + 2 * slot); return o == 0 ? 0 : table + o; }
+        int Ref(int table, int slot) => Field(table, slot) is var at and > 0 ? at + I(at) : throw new InvalidDataException($"slot {slot}");
+        string Text(int at) => Encoding.UTF8.GetString(f, at + 4, I(at));
+        string[] Strings(int table, int slot) { int v = Ref(table, slot); return [.. Enumerable.Range(0, I(v)).Select(i => Text(v + 4 + 4 * i + I(v + 4 + 4 * i)))]; }
+        int model = I(0), ids = Ref(model, FragSchema.Model.LocalIds), meshes = Ref(model, FragSchema.Model.Meshes);
+        Assert.Equal([1, 2, 3, 4, 5, 6], Enumerable.Range(0, I(ids)).Select(i => I(ids + 4 + 4 * i)));
+        Assert.Equal(["IFCPROJECT", "IFCBUILDING", "IFCBUILDINGSTOREY"], Strings(model, FragSchema.Model.Categories)[..3]);
+        Assert.Equal(nodes.EnumerateArray().Skip(2).Select(n => n.GetProperty("extras").GetProperty("globalId").GetString()!).Order(), Strings(model, FragSchema.Model.Guids).Order());
+        int bodies = json.RootElement.GetProperty("meshes").EnumerateArray().Sum(m => m.GetProperty("primitives").EnumerateArray().Count(p => p.GetProperty("mode").GetInt32() == 4));
+        Assert.Equal(bodies, I(Ref(meshes, FragSchema.Meshes.Samples)));
+        Assert.Equal(bodies, I(Ref(meshes, FragSchema.Meshes.Shells)));
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public static class FragSchema
 
     /// <summary>
     /// Byte sizes of fixed records: a float vector is 3 floats of 4 bytes, 12, and a transform is
-    /// 12 floats, 48.
+    /// a double position and two float directions, 48.
     /// </summary>
     public const int SizeFloatVector = 12, SizeTransform = 48, SizeMaterial = 6;
     public const int SizeRepresentation = 32, SizeSample = 16;

@@ -53,10 +53,10 @@ public static class Joins
         return new Join(kind, new Side(ca, aThrough), new Side(cb, bThrough), s, point);
     }
 
-    /// <summary>Whether the element's end (0 start, 1 end) is settled at a joint node, its place worked
-    /// out by <see cref="EndsOf"/>.</summary>
+    /// <summary>Whether the element's end (0 start, 1 end) is settled at a joint node, where more walls
+    /// meet than a corner's two, its place worked out by <see cref="EndsOf"/> alone.</summary>
     public static bool IsNode(IModelView m, Entity e, int at) =>
-        Of(m, e.Id).Any(r => ConnectionOf((string?)r.Attrs?[r.Relating == e.Id ? "relatingConnection" : "relatedConnection"]) == (at == 0 ? Connection.Start : Connection.End));
+        Of(m, e.Id).Count(r => ConnectionOf((string?)r.Attrs?[r.Relating == e.Id ? "relatingConnection" : "relatedConnection"]) == (at == 0 ? Connection.Start : Connection.End)) > 1;
 
     /// <summary>Where each end of the element stops at the joins there, and how it is cut; null for an
     /// end that is not joined. A join that cannot be made is told in the problems.</summary>

@@ -235,7 +235,8 @@ public static partial class Walls
                     var bottom = pb.Item1.Z;
                     if (!aboveBy.TryGetValue(bottom, out var above))
                     {
-                        above = AboveRoof(roofTop, frame, bottom);
+                        // The profile is measured from the wall's own start, not the trimmed one.
+                        above = AboveRoof(roofTop, frame with { Start = Start(wall) }, bottom);
                         if (above is null) return p;
                         aboveBy[bottom] = above;
                     }

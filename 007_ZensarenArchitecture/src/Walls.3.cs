@@ -105,26 +105,27 @@ public static partial class Walls
         if (side == 0 || theirs == 0) return null;
 
         var theirBands = Section(m, other);
+        // An end moved away from the other wall is left as drawn, as Joins.EndsOf leaves it.
+        if (Polyline2.SegmentDistance(at, os, end) > theirBands.Max(b => b.To) - theirBands.Min(b => b.From) + 0.01) return null;
         var me = new CornerEdges(bands, side);
         var them = new CornerEdges(theirBands, theirs);
 
-        var through = CoreThrough(bands, theirBands, elements, style == JoinStyle.Standard, style == JoinStyle.Standard ? runsThrough : null);
+        var through = CoreThrough(bands, theirBands, elements, style == JoinStyle.Standard, style == JoinStyle.Mitre ? null : runsThrough);
 
-        Vec2 WorldRun(double value) => atStart ? start + dir * (length * value) : across - dir * (length * value);
+        // The offset across the other wall at which an edge of the band stops.
+        double WorldRun(Band band, double value) => them.Turn(me, band, value, through);
 
-        // Converts an offset measured across the other wall into a distance along this wall's
-        // axis; dividing by the cross product stretches the run for skewed joins, e.g. a cross of
-        // 0.5 doubles it.
-        double Mirror(double value, CornerEdges edges, int measure) => length / cross
-            * (atStart ? Vec2.Cross(Start(edges, measure).Point - start, od) * measure
-                       : Vec2.Cross(start + dir * length - Start(edges, measure).Point, od) * measure);
+        // How far past this end the band's edge at the offset value across this wall runs to the line
+        // at the offset w across the other; dividing by the cross product stretches the run for skewed
+        // joins, e.g. a cross of 0.5 doubles it.
+        double Mirror(double value, double w) =>
+            Vec2.Cross(os + od.Perp * w - at - left * value, od) / Vec2.Cross(atStart ? -dir : dir, od);
 
         // A layer that already spans the whole section gets no trim (default) when the core runs
         // through, or when this is a tee and the other wall's edge applies to the band; otherwise
         // it is pulled back to the other wall and turned at the corner.
         return band => bands[0].From <= 0 && bands[^1].To >= 1 && (through ?? (tee && They(them, band))) ? default
-            : me.Pullback(band, (value, facing) => Mirror(value * Math.Max(0, through == true ? 1 : bands[^1].To - bands[0].From), facing ? me : them, facing ? 1 : -1), side)
-                .TurnBlocked(band, (value, facing) => WorldRun(me.Turn(band, value, facing, through == true ? runsThrough : null)));
+            : me.Pullback(band, (value, facing) => Mirror(value, WorldRun(band, value)), side).TurnBlocked();
     }
 
     static Func<Band, List<(Cutter From, Cutter To)>> LayerCrossings

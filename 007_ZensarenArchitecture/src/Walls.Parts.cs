@@ -190,8 +190,4 @@ public static partial class Walls
 
     /// <summary>Whether the other wall has a layer that holds its own against this band.</summary>
     public static bool They(CornerEdges them, Band band) => them.Bands.Any(b => b.Rank >= band.Rank);
-
-    /// <summary>The line of the edges' outer face on one side, across the section.</summary>
-    public static Cutter Start(CornerEdges edges, int measure) =>
-        new(new Vec2(0, measure * edges.Side > 0 ? edges.Bands.Max(b => b.To) : edges.Bands.Min(b => b.From)), new Vec2(1, 0));
 }

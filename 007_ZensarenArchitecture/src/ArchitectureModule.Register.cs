@@ -75,7 +75,7 @@ public sealed partial class ArchitectureModule
         r.Command("addWindow", "Add a window", (ctx, a) => AddFill(ctx, a, "window"));
         r.Command("tagOpenings", "Tag doors and windows", (ctx, a) =>
         {
-            var view = ctx.Model.Get((string?)a["viewId"] ?? "") is { Class: "ZensarenView" } v ? v : throw new CommandException("Which view? (viewId)");
+            var view = Views.Find(ctx.Model, (string?)a["viewId"] ?? "") is { Class: "ZensarenView" } v ? v : throw new CommandException("Which view? (viewId)");
             if ((view.Str("kind") ?? "plan") != "plan" || view.Str("storeyId") is null) throw new CommandException("Doors and windows are tagged in a storey's plan.");
             return new JsonObject { ["tagged"] = OpeningMarkers.TagAll(ctx, view, (string?)a["doorType"], (string?)a["windowType"]) };
         });

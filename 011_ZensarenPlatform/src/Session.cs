@@ -142,8 +142,14 @@ public sealed class Session : IDeliveries
         }
         // An element's body may depend on those it is related to (a terrain on the platforms that
         // void it): they are drawn again too. Containment and assembly say where, not what.
-        var again = touched.SelectMany(id => Data.RelationsOf(id).Concat(Data.RelationsById.GetValueOrDefault(id) is { } r ? [r] : []))
-            .Where(r => r.Kind is not (Spatial.Contains or Assemblies.Aggregates))
+        var near = touched.SelectMany(id => Data.RelationsOf(id).Concat(Data.RelationsById.GetValueOrDefault(id) is { } r ? [r] : []))
+            .Where(r => r.Kind is not (Spatial.Contains or Assemblies.Aggregates)).ToList();
+        // What a touched element relates to with no body of its own hands the change on to what it
+        // relates to in turn: a wall's opening to the door or window that fills it.
+        var beyond = near.Where(r => touched.Contains(r.Relating)).SelectMany(r => r.Related)
+            .Where(x => Data.Get(x) is { } e && !Registry.Geometries.ContainsKey(e.Class))
+            .SelectMany(x => Data.RelationsOf(x).Where(r => r.Relating == x && r.Kind is not (Spatial.Contains or Assemblies.Aggregates)));
+        var again = near.Concat(beyond)
             .SelectMany(r => r.Related.Prepend(r.Relating)).Distinct().Where(x => !touched.Contains(x) && Data.Get(x) is not null);
         foreach (string id in again)
         {

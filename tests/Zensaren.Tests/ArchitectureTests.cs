@@ -21,6 +21,9 @@ public class ArchitectureTests
     static async Task<IEnumerable<string>> BuildUp(Engine.Client c, string id) =>
         (await c.Call("drafting.buildupPreview", new() { ["element"] = id }))!["texts"]!.AsArray().Select(t => (string)t!["text"]!);
 
+    /// The corners of an element's bodies, as the change sends them.
+    static List<Vec3> Body(Engine engine, string id) => [.. engine.Hub.Session.Geometry(id)!.Parts.SelectMany(p => p.Solid.Vertices)];
+
     static async Task<string[]> House4(Engine.Client c, JsonObject? extra = null)
     {
         var a = new JsonObject { ["points"] = House, ["closed"] = true, ["thickness"] = 0.3, ["height"] = 3 };
@@ -48,6 +51,12 @@ public class ArchitectureTests
         bool Drawn(string id) => c.Diffs[^1]["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id);
         var roof = (string)(await c.Call("addRoof", new() { ["points"] = House, ["style"] = "gable", ["attrs"] = new JsonObject { ["ridgeDirection"] = "x", ["pitch"] = 30 } }))!["id"]!;
         Assert.True(Drawn(w[3]));
+        // Both gable walls peak on the ridge over y = 3, whichever way their joins trim them.
+        foreach (var gableWall in new[] { w[1], w[3] })
+        {
+            var v = Body(engine, gableWall);
+            Assert.Equal(3, v.Where(p => p.Z > v.Max(q => q.Z) - 1e-6).Average(p => p.Y), 6);
+        }
         // Its gable: half of 6 m by 3 m × tan 30°, over the plates' 0.14 m.
         Assert.Equal(5.4 + 0.3 * (0.5 * 6 * 3 * Math.Tan(Math.PI / 6) + 6 * 0.14), await Q(c, w[3], "Qto_WallBaseQuantities", "NetVolume"), 1);
         Assert.Equal(9, await Q(c, w[2], "Qto_WallBaseQuantities", "NetVolume"), 6);
@@ -108,8 +117,12 @@ public class ArchitectureTests
         await using var c = await engine.Connect();
         var w = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["layers"] = new JsonArray(
             new JsonObject { ["material"] = "Brick", ["thickness"] = 0.2, ["core"] = true }, new JsonObject { ["material"] = "Plaster", ["thickness"] = 0.02 }) }))!["ids"]![0]!;
-        await c.Call("addWindow", new() { ["wallId"] = w, ["along"] = 1 });
+        var win = (string)(await c.Call("addWindow", new() { ["wallId"] = w, ["along"] = 1 }))!["id"]!;
+        // Its window's body is sent again with the wall's, when the wall is changed or moved.
+        await c.Call("updateWall", new() { ["id"] = w, ["end"] = new JsonArray(5, 0) });
+        Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == win);
         await c.Call("move", new() { ["ids"] = new JsonArray(w), ["by"] = new JsonArray(1, 2) });
+        Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == win && (string?)r["key"] == "body");
         var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(w), ["by"] = new JsonArray(0, 5), ["copy"] = true }))!["ids"]![0]!;
         await c.Call("move", new() { ["ids"] = new JsonArray(w), ["mirror"] = true, ["about"] = new JsonArray(10, 0) });
         Assert.Contains("goes nowhere", await c.Refused("move", new() { ["ids"] = new JsonArray(w) }));
@@ -132,7 +145,8 @@ public class ArchitectureTests
         var window = (string)(await c.Call("addWindow", new() { ["wallId"] = w[1], ["along"] = 3 }))!["id"]!;
         var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
         Assert.Contains("Which view", await c.Refused("tagOpenings", new() { ["viewId"] = door }));
-        Assert.Equal(2, (int)(await c.Call("tagOpenings", new() { ["viewId"] = view }))!["tagged"]!);
+        // The storey's own plan, by its id, is the plan made on it.
+        Assert.Equal(2, (int)(await c.Call("tagOpenings", new() { ["viewId"] = "plan:storey" }))!["tagged"]!);
         Assert.Equal(0, (int)(await c.Call("tagOpenings", new() { ["viewId"] = view }))!["tagged"]!);
         var marks = (await c.Call("view.marks", new() { ["id"] = view }))!.AsArray().Where(m => m!["data"]?["marker"] is not null).ToList();
         JsonNode Of(string fill) => marks.Single(m => (string?)m!["data"]!["of"] == fill)!;
@@ -151,15 +165,26 @@ public class ArchitectureTests
     {
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
+        string[] last = [];
         async Task<(double, double)> Corner(string style)
         {
             var ids = (await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2, ["join"] = style }))!["ids"]!.AsArray();
+            last = [.. ids.Select(x => (string)x!)];
             return (await Q(c, (string)ids[0]!, "Qto_WallBaseQuantities", "NetVolume"), await Q(c, (string)ids[1]!, "Qto_WallBaseQuantities", "NetVolume"));
         }
         // Standard: the first wall runs 0.1 past the corner, the second stops 0.1 short of it; a butt turns that round.
         Assert.Equal((4.1 * 0.6, 2.9 * 0.6), await Corner("standard"), Close);
         Assert.Equal((3.9 * 0.6, 3.1 * 0.6), await Corner("butt"), Close);
         Assert.Equal((4 * 0.6, 3 * 0.6), await Corner("mitre"), Close);
+        // Mitred, both end on the line from the outer corner to the inner one.
+        foreach (var id in last)
+            Assert.Subset(Body(engine, id).Select(v => (Math.Round(v.X, 6), Math.Round(v.Y, 6))).ToHashSet(), new HashSet<(double, double)> { (4.1, -0.1), (3.9, 0.1) });
+        // Layered walls closed round: each layer turns the corner, the first wall's brick running out to the
+        // outer corner, its insulation and core to the next wall's, and stopping at the last wall's.
+        var layered = await House4(c, new() { ["layers"] = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.1 },
+            new JsonObject { ["material"] = "Insulation", ["thickness"] = 0.1 }, new JsonObject { ["material"] = "Concrete", ["thickness"] = 0.2, ["core"] = true }) });
+        var byLayer = (await c.Call("quantities", new() { ["id"] = layered[0] }))!.AsArray().Where(s => (string?)s!["name"] == "Zensaren_WallLayerQuantities");
+        Assert.Equal([3.09, 3.03, 5.88], byLayer.Select(s => Math.Round((double)s!["quantities"]![2]!["value"]!, 6)));
         // A copy of a joined wall stands on its own: it is as long as its axis.
         var first = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 0], [4, 0], [4, 3]), ["thickness"] = 0.2 }))!["ids"]![1]!;
         var copy = (string)(await c.Call("move", new() { ["ids"] = new JsonArray(first), ["by"] = new JsonArray(20, 0), ["copy"] = true }))!["ids"]![0]!;

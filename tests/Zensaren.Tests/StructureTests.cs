@@ -48,6 +48,9 @@ public class StructureTests
         // Each came with its body, drawn in the change sent to the client.
         foreach (var id in new[] { (string)a["id"]!, beam, pad, strip })
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));
+        // The pad follows the column standing on it: moved, the column's change draws the pad again.
+        await c.Call("move", new() { ["ids"] = new JsonArray(a["id"]!.DeepClone()), ["by"] = new JsonArray(0.3, 0.2) });
+        Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == pad);
     }
 
 

@@ -7,8 +7,9 @@ namespace Zensaren.Architecture;
 public static partial class RoomFinishes
 {
     /// <summary>Lays a finish type in a room afresh: what was laid goes, then one finish a part the type has
-    /// layers for (floor, walls, ceiling), each of the type, and the spec's slab under the room (<c>finishOf</c>) (<c>IfcRelDefinesByType</c>, which
-    /// <see cref="SpecOf"/> reads) and in the room's storey; the room keeps the type as its <c>finishType</c>.</summary>
+    /// layers for (floor, walls, ceiling), each of the type (<c>IfcRelDefinesByType</c>, which
+    /// <see cref="SpecOf"/> reads) and in the room's storey, and the spec's slab under the room (<c>finishOf</c>);
+    /// the room keeps the type as its <c>finishType</c>.</summary>
     public static void Apply(ICommandContext ctx, Entity room, Entity type)
     {
         var spec = SpecOf(ctx.Model, type) ?? throw new CommandException($"„{type.Name}”: the finish type cannot be read.");
@@ -19,9 +20,9 @@ public static partial class RoomFinishes
         if (spec.Slab is { } sl && storeyId is not null)
         {
             // The slab stands under the floor's layers, a floor of the one layer of its material, laid for the room.
-            var layer = new LayerSpec(sl.Material, sl.Thickness, true);
+            var layer = new LayerSpec(sl.Material.Trim(), sl.Thickness, true);
             var slabType = ctx.Model.OfClass("IfcSlabType").FirstOrDefault(t => LayerSets.LayersOf(ctx.Model, t.Id) is [{ } l]
-                && string.Equals(l.Name, sl.Material.Trim(), StringComparison.OrdinalIgnoreCase) && Math.Abs(l.Thickness - sl.Thickness) < 1e-9)
+                && string.Equals(l.Name, layer.Material, StringComparison.OrdinalIgnoreCase) && Math.Abs(l.Thickness - sl.Thickness) < 1e-9)
                 ?? Slabs.CreateType(ctx, null, [layer]);
             var slab = Slabs.Add(ctx, storeyId, Rooms.Live(room, ctx.Model, ctx.Services)!.Outer, room.Num("baseOffset") - Thickness(spec.Floor), slabType);
             var sa = ctx.Model.Get(slab.Id)!.CloneAttrs();

@@ -88,11 +88,12 @@ public class RoomFinishTests
         await c.Call("addWindow", new() { ["wallId"] = (string)w[1]!, ["along"] = 2.5, ["width"] = 1.2, ["height"] = 1, ["sill"] = 0.9 });
         var room = (string)(await c.Call("addRoom", new() { ["x"] = 2.5, ["y"] = 2.5 }))!["id"]!;
         var type = (string)(await c.Call("createRoomFinishType", new() { ["spec"] = JsonNode.Parse(
-            """{"name":"F","thresholds":true,"floor":[{"material":"Oak","thickness":0.02}],"walls":[{"material":"Plaster","thickness":0.02,"parts":[{"material":"Tiles","height":1.5}]}],"slab":{"material":"Concrete","thickness":0.2},"floorHatch":{"mode":"own","pattern":"LINES45","scale":1,"angle":0}}""") }))!["id"]!;
+            """{"name":"F","thresholds":true,"floor":[{"material":"Oak","thickness":0.02}],"walls":[{"material":"Plaster","thickness":0.02,"parts":[{"material":"Tiles","height":1.5}]}],"slab":{"material":" Concrete","thickness":0.2},"floorHatch":{"mode":"own","pattern":"LINES45","scale":1,"angle":0}}""") }))!["id"]!;
         await c.Call("applyRoomFinish", new() { ["typeId"] = type, ["roomId"] = room });
         // The slab is laid under the room's floor for it; the hatch runs into the doorway to the wall's line.
         var slab = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["class"] == "IfcSlab")!;
         Assert.Equal(room, (string?)slab["attrs"]!["finishOf"]);
+        Assert.Equal("Concrete floor 200", (string?)slab["name"]);   // its material trimmed
         Assert.Equal(4.7 * 4.7 * 0.2, (await Set(c, (string)slab["id"]!, "Qto_SlabBaseQuantities"))["NetVolume"], 6);
         Assert.Equal(-0.02, (double)slab["attrs"]!["offset"]!, 9);   // its top under the floor's 20 mm
         Assert.Contains((await c.Call("view.marks", new() { ["id"] = "plan:storey" }))!.AsArray().SelectMany(m => m!["lines"]!.AsArray()), l => (double)l!["a"]![1]! < 0.1);

@@ -36,7 +36,7 @@ public static class ParamScopes
     }
 
     /// <summary>The storey of what the element stands in: the wall an opening it fills voids, else what it voids
-    /// (a platform's terrain), as the IFC export places it.</summary>
+    /// (a platform's terrain); the IFC export places a door or window so.</summary>
     static Entity? HostStorey(IModelView m, Entity e) =>
         (m.RelatingOf(e.Id, "IfcRelFillsElement") is { } f ? m.RelatingOf(f.Id, "IfcRelVoidsElement") : m.RelatingOf(e.Id, "IfcRelVoidsElement")) is { } h
             ? Spatial.StoreyOf(m, h.Id) : null;

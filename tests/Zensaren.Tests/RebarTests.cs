@@ -89,6 +89,9 @@ public class RebarTests
         Assert.Contains("20⌀8/150", Texts(inSection, ties));
         Assert.Empty(Of(inPlan, row));
         Assert.Empty(Of(inSection, (string)run["id"]!));
+        // A plan made for the storey becomes its own plan and keeps what was laid in plan:storey.
+        var plan = (await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
+        Assert.Single(Of((await c.Call("view.marks", new() { ["id"] = plan.DeepClone() }))!.AsArray(), (string)run["id"]!));
     }
 
     [Fact]

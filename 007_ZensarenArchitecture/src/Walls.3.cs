@@ -34,6 +34,9 @@ public static partial class Walls
             var other = m.Get(Joins.Other(relation, wall.Id));
             // Ends that meet at a node are left untrimmed here.
             if (other == null || Joins.IsNode(m, wall, at)) continue;
+            // An end moved away from the other wall is left as drawn, as Joins.EndsOf leaves it.
+            var ((o0, o1), (from, to)) = (paths.Axis(m, other), paths.Width(m, other));
+            if (Polyline2.SegmentDistance(at == 0 ? Start(wall) : End(wall), o0, o1) > to - from + 0.01) continue;
 
             // Ranks are compared only by sign, so a missing rank counts as zero; the sign breaks
             // core ties in CoreThrough.
@@ -105,8 +108,6 @@ public static partial class Walls
         if (side == 0 || theirs == 0) return null;
 
         var theirBands = Section(m, other);
-        // An end moved away from the other wall is left as drawn, as Joins.EndsOf leaves it.
-        if (Polyline2.SegmentDistance(at, os, end) > theirBands.Max(b => b.To) - theirBands.Min(b => b.From) + 0.01) return null;
         var me = new CornerEdges(bands, side);
         var them = new CornerEdges(theirBands, theirs);
 

@@ -179,6 +179,9 @@ public class ArchitectureTests
         // Mitred, both end on the line from the outer corner to the inner one.
         foreach (var id in last)
             Assert.Subset(Body(engine, id).Select(v => (Math.Round(v.X, 6), Math.Round(v.Y, 6))).ToHashSet(), new HashSet<(double, double)> { (4.1, -0.1), (3.9, 0.1) });
+        // At a sharp corner the first wall's end lies along the second's outer face, 0.1·√5 ∓ 0.2 past the axis point.
+        var sharp = (string)(await c.Call("addWall", new() { ["points"] = Pts([0, 10], [8, 10], [2, 13]), ["thickness"] = 0.2 }))!["ids"]![0]!;
+        Assert.Subset(Body(engine, sharp).Select(v => (Math.Round(v.X, 4), Math.Round(v.Y, 4))).ToHashSet(), new HashSet<(double, double)> { (8.4236, 9.9), (8.0236, 10.1) });
         // Layered walls closed round: each layer turns the corner, the first wall's brick running out to the
         // outer corner, its insulation and core to the next wall's, and stopping at the last wall's.
         var layered = await House4(c, new() { ["layers"] = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.1 },

@@ -127,11 +127,9 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations
     {
         if (!Rebar3D.Shows(c, out var limit, out _)) yield break;
         if ((c.View.Attrs["hiddenLayers"] as JsonArray)?.Any(x => (string?)x == "Bare_Longitudinale") == true) yield break;
-        // A plan asked for by its storey alone is that storey's own plan, which also holds what was laid in plan:<storey>.
-        var own = c.View.Str("storeyId") is { } s ? Views.Find(c.Model, "plan:" + s)?.Id : null;
-        var viewId = c.View.Id.Length == 0 ? own ?? "" : c.View.Id;
-        foreach (var e in new[] { viewId, viewId == own ? "plan:" + c.View.Str("storeyId") : viewId }.Distinct()
-            .SelectMany(v => Rebars.On(c.Model, v, Rebars.Class).Concat(Rebars.On(c.Model, v, Rebars.RunClass))))
+        // A plan asked for by its storey alone is that storey's own plan.
+        var viewId = c.View.Id.Length == 0 && c.View.Str("storeyId") is { } s ? Views.Find(c.Model, "plan:" + s)?.Id : c.View.Id;
+        foreach (var e in Rebars.On(c.Model, viewId ?? "", Rebars.Class).Concat(Rebars.On(c.Model, viewId ?? "", Rebars.RunClass)))
         {
             var spec = Rebars.SpecOf(e);
             var run = e.Class == Rebars.RunClass ? Rebars.RunOf(e, spec) : default;

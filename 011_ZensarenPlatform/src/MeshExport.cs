@@ -38,7 +38,6 @@ public static class MeshExport
             ["format"] = format,
             ["name"] = $"{UsdWriter.Identifier(scene.Project)}.{format}",
             ["elements"] = scene.Groups.Sum(g => g.Elements.Sum(e => e.Flatten().Count())),
-            ["points"] = scene.Clouds.Sum(c => c.Positions.Length / 3),
             ["payload"] = JsonValue.Create(file),
         };
     }

@@ -40,7 +40,6 @@ public class ExchangeTests
         // Project, building, the storey, then one node an element, each with its mesh, and the cloud's.
         Assert.Equal(3 + (int)glb["elements"]! + 1, nodes.GetArrayLength());
         // The cloud is its sample, placed by its centre: a mesh of points, coloured as stored (in linear light).
-        Assert.Equal(3000, (int)glb["points"]!);
         var points = json.RootElement.GetProperty("meshes").EnumerateArray().Last().GetProperty("primitives")[0];
         Assert.Equal(0, points.GetProperty("mode").GetInt32());
         var accessors = json.RootElement.GetProperty("accessors");

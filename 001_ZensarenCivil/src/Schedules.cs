@@ -81,6 +81,10 @@ internal sealed class CorridorPieces : IPolylinePieces
             attrs["stationStart"] = CorridorSpec.Of(e).StationStart + piece.S0;
             ctx.Replace(x.With(attrs: attrs));
         }
+        // A piece of a road dug into a terrain is dug into it as the road was.
+        if (Terrains.TerrainOf(ctx.Model, e.Id) is { } ground)
+            foreach (var piece in pieces.Where(p => p.Id != e.Id))
+                ctx.AddRelation(new Relation(ctx.NewId(), "IfcRelVoidsElement", ground.Id, new[] { piece.Id }, null));
     }
 }
 internal sealed class PlatformPieces : IOutlinePieces;

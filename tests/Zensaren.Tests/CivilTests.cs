@@ -130,6 +130,8 @@ public class CivilTests
         // The ditch and the path are dug out of the terrain: its cut is theirs.
         var t = (await c.Call("quantities", new() { ["id"] = terrain }))!;
         Assert.True(Quantity(t, "Zensaren_TerrainQuantities", "CutVolume") > 26 * 0.4 * 1);
+        // So is the split road's second piece, as the road was.
+        Assert.Contains(t.AsArray(), s => (string?)s!["key"] == $"pad:{second}");
         foreach (var id in new[] { path, wall, zone, tree })
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));
     }

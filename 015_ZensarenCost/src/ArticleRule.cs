@@ -9,9 +9,9 @@ namespace Zensaren.Cost;
 /// chapter?, basis?}).</summary>
 public sealed record ArticleRule(string? Material, string? MaterialName, ArticleRef Article)
 {
-    /// <summary>Every rule of the model's estimates, in their order.</summary>
-    public static IReadOnlyList<ArticleRule> All(IModelView m) =>
-        m.OfClass(Costing.Class)
+    /// <summary>Every rule of the model's estimates, in their order, the given estimate's own first.</summary>
+    public static IReadOnlyList<ArticleRule> All(IModelView m, Entity? own = null) =>
+        m.OfClass(Costing.Class).OrderBy(e => e.Id != own?.Id)
             .SelectMany(e => e.Attrs["settings"]?["rules"] as JsonArray ?? [])
             .OfType<JsonObject>()
             .Select(o => (Material: ((string?)o["material"])?.Trim(), Article: ArticleRef.Read(o)))

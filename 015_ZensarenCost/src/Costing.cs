@@ -144,7 +144,7 @@ public static class Costing
         var m = q.Model;
         var s = EstimateSettings.Of(estimate);
         var lists = ListsFor(m, s);
-        var rules = ArticleRule.All(m);
+        var rules = ArticleRule.All(m, estimate);
         var lines = new Dictionary<string, EstimateLine>();          // key → line
         // Missing codes are reported once each, regardless of case, and in sorted order.
         var missing = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -157,6 +157,10 @@ public class CostTests
         // What nothing priced is said: the planting, and the code no list holds.
         Assert.Equal([planting], r["unpriced"]!.AsArray().SelectMany(u => u!["ids"]!.AsArray()).Select(x => (string)x!));
         Assert.Equal(["NU-EXISTA"], r["missing"]!.AsArray().Select(x => (string)x!));
+        // A second estimate's own rule for the brick goes before the first one's.
+        var other = (string)(await c.Call("cost.addEstimate", new() { ["settings"] = new JsonObject { ["rules"] = new JsonArray(
+            new JsonObject { ["material"] = "Brick", ["code"] = "ZID", ["chapter"] = "Masonry" }) } }))!["id"]!;
+        Assert.Contains("Masonry", (await c.Call("cost.estimate", new() { ["id"] = other }))!["chapters"]!.AsArray().Select(x => (string)x!["name"]!));
     }
 
     static EstimateLine Line(string chapter, double qty, double price) =>

@@ -21,7 +21,7 @@ public static class Layout
         new("hotWater", "waterHeater", "basin", ["basin"]),
         new("drainage", "stack", "basin", ["basin"]),
         new("gas", "gasMeter", "cooker", ["cooker", "boiler"]),
-        new("fuelOil", "oilTank", "boiler", ["boiler"]),
+        new("fuelOil", "oilTank", "oilBoiler", ["oilBoiler"]),
         new("supplyAir", "fan", "diffuser", ["diffuser"]),
         new("extractAir", "fan", "diffuser", ["diffuser"]),
         new("electrical", "panel", "outlet", ["outlet", "light", "switch"]),

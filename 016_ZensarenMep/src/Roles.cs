@@ -47,6 +47,10 @@ public static class Roles
             Ports = Inline("gas", 0.04) },
         new() { Id = "cooker", Label = "Gas cooker", IfcClass = "IfcBurner", Kind = "endpoint", Symbol = "cooker", Size = new(0.6, 0.6, 0.85), Consumption = 0.9, Flue = "A",
             Ports = [P("gas", "gas", Flow.In, 0, 0.3, 0.1, Back)] },
+        new() { Id = "oilBoiler", Label = "Oil boiler", IfcClass = "IfcBoiler", Kind = "source", Symbol = "boiler", Size = new(0.5, 0.6, 0.85), Elevation = 0.85,
+            Duty = 24, DutyUnit = "kW", EndpointFor = "fuelOil", Consumption = 2.5, Flue = "B", Predefined = "WATER",
+            Ports = [P("flow", "heating", Flow.Out, -0.1, 0, 0, Down, pair: "return"), P("return", "heating", Flow.In, 0.1, 0, 0, Down, pair: "flow"),
+                     P("oil", "fuelOil", Flow.In, 0, 0.05, 0, Down, 0.01)] },
         new() { Id = "oilTank", Label = "Oil tank", IfcClass = "IfcTank", Kind = "source", Symbol = "oilTank", Size = new(1.2, 0.7, 1.5), Predefined = "STORAGE",
             Ports = [P("out", "fuelOil", Flow.Out, 0.6, 0, 0.1, Right)] },
         // air

@@ -74,9 +74,10 @@ public static class Layout
             Vec2 foot = Pipes.AtStation(Runs.Points(trunk), station).At;
             return Link(ctx, system, storey.Id, Route(foot, port), new JsonObject { ["runId"] = trunk.Id, ["station"] = station }, node, to.Key);
         }
-        from ??= others.Where(x => Nodes.RoleOf(x)!.KindIn(service) == "source" && FreePort(m, x, service, Flow.Out) is not null).FirstOrDefault();
+        // A source that only takes in (a soil stack, an extract fan) feeds from its inlet.
+        from ??= others.Where(x => Nodes.RoleOf(x)!.KindIn(service) == "source" && (FreePort(m, x, service, Flow.Out) ?? FreePort(m, x, service, Flow.In)) is not null).FirstOrDefault();
         if (from is null) return null;
-        var exit = FreePort(m, from, service, Flow.Out)!;
+        var exit = (FreePort(m, from, service, Flow.Out) ?? FreePort(m, from, service, Flow.In))!;
         return Link(ctx, system, storey.Id, Route(Nodes.Port(m, from, exit.Key)!.At.Xy, port),
             new JsonObject { ["nodeId"] = from.Id, ["port"] = exit.Key }, node, to.Key);
     }

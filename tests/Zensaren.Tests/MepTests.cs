@@ -30,6 +30,7 @@ public class MepTests
         await using var c = await engine.Connect();
         Assert.Contains("no service „steam”", await c.Refused("placeSystem", new() { ["service"] = "steam" }));
         Assert.NotNull((await System(c, "fuelOil", [0, 20], [4, 20]))["runId"]);
+        Assert.NotNull((await System(c, "drainage", [0, 30], [4, 30]))["runId"]);
         var sys = await System(c, "heating", [0, 0], [6, 0]);
         string id = (string)sys["id"]!, run = (string)sys["runId"]!;
         Assert.Equal("boiler", Get(engine, (string)sys["sourceId"]!).Str("role"));

@@ -240,7 +240,7 @@ public static class StandardsLibrary {
             var own = DraftingResources.Book(q.Model).LineTypes ?? [];
             return new JsonObject {
                 ["lineTypes"] = new JsonArray(reads.Select(l => {
-                    LineTypeDef? have = own.FirstOrDefault(x => x.Name.Equals(l.Name, StringComparison.OrdinalIgnoreCase));
+                    LineTypeDef? have = own.FirstOrDefault(x => x.Name.Equals(OwnName(l.Name), StringComparison.OrdinalIgnoreCase));
                     return (JsonNode)new JsonObject { ["name"] = l.Name, ["description"] = l.Description, ["complex"] = l.Complex,
                         ["builtin"] = Standards.LineTypes.Contains(l.Name, StringComparer.OrdinalIgnoreCase) || LineStyles.Patterns.Contains(l.Name, StringComparer.OrdinalIgnoreCase),
                         ["dashes"] = new JsonArray([.. l.Dashes.Select(d => (JsonNode)d)]),

@@ -44,6 +44,8 @@ public class StandardsTests
         var back = (await c.Call("standards.readLin", new() { ["text"] = text }))!["lineTypes"]!.AsArray();
         Assert.Equal(2, back.Count);
         Assert.All(back, l => Assert.True((bool)l!["same"]!));
+        // The file's BORDER stands as "BORDER (file)": read again, it is the one the project has.
+        Assert.True((bool)(await c.Call("standards.readLin", new() { ["text"] = lin, ["units"] = "in" }))!["lineTypes"]![0]!["same"]!);
     }
 
     [Fact]

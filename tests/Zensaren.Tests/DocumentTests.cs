@@ -122,6 +122,8 @@ public class DocumentTests
         });
         var own = DocumentFill.OwnFields(doc).ToDictionary(f => f.Key, f => f.Value);
         Assert.Equal(("none", "yes"), (own["input.a"], own["input.b"]));
+        // A project drawn in feet and inches writes its lengths in feet.
+        Assert.Equal("9.84 ft", DocumentFill.Length(3, new DocFormat("en", "ft-in")));
     }
 
     [Theory]

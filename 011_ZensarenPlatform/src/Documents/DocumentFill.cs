@@ -27,7 +27,7 @@ public static partial class DocumentFill
     }
 
     /// <summary>A length in metres as the format writes it: metres with two decimals, or feet in imperial units.</summary>
-    public static string Length(double metres, DocFormat f) => f.Units == "imperial"
+    public static string Length(double metres, DocFormat f) => f.Units is "ft-in" or "in"
         ? (metres / 0.3048).ToString("0.00", Culture(f)) + " ft"
         : metres.ToString("0.00", Culture(f)) + " m";
 

@@ -49,6 +49,8 @@ public class DocumentTests
         Assert.Contains("Prepared by Ana", (string?)again["blocks"]![1]!["text"]);
         await c.Call("document.delete", new() { ["id"] = id });
         Assert.Single((await c.Call("document.list"))!.AsArray());
+        // An image may show a storey's own plan, named plan:<storeyId>.
+        await c.Call("document.update", new() { ["id"] = copy, ["blocks"] = JsonNode.Parse("""[{"type":"image","view":"plan:storey"}]""")!.AsArray() });
     }
 
     [Fact]

@@ -12,7 +12,7 @@ public static class DocumentImages
     {
         foreach (var b in blocks.OfType<JsonObject>().Where(b => (string?)b["type"] == "image"))
         {
-            if ((string?)b["view"] is { } view && m.Get(view) is null)
+            if ((string?)b["view"] is { } view && m.Get(view) is null && Views.Find(m, view) is null)
                 throw new CommandException($"The image's view „{view}” is not in the model.");
             if (b["boundary"] is { } bound && Boundary(bound) is null)
                 throw new CommandException("An image's boundary is [x0, y0, x1, y1], with x1 > x0 and y1 > y0.");

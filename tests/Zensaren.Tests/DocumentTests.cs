@@ -49,6 +49,8 @@ public class DocumentTests
         Assert.Contains("Prepared by Ana", (string?)again["blocks"]![1]!["text"]);
         await c.Call("document.delete", new() { ["id"] = id });
         Assert.Single((await c.Call("document.list"))!.AsArray());
+        // An image may show a storey's own plan, named plan:<storeyId>.
+        await c.Call("document.update", new() { ["id"] = copy, ["blocks"] = JsonNode.Parse("""[{"type":"image","view":"plan:storey"}]""")!.AsArray() });
     }
 
     [Fact]
@@ -122,6 +124,8 @@ public class DocumentTests
         });
         var own = DocumentFill.OwnFields(doc).ToDictionary(f => f.Key, f => f.Value);
         Assert.Equal(("none", "yes"), (own["input.a"], own["input.b"]));
+        // A project drawn in feet and inches writes its lengths in feet.
+        Assert.Equal("9.84 ft", DocumentFill.Length(3, new DocFormat("en", "ft-in")));
     }
 
     [Theory]

@@ -64,8 +64,8 @@ public static class LineworkConverters
             // An empty typeId is left out, so the command picks or makes the type itself.
             if ((string?)o["typeId"] is { Length: > 0 } ty) { args["typeId"] = ty; }
             if (LineworkConversion.Num(o, "topOffset") is { } off) { args["topOffset"] = off; }
-            // The label rounds to millimetres: a piece 4.00049 m long reads as 4 m.
-            entries.Add(new TableStep(command, args, $"{what} {Math.Round((b - a).Length, 3)} m on {storey.Name}"));
+            // The label rounds to millimetres: a piece 4.00049 m long reads as 4 m; an arc reads its own length.
+            entries.Add(new TableStep(command, args, $"{what} {Math.Round(Bands.Through(a, b, s.Kind == "arc" ? s.Mid : null).Length, 3)} m on {storey.Name}"));
         }
         // Every piece was too short, or there were none, so no step can be made.
         if (entries.Count == 0) { throw new CommandException("It has no length."); }

@@ -67,6 +67,10 @@ public class StructureTests
         var column = (await c.Call("linework.convert", new() { ["viewId"] = "plan:storey", ["converter"] = "columns", ["kind"] = "line",
             ["points"] = Pts([2, 2], [2, 4]) }))!["steps"]!.AsArray().Single()!;
         Assert.Equal("A column at (2, 3) on Ground floor", (string?)column["label"]);
+        // An arc's beam is labelled by its own length: 6 m across, rising 1 m, on a circle of 5 m.
+        var arc = (await c.Call("linework.convert", new() { ["viewId"] = "plan:storey", ["converter"] = "beams", ["kind"] = "arc",
+            ["points"] = Pts([0, 8], [6, 8]), ["mid"] = new JsonArray(3, 9) }))!["steps"]!.AsArray().Single()!;
+        Assert.Equal("A beam 6.435 m on Ground floor", (string?)arc["label"]);
         Assert.Contains("A circle has no straight pieces", await c.Refused("linework.convert", new() { ["viewId"] = "plan:storey", ["converter"] = "beams",
             ["kind"] = "circle", ["points"] = Pts([0, 0], [1, 0], [0, 1]) }));
     }

@@ -37,6 +37,9 @@ public static class RebarBvbs {
             return [(s["length"] * 1000.0, 0)];
         var nominal = RebarShapes.Nominal(s);
         var (start, end) = RebarShapes.HooksOf(s);
+        // A hook bent less than 175 degrees is one more leg of the centreline, as the bar is drawn and cut.
+        var bent = RebarShapes.Segments(s with { HookStart = start is { Angle: < 175 } ? start : null, HookEnd = end is { Angle: < 175 } ? end : null }).OfType<SegLine>().ToList();
+        if (bent.Count > 0) nominal = [bent[0].A, .. bent.Select(x => x.B)];
         var radius = s.Diameter / 2;
         var legs = new List<(double, double)>();
         // A hook bent back at 175 degrees or more is written as its own leg, lengthened by half a

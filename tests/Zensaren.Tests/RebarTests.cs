@@ -119,6 +119,8 @@ public class RebarTests
         Assert.Equal([(506, 90), (2006, 0)], RebarBvbs.Legs(l).Select(x => (Math.Round(x.Length), x.SwivelDeg)));
         var hooked = l with { HookEnd = new Hook(180, 0.1) };
         Assert.Equal((106, 0), RebarBvbs.Legs(hooked).Select(x => (Math.Round(x.Length), x.SwivelDeg)).Last());
+        // A 90° hook is bent as one more leg, turned left from the last.
+        Assert.Equal([(506, 90), (2012, 90), (106, 0)], RebarBvbs.Legs(l with { HookEnd = new Hook(90, 0.1) }).Select(x => (Math.Round(x.Length), x.SwivelDeg)));
         var record = RebarBvbs.Record("P@1", "Plan\n", "", 3, l, 5, "B500B");
         Assert.StartsWith("BF2D@HjP 1@rPlan@i@p3@l2500@n5@", record);
         Assert.EndsWith("@", record);

@@ -78,6 +78,9 @@ public class AnalysisTests
         Assert.Equal(6, (double)frame["length"]!, 9);
         Assert.Equal(7.5, (double)frame["stations"]![5]!["M3"]!, 4);
         Assert.Equal(7.5, (double)frame["extremes"]!["M3"]!["max"]!, 4);
+        // A line load left at the storey's floor (its z forgotten) finds nothing under it: one load, however it is stepped.
+        await c.Call("analysis.addLineLoad", new() { ["caseName"] = "Q", ["storeyId"] = "storey", ["value"] = 1, ["a"] = new JsonArray(0, 2), ["b"] = new JsonArray(5, 2) });
+        Assert.Contains((await c.Call("analysis.run"))!["notes"]!.AsArray(), n => ((string)n!).Contains("5 kN of 1 load find nothing"));
     }
 
     [Fact]

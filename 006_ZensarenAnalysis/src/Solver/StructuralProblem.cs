@@ -343,5 +343,5 @@ public sealed partial class StructuralProblem
 	}
 
 	/// <summary>A load that goes through unmapped: counted and sayable, not silence.</summary>
-	private void Unmapped(MappedCase mc, double kn, string source) { if (kn <= 1e-9) return; mc.Unmapped += kn; mc.UnmappedLoads++; mc.UnmappedSources.Add(source); }
+	private void Unmapped(MappedCase mc, double kn, string source) { if (kn <= 1e-9) return; mc.Unmapped += kn; if (!mc.UnmappedSources.Contains(source)) mc.UnmappedLoads++; mc.UnmappedSources.Add(source); }
 }

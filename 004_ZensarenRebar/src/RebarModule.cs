@@ -106,7 +106,7 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations
     private static Entity Add(ICommandContext ctx, string cls, JsonObject attrs, string partition)
     {
         var e = new Entity(ctx.NewId(), cls, "", attrs);
-        e = e with { Name = $"{(partition.Length > 0 ? partition + " " : "")}{Rebars.Mark(e)}: {Rebars.Label(e, Rebars.SpecOf(e))}" };
+        e = e with { Name = $"{(partition.Length > 0 ? partition + " " : "")}{Rebars.Mark(e)}: {(cls == Rebars.RunClass ? Rebars.RunOf(e, Rebars.SpecOf(e)).Count : Rebars.Label(e, Rebars.SpecOf(e)))}" };
         ctx.Add(e);
         return e;
     }

@@ -52,6 +52,8 @@ public class RebarTests
         Assert.Equal(21, (int)run["bars"]!);
         // Marks count from 1 in each partition: the run's is 1, kept apart from the bars' 1.
         Assert.Equal(1, (int)run["mark"]!);
+        // The run is named by its bars, as it is labelled: 21 of them, not one.
+        Assert.Contains(c.Diffs, d => d["nodes"]!.AsArray().Any(n => (string?)n!["name"] == "walls 1: 21⌀10/150"));
 
         var rows = (await c.Call("bendingSchedule"))!["rows"]!.AsArray();
         // Mark, Ø, shape, A, B, count, length, total, mass.

@@ -52,6 +52,8 @@ public class RebarTests
         Assert.Equal(21, (int)run["bars"]!);
         // Marks count from 1 in each partition: the run's is 1, kept apart from the bars' 1.
         Assert.Equal(1, (int)run["mark"]!);
+        // The run is named by its bars, as it is labelled: 21 of them, not one.
+        Assert.Contains(c.Diffs, d => d["nodes"]!.AsArray().Any(n => (string?)n!["name"] == "walls 1: 21⌀10/150"));
 
         var rows = (await c.Call("bendingSchedule"))!["rows"]!.AsArray();
         // Mark, Ø, shape, A, B, count, length, total, mass.
@@ -119,6 +121,8 @@ public class RebarTests
         Assert.Equal([(506, 90), (2006, 0)], RebarBvbs.Legs(l).Select(x => (Math.Round(x.Length), x.SwivelDeg)));
         var hooked = l with { HookEnd = new Hook(180, 0.1) };
         Assert.Equal((106, 0), RebarBvbs.Legs(hooked).Select(x => (Math.Round(x.Length), x.SwivelDeg)).Last());
+        // A 90° hook is bent as one more leg, turned left from the last.
+        Assert.Equal([(506, 90), (2012, 90), (106, 0)], RebarBvbs.Legs(l with { HookEnd = new Hook(90, 0.1) }).Select(x => (Math.Round(x.Length), x.SwivelDeg)));
         var record = RebarBvbs.Record("P@1", "Plan\n", "", 3, l, 5, "B500B");
         Assert.StartsWith("BF2D@HjP 1@rPlan@i@p3@l2500@n5@", record);
         Assert.EndsWith("@", record);

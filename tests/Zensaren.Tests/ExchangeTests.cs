@@ -264,7 +264,7 @@ public class ExchangeTests
         var walls = (await c.Call("addWall", new() { ["points"] = Pts([0, 0], [6, 0], [6, 4], [0, 4]), ["closed"] = true }))!["ids"]!.AsArray();
         await c.Call("addDoor", new() { ["wallId"] = (string?)walls[0], ["along"] = 2, ["width"] = 0.9, ["height"] = 2.1 });
         await c.Call("addWindow", new() { ["wallId"] = (string?)walls[1], ["along"] = 2 });
-        await c.Call("addRoom", new() { ["x"] = 3, ["y"] = 2 });
+        await c.Call("addRoom", new() { ["x"] = 3, ["y"] = 2, ["height"] = 2.5 });
         var f = StepFile.Parse((string)(await c.Call("export.ifc"))!["text"]!);
         // The door stands in its opening at its size (height, then width), of its type, which says how it opens.
         var door = f.OfType("IFCDOOR").Single();
@@ -275,8 +275,9 @@ public class ExchangeTests
         var typed = f.OfType("IFCRELDEFINESBYTYPE").Single(r => f.Get(r[5])!.Type == "IFCDOORTYPE");
         Assert.Equal([new StepRef(door.Id)], ((List<object>)typed[4]!).Cast<StepRef>());
         Assert.Equal(new StepEnum("SINGLE_PANEL"), f.OfType("IFCWINDOWTYPE").Single()[10]);
-        // The room's outline, as its walls close it, makes the space.
-        Assert.Single(f.OfType("IFCSPACE"));
+        // The room's outline, as its walls close it, makes the space, up to the room's own clear height.
+        var rep = f.Get(((List<object>)f.Get(f.OfType("IFCSPACE").Single()[6])![2]!)[0])!;
+        Assert.Equal(2.5, f.Get(((List<object>)rep[3]!)[0])![3]);
     }
 
     [Fact]

@@ -163,11 +163,11 @@ public static partial class IfcExport
               ? (found, storeyPlace[parent.Id], storeyZ[parent.Id])
               : (buildingRef, sitePlace, 0.0);
 
-            // The height of the room's geometry, or else its storey's height.
+            // The height of the room's geometry, or else its own clear height, or else its storey's height.
             var z1 = g!.Parts.Select(p => Measure.Bounds(p.Solid))
                                .OfType<(Vec3 Low, Vec3 High)>()
                                .Select(b => b.High.Z - b.Low.Z)
-                               .DefaultIfEmpty(parent?.NumOrNull("height") ?? 3.0).Max();
+                               .DefaultIfEmpty(e.NumOrNull("height") ?? parent?.NumOrNull("height") ?? 3.0).Max();
             // An auto room ignores the drawn arcs and curves and keeps the plain polygon.
             var calls = !e.Bool("auto") ? ArcOutline.RisesOf(e, "contour", "arcs") : null;
             var curves = !e.Bool("auto") ? EllipseEdge.Of(e, "contour") : null;

@@ -108,6 +108,9 @@ public class ArchitectureTests
         Assert.Contains(".HIP_ROOF.", ifc);
         // Its build-up: the covering over the rafters and their battens.
         Assert.Equal(["EXTERIOR", "• tiles: 50 mm", "• Rafters and battens: 200 mm", "INTERIOR"], await BuildUp(c, gable));
+        // Edges given for the first two only: the hip's east end a gable, its ridge running out to the verge (23 to 30.3).
+        await c.Call("updateRoof", new() { ["id"] = hip, ["edges"] = JsonNode.Parse("""[{}, {"kind": "gable"}]""") });
+        Assert.Equal(7.3, await Q(c, hip, "Qto_RoofBaseQuantities", "RidgeLength"), 6);
     }
 
     [Fact]

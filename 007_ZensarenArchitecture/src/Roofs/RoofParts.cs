@@ -93,7 +93,7 @@ public static class RoofParts
             int edge = Enumerable.Range(0, shape.Outline.Count).FirstOrDefault(k =>
                 Vec2.Dot((shape.Outline[(k + 1) % shape.Outline.Count] - shape.Outline[k]).Normalized(), d) > 1 - 1e-6
                 && Vec2.Dot(line.A.Xy - shape.Outline[k], d.Perp) < 0, -1);
-            if (edge >= 0 && r.Roof.Attrs["edges"]?[edge]?["gutter"] is System.Text.Json.Nodes.JsonValue g && g.TryGetValue<bool>(out var on) && !on) continue;
+            if (edge >= 0 && r.Roof.Attrs["edges"] is System.Text.Json.Nodes.JsonArray edges && edge < edges.Count && edges[edge]?["gutter"] is System.Text.Json.Nodes.JsonValue g && g.TryGetValue<bool>(out var on) && !on) continue;
             gutters.Add(new Gutter(line.A, line.B, d.Perp * -1));
         }
         return gutters;

@@ -67,6 +67,7 @@ public static class Rooms
     public static Outline? At(IModelView m, string? storeyId, Vec2 p)
     {
         var segments = new List<(Vec2 A, Vec2 B)>();
+        var footprints = new List<Vec2[]>();
         foreach (var w in m.OfClass("IfcWall"))
         {
             if (Spatial.StoreyOf(m, w.Id)?.Id != storeyId || w.Attrs["start"] is null || PathCurve.Of(w).IsArc) continue;
@@ -79,7 +80,10 @@ public static class Rooms
             a -= d * ((y1 - y0) / 2); b += d * ((y1 - y0) / 2);
             Vec2[] c = [a + d.Perp * y0, b + d.Perp * y0, b + d.Perp * y1, a + d.Perp * y1];
             for (int i = 0; i < 4; i++) segments.Add((c[i], c[(i + 1) % 4]));
+            footprints.Add(c);
         }
+        // A point in a wall is in no room: the wall's own footprint is a face of the walls too.
+        if (footprints.Any(c => Polygon2.Contains(c, p))) return null;
         var cycles = Cycles(segments);
         var outer = cycles.Where(c => Polygon2.SignedArea(c) > 1e-9 && Polygon2.Contains(c, p)).MinBy(c => Polygon2.SignedArea(c));
         if (outer is null) return null;

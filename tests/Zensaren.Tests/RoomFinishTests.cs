@@ -19,6 +19,7 @@ public class RoomFinishTests
         var inner = (await c.Call("addWall", new() { ["points"] = Pts([4, 0], [4, 6]), ["thickness"] = 0.1, ["height"] = 3 }))!["ids"]!;
         await c.Call("addDoor", new() { ["wallId"] = (string)inner[0]!, ["along"] = 3, ["width"] = 0.9, ["height"] = 2.1 });
         Assert.Contains("close no room", await c.Refused("addRoom", new() { ["x"] = 20, ["y"] = 3 }));
+        Assert.Contains("close no room", await c.Refused("addRoom", new() { ["x"] = 4, ["y"] = 1 }));   // in the inner wall
         var west = await c.Call("addRoom", new() { ["x"] = 2, ["y"] = 3 });
         var east = (string)(await c.Call("addRoom", new() { ["x"] = 7, ["y"] = 3 }))!["id"]!;
         Assert.Equal(3.8 * 5.7, (double)west!["area"]!, 6);

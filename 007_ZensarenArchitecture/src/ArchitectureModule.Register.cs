@@ -257,6 +257,7 @@ public sealed partial class ArchitectureModule
                 c["kind"] ??= "window";
                 return (JsonNode)c;
             }).ToArray();
+            if (written.Length == 0) { var none = next.CloneAttrs(); none.Remove("openings"); next = next.With(attrs: none); }
             ctx.Replace(next);
             foreach (var o in written) WriteRoofOpenings(ctx, ctx.Model.Get(roof.Id)!, [.. written.Select(x => x!.DeepClone())], (string)o["id"]!);
         }

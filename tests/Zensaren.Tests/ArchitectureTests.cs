@@ -111,6 +111,9 @@ public class ArchitectureTests
         // Edges given for the first two only: the hip's east end a gable, its ridge running out to the verge (23 to 30.3).
         await c.Call("updateRoof", new() { ["id"] = hip, ["edges"] = JsonNode.Parse("""[{}, {"kind": "gable"}]""") });
         Assert.Equal(7.3, await Q(c, hip, "Qto_RoofBaseQuantities", "RidgeLength"), 6);
+        // An empty list of openings takes the roof window out again.
+        await c.Call("updateRoof", new() { ["id"] = gable, ["openings"] = new JsonArray() });
+        Assert.Equal(await Q(c, gable, "Qto_RoofBaseQuantities", "GrossArea"), await Q(c, gable, "Qto_RoofBaseQuantities", "NetArea"), 6);
     }
 
     [Fact]

@@ -87,7 +87,7 @@ public sealed class EngineDispatcher(Session session, ProjectFiles files, Recove
             var report = files.Save(session, to);
             return (new JsonObject { ["path"] = to, ["warnings"] = new JsonArray([.. report.Warnings.Select(w => (JsonNode?)w)]) }, null);
         }
-        catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException or JsonException or ArgumentException)
         {
             throw new CommandException(e.Message);
         }

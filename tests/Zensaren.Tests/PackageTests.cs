@@ -103,6 +103,7 @@ public class PackageTests
             Assert.Contains("Not a Zensaren project", await c.Refused("project.open", new() { ["path"] = other }));
             File.WriteAllText(Path.Combine(dir, "plain.zensaren"), "hello");
             await c.Refused("project.open", new() { ["path"] = Path.Combine(dir, "plain.zensaren") });
+            Assert.DoesNotContain("engine failed", await c.Refused("project.save", new() { ["path"] = "" }));
             // The session is as it was: its file, and the spot added after the save.
             Assert.Equal(file, (string?)(await c.Call("engine.hello"))!["project"]);
             var terrain = c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["class"] == "IfcGeographicElement")!["id"]!;

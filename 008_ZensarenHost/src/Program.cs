@@ -39,7 +39,7 @@ public static class Program
         int? port;
         try { port = EnginePort.Parse(Arg("--port")); }
         catch (ArgumentException e) { Console.Error.WriteLine("[engine] " + e.Message); return 2; }
-        string userDir = Arg("--user-dir") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Zensaren");
+        string userDir = Arg("--user-dir") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Zensaren");
         Directory.CreateDirectory(userDir);
 
         ExitGuard.Arm();

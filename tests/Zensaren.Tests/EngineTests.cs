@@ -8,10 +8,12 @@ namespace Zensaren.Tests;
 /// The engine as a user reaches it: started, then asked over the WebSocket.
 public class EngineTests
 {
-    static Process StartProcess(string userDir)
+    static Process StartProcess(string userDir, string? home = null)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { typeof(Program).Assembly.Location, "--port", "auto", "--user-dir", userDir }) info.ArgumentList.Add(a);
+        foreach (var a in new[] { typeof(Program).Assembly.Location, "--port", "auto", "--user-dir", userDir }.SkipLast(home is null ? 0 : 2)) info.ArgumentList.Add(a);
+        // Without --user-dir, in a home that has no application-data folder yet.
+        if (home is not null) { info.Environment["HOME"] = home; info.Environment.Remove("XDG_CONFIG_HOME"); info.WorkingDirectory = userDir; }
         var p = Process.Start(info)!;
         p.ErrorDataReceived += (_, _) => { };
         p.BeginErrorReadLine();
@@ -30,12 +32,14 @@ public class EngineTests
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         using var first = StartProcess(dir);
-        using var second = StartProcess(dir);
+        var home = Directory.CreateTempSubdirectory().FullName;
+        using var second = StartProcess(dir, home);
         try
         {
             int a = ReadyPort(first), b = ReadyPort(second);
             Assert.NotEqual(a, b);
             Assert.InRange(Math.Abs(a - b), 1, EnginePort.Count);
+            Assert.True(Directory.Exists(Path.Combine(home, ".config", "Zensaren")));
         }
         finally { first.Kill(); second.Kill(); }
     }

@@ -479,6 +479,8 @@ public sealed partial class EngineHub
                         is { } started && started["run"] is JsonValue v && v.TryGetValue<int>(out int pass))
                     _ = StopAfter(pass, name);
             }
+            // Another rerun may have started between the check above and this run: it waits as above.
+            catch (CommandException e) when (e.Message == ScriptHost.Running && tries++ < 60) { await Task.Delay(1000); continue; }
             catch (CommandException e) { await ScriptNote("err", "„" + name + "” was not run again: " + e.Message); }
             return;
         }

@@ -92,10 +92,18 @@ public class ScriptTests
         await c.Call("script.trust", new() { ["sha256"] = sha });
         Assert.Contains(sha, File.ReadAllText(Path.Combine(engine.UserDir, "scripting-trust.json")));
 
+        // A second trusted script watches the same terrain: both run again, one after the other.
+        var also = (string)(await c.Call("addScript", new() { ["name"] = "also.py", ["code"] = "print('also')", ["watch"] = new JsonObject { ["ids"] = new JsonArray(terrain) } }))!["sha256"]!;
+        await c.Call("script.trust", new() { ["sha256"] = also });
+
         await c.Call("updateTerrain", new() { ["id"] = terrain, ["depth"] = 3 });
-        Assert.Equal("follow regenerated", (string?)c.Output("start")["name"]);
-        Assert.Equal("again\n", (string?)c.Output("out")["text"]);
-        c.Output("done");
+        var seen = new List<string>();
+        for (var done = 0; done < 2;)
+        {
+            var o = (JsonObject)c.Event("script.output")["data"]!;
+            if ((string?)o["type"] == "done") done++; else seen.Add($"{o["type"]}:{o["name"] ?? o["text"]}");
+        }
+        Assert.Equal(["out:again\n", "out:also\n", "start:also regenerated", "start:follow regenerated"], seen.Order());
 
         await c.Call("script.untrust", new() { ["sha256"] = sha });
         await c.Call("updateTerrain", new() { ["id"] = terrain, ["depth"] = 4 });

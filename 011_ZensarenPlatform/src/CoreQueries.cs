@@ -31,14 +31,24 @@ public static class CoreQueries
 
         r.Query("view.marks", (q, a) =>
         {
+            // With no id, the storey's own plan (the first storey's where none is named), at the scale asked.
+            var storeyId = (string?)a["storeyId"] ?? Spatial.Storeys(q.Model).FirstOrDefault()?.Id;
             var view = (string?)a["id"] is { } id
                 ? Views.Find(q.Model, id) ?? q.Model.Get(id) ?? throw new CommandException($"There is no view {id}.")
-                : new Entity("", "ZensarenView", "Plan", new JsonObject
+                : Views.Find(q.Model, "plan:" + storeyId) is { } own ? Scaled(own)
+                    : new Entity("", "ZensarenView", "Plan", new JsonObject
                 {
                     ["kind"] = "plan",
-                    ["storeyId"] = (string?)a["storeyId"] ?? Spatial.Storeys(q.Model).FirstOrDefault()?.Id,
+                    ["storeyId"] = storeyId,
                     ["scale"] = Zensaren.Model.Json.Number(a["scale"]) ?? 100,
                 });
+            Entity Scaled(Entity v)
+            {
+                if (Zensaren.Model.Json.Number(a["scale"]) is not { } scale) return v;
+                var attrs = v.CloneAttrs();
+                attrs["scale"] = scale;
+                return v.With(attrs: attrs);
+            }
             // What the request hides is left out of its marks too, as of its drawing.
             view = ViewHiding.Temporary(q.Model, view, a);
             // The marks are drawn against the view's own drawing: its frame, and the extent of its line-work.

@@ -11,8 +11,8 @@ public class AcrossTests
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
         var stair = (string)(await c.Call("addStair", new() { ["x"] = 1, ["y"] = 1, ["width"] = 1, ["height"] = 3 }))!["id"]!;
-        var bare = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey", ["layers"] = new JsonArray("stairs") }))!["id"]!;
         Assert.Contains((await c.Call("view.marks"))!.AsArray(), m => (string?)m!["element"] == stair);
+        var bare = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey", ["layers"] = new JsonArray("stairs") }))!["id"]!;
         Assert.DoesNotContain((await c.Call("view.marks", new() { ["id"] = bare }))!.AsArray(), m => (string?)m!["element"] == stair);
     }
 }

@@ -80,6 +80,7 @@ public class DraftingTests
         // A text laid in the storey's built-in plan stays in the plan view that becomes the storey's own.
         Assert.Contains("What does the text say", await c.Refused("addText", new() { ["viewId"] = "plan:storey", ["at"] = P(1, 3) }));
         var text = (string)(await c.Call("addText", new() { ["viewId"] = "plan:storey", ["at"] = P(1, 3), ["text"] = "See detail 4", ["leader"] = new JsonArray(P(0, 0), P(0.5, 2)) }))!["id"]!;
+        Assert.Contains((await c.Call("view.marks", new() { ["storeyId"] = "storey" }))!.AsArray(), m => (string?)m!["element"] == text);
         var (w1, _, view) = await Site(c);
         var linear = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(4, 0), P(10, 0)), ["refs"] = new JsonArray(w1, null, w1), ["at"] = P(0, -2) }))!["id"]!;
         Assert.Contains("A radius needs", await c.Refused("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["c"] = P(20, 20) }));

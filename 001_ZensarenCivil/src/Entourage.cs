@@ -33,7 +33,7 @@ public static class Entourage
         return Kinds.FirstOrDefault(k => k.Key == key) ?? Kinds[0];
     }
 
-    /// <summary>A standing box as wide as the kind (a car twice as long), turned by its rotation.</summary>
+    /// <summary>A standing box as wide as the kind (a car twice as long), turned by its rotation; in plan its footprint.</summary>
     public static ElementGeometry? Geometry(Entity e, IModelView m)
     {
         if (e.Attrs["at"] is not JsonArray { Count: >= 2 } at || Json.Number(at[0]) is not { } x || Json.Number(at[1]) is not { } y) return null;
@@ -45,7 +45,7 @@ public static class Entourage
         Vec2[] foot = [c - ux * l - uy * w, c + ux * l - uy * w, c + ux * l + uy * w, c - ux * l + uy * w];
         double z = SiteGround.At(m, c) + (e.NumOrNull("offset") ?? 0);
         return Prism.ExtrudeFootprint(foot, [], z, h, "entourage") is { } s
-            ? new ElementGeometry([new GeometryPart(k.Label, e.Str("color") ?? k.Color, s, null, "body")]) : null;
+            ? new ElementGeometry([new GeometryPart(k.Label, e.Str("color") ?? k.Color, s, null, "body")], [new PlanItem("entourage", true, foot)]) : null;
     }
 
     public static void Register(IModuleRegistry r)

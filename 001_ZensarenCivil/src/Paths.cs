@@ -56,7 +56,11 @@ public static class Paths
                         parts.Add(new GeometryPart("Kerb", Materials.DefaultColor, k, null, "kerb"));
                 }
         }
-        return parts.Count == 0 ? new ElementGeometry([], null, null, ["The path needs two points at least."]) : new ElementGeometry(parts);
+        // In plan, the path drawn by its outline at its half-width, and by its kerbs' outer edge where it has them.
+        var line = PointLists.Xy(e.Attrs["path"]);
+        List<PlanItem> plan = [.. (c.Kerb && c.KerbWidth > 0 ? new[] { w, w + c.KerbWidth } : [w])
+            .Select(h => new PlanItem("path", true, [.. Ditches.Offset(line, h), .. Enumerable.Reverse(Ditches.Offset(line, -h))]))];
+        return parts.Count == 0 ? new ElementGeometry([], null, null, ["The path needs two points at least."]) : new ElementGeometry(parts, plan);
     }
 
     /// <summary>What the path digs out of the ground under it: its whole width and depth, up through the surface.</summary>

@@ -69,20 +69,22 @@ public static class Plantings
         return plants;
     }
 
-    /// <summary>Each plant as a stem under a crown, standing on the ground.</summary>
+    /// <summary>Each plant as a stem under a crown, standing on the ground; in plan its crown's circle at its point, and a zone's contour.</summary>
     public static ElementGeometry? Geometry(Entity e, IModelView m)
     {
         var parts = new List<GeometryPart>();
+        List<PlanItem> plan = IsZone(e) ? [new("zone", true, PointLists.Xy(e.Attrs["contour"]))] : [];
         foreach (var (at, s) in Plants(e))
         {
             double z = SiteGround.At(m, at), r = s.Spread / 2;
+            plan.Add(new("plant", true, ViewMark.Circle(at, r)));
             double stem = s.Kind == "tree" ? s.Height * 0.35 : 0;
             if (stem > 0 && Prism.ExtrudeFootprint(ViewMark.Circle(at, Math.Max(0.05, s.Height / 60), 8), [], z, stem, "stem") is { } trunk)
                 parts.Add(new GeometryPart("Stem", "#6b4e2e", trunk, null, "stem"));
             if (Prism.ExtrudeFootprint(ViewMark.Circle(at, r, 12), [], z + stem, s.Height - stem, "crown") is { } crown)
                 parts.Add(new GeometryPart(s.Name, s.Color, crown, null, "crown"));
         }
-        return new ElementGeometry(parts);
+        return new ElementGeometry(parts, plan);
     }
 
     public static IEnumerable<QuantitySet> Quantities(Entity e, ElementGeometry? g, IModelView m)

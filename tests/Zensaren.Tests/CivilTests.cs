@@ -132,6 +132,9 @@ public class CivilTests
         Assert.True(Quantity(t, "Zensaren_TerrainQuantities", "CutVolume") > 26 * 0.4 * 1);
         // So is the split road's second piece, as the road was.
         Assert.Contains(t.AsArray(), s => (string?)s!["key"] == $"pad:{second}");
+        // The storey's plan draws them by their plan lines: the path's edge 1 m off its line, the road's 3.5 m, the oak's crown 5 m round its point.
+        var seen = (await c.Call("view.drawing", new() { ["storeyId"] = "storey" }))!["pens"]!.AsArray().SelectMany(p => p!["segments"]!.AsArray()).Select(s => s!.ToJsonString()).ToList();
+        Assert.All(new[] { "[2,16],[28,16]", "[2,23.5]", "[25,10]" }, x => Assert.Contains(seen, s => s.Contains(x)));
         foreach (var id in new[] { path, wall, zone, tree })
             Assert.Contains(c.Diffs, d => d["render"]!.AsArray().Any(r => (string?)r!["nodeId"] == id));
     }

@@ -137,7 +137,7 @@ public static class Layout
     /// branches need.</summary>
     public static (int Bends, int Tees) FittingsOf(IModelView m, Entity run)
     {
-        var line = Runs.Centreline(m, run, Runs.SettingOf(m, run), out _);
+        var line = Pipes.Distinct(Runs.Centreline(m, run, Runs.SettingOf(m, run), out _));
         int bends = 0;
         for (int i = 1; i + 1 < line.Count; i++)
         {

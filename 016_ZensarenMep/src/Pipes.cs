@@ -66,6 +66,7 @@ public static class Pipes
     /// each bend's arc. A bend's radius shrinks where a leg is too short to hold it.</summary>
     public static (List<(Vec3, Vec3)> Jobs, List<List<Vec3>> Spots) Fillet(List<Vec3> line, double radius)
     {
+        line = Distinct(line);
         var jobs = new List<(Vec3, Vec3)>();
         var spots = new List<List<Vec3>>();
         Vec3 from = line.Count > 0 ? line[0] : Vec3.Zero;
@@ -98,6 +99,9 @@ public static class Pipes
         if (line.Count > 1) jobs.Add((from, line[^1]));
         return (jobs, spots);
     }
+
+    /// <summary>The line without its repeated points (a double click): they make no leg, and the corner stays.</summary>
+    public static List<Vec3> Distinct(List<Vec3> line) => [.. line.Where((p, i) => i == 0 || (p - line[i - 1]).Length >= 1e-9)];
 
     /// <summary>A polyline offset to its left by the distance, its corners mitred.</summary>
     public static List<Vec2> Offset(List<Vec2> pts, double offset)

@@ -103,6 +103,10 @@ public class MepTests
         var m = engine.Hub.Session.Data;
         Assert.Equal(Runs.Of(m, id).Sum(r => Layout.FittingsOf(m, r).Bends), (int)fittings["bends"]!);
         Assert.Equal(3 + Layout.FittingsOf(m, Get(engine, run)).Bends, (int)fittings["bends"]!);
+        // A corner drawn with a double click keeps its bend, counted and drawn.
+        var twice = (string)(await c.Call("drawRun", new() { ["systemId"] = id, ["points"] = Pts([0, 12], [4, 12], [4, 12], [4, 15]) }))!["id"]!;
+        Assert.Equal(1, Layout.FittingsOf(engine.Hub.Session.Data, Get(engine, twice)).Bends);
+        Assert.Contains(engine.Hub.Session.Geometry(twice)!.Parts, p => p.Name == "Bends");
     }
 
     [Fact]

@@ -134,16 +134,18 @@ public static class Layout
     }
 
     /// <summary>The bends a run turns (each corner of its laid line, drops included) and the tees its
-    /// branches need.</summary>
+    /// branches need, for each of a pair's two pipes.</summary>
     public static (int Bends, int Tees) FittingsOf(IModelView m, Entity run)
     {
-        var line = Pipes.Distinct(Runs.Centreline(m, run, Runs.SettingOf(m, run), out _));
+        var s = Runs.SettingOf(m, run);
+        var line = Pipes.Distinct(Runs.Centreline(m, run, s, out _));
         int bends = 0;
         for (int i = 1; i + 1 < line.Count; i++)
         {
             Vec3 a = line[i] - line[i - 1], b = line[i + 1] - line[i];
             if (a.Length > 1e-9 && b.Length > 1e-9 && Vec3.Cross(a.Normalized(), b.Normalized()).Length > 1e-6) bends++;
         }
-        return (bends, Runs.BranchesOf(m, run.Id).Count());
+        int pipes = s.Pair ? 2 : 1;
+        return (bends * pipes, Runs.BranchesOf(m, run.Id).Count() * pipes);
     }
 }

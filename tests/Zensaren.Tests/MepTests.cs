@@ -43,6 +43,8 @@ public class MepTests
         var r3 = (string)(await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1.5, ["y"] = 0 }))!["id"]!;
         Assert.Contains("A radiator does not sit on a run", await c.Refused("placeNode", new() { ["systemId"] = id, ["role"] = "radiator", ["x"] = 1, ["y"] = 0, ["onRunId"] = run }));
         await c.Call("placeNode", new() { ["systemId"] = id, ["role"] = "valve", ["x"] = 4.5, ["y"] = 0, ["onRunId"] = run });
+        // The paired runs' bends (the boiler's drop, the branch's rise, the rise to the radiator) and the branch's tee, for both pipes.
+        Assert.Equal("{\"bends\":6,\"tees\":2}", (await c.Call("fittings", new() { ["systemId"] = id }))!.ToJsonString());
         var net = (await c.Call("network", new() { ["systemId"] = id }))![0]!;
         Assert.Equal(5, net["nodes"]!.AsArray().Count);
         Assert.Equal(3, net["runs"]!.AsArray().Count);

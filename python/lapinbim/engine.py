@@ -99,6 +99,8 @@ def _listen(sock):
                 continue  # an event
             n = struct.unpack("<i", data[:4])[0]
             header = json.loads(data[4:4 + n])
+            if isinstance(header.get("result"), dict) and isinstance(header["result"].get("payload"), int):
+                header["result"]["payload"] = data[4 + n:]  # the file's bytes, as the engine's result holds them
             with _arrived:
                 if header.get("id") in _replies:
                     _replies[header["id"]] = header

@@ -43,8 +43,9 @@ public class ScriptTests
         await using var engine = await Engine.Start();
         await using var window = await engine.Connect();
         await using var other = await engine.Connect();
-        await window.Call("script.run", new() { ["code"] = "r = call('addTerrain', points=[[0,0,1],[5,0,1],[0,5,2]], name='Scripted')\nprint(r['id'])" });
+        await window.Call("script.run", new() { ["code"] = "r = call('addTerrain', points=[[0,0,1],[5,0,1],[0,5,2]], name='Scripted')\nprint(r['id'])\nprint(call('export.mesh')['payload'][:4].decode())" });
         var id = ((string)window.Output("out")["text"]!).Trim();
+        Assert.Equal("glTF\n", (string?)window.Output("out")["text"]); // a file's bytes reach the script
         Assert.True((bool)window.Output("done")["ok"]!);
         var diff = other.Event("diff");
         Assert.Contains(diff["nodes"]!.AsArray(), n => (string?)n!["id"] == id && (string?)n["name"] == "Scripted");

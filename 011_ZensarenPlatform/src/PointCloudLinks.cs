@@ -720,6 +720,7 @@ public static class PointCloudLinks
             var link = Links.Require(q.Model, (string?)a!["id"])!;
             var units = (string?)a["units"]
                 ?? (string?)(link.Attrs["placement"] as JsonObject)?["units"] ?? "m";
+            CheckPlacement(new JsonObject { ["units"] = units }); // refused as pointcloud.place refuses it, not checked as metres
             var bounds = BoundsOf(link);
             var k = MetresOf(units);
             return new JsonObject

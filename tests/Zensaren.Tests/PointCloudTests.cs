@@ -63,6 +63,7 @@ public class PointCloudTests
         var check = (await c.Call("pointcloud.check", new() { ["id"] = id, ["units"] = "mm" }))!;
         Assert.Equal([0.01, 0.013, 0.004], Numbers(check["size"]));
         Assert.Contains("placed as millimetres", (string?)check["warning"]);
+        Assert.Contains("unit is one of", await c.Refused("pointcloud.check", new() { ["id"] = id, ["units"] = "furlong" }));
     }
 
     [Fact]

@@ -146,7 +146,9 @@ public static partial class Views
     {
         var vis = VisibilityGraphics.Of(q.Model, view);
         var symbols = new List<DrawSymbol>();
-        foreach (var e in q.Model.Entities.Where(e => Generator.SymbolicInPlan.Contains(e.Class) && !vis.Hides(e)))
+        // A storey's plan draws the symbols of what stands on it or on no storey; a site plan all of them.
+        bool On(Entity e) => SitePlans.Of(view) is not null || Spatial.StoreyOf(q.Model, e.Id) is not { } s || s.Id == view.Str("storeyId");
+        foreach (var e in q.Model.Entities.Where(e => Generator.SymbolicInPlan.Contains(e.Class) && !vis.Hides(e) && On(e)))
             foreach (var item in q.Geometry(e.Id)?.Plan ?? [])
                 if (item.Points.Count >= 2)
                     symbols.Add(new DrawSymbol(null, item.Points, item.Closed,

@@ -154,6 +154,10 @@ public sealed class Session : IDeliveries
             .SelectMany(x => Data.RelationsOf(x).Where(r => r.Relating == x && r.Kind is not (Spatial.Contains or Assemblies.Aggregates)));
         var again = near.Concat(beyond)
             .SelectMany(r => r.Related.Prepend(r.Relating)).Distinct().Where(x => !touched.Contains(x) && Data.Get(x) is not null);
+        // A room's finishes lie over the room as its storey's walls close it now, cut by their openings (they
+        // name only their roomId): a change that draws a wall again draws them again.
+        if (touched.Concat(again).Any(x => Data.Get(x)?.Class == "IfcWall"))
+            again = again.Concat(Data.OfClass("ZensarenRoomFinish").Select(e => e.Id)).Distinct().Where(x => !touched.Contains(x));
         foreach (string id in again)
         {
             diff.RenderRemoved.Add(id);

@@ -58,6 +58,10 @@ public class RoomFinishTests
         var up = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
         await c.Call("view.setRange", new() { ["id"] = up, ["look"] = "up" });
         Assert.Equal([(4.05, 9.85)], await Hatched(c, up));
+        // Moving the inner wall draws the room's finishes again for every client, over the narrower room.
+        var tiles = await Finish(c, "walls");
+        await c.Call("move", new() { ["ids"] = new JsonArray((string)inner[0]!), ["by"] = new JsonArray(1, 0) });
+        Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == tiles);
     }
 
     /// The hatches a view's marks draw, each by how far across it reaches.

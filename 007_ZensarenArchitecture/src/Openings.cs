@@ -65,6 +65,13 @@ public static class Openings
     public static WallFrame FrameOf(IModelView m, Entity wall, double along)
     {
         Vec2 s = Walls.Start(wall), dir = (Walls.End(wall) - s).Normalized();
+        // On an arc the frame is the tangent one at that point along it, which it reaches at along.
+        if (PathCurve.Of(wall) is { IsArc: true } arc)
+        {
+            Vec2 p = arc.PointAt(along / arc.Length), u = (p - arc.Centre).Normalized();
+            dir = arc.Rise > 0 ? new Vec2(u.Y, -u.X) : new Vec2(-u.Y, u.X);
+            s = p - dir * along;
+        }
         var bands = Walls.Section(m, wall);
         double z = (Spatial.StoreyOf(m, wall.Id)?.Num("elevation", 0) ?? 0) + wall.Num("baseOffset", 0);
         return new WallFrame(s, dir, dir.Perp, z, bands.Min(b => b.From), bands.Max(b => b.To));
@@ -107,6 +114,13 @@ public static class Openings
     public static double AlongOf(Entity wall, Vec2 p)
     {
         Vec2 s = Walls.Start(wall), d = (Walls.End(wall) - s).Normalized();
+        // On an arc, how far round it from its start (the arc's gap split between its ends).
+        if (PathCurve.Of(wall) is { IsArc: true } arc)
+        {
+            Vec2 a = s - arc.Centre, q = p - arc.Centre;
+            double turn = Math.Atan2(Vec2.Cross(a, q), Vec2.Dot(a, q)) * (arc.Rise > 0 ? -1 : 1);
+            return (turn < arc.Sweep / 2 - Math.PI ? turn + 2 * Math.PI : turn) * arc.Radius;
+        }
         return Vec2.Dot(p - s, d);
     }
 
@@ -119,7 +133,7 @@ public static class Openings
         double w = width ?? spec.Width, h = height ?? spec.Height, s = sill ?? spec.Sill;
         if (!(w > 0.05) || !(h > 0.05)) throw new CommandException("An opening is at least 5 cm wide and high.");
         if (s < 0) throw new CommandException("The sill is below the wall's base.");
-        double length = (Walls.End(wall) - Walls.Start(wall)).Length;
+        double length = PathCurve.Of(wall).Length;
         if (along - w / 2 < -1e-9 || along + w / 2 > length + 1e-9)
             throw new CommandException($"The opening ({w:0.###} m wide at {along:0.###} m) does not fit in the wall, {length:0.###} m long.");
         if (s + h > Walls.HeightOf(m, wall) + 1e-9) throw new CommandException("The opening reaches above the wall's top.");

@@ -45,12 +45,16 @@ public static partial class Walls
         Vec2 Normal(int k) => (axis[Math.Min(n, k + 1)] - axis[Math.Max(0, k - 1)]).Normalized().Perp;
         var parts = new List<GeometryPart>();
         var plan = new List<PlanItem>();
+        // Its openings are cut as on a straight wall, each by its box across the arc where it stands.
+        var cutters = Openings.PlacedOn(m, e.Id).SelectMany(p => Openings.OverlapCutters(m, p)).Select(c => c.Solid).ToList();
+        var booleans = cutters.Count > 0 && (services?.Get<GeometryOptions>()?.CutOpenings ?? true) ? services?.Get<ISolidBooleans>() : null;
+        Solid Cut(Solid s) { try { return booleans?.Difference(s, cutters, s.Tag) ?? s; } catch (InvalidOperationException) { return s; } }
         foreach (var band in Section(m, e))
         {
             if (band.To - band.From <= 1e-9 || LayerSpan(band, h) is not { } span) continue;
             var outline = axis.Select((p, k) => p + Normal(k) * band.From).Concat(axis.Select((p, k) => p + Normal(k) * band.To).Reverse()).ToList();
             if (Prism.ExtrudeFootprint(outline, z + span.Item1, span.Item2 - span.Item1, band.Name) is { } s)
-                parts.Add(new GeometryPart(band.Name, Materials.ColorOf(m, band.Material), s, band.Material, $"layer:{band.Index}"));
+                parts.Add(new GeometryPart(band.Name, Materials.ColorOf(m, band.Material), Cut(s), band.Material, $"layer:{band.Index}"));
             plan.Add(new PlanItem("cut", true, outline));
         }
         return new ElementGeometry(parts, plan, [new Vec3(curve.A.X, curve.A.Y, z), new Vec3(curve.B.X, curve.B.Y, z)]);

@@ -205,6 +205,11 @@ public class ArchitectureTests
         var arc = (string)(await c.Call("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(2), ["thickness"] = 0.2 }))!["ids"]![0]!;
         Assert.Equal(2 * Math.PI, await Q(c, arc, "Qto_WallBaseQuantities", "Length"), 6);
         Assert.Equal(2 * Math.PI * 0.2 * 3, await Q(c, arc, "Qto_WallBaseQuantities", "NetVolume"), 2);
+        // A window clicked on the arc's middle stands π round it and a door past the chord's 4 m fits: both cut the arc.
+        await c.Call("addWindow", new() { ["wallId"] = arc, ["x"] = 32, ["y"] = 2.05, ["width"] = 0.6, ["height"] = 1, ["sill"] = 1 });
+        Assert.Equal(Math.PI, (double)c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["class"] == "IfcOpeningElement")!["attrs"]!["along"]!, 6);
+        await c.Call("addDoor", new() { ["wallId"] = arc, ["along"] = 5.5, ["width"] = 0.9, ["height"] = 2.1 });
+        Assert.Equal(2 * Math.PI * 0.2 * 3 - (0.6 + 0.9 * 2.1) * 0.2, await Q(c, arc, "Qto_WallBaseQuantities", "NetVolume"), 2);
         Assert.Contains("at most half its chord", await c.Refused("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(3) }));
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));

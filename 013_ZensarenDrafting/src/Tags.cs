@@ -314,7 +314,7 @@ public static partial class Tags
         r.Command("updateTag", "Change tag", (c, a) =>
         {
             var modelView = c.Model;
-            var e = modelView.Get((string)a["id"]) ?? throw new CommandException("Which tag?");
+            var e = modelView.Get((string)a["id"] ?? "") ?? throw new CommandException("Which tag?");
             var kind = a["kind"] is { } k ? (string)k : e.Str("kind") ?? "tag";
             var ags = e.Str("ags");
             // The edit goes into a deep copy that keeps the id and name, so the old entity stays

@@ -55,6 +55,7 @@ public class DraftingTests
         var t1 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w1, ["field"] = "{name}", ["arrowSide"] = 0 }))!["id"]!;
         var t2 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w2, ["field"] = "height", ["at"] = P(2, 10) }))!["id"]!;
         await c.Call("updateTag", new() { ["id"] = t2, ["field"] = "name", ["leaderShape"] = "elbow" });
+        Assert.Contains("Which tag", await c.Refused("updateTag", new() { ["field"] = "name" }));
         Assert.Contains("Which element", await c.Refused("drafting.tagFields", new() { ["element"] = "nothing" }));
         var fields = (await c.Call("drafting.tagFields", new() { ["element"] = w2 }))!.AsArray();
         Assert.Equal("2", (string?)fields.Single(f => (string?)f!["field"] == "height")!["value"]);

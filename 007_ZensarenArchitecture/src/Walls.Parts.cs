@@ -49,13 +49,26 @@ public static partial class Walls
         var cutters = Openings.PlacedOn(m, e.Id).SelectMany(p => Openings.OverlapCutters(m, p)).Select(c => c.Solid).ToList();
         var booleans = cutters.Count > 0 && (services?.Get<GeometryOptions>()?.CutOpenings ?? true) ? services?.Get<ISolidBooleans>() : null;
         Solid Cut(Solid s) { try { return booleans?.Difference(s, cutters, s.Tag) ?? s; } catch (InvalidOperationException) { return s; } }
+        // Its plan is broken where its openings pass through it, on each face where the opening's box crosses that face.
+        var gaps = Openings.PlacedOn(m, e.Id).Where(Openings.RoughRequested).OrderBy(p => p.Along).ToList();
+        Vec2 On(double u, double y) => Openings.FrameOf(m, e, u).At(u, y, 0).Xy;
+        double Past(Openings.Placed p, double y, int side) => Math.Clamp(p.Along + side * curve.Radius * Math.Asin(Math.Min(1, p.Width / 2 / (On(p.Along, y) - curve.Centre).Length)), 0, curve.Length);
+        List<Vec2> Face(double y, double from, double to) => [On(from, y), .. Enumerable.Range(1, n - 1).Select(k => k * curve.Length / n).Where(u => u > from && u < to).Select(u => On(u, y)), On(to, y)];
         foreach (var band in Section(m, e))
         {
             if (band.To - band.From <= 1e-9 || LayerSpan(band, h) is not { } span) continue;
             var outline = axis.Select((p, k) => p + Normal(k) * band.From).Concat(axis.Select((p, k) => p + Normal(k) * band.To).Reverse()).ToList();
             if (Prism.ExtrudeFootprint(outline, z + span.Item1, span.Item2 - span.Item1, band.Name) is { } s)
                 parts.Add(new GeometryPart(band.Name, Materials.ColorOf(m, band.Material), Cut(s), band.Material, $"layer:{band.Index}"));
-            plan.Add(new PlanItem("cut", true, outline));
+            if (gaps.Count == 0) { plan.Add(new PlanItem("cut", true, outline)); continue; }
+            var (from, fromTo) = (0.0, 0.0);
+            foreach (var p in gaps.Append(null))
+            {
+                double to = p is null ? curve.Length : Past(p, band.From, -1), toTo = p is null ? curve.Length : Past(p, band.To, -1);
+                if (to > from + 1e-9 && toTo > fromTo + 1e-9)
+                    plan.Add(new PlanItem("cut", true, [.. Face(band.From, from, to), .. Enumerable.Reverse(Face(band.To, fromTo, toTo))]));
+                if (p is not null) (from, fromTo) = (Math.Max(from, Past(p, band.From, 1)), Math.Max(fromTo, Past(p, band.To, 1)));
+            }
         }
         return new ElementGeometry(parts, plan, [new Vec3(curve.A.X, curve.A.Y, z), new Vec3(curve.B.X, curve.B.Y, z)]);
     }

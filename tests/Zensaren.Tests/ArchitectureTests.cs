@@ -210,6 +210,9 @@ public class ArchitectureTests
         Assert.Equal(Math.PI, (double)c.Diffs.SelectMany(d => d["nodes"]!.AsArray()).Last(n => (string?)n!["class"] == "IfcOpeningElement")!["attrs"]!["along"]!, 6);
         await c.Call("addDoor", new() { ["wallId"] = arc, ["along"] = 5.5, ["width"] = 0.9, ["height"] = 2.1 });
         Assert.Equal(2 * Math.PI * 0.2 * 3 - (0.6 + 0.9 * 2.1) * 0.2, await Q(c, arc, "Qto_WallBaseQuantities", "NetVolume"), 2);
+        // Its plan cut (the IFC's plan annotation) breaks at both as a straight wall's does, where the window's box crosses its faces.
+        var cut = engine.Hub.Session.Geometry(arc)!.Plan;
+        Assert.Equal((3, 31.7), (cut.Count, Math.Round(cut[0].Points.Max(p => p.X), 6)));
         Assert.Contains("at most half its chord", await c.Refused("addWall", new() { ["points"] = Pts([30, 0], [34, 0]), ["arcs"] = new JsonArray(3) }));
         Assert.Contains("no corner style", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [4, 0]), ["join"] = "glued" }));
         Assert.Contains("shorter than", await c.Refused("addWall", new() { ["points"] = Pts([0, 0], [0.001, 0]) }));

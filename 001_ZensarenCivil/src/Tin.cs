@@ -84,7 +84,15 @@ public sealed class Tin(IReadOnlyList<Vec3> points, IReadOnlyList<(int A, int B,
         foreach (int p in ids.OrderBy(i => pts[i].X).ThenBy(i => pts[i].Y))
         {
             Vec2 q = all[p];
-            var bad = tris.Where(t => (q - t.Centre).Length * (q - t.Centre).Length < t.R2 * (1 + 1e-12)).ToList();
+            // The triangles whose circle holds the point are taken out by the scan that finds them, in
+            // their order; a search of the found ones for every triangle cost seconds on a large survey.
+            var bad = new List<(int A, int B, int C, Vec2 Centre, double R2)>();
+            tris.RemoveAll(t =>
+            {
+                bool inside = (q - t.Centre).Length * (q - t.Centre).Length < t.R2 * (1 + 1e-12);
+                if (inside) bad.Add(t);
+                return inside;
+            });
             var edges = new Dictionary<(int, int), int>();
             foreach (var t in bad)
                 foreach (var e in new[] { (t.A, t.B), (t.B, t.C), (t.C, t.A) })
@@ -92,7 +100,6 @@ public sealed class Tin(IReadOnlyList<Vec3> points, IReadOnlyList<(int A, int B,
                     var key = e.Item1 < e.Item2 ? e : (e.Item2, e.Item1);
                     edges[key] = edges.GetValueOrDefault(key) + 1;
                 }
-            tris.RemoveAll(bad.Contains);
             foreach (var t in bad)
                 foreach (var (a, b) in new[] { (t.A, t.B), (t.B, t.C), (t.C, t.A) })
                     if (edges[a < b ? (a, b) : (b, a)] == 1 && Math.Abs(Vec2.Cross(all[b] - all[a], q - all[a])) > 1e-14)

@@ -310,7 +310,11 @@ public class ExchangeTests
             await c.Call("structure.addColumn", new() { ["x"] = 6, ["y"] = 0, ["section"] = new JsonObject { ["kind"] = "circle", ["diameter"] = 0.4 } });
             await c.Call("structure.addBeam", new() { ["x1"] = 0, ["y1"] = 0, ["x2"] = 6, ["y2"] = 0 });
             await c.Call("structure.addPadFooting", new() { ["x"] = 0, ["y"] = 0 });
+            await c.Call("structure.addColumn", new() { ["x"] = 0, ["y"] = 5, ["section"] = new JsonObject { ["kind"] = "I", ["width"] = 0.2, ["depth"] = 0.4, ["web"] = 0.01, ["flange"] = 0.015 } });
             text = (string)(await c.Call("export.ifc"))!["text"]!;
+            // An I column is swept from its I profile (its fine body), not written as its outline's box.
+            var i = StepFile.Parse(text).OfType("IFCISHAPEPROFILEDEF").Single();
+            Assert.Single(StepFile.Parse(text).OfType("IFCEXTRUDEDAREASOLID"), x => x[0] is StepRef r && r.Id == i.Id);
         }
         await using (var engine = await Engine.Start())
         {

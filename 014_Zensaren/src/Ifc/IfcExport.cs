@@ -48,7 +48,7 @@ public static partial class IfcExport
             if (e.Class == "IfcSpace") { Space(e); return; }
             // An element reached again, for example through a host, is written only once.
             if (written.ContainsKey(e.Id)) return;
-            var geo = prepared ?? agi.Geometry(e.Id, new GeometryOptions(facets: false, makers: false));
+            var geo = prepared ?? agi.Geometry(e.Id, new GeometryOptions(facets: false, makers: false) { Fine = true });
             var ownParts = (geo?.Parts ?? []).Where(p => p.Solid.Faces.Length > 0).ToList();
             var host = e.Class != "IfcOpeningElement" ? m.RelatingOf(e.Id, "IfcRelVoidsElement") : null;
             if (ownParts.Count == 0)

@@ -234,6 +234,10 @@ public class ExchangeTests
             var done = (await c.Call("export.ifc", new() { ["schema"] = schema }))!;
             var f = StepFile.Parse((string)done["text"]!);
             Assert.StartsWith(schema, f.Schema);
+            // Every #ref names an entity of the file, and the products carry their nine attributes.
+            static IEnumerable<StepRef> Refs(IEnumerable<object?> a) => a.SelectMany<object?, StepRef>(v => v switch { StepRef r => [r], List<object> l => Refs(l), _ => [] });
+            Assert.All(f.Entities.SelectMany(x => Refs(x.Args)), r => Assert.NotNull(f.Get(r)));
+            Assert.All(f.Entities.Where(x => x.Type is "IFCWALL" or "IFCCOLUMN" or "IFCBEAM" or "IFCSLAB" or "IFCPAVEMENT"), x => Assert.Equal(9, x.Args.Count));
             var column = f.OfType("IFCCOLUMN").Single();
             Assert.Single(f.OfType("IFCBEAM"));
             Assert.Equal(5, (int)done["elements"]!);                       // terrain, path, wall, column, beam

@@ -13,6 +13,6 @@ public sealed class RecognitionContext(IServices services)
     public IDictionary<string, string> TypeIds { get; } = new Dictionary<string, string>();
     public ICollection<string> CreatedTypes { get; } = new List<string>();
 
-    /// <summary>Notes an element left as the file gave it, and why.</summary>
-    public void Skip(string reason) => Notes.Add("Kept as the file has it: " + reason + ".");
+    /// <summary>Notes an element the import leaves out, and why.</summary>
+    public void Skip(string reason) => Notes.Add("Not imported: " + reason + ".");
 }

@@ -199,6 +199,10 @@ public class DraftingTests
         Assert.Equal(3, Args.PointOf(turned["at"]).X, 9);
         Assert.Equal(1, Args.PointOf(turned["at"]).Y, 9);
         Assert.Equal("[2,1]", turned["hold"]!.ToJsonString());
+        // In a south elevation that wall's shift north is seen edge-on: the moved tag does not take it.
+        m = m.Put(new Entity("v", Views.Class, "South", new JsonObject { ["kind"] = "elevation", ["direction"] = "south" }));
+        var seen = AnnotationPlacement.Carry(m, tag.With(attrs: new JsonObject { ["element"] = "w", ["viewId"] = "v", ["at"] = P(2, -1), ["hold"] = P(2, 0) }), Placement2D.Of(new Vec2(1, 0), 0, default, false, 0), new HashSet<string>());
+        Assert.Equal("[3,-1]", seen["at"]!.ToJsonString());
         // A mirrored arc runs the other way round: its ends trade places.
         var arc = (Arc)AnnotationPlacement.Map(new Arc(new Vec2(0, 0), 1, 0, Math.PI / 2), mirror);
         Assert.Equal(Math.PI / 2, arc.Start, 9);

@@ -84,8 +84,10 @@ public sealed class AnnotationPlacement : IElementPlacement
                 break;
             case "TAG" or "LEGEND":
                 // A tag that has followed its element since it was tagged moves from where it is drawn.
+                // In a section or elevation the element's shift is seen across the view's look, as the tag is drawn.
+                var look = Views.Find(m, (string?)a["viewId"] ?? "") is { } tv ? Views.Look(tv) : null;
                 if ((string?)a["element"] is string fe && !TagHold.Moves(m, fe, moving) && m.Get(fe) is { } held
-                    && TagHold.Follow(m, e, held, new(1, 0, 0), new(0, 1, 0), true) is { } follow && TagHold.PointOf(held) is { } now)
+                    && TagHold.Follow(m, e, held, look is { } l ? new(l.Y, -l.X, 0) : new(1, 0, 0), look is null ? new(0, 1, 0) : new(0, 0, 1), look is null) is { } follow && TagHold.PointOf(held) is { } now)
                 {
                     foreach (var key in new[] { "at", "elbow", "end" }) if (a[key] is JsonArray) a[key] = J(follow(P(a[key]!)));
                     a["hold"] = J(now);

@@ -26,10 +26,10 @@ public static class TagHold
     }
 
     /// <summary>The shift that carries the tag's points with its element, seen in the view along
-    /// <paramref name="right"/> and <paramref name="up"/>; null when the tag holds nothing or its element is gone.</summary>
-    public static Func<Vec2, Vec2>? Follow(IModelView m, Entity tag, Entity? e, Vec3 right, Vec3 up, bool plan, Func<string, ElementGeometry?>? geometry = null)
+    /// <paramref name="right"/> and <paramref name="up"/>; null when the tag holds nothing or its element is gone. A door or window stands where its hole is, as the walls' openings give it.</summary>
+    public static Func<Vec2, Vec2>? Follow(IModelView m, Entity tag, Entity? e, Vec3 right, Vec3 up, bool plan, Func<string, ElementGeometry?>? geometry = null, IServices? services = null)
     {
-        if (e is null || Args.TryPoint(tag.Attrs["hold"]) is not { } was || PointOf(e) is not { } now) return null;
+        if (e is null || Args.TryPoint(tag.Attrs["hold"]) is not { } was || (PointOf(e) ?? Tags.FillPoint(m, e, services)) is not { } now) return null;
         var d = now - was;
         if (d.Length < 1e-9) return null;
         var shift = plan ? d : new Vec2(d.X * right.X + d.Y * right.Y, d.X * up.X + d.Y * up.Y);

@@ -17,7 +17,7 @@ public static partial class Tags
         m.Get(element ?? "") is { } e && (TagHold.PointOf(e) ?? FillPoint(m, e, services)) is { } p ? J(p) : null;
 
     /// <summary>A door's or window's place: the middle of the hole it fills, as the walls' openings give it.</summary>
-    static Vec2? FillPoint(IModelView m, Entity e, IServices? services) =>
+    internal static Vec2? FillPoint(IModelView m, Entity e, IServices? services) =>
         services?.All<IWallOpenings>().SelectMany(s => s.Openings(m)).FirstOrDefault(o => o.FillId == e.Id) is { } o ? ((o.Left + o.Right) * 0.5).Xy : null;
 
     /// <summary>A plan point as the view draws it: a section or an elevation writes it across from its line's

@@ -232,7 +232,7 @@ public static partial class Tags
         // style still wins.
         var style = Standards.ResolveText(c.Book, p);                           // the tag's own text style still beats the type's
         // a tag's points follow its element as the element moves
-        var follow = TagHold.Follow(c.Model, t, e, c.Frame.Right, c.Frame.Up, c.Kind == "plan", c.Geometry);
+        var follow = TagHold.Follow(c.Model, t, e, c.Frame.Right, c.Frame.Up, c.Kind == "plan", c.Geometry, c.Services);
         // Without a follow function the points stay where they were stored.
         Vec2? Followed(Vec2? a) => a is { } p && follow is not null ? follow(p) : a;
         // Build-up tags leave here, before any at, lines or leader are worked out, so none of that

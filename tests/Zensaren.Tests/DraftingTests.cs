@@ -104,7 +104,7 @@ public class DraftingTests
         await using var c = await engine.Connect();
         var layers = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.24, ["core"] = true }, new JsonObject { ["material"] = "Insulation", ["thickness"] = 0.1 });
         var wall = (string)(await c.Call("addWall", new() { ["points"] = new JsonArray(P(0, 0), P(10, 0)), ["layers"] = layers }))!["ids"]![0]!;
-        await c.Call("addDoor", new() { ["wallId"] = wall, ["along"] = 3, ["width"] = 1, ["height"] = 2.1 });
+        var door = (string)(await c.Call("addDoor", new() { ["wallId"] = wall, ["along"] = 3, ["width"] = 1, ["height"] = 2.1 }))!["id"]!;
         await c.Call("addWindow", new() { ["wallId"] = wall, ["along"] = 7, ["width"] = 1.2, ["height"] = 1.4, ["sill"] = 0.9 });
         var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
         var dim = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["at"] = P(0, -2), ["o.openingHeight"] = "hp",
@@ -120,6 +120,11 @@ public class DraftingTests
         Assert.Equal(["2500", "1000", "h=2100", "2900", "1200", "h=1400", "p=900", "2400"], Texts(Mark(marks, dim)));
         Assert.Equal(["1000", "2100", "2900", "1200", "1400"], Texts(Mark(marks, plain)));
         Assert.Contains("• Insulation: 100 mm", Texts(Mark(marks, tag)));
+        // A door's tag in an elevation follows the door when its wall moves.
+        var north = (string)(await c.Call("view.create", new() { ["kind"] = "elevation", ["direction"] = "north" }))!["id"]!;
+        var doorTag = (string)(await c.Call("addTag", new() { ["viewId"] = north, ["element"] = door, ["field"] = "name" }))!["id"]!;
+        await c.Call("move", new() { ["ids"] = new JsonArray(wall), ["by"] = P(2, 5) });
+        Assert.Equal("[5,0]", Mark(await Marks(c, north), doorTag)["data"]!["end"]!.ToJsonString());
     }
 
     [Fact]

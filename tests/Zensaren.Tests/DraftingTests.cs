@@ -176,6 +176,11 @@ public class DraftingTests
         Assert.Equal("[2,-25]", Mark(marks, (string)copies[1]!)["texts"]![0]!["at"]!.ToJsonString());
         Assert.Equal("[0,-30]", Mark(marks, (string)copies[2]!)["data"]!["at"]!.ToJsonString());
         Assert.Equal(["10000"], Texts(Mark(marks, (string)copies[2]!)));
+        // Moved with one of the walls it holds on, a dimension's end on that wall follows it; the end on the other stays.
+        var w3 = (string)(await c.Call("addWall", new() { ["points"] = new JsonArray(P(-1, 5), P(-1, 15)) }))!["ids"]![0]!;
+        var held = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(-1, 8), P(10, 0)), ["refs"] = new JsonArray(w3, w1), ["at"] = P(0, 20), ["dir"] = P(1, 0) }))!["id"]!;
+        await c.Call("move", new() { ["ids"] = new JsonArray(w3, held), ["by"] = P(-2, 0) });
+        Assert.Equal(["13000"], Texts(Mark(await Marks(c, view), held)));
     }
 
     [Fact]

@@ -116,7 +116,10 @@ public sealed class AnnotationPlacement : IElementPlacement
                 // A linear dimension follows its feature points: a held end's point follows its moved
                 // element, and a free end's point is carried with the rest.
                 if (Dimensions.IsLinear(e) && Held(e, t, moving) is { } d)
+                {
                     a["at"] = J(P(a["at"]!) + d);
+                    Dimensions.Write(a, [.. Dimensions.Stations(e).Select(s => (s.Ref is { } r && !moving.Contains(r.Element) ? s.Point : t.Point(s.Point), s.Ref))], null);
+                }
                 else if (Dimensions.IsLinear(e))
                 {
                     var stations = Dimensions.Stations(e).Select(s => (t.Point(s.Point),

@@ -18,9 +18,9 @@ public static partial class Tags
 {
     /// <summary>A tag's text in field <paramref name="field"/>; a blank field reads as the
     /// element's mark.</summary>
-    public static string Text(IModelView m, Entity e, string field, string units = "mm")
+    public static string Text(IModelView m, Entity e, string field, string units = "mm", Func<string, double?> more = null)
         => TagText.Value(m, e, string.IsNullOrWhiteSpace(field) ? "mark" : field, null,
-            units, null);
+            units, more);
 
     /// <summary>A typed field with its wire spelling's wrapper off (what a tag line stores);
     /// null when nothing is there.</summary>
@@ -56,7 +56,7 @@ public static partial class Tags
         // An empty template on the tag counts as none, so the type's template applies.
         var template = tag.Str("template") is { Length: > 0 } t ? t : type?.Template;
         var lines = (template is null
-                ? new[] { Text(m, e, tag.Str("field") ?? "mark", units) ?? "" }
+                ? new[] { Text(m, e, tag.Str("field") ?? "mark", units, more) ?? "" }
                 : TagText.Lines(template, m, e, null, units, more))
             .Where(l => l.Length > 0).ToList();
         // Lines that are blank after templating are dropped. If all of them drop, "?" is shown so

@@ -70,6 +70,9 @@ public class DraftingTests
         var m2 = Mark(marks, t2);
         Assert.Equal(["Retaining wall 2"], Texts(m2));
         Assert.Equal("elbow", (string?)m2["data"]!["shape"]);
+        // A quantity the fields offer is written by a tag's field as by a template.
+        var t3 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w2, ["field"] = "Length" }))!["id"]!;
+        Assert.Equal(["10"], Texts(Mark(await Marks(c, view), t3)));
     }
 
     [Fact]

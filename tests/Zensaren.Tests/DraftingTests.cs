@@ -70,6 +70,9 @@ public class DraftingTests
         var m2 = Mark(marks, t2);
         Assert.Equal(["Retaining wall 2"], Texts(m2));
         Assert.Equal("elbow", (string?)m2["data"]!["shape"]);
+        // A quantity the fields offer is written by a tag's field as by a template.
+        var t3 = (string)(await c.Call("addTag", new() { ["viewId"] = view, ["element"] = w2, ["field"] = "Length" }))!["id"]!;
+        Assert.Equal(["10"], Texts(Mark(await Marks(c, view), t3)));
     }
 
     [Fact]
@@ -104,7 +107,7 @@ public class DraftingTests
         await using var c = await engine.Connect();
         var layers = new JsonArray(new JsonObject { ["material"] = "Brick", ["thickness"] = 0.24, ["core"] = true }, new JsonObject { ["material"] = "Insulation", ["thickness"] = 0.1 });
         var wall = (string)(await c.Call("addWall", new() { ["points"] = new JsonArray(P(0, 0), P(10, 0)), ["layers"] = layers }))!["ids"]![0]!;
-        await c.Call("addDoor", new() { ["wallId"] = wall, ["along"] = 3, ["width"] = 1, ["height"] = 2.1 });
+        var door = (string)(await c.Call("addDoor", new() { ["wallId"] = wall, ["along"] = 3, ["width"] = 1, ["height"] = 2.1 }))!["id"]!;
         await c.Call("addWindow", new() { ["wallId"] = wall, ["along"] = 7, ["width"] = 1.2, ["height"] = 1.4, ["sill"] = 0.9 });
         var view = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey" }))!["id"]!;
         var dim = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["at"] = P(0, -2), ["o.openingHeight"] = "hp",
@@ -120,6 +123,11 @@ public class DraftingTests
         Assert.Equal(["2500", "1000", "h=2100", "2900", "1200", "h=1400", "p=900", "2400"], Texts(Mark(marks, dim)));
         Assert.Equal(["1000", "2100", "2900", "1200", "1400"], Texts(Mark(marks, plain)));
         Assert.Contains("• Insulation: 100 mm", Texts(Mark(marks, tag)));
+        // A door's tag in an elevation follows the door when its wall moves.
+        var north = (string)(await c.Call("view.create", new() { ["kind"] = "elevation", ["direction"] = "north" }))!["id"]!;
+        var doorTag = (string)(await c.Call("addTag", new() { ["viewId"] = north, ["element"] = door, ["field"] = "name" }))!["id"]!;
+        await c.Call("move", new() { ["ids"] = new JsonArray(wall), ["by"] = P(2, 5) });
+        Assert.Equal("[5,0]", Mark(await Marks(c, north), doorTag)["data"]!["end"]!.ToJsonString());
     }
 
     [Fact]
@@ -171,6 +179,11 @@ public class DraftingTests
         Assert.Equal("[2,-25]", Mark(marks, (string)copies[1]!)["texts"]![0]!["at"]!.ToJsonString());
         Assert.Equal("[0,-30]", Mark(marks, (string)copies[2]!)["data"]!["at"]!.ToJsonString());
         Assert.Equal(["10000"], Texts(Mark(marks, (string)copies[2]!)));
+        // Moved with one of the walls it holds on, a dimension's end on that wall follows it; the end on the other stays.
+        var w3 = (string)(await c.Call("addWall", new() { ["points"] = new JsonArray(P(-1, 5), P(-1, 15)) }))!["ids"]![0]!;
+        var held = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(-1, 8), P(10, 0)), ["refs"] = new JsonArray(w3, w1), ["at"] = P(0, 20), ["dir"] = P(1, 0) }))!["id"]!;
+        await c.Call("move", new() { ["ids"] = new JsonArray(w3, held), ["by"] = P(-2, 0) });
+        Assert.Equal(["13000"], Texts(Mark(await Marks(c, view), held)));
     }
 
     [Fact]
@@ -199,6 +212,10 @@ public class DraftingTests
         Assert.Equal(3, Args.PointOf(turned["at"]).X, 9);
         Assert.Equal(1, Args.PointOf(turned["at"]).Y, 9);
         Assert.Equal("[2,1]", turned["hold"]!.ToJsonString());
+        // In a south elevation that wall's shift north is seen edge-on: the moved tag does not take it.
+        m = m.Put(new Entity("v", Views.Class, "South", new JsonObject { ["kind"] = "elevation", ["direction"] = "south" }));
+        var seen = AnnotationPlacement.Carry(m, tag.With(attrs: new JsonObject { ["element"] = "w", ["viewId"] = "v", ["at"] = P(2, -1), ["hold"] = P(2, 0) }), Placement2D.Of(new Vec2(1, 0), 0, default, false, 0), new HashSet<string>());
+        Assert.Equal("[3,-1]", seen["at"]!.ToJsonString());
         // A mirrored arc runs the other way round: its ends trade places.
         var arc = (Arc)AnnotationPlacement.Map(new Arc(new Vec2(0, 0), 1, 0, Math.PI / 2), mirror);
         Assert.Equal(Math.PI / 2, arc.Start, 9);

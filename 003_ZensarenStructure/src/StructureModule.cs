@@ -14,9 +14,9 @@ public sealed class StructureModule : IZensarenModule
 
     public void Register(IModuleRegistry r)
     {
-        r.Geometry("IfcColumn", Columns.Geometry);
+        r.Geometry("IfcColumn", (e, m, s) => StoredBodies.Has(e) ? StoredBodies.Geometry(e, m, s) : Columns.Geometry(e, m, s));
         r.Quantities("IfcColumn", Columns.Quantities);
-        r.Geometry("IfcBeam", Beams.Geometry);
+        r.Geometry("IfcBeam", (e, m, s) => StoredBodies.Has(e) ? StoredBodies.Geometry(e, m, s) : Beams.Geometry(e, m, s));
         r.Quantities("IfcBeam", Beams.Quantities);
         r.Geometry("IfcFooting", (e, m, s) => e.PredefinedType == "STRIP_FOOTING" ? StripFootings.Geometry(e, m, s) : PadFootings.Geometry(e, m, s));
         r.Quantities("IfcFooting", (e, g, m) => e.PredefinedType == "STRIP_FOOTING" ? StripFootings.Quantities(e, g, m) : PadFootings.Quantities(e, g, m));

@@ -51,6 +51,16 @@ public class StructureTests
         // The pad follows the column standing on it: moved, the column's change draws the pad again.
         await c.Call("move", new() { ["ids"] = new JsonArray(a["id"]!.DeepClone()), ["by"] = new JsonArray(0.3, 0.2) });
         Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == pad);
+        // Members kept as their file gave them (a 1 × 1 × 2 m box, a 1 × 1 × 0.5 m one) are drawn with those bodies.
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bodies.json");
+        const string box = "\"triangles\":[[0,2,1],[0,3,2],[4,5,6],[4,6,7],[0,1,5],[0,5,4],[1,2,6],[1,6,5],[2,3,7],[2,7,6],[3,0,4],[3,4,7]]";
+        File.WriteAllText(file, """
+            {"format":"zensaren-workspace","entities":[{"id":"c1","class":"IfcColumn","name":"C","attrs":{"body":{"vertices":[[2,0,0],[3,0,0],[3,1,0],[2,1,0],[2,0,2],[3,0,2],[3,1,2],[2,1,2]],BOX}}},
+            {"id":"b1","class":"IfcBeam","name":"B","attrs":{"body":{"vertices":[[4,0,0],[5,0,0],[5,1,0],[4,1,0],[4,0,0.5],[5,0,0.5],[5,1,0.5],[4,1,0.5]],BOX}}}]}
+            """.Replace("BOX", box));
+        await c.Call("project.open", new() { ["path"] = file });
+        Assert.Equal(2, Quantity((await c.Call("quantities", new() { ["id"] = "c1" }))!, "NetVolume"), 6);
+        Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == "b1");
     }
 
 

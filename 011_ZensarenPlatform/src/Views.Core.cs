@@ -20,7 +20,7 @@ public static partial class Views
     public static Entity? Find(IModelView m, string id)
     {
         if (m.Get(id) is { } e) return e.Class == Class || PaperViews.Is(e) ? e : null;
-        if (id == "3d") return new Entity("3d", Class, "3D", new JsonObject { ["kind"] = "3d" });
+        if (id == "3d") return GraphicsSets.As3dView(m);
         if (!id.StartsWith("plan:", StringComparison.Ordinal) || m.Get(id[5..]) is not { Class: Spatial.Storey } storey) return null;
         return StoreyPlans.Of(m, storey.Id) ?? new Entity(id, Class, storey.Name, new JsonObject
         {

@@ -100,6 +100,9 @@ public class ViewTests
         await c.Call("view.setStoreys", new() { ["id"] = plan, ["mode"] = "all", ["halftone"] = true });
         Assert.Contains("home, some or all", await c.Refused("view.setStoreys", new() { ["id"] = plan, ["mode"] = "few" }));
         await c.Call("view.setStoreys", new() { ["id"] = "3d", ["mode"] = "some", ["ids"] = new JsonArray("storey") });
+        // The shared 3D view saved as one of its own keeps the storeys it shows.
+        var saved = (string)(await c.Call("view.duplicate", new() { ["id"] = "3d" }))!["id"]!;
+        Assert.Equal("some", (string?)c.Diffs[^1]["nodes"]!.AsArray().Single(n => (string?)n!["id"] == saved)!["attrs"]!["graphics"]!["storeys"]!["mode"]);
         Assert.Contains("its own level", await c.Refused("view.setUnderlay", new() { ["id"] = plan, ["storeyId"] = "storey" }));
         await c.Call("view.setUnderlay", new() { ["id"] = plan });
         Assert.Equal(plan, (string?)(await c.Call("view.setOrientation", new() { ["id"] = plan, ["angle"] = 30 }))!["id"]);

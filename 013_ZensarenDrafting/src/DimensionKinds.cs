@@ -162,35 +162,8 @@ public static class DimensionKinds
             void TextAt(Vec2 at, string s, double angleDeg = 0, string anchor = "middle", string baseline = "bottom") =>
                 mk.Text(new PenText(at, dim.Str("text") is { } typed && typed.Length > 0 ? typed : s, text.Height,
                     -Standards.ReadableDeg(-angleDeg), anchor, baseline, text.Bold, text.Font, text.Italic), color);
-            void Tick(Vec2 tip, Vec2 dir)
-            {
-                var size = style.ArrowSize * mm;
-                var n = dir.Perp;
-                switch (style.Arrow)
-                {
-                    case "tick":
-                        var t = (dir + n).Normalized() * (size / 2);
-                        mk.Line(tip - t, tip + t, "DIMENSION", Pens.Default.Item2, lineColor);
-                        break;
-                    case "dot":
-                        mk.Polyline(ViewMark.Circle(tip, size / 4, 12), true, "DIMENSION", Pens.Default.Item2, lineColor);
-                        break;
-                    default:
-                        mk.Line(tip, tip - dir * size + n * (size * 0.3), "DIMENSION", w, lineColor)
-                          .Line(tip, tip - dir * size - n * (size * 0.3), "DIMENSION", w, lineColor);
-                        break;
-                }
-            }
-            Vec2 Ext(Vec2 centre, Vec2 ray, double reach, Vec2 gapStart, double from)
-            {
-                var fixedLen = style.ExtFixed;
-                // A fixed extension length is used only when it still leaves at least the gap
-                // clear of the measured point. Otherwise the line starts at the gap after that
-                // point.
-                return fixedLen is > 0 && reach - fixedLen.Value * mm > from + style.ExtGap * mm
-                    ? centre + ray * (reach - fixedLen.Value * mm)
-                    : gapStart;
-            }
+            void Tick(Vec2 tip, Vec2 dir) => DimensionKinds.Tick(mk, style, mm, w, lineColor, tip, dir);
+            Vec2 Ext(Vec2 centre, Vec2 ray, double reach, Vec2 gapStart, double from) => DimensionKinds.Ext(style, mm, centre, ray, reach, gapStart, from);
             switch (dim.Str("dimKind"))
             {
                 case "angular":
@@ -376,6 +349,40 @@ public static class DimensionKinds
             // and an unknown kind.
             if (mk.Lines.Count > 0) yield return mk;
         }
+    }
+
+    /// The end of a dimension line at tip, pointing along dir: a tick, a dot or an arrow, as the style's arrow says.
+    internal static void Tick(ViewMark mk, DimStyle style, double mm, double w, string lineColor, Vec2 tip, Vec2 dir)
+    {
+        var size = style.ArrowSize * mm;
+        var n = dir.Perp;
+        switch (style.Arrow)
+        {
+            case "tick":
+                var t = (dir + n).Normalized() * (size / 2);
+                mk.Line(tip - t, tip + t, "DIMENSION", Pens.Default.Item2, lineColor);
+                break;
+            case "dot":
+                mk.Polyline(ViewMark.Circle(tip, size / 4, 12), true, "DIMENSION", Pens.Default.Item2, lineColor);
+                break;
+            default:
+                mk.Line(tip, tip - dir * size + n * (size * 0.3), "DIMENSION", w, lineColor)
+                  .Line(tip, tip - dir * size - n * (size * 0.3), "DIMENSION", w, lineColor);
+                break;
+        }
+    }
+
+    /// Where an extension line starts: its fixed length back from the dimension line, reach along ray from
+    /// centre, where the style sets one; else gapStart.
+    internal static Vec2 Ext(DimStyle style, double mm, Vec2 centre, Vec2 ray, double reach, Vec2 gapStart, double from)
+    {
+        var fixedLen = style.ExtFixed;
+        // A fixed extension length is used only when it still leaves at least the gap
+        // clear of the measured point. Otherwise the line starts at the gap after that
+        // point.
+        return fixedLen is > 0 && reach - fixedLen.Value * mm > from + style.ExtGap * mm
+            ? centre + ray * (reach - fixedLen.Value * mm)
+            : gapStart;
     }
 
     /// A coordinate's two figures off a point: its easting and northing where the site has a place on the map,

@@ -56,8 +56,9 @@ public static class Dimensions
         return (b - a).Length < 1e-9 ? null : (a, (b - a).Normalized());
     }
 
-    /// <summary>Each plain dimension of the view: extension lines from its points to its line, a tick
-    /// at each point, and each gap's length written above it.</summary>
+    /// <summary>Each plain dimension of the view: extension lines from its points to its line (as the style
+    /// leaves them off or fixes their length), the style's tick, arrow or dot at each point, and each gap's
+    /// length written above it.</summary>
     public static IEnumerable<ViewMark> Marks(ViewContext c)
     {
         foreach (var dim in c.Model.OfClass("IfcAnnotation").Where(x => x.PredefinedType == "DIMENSION" && x.Str("viewId") == c.View.Id && IsLinear(x)))
@@ -73,13 +74,16 @@ public static class Dimensions
             var sorted = st.Select(s => s.Point).OrderBy(q => Vec2.Dot(q, u)).ToList();
             var line = sorted.Select(q => q + n * Vec2.Dot(at - q, n)).ToList();
             var mk = new ViewMark(dim.Id);
-            foreach (var s in st)
+            foreach (var (s, i) in st.Select((s, i) => (s, i)))
             {
                 var foot = s.Point + n * Vec2.Dot(at - s.Point, n);
                 var away = (foot - s.Point).Length > 1e-9 ? (foot - s.Point).Normalized() : n;
-                mk.Line(s.Point + away * (style.ExtGap * c.Mm), foot + away * (style.ExtOver * c.Mm), "DIMENSION", style.ExtWeightOr(Pens.Default.Item4), color);
-                var t = (u + n).Normalized() * (style.ArrowSize * c.Mm / 2);
-                mk.Line(foot - t, foot + t, "DIMENSION", Pens.Default.Item2, color);
+                // The style's extSuppress leaves off the line at the first point or the last, as a kind's at its a or b.
+                if (!((i == 0 || i == st.Count - 1) && style.SuppressesExtension(i == 0 ? 0 : 1)))
+                    mk.Line(DimensionKinds.Ext(style, c.Mm, s.Point, away, (foot - s.Point).Length, s.Point + away * (style.ExtGap * c.Mm), 0),
+                        foot + away * (style.ExtOver * c.Mm), "DIMENSION", style.ExtWeightOr(Pens.Default.Item4), color);
+                // Each end's mark points out of the line; a point within a chain takes one pointing along it.
+                DimensionKinds.Tick(mk, style, c.Mm, style.DimLineWeightOr(Pens.Default.Item4), color, foot, Vec2.Dot(s.Point - sorted[0], u) < 1e-9 ? -u : u);
                 mk.Snaps.Add(s.Point);
             }
             mk.Line(line[0], line[^1], "DIMENSION", style.DimLineWeightOr(Pens.Default.Item4), color);

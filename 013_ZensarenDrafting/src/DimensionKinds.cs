@@ -365,6 +365,8 @@ public static class DimensionKinds
             case "dot":
                 mk.Polyline(ViewMark.Circle(tip, size / 4, 12), true, "DIMENSION", Pens.Default.Item2, lineColor);
                 break;
+            case "none":
+                break;
             default:
                 mk.Line(tip, tip - dir * size + n * (size * 0.3), "DIMENSION", w, lineColor)
                   .Line(tip, tip - dir * size - n * (size * 0.3), "DIMENSION", w, lineColor);

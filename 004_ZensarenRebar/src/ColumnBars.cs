@@ -224,6 +224,7 @@ public static class ColumnBars
         private readonly ILookup<long, (Vec2 At, double Z, string Id)> _byLevel;
 
         public Bases(IModelView m) => _byLevel = m.OfClass("IfcColumn")
+            .Where(o => o.Attrs["at"] is not null)   // a column kept with its file's body has no point to stand at
             .Select(o => (At: AtOf(o), Z: BaseOf(m, o), o.Id)).ToLookup(x => Key(x.Z));
         /// <summary>
         /// Levels are bucketed at the tolerance's width. For example, z = 3.02 falls in bucket 60.

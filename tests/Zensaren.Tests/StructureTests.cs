@@ -61,6 +61,8 @@ public class StructureTests
         await c.Call("project.open", new() { ["path"] = file });
         Assert.Equal(2, Quantity((await c.Call("quantities", new() { ["id"] = "c1" }))!, "NetVolume"), 6);
         Assert.Contains(c.Diffs[^1]["render"]!.AsArray(), r => (string?)r!["nodeId"] == "b1");
+        // Such a column has no point to stand at: the bars' bodies pass it over among the columns' bases rather than refuse.
+        Assert.Equal(0, (int)(await c.Call("bodies"))!["triangles"]!);
     }
 
 

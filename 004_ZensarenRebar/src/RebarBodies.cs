@@ -49,6 +49,9 @@ public static class RebarBodies
                     return hidden;
                 }
                 hides = vis.Hides;
+                // A 3D view shows its storeys' elements only (and what no storey holds), as export.mesh writes it.
+                if (view!.Str("kind") == "3d" && MeshExport.Selection(q.Model, new JsonObject { ["viewId"] = v }).Keeps is { } keeps)
+                    hides = e => !keeps(e, Spatial.StoreyOf(q.Model, e.Id));
             }
             return Build(Chains(q.Model, q.Services, q.Geometry, RebarSettings.Of(q.Model), ids, hides),
                 MaxTriangles).ToJson();

@@ -139,7 +139,7 @@ public static class MeshExport
     /// <summary>Which elements go in (by the element and its storey) and how the clouds are seen: what a
     /// 3D view shows (its storeys, what it does not hide; what no storey holds stays), only the elements
     /// of some storeys (no cloud), else all.</summary>
-    static (Func<Entity, Entity?, bool> Keeps, JsonObject? Graphics, bool Clouds) Selection(IModelView m, JsonObject? a)
+    internal static (Func<Entity, Entity?, bool> Keeps, JsonObject? Graphics, bool Clouds) Selection(IModelView m, JsonObject? a)
     {
         if ((string?)a?["viewId"] is { } id)
         {

@@ -101,10 +101,11 @@ public class ExchangeTests
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
         await c.Call("project.open", new() { ["path"] = file });
+        var type = "";
         foreach (var storey in new[] { "l0", "l1" })
         {
             await c.Call("addWall", new() { ["points"] = Pts([0, 0], [6, 0]), ["storeyId"] = storey });
-            await c.Call("structure.addColumn", new() { ["x"] = 3, ["y"] = 2, ["storeyId"] = storey });
+            type = (string)(await c.Call("structure.addColumn", new() { ["x"] = 3, ["y"] = 2, ["storeyId"] = storey }))!["typeId"]!;
         }
         var view = (string)(await c.Call("view.create", new() { ["kind"] = "3d", ["layers"] = new JsonArray("columns") }))!["id"]!;
         await c.Call("view.setStoreys", new() { ["id"] = view, ["mode"] = "some", ["ids"] = new JsonArray("l1") });
@@ -115,6 +116,10 @@ public class ExchangeTests
         Assert.Equal(["Ground IfcWall", "Ground IfcColumn"], await Exported(new() { ["storeyIds"] = new JsonArray("l0") }));
         Assert.Contains("no 3D view", await c.Refused("export.mesh", new() { ["viewId"] = "plan:l0" }));
         Assert.Contains("no such IfcBuildingStorey", await c.Refused("export.mesh", new() { ["storeyIds"] = new JsonArray("l0", "nowhere") }));
+        // The bars' bodies in a 3D view are its storeys' too: of the two cages (8 starter bars below, 8 hooked above), the first storey's.
+        await c.Call("setColumnBars", new() { ["id"] = type, ["perFace"] = 3 });
+        await c.Call("view.setStoreys", new() { ["id"] = "3d", ["mode"] = "some", ["ids"] = new JsonArray("l1") });
+        Assert.Equal(8 * 32, (int)(await c.Call("bodies", new() { ["view"] = "3d" }))!["triangles"]!);
     }
 
     [Fact]

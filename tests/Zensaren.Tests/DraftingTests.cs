@@ -87,7 +87,8 @@ public class DraftingTests
         Assert.Contains((await c.Call("view.marks", new() { ["storeyId"] = "storey" }))!.AsArray(), m => (string?)m!["element"] == text);
         var (w1, _, view) = await Site(c);
         var linear = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(4, 0), P(10, 0)), ["refs"] = new JsonArray(w1, null, w1), ["at"] = P(0, -2) }))!["id"]!;
-        var styled = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(4, 0)), ["at"] = P(0, -2), ["o.arrow"] = "dot", ["o.extSuppress"] = "first", ["o.extFixed"] = 5 }))!["id"]!;
+        await c.Call("standards.importFrom", new() { ["text"] = """{"format":"zensaren-standards","version":1,"drafting":{"dimStyles":[{"id":"col","dimLineColor":"#0000ff","dimLineType":"dashed","extColor":"#ff0000","extLineType":"dotted"}]}}""" });
+        var styled = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(4, 0)), ["at"] = P(0, -2), ["dimStyle"] = "col", ["o.arrow"] = "dot", ["o.extSuppress"] = "first", ["o.extFixed"] = 5 }))!["id"]!;
         Assert.Contains("A radius needs", await c.Refused("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["c"] = P(20, 20) }));
         var circle = (string)(await c.Call("test.draftCircle", new() { ["viewId"] = view, ["r"] = 3 }))!["id"]!;
         var radial = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["shape"] = circle, ["at"] = P(24, 21), ["o.arrow"] = "none" }))!["id"]!;
@@ -104,6 +105,8 @@ public class DraftingTests
         var styledLines = Mark(marks, styled)["lines"]!.AsArray().Select(l => ((double)l!["a"]![0]!, (double)l["a"]![1]!)).ToList();
         Assert.Equal(26, styledLines.Count);
         Assert.Contains((4.0, -1.5), styledLines);
+        // Its style's dimension line and extension line colours and types, as the other kinds draw them.
+        Assert.Equal(["#0000ff", "#ff0000 dashed", "#0000ff dashed"], Mark(marks, styled)["lines"]!.AsArray().Select(l => (string)l!["color"]! + (l["dash"] is null ? "" : " dashed")).Distinct());
     }
 
     [Fact]

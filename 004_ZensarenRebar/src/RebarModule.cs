@@ -127,9 +127,7 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations
     {
         if (!Rebar3D.Shows(c, out var limit, out _)) yield break;
         if ((c.View.Attrs["hiddenLayers"] as JsonArray)?.Any(x => (string?)x == "Bare_Longitudinale") == true) yield break;
-        // A plan asked for by its storey alone is that storey's own plan.
-        var viewId = c.View.Id.Length == 0 && c.View.Str("storeyId") is { } s ? Views.Find(c.Model, "plan:" + s)?.Id : c.View.Id;
-        foreach (var e in Rebars.On(c.Model, viewId ?? "", Rebars.Class).Concat(Rebars.On(c.Model, viewId ?? "", Rebars.RunClass)))
+        foreach (var e in Rebars.On(c.Model, c.View.Id, Rebars.Class).Concat(Rebars.On(c.Model, c.View.Id, Rebars.RunClass)))
         {
             var spec = Rebars.SpecOf(e);
             var run = e.Class == Rebars.RunClass ? Rebars.RunOf(e, spec) : default;

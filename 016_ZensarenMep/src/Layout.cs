@@ -75,11 +75,13 @@ public static class Layout
             return Link(ctx, system, storey.Id, Route(foot, port), new JsonObject { ["runId"] = trunk.Id, ["station"] = station }, node, to.Key);
         }
         // A source that only takes in (a soil stack, an extract fan) feeds from its inlet.
-        from ??= others.Where(x => Nodes.RoleOf(x)!.KindIn(service) == "source" && (FreePort(m, x, service, Flow.Out) ?? FreePort(m, x, service, Flow.In)) is not null).FirstOrDefault();
+        from ??= others.Where(x => Nodes.RoleOf(x)!.KindIn(service) == "source" && Exit(x) is not null).FirstOrDefault();
         if (from is null) return null;
-        var exit = (FreePort(m, from, service, Flow.Out) ?? FreePort(m, from, service, Flow.In))!;
+        var exit = Exit(from)!;
         return Link(ctx, system, storey.Id, Route(Nodes.Port(m, from, exit.Key)!.At.Xy, port),
             new JsonObject { ["nodeId"] = from.Id, ["port"] = exit.Key }, node, to.Key);
+
+        RolePort? Exit(Entity source) => FreePort(m, source, service, Flow.Out) ?? FreePort(m, source, service, Flow.In);
     }
 
     /// <summary>A run drawn along the route from its start (a node's port, or a run's station) to the node's port.</summary>

@@ -22,6 +22,18 @@ public sealed class Engine : IAsyncDisposable
     /// Points as a request gives them: [[x, y(, z)], …].
     public static JsonArray Pts(params double[][] p) => new([.. p.Select(x => (JsonNode)new JsonArray([.. x.Select(v => (JsonNode)v)]))]);
 
+    /// Opens a project of two storeys, Ground (l0, at 0) and First (l1, at 3).
+    public static async Task OpenTwoStoreys(Client c)
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "two.json");
+        File.WriteAllText(file, """
+            {"format":"zensaren-workspace","entities":[{"id":"project","class":"IfcProject","name":"Project","attrs":{}},
+             {"id":"l0","class":"IfcBuildingStorey","name":"Ground","attrs":{"elevation":0}},
+             {"id":"l1","class":"IfcBuildingStorey","name":"First","attrs":{"elevation":3}}]}
+            """);
+        await c.Call("project.open", new() { ["path"] = file });
+    }
+
     public static async Task<Engine> Start(string? userDir = null, IZensarenModule[]? modules = null)
     {
         userDir ??= Directory.CreateTempSubdirectory("zensaren-test").FullName;

@@ -92,15 +92,9 @@ public class ExchangeTests
     [Fact]
     public async Task A3dViewOrSomeStoreysExportOnlyWhatTheyShow()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "two.json");
-        File.WriteAllText(file, """
-            {"format":"zensaren-workspace","entities":[{"id":"project","class":"IfcProject","name":"Project","attrs":{}},
-             {"id":"l0","class":"IfcBuildingStorey","name":"Ground","attrs":{"elevation":0}},
-             {"id":"l1","class":"IfcBuildingStorey","name":"First","attrs":{"elevation":3}}]}
-            """);
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
-        await c.Call("project.open", new() { ["path"] = file });
+        await Engine.OpenTwoStoreys(c);
         var type = "";
         foreach (var storey in new[] { "l0", "l1" })
         {

@@ -113,15 +113,9 @@ public class ViewTests
     [Fact]
     public async Task AStoreysPlanDrawsTheSymbolsOfWhatStandsOnItOrOnNoStorey()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "two.json");
-        File.WriteAllText(file, """
-            {"format":"zensaren-workspace","entities":[{"id":"project","class":"IfcProject","name":"Project","attrs":{}},
-             {"id":"l0","class":"IfcBuildingStorey","name":"Ground","attrs":{"elevation":0}},
-             {"id":"l1","class":"IfcBuildingStorey","name":"First","attrs":{"elevation":3}}]}
-            """);
         await using var engine = await Engine.Start();
         await using var c = await engine.Connect();
-        await c.Call("project.open", new() { ["path"] = file });
+        await Engine.OpenTwoStoreys(c);
         await c.Call("addPath", new() { ["points"] = Pts([0, 5], [6, 5]), ["storeyId"] = "l1" });
         bool Drawn(JsonNode d) => Segments(d, "SEEN").Any(s => Math.Abs(s.A.Y - 5.75) < 1e-6 && Math.Abs(s.B.Y - 5.75) < 1e-6);
         Assert.True(Drawn((await c.Call("view.drawing", new() { ["id"] = "plan:l1" }))!));

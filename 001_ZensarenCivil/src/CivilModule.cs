@@ -438,12 +438,12 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             // Contours are skipped when the relief would give more than 2000 levels at this
             // interval; a 400 m rise at 0.2 m gives 2000, which still draws, and one more level
             // drops the whole terrain's contours.
-            if ((hi0.Z - lo0.Z) / interval > 2000) continue;
+            var dense = (hi0.Z - lo0.Z) / interval > 2000;
             var m = new ViewMark(e.Id);
             // Only major levels get labels: with interval 0.5 and majorEvery 5 a label falls every
             // 2.5 m, on the longest segment of that level so the text sits where the line is
             // widest.
-            foreach (var z in t.Levels(interval * every))
+            if (!dense) foreach (var z in t.Levels(interval * every))
             {
                 var segs = t.Contour(z);
                 if (segs.Count == 0) continue;

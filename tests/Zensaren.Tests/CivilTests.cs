@@ -154,6 +154,10 @@ public class CivilTests
         var texts = marks.Where(m => (string?)m!["element"] == terrain).SelectMany(m => m!["texts"]!.AsArray()).Select(t => (string?)t!["text"]).ToList();
         Assert.Contains("Pad +12.00", texts);
         Assert.Contains("+12.50", texts);
+        // A terrain too steep for contours at its interval still marks its parcel.
+        var steep = (string)(await c.Call("addTerrain", new() { ["points"] = Pts([100, 0, 0], [140, 0, 0], [120, 40, 300]), ["interval"] = 0.05 }))!["id"]!;
+        await c.Call("setParcel", new() { ["terrainId"] = steep, ["points"] = Pts([110, 5], [130, 5], [120, 20]) });
+        Assert.Contains((await c.Call("view.marks"))!.AsArray(), m => (string?)m!["element"] == steep && m["texts"]!.ToJsonString().Contains("S = "));
         // A plan that hides the site's layer marks neither the terrain nor its platform.
         var bare = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["storeyId"] = "storey", ["layers"] = new JsonArray("site") }))!["id"]!;
         Assert.DoesNotContain((await c.Call("view.marks", new() { ["id"] = bare }))!.AsArray(), m => (string?)m!["element"] == terrain);

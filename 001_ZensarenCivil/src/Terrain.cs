@@ -94,7 +94,7 @@ public sealed class Terrain
         var r0 = F(0);
         var s0 = 0.0;
         if (double.IsNaN(r0)) return null;
-        for (var s = step; s <= maxRun + 1e-9; s += step)
+        for (var s = step; s < maxRun + step - 1e-9; s += step)
         {
             var r1 = F(Math.Min(s, maxRun));
             // Leaving the surface ends the search, even if the ray would cross later.

@@ -807,7 +807,8 @@ public sealed class AnalysisRun
         foreach (var g in SurfacesFor(shellId))
         {
             var s = Problem.Surfaces[g];
-            var idx = _bySurface![g];
+            // A surface with no shell elements in the problem is skipped.
+            if (!_bySurface!.TryGetValue(g, out var idx)) continue;
             var extremes = new JsonObject();
             foreach (var q in ShellQuantities)
             {

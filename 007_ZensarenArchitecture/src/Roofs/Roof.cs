@@ -482,7 +482,7 @@ public static class Roof
         // A roof that cannot be solved produces no quantities at all, not even base areas.
         if (Solve(r).Shape is not { } shape) yield break;
 
-        var openings = RoofOpenings.Place(roof, shape, m, new List<string>());
+        var openings = r.Barrel ? [] : RoofOpenings.Place(roof, shape, m, new List<string>());
         var files = new List<Quantity>
         {
             new("GrossArea", shape.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length), "AREA", $"Covering ({r.Covering.Id})"),

@@ -115,7 +115,7 @@ public static partial class Walls
 
         var bounds = LayerSets.BandsOf(m, wall.Id);
         var gaps = placed.Concat(through)
-            .Where(Openings.RoughRequested).Select(Openings.Band)
+            .Where(Openings.RoughRequested).Select(Openings.Band).Select(g => (g.Item1 - shift2, g.Item2 - shift2))
             .OrderBy(g => g.Item1).ToList();
 
         // A point on the wall, along its axis and across it.

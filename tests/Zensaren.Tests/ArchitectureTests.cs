@@ -40,6 +40,8 @@ public class ArchitectureTests
         await c.Call("addDoor", new() { ["wallId"] = w[0], ["along"] = 2, ["width"] = 1, ["height"] = 2.1 });
         await c.Call("addWindow", new() { ["wallId"] = w[1], ["x"] = 10, ["y"] = 3, ["width"] = 1.5, ["height"] = 1.2, ["sill"] = 0.9 });
         Assert.Contains("does not fit", await c.Refused("addWindow", new() { ["wallId"] = w[1], ["along"] = 5.9, ["width"] = 1.5 }));
+        // The door breaks its wall's plan cut where it stands, though the corner trims the wall's start.
+        Assert.Equal(1.5, engine.Hub.Session.Geometry(w[0])!.Plan[0].Points.Max(p => p.X), 6);
         // At a standard corner the relating wall runs through: each wall's body is as long as its axis.
         Assert.Equal(10 * 3 * 0.3 - 1 * 2.1 * 0.3, await Q(c, w[0], "Qto_WallBaseQuantities", "NetVolume"), 6);
         Assert.Equal(6 * 3 - 1.5 * 1.2, await Q(c, w[1], "Qto_WallBaseQuantities", "NetSideArea"), 6);

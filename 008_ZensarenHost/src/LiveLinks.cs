@@ -144,8 +144,8 @@ public sealed class LiveLinks
 
     public static bool IsBuiltin(string name) =>
         (name.StartsWith("storey.", StringComparison.Ordinal) &&
-         (name.EndsWith(".elevation", StringComparison.Ordinal) || name.EndsWith(".height", StringComparison.Ordinal))
-         && name.Length > "storey..height".Length)
+         ((name.EndsWith(".elevation", StringComparison.Ordinal) && name.Length > "storey..elevation".Length)
+          || (name.EndsWith(".height", StringComparison.Ordinal) && name.Length > "storey..height".Length)))
         || (name.StartsWith("element.", StringComparison.Ordinal) && name.EndsWith(".bbox", StringComparison.Ordinal)
             && name.Length > "element..bbox".Length)
         || (name.StartsWith("wall.", StringComparison.Ordinal) && name.EndsWith(".top", StringComparison.Ordinal)

@@ -35,5 +35,6 @@ public class MeasureTests
         Assert.True((bool)(await owner.Call("measure.remove", new() { ["name"] = "bad" }))!["removed"]!);
         Assert.Contains("no measure", await owner.Refused("measure.get", new() { ["name"] = "bad" }));
         Assert.Contains("no built-in", await owner.Refused("measure.define", new() { ["name"] = "height" }));
+        Assert.Contains("no built-in", await owner.Refused("measure.define", new() { ["name"] = "storey.elevation" }));
     }
 }

@@ -361,5 +361,8 @@ public class ViewTests
             Assert.NotNull(HatchLibrary.Find(MaterialGraphics.FromName(name).Pattern, null));
         foreach (var name in new[] { "Brick", "Stone", "Timber siding", "Zinc cladding", "Clay tile" })
             Assert.NotNull(HatchLibrary.Find(MaterialGraphics.ElevationFromName(name), null));
+        // A batt over a border with a hole draws the border's wave, cut by the hole, and none of the hole's own.
+        Vec2[] border = [new(0, 0), new(20, 0), new(20, 2), new(0, 2)], hole = [new(9, 0.8), new(11, 0.8), new(11, 1.2), new(9, 1.2)];
+        Assert.InRange(BattHatch.Segments([border, hole]).Count, 1, BattHatch.Segments([border]).Count);
     }
 }

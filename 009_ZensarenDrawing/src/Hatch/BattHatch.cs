@@ -25,6 +25,9 @@ public static class BattHatch
             var pts = Clean(loop);
             // Degenerate loops of fewer than three points or zero area are skipped.
             if (pts.Count < 3 || Math.Abs(Polygon2.SignedArea(pts)) < 1e-12) continue;
+            // Holes and islands inside another loop get no wave of their own; the enclosing loop's
+            // wave is clipped against them.
+            if (loops.Any(o => !ReferenceEquals(o, loop) && Polygon2.Contains(o, pts[0]))) continue;
             // Own axes — along the longest side, up through the channel — so the strip measures the
             // loop's real width rather than the band of it spanning the bounding box.
             Vec2 origin; Vec2 dir = default;

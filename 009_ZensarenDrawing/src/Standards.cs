@@ -472,11 +472,13 @@ public static class Standards
         foreach (string f in fields)
             if (p["o." + f] is JsonValue v)
             {
-                // Overrides apply only where the kinds match: a number for a number, a bool for a
-                // bool, or any value where the style property is null or absent. A string is taken
-                // everywhere by the check below.
+                // Overrides apply only where the kinds match: a number for a number (a whole one for an
+                // integer), a bool for a bool, or any value where the style property is null or absent.
+                // A string is taken everywhere by the check below.
                 bool sameKind = node[f] is not JsonValue cur
                     || cur.GetValueKind() == JsonValueKind.Number && v.GetValueKind() == JsonValueKind.Number
+                       && (info.Properties.FirstOrDefault(q => q.Name == f)?.PropertyType != typeof(int)
+                           || v.TryGetValue(out int _))
                     || (cur.GetValueKind() is JsonValueKind.True or JsonValueKind.False)
                        && (v.GetValueKind() is JsonValueKind.True or JsonValueKind.False);
                 // A string may replace a number. If deserialising then fails on that type, the

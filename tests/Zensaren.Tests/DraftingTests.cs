@@ -92,6 +92,8 @@ public class DraftingTests
         Assert.Contains("A radius needs", await c.Refused("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["c"] = P(20, 20) }));
         var circle = (string)(await c.Call("test.draftCircle", new() { ["viewId"] = view, ["r"] = 3 }))!["id"]!;
         var radial = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["dimKind"] = "radial", ["shape"] = circle, ["at"] = P(24, 21), ["o.arrow"] = "none" }))!["id"]!;
+        // A fractional precision counts no digits: the style's stands.
+        var odd = (string)(await c.Call("addDimension", new() { ["viewId"] = view, ["points"] = new JsonArray(P(0, 0), P(4, 0)), ["at"] = P(0, -3), ["o.precision"] = 1.5 }))!["id"]!;
         Assert.Contains("Only a radius", await c.Refused("updateDimension", new() { ["id"] = linear, ["value"] = 2 }));
         await c.Call("updateDimension", new() { ["id"] = radial, ["value"] = 4.5 });
         var marks = await Marks(c, view);
@@ -100,6 +102,7 @@ public class DraftingTests
         Assert.Single(t["fills"]!.AsArray());                                        // the leader's arrowhead
         Assert.Equal(["4000", "6000"], Texts(Mark(marks, linear)));
         Assert.Equal(["R4500"], Texts(Mark(marks, radial)));
+        Assert.Equal(["4000"], Texts(Mark(marks, odd)));
         Assert.Single(Mark(marks, radial)["lines"]!.AsArray());                      // its line, with no arrowhead (o.arrow none)
         // The style's dots (12 sides each), no extension line at the first point, the second's 5 mm (1:100) from the line.
         var styledLines = Mark(marks, styled)["lines"]!.AsArray().Select(l => ((double)l!["a"]![0]!, (double)l["a"]![1]!)).ToList();

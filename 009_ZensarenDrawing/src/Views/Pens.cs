@@ -68,6 +68,7 @@ public static class Pens
         for (var i = 0; i < d.Cuts.Count; i++)
         {
             if (m?.HidePolygons.Contains(i) == true) continue;
+            if (graphicsOf(d.Cuts[i].Class)?.Hidden == true) continue;
             var poly = d.Cuts[i];
             // Precedence for a cut's fill: element colour (pale wash), then category fill, then
             // the material's fill for this polygon. Without any of them the cut is not filled.
@@ -113,6 +114,7 @@ public static class Pens
 
         foreach (var h in hatches)
         {
+            if (graphicsOf(h.Class)?.Hidden == true) continue;
             var pattern = HatchLibrary.Find(h.Pattern, o.Patterns);
             if (pattern == null) continue;
             // Pattern hatches stroke in the category's line colour, or black.

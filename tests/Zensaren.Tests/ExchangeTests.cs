@@ -149,6 +149,9 @@ public class ExchangeTests
             at = data + BitConverter.ToInt32(usdz, at + 18);
         }
         Assert.Contains("defaultPrim = \"_3_Usa\"", Encoding.UTF8.GetString(UsdWriter.Usda(scene)));
+        // An assembly whose edges are its parts' alone still writes the edge material they bind to.
+        group.Elements.Add(new MeshElement("Stair", "s", "IfcStair") { Children = [new("Flight", "f", "IfcStairFlight") { Edges = [0, 0, 0, 1, 0, 0] }] });
+        Assert.Contains("def Material \"Edges\"", Encoding.UTF8.GetString(UsdWriter.Usda(scene)));
     }
 
     /// An IFC4.3 file in millimetres and degrees with one alignment: a straight, an arc and the zero-length

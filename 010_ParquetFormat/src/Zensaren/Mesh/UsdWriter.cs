@@ -231,7 +231,7 @@ public static partial class UsdWriter
         }
         string edgePath = "/" + root + "/Materials/" + root_.Of("Edges");
         // Six floats make one segment, two xyz endpoints; anything fewer makes no curve.
-        bool edges = scene.Groups.Any(g => g.Elements.Any(e => e.Edges.Length >= 6));
+        bool edges = scene.Groups.Any(g => g.Elements.SelectMany(x => x.Flatten()).Any(e => e.Edges.Length >= 6));
         if (edges)
         {
             // The name is the last segment of edgePath, so it matches the path the curves bind to.

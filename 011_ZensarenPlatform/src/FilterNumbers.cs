@@ -31,11 +31,11 @@ public static class FilterNumbers
         var i = 0;
         while (i < text.Length && !char.IsDigit(text[i])) i++;
         if (i >= text.Length) return false;
+        // Stepping back onto the dot keeps a leading point, so "-.5" reads as -0.5.
+        if (i > 0 && text[i - 1] == '.') i--; // `-.5`
         // A minus counts only when it is not preceded by a digit, so in "3-4" the number read is
         // 3, not -4.
         var negative = i > 0 && (text[i - 1] == '-' || text[i - 1] == '\u2212') && (i < 2 || !char.IsDigit(text[i - 2]));
-        // Stepping back onto the dot keeps a leading point, so "-.5" reads as -0.5.
-        if (i > 0 && text[i - 1] == '.') i--; // `-.5`
         var sb = new StringBuilder();
         var dot = false;
         for (; i < text.Length; i++)
@@ -111,13 +111,13 @@ public static class ElevationMarkers
     /// The depth a view clips at, or `null` where its plane does not stand beyond `front`.
     public static double? Clip(Entity view, double front) => Placed(view).Depth is { } at && at > front + 1e-6 ? at : null;
 
-    /// The view with its marker placed at `depth` and `along`. The old shift is folded into these keys.
+    /// The view with its marker placed at `depth` and `along`. The old shift is folded into these keys, save a depth offset that has no depth to fold into.
     public static Entity Placed(Entity view, double? depth, double? along)
     {
         var attrs = view.CloneAttrs();
         // Read before the shift is removed, so an unset along keeps the value the old shift gave
         // it.
-        var shift = Placed(view).Along;
+        var (shift, stored, offset) = Placed(view);
         attrs.Remove(ShiftKey);
         var a = Math.Round(along ?? shift, 6);
         // An along of zero is dropped instead of stored, so an unmoved marker carries no key.
@@ -125,6 +125,7 @@ public static class ElevationMarkers
         else attrs[AlongKey] = a;
         // A null depth leaves any stored depth as it was.
         if (depth is { } d) attrs[DepthKey] = Math.Round(d, 6);
+        else if (stored is null && Math.Abs(offset) >= 1e-9) attrs[ShiftKey] = new JsonArray(0.0, offset);
         return view.With(attrs: attrs);
     }
 

@@ -235,6 +235,12 @@ public class ViewTests
         var site = (await c.Call("view.marks", new() { ["id"] = (string)(await c.Call("view.create", new() { ["kind"] = "plan", ["site"] = "location" }))!["id"]! }))!.AsArray();
         Assert.Contains(site, m => m!["texts"]!.AsArray().Any(t => (string?)t!["text"] == "N"));
         Assert.Contains(site, m => m!["texts"]!.AsArray().Any(t => (string?)t!["text"] == "1:2000"));
+        // An older file's marker shift keeps its depth when only along is moved.
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "old.json");
+        File.WriteAllText(file, """{"format":"zensaren-workspace","entities":[{"id":"p","class":"ZensarenView","attrs":{"kind":"plan"}},{"id":"e","class":"ZensarenView","attrs":{"kind":"elevation","direction":"south","extentMin":-5,"extentMax":5,"markerShift":[1,3]}}]}""");
+        await c.Call("project.open", new() { ["path"] = file });
+        await c.Call("view.moveMarker", new() { ["id"] = "e", ["along"] = 2 });
+        Assert.Equal(-7, (double)(await c.Call("view.marks", new() { ["id"] = "p" }))!.AsArray().First(m => (string?)m!["element"] == "e")!["data"]!["depth"]!, 6);
     }
 
     [Fact]

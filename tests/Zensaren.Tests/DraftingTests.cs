@@ -240,5 +240,10 @@ public class DraftingTests
         var vertex = Args.PointOf(AnnotationPlacement.Carry(m, angle, turn, new HashSet<string>())["c"]);
         Assert.Equal(0, vertex.X, 9);
         Assert.Equal(1, vertex.Y, 9);
+        // A symbol on a sheet canted a quarter turn turns as much as the move, and mirrors about the axis as the paper shows it.
+        m = m.Put(new Entity("sh", "ZensarenSheet", "A-101", new JsonObject { ["paper"] = new JsonObject { ["rotation"] = 90 } }));
+        var symbol = new Entity("y", "IfcAnnotation", "Symbol", new JsonObject { ["sheetId"] = "sh", ["at"] = P(1, 0), ["angle"] = 10 }, "SYMBOL");
+        Assert.Equal(100, (double)AnnotationPlacement.Carry(m, symbol, turn, new HashSet<string>())["angle"]!, 9);
+        Assert.Equal(350, (double)AnnotationPlacement.Carry(m, symbol, mirror, new HashSet<string>())["angle"]!, 9);
     }
 }

@@ -38,7 +38,8 @@ public sealed class AnnotationPlacement : IElementPlacement
     private static Vec2 P(JsonNode n) => Args.PointOf(n);
 
     /// <summary>A placement carried onto the paper of the sheet the attrs name: a point goes to the
-    /// view by the sheet's cant, through <c>t</c>, and back to paper; the turn and axis flip. Without
+    /// view by the sheet's cant, through <c>t</c>, and back to paper; the turn holds and the axis
+    /// turns by the cant. Without
     /// such a sheet <c>t</c> comes back untouched.</summary>
     public static Placement2D OnPaper(IModelView m, JsonObject attrs, Placement2D t)
     {
@@ -46,9 +47,9 @@ public sealed class AnnotationPlacement : IElementPlacement
         if ((string?)attrs["sheetId"] is not string sid || m.Get(sid) is not { } sheet || sheet.Class != "ZensarenSheet")
             return t;
         double cant = Sheets.PaperOf(sheet).Rotation;
-        // The sheet's paper is canted against the view, so on paper the turn and axis read with
-        // the opposite sign.
-        return new(P => PaperViews.ToPaper(t.Point(PaperViews.ToView(P, cant)), cant), -t.Turn, t.Mirrored, -t.Axis, t.Rise);
+        // The sheet's paper is canted against the view, so on paper the turn reads the same and
+        // the axis turns by the cant (degrees, the axis radians).
+        return new(P => PaperViews.ToPaper(t.Point(PaperViews.ToView(P, cant)), cant), t.Turn, t.Mirrored, t.Axis + cant * Math.PI / 180, t.Rise);
     }
 
     private static JsonArray J(Vec2 p) => [(JsonNode)p.X, (JsonNode)p.Y];

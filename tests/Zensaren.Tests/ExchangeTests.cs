@@ -256,6 +256,8 @@ public class ExchangeTests
             Assert.Contains(volumes, v => Math.Abs(v - 0.36) < 1e-9);
             // The style sheet and its patterns go beside the file, and its property set names them.
             Assert.Contains(".cut", (string)done["styles"]!["text"]!);
+            // A hatched cut with no fill of its own lies on white.
+            Assert.Contains(".surface.layer-material-Reinforcedconcrete { fill: url(#zensaren-concrete-white); }", (string)done["styles"]!["text"]!);
             Assert.StartsWith("<svg", (string)done["patterns"]!["text"]!);
             var sheet = f.OfType("IFCPROPERTYSET").Single(p => (string?)p[2] == BonsaiStyles.SetName);
             Assert.Contains(((List<object>)sheet[4]!).Select(f.Get), v => (string?)v![0] == BonsaiStyles.StylesheetKey && (string?)v[2] == (string?)done["styles"]!["name"]);

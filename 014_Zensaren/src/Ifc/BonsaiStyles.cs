@@ -150,7 +150,7 @@ public static class BonsaiStyles
 			taken[key] = name;
 			// The cut: fill, white where the material has none. A membrane draws nothing.
 			ResolvedMaterial cut = MaterialGraphics.Resolve(material, "section", name);
-			string? fill = cut.Membrane ? null : patterns.Fill(cut.Hatch, cut.HatchScale, cut.Fill);
+			string? fill = cut.Membrane ? null : patterns.Fill(cut.Hatch, cut.HatchScale, cut.Fill, background: "white");
 			List<string> members = [$".cut.material-{key}", $".surface.material-{key}",
 				$".material-{key} .cut", $".material-{key} .surface"];
 			if (layerToo)

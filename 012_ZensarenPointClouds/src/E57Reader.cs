@@ -215,7 +215,7 @@ public sealed partial class E57Reader : IPointReader
     {
         using var s = _source.Open();
         var paged = new Paged(s, _pageSize, _source.Name);
-        var span = new PointBatch(batch);
+        var points = new PointBatch(batch);
 
         foreach (var scan in _scans)
         {
@@ -225,7 +225,7 @@ public sealed partial class E57Reader : IPointReader
             paged.Read(Logical(scan.Offset), head);
             if (head[0] != 1)
                 throw new PointCloudException($"{_source.Name}: the points of {scan.Name} are not where its XML says.");
-            long firstPacket = Logical((long)BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan(16)));
+            long packetAt = Logical((long)BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan(16)));
 
             var streams = scan.Fields.Select(f => new Bits(f)).ToArray();
 
@@ -254,7 +254,7 @@ public sealed partial class E57Reader : IPointReader
             while (done < scan.Count)
             {
                 cancel.ThrowIfCancellationRequested();
-                paged.Read(firstPacket, pkt);
+                paged.Read(packetAt, pkt);
                 byte type = pkt[0];
                 int length = BinaryPrimitives.ReadUInt16LittleEndian(pkt.AsSpan(2)) + 1;
 
@@ -265,7 +265,7 @@ public sealed partial class E57Reader : IPointReader
                         throw new PointCloudException($"{_source.Name}: a data packet of {scan.Name} has {declared} bytestreams, its prototype {streams.Length}.");
 
                     var bytes = new byte[length];
-                    paged.Read(firstPacket, bytes);
+                    paged.Read(packetAt, bytes);
                     int pos = 6 + 2 * declared;
                     for (int i = 0; i < declared; i++)
                     {
@@ -305,8 +305,8 @@ public sealed partial class E57Reader : IPointReader
                             ? (ushort)Math.Clamp(Math.Round((vals[bitI] - scan.IMin) / Math.Max(scan.IMax - scan.IMin, 1e-12) * 65535.0), 0, 65535)
                             : (ushort)0;
 
-                        if (span.Full) { yield return span; span.Count = 0; }
-                        span.Add(wx, wy, wz, Col(bitRed, scan, vals), Col(bitG, scan, vals), Col(bitB, scan, vals), intensity, 0);
+                        if (points.Full) { yield return points; points.Count = 0; }
+                        points.Add(wx, wy, wz, Col(bitRed, scan, vals), Col(bitG, scan, vals), Col(bitB, scan, vals), intensity, 0);
                     }
                 }
                 else if (type != 0 && type != 2)
@@ -314,11 +314,11 @@ public sealed partial class E57Reader : IPointReader
                     throw new PointCloudException($"{_source.Name}: a packet of {scan.Name} is of a kind E57 does not have ({type}).");
                 }
 
-                firstPacket += length;
+                packetAt += length;
             }
         }
 
-        if (span.Count > 0) yield return span;
+        if (points.Count > 0) yield return points;
     }
 
     private static ushort Col(int idx, Scan scan, double[] v)

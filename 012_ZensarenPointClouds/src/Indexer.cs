@@ -73,7 +73,7 @@ public static class Indexer
         var min = new[] { double.MaxValue, double.MaxValue, double.MaxValue };
         var max = new[] { double.MinValue, double.MinValue, double.MinValue };
         long points = 0;
-        var red = (ushort)0;
+        var brightest = (ushort)0;
         var intensityMin = ushort.MaxValue;
         var intensityMax = (ushort)0;
         var classes = new long[256];
@@ -93,7 +93,7 @@ public static class Indexer
                 if (z < min[2]) min[2] = z; if (z > max[2]) max[2] = z;
 
                 var best = Math.Max(batch.R[i], Math.Max(batch.G[i], batch.B[i]));
-                if (best > red) red = best;
+                if (best > brightest) brightest = best;
                 if (batch.Intensity[i] < intensityMin) intensityMin = batch.Intensity[i];
                 if (batch.Intensity[i] > intensityMax) intensityMax = batch.Intensity[i];
                 classes[batch.Class[i]]++;
@@ -146,7 +146,7 @@ public static class Indexer
 
         // If any channel went above 255, colours are taken as 16-bit and only the high byte is
         // kept, so 65535 becomes 255. Otherwise the values are stored as they are.
-        int shift = red > 255 ? 8 : 0;
+        int shift = brightest > 255 ? 8 : 0;
         byte Rgb(ushort v) => (byte)(v >> shift);
         // This gives the offset from the snapped origin in steps, rounded and clamped to be
         // non-negative. With a minimum of 10.0 and a step of 0.001, the value 10.0126 becomes 13.
@@ -351,16 +351,16 @@ public static class Indexer
                 foreach (var group in pending.Keys.Where(k => k.Length == deepest)
                     .GroupBy(k => k[..^1]).ToList())
                 {
-                    var plane = new Set(1024);
+                    var parent = new Set(1024);
                     // Sample draws from the children in place. After it returns, each held child
                     // set contains only the points that were not moved up.
-                    builder.Sample(group.Key, group.Select(k => pending[k]).ToList(), plane);
+                    builder.Sample(group.Key, group.Select(k => pending[k]).ToList(), parent);
                     // Children are written only after sampling, so their nodes hold the leftovers
                     // and no point is stored twice. Each held node is written exactly once.
                     foreach (string k in group) { Write(k, pending[k]); pending.Remove(k); }
                     // The new parent node goes back into pending and can be sampled into its own
                     // parent on a later round.
-                    pending[group.Key] = plane;
+                    pending[group.Key] = parent;
                 }
             }
             if (pending.TryGetValue("r", out var root)) Write("r", root);
@@ -378,7 +378,7 @@ public static class Indexer
             Size = edge,
             Step = step,
             Bounds = new[] { min[0], min[1], min[2], max[0], max[1], max[2] },
-            HasColor = header.HasColor && red > 0,
+            HasColor = header.HasColor && brightest > 0,
             HasIntensity = header.HasIntensity && intensityMax > intensityMin,
             HasClassification = header.HasClassification && classes.Skip(2).Any(n => n > 0),
             IntensityMin = intensityMin,
@@ -483,10 +483,10 @@ public static class Indexer
 
         /// <summary>
         /// This array is shared by Top and Sample. Every use must end with Clear, which resets only
-        /// the cells listed in _set instead of all two million.
+        /// the cells listed in _takenCells instead of all two million.
         /// </summary>
         private readonly bool[] _taken = new bool[Grid * Grid * Grid];
-        private readonly List<int> _set = new();
+        private readonly List<int> _takenCells = new();
 
         private int CellIn((double x, double y, double z, double size) c, Set s, int k)
         {
@@ -508,7 +508,7 @@ public static class Indexer
                   | (s.Z[k] * step[2] - c.z >= half ? 1 : 0));
         }
 
-        private void Clear() { foreach (int c in _set) _taken[c] = false; _set.Clear(); }
+        private void Clear() { foreach (int c in _takenCells) _taken[c] = false; _takenCells.Clear(); }
 
         /// <summary>
         /// Builds the subtree under a node, writing each node as it is made. When told to hold, the
@@ -528,7 +528,7 @@ public static class Indexer
             }
 
             var cube = Cube(name);
-            var unused = new List<int>();
+            var kept = new List<int>();
             var groups = new List<int>[8];
 
             for (int k = 0; k < s.Count; k++)
@@ -537,18 +537,18 @@ public static class Indexer
                 // The first point met in each free cell is the one kept, so which point stays in a
                 // node depends on input order. Once NodeCap is reached, every remaining point goes
                 // to a child.
-                if (!_taken[cell] && unused.Count < NodeCap)
+                if (!_taken[cell] && kept.Count < NodeCap)
                 {
                     _taken[cell] = true;
-                    _set.Add(cell);
-                    unused.Add(k);
+                    _takenCells.Add(cell);
+                    kept.Add(k);
                 }
                 else (groups[ChildIn(cube, s, k)] ??= new()).Add(k);
             }
             // Clear runs before recursion, because the children reuse the same grid.
             Clear();
 
-            var mine = s.Pick(unused);
+            var mine = s.Pick(kept);
             // A held node is not written here. Its caller writes it after any sampling into its
             // parent.
             if (!hold) emit(name, mine);
@@ -577,7 +577,7 @@ public static class Indexer
                     if (!_taken[cell] && parent.Count < NodeCap)
                     {
                         _taken[cell] = true;
-                        _set.Add(cell);
+                        _takenCells.Add(cell);
                         parent.Add(c, k);
                     }
                     else unused.Add(k);

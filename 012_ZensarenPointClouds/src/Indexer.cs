@@ -280,7 +280,7 @@ public static class Indexer
                 buf.SetLength(0);
             }
 
-            var record = new byte[MaxDepth];
+            var record = new byte[chunkRecord];
             counted = 0;
             foreach (var b in reader.Read(65536, cancel))
             {

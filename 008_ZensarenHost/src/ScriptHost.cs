@@ -38,15 +38,15 @@ public sealed class ScriptHost : IDisposable
     public ScriptHost(bool enabled, string? userDir,
         Func<JsonObject, Task> output)
     {
-        en = enabled;
-        eo = userDir;
-        ep = output;
+        _enabled = enabled;
+        _userDir = userDir;
+        _output = output;
         PackageDir = FindPackage();
     }
 
-    private bool en;
-    private string? eo;
-    private Func<JsonObject, Task> ep;
+    private bool _enabled;
+    private string? _userDir;
+    private Func<JsonObject, Task> _output;
 
     public const string NotInEdition = "Python scripts are not part of this edition.";
     public const string Running = "A script is running: stop it first.";
@@ -65,7 +65,7 @@ public sealed class ScriptHost : IDisposable
         set;
     }
 
-    public bool Enabled => en;
+    public bool Enabled => _enabled;
 
     /// <summary>Is the SHA-256 the caller passes trusted?</summary>
     public bool IsTrusted(string sha256) => Trusted().Contains(sha256);
@@ -272,7 +272,7 @@ public sealed class ScriptHost : IDisposable
             var preferred = (string?)p["python"] ;
             return await Status(preferred, (p["refresh"] as JsonValue)?.TryGetValue<bool>(out var refresh) == true && refresh);
         }
-        if (!en) throw new CommandException(NotInEdition);
+        if (!_enabled) throw new CommandException(NotInEdition);
         switch (method)
         {
             case "script.run": return await Run(p);
@@ -344,15 +344,15 @@ public sealed class ScriptHost : IDisposable
             // Cached until a refresh — FindPython starts processes, and this
             // status is read on every start of the front end and before every
             // script run. A refresh — and a changed preference — look again.
-            if (en && (refresh || _pythonFor != (preferred ?? "") || (_python is null && _why is null)))
+            if (_enabled && (refresh || _pythonFor != (preferred ?? "") || (_python is null && _why is null)))
                 Choose(preferred);
             return new JsonObject
             {
-                ["enabled"] = en,
-                ["ok"] = en && _python is not null && PackageDir is not null,
+                ["enabled"] = _enabled,
+                ["ok"] = _enabled && _python is not null && PackageDir is not null,
                 ["python"] = _python?.Executable,
                 ["version"] = _python?.Version.ToString(),
-                ["message"] = !en ? NotInEdition
+                ["message"] = !_enabled ? NotInEdition
                     : PackageDir is null ? "The lapinbim package is missing from this installation."
                       : _why,
                 ["alive"] = _proc is { HasExited: false },
@@ -379,8 +379,8 @@ public sealed class ScriptHost : IDisposable
         name = name is { Length: > 0 } ? name : "Script";
         var console = (p["console"] as JsonValue)?.TryGetValue<bool>(out var c) == true && c;
         var tool = console ? null : ToolOf(p["tool"] as JsonObject);
-        var name_the_source = ((string?)p["source"])?.Trim();
-        var source = name_the_source is { Length: > 0 and <= 300 } ? name_the_source : null;
+        var givenSource = ((string?)p["source"])?.Trim();
+        var source = givenSource is { Length: > 0 and <= 300 } ? givenSource : null;
 
         await _lock.WaitAsync();
         int id;
@@ -406,7 +406,7 @@ public sealed class ScriptHost : IDisposable
         {
             _lock.Release();
         }
-        await ep(new JsonObject
+        await _output(new JsonObject
             { ["type"] = "start", ["id"] = id, ["name"] = name, ["console"] = console, ["tool"] = tool, ["source"] = source });
         return new JsonObject { ["run"] = id, ["version"] = _python?.Version.ToString() };
     }
@@ -471,7 +471,7 @@ public sealed class ScriptHost : IDisposable
         // each kernel started.
         info.Environment["ZENSAREN_SCRIPT_KERNEL"] = "1";
         info.Environment["ZENSAREN_SCRIPT_TOKEN"] = NewKernelToken();
-        if (eo is not null) info.Environment["ZENSAREN_USER_DIR"] = eo;
+        if (_userDir is not null) info.Environment["ZENSAREN_USER_DIR"] = _userDir;
         var scripts = ScriptsDir;
         if (scripts is not null)
         {
@@ -522,7 +522,7 @@ public sealed class ScriptHost : IDisposable
                     if (_stopping) m["interrupted"] = true;
                     _running = null;
                 }
-                await ep(m);
+                await _output(m);
             }
         }
         catch (Exception e) when (e is IOException or ObjectDisposedException) { }
@@ -548,14 +548,14 @@ public sealed class ScriptHost : IDisposable
         }
         CancelKernelAsks();
         if (cur is { } id)
-            await ep(new JsonObject
+            await _output(new JsonObject
             {
                 ["type"] = "done", ["id"] = id, ["ok"] = false,
                 ["interrupted"] = _stopping,
                 ["killed"] = why is not null,
                 ["error"] = why ?? $"The Python process ended (exit code {(proc.HasExited ? proc.ExitCode : -1)}); nothing the script did is kept.",
             });
-        await ep(new JsonObject { ["type"] = "exit", ["code"] = proc.HasExited ? proc.ExitCode : -1 });
+        await _output(new JsonObject { ["type"] = "exit", ["code"] = proc.HasExited ? proc.ExitCode : -1 });
     }
 
     /// <summary>Ends the kernel process: a restart, or a stop that did not
@@ -581,7 +581,7 @@ public sealed class ScriptHost : IDisposable
 
     /// <summary>Where the hashes of the trusted scripts are kept, in the
     /// user's directory. Null for a host without one.</summary>
-    public string? TrustFile => eo is null ? null : Path.Combine(eo, "scripting-trust.json");
+    public string? TrustFile => _userDir is null ? null : Path.Combine(_userDir, "scripting-trust.json");
 
     private static string Sha(JsonObject p)
     {
@@ -682,7 +682,7 @@ public sealed class ScriptHost : IDisposable
     /// returns its answer: the values, or cancelled.</summary>
     public Task<JsonObject> Ask(JsonObject p, object owner, bool kernel)
     {
-        if (!en) throw new CommandException(NotInEdition);
+        if (!_enabled) throw new CommandException(NotInEdition);
         var title = ((string?)p["title"])?.Trim();
         title = title is { Length: > 0 } ? title[..Math.Min(title.Length, 200)] : "Script";
         var fields = p["fields"] as JsonArray ?? throw new CommandException("A question has its fields.");
@@ -707,7 +707,7 @@ public sealed class ScriptHost : IDisposable
         if (text is { Length: > 0 }) msg["text"] = text[..Math.Min(text.Length, 2000)];
         var ok = ((string?)p["ok"])?.Trim();
         if (ok is { Length: > 0 }) msg["ok"] = ok[..Math.Min(ok.Length, 40)];
-        _ = ep(msg);
+        _ = _output(msg);
         return q.Answer.Task;
     }
 
@@ -719,7 +719,7 @@ public sealed class ScriptHost : IDisposable
         q.Answer.TrySetResult(!cancel && p["values"] is JsonObject values
             ? new JsonObject { ["values"] = values.DeepClone() }
             : new JsonObject { ["cancelled"] = true });
-        _ = ep(new JsonObject { ["type"] = "asked", ["ask"] = id });
+        _ = _output(new JsonObject { ["type"] = "asked", ["ask"] = id });
         return new JsonObject { ["answered"] = true };
     }
 
@@ -734,7 +734,7 @@ public sealed class ScriptHost : IDisposable
                 var nowhere = new JsonObject { ["cancelled"] = true };
                 if (stopped) nowhere["stopped"] = true;
                 q.Answer.TrySetResult(nowhere);
-                _ = ep(new JsonObject { ["type"] = "asked", ["ask"] = id });
+                _ = _output(new JsonObject { ["type"] = "asked", ["ask"] = id });
             }
     }
 
@@ -743,7 +743,7 @@ public sealed class ScriptHost : IDisposable
     public void CancelKernelAsks() => Cancel(q => q.Kernel, true);
 
     /// <summary>The user's scripts folder, or null.</summary>
-    public string? ScriptsDir => eo is null ? null : Path.Combine(eo, "scripts");
+    public string? ScriptsDir => _userDir is null ? null : Path.Combine(_userDir, "scripts");
 
     private string PathOf(JsonObject p)
     {

@@ -39,14 +39,14 @@ public sealed class LiveLinks
     public const string ScriptClass = "ZensarenScript";
     public const string WatchKey = "watch";
 
-    private Platform.Session em;
+    private Platform.Session _session;
 
     private readonly object _sync = new();
     private readonly Dictionary<object, Owner> _owners = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<string, Dictionary<string, LiveMeasure>> _scripts = new();
     private int _nextWatch;
 
-    public LiveLinks(Platform.Session session) => em = session;
+    public LiveLinks(Platform.Session session) => _session = session;
 
     private Owner Of(object owner)
     {
@@ -75,7 +75,7 @@ public sealed class LiveLinks
         if (query != null && expr != null)
             throw new Platform.CommandException("A measure is a query or a formula, not both.");
         var id = (string?)p["id"];
-        if (expr != null && (id == null || em.Model.Get(id) == null))
+        if (expr != null && (id == null || _session.Model.Get(id) == null))
             throw new Platform.CommandException("A formula measures one element: give its id.");
         if (query == null && expr == null && !IsBuiltin(name))
             throw new Platform.CommandException($"„{name}” is no built-in measure " +
@@ -168,7 +168,7 @@ public sealed class LiveLinks
                 if ((string?)args["id"] is { } one) reads.Add(one);
                 // No element named: the query's universe is everything.
                 m.Always = reads.Count == 0;
-                m.Value = em.Query(m.Query, args)?.DeepClone();
+                m.Value = _session.Query(m.Query, args)?.DeepClone();
             }
             else if (m.Expr != null)
             {
@@ -203,8 +203,8 @@ public sealed class LiveLinks
             var key = name[7..^(height ? 7 : 10)];
             // An id naming a storey wins over a storey name; names are matched case-insensitively
             // and the first match is taken.
-            var storey = em.Model.Get(key) is { Class: "IfcBuildingStorey" } e ? e
-                : Platform.Spatial.Storeys(em.Model).FirstOrDefault(s => string.Equals(s.Name, key, StringComparison.OrdinalIgnoreCase))
+            var storey = _session.Model.Get(key) is { Class: "IfcBuildingStorey" } e ? e
+                : Platform.Spatial.Storeys(_session.Model).FirstOrDefault(s => string.Equals(s.Name, key, StringComparison.OrdinalIgnoreCase))
                   ?? throw new Platform.CommandException($"There is no storey „{key}”.");
             reads.Add(storey.Id);
             return Math.Round(storey.Num(height ? "height" : "elevation"), 9);
@@ -237,7 +237,7 @@ public sealed class LiveLinks
         // The id is read first so that a failing formula still gets recomputed when its element
         // changes.
         reads.Add(id);
-        var e = em.Model.Get(id) ?? throw new Platform.CommandException($"There is no {id}.");
+        var e = _session.Model.Get(id) ?? throw new Platform.CommandException($"There is no {id}.");
         (Vec3, Vec3)? box = null;
         IReadOnlyList<Platform.QuantitySet>? qty = null;
         return Platform.Expr.Eval(expr, n =>
@@ -247,7 +247,7 @@ public sealed class LiveLinks
             {
                 // Quantities are fetched at most once per evaluation, on the first "qty." name; an
                 // unknown quantity yields null.
-                qty ??= em.Quantities(id);
+                qty ??= _session.Quantities(id);
                 return qty.SelectMany(s => s.Quantities).FirstOrDefault(q => q.Name == n[4..])?.Value;
             }
             if (n.StartsWith("bbox.", StringComparison.Ordinal))
@@ -268,7 +268,7 @@ public sealed class LiveLinks
     /// <summary>The union of an element's parts' bounding boxes, in the world.</summary>
     private (Vec3, Vec3)? Box(string id)
     {
-        if (em.Model.Get(id) == null || em.Geometry(id) is not { } g) return null;
+        if (_session.Model.Get(id) == null || _session.Geometry(id) is not { } g) return null;
         // Parts without bounds are skipped; if none has bounds the element counts as having no
         // body.
         var bs = g.Parts.Select(p => Measure.Bounds(p.Solid)).OfType<(Vec3, Vec3)>().ToList();
@@ -286,15 +286,15 @@ public sealed class LiveLinks
         // ids are skipped silently.
         foreach (var id in ids.Take(10_000))
         {
-            if (em.Model.Get(id) is not { } e) continue;
+            if (_session.Model.Get(id) is not { } e) continue;
             var o = new JsonObject
             {
                 ["id"] = e.Id,
                 ["globalId"] = e.Id,
                 ["ifcClass"] = e.Class,
                 ["name"] = e.Name,
-                ["storey"] = Platform.Spatial.StoreyOf(em.Model, e.Id)?.Id,
-                ["path"] = new JsonArray(Platform.Assemblies.PathOf(em.Model, e.Id).Select(x => (JsonNode?)x).ToArray()),
+                ["storey"] = Platform.Spatial.StoreyOf(_session.Model, e.Id)?.Id,
+                ["path"] = new JsonArray(Platform.Assemblies.PathOf(_session.Model, e.Id).Select(x => (JsonNode?)x).ToArray()),
             };
             if (Box(e.Id) is var b && b is (Vec3 min, Vec3 max))
                 o["bbox"] = new JsonArray(new JsonArray(R(min.X), R(min.Y), R(min.Z)), new JsonArray(R(max.X), R(max.Y), R(max.Z)));
@@ -311,7 +311,7 @@ public sealed class LiveLinks
         // made.
         var ids = ((p["ids"] as JsonArray) ?? new JsonArray()).Select(x => (string?)x).OfType<string>().Distinct().ToList();
         foreach (var id in ids)
-            if (em.Model.Get(id) == null) throw new Platform.CommandException($"There is no {id} to watch.");
+            if (_session.Model.Get(id) == null) throw new Platform.CommandException($"There is no {id} to watch.");
         var measures = ((p["measures"] as JsonArray) ?? new JsonArray()).Select(x => (string?)x).OfType<string>().Distinct().ToList();
         if (ids.Count == 0 && measures.Count == 0)
             throw new Platform.CommandException("Watch what? (ids or measures)");
@@ -442,7 +442,7 @@ public sealed class LiveLinks
     {
         var hit = new List<string>();
         var seen = new HashSet<string>();
-        foreach (var e in em.Model.OfClass(ScriptClass).ToList())
+        foreach (var e in _session.Model.OfClass(ScriptClass).ToList())
         {
             // A script without an object under WatchKey is ignored and its cached measures are
             // dropped below.

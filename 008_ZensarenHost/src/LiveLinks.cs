@@ -296,7 +296,7 @@ public sealed class LiveLinks
                 ["storey"] = Platform.Spatial.StoreyOf(_session.Model, e.Id)?.Id,
                 ["path"] = new JsonArray(Platform.Assemblies.PathOf(_session.Model, e.Id).Select(x => (JsonNode?)x).ToArray()),
             };
-            if (Box(e.Id) is var b && b is (Vec3 min, Vec3 max))
+            if (Box(e.Id) is (Vec3 min, Vec3 max))
                 o["bbox"] = new JsonArray(new JsonArray(R(min.X), R(min.Y), R(min.Z)), new JsonArray(R(max.X), R(max.Y), R(max.Z)));
             items.Add((JsonNode?)o);
         }

@@ -416,8 +416,8 @@ public sealed partial class EngineHub
                 c.Post(new JsonObject { ["event"] = note.Event, ["data"] = note.Data }.ToJsonString());
 
         if (Scripts.Enabled)
-            foreach (string ticket in regenerate)
-                Regenerate(ticket);
+            foreach (string scriptId in regenerate)
+                Regenerate(scriptId);
     }
 
     /// <summary>Run a script again shortly after what it depends on has changed; a later change cancels the

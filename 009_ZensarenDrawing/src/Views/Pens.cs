@@ -60,7 +60,7 @@ public static class Pens
         var pens = new Dictionary<string, Pen>();
         // Pens are pooled by key: make runs only for the first request, and later items with the
         // same key add to that pen.
-        Pen buy(string key, Func<Pen> make) => pens.TryGetValue(key, out var p) ? p : pens[key] = make();
+        Pen pooled(string key, Func<Pen> make) => pens.TryGetValue(key, out var p) ? p : pens[key] = make();
         CategoryGraphics? graphicsOf(string cls) =>
             LineStyles.CategoryOf(cls) is { } category && o.Categories != null
             && o.Categories.TryGetValue(category, out var g) ? g : null;
@@ -75,7 +75,7 @@ public static class Pens
             var fill = paint ?? (graphicsOf(poly.Class)?.FillColor
                 ?? (m?.Fills.TryGetValue(i, out var f) == true ? f : null));
             if (fill == null) continue;
-            buy($"fill:{fill}", () => new Pen("FILL", null, 0, fill)).Loops.AddRange(poly.Loops);
+            pooled($"fill:{fill}", () => new Pen("FILL", null, 0, fill)).Loops.AddRange(poly.Loops);
         }
         foreach (var fill in d.Fills ?? [])
         {
@@ -83,7 +83,7 @@ public static class Pens
             var hex = paint ?? graphicsOf(fill.Class)?.FillColor ?? fill.Color;
             // A hidden category suppresses the fill even when a colour was found.
             if (hex == null || graphicsOf(fill.Class)?.Hidden == true) continue;
-            buy($"fill:{hex}", () => new Pen("FILL", null, 0, hex)).Loops.AddRange(fill.Loops);
+            pooled($"fill:{hex}", () => new Pen("FILL", null, 0, hex)).Loops.AddRange(fill.Loops);
         }
 
         var hatches = new List<MaterialHatch>(m?.Hatches ?? []);
@@ -125,7 +125,7 @@ public static class Pens
                 var battWidth = h.Pen is { } bp
                     ? LineStyles.PenWidth(o.Table ?? LineStyles.DefaultPenTable(), bp, o.Scale)
                     : Default.Overhead;
-                buy($"hatch:{color}:{battWidth}", () => new Pen("HATCH", color, battWidth)).Segments
+                pooled($"hatch:{color}:{battWidth}", () => new Pen("HATCH", color, battWidth)).Segments
                     .AddRange(segments.Select(s => (s.A, s.B)));
                 continue;
             }
@@ -134,7 +134,7 @@ public static class Pens
                 // A solid pattern fills with the category fill, then the hatch's own fill, then
                 // the stroke colour.
                 var solid = graphicsOf(h.Class)?.FillColor ?? h.Fill ?? color;
-                buy($"solid:{solid}", () => new Pen("HATCH", null, 0, solid)).Loops
+                pooled($"solid:{solid}", () => new Pen("HATCH", null, 0, solid)).Loops
                     .AddRange(h.Loops);
                 continue;
             }
@@ -145,7 +145,7 @@ public static class Pens
             var width = h.Pen is { } hp
                 ? LineStyles.PenWidth(o.Table ?? LineStyles.DefaultPenTable(), hp, o.Scale)
                 : Default.Overhead;
-            buy($"hatch:{color}:{width}", () => new Pen("HATCH", color, width)).Segments
+            pooled($"hatch:{color}:{width}", () => new Pen("HATCH", color, width)).Segments
                 .AddRange(hatchSegments.Select(s => (s.A, s.B)));
         }
 
@@ -193,18 +193,18 @@ public static class Pens
                     : sep ? Separation : cut ? Default.Cut : Default.Seen);
                 // An empty dash array counts as solid, so it shares a key with solid pens.
                 var dash = st?.Dash is { Length: > 0 } sd ? sd : null;
-                return buy($"{(cut ? "cut" : "seen")}:{c}:{w}:{DashKey(dash)}",
+                return pooled($"{(cut ? "cut" : "seen")}:{c}:{w}:{DashKey(dash)}",
                     () => new Pen(cut ? "CUT" : "SEEN", c, w, null, dash)); // null = solid
             }
             var pen = line.Role switch
             {
-                "hidden" => buy($"hidden:{color ?? "#666666"}:{st?.WidthMm ?? Default.Hidden}:{DashKey(st?.Dash ?? [1.5, 1])}",
+                "hidden" => pooled($"hidden:{color ?? "#666666"}:{st?.WidthMm ?? Default.Hidden}:{DashKey(st?.Dash ?? [1.5, 1])}",
                     () => new Pen("HIDDEN", color ?? "#666666", st?.WidthMm ?? Default.Hidden, null,
                         st?.Dash ?? [1.5, 1])),
-                "overhead" => buy($"overhead:{color ?? "#888888"}:{st?.WidthMm ?? Default.Seen * 0.7}:{DashKey(st?.Dash ?? [2, 1])}",
+                "overhead" => pooled($"overhead:{color ?? "#888888"}:{st?.WidthMm ?? Default.Seen * 0.7}:{DashKey(st?.Dash ?? [2, 1])}",
                     () => new Pen("OVERHEAD", color ?? "#888888", st?.WidthMm ?? Default.Seen * 0.7,
                         null, st?.Dash ?? [2, 1])),
-                "beyond" => buy($"beyond:{color ?? "#9ca3af"}:{st?.WidthMm ?? Default.Overhead}:{DashKey(st?.Dash)}",
+                "beyond" => pooled($"beyond:{color ?? "#9ca3af"}:{st?.WidthMm ?? Default.Overhead}:{DashKey(st?.Dash)}",
                     () => new Pen("BEYOND", color ?? "#9ca3af", st?.WidthMm ?? Default.Overhead, null,
                         st?.Dash is { Length: > 0 } ? st.Dash : null)),
                 _ => SeenOrCut()
@@ -220,12 +220,12 @@ public static class Pens
             // Model height is converted to paper mm. For example, 0.25 at 1:100 gives 2.5. A
             // missing or non-positive height uses 2.5.
             var height = t.Height is > 0 and var th ? th * 1000.0 / o.Scale : 2.5;
-            var pen = buy("text:" + color, () => new Pen("TEXT", color, 0, null));
+            var pen = pooled("text:" + color, () => new Pen("TEXT", color, 0, null));
             pen.Texts.Add(new PenText(t.At, t.Text, Math.Round(height, 3), t.Angle, "start", "bottom",
                 false, "sans", false));
         }
         if (m?.Membranes is { Count: > 0 } memb)
-            buy("membrane", () => new Pen("MEMBRANE", "#000000", Default.Membrane, null, [3, 1.5]))
+            pooled("membrane", () => new Pen("MEMBRANE", "#000000", Default.Membrane, null, [3, 1.5]))
                 .Segments.AddRange(memb);
 
         return Ordered(pens);

@@ -161,9 +161,9 @@ public static class Pens
             // The resolver's style, a separation's override, the line's own style over them,
             // then its element's attributes where still unset.
             var st = o.LineStyle?.Invoke(line.Role, line.Class, line.Element);
-            if (sep && o.LineStyle?.Invoke("separation", line.Class, line.Element) is { } plug)
-                st = new ResolvedLine(plug.WidthMm ?? st?.WidthMm, plug.Color ?? st?.Color,
-                    plug.Dash ?? st?.Dash);
+            if (sep && o.LineStyle?.Invoke("separation", line.Class, line.Element) is { } sepStyle)
+                st = new ResolvedLine(sepStyle.WidthMm ?? st?.WidthMm, sepStyle.Color ?? st?.Color,
+                    sepStyle.Dash ?? st?.Dash);
             if (line.Style is { Empty: false } es)
                 st = new ResolvedLine(es.Pen is { } spen
                     ? LineStyles.PenWidth(o.Table ?? LineStyles.DefaultPenTable(), spen, o.Scale)

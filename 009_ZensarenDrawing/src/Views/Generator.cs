@@ -61,7 +61,7 @@ public static class Generator
         // A plan only takes in the parts reaching from below the cutting plane into the depth
         // below it; each solid's height range is worked out once.
         var span = new Dictionary<Solid, (double Min, double Max)>(ReferenceEqualityComparer.Instance);
-        (double Min, double Max) sp(Solid s)
+        (double Min, double Max) zRange(Solid s)
         {
             // Solids are cached by reference, so two equal but distinct solids are measured
             // separately.
@@ -76,7 +76,7 @@ public static class Generator
         // The second filter keeps a part whose bottom is below the cut and whose top is above the
         // bottom of the depth range; the tolerances keep a part touching the cut from below.
         var draw = parts.Where(p => plan ? p.CutInPlan || !SymbolicInPlan.Contains(p.Class) : !p.BySilhouette)
-            .Where(p => !plan || sp(p.Solid) is var z && z.Min < cutZ - 1e-9 && z.Max > cutZ - v.Below - 1e-9).ToList();
+            .Where(p => !plan || zRange(p.Solid) is var z && z.Min < cutZ - 1e-9 && z.Max > cutZ - v.Below - 1e-9).ToList();
 
         var hl = HiddenLines.Draw(
             [.. draw.Select((p, i) => (p.Solid, i))], v.Frame, v.Cut, v.Below, v.Hidden,
@@ -101,7 +101,7 @@ public static class Generator
         {
             var s = draw[p.Owner];
             lines.Add(new DLine(p.A, p.B,
-                plan && v.BeyondFrom is { } ch && sp(s.Solid).Max < cutZ - ch - 1e-4 ? "beyond" : "projection",
+                plan && v.BeyondFrom is { } ch && zRange(s.Solid).Max < cutZ - ch - 1e-4 ? "beyond" : "projection",
                 s.Element, s.Class));
         }
 
@@ -118,7 +118,7 @@ public static class Generator
             // Only parts starting strictly above the cut are overhead; one crossing the cut is
             // already drawn cut in the main pass.
             var over = parts.Where(p => p.CutInPlan || !SymbolicInPlan.Contains(p.Class))
-                .Where(p => { var z = sp(p.Solid); return z.Min > cutZ + 1e-6 && z.Min < cutZ + v.Above - 1e-9; }).ToList();
+                .Where(p => { var z = zRange(p.Solid); return z.Min > cutZ + 1e-6 && z.Min < cutZ + v.Above - 1e-9; }).ToList();
             if (over.Count > 0)
             {
                 // The down Y axis makes the frame look up; the overhead lines are mirrored back
@@ -153,7 +153,7 @@ public static class Generator
         {
             // Only parts wholly below the depth range count, so they never repeat parts already
             // drawn by the main pass.
-            var below = parts.Where(p => HiddenBelowInPlan.Contains(p.Class) && sp(p.Solid).Max <= cutZ - v.Below + 1e-9).ToList();
+            var below = parts.Where(p => HiddenBelowInPlan.Contains(p.Class) && zRange(p.Solid).Max <= cutZ - v.Below + 1e-9).ToList();
             if (below.Count > 0)
             {
                 // A depth of 10000 takes in any of these parts however deep they lie.
@@ -242,7 +242,7 @@ public static class Generator
             // What faces the viewer already is the outline as it comes (a straight trunk);
             // one with an axis takes the side or the front profile, whichever its axis points
             // along more, mirrored when that component points against the frame.
-            var lean = s.Shape.Side;
+            var profile = s.Shape.Side;
             double flip = 1;
             if (!s.Shape.Facing)
             {
@@ -257,12 +257,12 @@ public static class Generator
                 }
                 else
                 {
-                    lean = s.Shape.Front;
+                    profile = s.Shape.Front;
                     flip = ay < 0 ? -1 : 1;
                 }
             }
 
-            foreach (var st in lean)
+            foreach (var st in profile)
             {
                 var n = st.Points.Count;
                 if (n < 2) continue;
@@ -307,7 +307,7 @@ public static class Generator
             var p = draw[c.Owner];
             // Each loop is mirrored and reversed, since the mirror flips its winding and reversing
             // restores it.
-            var loops = c.Loops.Select(l => l.Select(Rk).Reverse().ToArray()).ToList();
+            var loops = c.Loops.Select(l => l.Select(Mirror).Reverse().ToArray()).ToList();
             cut.Add(new DPolygon(loops, p.Element, p.Class, p.Key, p.Material));
             foreach (var loop in loops) for (var i = 0; i < loop.Length; i++)
                     lines.Add(new DLine(loop[i], loop[(i + 1) % loop.Length], "cut", p.Element, p.Class));
@@ -317,18 +317,18 @@ public static class Generator
         foreach (var h in r.Projection)
         {
             var p = draw[h.Owner];
-            lines.Add(new DLine(Rk(h.A), Rk(h.B), "projection", p.Element, p.Class));
+            lines.Add(new DLine(Mirror(h.A), Mirror(h.B), "projection", p.Element, p.Class));
         }
         foreach (var h in r.Hidden)
         {
             var p = draw[h.Owner];
-            lines.Add(new DLine(Rk(h.A), Rk(h.B), "hidden", p.Element, p.Class));
+            lines.Add(new DLine(Mirror(h.A), Mirror(h.B), "hidden", p.Element, p.Class));
         }
         return new ViewDrawing(cut, lines, null, null, null);
     }
 
     // Mirrors a point seen from below into the plan's orientation.
-    static Vec2 Rk(Vec2 p) => new(p.X, -p.Y);
+    static Vec2 Mirror(Vec2 p) => new(p.X, -p.Y);
 
     /// <summary>
     /// Splits each cut line at every corner of a cut polygon that lies on it, away from its

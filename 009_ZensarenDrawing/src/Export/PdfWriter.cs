@@ -164,17 +164,17 @@ public static class PdfWriter
         // A 12° shear is folded into the text matrix to give an oblique face, because no italic
         // font objects are written.
         var shear = t.Italic ? Math.Tan(12 * Math.PI / 180) : 0;  // oblique for italic
-        var helvetica = times ? (t.Bold ? "F4" : "F3") : t.Bold ? "F2" : "F1";
+        var textFont = times ? (t.Bold ? "F4" : "F3") : t.Bold ? "F2" : "F1";
         // The font set in the BT line must match the first run. Later runs switch font only
         // between runs. Empty text leaves a BT/ET pair with no Tj.
-        c.Append("BT /").Append(runs.Count > 0 && runs[0].Symbol ? "F5" : helvetica)
+        c.Append("BT /").Append(runs.Count > 0 && runs[0].Symbol ? "F5" : textFont)
             .Append(' ').Append(F(size * Pt)).Append(" Tf ")
             .Append(F(cos)).Append(' ').Append(F(sin)).Append(' ')
             .Append(F(shear * cos - sin)).Append(' ').Append(F(shear * sin + cos)).Append(' ')
             .Append(X(px)).Append(' ').Append(Y(py)).Append(" Tm");
         for (int k = 0; k < runs.Count; k++)
         {
-            if (k > 0) c.Append(" /").Append(runs[k].Symbol ? "F5" : helvetica)
+            if (k > 0) c.Append(" /").Append(runs[k].Symbol ? "F5" : textFont)
                 .Append(' ').Append(F(size * Pt)).Append(" Tf");
             c.Append(" (").Append(runs[k].Symbol ? EncodeGreek(runs[k].Text)
                 : Encode(runs[k].Text)).Append(") Tj");
@@ -387,15 +387,15 @@ public static class PdfWriter
         // The Times and Symbol fonts come after the info dictionary, the outline root and its
         // items. Symbol follows Times when Times is present.
         int font0 = extObjects + (info is not null ? 1 + (items.Count > 0 ? 1 + items.Count : 0) : 0);
-        var protoGlyphs = times ? $" /F3 {font0} 0 R /F4 {font0 + 1} 0 R" : "";
+        var extraFonts = times ? $" /F3 {font0} 0 R /F4 {font0 + 1} 0 R" : "";
         if (symbols)
         {
-            protoGlyphs += $" /F5 {font0 + (times ? 2 : 0)} 0 R";
+            extraFonts += $" /F5 {font0 + (times ? 2 : 0)} 0 R";
         }
         for (int i = 0; i < pages.Count; i++)
         {
             Obj($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {F(pages[i].W * Pt)} {F(pages[i].H * Pt)}] /Contents {6 + 2 * i} 0 R" +
-                $" /Resources << /Font << /F1 3 0 R /F2 4 0 R{protoGlyphs} >>{xobjects}{gstates} >> >>");
+                $" /Resources << /Font << /F1 3 0 R /F2 4 0 R{extraFonts} >>{xobjects}{gstates} >> >>");
             // Stream writes the length of the compressed bytes, which is what /Length must hold.
             objects.Add(Stream("/Filter /FlateDecode", streams[i]));
         }

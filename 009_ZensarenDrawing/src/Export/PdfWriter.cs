@@ -356,9 +356,8 @@ public static class PdfWriter
         Obj("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding " + encoding + " >>");
         Obj("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding " + encoding + " >>");
 
-        int page0 = 5 + 2 * pages.Count;
         var idOf = new List<int>();
-        var objs = page0;
+        var objs = 5 + 2 * pages.Count;
         // An image with alpha takes two objects, the image and then its soft mask. The soft mask
         // is always the image's number plus one.
         for (int i = 0; i < pictures.Count; i++)

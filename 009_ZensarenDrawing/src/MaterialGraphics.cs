@@ -161,7 +161,7 @@ public static class MaterialGraphics
         }
 
         // A colour with no usable pattern still yields graphics, with an empty hatch, so the fill
-        // survives. An empty hatch later reads as "no hatch" in Resolve and ja.
+        // survives. An empty hatch later reads as "no hatch" in Resolve and HatchJson.
         if (background != null) g = (g ?? new ViewGraphics("", null, null, null, null, null)) with { Fill = background };
 
         return g;
@@ -182,19 +182,19 @@ public static class MaterialGraphics
         ResolvedMaterial rs = Resolve(material);
         // Membranes export no section entry at all, not even a fill.
         if (!rs.Membrane)
-            if (ja(new ViewGraphics(rs.Hatch, rs.HatchScale, rs.Fill, null, null, null)) is { } h)
+            if (HatchJson(new ViewGraphics(rs.Hatch, rs.HatchScale, rs.Fill, null, null, null)) is { } h)
                 hatches["section"] = h;
         // Plan and elevation entries are written only when the material has its own key for them.
         // Otherwise readers fall back to the section entry.
         if (a.ContainsKey("plan"))
         {
             ResolvedMaterial rp = Resolve(material, "plan");
-            if (ja(new ViewGraphics(rp.Hatch, rp.HatchScale, rp.Fill, null, null, null)) is { } p) hatches["plan"] = p;
+            if (HatchJson(new ViewGraphics(rp.Hatch, rp.HatchScale, rp.Fill, null, null, null)) is { } p) hatches["plan"] = p;
         }
         if (a.ContainsKey("elevation"))
         {
             ResolvedMaterial re = Resolve(material, "elevation");
-            if (ja(new ViewGraphics(re.Hatch, re.HatchScale, re.Fill, null, null, null)) is { } e) hatches["elevation"] = e;
+            if (HatchJson(new ViewGraphics(re.Hatch, re.HatchScale, re.Fill, null, null, null)) is { } e) hatches["elevation"] = e;
         }
         if (hatches.Count > 0) m["hatches"] = hatches;
 
@@ -269,7 +269,7 @@ public static class MaterialGraphics
         (new Regex(@"tile|ceramic|gresie|faianta|porcelain"), "TILES"),
     ];
 
-    internal static JsonObject? ja(ViewGraphics? g)
+    internal static JsonObject? HatchJson(ViewGraphics? g)
     {
         // Graphics with neither hatch nor fill serialise to nothing, so callers can skip the view.
         if (g == null || (string.IsNullOrEmpty(g.Hatch) && string.IsNullOrEmpty(g.Fill))) return null;

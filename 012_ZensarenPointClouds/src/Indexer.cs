@@ -44,9 +44,9 @@ public static class Indexer
 
     public delegate void Progress(string stage, double done);
 
-    public sealed record Limits(int InMemory = 2_000_000,
-                                int ChunkMax = 2_000_000,
-                                int LeafMax = 30_000);
+    public sealed record Limits(int InMemory = Indexer.InMemory,
+                                int ChunkMax = Indexer.ChunkMax,
+                                int LeafMax = Indexer.LeafMax);
 
     public static PointStore Build(IPointReader reader, string dir, string sourceKey,
                                    long sourceLength,

@@ -142,7 +142,7 @@ public static partial class IfcExport
         /// <summary>A room's outline, with its islands as voids, extruded to its height and written as an IfcSpace with its properties and quantities.</summary>
         private void Space(Entity e)
         {
-            var g = agi.Geometry(e.Id);
+            var g = source.Geometry(e.Id);
             var floor = g?.Plan ?? Array.Empty<PlanItem>();
             var room = floor.FirstOrDefault(p => p.Kind == "room")?.Points;
             // A room needs a closed outline of at least three points. Without one it is reported
@@ -228,16 +228,16 @@ public static partial class IfcExport
             // exactly. Otherwise the entity's own class is used.
             var cls = tag is not null and not "" && tag.Length > 3 && tag.StartsWith("Ifc", StringComparison.Ordinal) ? tag : e.Class;
             // Civil classes only IFC4.3 can name: outside it, a proxy or a slab.
-            if (cls == "IfcEarthworksCut" && !agj.Ifc43)
+            if (cls == "IfcEarthworksCut" && !options.Ifc43)
                 return new("IfcBuildingElementProxy", "USERDEFINED", e.PredefinedType == "TRENCH" ? "Trench" : "Earthworks cut");
-            if (cls == "IfcPavement" && !agj.Ifc43) return new("IfcSlab", "USERDEFINED", "Pavement");
-            if (cls == "IfcGeographicElement" && e.PredefinedType == "VEGETATION" && agj.Ifc43)
+            if (cls == "IfcPavement" && !options.Ifc43) return new("IfcSlab", "USERDEFINED", "Pavement");
+            if (cls == "IfcGeographicElement" && e.PredefinedType == "VEGETATION" && options.Ifc43)
                 return new(cls, "VEGETATION", null);
             // IFC4.3 has its own classes and predefined types; unknown classes become a proxy.
             string[]? types;
             // In IFC4.3 its own table wins. Classes found in neither table become a proxy carrying
             // the class name as object type.
-            if (agj.Ifc43 && Classes43.TryGetValue(cls, out var c43)) types = c43;
+            if (options.Ifc43 && Classes43.TryGetValue(cls, out var c43)) types = c43;
             else if (cls == "IfcElementAssembly") types = AssemblyTypes4;
             else if (!Classes.TryGetValue(cls, out types)) return new("IfcBuildingElementProxy", "USERDEFINED", cls);
             // A class listed with no predefined types is written without one, with an empty
@@ -263,7 +263,7 @@ public static partial class IfcExport
         /// A flight's riser and tread counts and dimensions from the named quantity set, or null where there is none.
         private StairFlightNumbers? FlightOf(Entity e, string key)
         {
-            var set = agi.Quantities(e.Id).FirstOrDefault(q => q.Name == key);
+            var set = source.Quantities(e.Id).FirstOrDefault(q => q.Name == key);
             if (set == null) return null;
             double? n(string name) => set.Quantities.FirstOrDefault(q => q.Name == name)?.Value;
             // The counts are cast to whole numbers, so a fractional count is cut toward zero.
@@ -279,7 +279,7 @@ public static partial class IfcExport
             var kind = k.Class.ToUpperInvariant();
             // Joinery terms are chosen for the edition. Their operation comes before the type's
             // own operation, then NOTDEFINED.
-            var joineryTerms = terms?.In(agj.Ifc43);
+            var joineryTerms = terms?.In(options.Ifc43);
             var operation = E(joineryTerms?.Item1 ?? operationOfType ?? "NOTDEFINED");
             var joinery = S(joineryTerms?.Item2);
             return k.Class switch

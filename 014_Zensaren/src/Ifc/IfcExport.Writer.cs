@@ -32,8 +32,8 @@ public static partial class IfcExport
 
         public readonly StepWriter f = new();
         private readonly IModelView m;
-        private readonly ExportSource agi;
-        private readonly ExportOptions agj;
+        private readonly ExportSource source;
+        private readonly ExportOptions options;
         public readonly List<string> Notes = [];
         public int Elements, PartCount;
 
@@ -55,12 +55,12 @@ public static partial class IfcExport
         private readonly Dictionary<string, List<string>> materialUse = [];
         private readonly List<(string Opening, string Fill)> fills = [];
 
-        public Writer(IModelView m, ExportSource agi, ExportOptions agj) { this.m = m; this.agi = agi; this.agj = agj; }
+        public Writer(IModelView m, ExportSource source, ExportOptions options) { this.m = m; this.source = source; this.options = options; }
 
         public void Run(string name)
         {
             Head();
-            var voids = new Voids(agi);
+            var voids = new Voids(source);
             // Openings are written with the element they void.
             foreach (var e in m.Entities)
                 if (InPhase(e) && e.Class is not ("IfcProject" or "IfcSite" or "IfcBuilding" or Spatial.Storey or "IfcOpeningElement"))
@@ -220,7 +220,7 @@ public static partial class IfcExport
         /// <summary>A path element's axis (a wall's, a beam's): its line from start to end.</summary>
         private string? AxisOf(Entity e)
         {
-            if (agi.Catalog.All<IPathElements>().FirstOrDefault(p => p.Is(e)) is not { } path) return null;
+            if (source.Catalog.All<IPathElements>().FirstOrDefault(p => p.Is(e)) is not { } path) return null;
             var (a, b) = path.Axis(m, e);
             if ((b - a).Length < 1e-9) return null;
             return f.Add("IFCSHAPEREPRESENTATION", axis, S("Axis"), S("Curve2D"), L(f.Add("IFCPOLYLINE", L(P2(a), P2(b)))));
@@ -229,7 +229,7 @@ public static partial class IfcExport
         /// <summary>The lines the element draws of itself in plan, as 2D annotation of the plan context.</summary>
         private IEnumerable<string> Plan2dOf(Entity e)
         {
-            var lines = agi.Geometry(e.Id)?.Plan?.Where(l => l.Points.Count >= 2).ToList();
+            var lines = source.Geometry(e.Id)?.Plan?.Where(l => l.Points.Count >= 2).ToList();
             if (lines is not { Count: > 0 }) yield break;
             if (plan == "")
                 plan = f.Add("IFCGEOMETRICREPRESENTATIONSUBCONTEXT", S("Annotation"), S("Plan"), "*", "*", "*", "*", model, "$", E("PLAN_VIEW"), "$");
@@ -253,7 +253,7 @@ public static partial class IfcExport
                 string cls = (k.Class == "IfcBuildingElementProxy" ? "IfcBuildingElementProxy" : k.Class) + "Type";
                 string predefined = k.Predefined.Length == 0 ? "NOTDEFINED" : k.Predefined;
                 string[] head = [Gid(type.Id, mirrored ? "mirrored" : null), "$", S(type.Name + (mirrored ? " (mirrored)" : "")), "$", "$", "$", "$", S(type.Id), "$"];
-                var terms = joinery?.In(agj.Ifc43);
+                var terms = joinery?.In(options.Ifc43);
                 string r = cls switch
                 {
                     "IfcDoorType" or "IfcWindowType" => f.Add(cls, [.. head, E(predefined), E(terms?.Operation ?? "NOTDEFINED"), ".F.", S(terms?.UserDefined)]),
@@ -357,7 +357,7 @@ public static partial class IfcExport
         /// <summary>The element's quantities, set by set.</summary>
         private void Quantities(Entity e, string product, bool byParts)
         {
-            foreach (var set in agi.Quantities(e.Id))
+            foreach (var set in source.Quantities(e.Id))
             {
                 var items = set.Quantities.Where(q => double.IsFinite(q.Value)).Select(q => q.Kind.ToUpperInvariant() switch
                 {

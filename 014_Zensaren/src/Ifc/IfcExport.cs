@@ -48,7 +48,7 @@ public static partial class IfcExport
             if (e.Class == "IfcSpace") { Space(e); return; }
             // An element reached again, for example through a host, is written only once.
             if (written.ContainsKey(e.Id)) return;
-            var geo = prepared ?? agi.Geometry(e.Id, new GeometryOptions(facets: false, makers: false) { Fine = true });
+            var geo = prepared ?? source.Geometry(e.Id, new GeometryOptions(facets: false, makers: false) { Fine = true });
             var ownParts = (geo?.Parts ?? []).Where(p => p.Solid.Faces.Length > 0).ToList();
             var host = e.Class != "IfcOpeningElement" ? m.RelatingOf(e.Id, "IfcRelVoidsElement") : null;
             if (ownParts.Count == 0)
@@ -68,7 +68,7 @@ public static partial class IfcExport
             var (cont, place, floor) = storey is not null && storeyRef.TryGetValue(storey.Id, out var sref)
                 ? (sref, storeyPlace[storey.Id], storeyZ[storey.Id])
                 : (siteRef!, sitePlace!, 0.0);
-            var rail = agj.Ifc43 ? RailwayPart(e) : null;
+            var rail = options.Ifc43 ? RailwayPart(e) : null;
             // Railway parts are contained in the railway part and placed from the site, ignoring
             // any storey.
             if (rail is not null)
@@ -81,17 +81,17 @@ public static partial class IfcExport
             var type = m.RelatingOf(e.Id, "IfcRelDefinesByType");
             // Grouped export splits an element into parts only for these classes, only with more
             // than one part (a stair even with one flight), and never when every part is a plain layer.
-            var byParts = agj.Grouped
+            var byParts = options.Grouped
                 && (k.Class is "IfcWall" or "IfcRoof" or "IfcRamp" or "IfcFooting" or "IfcCurtainWall" or "IfcStair" or "IfcElementAssembly"
                     || k.Class == "IfcSlab" && ownParts.Any(p => p.Key?.StartsWith("clt:", StringComparison.Ordinal) == true
                         || p.Key?.StartsWith("wood:", StringComparison.Ordinal) == true
                         || p.Key?.StartsWith("bb-", StringComparison.Ordinal) == true))
                 && (ownParts.Count > 1 || k.Class == "IfcStair")
                 && !ownParts.All(p => (p.Key ?? "").StartsWith("layer:", StringComparison.Ordinal));
-            var joinery = e.Class is "IfcDoor" or "IfcWindow" && !byParts ? agi.Catalog.Get<IJoineryIfc>() : null;
+            var joinery = e.Class is "IfcDoor" or "IfcWindow" && !byParts ? source.Catalog.Get<IJoineryIfc>() : null;
             var jplace = joinery?.Place(m, e);
             placed ??= jplace is not null ? JoineryPlace(place, jplace, floor) : Place(place, 0);
-            List<GeometryPart> fittings = agj.Grouped && !byParts && k.Class == "IfcCableCarrierSegment"
+            List<GeometryPart> fittings = options.Grouped && !byParts && k.Class == "IfcCableCarrierSegment"
                 ? ownParts.Where(p => p.Key?.StartsWith("fitting:", StringComparison.Ordinal) == true).ToList()
                 : [];
             // Fittings are split off only if some non-fitting part remains; otherwise the whole
@@ -281,7 +281,7 @@ public static partial class IfcExport
             // axis here; catalog paths are written elsewhere.
             if (e.Attrs["arcs"] is not JsonArray
                 || e.Attrs["contour"] is not null || e.Attrs["points"] is not JsonArray
-                || agi.Catalog.IsPath(e.Class)) return null;
+                || source.Catalog.IsPath(e.Class)) return null;
             var stations = Args.StoredPoints(e.Attrs["points"]);
             if (stations.Count < 2) return null;
             // An axis of n stations has n-1 edges, so rises are read for that many; an unreadable
@@ -334,15 +334,15 @@ public static partial class IfcExport
         Solid? RecessOf(Entity e)
         {
             // The first provider returning a recess wins; later providers are not asked.
-            foreach (var recesses in agi.Catalog.All<IIfcRecesses>())
-                if (recesses.RecessOf(m, agi.Catalog, e) is { } recess)
+            foreach (var recesses in source.Catalog.All<IIfcRecesses>())
+                if (recesses.RecessOf(m, source.Catalog, e) is { } recess)
                     return recess;
             return null;
         }
 
         IfcSweptBody? SweptOf(Entity e)
         {
-            foreach (var bodies in agi.Catalog.All<IIfcSweptBodies>())
+            foreach (var bodies in source.Catalog.All<IIfcSweptBodies>())
                 if (bodies.BodyOf(m, e) is { } swept)
                     return swept;
             return null;

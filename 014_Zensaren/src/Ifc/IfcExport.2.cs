@@ -58,18 +58,18 @@ public static partial class IfcExport
                 {
                     // Where the section has no parametric IFC form, its polygon is written in its
                     // place under the section's name.
-                    profile = ProfileIfc.Parametric(f, s, 1.0) ?? Bin(outer, w.Holes, s.Name);
+                    profile = ProfileIfc.Parametric(f, s, 1.0) ?? PolygonProfile(outer, w.Holes, s.Name);
                     // The unit context is created on first use and reused for every profile after
                     // it.
                     ProfileIfc.WriteProperties(f, s, profile, profileUnits ??= new(f));
                     profileDefs[key] = profile;
                 }
             }
-            else profile = Bin(outer, w.Holes);
+            else profile = PolygonProfile(outer, w.Holes);
             var at = fr.Local(w.Origin);
             // The origin and directions are taken into the frame's coordinates, so the extrusion
             // runs along the placement's local Z.
-            var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", L(R(at.X), R(at.Y), R(at.Z))), Bim(fr.Turn(w.Axis)), Bim(fr.Turn(w.XDir)));
+            var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", L(R(at.X), R(at.Y), R(at.Z))), Direction(fr.Turn(w.Axis)), Direction(fr.Turn(w.XDir)));
             return f.Add("IFCEXTRUDEDAREASOLID", profile, axis, f.Add("IFCDIRECTION", "(0.,0.,1.)"), R(w.Depth));
         }
 
@@ -173,12 +173,12 @@ public static partial class IfcExport
             var curves = !e.Bool("auto") ? EllipseEdge.Of(e, "contour") : null;
             // With no arcs or ellipses the outline is written as a polyline. Otherwise the contour
             // corners are joined with their arcs and curves.
-            var profile = calls is null && curves is null ? ahf(Polygon2.EnsureCcw(room))
+            var profile = calls is null && curves is null ? ClosedPolyline(Polygon2.EnsureCcw(room))
               : OutlineLoop(ArcOutline.CornersOf(e, "contour"), calls, curves);
             var shape = islands.Count == 0
               ? f.Add("IFCARBITRARYCLOSEDPROFILEDEF", E("AREA"), "$", profile)
               : f.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", E("AREA"), "$", profile,
-                  L(islands.Select(i => ahf(Enumerable.Reverse(Polygon2.EnsureCcw(i)).ToList()))));
+                  L(islands.Select(i => ClosedPolyline(Enumerable.Reverse(Polygon2.EnsureCcw(i)).ToList()))));
             // The extrusion starts at the space's own origin. The base offset goes into the
             // placement instead.
             var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", "(0.,0.,0.)"), "$", "$");

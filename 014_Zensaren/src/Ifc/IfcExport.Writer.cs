@@ -165,7 +165,7 @@ public static partial class IfcExport
 
         private string JoineryPlace(string place, JoineryPlacement j, double floor) =>
             f.Add("IFCLOCALPLACEMENT", place, f.Add("IFCAXIS2PLACEMENT3D",
-                f.Add("IFCCARTESIANPOINT", L(R(j.Origin.X), R(j.Origin.Y), R(j.Origin.Z - floor))), Bim(j.Z), Bim(j.X)));
+                f.Add("IFCCARTESIANPOINT", L(R(j.Origin.X), R(j.Origin.Y), R(j.Origin.Z - floor))), Direction(j.Z), Direction(j.X)));
 
         /// <summary>A model point in a door's or window's own placement.</summary>
         private static Vec3 Local(JoineryPlacement j, Vec3 v) => new Frame(j.Origin, j.X, Vec3.Cross(j.Z, j.X), j.Z).Local(v);
@@ -424,16 +424,16 @@ public static partial class IfcExport
 
         private string P2(Vec2 p) => f.Add("IFCCARTESIANPOINT", L(R(p.X), R(p.Y)));
 
-        private string Bim(Vec3 d) => f.Add("IFCDIRECTION", L(R(d.X), R(d.Y), R(d.Z)));
+        private string Direction(Vec3 d) => f.Add("IFCDIRECTION", L(R(d.X), R(d.Y), R(d.Z)));
 
         /// <summary>A closed polyline through the points, back to the first.</summary>
-        private string ahf(IReadOnlyList<Vec2> points) => f.Add("IFCPOLYLINE", L(points.Append(points[0]).Select(P2)));
+        private string ClosedPolyline(IReadOnlyList<Vec2> points) => f.Add("IFCPOLYLINE", L(points.Append(points[0]).Select(P2)));
 
         /// <summary>A polygon profile with its holes, named where it stands for a section.</summary>
-        private string Bin(IReadOnlyList<Vec2> outer, IReadOnlyList<IReadOnlyList<Vec2>> holes, string? name = null) =>
-            holes.Count == 0 ? f.Add("IFCARBITRARYCLOSEDPROFILEDEF", E("AREA"), S(name), ahf(outer))
-                : f.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", E("AREA"), S(name), ahf(outer),
-                    L(holes.Select(h => ahf(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList()))));
+        private string PolygonProfile(IReadOnlyList<Vec2> outer, IReadOnlyList<IReadOnlyList<Vec2>> holes, string? name = null) =>
+            holes.Count == 0 ? f.Add("IFCARBITRARYCLOSEDPROFILEDEF", E("AREA"), S(name), ClosedPolyline(outer))
+                : f.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", E("AREA"), S(name), ClosedPolyline(outer),
+                    L(holes.Select(h => ClosedPolyline(Enumerable.Reverse(Polygon2.EnsureCcw(h)).ToList()))));
 
         /// <summary>The openings' shapes as the modules cut them, else as their geometry gives them.</summary>
         private sealed class Voids(ExportSource source) : IVoidShapes

@@ -164,17 +164,17 @@ public static partial class IfcExport
               : (buildingRef, sitePlace, 0.0);
 
             // The height of the room's geometry, or else its own clear height, or else its storey's height.
-            var z1 = g!.Parts.Select(p => Measure.Bounds(p.Solid))
+            var height = g!.Parts.Select(p => Measure.Bounds(p.Solid))
                                .OfType<(Vec3 Low, Vec3 High)>()
                                .Select(b => b.High.Z - b.Low.Z)
                                .DefaultIfEmpty(e.NumOrNull("height") ?? parent?.NumOrNull("height") ?? 3.0).Max();
             // An auto room ignores the drawn arcs and curves and keeps the plain polygon.
-            var calls = !e.Bool("auto") ? ArcOutline.RisesOf(e, "contour", "arcs") : null;
+            var rises = !e.Bool("auto") ? ArcOutline.RisesOf(e, "contour", "arcs") : null;
             var curves = !e.Bool("auto") ? EllipseEdge.Of(e, "contour") : null;
             // With no arcs or ellipses the outline is written as a polyline. Otherwise the contour
             // corners are joined with their arcs and curves.
-            var profile = calls is null && curves is null ? ClosedPolyline(Polygon2.EnsureCcw(room))
-              : OutlineLoop(ArcOutline.CornersOf(e, "contour"), calls, curves);
+            var profile = rises is null && curves is null ? ClosedPolyline(Polygon2.EnsureCcw(room))
+              : OutlineLoop(ArcOutline.CornersOf(e, "contour"), rises, curves);
             var shape = islands.Count == 0
               ? f.Add("IFCARBITRARYCLOSEDPROFILEDEF", E("AREA"), "$", profile)
               : f.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", E("AREA"), "$", profile,
@@ -182,7 +182,7 @@ public static partial class IfcExport
             // The extrusion starts at the space's own origin. The base offset goes into the
             // placement instead.
             var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", "(0.,0.,0.)"), "$", "$");
-            var slab = f.Add("IFCEXTRUDEDAREASOLID", shape, axis, f.Add("IFCDIRECTION", "(0.,0.,1.)"), R(z1));
+            var slab = f.Add("IFCEXTRUDEDAREASOLID", shape, axis, f.Add("IFCDIRECTION", "(0.,0.,1.)"), R(height));
             // Without geometry parts, the space takes the fixed colour #9ec5e8.
             f.Add("IFCSTYLEDITEM", slab, L(Style(g.Parts.FirstOrDefault()?.Color ?? "#9ec5e8")), "$");
             var rep = f.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", L(f.Add("IFCSHAPEREPRESENTATION", body, S("Body"), S("SweptSolid"), L(slab))));
@@ -191,10 +191,10 @@ public static partial class IfcExport
             // The room's number and function as the builder stated them.
             var number = e.Str("number");
             // An empty number counts as no number, so the name stands in for it.
-            var number2 = number is { Length: > 0 } sid ? sid : null;
+            var reference = number is { Length: > 0 } given ? given : null;
             var function = e.Str("function");
-            var longName = function is { Length: > 0 } names ? names : null;
-            var sp = f.Add("IFCSPACE", Gid(e.Id), "$", S(number2 ?? e.Name), "$", S(longName), spacePlace, rep, S(e.Name), E("ELEMENT"), E("SPACE"), "$");
+            var longName = function is { Length: > 0 } stated ? stated : null;
+            var sp = f.Add("IFCSPACE", Gid(e.Id), "$", S(reference ?? e.Name), "$", S(longName), spacePlace, rep, S(e.Name), E("ELEMENT"), E("SPACE"), "$");
             written[e.Id] = sp;
             placeOf[e.Id] = (spacePlace, z);
             (spaces.TryGetValue(level, out var on) ? on : spaces[level] = new()).Add(sp);
@@ -202,7 +202,7 @@ public static partial class IfcExport
             // IfcSpace.Reference is the room's number, where it has one.
             var common = new List<(string, string)> { ("IsExternal", Typed("IFCBOOLEAN", ".F.")) };
             // Reference goes first in the property set, ahead of IsExternal.
-            if (number2 is not null) common.Insert(0, ("Reference", Typed("IFCIDENTIFIER", S(number2))));
+            if (reference is not null) common.Insert(0, ("Reference", Typed("IFCIDENTIFIER", S(reference))));
             Define(sp, f.Add("IFCPROPERTYSET", Gid(e.Id, "common"), "$", S("Pset_SpaceCommon"), "$", L(CommonWith(e, "Pset_SpaceCommon", common))), Gid(e.Id, "common-rel"));
             Define(sp, IntentOf(e, Gid(e.Id, "Pset_Zensaren_Intent"), new Kind("IfcSpace", "SPACE", null), null, null), Gid(e.Id, "intent-rel"));
             var ps = ParamsOf(e, Gid(e.Id, ParamsKey));

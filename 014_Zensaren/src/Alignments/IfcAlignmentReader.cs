@@ -115,7 +115,7 @@ public static class IfcAlignmentReader
 			Num(e[4]) * u,
 			Num(e[5]) * u,
 			Num(e[6]) * u,
-			OptNum(e[7]) is { } rLe ? rLe * u : null);
+			OptNum(e[7]) is { } height ? height * u : null);
 
 	private static VerticalSegment Vertical(StepEntity e, double u) =>
 		new(
@@ -125,14 +125,14 @@ public static class IfcAlignmentReader
 			Num(e[4]) * u,
 			Num(e[5]),
 			Num(e[6]),
-			OptNum(e[7]) is { } rLv ? rLv * u : null);
+			OptNum(e[7]) is { } radius ? radius * u : null);
 
 	private static CantSegment CantOf(StepEntity e, double u) =>
 		new(SegmentTypes.Cant((e[8] as StepEnum)?.Value) ?? default,
 			Num(e[2]) * u,
 			Num(e[3]) * u,
 			Num(e[4]) * u,
-			OptNum(e[5]) is { } s ? s * u : null,
+			OptNum(e[5]) is { } endLeft ? endLeft * u : null,
 			Num(e[6]) * u,
-			OptNum(e[7]) is { } e2 ? e2 * u : null);
+			OptNum(e[7]) is { } endRight ? endRight * u : null);
 }

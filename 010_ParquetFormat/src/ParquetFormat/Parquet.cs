@@ -404,9 +404,9 @@ public static class Parquet
 
     /// <summary>The Parquet type of a container column; string is the only BYTE_ARRAY column written.</summary>
     private static (int type, bool converted) TypeOf(ParquetColumn c) =>
-        c.Strings is not null ? (6, true) : c.Ints is not null ? (1, false) :
-        c.Longs is not null ? (2, false) : c.Floats is not null ? (4, false) :
-        c.Doubles is not null ? (5, false) : c.Bools is not null ? (0, false) : (1, false);
+        c.Strings is not null ? (ByteArray, true) : c.Ints is not null ? (Int32, false) :
+        c.Longs is not null ? (Int64, false) : c.Floats is not null ? (Float, false) :
+        c.Doubles is not null ? (Double, false) : c.Bools is not null ? (Boolean, false) : (Int32, false);
 
     private static void WritePlain(Stream o, ParquetColumn c, int type)
     {

@@ -140,7 +140,7 @@ public static partial class UsdWriter
         // Material names and the edge material share one namer because both are children of the
         // Materials scope. A material called "Edges" therefore pushes the edge material to
         // Edges_2.
-        var root_ = new Names();
+        var materialNames = new Names();
         var materialPaths = new List<string>();
 
         o.Append("\n    def Scope \"Materials\"\n    {\n");
@@ -153,7 +153,7 @@ public static partial class UsdWriter
         for (int i = 0; i < scene.Materials.Count; i++)
         {
             var m = scene.Materials[i];
-            string name = root_.Of(m.Name);
+            string name = materialNames.Of(m.Name);
             string path = $"/{root}/Materials/{name}";
             materialPaths.Add(path);
             o.Append($"        def Material {Quote(name)} (\n            displayName = {Quote(m.Name)}\n        )\n        {{\n");
@@ -184,12 +184,12 @@ public static partial class UsdWriter
             if (normalFiles.ContainsKey(i)) o.Append($"                normal3f inputs:normal.connect = <{path}/Normal.outputs:rgb>\n");
             o.Append("                token outputs:surface\n");
             o.Append("            }\n");
-            if (normalFiles.TryGetValue(i, out string? bump))
+            if (normalFiles.TryGetValue(i, out string? normalFile))
             {
                 float strength = (float)look.NormalStrength;
                 o.Append("\n            def Shader \"Normal\"\n            {\n");
                 o.Append("                uniform token info:id = \"UsdUVTexture\"\n");
-                o.Append($"                asset inputs:file = @{bump}@\n");
+                o.Append($"                asset inputs:file = @{normalFile}@\n");
                 // Linear data, not sRGB: the texel is a direction, not a colour.
                 o.Append("                token inputs:sourceColorSpace = \"raw\"\n");
                 // Scale by the strength and rescale 0..1 back to -1..1.
@@ -213,11 +213,11 @@ public static partial class UsdWriter
                     o.Append("            }\n");
                 }
             }
-            if (colorFiles.TryGetValue(i, out string? live))
+            if (colorFiles.TryGetValue(i, out string? colorFile))
             {
                 o.Append("\n            def Shader \"Image\"\n            {\n");
                 o.Append("                uniform token info:id = \"UsdUVTexture\"\n");
-                o.Append($"                asset inputs:file = @{live}@\n");
+                o.Append($"                asset inputs:file = @{colorFile}@\n");
                 o.Append($"                float2 inputs:st.connect = <{path}/St.outputs:result>\n");
                 o.Append($"                token inputs:wrapS = \"repeat\"\n                token inputs:wrapT = \"repeat\"\n");
                 o.Append($"                float3 outputs:rgb\n");
@@ -229,7 +229,7 @@ public static partial class UsdWriter
             }
             o.Append("        }\n");
         }
-        string edgePath = "/" + root + "/Materials/" + root_.Of("Edges");
+        string edgePath = "/" + root + "/Materials/" + materialNames.Of("Edges");
         // Six floats make one segment, two xyz endpoints; anything fewer makes no curve.
         bool edges = scene.Groups.Any(g => g.Elements.Any(e => e.Edges.Length >= 6));
         if (edges)

@@ -38,7 +38,7 @@ public static class GltfWriter
         // The edge material is appended after all scene materials, so its index is the scene
         // material count; it is written only when some mesh has edges, and only those meshes refer
         // to it.
-        int plainMaterial = scene.Materials.Count;
+        int edgeMaterial = scene.Materials.Count;
         foreach (var g in scene.Groups)
             foreach (var e in g.Elements.SelectMany(x => x.Flatten()))
                 if (e.Parts.Count > 0 || e.Edges.Length >= 6)
@@ -190,7 +190,7 @@ public static class GltfWriter
                 {
                     w.WriteStartObject(); w.WriteStartObject("attributes");
                     w.WriteNumber("POSITION", eg); w.WriteEndObject();
-                    w.WriteNumber("material", plainMaterial); w.WriteNumber("mode", Lines); w.WriteEndObject();
+                    w.WriteNumber("material", edgeMaterial); w.WriteNumber("mode", Lines); w.WriteEndObject();
                 }
                 w.WriteEndArray(); w.WriteEndObject();
             }
@@ -330,8 +330,8 @@ public static class GltfWriter
         w.WriteBoolean("doubleSided", true);
         // Any one of the three properties needs an extensions object; the same three tests decide
         // each entry below.
-        bool glass = p.Transmission > 0 || Math.Abs(p.Ior - 1.5) > 1e-6 || (p.Emissive != null && p.EmissiveStrength > 1);
-        if (glass)
+        bool extended = p.Transmission > 0 || Math.Abs(p.Ior - 1.5) > 1e-6 || (p.Emissive != null && p.EmissiveStrength > 1);
+        if (extended)
         {
             w.WriteStartObject("extensions");
             if (p.Transmission > 0) { w.WriteStartObject("KHR_materials_transmission"); w.WriteNumber("transmissionFactor", Math.Round(p.Transmission, 4)); w.WriteEndObject(); }

@@ -369,13 +369,11 @@ public static class GltfWriter
         return (json, glb.AsSpan(b + 8, binLen).ToArray());
     }
 
+    /// <summary>
+    /// The limit counts bin bytes only, not the JSON or base64 growth of a .gltf.
+    /// </summary>
     sealed class Buffers(long limit, bool binary)
     {
-        /// <summary>
-        /// The limit counts bin bytes only, not the JSON or base64 growth of a .gltf.
-        /// </summary>
-        long buffered = limit;                 // the most bytes the bin may hold
-        bool packed = binary;
         public readonly MemoryStream Bin = new();
         public readonly List<(int Offset, int Length, int Target)> Views = [];
         public readonly List<Action<Utf8JsonWriter>> Accessors = [];
@@ -384,8 +382,8 @@ public static class GltfWriter
         {
             // The check adds 3 for the alignment padding the next line may write, so the bin never
             // grows past the limit even after padding.
-            if (Bin.Length + 3 + bytes.Length > buffered)
-                throw new CommandException($"The model is too large for one {(packed ? "GLB" : ".gltf")} file (at most {buffered / 1000000} MB of geometry): export a part of it (a 3D view, some storeys), or as Fragments or USD.");
+            if (Bin.Length + 3 + bytes.Length > limit)
+                throw new CommandException($"The model is too large for one {(binary ? "GLB" : ".gltf")} file (at most {limit / 1000000} MB of geometry): export a part of it (a 3D view, some storeys), or as Fragments or USD.");
             while (Bin.Length % 4 != 0) Bin.WriteByte(0);
             int offset = (int)Bin.Length;
             Bin.Write(bytes);

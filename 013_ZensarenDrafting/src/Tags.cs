@@ -296,18 +296,18 @@ public static partial class Tags
             }, "TAG");
             // Only a typed field looks up the booked set to see whether this kind already has a
             // remembered field.
-            var wasArtist = field is not null ? modelView.Get(Set.Booked(modelView)) : null;
-            var was = wasArtist?.Attrs["items"] is JsonObject wi ? wi[kind] : null;
+            var booked = field is not null ? modelView.Get(Set.Booked(modelView)) : null;
+            var remembered = booked?.Attrs["items"] is JsonObject wi ? wi[kind] : null;
             // With no field remembered for the kind, the tag goes through AddMark with its arrow
             // side (the right where none is given) and view spread. Otherwise it is only placed
             // beside its element where it has no place yet.
-            if (was is null && field is not null)
+            if (remembered is null && field is not null)
                 AddMark(c, tag, (int?)a["arrowSide"] ?? 0, (bool?)a["allViews"] ?? false);
             else
                 AddMark(c, tag, (int?)a["arrowSide"] ?? 0, false);
 
             // A typed field is always remembered for the kind, whichever path added the tag.
-            if (field is not null) Setting.Remember(c, wasArtist, Artist.Member(kind), field);
+            if (field is not null) Setting.Remember(c, booked, Artist.Member(kind), field);
             return new JsonObject { ["id"] = tag.Id };
         });
 
@@ -330,11 +330,11 @@ public static partial class Tags
             // a change of kind makes the field this tag now shows the one remembered for that kind
             if (a.ContainsKey("kind") && e.Str("kind") != kind)
             {
-                var wasArtist = modelView.Get(Set.Booked(modelView));
-                var wasField = wasArtist?.Attrs["items"] is JsonObject wi ? (string)wi[kind] : null;
+                var booked = modelView.Get(Set.Booked(modelView));
+                var wasField = booked?.Attrs["items"] is JsonObject wi ? (string)wi[kind] : null;
                 // The tag's current field is remembered for the new kind only when one is already
                 // recorded and it differs.
-                if (wasField is not null && next.Str("field") != wasField) Setting.Remember(c, wasArtist, Artist.Member(kind), next.Str("field"));
+                if (wasField is not null && next.Str("field") != wasField) Setting.Remember(c, booked, Artist.Member(kind), next.Str("field"));
             }
 
             return new JsonObject { ["id"] = next.Id };

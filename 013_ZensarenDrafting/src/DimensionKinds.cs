@@ -273,8 +273,8 @@ public static class DimensionKinds
                         var along = rise.Normalized();
                         // The arrow points along whichever direction has the lower or equal y.
                         // Horizontal lines keep the a→b direction.
-                        var upslope = along.Y <= 0 ? along : -along;
-                        var major = (a + b) * 0.5;
+                        var downhill = along.Y <= 0 ? along : -along;
+                        var middle = (a + b) * 0.5;
                         var offset = along.Perp;
                         // The text is offset to the side with y upward, whichever way the points
                         // were picked.
@@ -282,11 +282,11 @@ public static class DimensionKinds
                         var textAt = offset * (style.TextGap * mm * 2);
                         // The arrow is half the line's length, capped at 18 mm of paper.
                         var h = Math.Min(rise.Length * 0.5, 18 * mm);
-                        var ta = major - upslope * (h / 2) + textAt;
-                        var tb = major + upslope * (h / 2) + textAt;
+                        var ta = middle - downhill * (h / 2) + textAt;
+                        var tb = middle + downhill * (h / 2) + textAt;
                         mk.Line(ta, tb, "DIMENSION", w, lineColor);
-                        Tick(tb, upslope);
-                        TextAt(major + textAt + offset * (style.TextGap * mm),
+                        Tick(tb, downhill);
+                        TextAt(middle + textAt + offset * (style.TextGap * mm),
                                FormatSlope(value, dim.Str("format") ?? "auto"),
                                Math.Atan2(along.Y, along.X) * 180 / Math.PI);
                         mk.Snaps.AddRange([a, b]);

@@ -318,10 +318,9 @@ public static class DimensionKinds
                           .Line(a - new Vec2(0, mark * 1.6), a + new Vec2(0, mark * 1.6), "DIMENSION", w, lineColor);
                         var (x, z) = CoordinateText(c.Model, a, dim.Str("system"));
                         var side = at.X >= a.X ? 1 : -1;
-                        var pen = text;
                         // The shelf length is estimated from the longer reading, at 0.62 of the
                         // text height per character.
-                        var across = Math.Max(x.Length, z.Length) * pen.Height * 0.62 * mm;
+                        var across = Math.Max(x.Length, z.Length) * text.Height * 0.62 * mm;
                         // A leader is drawn only when the text point is clear of the marker
                         // circle, and it starts at that circle's edge.
                         if ((at - a).Length > mark) mk.Line(a + (at - a).Normalized() * mark, at, "DIMENSION", w, lineColor);
@@ -329,10 +328,10 @@ public static class DimensionKinds
                         mk.Line(at, shelf, "DIMENSION", w, lineColor);
                         var shelfAnchor = side > 0 ? "start" : "end";
                         var shelfAt = at + new Vec2(side * style.TextGap * mm, 0);
-                        mk.Text(new PenText(shelfAt + new Vec2(0, style.TextGap * mm), x, pen.Height, 0, shelfAnchor,
-                            "bottom", pen.Bold, pen.Font, pen.Italic), color);
-                        mk.Text(new PenText(shelfAt - new Vec2(0, style.TextGap * mm + pen.Height * mm), z, pen.Height, 0,
-                            shelfAnchor, "bottom", pen.Bold, pen.Font, pen.Italic), color);
+                        mk.Text(new PenText(shelfAt + new Vec2(0, style.TextGap * mm), x, text.Height, 0, shelfAnchor,
+                            "bottom", text.Bold, text.Font, text.Italic), color);
+                        mk.Text(new PenText(shelfAt - new Vec2(0, style.TextGap * mm + text.Height * mm), z, text.Height, 0,
+                            shelfAnchor, "bottom", text.Bold, text.Font, text.Italic), color);
                         mk.Snaps.Add(a);
                         break;
                     }

@@ -27,13 +27,13 @@ public static class OpeningHeights
     public static WallOpening? Spanned(
         ViewContext c, IReadOnlyList<WallOpening> openings, Vec2 a, Vec2 b, Vec2 u)
     {
-        var along = u.Perp;
+        var perp = u.Perp;
         var lo = Math.Min(Vec2.Dot(a, u), Vec2.Dot(b, u));
         var hi = Math.Max(Vec2.Dot(a, u), Vec2.Dot(b, u));
         // A gap shorter than `NoSill` along `u` matches nothing.
         if (hi - lo < NoSill) return null;
-        var vs = Vec2.Dot(a, along);
-        var vt = Vec2.Dot(b, along);
+        var vs = Vec2.Dot(a, perp);
+        var vt = Vec2.Dot(b, perp);
         var storey = c.Kind == "plan" ? c.View.Str("storeyId") : null;
         (WallOpening Opening, double Fit)? found = null;
         foreach (var o in openings)
@@ -52,7 +52,7 @@ public static class OpeningHeights
             {
                 var v = c.Map(corner);
                 var x = Vec2.Dot(v, u);
-                var y = Vec2.Dot(v, along);
+                var y = Vec2.Dot(v, perp);
                 if (x < xMin) xMin = x;
                 if (x > xMax) xMax = x;
                 if (y < yMin) yMin = y;

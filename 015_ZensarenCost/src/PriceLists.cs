@@ -236,18 +236,18 @@ public static class PriceLists
             var article = Cell(line, "article");
             // A row is a resource only when its article cell is filled and differs from its own
             // code, ignoring case. A row that names itself as its parent stays an article.
-            var isResource = article is { Length: > 0 } && !string.Equals(article, code, StringComparison.OrdinalIgnoreCase) ? article : null;
+            var parent = article is { Length: > 0 } && !string.Equals(article, code, StringComparison.OrdinalIgnoreCase) ? article : null;
 
             // A row is skipped when it has no code, or when it has a code but no amount, no parent
             // and no unit. A row with a code and a unit but no prices is kept, at zero.
             if (code.Length == 0 || material is null && labour is null && equipment is null && transport is null && total is null
-                && isResource is null && Cell(line, "unit").Length == 0)
+                && parent is null && Cell(line, "unit").Length == 0)
             {
                 skipped++;
                 continue;
             }
 
-            if (isResource is not null)
+            if (parent is not null)
             {
                 // An explicit kind cell wins. Otherwise the one filled component other than
                 // material decides. With material filled, or nothing filled, the kind is material.

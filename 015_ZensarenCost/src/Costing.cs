@@ -88,8 +88,8 @@ public static class Costing
         var demo = e.Str("phaseDemolished");
         // An element created and demolished in the same phase is not counted as removed. It can
         // still count as existing when that phase is an existing one.
-        var nip = cr != null && cr == demo;
-        return (cr != null && kinds.GetValueOrDefault(cr) == "existing", demo != null && !nip);
+        var notInProject = cr != null && cr == demo;
+        return (cr != null && kinds.GetValueOrDefault(cr) == "existing", demo != null && !notInProject);
     }
 
     /// The estimate with the given id, else the model's first one — or null when there is none.
@@ -187,7 +187,7 @@ public static class Costing
                 var built = hits.Where(x => x.Part != "demolition").ToList();
                 // An element-level rule, one with no part, suppresses pricing of the remaining
                 // parts by their material.
-                var tie = false;                          // an element-level rule was in the estimate
+                var elementRule = false;                  // an element-level rule was in the estimate
                 var covered = new HashSet<string>();
                 var any = false;
                 foreach (var a in built)
@@ -206,12 +206,12 @@ public static class Costing
                     }
                     else Add(e, a, picked, core);
                     any |= picked.Count > 0;
-                    if (a.Part == null) tie = true;
+                    if (a.Part == null) elementRule = true;
                     foreach (var set in picked) if (set.Key != null) covered.Add(set.Key);
                 }
                 // Parts the element's rules did not cover are priced by the rule for their
                 // material, one line each.
-                if (!tie && rules.Count > 0)
+                if (!elementRule && rules.Count > 0)
                 {
                     var uncovered = sets.Where(x => x.Key != null && x.Material != null && !covered.Contains(x.Key)).ToList();
                     var layerSets = Zensaren.Platform.LayerSets.BandsOf(m, e.Id);
@@ -338,9 +338,9 @@ public static class Costing
         {
             var hit = Find(lists, a.Code);
             var basis = Measures.BasisFor(a, hit?.Row);
-            string? mThk = null;
+            string? thickness = null;
             if (material != null
-                && MaterialMeasures.For(m.Get(material), sets) is (var mb, var mset, var mt)) { if (a.Basis == "auto") basis = mb; sets = mset; mThk = mt; }
+                && MaterialMeasures.For(m.Get(material), sets) is (var mb, var mset, var mt)) { if (a.Basis == "auto") basis = mb; sets = mset; thickness = mt; }
             // A null or zero quantity adds nothing, so the element joins no line and the chapter
             // gets no entry.
             if (Measures.Quantity(sets, basis, a, hit?.Row) is not { } qty || qty == 0) return;
@@ -355,12 +355,12 @@ public static class Costing
             // The key joins chapter, upper-cased code and any thickness with the unit-separator
             // character. Codes that differ only in case therefore merge into one line, while each
             // material thickness gets a line of its own.
-            var key = chapter + "\u001F" + a.Code.ToUpperInvariant() + (mThk != null ? "\u001F" + mThk : "");
+            var key = chapter + "\u001F" + a.Code.ToUpperInvariant() + (thickness != null ? "\u001F" + thickness : "");
             if (!lines.TryGetValue(key, out var line))
             {
                 line = new EstimateLine(key, chapter, a.Code) { Basis = basis };
                 ResolveLine(line, a.Code);
-                if (mThk != null) line.Name += " · " + mThk + " mm";
+                if (thickness != null) line.Name += " · " + thickness + " mm";
                 lines[key] = line;
                 // The rank uses the bare chapter, not the storey-prefixed key, so it finds its
                 // place in Chapters. The first line of a chapter fixes its rank.

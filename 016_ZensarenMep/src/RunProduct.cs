@@ -72,7 +72,7 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
     {
         var m = ctx.Model;
         // the join point is taken from the run as it was, so the coupling goes in at the old join.
-        var run0 = Pipes.Length(Runs.Points(e));
+        var oldLength = Pipes.Length(Runs.Points(e));
         var sp0 = Runs.SettingOf(m, e);
         bool splits = pieces.Count == 2;
         Vec3? joinAt = splits ? On(Runs.Centreline(m, e, sp0, out _), new PolylineEdits.Line(Runs.Points(e), null).At(pieces[0].S1)) : null;
@@ -110,7 +110,7 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
             // A trim only disconnects an end that was actually cut; an end within 1e-9 of the old
             // station stays connected.
             if (System.Math.Abs(pieces[0].S0) > 1e-9) Runs.Disconnect(ctx, e, "start");
-            if (System.Math.Abs(pieces[0].S1 - run0) > 1e-9) Runs.Disconnect(ctx, e, "end");
+            if (System.Math.Abs(pieces[0].S1 - oldLength) > 1e-9) Runs.Disconnect(ctx, e, "end");
         }
 
         // the coupling carries the service across the new break; a pair setting or a declared coupling:false leaves it out.
@@ -124,19 +124,19 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
         // direction.
         var last = pts[^2];
         var tail = pts[^1] - last;
-        var nip = Roles.Require("coupling");
+        var coupling = Roles.Require("coupling");
         // joinAt is set whenever splits is true, and the return above leaves only that case.
-        var jc = joinAt!.Value;
+        var join = joinAt!.Value;
         double sysElev = Spatial.Elevation(ctx.Model, e);
-        var nipple = Nodes.Place(ctx, sys, nip, st0.Id, new JsonObject
+        var fitting = Nodes.Place(ctx, sys, coupling, st0.Id, new JsonObject
         {
-            ["x"] = System.Math.Round(jc.X, 9), ["y"] = System.Math.Round(jc.Y, 9),
+            ["x"] = System.Math.Round(join.X, 9), ["y"] = System.Math.Round(join.Y, 9),
             ["rotation"] = System.Math.Round(System.Math.Atan2(tail.Y, tail.X) * 180 / System.Math.PI, 6),
             // the coupling centre sits on the old join, measured from the system elevation.
-            ["elevation"] = System.Math.Round(jc.Z - sysElev - nip.Ports[0].At.Z, 9),
+            ["elevation"] = System.Math.Round(join.Z - sysElev - coupling.Ports[0].At.Z, 9),
         });
-        Runs.Connect(ctx, ctx.Model.Get(pieces[0].Id), "end", nipple, "in");
-        Runs.Connect(ctx, ctx.Model.Get(pieces[1].Id), "start", ctx.Model.Get(nipple.Id), "out");
+        Runs.Connect(ctx, ctx.Model.Get(pieces[0].Id), "end", fitting, "in");
+        Runs.Connect(ctx, ctx.Model.Get(pieces[1].Id), "start", ctx.Model.Get(fitting.Id), "out");
     }
 
     /// <summary>The point of the line nearest to <paramref name="p"/> in plan, with its height interpolated along that segment.</summary>

@@ -64,11 +64,11 @@ public static class Pipes
 
     /// <summary>A line with its corners rounded: the straight pieces between the bends, and the points of
     /// each bend's arc. A bend's radius shrinks where a leg is too short to hold it.</summary>
-    public static (List<(Vec3, Vec3)> Jobs, List<List<Vec3>> Spots) Fillet(List<Vec3> line, double radius)
+    public static (List<(Vec3, Vec3)> Straights, List<List<Vec3>> Arcs) Fillet(List<Vec3> line, double radius)
     {
         line = Distinct(line);
-        var jobs = new List<(Vec3, Vec3)>();
-        var spots = new List<List<Vec3>>();
+        var straights = new List<(Vec3, Vec3)>();
+        var arcs = new List<List<Vec3>>();
         Vec3 from = line.Count > 0 ? line[0] : Vec3.Zero;
         for (int i = 1; i + 1 < line.Count; i++)
         {
@@ -81,7 +81,7 @@ public static class Pipes
             double cut = Math.Min(radius * Math.Tan(turn / 2), Math.Min(la, lb) / 2);
             double r = cut / Math.Tan(turn / 2);
             Vec3 t1 = line[i] - u1 * cut, t2 = line[i] + u2 * cut;
-            jobs.Add((from, t1));
+            straights.Add((from, t1));
             Vec3 centre = line[i] + (u2 - u1).Normalized() * (r / Math.Cos(turn / 2));
             Vec3 p = t1 - centre, q = t2 - centre;
             var arc = new List<Vec3>();
@@ -93,11 +93,11 @@ public static class Pipes
                 Vec3 blend = p * (1 - f) + q * f;
                 arc.Add(centre + blend.Normalized() * r);
             }
-            spots.Add(arc);
+            arcs.Add(arc);
             from = t2;
         }
-        if (line.Count > 1) jobs.Add((from, line[^1]));
-        return (jobs, spots);
+        if (line.Count > 1) straights.Add((from, line[^1]));
+        return (straights, arcs);
     }
 
     /// <summary>The line without its repeated points (a double click): they make no leg, and the corner stays.</summary>

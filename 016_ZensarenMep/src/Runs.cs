@@ -520,9 +520,9 @@ public static partial class Runs
                      ? new[] { ("supply", Shift(line, s.Separation / 2)), ("return", Shift(line, -s.Separation / 2)) }
                      : new[] { ("pipe", line) })
         {
-            (var jobs, var spots) = Pipes.Fillet(part, Math.Max(radius * 2 * s.BendRadius, radius * 2));
+            (var straights, var arcs) = Pipes.Fillet(part, Math.Max(radius * 2 * s.BendRadius, radius * 2));
             var tubes = new List<Solid>();
-            foreach ((Vec3 a, Vec3 b) in jobs)
+            foreach ((Vec3 a, Vec3 b) in straights)
             {
                 // A height only makes a rectangular box for air services; other services stay
                 // round.
@@ -534,9 +534,9 @@ public static partial class Runs
                 items.Add(new GeometryPart(role == "pipe" ? "Pipe" : role == "supply" ? "Supply" : "Return",
                     role == "return" ? "#2e4a9e" : colour, Openings.Combine(tubes, "pipe"), null, role));
             var bends = new List<Solid>();
-            foreach (List<Vec3> spot in spots)
-                for (int i = 1; i < spot.Count; i++)
-                    if (Pipes.Tube(spot[i - 1], spot[i], radius, 0, "bend") is { } bend) bends.Add(bend);
+            foreach (List<Vec3> arc in arcs)
+                for (int i = 1; i < arc.Count; i++)
+                    if (Pipes.Tube(arc[i - 1], arc[i], radius, 0, "bend") is { } bend) bends.Add(bend);
             if (bends.Count > 0)
                 items.Add(new GeometryPart("Bends", colour, Openings.Combine(bends, "bend"), null, "bend:" + role));
             plan.Add(new PlanItem("symbol", false, Spots(part)));

@@ -136,12 +136,12 @@ public static class Nodes
             // The run's radius is half the system's pipe size, so a riser is drawn as thick as the
             // pipes it carries.
             double r = (system is not null ? Systems.Of(system).Size : 0.02) / 2;
-            var b = ToWorld(m, e, role, Vec3.Zero);
-            var run = new Vec3(b.X, b.Y, RiseTop(m, e));
+            var foot = ToWorld(m, e, role, Vec3.Zero);
+            var top = new Vec3(foot.X, foot.Y, RiseTop(m, e));
             // The tube is always built from the lower end to the higher, so a riser that drops
             // below its base still yields a tube; the default radius is 10 mm when the system
             // can't be found.
-            if (Pipes.Tube(run.Z > b.Z ? b : run, run.Z > b.Z ? run : b, r, 0, "riser") is { } tube)
+            if (Pipes.Tube(top.Z > foot.Z ? foot : top, top.Z > foot.Z ? top : foot, r, 0, "riser") is { } tube)
                 parts.Add(new GeometryPart("Riser", "#6f7f99", tube, null, "riser"));
         }
         else

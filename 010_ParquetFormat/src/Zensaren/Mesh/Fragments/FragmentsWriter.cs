@@ -30,8 +30,8 @@ public static class FragmentsWriter
         var groups = scene.Groups.Select(g => (Category(g.IfcClass), Node(Item(g.Name, g.GlobalId, g.IfcClass), [.. g.Elements.Select(Element)]))).ToList();
         int root = Group("IFCPROJECT", [Node(project, [("IFCBUILDING", Node(building, groups))])]);
 
-        int gts = Structs(meshItems.Count, 8, FragSchema.SizeTransform, _ => Transform(0, 0, 0));
-        int lts = Structs(1, 8, FragSchema.SizeTransform, _ => Transform(0, 0, 0));
+        int globalTransforms = Structs(meshItems.Count, 8, FragSchema.SizeTransform, _ => Transform(0, 0, 0));
+        int localTransforms = Structs(1, 8, FragSchema.SizeTransform, _ => Transform(0, 0, 0));
         int representations = Structs(boxes.Count, 4, FragSchema.SizeRepresentation, i =>
         {
             b.Pad(3);
@@ -64,8 +64,8 @@ public static class FragmentsWriter
         b.AddOffset(FragSchema.Meshes.Representations, representations);
         b.AddOffset(FragSchema.Meshes.Materials, materials);
         b.AddOffset(FragSchema.Meshes.Shells, shellVector);
-        b.AddOffset(FragSchema.Meshes.LocalTransforms, lts);
-        b.AddOffset(FragSchema.Meshes.GlobalTransforms, gts);
+        b.AddOffset(FragSchema.Meshes.LocalTransforms, localTransforms);
+        b.AddOffset(FragSchema.Meshes.GlobalTransforms, globalTransforms);
         int meshes = b.EndObject();
 
         int localIds = b.CreateUintVector(ids), categoryVector = b.CreateStringVector(categories, shared: true);

@@ -32,7 +32,7 @@ public static class Texts
             // breaks.
             double? wrap = e.NumOrNull("width") is double ww and > 0 ? ww : null; // the paper width to wrap at, when there is one
             List<string> lines = WrapLines(body, charW, wrap);
-            Vec2 turn = new(Math.Cos(ang), Math.Sin(ang)),                      // along the lines, in millimetres
+            Vec2 ahead = new(Math.Cos(ang), Math.Sin(ang)),                     // along the lines, in millimetres
                  down = new(-Math.Sin(ang), Math.Cos(ang));                     // toward the next line down
             // With one line the span is zero and the outline is a single line high; at h = 2.5 the
             // pitch is 3.375.
@@ -47,7 +47,7 @@ public static class Texts
             // The outline runs from a text height above the first baseline down to the last line's
             // baseline.
             Vec2 s = at + down * h, q = at - down * span;                       // strip corners, span up and down from the first origin
-            Vec2[] box = [q, q + turn * w, s + turn * w, s];
+            Vec2[] box = [q, q + ahead * w, s + ahead * w, s];
             for (int i = 0; i < 4; i++) m.Lines.Add((box[i], box[(i + 1) % 4], "PICK", 0, "none", null));
             m.Snaps.Add(at);
             List<Vec2>? leader = Leader(e);
@@ -55,9 +55,9 @@ public static class Texts
             {
                 // A far end past the block's middle along the line enters at the right side,
                 // otherwise at the left.
-                bool right = Vec2.Dot(leader[^1] - at, turn) > w / 2;          // the far end reads to which side of the block
-                Vec2 door = at + down * (h / 2) + (right ? turn * w + turn * c.Mm : turn * -c.Mm); // a millimetre clear of the block's side, at the first line's middle
-                List<Vec2> path = [.. leader, door];
+                bool right = Vec2.Dot(leader[^1] - at, ahead) > w / 2;         // the far end reads to which side of the block
+                Vec2 entry = at + down * (h / 2) + (right ? ahead * w + ahead * c.Mm : ahead * -c.Mm); // a millimetre clear of the block's side, at the first line's middle
+                List<Vec2> path = [.. leader, entry];
                 string leaderColor = ts.Color ?? "#000000";
                 for (int i = 0; i + 1 < path.Count; i++) m.Line(path[i], path[i + 1], "LEADER", .18, leaderColor);
                 // The arrowhead sits at the leader's first point, pointing back along its first

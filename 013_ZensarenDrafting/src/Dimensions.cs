@@ -98,8 +98,8 @@ public static class Dimensions
                 var len = (line[i + 1] - line[i]).Length;
                 if (len < 1e-9) continue;
                 var mid = (line[i] + line[i + 1]) * 0.5 + (offsets[i] ?? default);
-                var typed = dim.Str("text") is { Length: > 0 } s && line.Count == 2 ? s : Standards.FormatDimension(len, style.Unit, style.Precision, style.SuppressesZeros);
-                mk.Text(new PenText(mid + up * (style.TextGap * c.Mm), typed, text.Height, angle, "middle", "bottom", text.Bold, text.Font, text.Italic), color);
+                var label = dim.Str("text") is { Length: > 0 } s && line.Count == 2 ? s : Standards.FormatDimension(len, style.Unit, style.Precision, style.SuppressesZeros);
+                mk.Text(new PenText(mid + up * (style.TextGap * c.Mm), label, text.Height, angle, "middle", "bottom", text.Bold, text.Font, text.Italic), color);
                 if (openings.f is { } format && OpeningHeights.Spanned(c, openings.Item2, sorted[i], sorted[i + 1], u) is { } o)
                     foreach (var (row, k) in OpeningHeights.Rows(format, o, style.Unit, style.Precision, style.SuppressesZeros).Select((r, k) => (r, k)))
                         mk.Text(new PenText(mid - up * (style.TextGap * c.Mm + OpeningHeights.Pitch * text.Height * c.Mm * k), row, text.Height, angle, "middle", "top", false, text.Font, text.Italic), color);

@@ -166,7 +166,7 @@ public static class Costing
             // storey-major while there are fewer than 1000 chapters.
             return ((storey != null && storeyOrder.TryGetValue(storey, out var si) ? si + 1 : 0) * 1000) + ci;
         }
-        var chapterMeta = new Dictionary<string, int>();
+        var chapterRanks = new Dictionary<string, int>();
 
         var phases = PhaseKinds(m);
         if (s.Derive)
@@ -283,7 +283,7 @@ public static class Costing
                 // The key is "manual:" plus the id, so rows with the same id, or rows with no id,
                 // overwrite one another.
                 lines[line.Key] = line;
-                chapterMeta.TryAdd(chapter, rank(chapter, null));
+                chapterRanks.TryAdd(chapter, rank(chapter, null));
             }
 
         var chapters = lines.Values.GroupBy(l => l.Chapter)
@@ -364,7 +364,7 @@ public static class Costing
                 lines[key] = line;
                 // The rank uses the bare chapter, not the storey-prefixed key, so it finds its
                 // place in Chapters. The first line of a chapter fixes its rank.
-                chapterMeta.TryAdd(chapter, rank(a.Chapter ?? (core ? ChapterOf(e.Class) : "Finishes and insulation"), storeyId));
+                chapterRanks.TryAdd(chapter, rank(a.Chapter ?? (core ? ChapterOf(e.Class) : "Finishes and insulation"), storeyId));
             }
             line.Quantity += qty;
             line.Elements.Add(e.Id);
@@ -380,7 +380,7 @@ public static class Costing
 
         // A chapter of the estimate: its lines, derived ones first, by code.
         EstimateChapter ChapterFrom(IGrouping<string, EstimateLine> g)
-            => new(g.Key, chapterMeta.GetValueOrDefault(g.Key),
+            => new(g.Key, chapterRanks.GetValueOrDefault(g.Key),
                 g.OrderBy(l => l.Manual != null).ThenBy(l => l.Code, StringComparer.OrdinalIgnoreCase).ToList());
     }
 

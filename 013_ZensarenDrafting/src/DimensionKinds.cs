@@ -273,8 +273,8 @@ public static class DimensionKinds
                         var along = rise.Normalized();
                         // The arrow points along whichever direction has the lower or equal y.
                         // Horizontal lines keep the a→b direction.
-                        var upslope = along.Y <= 0 ? along : -along;
-                        var major = (a + b) * 0.5;
+                        var downhill = along.Y <= 0 ? along : -along;
+                        var middle = (a + b) * 0.5;
                         var offset = along.Perp;
                         // The text is offset to the side with y upward, whichever way the points
                         // were picked.
@@ -282,11 +282,11 @@ public static class DimensionKinds
                         var textAt = offset * (style.TextGap * mm * 2);
                         // The arrow is half the line's length, capped at 18 mm of paper.
                         var h = Math.Min(rise.Length * 0.5, 18 * mm);
-                        var ta = major - upslope * (h / 2) + textAt;
-                        var tb = major + upslope * (h / 2) + textAt;
+                        var ta = middle - downhill * (h / 2) + textAt;
+                        var tb = middle + downhill * (h / 2) + textAt;
                         mk.Line(ta, tb, "DIMENSION", w, lineColor);
-                        Tick(tb, upslope);
-                        TextAt(major + textAt + offset * (style.TextGap * mm),
+                        Tick(tb, downhill);
+                        TextAt(middle + textAt + offset * (style.TextGap * mm),
                                FormatSlope(value, dim.Str("format") ?? "auto"),
                                Math.Atan2(along.Y, along.X) * 180 / Math.PI);
                         mk.Snaps.AddRange([a, b]);
@@ -318,10 +318,9 @@ public static class DimensionKinds
                           .Line(a - new Vec2(0, mark * 1.6), a + new Vec2(0, mark * 1.6), "DIMENSION", w, lineColor);
                         var (x, z) = CoordinateText(c.Model, a, dim.Str("system"));
                         var side = at.X >= a.X ? 1 : -1;
-                        var pen = text;
                         // The shelf length is estimated from the longer reading, at 0.62 of the
                         // text height per character.
-                        var across = Math.Max(x.Length, z.Length) * pen.Height * 0.62 * mm;
+                        var across = Math.Max(x.Length, z.Length) * text.Height * 0.62 * mm;
                         // A leader is drawn only when the text point is clear of the marker
                         // circle, and it starts at that circle's edge.
                         if ((at - a).Length > mark) mk.Line(a + (at - a).Normalized() * mark, at, "DIMENSION", w, lineColor);
@@ -329,10 +328,10 @@ public static class DimensionKinds
                         mk.Line(at, shelf, "DIMENSION", w, lineColor);
                         var shelfAnchor = side > 0 ? "start" : "end";
                         var shelfAt = at + new Vec2(side * style.TextGap * mm, 0);
-                        mk.Text(new PenText(shelfAt + new Vec2(0, style.TextGap * mm), x, pen.Height, 0, shelfAnchor,
-                            "bottom", pen.Bold, pen.Font, pen.Italic), color);
-                        mk.Text(new PenText(shelfAt - new Vec2(0, style.TextGap * mm + pen.Height * mm), z, pen.Height, 0,
-                            shelfAnchor, "bottom", pen.Bold, pen.Font, pen.Italic), color);
+                        mk.Text(new PenText(shelfAt + new Vec2(0, style.TextGap * mm), x, text.Height, 0, shelfAnchor,
+                            "bottom", text.Bold, text.Font, text.Italic), color);
+                        mk.Text(new PenText(shelfAt - new Vec2(0, style.TextGap * mm + text.Height * mm), z, text.Height, 0,
+                            shelfAnchor, "bottom", text.Bold, text.Font, text.Italic), color);
                         mk.Snaps.Add(a);
                         break;
                     }

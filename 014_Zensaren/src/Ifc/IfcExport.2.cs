@@ -58,18 +58,18 @@ public static partial class IfcExport
                 {
                     // Where the section has no parametric IFC form, its polygon is written in its
                     // place under the section's name.
-                    profile = ProfileIfc.Parametric(f, s, 1.0) ?? Bin(outer, w.Holes, s.Name);
+                    profile = ProfileIfc.Parametric(f, s, 1.0) ?? PolygonProfile(outer, w.Holes, s.Name);
                     // The unit context is created on first use and reused for every profile after
                     // it.
                     ProfileIfc.WriteProperties(f, s, profile, profileUnits ??= new(f));
                     profileDefs[key] = profile;
                 }
             }
-            else profile = Bin(outer, w.Holes);
+            else profile = PolygonProfile(outer, w.Holes);
             var at = fr.Local(w.Origin);
             // The origin and directions are taken into the frame's coordinates, so the extrusion
             // runs along the placement's local Z.
-            var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", L(R(at.X), R(at.Y), R(at.Z))), Bim(fr.Turn(w.Axis)), Bim(fr.Turn(w.XDir)));
+            var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", L(R(at.X), R(at.Y), R(at.Z))), Direction(fr.Turn(w.Axis)), Direction(fr.Turn(w.XDir)));
             return f.Add("IFCEXTRUDEDAREASOLID", profile, axis, f.Add("IFCDIRECTION", "(0.,0.,1.)"), R(w.Depth));
         }
 
@@ -142,7 +142,7 @@ public static partial class IfcExport
         /// <summary>A room's outline, with its islands as voids, extruded to its height and written as an IfcSpace with its properties and quantities.</summary>
         private void Space(Entity e)
         {
-            var g = agi.Geometry(e.Id);
+            var g = source.Geometry(e.Id);
             var floor = g?.Plan ?? Array.Empty<PlanItem>();
             var room = floor.FirstOrDefault(p => p.Kind == "room")?.Points;
             // A room needs a closed outline of at least three points. Without one it is reported
@@ -164,25 +164,25 @@ public static partial class IfcExport
               : (buildingRef, sitePlace, 0.0);
 
             // The height of the room's geometry, or else its own clear height, or else its storey's height.
-            var z1 = g!.Parts.Select(p => Measure.Bounds(p.Solid))
+            var height = g!.Parts.Select(p => Measure.Bounds(p.Solid))
                                .OfType<(Vec3 Low, Vec3 High)>()
                                .Select(b => b.High.Z - b.Low.Z)
                                .DefaultIfEmpty(e.NumOrNull("height") ?? parent?.NumOrNull("height") ?? 3.0).Max();
             // An auto room ignores the drawn arcs and curves and keeps the plain polygon.
-            var calls = !e.Bool("auto") ? ArcOutline.RisesOf(e, "contour", "arcs") : null;
+            var rises = !e.Bool("auto") ? ArcOutline.RisesOf(e, "contour", "arcs") : null;
             var curves = !e.Bool("auto") ? EllipseEdge.Of(e, "contour") : null;
             // With no arcs or ellipses the outline is written as a polyline. Otherwise the contour
             // corners are joined with their arcs and curves.
-            var profile = calls is null && curves is null ? ahf(Polygon2.EnsureCcw(room))
-              : OutlineLoop(ArcOutline.CornersOf(e, "contour"), calls, curves);
+            var profile = rises is null && curves is null ? ClosedPolyline(Polygon2.EnsureCcw(room))
+              : OutlineLoop(ArcOutline.CornersOf(e, "contour"), rises, curves);
             var shape = islands.Count == 0
               ? f.Add("IFCARBITRARYCLOSEDPROFILEDEF", E("AREA"), "$", profile)
               : f.Add("IFCARBITRARYPROFILEDEFWITHVOIDS", E("AREA"), "$", profile,
-                  L(islands.Select(i => ahf(Enumerable.Reverse(Polygon2.EnsureCcw(i)).ToList()))));
+                  L(islands.Select(i => ClosedPolyline(Enumerable.Reverse(Polygon2.EnsureCcw(i)).ToList()))));
             // The extrusion starts at the space's own origin. The base offset goes into the
             // placement instead.
             var axis = f.Add("IFCAXIS2PLACEMENT3D", f.Add("IFCCARTESIANPOINT", "(0.,0.,0.)"), "$", "$");
-            var slab = f.Add("IFCEXTRUDEDAREASOLID", shape, axis, f.Add("IFCDIRECTION", "(0.,0.,1.)"), R(z1));
+            var slab = f.Add("IFCEXTRUDEDAREASOLID", shape, axis, f.Add("IFCDIRECTION", "(0.,0.,1.)"), R(height));
             // Without geometry parts, the space takes the fixed colour #9ec5e8.
             f.Add("IFCSTYLEDITEM", slab, L(Style(g.Parts.FirstOrDefault()?.Color ?? "#9ec5e8")), "$");
             var rep = f.Add("IFCPRODUCTDEFINITIONSHAPE", "$", "$", L(f.Add("IFCSHAPEREPRESENTATION", body, S("Body"), S("SweptSolid"), L(slab))));
@@ -191,10 +191,10 @@ public static partial class IfcExport
             // The room's number and function as the builder stated them.
             var number = e.Str("number");
             // An empty number counts as no number, so the name stands in for it.
-            var number2 = number is { Length: > 0 } sid ? sid : null;
+            var reference = number is { Length: > 0 } given ? given : null;
             var function = e.Str("function");
-            var longName = function is { Length: > 0 } names ? names : null;
-            var sp = f.Add("IFCSPACE", Gid(e.Id), "$", S(number2 ?? e.Name), "$", S(longName), spacePlace, rep, S(e.Name), E("ELEMENT"), E("SPACE"), "$");
+            var longName = function is { Length: > 0 } stated ? stated : null;
+            var sp = f.Add("IFCSPACE", Gid(e.Id), "$", S(reference ?? e.Name), "$", S(longName), spacePlace, rep, S(e.Name), E("ELEMENT"), E("SPACE"), "$");
             written[e.Id] = sp;
             placeOf[e.Id] = (spacePlace, z);
             (spaces.TryGetValue(level, out var on) ? on : spaces[level] = new()).Add(sp);
@@ -202,7 +202,7 @@ public static partial class IfcExport
             // IfcSpace.Reference is the room's number, where it has one.
             var common = new List<(string, string)> { ("IsExternal", Typed("IFCBOOLEAN", ".F.")) };
             // Reference goes first in the property set, ahead of IsExternal.
-            if (number2 is not null) common.Insert(0, ("Reference", Typed("IFCIDENTIFIER", S(number2))));
+            if (reference is not null) common.Insert(0, ("Reference", Typed("IFCIDENTIFIER", S(reference))));
             Define(sp, f.Add("IFCPROPERTYSET", Gid(e.Id, "common"), "$", S("Pset_SpaceCommon"), "$", L(CommonWith(e, "Pset_SpaceCommon", common))), Gid(e.Id, "common-rel"));
             Define(sp, IntentOf(e, Gid(e.Id, "Pset_Zensaren_Intent"), new Kind("IfcSpace", "SPACE", null), null, null), Gid(e.Id, "intent-rel"));
             var ps = ParamsOf(e, Gid(e.Id, ParamsKey));
@@ -228,16 +228,16 @@ public static partial class IfcExport
             // exactly. Otherwise the entity's own class is used.
             var cls = tag is not null and not "" && tag.Length > 3 && tag.StartsWith("Ifc", StringComparison.Ordinal) ? tag : e.Class;
             // Civil classes only IFC4.3 can name: outside it, a proxy or a slab.
-            if (cls == "IfcEarthworksCut" && !agj.Ifc43)
+            if (cls == "IfcEarthworksCut" && !options.Ifc43)
                 return new("IfcBuildingElementProxy", "USERDEFINED", e.PredefinedType == "TRENCH" ? "Trench" : "Earthworks cut");
-            if (cls == "IfcPavement" && !agj.Ifc43) return new("IfcSlab", "USERDEFINED", "Pavement");
-            if (cls == "IfcGeographicElement" && e.PredefinedType == "VEGETATION" && agj.Ifc43)
+            if (cls == "IfcPavement" && !options.Ifc43) return new("IfcSlab", "USERDEFINED", "Pavement");
+            if (cls == "IfcGeographicElement" && e.PredefinedType == "VEGETATION" && options.Ifc43)
                 return new(cls, "VEGETATION", null);
             // IFC4.3 has its own classes and predefined types; unknown classes become a proxy.
             string[]? types;
             // In IFC4.3 its own table wins. Classes found in neither table become a proxy carrying
             // the class name as object type.
-            if (agj.Ifc43 && Classes43.TryGetValue(cls, out var c43)) types = c43;
+            if (options.Ifc43 && Classes43.TryGetValue(cls, out var c43)) types = c43;
             else if (cls == "IfcElementAssembly") types = AssemblyTypes4;
             else if (!Classes.TryGetValue(cls, out types)) return new("IfcBuildingElementProxy", "USERDEFINED", cls);
             // A class listed with no predefined types is written without one, with an empty
@@ -263,7 +263,7 @@ public static partial class IfcExport
         /// A flight's riser and tread counts and dimensions from the named quantity set, or null where there is none.
         private StairFlightNumbers? FlightOf(Entity e, string key)
         {
-            var set = agi.Quantities(e.Id).FirstOrDefault(q => q.Name == key);
+            var set = source.Quantities(e.Id).FirstOrDefault(q => q.Name == key);
             if (set == null) return null;
             double? n(string name) => set.Quantities.FirstOrDefault(q => q.Name == name)?.Value;
             // The counts are cast to whole numbers, so a fractional count is cut toward zero.
@@ -279,7 +279,7 @@ public static partial class IfcExport
             var kind = k.Class.ToUpperInvariant();
             // Joinery terms are chosen for the edition. Their operation comes before the type's
             // own operation, then NOTDEFINED.
-            var joineryTerms = terms?.In(agj.Ifc43);
+            var joineryTerms = terms?.In(options.Ifc43);
             var operation = E(joineryTerms?.Item1 ?? operationOfType ?? "NOTDEFINED");
             var joinery = S(joineryTerms?.Item2);
             return k.Class switch

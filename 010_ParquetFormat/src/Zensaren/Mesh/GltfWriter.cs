@@ -38,7 +38,7 @@ public static class GltfWriter
         // The edge material is appended after all scene materials, so its index is the scene
         // material count; it is written only when some mesh has edges, and only those meshes refer
         // to it.
-        int plainMaterial = scene.Materials.Count;
+        int edgeMaterial = scene.Materials.Count;
         foreach (var g in scene.Groups)
             foreach (var e in g.Elements.SelectMany(x => x.Flatten()))
                 if (e.Parts.Count > 0 || e.Edges.Length >= 6)
@@ -190,7 +190,7 @@ public static class GltfWriter
                 {
                     w.WriteStartObject(); w.WriteStartObject("attributes");
                     w.WriteNumber("POSITION", eg); w.WriteEndObject();
-                    w.WriteNumber("material", plainMaterial); w.WriteNumber("mode", Lines); w.WriteEndObject();
+                    w.WriteNumber("material", edgeMaterial); w.WriteNumber("mode", Lines); w.WriteEndObject();
                 }
                 w.WriteEndArray(); w.WriteEndObject();
             }
@@ -330,8 +330,8 @@ public static class GltfWriter
         w.WriteBoolean("doubleSided", true);
         // Any one of the three properties needs an extensions object; the same three tests decide
         // each entry below.
-        bool glass = p.Transmission > 0 || Math.Abs(p.Ior - 1.5) > 1e-6 || (p.Emissive != null && p.EmissiveStrength > 1);
-        if (glass)
+        bool extended = p.Transmission > 0 || Math.Abs(p.Ior - 1.5) > 1e-6 || (p.Emissive != null && p.EmissiveStrength > 1);
+        if (extended)
         {
             w.WriteStartObject("extensions");
             if (p.Transmission > 0) { w.WriteStartObject("KHR_materials_transmission"); w.WriteNumber("transmissionFactor", Math.Round(p.Transmission, 4)); w.WriteEndObject(); }
@@ -369,13 +369,11 @@ public static class GltfWriter
         return (json, glb.AsSpan(b + 8, binLen).ToArray());
     }
 
+    /// <summary>
+    /// The limit counts bin bytes only, not the JSON or base64 growth of a .gltf.
+    /// </summary>
     sealed class Buffers(long limit, bool binary)
     {
-        /// <summary>
-        /// The limit counts bin bytes only, not the JSON or base64 growth of a .gltf.
-        /// </summary>
-        long buffered = limit;                 // the most bytes the bin may hold
-        bool packed = binary;
         public readonly MemoryStream Bin = new();
         public readonly List<(int Offset, int Length, int Target)> Views = [];
         public readonly List<Action<Utf8JsonWriter>> Accessors = [];
@@ -384,8 +382,8 @@ public static class GltfWriter
         {
             // The check adds 3 for the alignment padding the next line may write, so the bin never
             // grows past the limit even after padding.
-            if (Bin.Length + 3 + bytes.Length > buffered)
-                throw new CommandException($"The model is too large for one {(packed ? "GLB" : ".gltf")} file (at most {buffered / 1000000} MB of geometry): export a part of it (a 3D view, some storeys), or as Fragments or USD.");
+            if (Bin.Length + 3 + bytes.Length > limit)
+                throw new CommandException($"The model is too large for one {(binary ? "GLB" : ".gltf")} file (at most {limit / 1000000} MB of geometry): export a part of it (a 3D view, some storeys), or as Fragments or USD.");
             while (Bin.Length % 4 != 0) Bin.WriteByte(0);
             int offset = (int)Bin.Length;
             Bin.Write(bytes);

@@ -192,7 +192,7 @@ public static class ElevationMarkers
             var start = At(from);
             var end = At(to);
             var mark = new ViewMark(view.Id);
-            mark.Line(start, end, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Item4, "#000000", Zensaren.Drawing.LineStyles.DashOf("center"));
+            mark.Line(start, end, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Overhead, "#000000", Zensaren.Drawing.LineStyles.DashOf("center"));
             var radius = span / 2;
             // The head sits at the line's middle shifted by along, drawn back by one radius so it
             // stays in front of the line.
@@ -204,10 +204,10 @@ public static class ElevationMarkers
             }
             else
             {
-                mark.Polyline(ViewMark.Circle(head, radius, 32), true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Item2, "#000000", null);
+                mark.Polyline(ViewMark.Circle(head, radius, 32), true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Seen, "#000000", null);
                 Vec2[] arrow = [head + d * (1.6 * radius), head + right * (0.8 * radius), head - right * (0.8 * radius)];
                 mark.Fills.Add(([arrow], "#000000"));
-                mark.Polyline(arrow, true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Item2, "#000000", null);
+                mark.Polyline(arrow, true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Seen, "#000000", null);
                 var away = d * -1;
                 // Labels above or below the head get an extra 0.6 text height so the text clears
                 // the circle.

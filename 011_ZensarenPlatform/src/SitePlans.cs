@@ -309,8 +309,8 @@ public static class SitePlans
                 // The corners' map extent is a box around a possibly rotated frame, so some points
                 // fall outside the frame and are dropped here.
                 if (q.X < lo.X || q.Y < lo.Y || q.X > hi.X || q.Y > hi.Y) continue;
-                mark.Line(q - east * arm, q + east * arm, Layer, Pens.Default.Item4, Ink, null);
-                mark.Line(q - north * arm, q + north * arm, Layer, Pens.Default.Item4, Ink, null);
+                mark.Line(q - east * arm, q + east * arm, Layer, Pens.Default.Overhead, Ink, null);
+                mark.Line(q - north * arm, q + north * arm, Layer, Pens.Default.Overhead, Ink, null);
                 crosses.Add((q, e, n));
             }
         // When no cross falls inside the frame there are no labels to place, so no mark is made.

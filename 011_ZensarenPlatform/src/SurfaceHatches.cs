@@ -158,7 +158,7 @@ public static class SurfaceHatches
             /// the material's hatch pen through the pen table at the view scale, else the default pen width
             var width = g.HatchPen is { } pen
                 ? LineStyles.PenWidth(options.Table ?? LineStyles.DefaultPenTable(), pen, options.Scale)
-                : Pens.Default.Item4;
+                : Pens.Default.Overhead;
 
             var target = Line($"hatch:{color}:{width}", () => new Pen(Layer, color, width));
             if (BattHatch.Is(pattern))

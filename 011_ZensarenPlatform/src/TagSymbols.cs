@@ -20,7 +20,7 @@ public static class TagSymbols
     {
         var xf = laid.X with { At = at, Rad = rad };
         foreach (var p in laid.D.Def.Paths)
-            mark.Polyline([.. p.Points.Select(xf.Of)], p.Closed, layer, Pens.Default.Item2, color);
+            mark.Polyline([.. p.Points.Select(xf.Of)], p.Closed, layer, Pens.Default.Seen, color);
         var flat = laid.D.Def.Paths.SelectMany(p => p.Points).Select(xf.Flat).ToList();
         double x0 = flat.Min(q => q.X), x1 = flat.Max(q => q.X), y0 = flat.Min(q => q.Y), y1 = flat.Max(q => q.Y);
         return (new Vec2((x0 + x1) / 2, (y0 + y1) / 2), Math.Max((x1 - x0) / 2, 1e-6), Math.Max((y1 - y0) / 2, 1e-6));

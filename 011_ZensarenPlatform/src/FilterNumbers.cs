@@ -136,7 +136,7 @@ public static class ElevationMarkers
         // Without a stored depth, the move starts from the depth the plan would draw, the default
         // less the old shift, so the marker does not jump. The scale defaults to 100, giving 0.1
         // metres per paper millimetre.
-        var dep = depth ?? DefaultDepth(Views.ModelFront(q, view) ?? 0, SectionMarkers.Sizes(DraftingResources.Book(q.Model), view, Zensaren.Drawing.Standards.ResolveText(DraftingResources.Book(q.Model), new JsonObject())).Item1, (view.NumOrNull("scale") ?? 100) / 1000.0) - shift;
+        var dep = depth ?? DefaultDepth(Views.ModelFront(q, view) ?? 0, SectionMarkers.Sizes(DraftingResources.Book(q.Model), view, Zensaren.Drawing.Standards.ResolveText(DraftingResources.Book(q.Model), new JsonObject())).Size, (view.NumOrNull("scale") ?? 100) / 1000.0) - shift;
         // Along the look direction the move changes depth, and across it the move changes along.
         return Placed(view, dep + Vec2.Dot(by, d), along + Vec2.Dot(by, right));
     }
@@ -174,7 +174,7 @@ public static class ElevationMarkers
             var (size, textSize) = SectionMarkers.Sizes(c.Book, view, text);
             var span = size * c.Mm;
             Vec2[] corners = bounds is { } b
-                ? [b.Item1, new Vec2(b.Item2.X, b.Item1.Y), b.Item2, new Vec2(b.Item1.X, b.Item2.Y)]
+                ? [b.Lo, new Vec2(b.Hi.X, b.Lo.Y), b.Hi, new Vec2(b.Lo.X, b.Hi.Y)]
                 : [];
             var extent = Extent(view);
             // With neither an extent nor drawing bounds there is nothing to span, so the marker is

@@ -254,9 +254,9 @@ public static class SitePlans
                 // A part entirely below the ground — a basement — leaves no footprint.
                 var solid = part.Solid;
                 if (Measure.Bounds(solid) is not { } bounds) continue;
-                // Item2 is the upper corner of the box, so only parts whose top is at or below
+                // High is the upper corner of the box, so only parts whose top is at or below
                 // -0.01 m are skipped. A part that crosses the ground still counts.
-                if (bounds.Item2.Z <= Underground) continue;
+                if (bounds.High.Z <= Underground) continue;
                 foreach (var face in solid.Faces)
                 {
                     // The 0.05 threshold drops vertical and downward faces and keeps even slight
@@ -284,10 +284,10 @@ public static class SitePlans
         var corners = new[] { lo, new Vec2(hi.X, lo.Y), hi, new Vec2(lo.X, hi.Y) }.Select(p => GeoRef.ToMap(m, p)).ToList();
         // Rounds up to the first multiple of the step at or above the smallest easting. With step
         // 50 and a minimum of 1234 it gives 1250.
-        var eFrom = Math.Ceiling(corners.Min(p => p.Item1) / step) * step;
-        var eTo = corners.Max(p => p.Item1);
-        var nFrom = Math.Ceiling(corners.Min(p => p.Item2) / step) * step;
-        var nTo = corners.Max(p => p.Item2);
+        var eFrom = Math.Ceiling(corners.Min(p => p.E) / step) * step;
+        var eTo = corners.Max(p => p.E);
+        var nFrom = Math.Ceiling(corners.Min(p => p.N) / step) * step;
+        var nTo = corners.Max(p => p.N);
         // This caps the grid at 60 steps each way, so a small step on a large frame cannot produce
         // thousands of crosses. A frame narrower than one step gives a negative span and still
         // passes.

@@ -178,7 +178,7 @@ public static class SurfaceHatches
                     /// hatched in the face plane's own coordinates, anchored on the seam group, and mapped back
                     var (apply, back) = map;
                     var r = HatchFill.Segments([.. loops.Select(l => l.Select(apply).ToArray())],
-                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, anchors[group].Min, budget)).Item1;
+                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, anchors[group].Min, budget)).lines;
                     budget -= r.Count;
                     // Segments come back in face coordinates; they are mapped to paper first and
                     // then shifted to the station.
@@ -187,7 +187,7 @@ public static class SurfaceHatches
                 else
                 {
                     var r = HatchFill.Segments([.. loops.Select(l => l.Select(Anchored).ToArray())],
-                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, null, budget)).Item1;
+                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, null, budget)).lines;
                     budget -= r.Count;
                     // The loops were already shifted at line 172, so the segments are used as they
                     // are.

@@ -160,7 +160,7 @@ public static partial class Views
     }
 
     /// <summary>The project's level marker: its shape and its size in paper mm.</summary>
-    public static (string, double) LevelMark(Entity? project)
+    public static (string Style, double Size) LevelMark(Entity? project)
     {
         var set = project?.Attrs["viewDefaults"]?["levelMark"];
         var style = (string?)set?["style"] is { } s && LevelMarkStyles.Contains(s) ? s : "open";

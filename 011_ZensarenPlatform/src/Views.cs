@@ -467,7 +467,7 @@ public static partial class Views
                 ?? LineStyles.DefaultPenTable()),
             ["customTable"] = Spatial.Project(q.Model)?.Attrs["penTable"] is not null,
             ["hiddenLines"] = Spatial.Project(q.Model)?.Attrs["viewDefaults"]?["hiddenLines"]?.DeepClone() ?? new JsonObject(),
-            ["levelMark"] = new JsonObject { ["style"] = LevelMark(Spatial.Project(q.Model)).Item1, ["size"] = LevelMark(Spatial.Project(q.Model)).Item2 },
+            ["levelMark"] = new JsonObject { ["style"] = LevelMark(Spatial.Project(q.Model)).Style, ["size"] = LevelMark(Spatial.Project(q.Model)).Size },
             ["categories"] = new JsonArray(LineStyles.Categories.Select(c => (JsonNode)c).ToArray()),
             ["roles"] = new JsonArray(LineStyles.Roles.Select(c => (JsonNode)c).ToArray()),
             ["patterns"] = new JsonArray(LineStyles.Patterns.Concat(DraftingResources.Book(q.Model).LineTypes?.Select(l => l.Name) ?? []).Select(c => (JsonNode)c).ToArray())
@@ -514,10 +514,10 @@ public static partial class Views
             {
                 // A style or size that is not sent keeps the project's current value, so either
                 // one can change alone.
-                var style = (string?)level["style"] ?? LevelMark(project).Item1;
+                var style = (string?)level["style"] ?? LevelMark(project).Style;
                 if (!LevelMarkStyles.Contains(style))
                     throw new CommandException("A level marker is an open, half or filled triangle, or a tick.");
-                var size = Number(level["size"]) ?? LevelMark(project).Item2;
+                var size = Number(level["size"]) ?? LevelMark(project).Size;
                 if (size is < 1 or > 20)
                     throw new CommandException("A level marker is 1 to 20 mm on paper.");
 

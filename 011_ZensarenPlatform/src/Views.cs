@@ -52,13 +52,13 @@ public static partial class Views
                         var host = (string?)a["storeyId"] is { Length: > 0 } hostId
                             ? Spatial.Require(ctx.Model, hostId, "IfcBuildingStorey")
                             : SitePlans.Host(ctx.Model) ?? throw new CommandException("The project has no storey.");
-                        var (site0, made) = SitePlans.New(site, host.Id, Number(a["scale"]), (string?)a["name"]);
+                        var (siteAttrs, siteName) = SitePlans.New(site, host.Id, Number(a["scale"]), (string?)a["name"]);
                         // Keys already set by the site-plan builder win; only the kind, scale and
                         // discipline it did not set are copied over, cloned so no node ends up
                         // with two parents.
-                        foreach (var (key, value) in def.Where(pair => !site0.ContainsKey(pair.Key))) site0[key] = value?.DeepClone();
-                        def = site0;
-                        name = made;
+                        foreach (var (key, value) in def.Where(pair => !siteAttrs.ContainsKey(pair.Key))) siteAttrs[key] = value?.DeepClone();
+                        def = siteAttrs;
+                        name = siteName;
                         break;
                     }
                     // A plain plan requires a storey id. A missing or wrong one fails inside
@@ -91,7 +91,7 @@ public static partial class Views
                     // The orientation is stored only when an orientation object is given and
                     // OrientationArg turns it into a frame. Otherwise the plan keeps the default
                     // north-up frame.
-                    if (a["orientation"] is JsonObject frame && OrientationArg(frame["angle"], frame[FollowUcs]) is { } load) def["orientation"] = load;
+                    if (a["orientation"] is JsonObject frame && OrientationArg(frame["angle"], frame[FollowUcs]) is { } orientation) def["orientation"] = orientation;
                     break;
                 case "section":
                     if (a["across"] is not null)
@@ -293,10 +293,10 @@ public static partial class Views
             var id = (string?)a["id"] ?? "";
             // The shared id "3d" and any saved 3D view both take the graphics-set path.
             // GraphicsSets.Target decides where the change is written.
-            if (id == "3d" || ctx.Model.Get(id) is { } service3d && service3d.Class == Class && service3d.Str("kind") == "3d")
+            if (id == "3d" || ctx.Model.Get(id) is { } saved && saved.Class == Class && saved.Str("kind") == "3d")
             {
-                var (service, write) = GraphicsSets.Target(ctx, id);
-                SetStoreys3d(ctx, a, service, write);
+                var (set, write) = GraphicsSets.Target(ctx, id);
+                SetStoreys3d(ctx, a, set, write);
                 return null;
             }
 
@@ -390,11 +390,11 @@ public static partial class Views
 
         r.Command("view.setRange", "View range", (ctx, a) =>
         {
-            var id = ctx.Model.Get((string?)a["id"] ?? "");
-            if (id is null || id.Class != Class || id.Str("kind") != "plan") throw new CommandException("Not a plan.");
-            if (SitePlans.Of(id) is not null) throw new CommandException("A site plan sees the whole model from above: it has no view range.");
+            var view = ctx.Model.Get((string?)a["id"] ?? "");
+            if (view is null || view.Class != Class || view.Str("kind") != "plan") throw new CommandException("Not a plan.");
+            if (SitePlans.Of(view) is not null) throw new CommandException("A site plan sees the whole model from above: it has no view range.");
 
-            var attrs = id.CloneAttrs();
+            var attrs = view.CloneAttrs();
             if (a["reset"] is JsonValue on && on.TryGetValue(out bool reset) && reset) attrs.Remove("viewRange");
             else
             {
@@ -416,7 +416,7 @@ public static partial class Views
                 if (look == "up") attrs["look"] = "up";
                 else attrs.Remove("look");
             }
-            var written = id.With(default, attrs);
+            var written = view.With(default, attrs);
             ctx.Replace(written);
 
             // Problems are judged on the view as just written.
@@ -426,17 +426,17 @@ public static partial class Views
         r.Command("view.penTable", "Pen table", (ctx, a) =>
         {
             var project = Spatial.Project(ctx.Model) ?? throw new CommandException("The model has no project.");
-            var write = project.CloneAttrs();
+            var attrs = project.CloneAttrs();
 
             // Resetting drops the custom table, so readers fall back to the default pen table.
             if (a["reset"] is JsonValue on && on.TryGetValue(out bool reset) && reset)
             {
-                write.Remove("penTable");
-                ctx.Replace(project.With(default, write));
+                attrs.Remove("penTable");
+                ctx.Replace(project.With(default, attrs));
                 return null;
             }
 
-            var table = LineStyles.ReadTable(write["penTable"])
+            var table = LineStyles.ReadTable(attrs["penTable"])
                 ?? LineStyles.DefaultPenTable();
             var pen = (int)(Number(a["pen"]) ?? 0);
             // The scale must be one of the table's columns. A missing scale turns into 0, which is
@@ -451,12 +451,12 @@ public static partial class Views
 
             // The rows are copied into new lists so the table that was read is not changed before
             // the write.
-            var widths = table.Widths.Select(gap => gap.ToList()).ToList();
+            var widths = table.Widths.Select(row => row.ToList()).ToList();
             widths[pen - 1][at] = mm;
-            write["penTable"] = LineStyles.ToJson(new LineStyles.PenTable(table.Scales,
-                widths.Select(gap => (IReadOnlyList<double>)gap).ToList()));
+            attrs["penTable"] = LineStyles.ToJson(new LineStyles.PenTable(table.Scales,
+                widths.Select(row => (IReadOnlyList<double>)row).ToList()));
 
-            ctx.Replace(project.With(default, write));
+            ctx.Replace(project.With(default, attrs));
             return null;
         });
 
@@ -476,14 +476,14 @@ public static partial class Views
         r.Command("view.objectStyle", "Object styles", (ctx, a) =>
         {
             var project = Spatial.Project(ctx.Model) ?? throw new CommandException("The model has no project.");
-            var write = project.CloneAttrs();
+            var attrs = project.CloneAttrs();
 
             if ((string?)a["category"] is { } category)
             {
                 var role = (string?)a["role"] ?? "";
                 if (!LineStyles.Categories.Contains(category) || !LineStyles.Roles.Contains(role))
                     throw new CommandException("An object style is a category and a role (cut, separation: the lines between layers, projection, hidden, overhead, beyond).");
-                var styles = write["objectStyles"] as JsonObject ?? new JsonObject();
+                var styles = attrs["objectStyles"] as JsonObject ?? new JsonObject();
                 var row = styles[category] as JsonObject ?? new JsonObject();
                 if (a["spec"] is JsonObject spec)
                 {
@@ -505,8 +505,8 @@ public static partial class Views
                 // styles" has a single form.
                 if (row.Count > 0) styles[category] = row;
                 else styles.Remove(category);
-                if (styles.Count > 0) write["objectStyles"] = styles;
-                else write.Remove("objectStyles");
+                if (styles.Count > 0) attrs["objectStyles"] = styles;
+                else attrs.Remove("objectStyles");
             }
 
             // Level markers are a project-wide drawing setting.
@@ -521,9 +521,9 @@ public static partial class Views
                 if (size is < 1 or > 20)
                     throw new CommandException("A level marker is 1 to 20 mm on paper.");
 
-                var keep = write["viewDefaults"] as JsonObject ?? new JsonObject();
+                var keep = attrs["viewDefaults"] as JsonObject ?? new JsonObject();
                 keep["levelMark"] = new JsonObject { ["style"] = style, ["size"] = size };
-                write["viewDefaults"] = keep;
+                attrs["viewDefaults"] = keep;
             }
 
             if ((string?)a["kind"] is { } viewKind)
@@ -531,17 +531,17 @@ public static partial class Views
                 var mode = (string?)a["hiddenLines"];
                 // Per view kind, whether hidden lines draw; other keys under
                 // viewDefaults are kept as they are.
-                var defaults = write["viewDefaults"] as JsonObject ?? new JsonObject();
+                var defaults = attrs["viewDefaults"] as JsonObject ?? new JsonObject();
                 var hidden = defaults["hiddenLines"] as JsonObject ?? new JsonObject();
                 // Any value other than show or hide, including none, removes the kind's entry.
                 // That kind then falls back to auto.
                 if (mode is "show" or "hide") hidden[viewKind] = mode;
                 else hidden.Remove(viewKind);
                 defaults["hiddenLines"] = hidden;
-                write["viewDefaults"] = defaults;
+                attrs["viewDefaults"] = defaults;
             }
 
-            ctx.Replace(project.With(default, write));
+            ctx.Replace(project.With(default, attrs));
             return null;
         });
 

@@ -50,7 +50,7 @@ public static partial class Views
                 mark.Line(a.A, a.A + da * Math.Min(0.8 * numMm, a.Length / 3), "SECTION", Pens.Default.Seen)
                     .Line(b.B, b.B - db * Math.Min(0.8 * numMm, b.Length / 3), "SECTION", Pens.Default.Seen);
                 JsonArray heads = new();
-                string? sheadSymbol = SymbolSlots.SymbolFor(m, "sectionHead", s);
+                string? sectionHeadSymbol = SymbolSlots.SymbolFor(m, "sectionHead", s);
                 foreach ((string end, Vec2 at, Vec2 toward) in new[] { ("a", a.A, da.Perp), ("b", b.B, db.Perp) })
                 {
                     // A head may be dragged off its end; a connecting centre line is drawn only
@@ -62,8 +62,8 @@ public static partial class Views
                     // The head sits a distance len along the perpendicular, so with numMm of 10 it
                     // is 7 out, with barbs 2.5 back and 1.25 to either side.
                     Vec2 head = at2 + toward * len;
-                    if (sheadSymbol is not null)
-                        SymbolSlots.Draw(c, mark, sheadSymbol, at2, toward, end == "a", num / 10, "SECTION", "#000000",
+                    if (sectionHeadSymbol is not null)
+                        SymbolSlots.Draw(c, mark, sectionHeadSymbol, at2, toward, end == "a", num / 10, "SECTION", "#000000",
                             SymbolSlots.MarkTokens(m, s, null));
                     else
                         mark.Line(at2, head, "SECTION", Pens.Default.Cut)
@@ -114,10 +114,10 @@ public static partial class Views
                     continue;                                          // outside what the section shows
                 ViewMark lvl = new(st.Id);
                 lvl.Line(new Vec2(ex1, y), new Vec2(ex2, y), "LEVEL", Pens.Default.Overhead, "#555555", LineStyles.DashOf("center"));
-                (string lhead, double lsizeMm) = LevelMark(Spatial.Project(m));
+                (string levelHead, double levelSizeMm) = LevelMark(Spatial.Project(m));
                 // ltri is lmm over the square root of 3, so the triangle has its apex on the line
                 // and a base of width 2·ltri at height lmm.
-                double lmm = lsizeMm * c.Mm, ltri = lmm / Math.Sqrt(3);
+                double lmm = levelSizeMm * c.Mm, ltri = lmm / Math.Sqrt(3);
                 Vec2 apex = new(ex2, y), down = new(ex2 - ltri, y + lmm), up = new(ex2 + ltri, y + lmm),
                      flatPoint = new(ex2, y + lmm), at = up;
                 // A level mark uses the model's levelHead symbol when one is provided ("levelName" and
@@ -127,7 +127,7 @@ public static partial class Views
                 {
                     string levelName = st.Name;
                     string levelText = Standards.FormatLevel(z, c.Book, false);
-                    SymbolSlots.Draw(c, lvl, levelHeadSymbol, apex, new Vec2(0, 1), false, lsizeMm / 5, "LEVEL", "#222222",
+                    SymbolSlots.Draw(c, lvl, levelHeadSymbol, apex, new Vec2(0, 1), false, levelSizeMm / 5, "LEVEL", "#222222",
                         key => key switch
                         {
                             "levelName" => (true, levelName),
@@ -139,7 +139,7 @@ public static partial class Views
                     yield return lvl;
                     continue;
                 }
-                switch (lhead)
+                switch (levelHead)
                 {
                     case "tick": lvl.Line(apex, flatPoint, "LEVEL", Pens.Default.Seen, "#222222"); break;
                     case "filled":

@@ -56,15 +56,15 @@ public static class SurfaceHatches
         if (graphics.All(g => g == null)) return [];
         var joins = ViewStyles.Of(m, view).Joins;
         var pens = new Dictionary<string, Pen>();
-        var cut = MaxSegments;
+        var budget = MaxSegments;
         foreach (var piece in pieces)
         {
             // Once the budget is spent, the remaining pieces get no fills or solid cuts either,
             // not only no hatch lines.
-            if (cut <= 0) break;
+            if (budget <= 0) break;
             // With several pieces, each gets its own cache key, so their visibility results do not
             // overwrite one another.
-            Hatch(m, view.Id + (pieces.Count > 1 ? "#" + piece.Index : ""), piece, parts, graphics, joins, options, seamKeys, pens, ref cut);
+            Hatch(m, view.Id + (pieces.Count > 1 ? "#" + piece.Index : ""), piece, parts, graphics, joins, options, seamKeys, pens, ref budget);
         }
         /// fills first, then solid cuts, then hatch lines
         return pens.Values.Where(p => p.Loops.Count > 0 || p.Segments.Count > 0)

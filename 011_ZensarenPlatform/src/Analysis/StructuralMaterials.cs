@@ -105,7 +105,7 @@ public static partial class StructuralMaterials
             // The table label depends only on the standard prefix: EN 338 entries cite Table 1,
             // all others Table 5.
             string tb = tr.Value.Standard.StartsWith("EN 338") ? "Table 1" : "Table 5";
-            e ??= new MaterialValue(tr.Value.EMeangGpa * 1e9, $"{tr.Value.Standard} {tb}, {grd}: E0,mean = {tr.Value.EMeangGpa} GPa (parallel to the grain)");
+            e ??= new MaterialValue(tr.Value.EMeanGpa * 1e9, $"{tr.Value.Standard} {tb}, {grd}: E0,mean = {tr.Value.EMeanGpa} GPa (parallel to the grain)");
             rho ??= new MaterialValue(tr.Value.RhoMean, $"{tr.Value.Standard} {tb}, {grd}: ρmean = {tr.Value.RhoMean} kg/m³");
         }
         // 5) tipul după cuvintele din nume și categorie, fără valori.
@@ -140,7 +140,7 @@ public static partial class StructuralMaterials
     static readonly Dictionary<string, double> Steel = new()
     { ["S235"] = 235, ["S275"] = 275, ["S355"] = 355, ["S420"] = 420, ["S450"] = 440, ["S460"] = 460 };
     // class of timber → E0,mean [GPa], density mean [kg/m³], standard: EN 338 (solid timber) and EN 14080 (glued laminated timber).
-    static readonly Dictionary<string, (double EMeangGpa, double RhoMean, string Standard)> Timber = new()
+    static readonly Dictionary<string, (double EMeanGpa, double RhoMean, string Standard)> Timber = new()
     {
         ["C14"] = (7, 350, "EN 338:2016"), ["C16"] = (8, 370, "EN 338:2016"), ["C18"] = (9, 380, "EN 338:2016"),
         ["C20"] = (9.5, 400, "EN 338:2016"), ["C22"] = (10, 410, "EN 338:2016"), ["C24"] = (11, 420, "EN 338:2016"),

@@ -63,7 +63,7 @@ public static partial class StructuralMaterials
         // Name and category are lowercased together and tested by substring. The rebar exclusion
         // and the keyword fallback therefore also fire on the category, and "block" also matches
         // words that contain it.
-        string grade = (name + " " + fields.Category).ToLowerInvariant();
+        string words = (name + " " + fields.Category).ToLowerInvariant();
         string kind = "other";
         string? grd = null, std = null;
 
@@ -84,7 +84,7 @@ public static partial class StructuralMaterials
             v ??= new MaterialValue(0.2, "EN 1992-1-1:2004 §3.1.3(4): ν = 0.2 for uncracked concrete");
         }
         // 3) oțel laminat S235…S460 (EN 1993-1-1 Tabelul 3.1, t ≤ 40 mm); armătura (rebar, B500) e exclusă.
-        else if (SteelGrade().Match(name) is { Success: true } s && !grade.Contains("rebar") && !grade.Contains("b500"))
+        else if (SteelGrade().Match(name) is { Success: true } s && !words.Contains("rebar") && !words.Contains("b500"))
         {
             kind = "steel";
             grd = "S" + s.Groups[1].Value;
@@ -113,16 +113,16 @@ public static partial class StructuralMaterials
         {
             // Only the kind is set here. Every value the project did not supply stays null, and
             // grade and standard stay null.
-            if (grade.Contains("concrete") || grade.Contains("beton")) kind = "concrete";
-            else if (grade.Contains("steel") || grade.Contains("oțel") || grade.Contains("otel")) kind = "steel";
-            else if (grade.Contains("timber") || grade.Contains("wood") || grade.Contains("lemn") || grade.Contains("glulam") || grade.Contains("clt")) kind = "timber";
-            else if (grade.Contains("brick") || grade.Contains("masonry") || grade.Contains("cărămidă") || grade.Contains("zidărie") || grade.Contains("block")) kind = "masonry";
+            if (words.Contains("concrete") || words.Contains("beton")) kind = "concrete";
+            else if (words.Contains("steel") || words.Contains("oțel") || words.Contains("otel")) kind = "steel";
+            else if (words.Contains("timber") || words.Contains("wood") || words.Contains("lemn") || words.Contains("glulam") || words.Contains("clt")) kind = "timber";
+            else if (words.Contains("brick") || words.Contains("masonry") || words.Contains("cărămidă") || words.Contains("zidărie") || words.Contains("block")) kind = "masonry";
         }
         // 6) densitate implicită pentru oțel: ρ = 7850 kg/m³ (EN 1993-1-1 §3.2.6).
         if (rho is null && kind == "steel")
             rho = new MaterialValue(7850, "EN 1993-1-1:2005 §3.2.6: ρ = 7850 kg/m³");
         // beton armat: 25 kN/m³ (EN 1991-1-1 Tabelul A.1), convertit în kg/m³.
-        if (rho is null && kind == "concrete" && (grade.Contains("reinforced") || grade.Contains("armat")))
+        if (rho is null && kind == "concrete" && (words.Contains("reinforced") || words.Contains("armat")))
             rho = new MaterialValue(25 * 1e3 / 9.80665, "EN 1991-1-1:2002 Table A.1: reinforced normal-weight concrete 25 kN/m³");
 
         // Grade and standard are null unless a concrete, steel or timber class matched.

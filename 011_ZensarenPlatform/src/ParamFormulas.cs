@@ -112,9 +112,9 @@ public static class ParamFormulas
 		// Text attributes come after numeric attributes and supplied quantities, so a number of
 		// the same name always takes precedence.
 		foreach (var host in new[] { e, type })
-			if (host?.Attrs.FirstOrDefault(kv => TagText.Squash(kv.Key) == key).Value is JsonValue istr
-				&& istr.TryGetValue<string>(out var strIfc))
-				return XValue.Read(strIfc);
+			if (host?.Attrs.FirstOrDefault(kv => TagText.Squash(kv.Key) == key).Value is JsonValue attr
+				&& attr.TryGetValue<string>(out var text))
+				return XValue.Read(text);
 		// The element's own identity, and its type's name.
 		switch (key)
 		{

@@ -73,8 +73,8 @@ public static class StandardsLibrary {
         JsonObject b = new();
         if (name is { Length: > 0 }) b["name"] = name;
         b["drafting"] = Standards.ToJson(DraftingResources.Book(m));
-        string strip = project.Str("hatchPatterns") ?? "";
-        if (strip.Length > 0) b["hatchPatterns"] = strip;
+        string patterns = project.Str("hatchPatterns") ?? "";
+        if (patterns.Length > 0) b["hatchPatterns"] = patterns;
         // The project's symbols, as they are drawn, in order of name.
         var symbols = m.OfClass("ZensarenSymbol").OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
         if (symbols.Count > 0) b["symbols"] = new JsonArray(symbols.Select(e =>
@@ -145,10 +145,10 @@ public static class StandardsLibrary {
             }
         }
         // Hatch patterns are compared by their written form.
-        IReadOnlyList<Zensaren.Drawing.Hatch.HatchPattern> mypat = DraftingResources.Patterns(m);
+        IReadOnlyList<Zensaren.Drawing.Hatch.HatchPattern> ownPatterns = DraftingResources.Patterns(m);
         string pat = (string?)file["hatchPatterns"] ?? "";
         if (pat.Length > 0) foreach (var np in Zensaren.Drawing.Hatch.Pat.Parse(pat).Patterns) {
-            var have = mypat.FirstOrDefault(x => string.Equals(x.Name, np.Name, StringComparison.OrdinalIgnoreCase));
+            var have = ownPatterns.FirstOrDefault(x => string.Equals(x.Name, np.Name, StringComparison.OrdinalIgnoreCase));
             rows.Add(("pattern", np.Name, np.Name, have != default,
                 have != default && Zensaren.Drawing.Hatch.Pat.Serialize([have]) == Zensaren.Drawing.Hatch.Pat.Serialize([np])));
         }
@@ -189,9 +189,9 @@ public static class StandardsLibrary {
             string? raw = ((string?)a["name"])?.Trim();
             // The name is trimmed and must be 1 to 64 characters.
             string name = raw is { Length: > 0 and <= 64 } ? raw : throw new CommandException("A line type needs a name (64 characters at most).");
-            string? front = ((string?)a["newName"])?.Trim();
+            string? given = ((string?)a["newName"])?.Trim();
             // A blank or too-long new name means the line type keeps its name.
-            string newName = front is { Length: > 0 and <= 64 } ? front : name;
+            string newName = given is { Length: > 0 and <= 64 } ? given : name;
             // Neither the old nor the new name may be a built-in, so a built-in is never edited or
             // shadowed.
             foreach (string n in new[] { name, newName })
@@ -209,7 +209,7 @@ public static class StandardsLibrary {
             double[] dashes = a["dashes"] != null ? CheckDashes(a["dashes"])
                 : (mine?["dashes"] as JsonArray) is JsonArray m ? CheckDashes(m) : throw new CommandException("A new line type needs its dashes.");
             // A blank description keeps the old one. For a new line type it stays absent.
-            JsonNode v = LineTypeJson(new LineTypeDef(newName, newName, dashes, ((string?)a["description"])?.Trim() is { Length: > 0 } dsc ? dsc : (string?)mine?["description"]));
+            JsonNode v = LineTypeJson(new LineTypeDef(newName, newName, dashes, ((string?)a["description"])?.Trim() is { Length: > 0 } description ? description : (string?)mine?["description"]));
             if (mine != null) list[list.IndexOf(mine)] = v; else list.Add(v);
             d["lineTypes"] = list;
             // Repoint runs before WriteBook. It edits the layers and axis styles inside d and also

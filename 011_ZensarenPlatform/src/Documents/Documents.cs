@@ -96,10 +96,10 @@ public static class Documents
             // Blocks are checked, and then their image boundaries, before anything is stored. A
             // failed check throws and nothing is replaced.
             if (a["blocks"] is JsonArray items) DocumentBlocks.Check(items);
-            if (a["blocks"] is JsonArray il)
+            if (a["blocks"] is JsonArray blocks)
             {
-                DocumentImages.CheckBoundaries(ctx.Model, il);
-                attrs["blocks"] = il.DeepClone();
+                DocumentImages.CheckBoundaries(ctx.Model, blocks);
+                attrs["blocks"] = blocks.DeepClone();
             }
             if (a["inputDefs"] is JsonArray defs)
                 attrs["inputDefs"] = DocumentEditing.InputDefs(defs);

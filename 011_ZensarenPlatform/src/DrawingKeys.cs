@@ -75,7 +75,7 @@ public static class DrawingKeys
             foreach (var pg in gen.Cuts)
             {
                 IEnumerable<string> ids;
-                if (pg.Material is { } refd) ids = [refd];
+                if (pg.Material is { } material) ids = [material];
                 else
                 {
                     if (!bands.TryGetValue(pg.Element, out var b)) b = bands[pg.Element] = LayerSets.BandsOf(m, pg.Element);
@@ -132,7 +132,7 @@ public static class DrawingKeys
         var mm = c.Mm;
         var text = Standards.ResolveText(c.Book, new());
         var mark = new ViewMark(e.Id);
-        mark.Text(new PenText(at - new Vec2(0, TitleH * mm), e.Str("title") is { Length: > 0 } ta ? PaperViews.Fill(c, ta) : DrawingWords.Of(kind == "lines" ? "LINES" : "LEGEND", lang), TitleH, 0, "start", "bottom", true, text.Font, false), "#000000");
+        mark.Text(new PenText(at - new Vec2(0, TitleH * mm), e.Str("title") is { Length: > 0 } title ? PaperViews.Fill(c, title) : DrawingWords.Of(kind == "lines" ? "LINES" : "LEGEND", lang), TitleH, 0, "start", "bottom", true, text.Font, false), "#000000");
         var templates = DraftingResources.Patterns(c.Model);
         // Rows start 7.5 mm below the anchor, which leaves room for the title set 3.5 mm below it.
         double y = at.Y - 7.5 * mm;

@@ -339,18 +339,18 @@ public static class PointCloudLinks
         var nodes = new JsonArray();
         foreach (var n in s.Nodes)
         {
-            var (x, y, z, size2) = s.CubeOf(n.Name);
-            var box = BoxOf(t, x, y, z, x + size2, y + size2, z + size2);
+            var (x, y, z, edge) = s.CubeOf(n.Name);
+            var box = BoxOf(t, x, y, z, x + edge, y + edge, z + edge);
             nodes.Add((JsonArray?)new JsonArray(n.Name, n.Count, Q(box[0]), Q(box[1]), Q(box[2]),
-                Q(box[3]), Q(box[4]), Q(box[5]), Math.Round(size2 / 128.0 * size, 5)));
+                Q(box[3]), Q(box[4]), Q(box[5]), Math.Round(edge / 128.0 * size, 5)));
         }
-        var box0 = BoxOf(t, s.Bounds[0], s.Bounds[1], s.Bounds[2], s.Bounds[3], s.Bounds[4], s.Bounds[5]);
+        var cloudBox = BoxOf(t, s.Bounds[0], s.Bounds[1], s.Bounds[2], s.Bounds[3], s.Bounds[4], s.Bounds[5]);
         return new JsonObject
         {
             ["id"] = link.Id,
             ["points"] = s.Points,
             ["nodes"] = nodes,
-            ["box"] = new JsonArray(box0.Select(v => (JsonNode?)Q(v)).ToArray()),
+            ["box"] = new JsonArray(cloudBox.Select(v => (JsonNode?)Q(v)).ToArray()),
             ["intensityRange"] = new JsonArray((JsonNode?)s.IntensityMin, s.IntensityMax),
             ["color"] = s.HasColor,
             ["intensity"] = s.HasIntensity,
@@ -451,7 +451,7 @@ public static class PointCloudLinks
         var notes = new JsonArray(header.Notes.Select(n => (JsonNode?)n).ToArray());
         // The warning is checked against the final placed unit, after the overrides, compared with
         // the unit the file declares.
-        if (UnitWarning(header.Bounds, (string?)placement["units"] ?? "m", header.Units) is { } w1) notes.Add(w1);
+        if (UnitWarning(header.Bounds, (string?)placement["units"] ?? "m", header.Units) is { } warning) notes.Add(warning);
         return new JsonObject
         {
             ["id"] = link.Id,

@@ -90,7 +90,7 @@ public static class SitePlans
     {
         var a = new System.Text.Json.Nodes.JsonObject { ["kind"] = "plan", ["site"] = purpose, ["storeyId"] = storeyId };
         a["scale"] = scale ?? DefaultScale(purpose);
-        a["cutHeight"] = 1.2;
+        a["cutHeight"] = Views.DefaultCut;
         return (a, name ?? DefaultName(purpose));
     }
 

@@ -128,7 +128,7 @@ public static class ParamFormulas
 		if (DerivedFields.Value(m, e, name) is { } derived) return XValue.Read(derived);
 		// A project value is read only when a global of this squashed name exists; otherwise the
 		// name is unknown and reads as null.
-		return ParamScopes.Globals(m).Any(c => TagText.Squash(c.Key) == key) ? ParamScopes.ProjectFormulaValue(m, name) : (XValue?)null;
+		return ParamScopes.Globals(m).Any(c => TagText.Squash(c.Key) == key) ? ParamScopes.ProjectFormulaValue(m, name) : null;
 	}
 
 	private static XValue Imported(JsonNode v)
@@ -147,7 +147,7 @@ public static class ParamFormulas
 		if (val is not XValue r) return (null, err);
 		// A text result, even one that looks numeric, is reported here as an error rather than
 		// parsed.
-		return r.Number is not { } d ? ((double?)null, $"„{r.Text}” is a text, not a number.") : (d, null);
+		return r.Number is not { } d ? (null, $"„{r.Text}” is a text, not a number.") : (d, null);
 	}
 
 	/// The same read with the value as it is, text or number, and the error that stopped it.
@@ -202,7 +202,7 @@ public static class ParamFormulas
 						map.TryAdd(TagText.Squash($"{set.Name}.{qu.Name}"), qu.Value);
 					}
 			}
-			if (map.TryGetValue(TagText.Squash(name), out var v)) return (double?)v;
+			if (map.TryGetValue(TagText.Squash(name), out var v)) return v;
 			// A name spelled differently may still resolve to one of the set's own quantities.
 			return QuantityNames.Resolve(name, k => map.TryGetValue(k, out var v) ? v : null) is var (_, resolved) ? resolved : null;
 		};

@@ -93,7 +93,7 @@ public static class PointCloudLinks
             return !_jobs.TryGetValue(key, out job) || job.Error is null
                 ? (StoreOf(link) is null
                     ? new JsonObject { ["state"] = "indexing", ["stage"] = "Starting", ["done"] = 0 }
-                    : (JsonObject)new JsonObject { ["state"] = "ready" })
+                    : new JsonObject { ["state"] = "ready" })
                 : new JsonObject { ["state"] = "failed", ["error"] = job.Error };
         }
         return new JsonObject { ["state"] = "missing", ["error"] = link.Str("path") is { } p
@@ -167,7 +167,7 @@ public static class PointCloudLinks
             ["intensity"] = s.HasIntensity,
             ["classification"] = s.HasClassification,
             ["classes"] = classes,
-            ["intensityRange"] = new JsonArray((JsonNode?)s.IntensityMin, s.IntensityMax),
+            ["intensityRange"] = new JsonArray(s.IntensityMin, s.IntensityMax),
             ["crs"] = s.Crs,
             ["units"] = s.Units,
         };
@@ -341,7 +341,7 @@ public static class PointCloudLinks
         {
             var (x, y, z, edge) = s.CubeOf(n.Name);
             var box = BoxOf(t, x, y, z, x + edge, y + edge, z + edge);
-            nodes.Add((JsonArray?)new JsonArray(n.Name, n.Count, Q(box[0]), Q(box[1]), Q(box[2]),
+            nodes.Add(new JsonArray(n.Name, n.Count, Q(box[0]), Q(box[1]), Q(box[2]),
                 Q(box[3]), Q(box[4]), Q(box[5]), Math.Round(edge / 128.0 * size, 5)));
         }
         var cloudBox = BoxOf(t, s.Bounds[0], s.Bounds[1], s.Bounds[2], s.Bounds[3], s.Bounds[4], s.Bounds[5]);
@@ -351,7 +351,7 @@ public static class PointCloudLinks
             ["points"] = s.Points,
             ["nodes"] = nodes,
             ["box"] = new JsonArray(cloudBox.Select(v => (JsonNode?)Q(v)).ToArray()),
-            ["intensityRange"] = new JsonArray((JsonNode?)s.IntensityMin, s.IntensityMax),
+            ["intensityRange"] = new JsonArray(s.IntensityMin, s.IntensityMax),
             ["color"] = s.HasColor,
             ["intensity"] = s.HasIntensity,
             ["classification"] = s.HasClassification,
@@ -726,9 +726,9 @@ public static class PointCloudLinks
             return new JsonObject
             {
                 ["size"] = bounds is null ? null
-                    : new JsonArray((JsonNode?)Math.Round((bounds[3] - bounds[0]) * k, 3),
-                        (JsonNode?)Math.Round((bounds[4] - bounds[1]) * k, 3),
-                        (JsonNode?)Math.Round((bounds[5] - bounds[2]) * k, 3)),
+                    : new JsonArray(Math.Round((bounds[3] - bounds[0]) * k, 3),
+                        Math.Round((bounds[4] - bounds[1]) * k, 3),
+                        Math.Round((bounds[5] - bounds[2]) * k, 3)),
                 ["warning"] = UnitWarning(bounds, units, (string?)((link.Attrs["cloud"] as JsonObject))?["units"]),
             };
         });

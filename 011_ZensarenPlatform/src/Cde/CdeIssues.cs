@@ -9,14 +9,14 @@ namespace Zensaren.Platform.Cde;
 
 /// <summary>
 /// The Issues Register: each ZensarenIssue records one act of distribution — the named files, under a revision and a
-/// status. Register membership is a scan of the model (ZENSAREN/02 §7.2).
+/// status. Register membership is a scan of the model.
 ///
 /// Reads take an IModelView — the log and any unflushed batch both — so a command can read back what it
 /// is about to write.
 /// </summary>
 public static class CdeIssues
 {
-    /// <summary>The entity class carrying an issue's attributes (ZENSAREN/01 §CDE).</summary>
+    /// <summary>The entity class carrying an issue's attributes.</summary>
     public const string Class = "ZensarenIssue";
 
     /// <summary>
@@ -70,7 +70,7 @@ public static class CdeIssues
     public static string? LastRevision(IModelView m) => All(m).LastOrDefault()?.Revision;
 
     /// <summary>
-    /// Records an issue (ZENSAREN/02 §7 step 4): a new ZensarenIssue at the next register number, and — because a sheet
+    /// Records an issue: a new ZensarenIssue at the next register number, and — because a sheet
     /// carries the revision and status it holds — each issued sheet's title block revised to match, as is each
     /// issued document's own revision and status.
     ///
@@ -153,7 +153,7 @@ public static class CdeIssues
         foreach (string docId in files.Where(f => f.DocumentId is not null).Select(f => f.DocumentId).Distinct())
         {
             // A document carries the revision and status it last stored — its own CDE state, like a sheet's title
-            // block (ZENSAREN/07 §3d).
+            // block.
             Entity? doc = ctx.Model.Get(docId!);
 
             // As with sheets, a document id that resolves to nothing or to another class is
@@ -177,7 +177,7 @@ public static class CdeIssues
                        .Select(f => f.Sha256)];
 
     /// <summary>
-    /// The project's issue index, derived from the model alone — ZENSAREN/02 §7.5 and ZENSAREN/07 §3d. Each issue lists
+    /// The project's issue index, derived from the model alone. Each issue lists
     /// its number, name, time, revision, status, container and version, and each file its name, kind, hash, size
     /// and whether its bytes are stored under `issues/blobs/<sha256>`.
     /// </summary>
@@ -208,7 +208,7 @@ public static class CdeIssues
 
     /// <summary>
     /// Drops the stored bytes of an issue's files of the given kinds (or every kind) to free local space: each
-    /// matching file entry of the issue flips to `stored=false` (ZENSAREN/02 §7).
+    /// matching file entry of the issue flips to `stored=false`.
     ///
     /// Returns how many entries were dropped. Only goes through `ctx.Replace`.
     /// </summary>
@@ -236,7 +236,7 @@ public static class CdeIssues
         // copy.
         if (dropped == 0) return 0;
 
-        // Whole-list replacement: the files are not distinct entities (ZENSAREN/02 §5).
+        // Whole-list replacement: the files are not distinct entities.
         JsonObject attrs = issue.CloneAttrs();
         // Entries keep their order and all fields but Stored, so hashes and sizes still appear in
         // the index after the bytes are gone.

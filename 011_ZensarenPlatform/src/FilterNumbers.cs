@@ -15,10 +15,10 @@ public static class FilterNumbers
     /// The number a text begins with, or `null` where it begins with anything else.
     public static double? Leading(string? text)
     {
-        var at = text?.TrimStart();
-        if (string.IsNullOrEmpty(at)) return null;
-        var sign = at[0] is '-' or '\u2212' or '+' or '.';
-        return (char.IsDigit(at[0]) || (sign && at.Length > 1 && (char.IsDigit(at[1]) || at[1] == '.'))) ? First(at) : null;
+        var trimmed = text?.TrimStart();
+        if (string.IsNullOrEmpty(trimmed)) return null;
+        var sign = trimmed[0] is '-' or '\u2212' or '+' or '.';
+        return (char.IsDigit(trimmed[0]) || (sign && trimmed.Length > 1 && (char.IsDigit(trimmed[1]) || trimmed[1] == '.'))) ? First(trimmed) : null;
     }
 
     /// The first number a text carries. A comma between digits reads as a decimal point unless exactly three digits follow it. A space or an apostrophe before exactly three digits groups thousands. Anything else between digits ends the number.
@@ -47,10 +47,10 @@ public static class FilterNumbers
             if (!(i + 1 < text.Length && char.IsDigit(text[i + 1]))) break;
             // A group separator is skipped only before the decimal point and before exactly three
             // digits: "1 234" reads 1234, "1 23" reads 1.
-            if (c is ' ' or '\u00A0' or '\u202F' or '\'' && sb.Length > 0 && !dot && InMiddle(text, i + 1)) continue;
+            if (c is ' ' or '\u00A0' or '\u202F' or '\'' && sb.Length > 0 && !dot && ThreeDigitsFollow(text, i + 1)) continue;
             if (c == '.' && !dot) { dot = true; sb.Append('.'); }
             else if (c != ',' || dot) break;
-            else if (!InMiddle(text, i + 1)) { dot = true; sb.Append('.'); }
+            else if (!ThreeDigitsFollow(text, i + 1)) { dot = true; sb.Append('.'); }
         }
         // A number needs digits; a lone mark is none.
         if (sb.Length == 0 || sb.ToString() == ".") return false;
@@ -62,7 +62,7 @@ public static class FilterNumbers
     }
 
     /// Whether exactly three digits follow at `at`, so that a separator there groups thousands.
-    internal static bool InMiddle(string s, int at)
+    internal static bool ThreeDigitsFollow(string s, int at)
     {
         var j = 0;
         while (at + j < s.Length && char.IsDigit(s[at + j])) j++;

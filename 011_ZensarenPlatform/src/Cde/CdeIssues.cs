@@ -27,7 +27,7 @@ public static class CdeIssues
     {
         // Required text fields read as empty rather than null, so Issue holds non-null strings
         // even for an entity missing them; folder and note stay nullable.
-        string GetOrEmpty(string key) => e.Str(key) ?? ""!;
+        string GetOrEmpty(string key) => e.Str(key) ?? "";
         // Number is cast to int, so a stored 3.0 reads as 3 and a missing number reads as 0, which
         // sorts ahead of every recorded issue.
         int Num(string key) => (int)e.Num(key, 0);

@@ -15,10 +15,10 @@ public static class FilterNumbers
     /// The number a text begins with, or `null` where it begins with anything else.
     public static double? Leading(string? text)
     {
-        var at = text?.TrimStart();
-        if (string.IsNullOrEmpty(at)) return null;
-        var sign = at[0] is '-' or '\u2212' or '+' or '.';
-        return (char.IsDigit(at[0]) || (sign && at.Length > 1 && (char.IsDigit(at[1]) || at[1] == '.'))) ? First(at) : null;
+        var trimmed = text?.TrimStart();
+        if (string.IsNullOrEmpty(trimmed)) return null;
+        var sign = trimmed[0] is '-' or '\u2212' or '+' or '.';
+        return (char.IsDigit(trimmed[0]) || (sign && trimmed.Length > 1 && (char.IsDigit(trimmed[1]) || trimmed[1] == '.'))) ? First(trimmed) : null;
     }
 
     /// The first number a text carries. A comma between digits reads as a decimal point unless exactly three digits follow it. A space or an apostrophe before exactly three digits groups thousands. Anything else between digits ends the number.
@@ -47,10 +47,10 @@ public static class FilterNumbers
             if (!(i + 1 < text.Length && char.IsDigit(text[i + 1]))) break;
             // A group separator is skipped only before the decimal point and before exactly three
             // digits: "1 234" reads 1234, "1 23" reads 1.
-            if (c is ' ' or '\u00A0' or '\u202F' or '\'' && sb.Length > 0 && !dot && InMiddle(text, i + 1)) continue;
+            if (c is ' ' or '\u00A0' or '\u202F' or '\'' && sb.Length > 0 && !dot && ThreeDigitsFollow(text, i + 1)) continue;
             if (c == '.' && !dot) { dot = true; sb.Append('.'); }
             else if (c != ',' || dot) break;
-            else if (!InMiddle(text, i + 1)) { dot = true; sb.Append('.'); }
+            else if (!ThreeDigitsFollow(text, i + 1)) { dot = true; sb.Append('.'); }
         }
         // A number needs digits; a lone mark is none.
         if (sb.Length == 0 || sb.ToString() == ".") return false;
@@ -62,7 +62,7 @@ public static class FilterNumbers
     }
 
     /// Whether exactly three digits follow at `at`, so that a separator there groups thousands.
-    internal static bool InMiddle(string s, int at)
+    internal static bool ThreeDigitsFollow(string s, int at)
     {
         var j = 0;
         while (at + j < s.Length && char.IsDigit(s[at + j])) j++;
@@ -137,7 +137,7 @@ public static class ElevationMarkers
         // Without a stored depth, the move starts from the depth the plan would draw, the default
         // less the old shift, so the marker does not jump. The scale defaults to 100, giving 0.1
         // metres per paper millimetre.
-        var dep = depth ?? DefaultDepth(Views.ModelFront(q, view) ?? 0, SectionMarkers.Sizes(DraftingResources.Book(q.Model), view, Zensaren.Drawing.Standards.ResolveText(DraftingResources.Book(q.Model), new JsonObject())).Item1, (view.NumOrNull("scale") ?? 100) / 1000.0) - shift;
+        var dep = depth ?? DefaultDepth(Views.ModelFront(q, view) ?? 0, SectionMarkers.Sizes(DraftingResources.Book(q.Model), view, Zensaren.Drawing.Standards.ResolveText(DraftingResources.Book(q.Model), new JsonObject())).Size, (view.NumOrNull("scale") ?? 100) / 1000.0) - shift;
         // Along the look direction the move changes depth, and across it the move changes along.
         return Placed(view, dep + Vec2.Dot(by, d), along + Vec2.Dot(by, right));
     }
@@ -175,7 +175,7 @@ public static class ElevationMarkers
             var (size, textSize) = SectionMarkers.Sizes(c.Book, view, text);
             var span = size * c.Mm;
             Vec2[] corners = bounds is { } b
-                ? [b.Item1, new Vec2(b.Item2.X, b.Item1.Y), b.Item2, new Vec2(b.Item1.X, b.Item2.Y)]
+                ? [b.Lo, new Vec2(b.Hi.X, b.Lo.Y), b.Hi, new Vec2(b.Lo.X, b.Hi.Y)]
                 : [];
             var extent = Extent(view);
             // With neither an extent nor drawing bounds there is nothing to span, so the marker is
@@ -193,7 +193,7 @@ public static class ElevationMarkers
             var start = At(from);
             var end = At(to);
             var mark = new ViewMark(view.Id);
-            mark.Line(start, end, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Item4, "#000000", Zensaren.Drawing.LineStyles.DashOf("center"));
+            mark.Line(start, end, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Overhead, "#000000", Zensaren.Drawing.LineStyles.DashOf("center"));
             var radius = span / 2;
             // The head sits at the line's middle shifted by along, drawn back by one radius so it
             // stays in front of the line.
@@ -205,10 +205,10 @@ public static class ElevationMarkers
             }
             else
             {
-                mark.Polyline(ViewMark.Circle(head, radius, 32), true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Item2, "#000000", null);
+                mark.Polyline(ViewMark.Circle(head, radius, 32), true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Seen, "#000000", null);
                 Vec2[] arrow = [head + d * (1.6 * radius), head + right * (0.8 * radius), head - right * (0.8 * radius)];
                 mark.Fills.Add(([arrow], "#000000"));
-                mark.Polyline(arrow, true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Item2, "#000000", null);
+                mark.Polyline(arrow, true, "ELEVATION", Zensaren.Drawing.Views.Pens.Default.Seen, "#000000", null);
                 var away = d * -1;
                 // Labels above or below the head get an extra 0.6 text height so the text clears
                 // the circle.

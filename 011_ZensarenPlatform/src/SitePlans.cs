@@ -90,7 +90,7 @@ public static class SitePlans
     {
         var a = new System.Text.Json.Nodes.JsonObject { ["kind"] = "plan", ["site"] = purpose, ["storeyId"] = storeyId };
         a["scale"] = scale ?? DefaultScale(purpose);
-        a["cutHeight"] = 1.2;
+        a["cutHeight"] = Views.DefaultCut;
         return (a, name ?? DefaultName(purpose));
     }
 
@@ -254,9 +254,9 @@ public static class SitePlans
                 // A part entirely below the ground — a basement — leaves no footprint.
                 var solid = part.Solid;
                 if (Measure.Bounds(solid) is not { } bounds) continue;
-                // Item2 is the upper corner of the box, so only parts whose top is at or below
+                // High is the upper corner of the box, so only parts whose top is at or below
                 // -0.01 m are skipped. A part that crosses the ground still counts.
-                if (bounds.Item2.Z <= Underground) continue;
+                if (bounds.High.Z <= Underground) continue;
                 foreach (var face in solid.Faces)
                 {
                     // The 0.05 threshold drops vertical and downward faces and keeps even slight
@@ -284,10 +284,10 @@ public static class SitePlans
         var corners = new[] { lo, new Vec2(hi.X, lo.Y), hi, new Vec2(lo.X, hi.Y) }.Select(p => GeoRef.ToMap(m, p)).ToList();
         // Rounds up to the first multiple of the step at or above the smallest easting. With step
         // 50 and a minimum of 1234 it gives 1250.
-        var eFrom = Math.Ceiling(corners.Min(p => p.Item1) / step) * step;
-        var eTo = corners.Max(p => p.Item1);
-        var nFrom = Math.Ceiling(corners.Min(p => p.Item2) / step) * step;
-        var nTo = corners.Max(p => p.Item2);
+        var eFrom = Math.Ceiling(corners.Min(p => p.E) / step) * step;
+        var eTo = corners.Max(p => p.E);
+        var nFrom = Math.Ceiling(corners.Min(p => p.N) / step) * step;
+        var nTo = corners.Max(p => p.N);
         // This caps the grid at 60 steps each way, so a small step on a large frame cannot produce
         // thousands of crosses. A frame narrower than one step gives a negative span and still
         // passes.
@@ -309,8 +309,8 @@ public static class SitePlans
                 // The corners' map extent is a box around a possibly rotated frame, so some points
                 // fall outside the frame and are dropped here.
                 if (q.X < lo.X || q.Y < lo.Y || q.X > hi.X || q.Y > hi.Y) continue;
-                mark.Line(q - east * arm, q + east * arm, Layer, Pens.Default.Item4, Ink, null);
-                mark.Line(q - north * arm, q + north * arm, Layer, Pens.Default.Item4, Ink, null);
+                mark.Line(q - east * arm, q + east * arm, Layer, Pens.Default.Overhead, Ink, null);
+                mark.Line(q - north * arm, q + north * arm, Layer, Pens.Default.Overhead, Ink, null);
                 crosses.Add((q, e, n));
             }
         // When no cross falls inside the frame there are no labels to place, so no mark is made.

@@ -56,15 +56,15 @@ public static class SurfaceHatches
         if (graphics.All(g => g == null)) return [];
         var joins = ViewStyles.Of(m, view).Joins;
         var pens = new Dictionary<string, Pen>();
-        var cut = MaxSegments;
+        var budget = MaxSegments;
         foreach (var piece in pieces)
         {
             // Once the budget is spent, the remaining pieces get no fills or solid cuts either,
             // not only no hatch lines.
-            if (cut <= 0) break;
+            if (budget <= 0) break;
             // With several pieces, each gets its own cache key, so their visibility results do not
             // overwrite one another.
-            Hatch(m, view.Id + (pieces.Count > 1 ? "#" + piece.Index : ""), piece, parts, graphics, joins, options, seamKeys, pens, ref cut);
+            Hatch(m, view.Id + (pieces.Count > 1 ? "#" + piece.Index : ""), piece, parts, graphics, joins, options, seamKeys, pens, ref budget);
         }
         /// fills first, then solid cuts, then hatch lines
         return pens.Values.Where(p => p.Loops.Count > 0 || p.Segments.Count > 0)
@@ -158,7 +158,7 @@ public static class SurfaceHatches
             /// the material's hatch pen through the pen table at the view scale, else the default pen width
             var width = g.HatchPen is { } pen
                 ? LineStyles.PenWidth(options.Table ?? LineStyles.DefaultPenTable(), pen, options.Scale)
-                : Pens.Default.Item4;
+                : Pens.Default.Overhead;
 
             var target = Line($"hatch:{color}:{width}", () => new Pen(Layer, color, width));
             if (BattHatch.Is(pattern))
@@ -178,7 +178,7 @@ public static class SurfaceHatches
                     /// hatched in the face plane's own coordinates, anchored on the seam group, and mapped back
                     var (apply, back) = map;
                     var r = HatchFill.Segments([.. loops.Select(l => l.Select(apply).ToArray())],
-                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, anchors[group].Min, budget)).Item1;
+                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, anchors[group].Min, budget)).lines;
                     budget -= r.Count;
                     // Segments come back in face coordinates; they are mapped to paper first and
                     // then shifted to the station.
@@ -187,7 +187,7 @@ public static class SurfaceHatches
                 else
                 {
                     var r = HatchFill.Segments([.. loops.Select(l => l.Select(Anchored).ToArray())],
-                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, null, budget)).Item1;
+                        pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, null, budget)).lines;
                     budget -= r.Count;
                     // The loops were already shifted at line 172, so the segments are used as they
                     // are.

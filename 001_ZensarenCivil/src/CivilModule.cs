@@ -37,7 +37,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
     private static (Entity E, string Key, string ArcsKey, List<Vec2> Corners, double[]? Rises) OutlineOf(
         ICommandContext ctx, JsonObject a)
     {
-        var e = ((IEdit)ctx).Model.Get((string?)a["id"] ?? "") ?? throw new CommandException("The element is not in the project.");
+        var e = ctx.Model.Get((string?)a["id"] ?? "") ?? throw new CommandException("The element is not in the project.");
         // A ditch is an earthworks cut too, but has no outline to edit here, so it falls to the
         // terrain test and is refused.
         var ditch = e.Class == "IfcEarthworksCut" && Ditches.Is(e);
@@ -83,7 +83,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
         // A hole is written back in place among the other holes and skips the outline check below.
         if (key.StartsWith("hole:", StringComparison.Ordinal))
         {
-            ((IEdit)ctx).Replace(e.With(attrs: Zensaren.Platform.OutlineHoles.Replaced(
+            ctx.Replace(e.With(attrs: Zensaren.Platform.OutlineHoles.Replaced(
                 e, int.Parse(key[5..], System.Globalization.CultureInfo.InvariantCulture), corners, rises)));
             return;
         }
@@ -95,7 +95,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
         Zensaren.Platform.ArcOutline.Write(attrs, builtRises, arcsKey);
         // Changing a platform's outline clears its holes, since they may no longer lie inside it.
         if (key == "contour") Zensaren.Platform.OutlineHoles.Apply(attrs, new JsonObject());
-        ((IEdit)ctx).Replace(e.With(attrs: attrs));
+        ctx.Replace(e.With(attrs: attrs));
     }
 
     public void Register(IModuleRegistry r)
@@ -191,7 +191,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
 
         r.Command("addTerrain", "Terrain", (ctx, a) =>
         {
-            var m = ((IEdit)ctx).Model;
+            var m = ctx.Model;
             // Without a storey id the first storey takes the terrain; a project with none is
             // refused.
             var storeyId = (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");
@@ -203,7 +203,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             var name = ((string?)a["name"])?.Trim();
             // A blank or whitespace name falls back to "Terrain".
             if (string.IsNullOrEmpty(name)) name = "Terrain";
-            var material = Materials.Ensure((IEdit)ctx, "Earth", "#7a9a5a");
+            var material = Materials.Ensure(ctx, "Earth", "#7a9a5a");
             var attrs = new JsonObject
             {
                 ["points"] = Terrains.PointsJson(pts),
@@ -213,15 +213,15 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
                 ["depth"] = Json.Number(a["depth"]) ?? 2,
                 ["material"] = material.Id,
             };
-            var e = new Entity(((IEdit)ctx).NewId(), "IfcGeographicElement", name!, attrs, "TERRAIN");
-            ((IEdit)ctx).Add(e);
-            Spatial.Contain((IEdit)ctx, storeyId, e.Id);
+            var e = new Entity(ctx.NewId(), "IfcGeographicElement", name!, attrs, "TERRAIN");
+            ctx.Add(e);
+            Spatial.Contain(ctx, storeyId, e.Id);
             return new JsonObject { ["id"] = e.Id, ["points"] = pts.Count };
         });
 
         r.Command("updateTerrain", "Change terrain", (ctx, a) =>
         {
-            var e = Terrain(((IEdit)ctx).Model, (string?)a["id"]);
+            var e = Terrain(ctx.Model, (string?)a["id"]);
             var attrs = e.CloneAttrs();
             // Points are replaced only when given; other fields change on their own.
             if (a["points"] != null || a["text"] != null)
@@ -231,7 +231,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
                 attrs["points"] = Terrains.PointsJson(pts);
             }
             foreach (var key in new[] { "datum", "interval", "majorEvery", "depth" })
-                if (Json.Number(a[key]) is { } v) attrs[key] = key == "interval" ? (double?)Terrains.Interval(v) : v;
+                if (Json.Number(a[key]) is { } v) attrs[key] = key == "interval" ? Terrains.Interval(v) : v;
             if ((string?)a["analysis"] is { } kind)
             {
                 if (!Analysis.Kinds.Contains(kind)) throw new CommandException("An analysis shows slopes, cut and fill, or elevations; or none.");
@@ -240,17 +240,17 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
                 if (kind == "none") attrs.Remove("analysis");
                 else attrs["analysis"] = kind;
             }
-            ((IEdit)ctx).Replace(e.With(attrs: attrs));
+            ctx.Replace(e.With(attrs: attrs));
             return null;
         });
 
         r.Command("importLandXml", "Terrain from LandXML", (ctx, a) =>
         {
-            var m = ((IEdit)ctx).Model;
+            var m = ctx.Model;
             var storeyId = (string?)a["storeyId"] ?? Spatial.Storeys(m).FirstOrDefault()?.Id ?? throw new CommandException("The project has no storey.");
             var surfaces = LandXml.Surfaces((string?)a["text"] ?? throw new CommandException("Which file?"));
             if (surfaces.Count == 0) throw new CommandException("The file has no surface with points.");
-            var material = Materials.Ensure((IEdit)ctx, "Earth", "#7a9a5a");
+            var material = Materials.Ensure(ctx, "Earth", "#7a9a5a");
             var ids = new JsonArray();
             // Surfaces whose points lie on one line are skipped without error, so the ids returned
             // may be fewer than the surfaces in the file, even none.
@@ -265,9 +265,9 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
                     ["depth"] = 2,
                     ["material"] = material.Id,
                 };
-                var e = new Entity(((IEdit)ctx).NewId(), "IfcGeographicElement", s.Name, attrs, "TERRAIN");
-                ((IEdit)ctx).Add(e);
-                Spatial.Contain((IEdit)ctx, storeyId, e.Id);
+                var e = new Entity(ctx.NewId(), "IfcGeographicElement", s.Name, attrs, "TERRAIN");
+                ctx.Add(e);
+                Spatial.Contain(ctx, storeyId, e.Id);
                 ids.Add(e.Id);
             }
             return new JsonObject { ["ids"] = ids };
@@ -275,7 +275,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
 
         r.Command("setBreakline", "Breakline", (ctx, a) =>
         {
-            var e = Terrain(((IEdit)ctx).Model, (string?)a["id"]);
+            var e = Terrain(ctx.Model, (string?)a["id"]);
             // Breaklines are copied deeply so edits don't touch the stored element's nodes.
             var lines = (e.Attrs["breaklines"] as JsonArray)?.Select(x => x!.DeepClone()).ToList() ?? new List<JsonNode?>();
             if (Json.Number(a["remove"]) is { } i)
@@ -295,13 +295,13 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             // With the last breakline removed the key is dropped, not left as an empty list.
             if (lines.Count > 0) attrs["breaklines"] = new JsonArray(lines.ToArray());
             else attrs.Remove("breaklines");
-            ((IEdit)ctx).Replace(e.With(attrs: attrs));
+            ctx.Replace(e.With(attrs: attrs));
             return null;
         });
 
         r.Command("addPlatform", "Platform", (ctx, a) =>
         {
-            var m = ((IEdit)ctx).Model;
+            var m = ctx.Model;
             // Without a terrain id the first terrain in the project takes the platform.
             var terrainId = (string?)a["terrainId"] ?? m.OfClass("IfcGeographicElement").FirstOrDefault()?.Id;
             var terrain = Terrain(m, terrainId);
@@ -311,19 +311,19 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             var elevation = Json.Number(a["elevation"]) ?? Terrains.Of(terrain).ElevationAt(outline.Average(p => p.X), outline.Average(p => p.Y)) ?? 0;
             // The default name counts existing platforms on this terrain, so one removed can give
             // a repeated name.
-            var num = Terrains.Pads(((IEdit)ctx).Model, terrain.Id).Count() + 1;
+            var num = Terrains.Pads(ctx.Model, terrain.Id).Count() + 1;
             var attrs = new JsonObject { ["contour"] = Terrains.ContourJson(outline), ["elevation"] = Math.Round(elevation, 3) };
             Zensaren.Platform.ArcOutline.Write(attrs, arcs);
             if (a["holes"] != null) Zensaren.Platform.OutlineHoles.Apply(attrs, a);
-            var e = new Entity(((IEdit)ctx).NewId(), "IfcEarthworksCut", (((string?)a["name"])?.Trim() is { Length: > 0 } n ? n : $"Platform {num}"), attrs, "USERDEFINED");
-            ((IEdit)ctx).Add(e);
-            ((IEdit)ctx).AddRelation(new Relation(((IEdit)ctx).NewId(), "IfcRelVoidsElement", terrain.Id, new[] { e.Id }));
+            var e = new Entity(ctx.NewId(), "IfcEarthworksCut", (((string?)a["name"])?.Trim() is { Length: > 0 } n ? n : $"Platform {num}"), attrs, "USERDEFINED");
+            ctx.Add(e);
+            ctx.AddRelation(new Relation(ctx.NewId(), "IfcRelVoidsElement", terrain.Id, new[] { e.Id }));
             return new JsonObject { ["id"] = e.Id, ["elevation"] = Math.Round(elevation, 3) };
         });
 
         r.Command("updatePlatform", "Change platform", (ctx, a) =>
         {
-            var e = Spatial.Require(((IEdit)ctx).Model, (string?)a["id"], "IfcEarthworksCut");
+            var e = Spatial.Require(ctx.Model, (string?)a["id"], "IfcEarthworksCut");
             var attrs = e.CloneAttrs();
             if (a["points"] != null || a["x1"] != null)
             {
@@ -334,28 +334,28 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             // A new outline also resets the holes, even when no holes are given.
             if (a["holes"] != null || a["points"] != null || a["x1"] != null) Zensaren.Platform.OutlineHoles.Apply(attrs, a);
             if (Json.Number(a["elevation"]) is { } z) attrs["elevation"] = z;
-            ((IEdit)ctx).Replace(e.With(attrs: attrs));
+            ctx.Replace(e.With(attrs: attrs));
             return null;
         });
 
         r.Command("addOutlineHole", "Hole in platform", (ctx, a) =>
         {
-            var m = ((IEdit)ctx).Model;
+            var m = ctx.Model;
             var pts = Args.Points(a);
             var e = (string?)a["id"] is { } id
                 ? Spatial.Require(m, id, "IfcEarthworksCut")
                 : m.OfClass("IfcEarthworksCut").FirstOrDefault(x => !Ditches.Is(x) && Zensaren.Platform.OutlineHoles.Holds(x, pts))
                     ?? throw new CommandException("Draw the hole inside a platform.");
             if (Ditches.Is(e)) throw new CommandException("A ditch has no holes.");
-            ((IEdit)ctx).Replace(e.With(attrs: Zensaren.Platform.OutlineHoles.Added(e, a)));
+            ctx.Replace(e.With(attrs: Zensaren.Platform.OutlineHoles.Added(e, a)));
             return new JsonObject { ["id"] = e.Id };
         });
 
         r.Command("removeOutlineHole", "Remove hole", (ctx, a) =>
         {
-            var e = Spatial.Require(((IEdit)ctx).Model, (string?)a["id"], "IfcEarthworksCut");
+            var e = Spatial.Require(ctx.Model, (string?)a["id"], "IfcEarthworksCut");
             if (Zensaren.Platform.OutlineHoles.Index(a, e) is not { } i) throw new CommandException("Which hole? Its index, from 0.");
-            ((IEdit)ctx).Replace(e.With(attrs: Zensaren.Platform.OutlineHoles.Removed(e, i)));
+            ctx.Replace(e.With(attrs: Zensaren.Platform.OutlineHoles.Removed(e, i)));
             return null;
         });
 
@@ -394,8 +394,8 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
         });
 
         r.Query("civil.elevationAt", (q, a) =>
-            (JsonNode?)(Terrains.Of(Terrain(q.Model, (string?)a["id"] ?? q.Model.OfClass("IfcGeographicElement").FirstOrDefault()?.Id))
-                .ElevationAt((double)(Json.Number(a["x"]) ?? 0), (double)(Json.Number(a["y"]) ?? 0)) is { } z ? JsonValue.Create(z) : null));
+            Terrains.Of(Terrain(q.Model, (string?)a["id"] ?? q.Model.OfClass("IfcGeographicElement").FirstOrDefault()?.Id))
+                .ElevationAt(Json.Number(a["x"]) ?? 0, Json.Number(a["y"]) ?? 0) is { } z ? JsonValue.Create(z) : null);
     }
 
     /// Orthophotos, contours, spot levels, platform levels and the parcel, in plan views.

@@ -400,12 +400,12 @@ public static class Terrains
     // the pieces of the triangles it was cut out of.
     public static List<List<Vec2>> Chain(IReadOnlyList<(Vec2 A, Vec2 B)> segs)
     {
-        // Endpoints are keyed by ll, so ends shared by neighbouring triangles meet even when they
+        // Endpoints are keyed by PlanKey, so ends shared by neighbouring triangles meet even when they
         // differ in the last digits.
         Dictionary<(long, long), List<int>> at = [];
         for (int i = 0; i < segs.Count; i++)
             foreach (Vec2 p in new[] { segs[i].A, segs[i].B })
-                (at.TryGetValue(ll(p), out var l) ? l : at[ll(p)] = []).Add(i);
+                (at.TryGetValue(PlanKey(p), out var l) ? l : at[PlanKey(p)] = []).Add(i);
 
         bool[] used = new bool[segs.Count];
         List<List<Vec2>> chains = [];
@@ -415,7 +415,7 @@ public static class Terrains
             used[i] = true;
             List<Vec2> chain = [segs[i].A, segs[i].B];
 
-            (long, long) LL(Vec2 p) => ll(p);
+            (long, long) LL(Vec2 p) => PlanKey(p);
             int? Next(Vec2 p)
             {
                 if (!at.TryGetValue(LL(p), out var l)) return null;
@@ -491,7 +491,7 @@ public static class Terrains
     /// <summary>
     /// Micro-units: 1.2345674 becomes 1234567, so points within about 5e-7 share a key.
     /// </summary>
-    internal static (long, long) ll(Vec2 p) => ((long)Math.Round(p.X * 1e6), (long)Math.Round(p.Y * 1e6));
+    internal static (long, long) PlanKey(Vec2 p) => ((long)Math.Round(p.X * 1e6), (long)Math.Round(p.Y * 1e6));
 
     public static IEnumerable<QuantitySet> Quantities(Entity e, ElementGeometry? g, IModelView m)
     {

@@ -415,10 +415,9 @@ public static class Terrains
             used[i] = true;
             List<Vec2> chain = [segs[i].A, segs[i].B];
 
-            (long, long) LL(Vec2 p) => PlanKey(p);
             int? Next(Vec2 p)
             {
-                if (!at.TryGetValue(LL(p), out var l)) return null;
+                if (!at.TryGetValue(PlanKey(p), out var l)) return null;
                 int j = l.FirstOrDefault(k => !used[k], -1);
                 return j < 0 ? null : j;
             }
@@ -434,7 +433,7 @@ public static class Terrains
                     var s = segs[n];
                     // The next segment shares the chain's last point, so its other end is the one
                     // appended.
-                    chain.Add(LL(s.A) == LL(chain[^1]) ? s.B : s.A);
+                    chain.Add(PlanKey(s.A) == PlanKey(chain[^1]) ? s.B : s.A);
                 }
 
                 chain.Reverse();

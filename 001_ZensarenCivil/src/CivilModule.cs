@@ -386,10 +386,10 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             var (e, key, arcsKey, corners, rises) = OutlineOf(ctx, a);
             // A missing rise list starts as all zeros, one per corner, so one edge can be bent
             // alone.
-            var r0 = rises?.ToArray() ?? new double[corners.Count];
+            var edgeRises = rises?.ToArray() ?? new double[corners.Count];
             // Rise belongs to the edge that starts at the given corner; no rise straightens it.
-            r0[CornerIndex(a, corners.Count)] = Json.Number(a["rise"]) ?? 0;
-            ReplaceOutline(ctx, e, key, arcsKey, corners, r0);
+            edgeRises[CornerIndex(a, corners.Count)] = Json.Number(a["rise"]) ?? 0;
+            ReplaceOutline(ctx, e, key, arcsKey, corners, edgeRises);
             return null;
         });
 
@@ -464,14 +464,14 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
                     $"{pad.Name} {Zensaren.Drawing.Standards.FormatLevel(pad.Num("elevation"), c.Book)}",
                     text.Height, 0, "middle", "middle", true, text.Font), "#000000");
             }
-            var mark1 = 1.2 * c.Mm;
+            var arm = 1.2 * c.Mm;
             foreach (var s in Terrains.Spots(e))
             {
                 // A spot with no proposed level draws no cross, label or snap.
                 if (Analysis.Proposed(c.Model, e, t, s) is not { } level) continue;
-                m.Line(s - new Vec2(mark1, 0), s + new Vec2(mark1, 0), "LEVELS", Pens.Default.Overhead, "#000000");
-                m.Line(s - new Vec2(0, mark1), s + new Vec2(0, mark1), "LEVELS", Pens.Default.Overhead, "#000000");
-                m.Text(new PenText(s + new Vec2(mark1 * 1.2, mark1 * 0.3), Zensaren.Drawing.Standards.FormatLevel(level, c.Book),
+                m.Line(s - new Vec2(arm, 0), s + new Vec2(arm, 0), "LEVELS", Pens.Default.Overhead, "#000000");
+                m.Line(s - new Vec2(0, arm), s + new Vec2(0, arm), "LEVELS", Pens.Default.Overhead, "#000000");
+                m.Text(new PenText(s + new Vec2(arm * 1.2, arm * 0.3), Zensaren.Drawing.Standards.FormatLevel(level, c.Book),
                     text.Height * 0.8, 0, "start", "bottom", false, text.Font), "#000000");
                 // Spots are offered as snap points so levels can be picked from the plan.
                 m.Snaps.Add(s);

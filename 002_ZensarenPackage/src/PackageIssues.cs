@@ -88,7 +88,7 @@ public sealed partial class PackageIssues
   public long? SizeOf(string sha)
     => _pending.TryGetValue(sha, out var bytes)
       ? bytes.Length
-      : _inSource.TryGetValue(sha, out var inSide) ? inSide : null;
+      : _inSource.TryGetValue(sha, out var size) ? size : null;
 
   /// <summary>The bytes of a stored file; reads them from the source file when it is not one held here.</summary>
   /// <exception cref="InvalidDataException">The file holds no such issue, or is not what was kept.</exception>

@@ -69,8 +69,7 @@ public static class Columns
         }
         // Without services or options the plain outline is used.
         var fine = services?.Get<GeometryOptions>()?.Fine == true;
-        var (ring, holeRings) = fine ? section.Real() : (section.Outline(), section.Holes());
-        var holes = holeRings;
+        var (ring, holes) = fine ? section.Real() : (section.Outline(), section.Holes());
         // Only a section without holes is rebuilt from its real ring here; a hollow one is handled
         // below.
         if (fine && holes.Count == 0)

@@ -33,7 +33,7 @@ internal sealed class FrameIfcBodies : IIfcSweptBodies {
         if (e.Attrs["start"] == null || Beams.Frame(e, m) == null) return null;
         var sp = Beams.SpanOf(m, e);
         if (sp.Curve.IsArc || sp.Empty) return null; // curved spans get no sweep body
-        var sec = Beams.Spec(m, e).Item1;
+        var sec = Beams.Spec(m, e).Section;
         var t = (sp.End - sp.Start).Normalized();          // span direction in plan
         // The top elevation minus half the depth puts the sweep origin at mid-depth, so a 400 deep
         // section under a top at 3000 sweeps at 2800.

@@ -14,11 +14,11 @@ internal sealed class RebarParts : ISplitFollower {
     public void Parts(ICommandContext ctx, Entity was, System.Collections.Generic.IReadOnlyList<PathPiece> pieces) {
         // With fewer than two pieces there is nothing to redistribute.
         if (pieces.Count < 2) return;
-        var m = ((IEdit)ctx).Model;
+        var m = ctx.Model;
         // A host with both start and end has a path; bars are placed along it rather than by
         // outline.
         var run = was.Attrs["start"] is JsonArray && was.Attrs["end"] is JsonArray
-            ? (PathCurve?)PathCurve.Of(was) : null;
+            ? PathCurve.Of(was) : null;
         foreach (var b in m.OfClass("ZensarenRebar").Where(b => b.Str("host") == was.Id).ToList()) {
             var frame = Rebar3D.FrameOf(m, ctx.Services, Views.Find(m, b.Str("viewId") ?? ""));
             if (frame == null) continue;
@@ -44,7 +44,7 @@ internal sealed class RebarParts : ISplitFollower {
             if (home == null || home == was.Id) continue;
             var attrs = b.CloneAttrs();
             attrs["host"] = home;
-            ((IEdit)ctx).Replace(b.With(attrs: attrs));
+            ctx.Replace(b.With(attrs: attrs));
         }
     }
 }

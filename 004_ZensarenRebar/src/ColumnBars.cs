@@ -70,8 +70,8 @@ public static class ColumnBars
         var top = height - cover;
         // The column-base lookup is built only when detection is needed. When this is false, the
         // bars run straight through the storey height plus the lap.
-        var above = spec.Top == "hooks" || (spec.Top == "auto" && !Continues(bases ??= new Bases(m), e, at, u, v, section.Width / 2, section.Depth / 2, z + height));
-        if (!above)
+        var hooked = spec.Top == "hooks" || (spec.Top == "auto" && !Continues(bases ??= new Bases(m), e, at, u, v, section.Width / 2, section.Depth / 2, z + height));
+        if (!hooked)
             return new Laid(e, spec,
                 points.Select(p => { var q = at + u * p.X + v * p.Y; return new[] { q.At(z), q.At(z + height + spec.Lap) }; }).ToList(),
                 Enumerable.Repeat(height + spec.Lap, points.Count).ToList());
@@ -82,17 +82,17 @@ public static class ColumnBars
         {
             // A bar sits on a face across u when it lies proportionally farther out in x than in
             // y. The 1e-9 lets the corners count as on those faces.
-            var corner = Math.Abs(p.X) / halfW >= Math.Abs(p.Y) / halfD - 1e-9;   // on the faces across u, corners included
+            var acrossU = Math.Abs(p.X) / halfW >= Math.Abs(p.Y) / halfD - 1e-9;   // on the faces across u, corners included
             // A hook never reaches past the opposite bar line; for example, with halfW = 0.104 it
             // is capped at 0.208 m.
-            return (corner, length: Math.Min(hook, 2 * (corner ? halfW : halfD)));
+            return (acrossU, length: Math.Min(hook, 2 * (acrossU ? halfW : halfD)));
         }).ToList();
 
         return new Laid(e, spec, points.Select((p, i) =>
         {
             var q = at + u * p.X + v * p.Y;
             // The hook turns inwards, square to the bar's face, no longer than the section across.
-            var side = tails[i].corner ? u * -Math.Sign(p.X) : v * -Math.Sign(p.Y);
+            var side = tails[i].acrossU ? u * -Math.Sign(p.X) : v * -Math.Sign(p.Y);
             return new[] { q.At(z), q.At(z + top), (q + side * tails[i].length).At(z + top) };
         }).ToList(), tails.Select(t => top + t.length).ToList(), Hooked: true);
     }

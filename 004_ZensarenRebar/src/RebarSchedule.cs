@@ -75,9 +75,9 @@ public sealed class RebarSchedule : IScheduleSource
         {
             if (!Drawn(run)) continue;
             var sp = Rebars.SpecOf(run);
-            var path = Rebars.RunOf(run, sp).Positions;
+            var positions = Rebars.RunOf(run, sp).Positions;
             list.Add((run, new Entry(Rebars.Mark(run), sp.Diameter, RebarShapes.Def(sp.Shape).Label,
-                    path.Count * Rebars.Count(run),
+                    positions.Count * Rebars.Count(run),
                     RebarShapes.Length(sp), Partition: Rebars.Partition(run))));
         }
         list.AddRange(TypeStirrups.Owned(m));

@@ -57,7 +57,7 @@ public static class Rebars
         // Non-numeric param values are skipped, and those params then take the shape default.
         if (e.Attrs["params"] is System.Text.Json.Nodes.JsonObject po)
             foreach (var (k, v) in po)
-                if (Json.Number(v) is { } dflt) par[k] = dflt;
+                if (Json.Number(v) is { } value) par[k] = value;
 
         // Stored params come first and TryAdd only fills the gaps, so saved values win over the
         // shape defaults. Stored keys the shape does not declare are kept.

@@ -103,10 +103,10 @@ public static class RebarBvbs {
             all.Add((Rebars.Mark(h), Rebars.SpecOf(h), Rebars.Pieces(h), h));
         foreach (var run in m.OfClass("ZensarenRebarRun").Where(e => !e.Bool("excludeSchedule") && Views.Find(m, e.Str("viewId") ?? "") != null)) {
             var spec = Rebars.SpecOf(run);
-            var xs = Rebars.RunOf(run, spec).Item2;
+            var positions = Rebars.RunOf(run, spec).Positions;
             // A run lays one bar per position, so its count is positions times the per-position
             // count.
-            all.Add((Rebars.Mark(run), spec, xs.Count * Rebars.Count(run), run));
+            all.Add((Rebars.Mark(run), spec, positions.Count * Rebars.Count(run), run));
         }
         // One record per mark of a partition (marks count from 1 in each), the counts summed.
         return all.GroupBy(x => (Rebars.Partition(x.Item4), x.Item1)).OrderBy(g => g.Key)
@@ -133,7 +133,7 @@ public static class RebarBvbs {
                 var len = RebarShapes.Length(s);
                 var row = new JsonArray(mark, Math.Round(s.Diameter * 1000), CodeOf(s, e));
                 for (var i = 0; i < dimCols.Count; i++)
-                    row.Add(i < dims.Count ? (JsonNode)dims[i].Item2 : null);
+                    row.Add(i < dims.Count ? (JsonNode)dims[i].Mm : null);
                 row.Add((JsonNode)count);
                 row.Add((JsonNode)Math.Round(len, 3));
                 row.Add((JsonNode)Math.Round(len * count, 3));

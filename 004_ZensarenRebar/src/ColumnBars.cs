@@ -51,9 +51,8 @@ public static class ColumnBars
         var rotation = e.Num("rotation") * Math.PI / 180;
         // u runs along the section's width and v across it, both turned by the column's rotation
         // in degrees.
-        var local = new Vec2(Math.Cos(rotation), Math.Sin(rotation));   // the section's depth
-        var across = new Vec2(-Math.Sin(rotation), Math.Cos(rotation));
-        var u = local; var v = across;
+        var u = new Vec2(Math.Cos(rotation), Math.Sin(rotation));
+        var v = new Vec2(-Math.Sin(rotation), Math.Cos(rotation));
         var per = spec.PerFace;
         var points = new List<Vec2>();                          // around the face
         // The bottom face holds all `per` points, corners included. The right and top faces skip

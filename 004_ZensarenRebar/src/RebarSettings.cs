@@ -47,9 +47,9 @@ public sealed record RebarSettings(
                 if (n is JsonObject jo && LabelStyle.Kinds.Contains(k)) labels[k] = jo;
         // A missing or non-boolean value counts as true, so only an explicit false turns colouring
         // off.
-        bool by = o["colorByDiameter"] is not JsonValue jby || !jby.TryGetValue<bool>(out var v) || v;
+        bool byDiameter = o["colorByDiameter"] is not JsonValue jby || !jby.TryGetValue<bool>(out var v) || v;
         return new RebarSettings(
-            by, Json.Number(o["textHeight"]) ?? 2.5, Json.Number(o["balloon"]) ?? 7.5,
+            byDiameter, Json.Number(o["textHeight"]) ?? 2.5, Json.Number(o["balloon"]) ?? 7.5,
             (string)o["steel"] ?? "B500C",
             o["segmentLengths"] is JsonValue s && s.TryGetValue<bool>(out var g) && g,
             Json.Number(o["cover"]) ?? 0.025, labels,

@@ -7,7 +7,7 @@ using Zensaren.Platform;
 namespace Zensaren.Rebar;
 
 /// <summary>
-/// Bar bending schedule as a user-authored view (DATA.md §13.6; IMPLEMENTATION.md §9.12): a `ZensarenSchedule` with
+/// Bar bending schedule as a user-authored view (DATA.md §13.6): a `ZensarenSchedule` with
 /// <c>sourceClass: "ZensarenRebar"</c> groups bars by mark (<c>rebarMark</c>, size and shape as in the drawing) and
 /// totals count, length and mass — numbers in the user's unit and rounding via the format options. The
 /// <see cref="IScheduleSource"/> below stays for projects that haven't migrated.

@@ -103,7 +103,7 @@ public static class Analysis
     {
         ["kind"] = r.Kind,
         ["unit"] = r.Unit,
-        ["bands"] = new JsonArray([.. r.Bands.Select((b, i) => (JsonNode)new JsonObject
+        ["bands"] = new JsonArray([.. r.Bands.Select((b, i) => new JsonObject
         {
             ["from"] = double.IsFinite(b.From) ? Math.Round(b.From, 3) : null,
             ["to"] = double.IsFinite(b.To) ? Math.Round(b.To, 3) : null,

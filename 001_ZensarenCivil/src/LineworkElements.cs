@@ -14,7 +14,7 @@ public static class LineworkElements
 
     private static LineworkMaker Feature(string kind) => (ctx, args, storeyId, name, layer, plan, heights) =>
     {
-        var points = new JsonArray([.. plan.Select((p, i) => (JsonNode)new JsonArray(p.X, p.Y, i < heights.Count ? heights[i] : 0))]);
+        var points = new JsonArray([.. plan.Select((p, i) => new JsonArray(p.X, p.Y, i < heights.Count ? heights[i] : 0))]);
         var e = new Entity(ctx.NewId(), SiteFeatures.Class, name, new JsonObject { ["kind"] = kind, ["layer"] = layer, ["points"] = points });
         ctx.Add(e);
         Spatial.Contain(ctx, storeyId, e.Id);

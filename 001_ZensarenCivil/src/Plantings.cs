@@ -19,7 +19,7 @@ public static class Plantings
         new("Lavender", "shrub", 0.6, 0.6, "#8b7fb5"), new("Grass", "ground", 0.3, 0.4, "#8fb35a"),
     ];
 
-    public static JsonArray SpeciesJson(IEnumerable<Species> species) => new([.. species.Select(s => (JsonNode)new JsonObject
+    public static JsonArray SpeciesJson(IEnumerable<Species> species) => new([.. species.Select(s => new JsonObject
     {
         ["name"] = s.Name, ["kind"] = s.Kind, ["height"] = s.Height, ["spread"] = s.Spread, ["color"] = s.Color,
     })]);

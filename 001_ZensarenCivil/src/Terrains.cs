@@ -23,7 +23,7 @@ public static class Terrains
     public static List<Vec3> Points(Entity e) => PointLists.Xyz(e.Attrs["points"], true);
 
     public static JsonArray PointsJson(IEnumerable<Vec3> pts)
-        => new([.. pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y, p.Z))]);
+        => new([.. pts.Select(p => new JsonArray(p.X, p.Y, p.Z))]);
 
     static readonly ConditionalWeakTable<Entity, Terrain> Cache = new();
 
@@ -136,7 +136,7 @@ public static class Terrains
     public static IReadOnlyList<Vec2> Spots(Entity e) => Contour(e, "spots");
 
     public static JsonArray ContourJson(IEnumerable<Vec2> pts)
-        => new([.. pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y))]);
+        => new([.. pts.Select(p => new JsonArray(p.X, p.Y))]);
 
     // A platform's outline, with its arcs widened into points when it has any; without arcs it is only checked.
     public static (IReadOnlyList<Vec2> Outline, double[]? Rises) OutlineArg(JsonObject a, double[]? was, string what = "A platform")

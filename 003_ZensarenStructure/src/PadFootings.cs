@@ -17,7 +17,7 @@ public static class PadFootings
     {
         var t = new Entity(edit.NewId(), "IfcFootingType", name, new JsonObject
         {
-            ["steps"] = new JsonArray([.. steps.Select(s => (JsonNode)new JsonObject { ["length"] = s.Length, ["width"] = s.Width, ["height"] = s.Height })]),
+            ["steps"] = new JsonArray([.. steps.Select(s => new JsonObject { ["length"] = s.Length, ["width"] = s.Width, ["height"] = s.Height })]),
             ["bottom"] = bottom,
             ["material"] = Materials.Ensure(edit, material).Id,
         }, "PAD_FOOTING");

@@ -28,7 +28,7 @@ public static class StripFootings
     {
         var t = CreateType(edit, name, width, upper + lower, bottom, material);
         var attrs = t.CloneAttrs();
-        attrs["layers"] = new JsonArray([.. layers.Select(l => (JsonNode)new JsonObject
+        attrs["layers"] = new JsonArray([.. layers.Select(l => new JsonObject
         {
             ["material"] = Materials.Ensure(edit, l.Material).Id, ["thickness"] = l.Thickness, ["core"] = l.Core,
         })]);

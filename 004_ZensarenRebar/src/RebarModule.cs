@@ -87,7 +87,7 @@ public sealed class RebarModule : IZensarenModule, IViewAnnotations
                 if (Json.Number(v) is not > 0) throw new CommandException($"The shape's „{k}” is a length of more than nothing.");
             attrs["params"] = p.DeepClone();
         }
-        if (a["vertices"] is JsonArray vs) attrs["vertices"] = new JsonArray([.. vs.Select(v => (JsonNode)Rebars.J(Args.PointOf(v)))]);
+        if (a["vertices"] is JsonArray vs) attrs["vertices"] = new JsonArray([.. vs.Select(v => Rebars.J(Args.PointOf(v)))]);
         if (Json.Number(a["diameter"]) is { } d)
             attrs["diameter"] = d is >= 0.006 and <= 0.040 ? d : throw new CommandException("A bar is between 6 and 40 mm thick.");
         foreach (var k in new[] { "rotation", "bendRadius" }) if (Json.Number(a[k]) is { } v) attrs[k] = v;

@@ -70,7 +70,7 @@ internal sealed class CorridorPieces : IPolylinePieces
         return (path, new double[Math.Max(0, path.Count - 1)]);
     }
     public void Piece(IModelView m, Entity e, System.Text.Json.Nodes.JsonObject attrs, PolySlice slice, bool newStart, bool newEnd) =>
-        attrs["path"] = new System.Text.Json.Nodes.JsonArray([.. slice.Points.Select(p => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonArray(p.X, p.Y))]);
+        attrs["path"] = new System.Text.Json.Nodes.JsonArray([.. slice.Points.Select(p => new System.Text.Json.Nodes.JsonArray(p.X, p.Y))]);
     /// <summary>A piece from the split on starts at the road's start station plus the split's station.</summary>
     public void Rehost(ICommandContext ctx, Entity e, IReadOnlyList<PathPiece> pieces, System.Text.Json.Nodes.JsonObject args)
     {

@@ -111,8 +111,8 @@ public static class PackageBases
       }
       Holds.Remove(copy);
       // Paths pointing at this copy forget it, so none of them is handed a deleted file.
-      foreach (var kv in Known.Where(kv => kv.Value.Copy == copy).Select(kv => kv.Key).ToList())
-        Known[kv] = Known[kv] with { Copy = null };
+      foreach (var path in Known.Where(kv => kv.Value.Copy == copy).Select(kv => kv.Key).ToList())
+        Known[path] = Known[path] with { Copy = null };
       // A failed delete leaves the file for a later sweep; the hold is already gone either way.
       try
       {

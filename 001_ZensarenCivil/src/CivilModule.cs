@@ -104,7 +104,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
         r.Class(new ClassDescriptor("IfcGeographicElement", "Terrain", new[]
         {
             new FieldDescriptor("datum", "Datum (±0.00 =)", "length"),
-            new FieldDescriptor("interval", "Contour interval", "length", Min: 0.05),
+            new FieldDescriptor("interval", "Contour interval", "length", Min: Terrains.MinInterval),
             new FieldDescriptor("majorEvery", "Major contour every", "number", Min: 1, Max: 100),
             new FieldDescriptor("depth", "Depth below the lowest point", "length", Min: 0.1),
             new FieldDescriptor("analysis", "Analysis", "choice", Options: Analysis.Kinds),

@@ -18,7 +18,7 @@ public sealed record RebarSettings(
     double Cover = 0.025,
     IReadOnlyDictionary<string, JsonObject> Labels = null,
     /// <summary>אורך מוט מסחרי (מ').</summary>
-    double StockLength = 12,
+    double StockLength = RebarSettings.DefaultStock,
     /// <summary>אורך חפיפה (מ') — null = לפי קוטר (LapDiameters × קוטר).</summary>
     double? LapLength = null)
 {

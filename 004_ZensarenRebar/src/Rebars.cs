@@ -122,7 +122,7 @@ public static class Rebars
         var (nx, _, ny, _) = Array(e);
         // The product is done in long and capped at int.MaxValue. 10000 bars × 10000 array copies
         // × many across-copies could exceed int.
-        return (int)Math.Min(2147483647L, (long)Count(e) * nx * ny * (Rebar3D.Across.Of(e)?.Count ?? 1));
+        return (int)Math.Min(int.MaxValue, (long)Count(e) * nx * ny * (Rebar3D.Across.Of(e)?.Count ?? 1));
     }
 
     /// <summary>הפריטים של מחלקה נתונה שעל מבט {viewId}.</summary>

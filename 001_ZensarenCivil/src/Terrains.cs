@@ -23,7 +23,7 @@ public static class Terrains
     public static List<Vec3> Points(Entity e) => PointLists.Xyz(e.Attrs["points"], true);
 
     public static JsonArray PointsJson(IEnumerable<Vec3> pts)
-        => new([.. pts.Select(p => (JsonNode)new JsonArray((JsonNode)p.X, p.Y, p.Z))]);
+        => new([.. pts.Select(p => new JsonArray(p.X, p.Y, p.Z))]);
 
     static readonly ConditionalWeakTable<Entity, Terrain> Cache = new();
 
@@ -136,7 +136,7 @@ public static class Terrains
     public static IReadOnlyList<Vec2> Spots(Entity e) => Contour(e, "spots");
 
     public static JsonArray ContourJson(IEnumerable<Vec2> pts)
-        => new([.. pts.Select(p => (JsonNode)new JsonArray((JsonNode)p.X, p.Y))]);
+        => new([.. pts.Select(p => new JsonArray(p.X, p.Y))]);
 
     // A platform's outline, with its arcs widened into points when it has any; without arcs it is only checked.
     public static (IReadOnlyList<Vec2> Outline, double[]? Rises) OutlineArg(JsonObject a, double[]? was, string what = "A platform")
@@ -374,7 +374,7 @@ public static class Terrains
                     // 0.5 and 5, 2.5 and 5.0 are major and 3.0 is not.
                     bool major = Math.Abs(level / interval / majorEvery - Math.Round(level / interval / majorEvery)) < 1e-6;
                     foreach (var chain in Chain([.. t.Contour(level)
-                        .SelectMany(s => Outside(s.Item1, s.Item2, pads.Select(x => (x.Outline, (IReadOnlyList<IReadOnlyList<Vec2>>)x.Holes))))]))
+                        .SelectMany(s => Outside(s.Item1, s.Item2, pads.Select(x => (x.Outline, x.Holes))))]))
                         items.Add(new(major ? "contourMajor" : "contour", false, chain));
                 }
         }
@@ -400,12 +400,12 @@ public static class Terrains
     // the pieces of the triangles it was cut out of.
     public static List<List<Vec2>> Chain(IReadOnlyList<(Vec2 A, Vec2 B)> segs)
     {
-        // Endpoints are keyed by ll, so ends shared by neighbouring triangles meet even when they
+        // Endpoints are keyed by PlanKey, so ends shared by neighbouring triangles meet even when they
         // differ in the last digits.
         Dictionary<(long, long), List<int>> at = [];
         for (int i = 0; i < segs.Count; i++)
             foreach (Vec2 p in new[] { segs[i].A, segs[i].B })
-                (at.TryGetValue(ll(p), out var l) ? l : at[ll(p)] = []).Add(i);
+                (at.TryGetValue(PlanKey(p), out var l) ? l : at[PlanKey(p)] = []).Add(i);
 
         bool[] used = new bool[segs.Count];
         List<List<Vec2>> chains = [];
@@ -415,10 +415,9 @@ public static class Terrains
             used[i] = true;
             List<Vec2> chain = [segs[i].A, segs[i].B];
 
-            (long, long) LL(Vec2 p) => ll(p);
             int? Next(Vec2 p)
             {
-                if (!at.TryGetValue(LL(p), out var l)) return null;
+                if (!at.TryGetValue(PlanKey(p), out var l)) return null;
                 int j = l.FirstOrDefault(k => !used[k], -1);
                 return j < 0 ? null : j;
             }
@@ -434,7 +433,7 @@ public static class Terrains
                     var s = segs[n];
                     // The next segment shares the chain's last point, so its other end is the one
                     // appended.
-                    chain.Add(LL(s.A) == LL(chain[^1]) ? s.B : s.A);
+                    chain.Add(PlanKey(s.A) == PlanKey(chain[^1]) ? s.B : s.A);
                 }
 
                 chain.Reverse();
@@ -491,7 +490,7 @@ public static class Terrains
     /// <summary>
     /// Micro-units: 1.2345674 becomes 1234567, so points within about 5e-7 share a key.
     /// </summary>
-    internal static (long, long) ll(Vec2 p) => ((long)Math.Round(p.X * 1e6), (long)Math.Round(p.Y * 1e6));
+    internal static (long, long) PlanKey(Vec2 p) => ((long)Math.Round(p.X * 1e6), (long)Math.Round(p.Y * 1e6));
 
     public static IEnumerable<QuantitySet> Quantities(Entity e, ElementGeometry? g, IModelView m)
     {

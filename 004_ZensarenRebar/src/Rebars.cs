@@ -57,7 +57,7 @@ public static class Rebars
         // Non-numeric param values are skipped, and those params then take the shape default.
         if (e.Attrs["params"] is System.Text.Json.Nodes.JsonObject po)
             foreach (var (k, v) in po)
-                if (Json.Number(v) is { } dflt) par[k] = dflt;
+                if (Json.Number(v) is { } value) par[k] = value;
 
         // Stored params come first and TryAdd only fills the gaps, so saved values win over the
         // shape defaults. Stored keys the shape does not declare are kept.
@@ -122,7 +122,7 @@ public static class Rebars
         var (nx, _, ny, _) = Array(e);
         // The product is done in long and capped at int.MaxValue. 10000 bars × 10000 array copies
         // × many across-copies could exceed int.
-        return (int)Math.Min(2147483647L, (long)Count(e) * nx * ny * (Rebar3D.Across.Of(e)?.Count ?? 1));
+        return (int)Math.Min(int.MaxValue, (long)Count(e) * nx * ny * (Rebar3D.Across.Of(e)?.Count ?? 1));
     }
 
     /// <summary>הפריטים של מחלקה נתונה שעל מבט {viewId}.</summary>

@@ -132,11 +132,11 @@ public sealed class AnalysisRun
         }
         // Both counts are summed over every case, so a load present in three cases counts three
         // times.
-        int spread = problem.Cases.Sum(c => c.Spread), andCorners = problem.Cases.Sum(c => c.OnCorners);
+        int spread = problem.Cases.Sum(c => c.Spread), onCorners = problem.Cases.Sum(c => c.OnCorners);
         if (spread > 0)
             notes.Add($"{spread} stretch{(spread == 1 ? "" : "es")} of line loads on a slab with no bar under {(spread == 1 ? "it" : "them")}: shared by the slab piece's corners as the point loads are, integrated along {(spread == 1 ? "it" : "them")}.");
-        if (andCorners > 0)
-            notes.Add($"{andCorners} point load{(andCorners == 1 ? "" : "s")} on a slab with no bar under {(andCorners == 1 ? "it" : "them")}: shared by the slab piece's corners (barycentric, bilinear on a quadrilateral), statically consistent.");
+        if (onCorners > 0)
+            notes.Add($"{onCorners} point load{(onCorners == 1 ? "" : "s")} on a slab with no bar under {(onCorners == 1 ? "it" : "them")}: shared by the slab piece's corners (barycentric, bilinear on a quadrilateral), statically consistent.");
         if (problem.Cases.Any(c => c.OnRoofs > 0))
             notes.Add("Area loads on a framed roof: each rafter (or truss top chord; purlins where there are none) takes the load over its tributary width, half way to its neighbours (an edge one to the roof's edge); snow per horizontal projection (q·w·cos α along a sloping bar), other loads per true area.");
         // the balance: the reactions take the loads
@@ -573,9 +573,9 @@ public sealed class AnalysisRun
         // the shells
         if (p.Shells.Count > 0 && (ask.ElementId is null || ask.ShellId is not null))
         {
-            var (shellArr, gaugeExtremes) = ShellResults(sel, ask.ShellId);
+            var (shellArr, shellMaxima) = ShellResults(sel, ask.ShellId);
             result["shells"] = shellArr;
-            foreach (var (name, value) in gaugeExtremes) maxima[name] = value;
+            foreach (var (name, value) in shellMaxima) maxima[name] = value;
         }
         result["maxima"] = maxima;
         return result;
@@ -796,7 +796,7 @@ public sealed class AnalysisRun
     }
 
     // the shells' extremes per quantity with where they are; for one shell also its nodes' values and its elements' centre forces; the model's bounds per quantity under "shells"
-    private (JsonArray Shells, List<(string Name, JsonNode Value)> GaugeExtremes) ShellResults(Selection sel, string? shellId)
+    private (JsonArray Shells, List<(string Name, JsonNode Value)> ShellMaxima) ShellResults(Selection sel, string? shellId)
     {
         var p = Problem.Problem;
         var keys = Keys();
@@ -863,16 +863,16 @@ public sealed class AnalysisRun
             }
             arr.Add(o);
         }
-        var gaugeExtremes = new JsonObject();
+        var shellMaxima = new JsonObject();
         foreach (var (name, (a, b)) in bounds)
             if (a.Node >= 0)
-                gaugeExtremes[name] = new JsonObject
+                shellMaxima[name] = new JsonObject
                 {
                     ["max"] = new JsonObject { ["surface"] = a.Group, ["sourceId"] = Problem.Surfaces[a.Group].Source, ["value"] = R(a.Value, 9), ["at"] = V3(p.Nodes[a.Node]) },
                     ["min"] = new JsonObject { ["surface"] = b.Group, ["sourceId"] = Problem.Surfaces[b.Group].Source, ["value"] = R(b.Value, 9), ["at"] = V3(p.Nodes[b.Node]) },
                 };
         // The model's shell bounds go under one "shells" key of the maxima.
-        return (arr, [("shells", gaugeExtremes)]);
+        return (arr, [("shells", shellMaxima)]);
     }
 
     // `analysis.contours`: a shell quantity's field per surface, as the surface's own mesh: positions (triples), faces (four node indices each, a triangle's last corner repeated), and per node its value; an envelope gives its bounds instead

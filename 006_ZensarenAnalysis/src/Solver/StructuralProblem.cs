@@ -64,11 +64,11 @@ public sealed partial class StructuralProblem
 		var density = new LoadsReport.Densities(m);
 		var refused = new List<RefusedBar>();
 		var kept    = new List<AFrame>();
-		var light   = new HashSet<string>();
+		var noPoisson = new HashSet<string>();
 		var ortho   = new HashSet<string>();
 		var selfWeight = new List<(int Element, double Kn)>();
 		var sheetNodes = shellOf.Keys.Where(s => s.Source.Kind == "slab").SelectMany(s => s.Nodes).ToHashSet();
-		int offsetBars = 0, offsetShearSquare = 0;
+		int offsetBars = 0, beamsUnderShells = 0;
 		var noShear = new HashSet<string>();
 
 		// One element per attached segment: the stored bars are what the model is drawn as, and what the view model
@@ -97,7 +97,7 @@ public sealed partial class StructuralProblem
 			// branch below.
 			if (mat?.Poisson?.Value is { } nu0) g = e.Value / (2 * (1 + nu0));
 			else if (mat!.Kind == "timber") { g = e.Value / 16; ortho.Add(mat.Name); }
-			else { g = e.Value / 2.6; light.Add(mat.Name); }
+			else { g = e.Value / 2.6; noPoisson.Add(mat.Name); }
 
 			// The local axes: the bar's axis between its offset ends, the reference direction turned by the bar's
 			// rotation, and by the section's principal angle where the section has one.
@@ -121,7 +121,7 @@ public sealed partial class StructuralProblem
 			var rel = releases.GetValueOrDefault(f);
 			// A beam under a slab meshed as a shell hangs from the slab's nodes by its vertical offset.
 			var foot = Math.Abs(f.OffsetZ) > 1e-9 && sheetNodes.Contains(f.I) && sheetNodes.Contains(f.J) ? new Vec3(0, 0, f.OffsetZ) : Vec3.Zero;
-			if (foot.Length > 0) offsetShearSquare++;
+			if (foot.Length > 0) beamsUnderShells++;
 			var element = new FrameElement
 			{
 				Id = f.Id, Name = f.Source.Name, SourceId = f.Source.SourceId,
@@ -139,11 +139,11 @@ public sealed partial class StructuralProblem
 		if (refused.Count > 0)
 			notes.Add($"{refused.Count} bar{(refused.Count == 1 ? " is" : "s are")} refused, the analysis does not start: " + string.Join("; ", refused.Take(8).Select(r => $"{r.Frame.Source.Name}: {r.Reason}")) + (refused.Count > 8 ? "…" : "") + ".");
 		if (ortho.Count > 0) notes.Add("Timber (" + string.Join(", ", ortho) + "): G = E0,mean / 16, as EN 338's tables give it (no Poisson ratio for an orthotropic material).");
-		if (offsetShearSquare > 0) notes.Add($"{offsetShearSquare} beam piece{(offsetShearSquare == 1 ? "" : "s")} under a slab analysed as a shell: on the slab's nodes, {(offsetShearSquare == 1 ? "its" : "their")} own axis below by rigid arms (the slab and the beam work as a T).");
+		if (beamsUnderShells > 0) notes.Add($"{beamsUnderShells} beam piece{(beamsUnderShells == 1 ? "" : "s")} under a slab analysed as a shell: on the slab's nodes, {(beamsUnderShells == 1 ? "its" : "their")} own axis below by rigid arms (the slab and the beam work as a T).");
 		if (offsetBars > 0)
 			notes.Add($"{offsetBars} bar{(offsetBars == 1 ? "" : "s")} of an unsymmetric section (a T, a channel, an angle): {(offsetBars == 1 ? "its" : "their")} axis through the centroid, joined to the box centre's nodes by rigid arms.");
 		if (noShear.Count > 0) notes.Add("No shear area for " + string.Join(", ", noShear.Take(6)) + (noShear.Count > 6 ? "…" : "") + ": Euler–Bernoulli there (shear deformation left out).");
-		if (light.Count > 0) notes.Add("No Poisson ratio for " + string.Join(", ", light) + ": ν = 0.3 assumed for G.");
+		if (noPoisson.Count > 0) notes.Add("No Poisson ratio for " + string.Join(", ", noPoisson) + ": ν = 0.3 assumed for G.");
 
 		var sp = new StructuralProblem
 		{
@@ -230,8 +230,8 @@ public sealed partial class StructuralProblem
 					// On a sloped slab the weight is spread over the plan area, so it is divided
 					// by |nz|. At 30° this is about 1.155 times the weight per square metre of
 					// surface.
-					var offset = Math.Abs(pc.Normal.Z) > 1e-9 ? 1 / Math.Abs(pc.Normal.Z) : 1;
-					AreaOnPiece(mc, pc, new(pc.Plan), g * (perM2 * offset), pc.Shell.Source.SourceId);
+					var slope = Math.Abs(pc.Normal.Z) > 1e-9 ? 1 / Math.Abs(pc.Normal.Z) : 1;
+					AreaOnPiece(mc, pc, new(pc.Plan), g * (perM2 * slope), pc.Shell.Source.SourceId);
 				}
 				// Whole walls weigh their own mass, the same way.
 				foreach (var w in Model.Shells.Where(s => s.Source.Kind == "wall"))
@@ -302,25 +302,25 @@ public sealed partial class StructuralProblem
 			var a = plan[i]; var b = plan[j];
 			var length = (b - a).Length;
 			var dir = (b - a).Normalized();
-			var ring2 = new List<(int, double)>();
+			var sideNodes = new List<(int, double)>();
 			for (int w = i; ; w = (w + 1) % n)
 			{
 				// Each node's distance along the side is clamped into [0, length], so nodes
 				// between the corners fall inside the side.
-				ring2.Add((ring[w], Math.Clamp(Vec2.Dot(plan[w] - a, dir), 0, length)));
+				sideNodes.Add((ring[w], Math.Clamp(Vec2.Dot(plan[w] - a, dir), 0, length)));
 				if (w == j) break;
 			}
 			var bars = new List<int>();
 			var tied = false;
-			for (int w = 0; w + 1 < ring2.Count; w++)
+			for (int w = 0; w + 1 < sideNodes.Count; w++)
 			{
-				int q = _barOn.TryGetValue(Key(ring2[w].Item1, ring2[w + 1].Item1), out var bar) ? bar : -1;
+				int q = _barOn.TryGetValue(Key(sideNodes[w].Item1, sideNodes[w + 1].Item1), out var bar) ? bar : -1;
 				bars.Add(q);
 				// A segment counts as supported if it has a bar, if both of its nodes are held, or
 				// if both are shell nodes.
-				if (q >= 0 || Problem.Held[ring2[w].Item1] != null && Problem.Held[ring2[w + 1].Item1] != null || _shellNodes.Contains(ring2[w].Item1) && _shellNodes.Contains(ring2[w + 1].Item1)) tied = true;
+				if (q >= 0 || Problem.Held[sideNodes[w].Item1] != null && Problem.Held[sideNodes[w + 1].Item1] != null || _shellNodes.Contains(sideNodes[w].Item1) && _shellNodes.Contains(sideNodes[w + 1].Item1)) tied = true;
 			}
-			sides.Add(new Side { A = a, Dir = dir, Length = length, Nodes = ring2, Bars = bars, Supported = tied });
+			sides.Add(new Side { A = a, Dir = dir, Length = length, Nodes = sideNodes, Bars = bars, Supported = tied });
 		}
 
 		var piece = new Piece

@@ -64,8 +64,8 @@ public static class Combinations
         {
             // A variable without an exclusive group always opens its own slot; grouped ones join
             // the first slot whose head shares the group.
-            List<LoadCase>? g2 = c.Exclusive is { } ex ? slots.FirstOrDefault(s => s[0].Exclusive == ex) : null;
-            if (g2 is not null) g2.Add(c);
+            List<LoadCase>? slot = c.Exclusive is { } ex ? slots.FirstOrDefault(s => s[0].Exclusive == ex) : null;
+            if (slot is not null) slot.Add(c);
             else slots.Add([c]);
         }
         // Only variables that have a rival in their slot are named in the tags.

@@ -201,19 +201,19 @@ public static class AnalysisTables
         {
             case "point":
                 args["at"] = new JsonArray(
-                    (JsonNode)X("x", "x"), (JsonNode)X("y", "y"));
+                    X("x", "x"), X("y", "y"));
                 steps.Add(new("analysis.addPointLoad", args, $"Point load {shown} {unitWord} {dir} at ({F(X("x", "x"))}, {F(X("y", "y"))}) on {storey.Name}"));
                 break;
             case "line":
-                args["a"] = new JsonArray((JsonNode)X("x1", "x1"), (JsonNode)X("y1", "y1"));
-                args["b"] = new JsonArray((JsonNode)X("x2", "x2"), (JsonNode)X("y2", "y2"));
+                args["a"] = new JsonArray(X("x1", "x1"), X("y1", "y1"));
+                args["b"] = new JsonArray(X("x2", "x2"), X("y2", "y2"));
                 steps.Add(new("analysis.addLineLoad", args, $"Line load {shown} {unitWord} {dir} from ({F(X("x1", "x1"))}, {F(X("y1", "y1"))}) to ({F(X("x2", "x2"))}, {F(X("y2", "y2"))}) on {storey.Name}"));
                 break;
             default:
                 var pts = Points(row.Need("points", "The outline's points"), TableUnits.Factor("length", row.Unit("points")));
                 // Fewer than three points encloses no area.
                 if (pts.Count < 3) throw new CommandException("An area load's outline needs three points at least.");
-                args["points"] = new JsonArray(pts.Select(p => (JsonNode)new JsonArray((JsonNode)p.X, (JsonNode)p.Y)).ToArray());
+                args["points"] = new JsonArray(pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y)).ToArray());
                 // The area is shown as an absolute value, so the outline may run clockwise or
                 // counterclockwise. For "0 0; 6 0; 6 4; 0 4" it is 24 m².
                 steps.Add(new("analysis.addAreaLoad", args, $"Area load {shown} {unitWord} {dir}, {pts.Count} corners, {F(Math.Abs(Polygon2.SignedArea(pts)))} m², on {storey.Name}"));

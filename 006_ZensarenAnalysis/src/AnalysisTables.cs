@@ -225,8 +225,7 @@ public static class AnalysisTables
         // placed at the origin by accident.
         double X(string key, string label)
         {
-            var num = row.Num(key, "length");
-            return num ?? throw new CommandException($"{label} is empty.");
+            return row.Num(key, "length") ?? throw new CommandException($"{label} is empty.");
         }
     }
 

@@ -134,15 +134,15 @@ public static class AnalysisTables
         var v = value * factor;
 
         // its direction; a negative value is flipped the other way round
-        var dt = row.Text("direction");
-        var dir = dt == null
+        var directionText = row.Text("direction");
+        var dir = directionText == null
             ? "down"
             // The exact word first: the folded one drops the sign, so "-x" would read as "+x".
-            : UserLoads.Directions.FirstOrDefault(d => d == dt.Trim().ToLowerInvariant())
-              ?? UserLoads.Directions.FirstOrDefault(d => TableImport.Norm(d) == TableImport.Norm(dt))
-              ?? (TableImport.Norm(dt) is "jos" or "unten" or "bas" or "gravity" or "z" ? "down"
-                  : TableImport.Norm(dt) is "sus" or "oben" or "haut" ? "up"
-                  : throw new CommandException($"„{dt}” is not a direction ({string.Join(", ", UserLoads.Directions)})."));
+            : UserLoads.Directions.FirstOrDefault(d => d == directionText.Trim().ToLowerInvariant())
+              ?? UserLoads.Directions.FirstOrDefault(d => TableImport.Norm(d) == TableImport.Norm(directionText))
+              ?? (TableImport.Norm(directionText) is "jos" or "unten" or "bas" or "gravity" or "z" ? "down"
+                  : TableImport.Norm(directionText) is "sus" or "oben" or "haut" ? "up"
+                  : throw new CommandException($"„{directionText}” is not a direction ({string.Join(", ", UserLoads.Directions)})."));
         // The model keeps every value non-negative and carries the sign in the direction, so -5
         // down becomes 5 up and -5 +x becomes 5 -x. The last arm sends both "+y" and "-y" to "+y";
         // a direction outside the six named ones also lands on "+y".
@@ -186,10 +186,10 @@ public static class AnalysisTables
                 {
                     // Only the first row naming a missing case sets its action; a caseType on a
                     // later row for the same case is not read.
-                    var ca = row.Text("caseType") is { } ct ? Word(ActionWords, ct) ?? throw new CommandException($"„{ct}” is not permanent, variable or extraordinary.") : "VARIABLE_Q";
+                    var caseAction = row.Text("caseType") is { } ct ? Word(ActionWords, ct) ?? throw new CommandException($"„{ct}” is not permanent, variable or extraordinary.") : "VARIABLE_Q";
                     steps.Add(new TableStep("analysis.addCase",
-                        new JsonObject { ["code"] = caseKey, ["name"] = caseKey, ["actionType"] = ca },
-                        $"Load case {caseKey}: new, {Describe(ca)}"));
+                        new JsonObject { ["code"] = caseKey, ["name"] = caseKey, ["actionType"] = caseAction },
+                        $"Load case {caseKey}: new, {Describe(caseAction)}"));
                 }
             }
         }

@@ -118,8 +118,8 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         var solved = Roof.Resolve(roof, m);
         // A roof that does not resolve is not refused here.
         if (solved == null) return;
-        var sloped = Roof.Problem(solved);
-        if (sloped != null) throw new CommandException(sloped);
+        var problem = Roof.Problem(solved);
+        if (problem != null) throw new CommandException(problem);
     }
 
     static IReadOnlyList<Vec2> Points(JsonObject a) => Args.Points(a);
@@ -156,7 +156,7 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         ctx.Replace(next);
     }
 
-    static JoinerySpec JinerySpecOrThrow(JsonNode n) => JoinerySpec.From(n) ?? throw new CommandException("The type's configuration is missing or unreadable.");
+    static JoinerySpec JoinerySpecOrThrow(JsonNode n) => JoinerySpec.From(n) ?? throw new CommandException("The type's configuration is missing or unreadable.");
 
     static JsonNode AddFill(ICommandContext ctx, JsonObject a, string kind)
     {
@@ -174,8 +174,8 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         var fill = Openings.AddFill(ctx, wall, type, along, Json.Number(a["sill"]), Json.Number(a["width"]), Json.Number(a["height"]));
         // The fill is re-read after the hand flip, so the side flip works on the entity as the
         // first flip wrote it.
-        if (a["flipHand"] is JsonValue hand && hand.TryGetValue<bool>(out var byX) && byX) { Openings.Flip(ctx, fill, "x"); fill = ctx.Model.Get(fill.Id); }
-        if (a["flipSide"] is JsonValue side && side.TryGetValue<bool>(out var fit) && fit) Openings.Flip(ctx, fill, "y");
+        if (a["flipHand"] is JsonValue hand && hand.TryGetValue<bool>(out var flipHand) && flipHand) { Openings.Flip(ctx, fill, "x"); fill = ctx.Model.Get(fill.Id); }
+        if (a["flipSide"] is JsonValue side && side.TryGetValue<bool>(out var flipSide) && flipSide) Openings.Flip(ctx, fill, "y");
         return new JsonObject { ["id"] = fill.Id };
     }
 
@@ -284,8 +284,8 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         // A rounding command (no rise) works on a corner, and corner i joins edge i-1 and edge i.
         // The previous edge wraps round: with 4 corners, index 0 also checks edge 3. A bend (with
         // a rise) checks only edge i.
-        if (ellipses != null && Json.Number(a["index"]) is { } top && top >= 0 && top < corners.Count &&
-            (ellipses[(int)top] != null || (a["rise"] == null && ellipses[(((int)top - 1) + corners.Count) % corners.Count] != null)))
+        if (ellipses != null && Json.Number(a["index"]) is { } index && index >= 0 && index < corners.Count &&
+            (ellipses[(int)index] != null || (a["rise"] == null && ellipses[(((int)index - 1) + corners.Count) % corners.Count] != null)))
             throw new CommandException("That edge runs along an ellipse: only a corner between two straight edges is rounded or cut, and an elliptical edge is not bent.");
         return (slab, corners, Slabs.Rises(slab));
     }

@@ -191,10 +191,9 @@ public sealed partial class ArchitectureModule : IZensarenModule, IViewAnnotatio
         if (parts.Count > 0) yield return new QuantitySet("Zensaren_Details", parts);
         if (GarageDoors.Of(spec))
         {
-            var door = "Zensaren_GarageDoor";
             var items = new List<Quantity>();
             items.AddRange(GarageDoors.Quantities(spec).Select(q => new Quantity(q.Name, q.Value, q.Unit)));
-            yield return new QuantitySet(door, items);
+            yield return new QuantitySet("Zensaren_GarageDoor", items);
         }
     }
 

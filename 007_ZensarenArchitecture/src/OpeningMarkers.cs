@@ -47,9 +47,7 @@ public static class OpeningMarkers
         // side.
         var (faceY, beyondY) = sign > 0 ? (frame.YMin, frame.YMax) : (frame.YMax, frame.YMin);
         Vec2 P(double y) => c.Frame.Map(frame.At(p.Along, y, 0));
-        var faceP = P(faceY);
-        var sillP = P(beyondY);
-        var a = faceP; var b = sillP;
+        var a = P(faceY); var b = P(beyondY);
         // A wall with no thickness at this point gives no direction to normalise, so no mark is
         // drawn at all.
         if ((a - b).Length < 1e-9) return null;

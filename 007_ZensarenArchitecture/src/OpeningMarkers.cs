@@ -93,13 +93,13 @@ public static class OpeningMarkers
 
         void Write(string prefix, Vec2 end, Vec2 away, IReadOnlyList<string> lines)
         {
-            // Upright keeps text readable, so w can differ from the line's true angle by a half
+            // Upright keeps text readable, so lineRot can differ from the line's true angle by a half
             // turn.
-            var w = LabelParts.Upright(LabelParts.AngleOf(alongLine ? away : along));
+            var lineRot = LabelParts.Upright(LabelParts.AngleOf(alongLine ? away : along));
             // Text along the line anchors at its start or end, whichever points away from the
             // line, so an upright flip never lets it run back over the line.
-            var anchor = !alongLine ? "middle" : Vec2.Dot(LabelParts.Dir(w), away) > 0 ? "start" : "end";
-            var across = new Vec2(-LabelParts.Dir(w).Y, LabelParts.Dir(w).X);
+            var anchor = !alongLine ? "middle" : Vec2.Dot(LabelParts.Dir(lineRot), away) > 0 ? "start" : "end";
+            var across = new Vec2(-LabelParts.Dir(lineRot).Y, LabelParts.Dir(lineRot).X);
             for (var i = 0; i < lines.Count; i++)
             {
                 var key = prefix + i;
@@ -110,7 +110,7 @@ public static class OpeningMarkers
                     ? end + away * (dist * 0.6) + across * (dist * 1.4 * ((lines.Count - 1) / 2.0 - i))
                     : end + away * (dist * (0.9 + 1.4 * i));
                 var spot = LabelParts.Moved(at, part, along, outward, mm);
-                var rot = part.Rot is { } tr ? LabelParts.Upright(w + tr) : w;
+                var rot = part.Rot is { } tr ? LabelParts.Upright(lineRot + tr) : lineRot;
                 var text = new PenText(spot, lines[i], style.Height, rot, anchor, "middle",
                     style.Bold, style.Font, style.Italic);
                 mark.Text(text, color);
@@ -118,7 +118,7 @@ public static class OpeningMarkers
                 // The read-back point sits past the text box in the text's direction, one text
                 // height beyond.
                 var ctr = box.Item1 + LabelParts.Dir(rot) * (box.Item2 + dist);
-                data.Add(LabelParts.TextData(key, spot, at, along, outward, mm, rot, w, ctr, part, box));
+                data.Add(LabelParts.TextData(key, spot, at, along, outward, mm, rot, lineRot, ctr, part, box));
             }
         }
     }

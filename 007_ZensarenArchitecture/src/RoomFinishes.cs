@@ -335,7 +335,7 @@ public static partial class RoomFinishes
     /// layer whose first part has a material and a thickness.</summary>
     public static double WallFace(RoomFinishSpec spec)
     {
-        double face = 0, frame = 0;
+        double face = 0, reach = 0;
         foreach (var layer in spec.Walls ?? [])
         {
             // A layer without parts counts as one full-height part of its own material.
@@ -344,11 +344,11 @@ public static partial class RoomFinishes
             // Only a first part with a material and a thickness counts, so an empty or zero-thick
             // lowest part does not push the face out.
             if (t.Material.Length > 0 && h > 0)
-                frame = Math.Max(frame, face + h);
+                reach = Math.Max(reach, face + h);
             face += layer.Thickness;
         }
 
-        return frame;
+        return reach;
     }
 
     /// <summary>A room as its finishes leave it: the outline inset by the walls' finish,
@@ -409,16 +409,16 @@ public static partial class RoomFinishes
     /// name reads as a known surface, else diagonal lines.</summary>
     public static PlanHatch HatchOf(IModelView m, RoomFinishSpec spec, string part)
     {
-        var standard = part == "ceiling" ? spec.Ceiling : spec.Floor;
+        var layers = part == "ceiling" ? spec.Ceiling : spec.Floor;
         var own = part == "ceiling" ? spec.CeilingHatch : spec.FloorHatch;
-        if (standard == null || standard.Count == 0) return null;
+        if (layers == null || layers.Count == 0) return null;
         own ??= new FinishHatch("material", null, 1, 0);
         if (own.Mode == "none") return null;
         var tint = own.Color ?? HatchColor;
         if (own.Mode == "own" && own.Pattern is { } owned)
             return new PlanHatch(owned, own.Scale, own.Angle, tint);
         // Ceilings search from the last layer, the room side under the soffit.
-        var order = part == "ceiling" ? standard.AsEnumerable().Reverse() : standard;
+        var order = part == "ceiling" ? layers.AsEnumerable().Reverse() : layers;
         foreach (var layer in order)
         {
             var gr = ViewGraphics.From(Materials.Find(m, layer.Material)?.Attrs["elevation"]);
@@ -569,9 +569,9 @@ public static partial class RoomFinishes
 
         if (part == "ceiling" && spec.Ceiling is { Count: > 0 } ceilingLayers)
         {
-            var (roof, underHoles) = Ceiling(m, room, o, level);
+            var (soffit, underHoles) = Ceiling(m, room, o, level);
             var holes = islands.Concat(underHoles).ToList();
-            var bottom = roof;                                  // layers stack downward from the soffit
+            var bottom = soffit;                                // layers stack downward from the soffit
             for (var j = 0; j < ceilingLayers.Count; j++)
             {
                 var el = ceilingLayers[j];

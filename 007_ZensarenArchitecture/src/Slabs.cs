@@ -144,10 +144,10 @@ public static class Slabs
         // The core layer names the type; without a core the thickest layer does, the first of
         // equal ones.
         var core = layers.FirstOrDefault(l => l.Core) ?? layers.MaxBy(l => l.Thickness);
-        string type = string.IsNullOrWhiteSpace(name)
+        string typeName = string.IsNullOrWhiteSpace(name)
             ? core.Material + " floor " + LayerSets.Millimetres(layers.Sum(l => l.Thickness))
             : name.Trim();
-        var t = new Entity(edit.NewId(), "IfcSlabType", type, new JsonObject(), "FLOOR");
+        var t = new Entity(edit.NewId(), "IfcSlabType", typeName, new JsonObject(), "FLOOR");
         edit.Add(t);
         LayerSets.Attach(edit, t, layers);
         return t;
@@ -243,14 +243,14 @@ public static class Slabs
             if (Prism.ExtrudeFootprint(footprint, holes, top + from, to - from, name) is { } solid)
                 parts.Add(new GeometryPart(name, Materials.ColorOf(m, mat), solid, mat, $"layer:{index}", null, null));
         }
-        var outer = Holes(m, slab.Id).Select(h => h.Contour).ToList();
+        var openings = Holes(m, slab.Id).Select(h => h.Contour).ToList();
 
         // Where extents put an edge proud, the extra material comes as separate pieces.
         var pieces = ExtentPieces(slab, m, services, cuttingOnly: false);
 
         // Openings are cut from the layer parts and the extent pieces alike, through the floor's
         // whole depth, when a boolean service is at hand.
-        if (outer.Count > 0 && (parts.Count > 0 || pieces.Count > 0) && (services?.Get<GeometryOptions>()?.CutOpenings ?? true))
+        if (openings.Count > 0 && (parts.Count > 0 || pieces.Count > 0) && (services?.Get<GeometryOptions>()?.CutOpenings ?? true))
         {
             if (services?.Get<ISolidBooleans>() is { } boolean)
             {
@@ -260,7 +260,7 @@ public static class Slabs
                 // to 0 under a top of 3.0 gets cutters from 2.73 to 3.05.
                 double z0 = top + section.Min(b => b.From) - 0.05;
                 double z1 = top + section.Max(b => b.To) + 0.05;
-                var cutters = outer.Select(h => Prism.ExtrudeFootprint(h, z0, z1 - z0, "opening")).OfType<Solid>().ToList();
+                var cutters = openings.Select(h => Prism.ExtrudeFootprint(h, z0, z1 - z0, "opening")).OfType<Solid>().ToList();
                 parts = parts.Select(p =>
                 {
                     // A part the difference returns null for is dropped entirely rather than kept
@@ -327,7 +327,7 @@ public static class Slabs
         // A floor whose layers all have no thickness still draws its outline.
         if (sections.Count == 0) sections.Add(pts);
         var layers = sections.Select(c => new PlanItem("outline", true, c, 0, 2)).ToList();
-        layers.AddRange(outer.Concat(holes).Select(h => new PlanItem("outline", true, h, 0, 2)));
+        layers.AddRange(openings.Concat(holes).Select(h => new PlanItem("outline", true, h, 0, 2)));
         var built = new ElementGeometry(parts, layers, [.. pts.Select(p => new Vec3(p.X, p.Y, top))], problems.Count > 0 ? problems : null);
 
         var beamed = BeamBlock.Of(m, slab);

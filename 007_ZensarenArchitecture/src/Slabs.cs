@@ -492,7 +492,7 @@ public static class Slabs
             double volume = g.Parts.Where(p => p.Key == $"layer:{band.Index}").Sum(p => Measure.Volume(p.Solid));
             // The first layer with thickness on the way decides; its area is its volume over its
             // thickness, and null if it built nothing, without looking further.
-            return volume > 0 ? volume / (band.To - band.From) : (double?)null;
+            return volume > 0 ? volume / (band.To - band.From) : null;
         }
         return null;
     }

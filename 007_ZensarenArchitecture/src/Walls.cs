@@ -66,7 +66,7 @@ public static class WallReference
         if (bands.Count == 0 || reference == "core") return 0;
         // Without a core band, the widest band stands in for the core. Ties go to the first such
         // band.
-        var section = bands.Any(b => b.Core) ? bands.First(b => b.Core) : bands.MaxBy(b => b.To - b.From)!;
+        var core = bands.Any(b => b.Core) ? bands.First(b => b.Core) : bands.MaxBy(b => b.To - b.From)!;
         // The band order tells which side the wall was drawn from. If the first band starts at or
         // left of the last, exterior is the left face.
         var drawnAtLeft = bands[0].From <= bands[^1].From;
@@ -74,8 +74,8 @@ public static class WallReference
         var right = bands.Max(b => b.To);
         return reference switch
         {
-            "coreExterior" => drawnAtLeft ? section.From : section.To,
-            "coreInterior" => drawnAtLeft ? section.To : section.From,
+            "coreExterior" => drawnAtLeft ? core.From : core.To,
+            "coreInterior" => drawnAtLeft ? core.To : core.From,
             "exterior" => drawnAtLeft ? left : right,
             "interior" => drawnAtLeft ? right : left,
             _ => throw new CommandException("A wall is drawn on its core's centre or faces, or on its exterior or interior face."),

@@ -64,8 +64,8 @@ public static partial class Walls
         // A roof over this wall gives its top profile; a wall under no roof
         // keeps its own height.
         var axisEnd = End(wall); var axisLength = (axisEnd - Start(wall)).Length;
-        var dir2 = (axisEnd - Start(wall)).Normalized();
-        var roofTop = WallTops.Profile(wall, new Roofs.RoofTop.WallAxis(Start(wall), dir2, axisLength, z, height,
+        var axisDir = (axisEnd - Start(wall)).Normalized();
+        var roofTop = WallTops.Profile(wall, new Roofs.RoofTop.WallAxis(Start(wall), axisDir, axisLength, z, height,
                                                                         yMax - yMin), m, services);
         // The built height is the taller of the wall's own height and the roof profile's highest
         // point; above the wall height the core gets a gable part.
@@ -309,13 +309,13 @@ public static partial class Walls
                 // A downstand lintel takes the ring-beam zone's material; others their rule's
                 // material, or reinforced concrete when the rule names none. With no material
                 // found the colour falls back to a fixed grey.
-                var role = lintel.Kind == "downstand" ? beamBand?.Zone.Material
-                         : lintel.Rule?.Material is { } lintelMaterial ? Materials.Find(m, lintelMaterial)?.Id
-                         : Materials.Find(m, "Reinforced concrete")?.Id;
-                var color = role is null ? "#a8a8a8" : Materials.ColorOf(m, role);
+                var material = lintel.Kind == "downstand" ? beamBand?.Zone.Material
+                             : lintel.Rule?.Material is { } lintelMaterial ? Materials.Find(m, lintelMaterial)?.Id
+                             : Materials.Find(m, "Reinforced concrete")?.Id;
+                var color = material is null ? "#a8a8a8" : Materials.ColorOf(m, material);
                 parts.Add(new GeometryPart(lintel.Kind == "downstand" ? "Ring beam over opening"
                         : lintel.Precast ? "Lintel (precast)" : "Lintel (cast)", color, solid,
-                    role, $"{lintel.Kind}:{lintel.Key}:{piece}")
+                    material, $"{lintel.Kind}:{lintel.Key}:{piece}")
                 { TypeId = lintel.Kind == "lintel" ? lintel.Rule?.BeamTypeIn(m) : null });
             }
         }

@@ -133,7 +133,7 @@ public static partial class Walls
         (IModelView m, Entity wall, IPathElements paths, Vec2 start, Vec2 dir, IReadOnlyList<Band> bands, Func<Entity, int?> ranked)
     {
         var gaps = new Dictionary<int, List<(Cutter From, Cutter To)>>();
-        var to = dir.Perp;
+        var left = dir.Perp;
         string? reason = null;
         foreach (var relation in Joins.Of(m, wall.Id))
         {
@@ -153,14 +153,14 @@ public static partial class Walls
             var od = (end - os).Normalized();
             if (Math.Abs(Vec2.Cross(dir, od)) < 1e-6) continue;
 
-            var sections = Section(m, other);
+            var theirBands = Section(m, other);
 
-            var diff = ranked(wall) ?? 0;
-            var ot = ranked(other) ?? 0;
-            var comparison = Math.Sign(diff - ot);
+            var ownRank = ranked(wall) ?? 0;
+            var otherRank = ranked(other) ?? 0;
+            var comparison = Math.Sign(ownRank - otherRank);
             // Tees always cut; at crossings only the wall whose core loses is cut.
             var crossing = join.Kind == JoinKind.T
-                || CoreThrough(bands, sections, comparison, true, side.RunsThrough) == true;
+                || CoreThrough(bands, theirBands, comparison, true, side.RunsThrough) == true;
 
             Cutter At(double value) => new(os + od.Perp * value, od);
 
@@ -171,21 +171,21 @@ public static partial class Walls
                     : new[]
                     {
                         Math.Sign(Vec2.Dot(((os - join.Point).Length > (end - join.Point).Length
-                            ? os : end) - join.Point, to)),
+                            ? os : end) - join.Point, left)),
                     };
                 // A zero sign means the branch lies along this wall, so no side can be chosen.
                 if (sides[0] == 0) continue;
 
-                var elements = sections
+                var elements = theirBands
                     .Where(e => e.To - e.From > 1e-12)
                     .Select(e => (Element: e, Along: new List<(int Connection, double Value)>()))
                     .ToList();
                 // Each layer is cut by every band of the other wall ranked at least as high;
                 // overlapping or touching spans (within 1e-9) merge so one gap is cut per run.
-                foreach (var section in bands)
+                foreach (var layer in bands)
                 {
                     var spans = elements
-                        .Where(x => x.Element.Rank >= section.Rank)
+                        .Where(x => x.Element.Rank >= layer.Rank)
                         .Select(x => (From: x.Element.From, To: x.Element.To))
                         .OrderBy(x => x.From)
                         .ToList();
@@ -200,18 +200,18 @@ public static partial class Walls
                     }
 
                     foreach (var (low, high) in merged)
-                        Cut(section, At(low), At(high));
+                        Cut(layer, At(low), At(high));
                 }
             }
             else
             {
-                foreach (var section in bands)
+                foreach (var layer in bands)
                 {
-                    var v = TeeStop(section, sections, 1);
-                    var w = TeeStop(section, sections, -1);
+                    var v = TeeStop(layer, theirBands, 1);
+                    var w = TeeStop(layer, theirBands, -1);
                     // Cuts only when the stops bound a positive width, so a layer that nothing
                     // outranks keeps no gap.
-                    if (v > w + 1e-9) Cut(section, At(w), At(v));
+                    if (v > w + 1e-9) Cut(layer, At(w), At(v));
                 }
             }
         }

@@ -177,9 +177,8 @@ public static partial class Walls
             // exceed 1e-9 here, so the division is bounded.
             var onArea = volume / (outer.To - outer.From);
             // The zero band's own Z0/Z1, clamped to the wall and to the neighbour's span.
-            var zOnA = Math.Max(Math.Clamp(band.Z0 ?? 0, 0, height), lo); // no Z0: from the neighbour's low edge
-            var zOnB = Math.Min(Math.Clamp(band.Z1 ?? height, 0, height), hi); // no Z1: up to the neighbour's high edge
-            var (z0, z1) = (zOnA, zOnB);
+            var z0 = Math.Max(Math.Clamp(band.Z0 ?? 0, 0, height), lo); // no Z0: from the neighbour's low edge
+            var z1 = Math.Min(Math.Clamp(band.Z1 ?? height, 0, height), hi); // no Z1: up to the neighbour's high edge
 
             if (z1 - z0 <= 1e-6)
                 continue; // degenerate intersection: nothing left of this zero-volume face

@@ -165,17 +165,17 @@ public static partial class Walls
             for (int k = i + di; k >= 0 && k < bands.Count; k += di)
                 if (bands[k].To - bands[k].From > 1e-9) { d = k; break; }
             if (d < 0) continue;
-            var outer = bands[d];
+            var neighbour = bands[d];
             // A layer part wins; only a core with no layer part falls back to the summed "zone:*"
             // volumes, since the core is then quantified per zone.
-            var volume = volumes.TryGetValue($"layer:{outer.Index}", out var wholeVolume) ? wholeVolume
-                : outer.Core ? volumes.Where(kv => kv.Key.StartsWith("zone:", StringComparison.Ordinal)).Sum(kv => kv.Value) : 0;
+            var volume = volumes.TryGetValue($"layer:{neighbour.Index}", out var wholeVolume) ? wholeVolume
+                : neighbour.Core ? volumes.Where(kv => kv.Key.StartsWith("zone:", StringComparison.Ordinal)).Sum(kv => kv.Value) : 0;
             if (volume <= 0) continue;
-            if (LayerSpan(outer, height) is not { } span) continue;
+            if (LayerSpan(neighbour, height) is not { } span) continue;
             var (lo, hi) = span;
             // Side area of the neighbour is its volume over its thickness; thickness is known to
             // exceed 1e-9 here, so the division is bounded.
-            var onArea = volume / (outer.To - outer.From);
+            var sideArea = volume / (neighbour.To - neighbour.From);
             // The zero band's own Z0/Z1, clamped to the wall and to the neighbour's span.
             var z0 = Math.Max(Math.Clamp(band.Z0 ?? 0, 0, height), lo); // no Z0: from the neighbour's low edge
             var z1 = Math.Min(Math.Clamp(band.Z1 ?? height, 0, height), hi); // no Z1: up to the neighbour's high edge
@@ -189,11 +189,11 @@ public static partial class Walls
                 // The area is prorated by height: the neighbour's side area times the piece's
                 // summed height over the neighbour's span. E.g. 3.0 m² over a 0..3 span with a 1 m
                 // piece gives 1.0 m².
-                var areaOutOfCore = onArea * piece.Sum(p => p.Item2 - p.Item1) / (hi - lo);
+                var pieceArea = sideArea * piece.Sum(p => p.Item2 - p.Item1) / (hi - lo);
                 yield return new QuantitySet("Zensaren_WallLayerQuantities", new[]
                 {
                     new Quantity("Width", 0, "LENGTH"),
-                    new Quantity("NetSideArea", areaOutOfCore, "AREA", "Net side area"),
+                    new Quantity("NetSideArea", pieceArea, "AREA", "Net side area"),
                     new Quantity("NetVolume", 0, "VOLUME", "Net volume"),
                 }, pieces.Count == 1 ? $"layer:{band.Index}" : $"layer:{band.Index}:{piece.Key}", pieces.Count == 1 ? band.Name : piece.First().Item4, piece.Key ?? band.Material);
             }

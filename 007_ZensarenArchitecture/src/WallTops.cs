@@ -71,7 +71,7 @@ public static class WallTops
         {
             return p;
         }
-        var @out = new List<(double X, double H)>();
+        var capped = new List<(double X, double H)>();
         for (int i = 0; i < p.Count; i++)
         {
             // Interpolate a crossing point only where consecutive heights lie on opposite sides of
@@ -79,13 +79,13 @@ public static class WallTops
             // its points are just clamped.
             if (i > 0 && (p[i - 1].H - h) * (p[i].H - h) < 0 && p[i].X - p[i - 1].X > 1e-12)
             {
-                @out.Add((p[i - 1].X + (p[i].X - p[i - 1].X) * (h - p[i - 1].H) / (p[i].H - p[i - 1].H), h));
+                capped.Add((p[i - 1].X + (p[i].X - p[i - 1].X) * (h - p[i - 1].H) / (p[i].H - p[i - 1].H), h));
             }
-            @out.Add((p[i].X, Math.Min(p[i].H, h)));
+            capped.Add((p[i].X, Math.Min(p[i].H, h)));
         }
         // A profile that ends up flat at the cap height says nothing beyond the wall's own top, so
         // it collapses to null, as the doc comment states.
-        return @out.All(q => Math.Abs(q.H - h) < 1e-6) ? null : Simplify(@out);
+        return capped.All(q => Math.Abs(q.H - h) < 1e-6) ? null : Simplify(capped);
     }
 
     private static List<Tri> Bodies(Entity wall, IModelView m, IServices? services)

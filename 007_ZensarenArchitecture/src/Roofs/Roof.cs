@@ -154,8 +154,8 @@ public static class Roof
         double longest = along.Max(i => Math.Abs(alongX ? Direction(i).X : Direction(i).Y));
         // Edges within 1e-6 of the longest projected length all count as longest. The lowest of
         // these, across the axis, is then taken by its midpoint.
-        var breadth = along.Where(i => Math.Abs(alongX ? Direction(i).X : Direction(i).Y) >= longest - 1e-6).ToList();
-        return breadth.MinBy(i => alongX ? outline[i].Y + Direction(i).Y / 2 : outline[i].X + Direction(i).X / 2);
+        var longestEdges = along.Where(i => Math.Abs(alongX ? Direction(i).X : Direction(i).Y) >= longest - 1e-6).ToList();
+        return longestEdges.MinBy(i => alongX ? outline[i].Y + Direction(i).Y / 2 : outline[i].X + Direction(i).X / 2);
     }
 
     /// <summary>
@@ -167,22 +167,22 @@ public static class Roof
     {
         int n = outline.Count;
         var a = outline[i];
-        var across = (outline[(i + 1) % n] - a).Normalized();
+        var dir = (outline[(i + 1) % n] - a).Normalized();
         // The edge must lie more than 1e-6 away to win, so a collinear edge never counts as
         // across. If none qualifies, the edge itself is returned.
-        int pick = i; double runs = 1e-6;
+        int pick = i; double farthest = 1e-6;
         for (int k = 0; k < n; k++)
         {
             if (k == i) continue;
-            var shape = outline[(k + 1) % n] - outline[k];
+            var edge = outline[(k + 1) % n] - outline[k];
             // Edges of zero length are skipped, as are edges whose direction differs by more than
             // 10° from the reference edge. The cross product of unit vectors is the sine of the
             // angle between them.
-            if (shape.Length < 1e-9 || Math.Abs(Vec2.Cross(across, shape.Normalized())) > Math.Sin(10 * Math.PI / 180)) continue;
+            if (edge.Length < 1e-9 || Math.Abs(Vec2.Cross(dir, edge.Normalized())) > Math.Sin(10 * Math.PI / 180)) continue;
             // The cross product with the unit direction is the perpendicular distance from the
             // edge's line to the other edge's midpoint.
-            double run = Math.Abs(Vec2.Cross(across, outline[k] + shape * 0.5 - a));
-            if (run > runs) { runs = run; pick = k; }
+            double run = Math.Abs(Vec2.Cross(dir, outline[k] + edge * 0.5 - a));
+            if (run > farthest) { farthest = run; pick = k; }
         }
         return pick;
     }

@@ -278,7 +278,7 @@ public static class Roof
         var eaves = EaveOutline(r);
         plan.Add(new PlanItem("overhead", true, eaves));
 
-        string tone = RoofCoverings.MaterialOf(roof, m), colour = RoofCoverings.ColorOf(roof, m, r.Covering);
+        string material = RoofCoverings.MaterialOf(roof, m), colour = RoofCoverings.ColorOf(roof, m, r.Covering);
         if (r.Flat)
         {
             // A flat roof is one stack of the deck and the covering over the
@@ -288,7 +288,7 @@ public static class Roof
             // deck stops, so the two never overlap.
             if (Prism.ExtrudeFootprint(eaves, r.BaseZ, r.StructureDepth, "deck") is { } structure) parts.Add(Deck(structure));
             if (Prism.ExtrudeFootprint(eaves, r.BaseZ + r.StructureDepth, r.Covering.Thickness, "covering") is { } coating)
-                parts.Add(new GeometryPart("Covering", colour, coating, tone, "covering"));
+                parts.Add(new GeometryPart("Covering", colour, coating, material, "covering"));
             return new ElementGeometry(parts, plan, [.. r.Outline.Select(p => new Vec3(p.X, p.Y, r.PlateZ))]);
         }
 
@@ -314,12 +314,12 @@ public static class Roof
 
         // The covering: a band over the structure, holed at the openings.
         var sheet = Band(r, shape, openings, r.StructureDepth, r.Covering.Thickness, "covering");
-        if (sheet.Count > 0) parts.Add(new GeometryPart("Covering", colour, Openings.Combine(sheet, "covering"), tone, "covering"));
+        if (sheet.Count > 0) parts.Add(new GeometryPart("Covering", colour, Openings.Combine(sheet, "covering"), material, "covering"));
 
         // The openings: roof window frames, dormer walls, dormer roofs and
         // glass, each kind gathered into one part.
-        var holes = new List<Solid>();
-        var frames = new List<Solid>();
+        var roofWindows = new List<Solid>();
+        var dormerWalls = new List<Solid>();
         var dormerRoofs = new List<Solid>();
         var glass = new List<Solid>();
         foreach (var opening in openings)
@@ -327,37 +327,37 @@ public static class Roof
             {
                 // A framed window cuts through the battens and the covering only. In an unframed
                 // roof it cuts through the full deck and covering.
-                var (ski, pane, item) = RoofOpenings.WindowGeometry(opening, r.Framed ? r.StructureDepth + r.Covering.Thickness : r.Thickness);
-                holes.AddRange(ski); glass.AddRange(pane); plan.Add(item);
+                var (windowFrames, pane, item) = RoofOpenings.WindowGeometry(opening, r.Framed ? r.StructureDepth + r.Covering.Thickness : r.Thickness);
+                roofWindows.AddRange(windowFrames); glass.AddRange(pane); plan.Add(item);
             }
             else
             {
                 var (walls, roofs, panes, legend) = RoofOpenings.DormerGeometry(opening, r.Covering.Thickness);
-                frames.AddRange(walls); dormerRoofs.AddRange(roofs); glass.AddRange(panes); plan.Add(legend);
+                dormerWalls.AddRange(walls); dormerRoofs.AddRange(roofs); glass.AddRange(panes); plan.Add(legend);
             }
 
-        if (holes.Count > 0) parts.Add(new GeometryPart("Roof windows", "#3c4247", Openings.Combine(holes, "roof-windows"), null, "roof-windows"));
-        if (frames.Count > 0) parts.Add(new GeometryPart("Dormer walls", "#ece8df", Openings.Combine(frames, "dormer-walls"), null, "dormer-walls"));
-        if (dormerRoofs.Count > 0) parts.Add(new GeometryPart("Dormer roofs", colour, Openings.Combine(dormerRoofs, "dormer-roofs"), tone, "dormer-roofs"));
+        if (roofWindows.Count > 0) parts.Add(new GeometryPart("Roof windows", "#3c4247", Openings.Combine(roofWindows, "roof-windows"), null, "roof-windows"));
+        if (dormerWalls.Count > 0) parts.Add(new GeometryPart("Dormer walls", "#ece8df", Openings.Combine(dormerWalls, "dormer-walls"), null, "dormer-walls"));
+        if (dormerRoofs.Count > 0) parts.Add(new GeometryPart("Dormer roofs", colour, Openings.Combine(dormerRoofs, "dormer-roofs"), material, "dormer-roofs"));
         if (glass.Count > 0) parts.Add(new GeometryPart("Glass", "#9cc7e6", Openings.Combine(glass, "glass"), null, "glass"));
 
         // The structure: each rafter and each truss member its own part, named
         // by its job and section, and numbered within its role.
         var counts = new Dictionary<string, int>();
-        foreach (var m2 in RoofParts.Framing(r, shape, openings))
+        foreach (var member in RoofParts.Framing(r, shape, openings))
         {
             // Members with no body are skipped and do not take a number.
-            if (m2.Body(m2.Role) is not { } body) continue;
+            if (member.Body(member.Role) is not { } body) continue;
             // Truss members carry their truss number, counted from 1, in the key. Each truss's
             // roles are then numbered on their own.
-            string role = m2.Truss >= 0 ? $"truss:{m2.Truss + 1}:{m2.Role}" : "timber:" + m2.Role;
+            string role = member.Truss >= 0 ? $"truss:{member.Truss + 1}:{member.Role}" : "timber:" + member.Role;
             counts[role] = counts.GetValueOrDefault(role) + 1;
             int n = counts[role];
-            parts.Add(new GeometryPart($"{RoofParts.RoleLabel(m2.Role)} {TimberSection(m2)}", "#b98a5a", body, null, $"{role}:{n}")
+            parts.Add(new GeometryPart($"{RoofParts.RoleLabel(member.Role)} {TimberSection(member)}", "#b98a5a", body, null, $"{role}:{n}")
             {
                 PropertySet = "Zensaren_Timber",
-                Properties = [("Role", RoofParts.RoleLabel(m2.Role)), ("Section", TimberSection(m2)),
-                              ("Grade", r.Grade), ("Length", Math.Round(m2.Length, 3).ToString(CultureInfo.InvariantCulture))]
+                Properties = [("Role", RoofParts.RoleLabel(member.Role)), ("Section", TimberSection(member)),
+                              ("Grade", r.Grade), ("Length", Math.Round(member.Length, 3).ToString(CultureInfo.InvariantCulture))]
             });
         }
         string metal = MetalColor(roof);
@@ -408,7 +408,7 @@ public static class Roof
     /// </summary>
     private static List<Solid> Band(Resolved r, RoofShape shape, IReadOnlyList<RoofOpenings.Placed> openings, double from, double depth, string tag)
     {
-        var bowl = new List<Solid>();
+        var solids = new List<Solid>();
         if (r.Barrel)
         {
             if (shape.Arc is { } arc)
@@ -418,9 +418,9 @@ public static class Roof
                     // first layer lies exactly on the solved surface.
                     var upper = from == 0 ? plane.Points : [.. plane.Points.Select(q => arc.Out(q, from))];
                     if (Shell([.. upper], [.. plane.Points.Select(q => arc.Out(q, from + depth))], tag) is { } vault)
-                        bowl.Add(vault);
+                        solids.Add(vault);
                 }
-            return bowl;
+            return solids;
         }
         for (int i = 0; i < shape.Planes.Count; i++)
         {
@@ -432,9 +432,9 @@ public static class Roof
             // The extrusion is vertical, so the band's thickness square to the plane is depth. Its
             // vertical height is scaled by the same 1/cos factor.
             if (Prism.Extrude(plane.Points.Select(q => q with { Z = q.Z + below }).ToArray(), holes,
-                    new Vec3(0, 0, depth / Math.Cos(plane.Pitch * Math.PI / 180)), tag) is { } band) bowl.Add(band);
+                    new Vec3(0, 0, depth / Math.Cos(plane.Pitch * Math.PI / 180)), tag) is { } band) solids.Add(band);
         }
-        return bowl;
+        return solids;
     }
 
     /// <summary>

@@ -483,7 +483,7 @@ public static class Roof
         if (Solve(r).Shape is not { } shape) yield break;
 
         var openings = RoofOpenings.Place(roof, shape, m, new List<string>());
-        var files = new List<Quantity>
+        var baseQuantities = new List<Quantity>
         {
             new("GrossArea", shape.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length), "AREA", $"Covering ({r.Covering.Id})"),
             new("NetArea", shape.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length)
@@ -497,18 +497,18 @@ public static class Roof
             (LineKind.Verge, "VergeLength", "Verges (gables)"), (LineKind.Break, "BreakLength", "Mansard break")
         })
         if (shape.Lines.Where(l => l.Kind == kind).Sum(l => l.Length) is { } total and > 1e-6)
-            files.Add(new(name, total, "LENGTH", label));
-        yield return new QuantitySet("Qto_RoofBaseQuantities", files);
+            baseQuantities.Add(new(name, total, "LENGTH", label));
+        yield return new QuantitySet("Qto_RoofBaseQuantities", baseQuantities);
 
-        // files[0] and files[1] are always GrossArea and NetArea, because the line lengths are
+        // baseQuantities[0] and [1] are always GrossArea and NetArea, because the line lengths are
         // added after them.
-        var coveringSet = CoveringSet(roof, r, m, files[0].Value, files[1].Value);
+        var coveringSet = CoveringSet(roof, r, m, baseQuantities[0].Value, baseQuantities[1].Value);
         if (coveringSet is not null) yield return coveringSet;
 
         if (!r.Framed)
         {
-            var allDeck = DeckSet(roof, r, m, files[0].Value, files[1].Value, geometry);
-            if (allDeck is not null) yield return allDeck;
+            var deckSet = DeckSet(roof, r, m, baseQuantities[0].Value, baseQuantities[1].Value, geometry);
+            if (deckSet is not null) yield return deckSet;
         }
         var dormerSet = DormerSet(roof, r, m, openings);
         if (dormerSet is not null) yield return dormerSet;
@@ -558,7 +558,7 @@ public static class Roof
             var built = geometry?.Parts.Where(p => p.Key?.StartsWith("downpipe:") ?? false).Select(Drainage.BuiltLength).ToList();
             // Built lengths are matched to free outlets by their order. Any outlet past the end of
             // the built list, or with no length, is traced again.
-            var putasideIds = all.Where(x => x.Item3 is null).Select((x, k) => built is not null && k < built.Count
+            var downpipeLengths = all.Where(x => x.Item3 is null).Select((x, k) => built is not null && k < built.Count
                 && built[k] is { } got ? got
                 : Drainage.LengthOf(Drainage.Chain(
                     Drainage.OutletAt(gutters[x.Item1], x.Item2, all.Where(y => y.Item1 == x.Item1).Select(y => y.Item2).ToList(), spec), gutters[x.Item1].Out,
@@ -569,10 +569,10 @@ public static class Roof
             };
             // Every gutter run counts two end caps, one at each end.
             if (spec.Ends) q.Add(new("GutterEndCount", gutters.Count * 2, "COUNT", "Gutter end caps"));
-            if (putasideIds.Count > 0)
+            if (downpipeLengths.Count > 0)
             {
-                q.Add(new("DownpipeCount", putasideIds.Count, "COUNT", "Downpipes"));
-                q.Add(new("DownpipeLength", putasideIds.Sum(), "LENGTH", "Downpipe Ø100"));
+                q.Add(new("DownpipeCount", downpipeLengths.Count, "COUNT", "Downpipes"));
+                q.Add(new("DownpipeLength", downpipeLengths.Sum(), "LENGTH", "Downpipe Ø100"));
             }
             yield return new QuantitySet("Zensaren_RoofDrainageQuantities", q, "drainage", "Gutters and downpipes");
         }

@@ -11,7 +11,7 @@ public sealed record Resolved(StairSpec Spec, IReadOnlyList<Flight> Flights, dou
 
     public double WidthOf(Flight f) => Width;
 
-    public (Vec2 Bottom, Vec2 Covering, Vec2 Width, double Length) Foot =>
+    public (Vec2 Start, Vec2 Up, Vec2 Across, double Width) Foot =>
         (Flights[0].Start, Flights[0].Dir, Flights[0].Left, WidthOf(Flights[0]));
 
     /// <summary>The flight's outline: its sides from the first riser to the last tread's end.</summary>

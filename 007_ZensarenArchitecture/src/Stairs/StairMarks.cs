@@ -81,15 +81,15 @@ public static class StairMarks
             }
             var foot = r.Foot;
             if (ps.Up)
-                mark.Text(new PenText(ToView(foot.Bottom - foot.Covering * (r.Tread * 0.8)), "UP",
+                mark.Text(new PenText(ToView(foot.Start - foot.Up * (r.Tread * 0.8)), "UP",
                     dist, 0, "middle", "middle", true, style.Font), color2);
             if (ps.Label)
             {
                 var lines = new[] { $"{r.Risers} × {ScheduleLayout.Mm(r.RiserHeight)}", ScheduleLayout.Mm(r.Tread) ?? "", ScheduleLayout.Mm(r.Width) ?? "" };
                 var tags = new[] { "Risers", "Tread", "Width" };
-                // The label sits half a landing length plus 0.25 to the side of the foot, pulled
-                // back slightly along the covering direction.
-                Vec2 at = ToView(foot.Bottom - foot.Width * (foot.Length / 2 + 0.25) - foot.Covering * 0.2);
+                // The label sits half the width plus 0.25 to the side of the foot, pulled
+                // back slightly against the way up.
+                Vec2 at = ToView(foot.Start - foot.Across * (foot.Width / 2 + 0.25) - foot.Up * 0.2);
                 for (int i = 0; i < lines.Length; i++)
                     mark.Text(new PenText(at + new Vec2(0, -dist * c.Mm * 1.5 * i), tags[i] + " " + lines[i],
                         dist, 0, "end", "middle", i == 0, style.Font), color2);

@@ -21,12 +21,12 @@ public static class StairMarks
         var hidden = ((System.Text.Json.Nodes.JsonNode?)c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
             ?.Select(x => (string?)x).OfType<string>().ToHashSet() ?? new();
         var graphics = VisibilityGraphics.Of(m, c.View);
-        bool occ(Entity s) => !hidden.Contains(s.Id) && !graphics.Hides(s) && Spatial.StoreyOf(m, s.Id)?.Id == storeyId;
+        bool Shown(Entity s) => !hidden.Contains(s.Id) && !graphics.Hides(s) && Spatial.StoreyOf(m, s.Id)?.Id == storeyId;
         TextStyle style = Standards.TextOf(c.Book, Standards.DefaultRoomTag.TextStyle);
         bool cut = SitePlans.Of(c.View) != null;
         double? cutHeight = cut ? null : Views.Range(m, c.View).Cut;
         var filters = c.Services?.All<IViewElementFilter>() ?? [];
-        var stairs = m.OfClass("IfcStair").Where(occ).ToList();
+        var stairs = m.OfClass("IfcStair").Where(Shown).ToList();
         if (stairs.Count == 0) yield break;
         var pens = new StairPens(c, graphics, stairs);
         foreach (Entity stair in stairs)
@@ -44,21 +44,21 @@ public static class StairMarks
             Vec2 ToView(Vec2 local) => c.Map(place.World(local), place.Z0);
             // Null whenever cutHeight is null, so on site plans no cut reaches the stair plan.
             double? cutRelative = cutHeight - place.Z0;                             // the cut, in the stair's own levels
-            var plan2 = StairPlan.Of(r, cutRelative, ps.AboveCut, ps.Break, 3 * c.Mm);
+            var plan = StairPlan.Of(r, cutRelative, ps.AboveCut, ps.Break, 3 * c.Mm);
             if (!cut)
             {
                 var outline = pens.Of(stair, "projection", filter?.Item2);
                 var above = pens.Of(stair, "overhead", filter?.Item2);
-                foreach (StairPlanLine run in plan2.Lines.Concat(plan2.Walk))
+                foreach (StairPlanLine run in plan.Lines.Concat(plan.Walk))
                 {
                     var (width, color, dash) = run.Above ? above : outline;
                     mark.Polyline(run.Points.Select(ToView).ToList(), run.Closed,
                         run.Above ? "STAIR-OVERHEAD" : "STAIR", width, color, dash);
                 }
-                foreach (Vec2[] brk in plan2.Breaks)
+                foreach (Vec2[] brk in plan.Breaks)
                     mark.Polyline(brk.Select(ToView).ToList(), false, "STAIR", outline.Width, outline.Color, null);
             }
-            string color2 = style.Color ?? "#000000";
+            string textColor = style.Color ?? "#000000";
             // Text never goes below 1.8, even for small room-tag styles.
             double dist = System.Math.Max(1.8, style.Height * 0.8);
             if (ps.Numbers)
@@ -67,7 +67,7 @@ public static class StairMarks
                 // Turns the fitted radius back into text height, undoing the mm and 0.9 factors
                 // used when asking for it.
                 double size = radius / (c.Mm * 0.9);
-                foreach (var (spot, number) in NumberSpots(r, radius, gap, plan2.Paths))
+                foreach (var (spot, number) in NumberSpots(r, radius, gap, plan.Paths))
                 {
                     // A number is hidden when its riser's top, number × riser height, is above the
                     // cut measured from the stair's base; the 1e-9 keeps a riser landing exactly
@@ -75,14 +75,14 @@ public static class StairMarks
                     if (!cut && ps.AboveCut == "hidden" && cutRelative is { } n && number * r.RiserHeight > n + 1e-9) continue;
                     Vec2 at = ToView(spot);
                     mark.Polyline(ViewMark.Circle(at, radius, 20), true, "STAIR-NUMBERS",
-                        Pens.Default.Item4, color2, null);
-                    mark.Text(new PenText(at, number.ToString(CultureInfo.InvariantCulture), size, 0, "middle", "middle", false, style.Font), color2);
+                        Pens.Default.Item4, textColor, null);
+                    mark.Text(new PenText(at, number.ToString(CultureInfo.InvariantCulture), size, 0, "middle", "middle", false, style.Font), textColor);
                 }
             }
             var foot = r.Foot;
             if (ps.Up)
                 mark.Text(new PenText(ToView(foot.Start - foot.Up * (r.Tread * 0.8)), "UP",
-                    dist, 0, "middle", "middle", true, style.Font), color2);
+                    dist, 0, "middle", "middle", true, style.Font), textColor);
             if (ps.Label)
             {
                 var lines = new[] { $"{r.Risers} × {ScheduleLayout.Mm(r.RiserHeight)}", ScheduleLayout.Mm(r.Tread) ?? "", ScheduleLayout.Mm(r.Width) ?? "" };
@@ -92,7 +92,7 @@ public static class StairMarks
                 Vec2 at = ToView(foot.Start - foot.Across * (foot.Width / 2 + 0.25) - foot.Up * 0.2);
                 for (int i = 0; i < lines.Length; i++)
                     mark.Text(new PenText(at + new Vec2(0, -dist * c.Mm * 1.5 * i), tags[i] + " " + lines[i],
-                        dist, 0, "end", "middle", i == 0, style.Font), color2);
+                        dist, 0, "end", "middle", i == 0, style.Font), textColor);
             }
             foreach (string side in cut ? [] : new[] { "left", "right" })
             {

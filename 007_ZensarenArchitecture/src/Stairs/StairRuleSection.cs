@@ -111,13 +111,13 @@ public sealed class StairRuleSection : IRuleSection, IRuleCheck
     /// How two rule sets differ, member by member, with the values said.
     private static IEnumerable<string> Diff(StairRules a, StairRules b)
     {
-        var ja = Json(a);
-        var db = Json(b);
+        var jsonA = Json(a);
+        var jsonB = Json(b);
         // Both sides come from Json, so they have the same keys and walking b's keys covers every
         // member.
-        foreach (var (k, v) in db)
-            if (!JsonNode.DeepEquals(ja[k], v))
-                yield return $"{k} {ja[k]} (rules {v})";
+        foreach (var (k, v) in jsonB)
+            if (!JsonNode.DeepEquals(jsonA[k], v))
+                yield return $"{k} {jsonA[k]} (rules {v})";
     }
 
     public static void Register(IModuleRegistry r)

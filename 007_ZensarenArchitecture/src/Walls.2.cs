@@ -82,8 +82,8 @@ public static partial class Walls
             // Opening positions are measured from the wall's own start, so a junction that moved
             // the start forward by d shifts each through-opening back by d: an opening at 1.20 on
             // a start trimmed forward by 0.10 lands at 1.10.
-            var shift = peer with { Along = peer.Along - Vec2.Dot(start - Start(wall), dir) };
-            if (Openings.Cutter(frame, shift) is { } cutter) cutters.Add((peer, cutter));
+            var shifted = peer with { Along = peer.Along - Vec2.Dot(start - Start(wall), dir) };
+            if (Openings.Cutter(frame, shifted) is { } cutter) cutters.Add((peer, cutter));
         }
         if (!(services?.Get<GeometryOptions>()?.CutOpenings ?? true)) cutters.Clear();
         var booleans = services?.Get<ISolidBooleans>();

@@ -27,9 +27,9 @@ public static class Drainage
     /// <summary>The gutter's channel, a little under the eave and out from it.</summary>
     public static List<Solid> Gutter(RoofParts.Gutter g, Spec spec, IReadOnlyList<double> fractions, string tag)
     {
-        var out3 = new Vec3(g.Out.X, g.Out.Y, 0);
-        var a = g.A + out3 * 0.01 - Vec3.UnitZ * 0.1;
-        return RoofParts.Beam(a + out3 * (spec.Width / 2), g.B + out3 * (spec.Width / 2 + 0.01) - Vec3.UnitZ * 0.1, spec.Width, 0.08, Vec3.UnitZ, tag) is { } s ? [s] : [];
+        var outward = new Vec3(g.Out.X, g.Out.Y, 0);
+        var a = g.A + outward * 0.01 - Vec3.UnitZ * 0.1;
+        return RoofParts.Beam(a + outward * (spec.Width / 2), g.B + outward * (spec.Width / 2 + 0.01) - Vec3.UnitZ * 0.1, spec.Width, 0.08, Vec3.UnitZ, tag) is { } s ? [s] : [];
     }
 
     public static Vec3 OutletAt(RoofParts.Gutter g, double fraction, IReadOnlyList<double> all, Spec spec) =>

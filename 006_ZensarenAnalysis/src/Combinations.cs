@@ -114,7 +114,7 @@ public static class Combinations
         List<LoadCase> uplift = [.. q.Where(c => c.Wind && c.RoofCpe != "max")];
         foreach (LoadCase c in uplift)
             list.Add(Make(uplift.Count == 1 ? "uls/wind-uplift" : $"uls/wind-uplift/{c.Id}", "uls",
-                [.. g.Select(c => new Factor(c, 1.0)), new Factor(c, GammaQ)]));
+                [.. g.Select(c => new Factor(c, GammaGFavourable)), new Factor(c, GammaQ)]));
         foreach (LoadCase lead in q)
             foreach (HashSet<LoadCase> others in Others(lead))
                 Multi($"slsc/{lead.Id}", "sls-characteristic", lead, others, 1.0, 1.0, c => c.Psi!.Psi0);

@@ -48,6 +48,6 @@ public sealed class CornerEdges(IReadOnlyList<Walls.Band> bands, int side)
     public sealed record Pulled(CornerEdges Edges, double Near, double Far, int Towards)
     {
         /// <summary>The setbacks of the band's From and To edges.</summary>
-        public (double, double) TurnBlocked() => Edges.Side > 0 ? (Far, Near) : (Near, Far);
+        public (double, double) Setbacks() => Edges.Side > 0 ? (Far, Near) : (Near, Far);
     }
 }

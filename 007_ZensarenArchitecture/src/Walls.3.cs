@@ -114,19 +114,19 @@ public static partial class Walls
         var through = CoreThrough(bands, theirBands, elements, style == JoinStyle.Standard, style == JoinStyle.Mitre ? null : runsThrough);
 
         // The offset across the other wall at which an edge of the band stops.
-        double WorldRun(Band band, double value) => them.Turn(me, band, value, through);
+        double StopOffset(Band band, double value) => them.Turn(me, band, value, through);
 
         // How far past this end the band's edge at the offset value across this wall runs to the line
         // at the offset w across the other; dividing by the cross product stretches the run for skewed
         // joins, e.g. a cross of 0.5 doubles it.
-        double Mirror(double value, double w) =>
+        double Run(double value, double w) =>
             Vec2.Cross(os + od.Perp * w - at - left * value, od) / Vec2.Cross(atStart ? -dir : dir, od);
 
         // A layer that already spans the whole section gets no trim (default) when the core runs
         // through, or when this is a tee and the other wall's edge applies to the band; otherwise
         // it is pulled back to the other wall and turned at the corner.
-        return band => bands[0].From <= 0 && bands[^1].To >= 1 && (through ?? (tee && They(them, band))) ? default
-            : me.Pullback(band, (value, facing) => Mirror(value, WorldRun(band, value)), side).TurnBlocked();
+        return band => bands[0].From <= 0 && bands[^1].To >= 1 && (through ?? (tee && HoldsAgainst(them, band))) ? default
+            : me.Pullback(band, (value, facing) => Run(value, StopOffset(band, value)), side).Setbacks();
     }
 
     static Func<Band, List<(Cutter From, Cutter To)>> LayerCrossings

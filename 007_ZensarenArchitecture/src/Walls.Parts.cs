@@ -206,5 +206,5 @@ public static partial class Walls
     public static double Linear(Cutter c, Vec2 p) => Vec2.Cross(c.Dir, p - c.Point);
 
     /// <summary>Whether the other wall has a layer that holds its own against this band.</summary>
-    public static bool They(CornerEdges them, Band band) => them.Bands.Any(b => b.Rank >= band.Rank);
+    public static bool HoldsAgainst(CornerEdges them, Band band) => them.Bands.Any(b => b.Rank >= band.Rank);
 }

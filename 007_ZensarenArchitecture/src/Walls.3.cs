@@ -57,11 +57,11 @@ public static partial class Walls
     /// The wall with the higher core rank runs through; on a tie the element sign decides when
     /// allowed, else the fallback (null means undecided).
     /// </summary>
-    static bool? CoreThrough(IReadOnlyList<Band> mine, IReadOnlyList<Band> theirs, int elements, bool byElement, bool? fallback)
+    static bool? CoreThrough(IReadOnlyList<Band> mine, IReadOnlyList<Band> theirs, int elementSign, bool byElement, bool? fallback)
     {
         var compare = CoreRank(mine).CompareTo(CoreRank(theirs));
         if (compare != 0) return compare > 0;
-        if (byElement && elements != 0) return elements > 0;
+        if (byElement && elementSign != 0) return elementSign > 0;
         return fallback;
     }
 
@@ -85,7 +85,7 @@ public static partial class Walls
     /// Where one of this wall's layers meets another wall it joins.
     /// </summary>
     static Func<Band, (double Start, double End)>? LayerCorner
-        (IModelView m, Vec2 start, Vec2 dir, double length, bool atStart, IReadOnlyList<Band> bands, Entity other, JoinStyle style, bool runsThrough, bool tee, int elements)
+        (IModelView m, Vec2 start, Vec2 dir, double length, bool atStart, IReadOnlyList<Band> bands, Entity other, JoinStyle style, bool runsThrough, bool tee, int elementSign)
     {
         if (PathCurve.Of(other).IsArc) return null;
 
@@ -111,7 +111,7 @@ public static partial class Walls
         var me = new CornerEdges(bands, side);
         var them = new CornerEdges(theirBands, theirs);
 
-        var through = CoreThrough(bands, theirBands, elements, style == JoinStyle.Standard, style == JoinStyle.Mitre ? null : runsThrough);
+        var through = CoreThrough(bands, theirBands, elementSign, style == JoinStyle.Standard, style == JoinStyle.Mitre ? null : runsThrough);
 
         // The offset across the other wall at which an edge of the band stops.
         double StopOffset(Band band, double value) => them.Turn(me, band, value, through);

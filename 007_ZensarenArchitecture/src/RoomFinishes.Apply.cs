@@ -17,17 +17,17 @@ public static partial class RoomFinishes
             throw new CommandException($"„{room.Name}” has no outline: its walls no longer close it.");
         Clear(ctx, room);
         var storeyId = Spatial.StoreyOf(ctx.Model, room.Id)?.Id;
-        if (spec.Slab is { } sl && storeyId is not null)
+        if (spec.Slab is { } slabSpec && storeyId is not null)
         {
             // The slab stands under the floor's layers, a floor of the one layer of its material, laid for the room.
-            var layer = new LayerSpec(sl.Material.Trim(), sl.Thickness, true);
+            var layer = new LayerSpec(slabSpec.Material.Trim(), slabSpec.Thickness, true);
             var slabType = ctx.Model.OfClass("IfcSlabType").FirstOrDefault(t => LayerSets.LayersOf(ctx.Model, t.Id) is [{ } l]
-                && string.Equals(l.Name, layer.Material, StringComparison.OrdinalIgnoreCase) && Math.Abs(l.Thickness - sl.Thickness) < 1e-9)
+                && string.Equals(l.Name, layer.Material, StringComparison.OrdinalIgnoreCase) && Math.Abs(l.Thickness - slabSpec.Thickness) < 1e-9)
                 ?? Slabs.CreateType(ctx, null, [layer]);
             var slab = Slabs.Add(ctx, storeyId, Rooms.Live(room, ctx.Model, ctx.Services)!.Outer, room.Num("baseOffset") - Thickness(spec.Floor), slabType);
-            var sa = ctx.Model.Get(slab.Id)!.CloneAttrs();
-            sa["finishOf"] = room.Id;
-            ctx.Replace(ctx.Model.Get(slab.Id)!.With(attrs: sa));
+            var slabAttrs = ctx.Model.Get(slab.Id)!.CloneAttrs();
+            slabAttrs["finishOf"] = room.Id;
+            ctx.Replace(ctx.Model.Get(slab.Id)!.With(attrs: slabAttrs));
         }
         foreach (var (part, layers, kind) in new[] { ("floor", spec.Floor, "FLOORING"), ("walls", spec.Walls, "CLADDING"), ("ceiling", spec.Ceiling, "CEILING") })
         {

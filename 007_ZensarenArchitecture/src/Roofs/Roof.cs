@@ -483,7 +483,7 @@ public static class Roof
         if (Solve(r).Shape is not { } shape) yield break;
 
         var openings = RoofOpenings.Place(roof, shape, m, new List<string>());
-        var baseQuantities = new List<Quantity>
+        var files = new List<Quantity>
         {
             new("GrossArea", shape.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length), "AREA", $"Covering ({r.Covering.Id})"),
             new("NetArea", shape.Planes.Sum(p => VecMath.NewellNormal(p.Points).Length)
@@ -497,17 +497,17 @@ public static class Roof
             (LineKind.Verge, "VergeLength", "Verges (gables)"), (LineKind.Break, "BreakLength", "Mansard break")
         })
         if (shape.Lines.Where(l => l.Kind == kind).Sum(l => l.Length) is { } total and > 1e-6)
-            baseQuantities.Add(new(name, total, "LENGTH", label));
-        yield return new QuantitySet("Qto_RoofBaseQuantities", baseQuantities);
+            files.Add(new(name, total, "LENGTH", label));
+        yield return new QuantitySet("Qto_RoofBaseQuantities", files);
 
-        // baseQuantities[0] and [1] are always GrossArea and NetArea, because the line lengths are
+        // files[0] and files[1] are always GrossArea and NetArea, because the line lengths are
         // added after them.
-        var coveringSet = CoveringSet(roof, r, m, baseQuantities[0].Value, baseQuantities[1].Value);
+        var coveringSet = CoveringSet(roof, r, m, files[0].Value, files[1].Value);
         if (coveringSet is not null) yield return coveringSet;
 
         if (!r.Framed)
         {
-            var deckSet = DeckSet(roof, r, m, baseQuantities[0].Value, baseQuantities[1].Value, geometry);
+            var deckSet = DeckSet(roof, r, m, files[0].Value, files[1].Value, geometry);
             if (deckSet is not null) yield return deckSet;
         }
         var dormerSet = DormerSet(roof, r, m, openings);

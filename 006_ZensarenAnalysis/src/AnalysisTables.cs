@@ -134,15 +134,15 @@ public static class AnalysisTables
         var v = value * factor;
 
         // its direction; a negative value is flipped the other way round
-        var dt = row.Text("direction");
-        var dir = dt == null
+        var directionText = row.Text("direction");
+        var dir = directionText == null
             ? "down"
             // The exact word first: the folded one drops the sign, so "-x" would read as "+x".
-            : UserLoads.Directions.FirstOrDefault(d => d == dt.Trim().ToLowerInvariant())
-              ?? UserLoads.Directions.FirstOrDefault(d => TableImport.Norm(d) == TableImport.Norm(dt))
-              ?? (TableImport.Norm(dt) is "jos" or "unten" or "bas" or "gravity" or "z" ? "down"
-                  : TableImport.Norm(dt) is "sus" or "oben" or "haut" ? "up"
-                  : throw new CommandException($"„{dt}” is not a direction ({string.Join(", ", UserLoads.Directions)})."));
+            : UserLoads.Directions.FirstOrDefault(d => d == directionText.Trim().ToLowerInvariant())
+              ?? UserLoads.Directions.FirstOrDefault(d => TableImport.Norm(d) == TableImport.Norm(directionText))
+              ?? (TableImport.Norm(directionText) is "jos" or "unten" or "bas" or "gravity" or "z" ? "down"
+                  : TableImport.Norm(directionText) is "sus" or "oben" or "haut" ? "up"
+                  : throw new CommandException($"„{directionText}” is not a direction ({string.Join(", ", UserLoads.Directions)})."));
         // The model keeps every value non-negative and carries the sign in the direction, so -5
         // down becomes 5 up and -5 +x becomes 5 -x. The last arm sends both "+y" and "-y" to "+y";
         // a direction outside the six named ones also lands on "+y".
@@ -186,10 +186,10 @@ public static class AnalysisTables
                 {
                     // Only the first row naming a missing case sets its action; a caseType on a
                     // later row for the same case is not read.
-                    var ca = row.Text("caseType") is { } ct ? Word(ActionWords, ct) ?? throw new CommandException($"„{ct}” is not permanent, variable or extraordinary.") : "VARIABLE_Q";
+                    var caseAction = row.Text("caseType") is { } ct ? Word(ActionWords, ct) ?? throw new CommandException($"„{ct}” is not permanent, variable or extraordinary.") : "VARIABLE_Q";
                     steps.Add(new TableStep("analysis.addCase",
-                        new JsonObject { ["code"] = caseKey, ["name"] = caseKey, ["actionType"] = ca },
-                        $"Load case {caseKey}: new, {Describe(ca)}"));
+                        new JsonObject { ["code"] = caseKey, ["name"] = caseKey, ["actionType"] = caseAction },
+                        $"Load case {caseKey}: new, {Describe(caseAction)}"));
                 }
             }
         }
@@ -201,19 +201,19 @@ public static class AnalysisTables
         {
             case "point":
                 args["at"] = new JsonArray(
-                    (JsonNode)X("x", "x"), (JsonNode)X("y", "y"));
+                    X("x", "x"), X("y", "y"));
                 steps.Add(new("analysis.addPointLoad", args, $"Point load {shown} {unitWord} {dir} at ({F(X("x", "x"))}, {F(X("y", "y"))}) on {storey.Name}"));
                 break;
             case "line":
-                args["a"] = new JsonArray((JsonNode)X("x1", "x1"), (JsonNode)X("y1", "y1"));
-                args["b"] = new JsonArray((JsonNode)X("x2", "x2"), (JsonNode)X("y2", "y2"));
+                args["a"] = new JsonArray(X("x1", "x1"), X("y1", "y1"));
+                args["b"] = new JsonArray(X("x2", "x2"), X("y2", "y2"));
                 steps.Add(new("analysis.addLineLoad", args, $"Line load {shown} {unitWord} {dir} from ({F(X("x1", "x1"))}, {F(X("y1", "y1"))}) to ({F(X("x2", "x2"))}, {F(X("y2", "y2"))}) on {storey.Name}"));
                 break;
             default:
                 var pts = Points(row.Need("points", "The outline's points"), TableUnits.Factor("length", row.Unit("points")));
                 // Fewer than three points encloses no area.
                 if (pts.Count < 3) throw new CommandException("An area load's outline needs three points at least.");
-                args["points"] = new JsonArray(pts.Select(p => (JsonNode)new JsonArray((JsonNode)p.X, (JsonNode)p.Y)).ToArray());
+                args["points"] = new JsonArray(pts.Select(p => (JsonNode)new JsonArray(p.X, p.Y)).ToArray());
                 // The area is shown as an absolute value, so the outline may run clockwise or
                 // counterclockwise. For "0 0; 6 0; 6 4; 0 4" it is 24 m².
                 steps.Add(new("analysis.addAreaLoad", args, $"Area load {shown} {unitWord} {dir}, {pts.Count} corners, {F(Math.Abs(Polygon2.SignedArea(pts)))} m², on {storey.Name}"));
@@ -225,8 +225,7 @@ public static class AnalysisTables
         // placed at the origin by accident.
         double X(string key, string label)
         {
-            var num = row.Num(key, "length");
-            return num ?? throw new CommandException($"{label} is empty.");
+            return row.Num(key, "length") ?? throw new CommandException($"{label} is empty.");
         }
     }
 

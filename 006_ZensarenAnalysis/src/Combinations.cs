@@ -64,8 +64,8 @@ public static class Combinations
         {
             // A variable without an exclusive group always opens its own slot; grouped ones join
             // the first slot whose head shares the group.
-            List<LoadCase>? g2 = c.Exclusive is { } ex ? slots.FirstOrDefault(s => s[0].Exclusive == ex) : null;
-            if (g2 is not null) g2.Add(c);
+            List<LoadCase>? slot = c.Exclusive is { } ex ? slots.FirstOrDefault(s => s[0].Exclusive == ex) : null;
+            if (slot is not null) slot.Add(c);
             else slots.Add([c]);
         }
         // Only variables that have a rival in their slot are named in the tags.
@@ -114,7 +114,7 @@ public static class Combinations
         List<LoadCase> uplift = [.. q.Where(c => c.Wind && c.RoofCpe != "max")];
         foreach (LoadCase c in uplift)
             list.Add(Make(uplift.Count == 1 ? "uls/wind-uplift" : $"uls/wind-uplift/{c.Id}", "uls",
-                [.. g.Select(c => new Factor(c, 1.0)), new Factor(c, GammaQ)]));
+                [.. g.Select(c => new Factor(c, GammaGFavourable)), new Factor(c, GammaQ)]));
         foreach (LoadCase lead in q)
             foreach (HashSet<LoadCase> others in Others(lead))
                 Multi($"slsc/{lead.Id}", "sls-characteristic", lead, others, 1.0, 1.0, c => c.Psi!.Psi0);

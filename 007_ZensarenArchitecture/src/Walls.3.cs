@@ -57,11 +57,11 @@ public static partial class Walls
     /// The wall with the higher core rank runs through; on a tie the element sign decides when
     /// allowed, else the fallback (null means undecided).
     /// </summary>
-    static bool? CoreThrough(IReadOnlyList<Band> mine, IReadOnlyList<Band> theirs, int elements, bool byElement, bool? fallback)
+    static bool? CoreThrough(IReadOnlyList<Band> mine, IReadOnlyList<Band> theirs, int elementSign, bool byElement, bool? fallback)
     {
         var compare = CoreRank(mine).CompareTo(CoreRank(theirs));
         if (compare != 0) return compare > 0;
-        if (byElement && elements != 0) return elements > 0;
+        if (byElement && elementSign != 0) return elementSign > 0;
         return fallback;
     }
 
@@ -85,7 +85,7 @@ public static partial class Walls
     /// Where one of this wall's layers meets another wall it joins.
     /// </summary>
     static Func<Band, (double Start, double End)>? LayerCorner
-        (IModelView m, Vec2 start, Vec2 dir, double length, bool atStart, IReadOnlyList<Band> bands, Entity other, JoinStyle style, bool runsThrough, bool tee, int elements)
+        (IModelView m, Vec2 start, Vec2 dir, double length, bool atStart, IReadOnlyList<Band> bands, Entity other, JoinStyle style, bool runsThrough, bool tee, int elementSign)
     {
         if (PathCurve.Of(other).IsArc) return null;
 
@@ -111,29 +111,29 @@ public static partial class Walls
         var me = new CornerEdges(bands, side);
         var them = new CornerEdges(theirBands, theirs);
 
-        var through = CoreThrough(bands, theirBands, elements, style == JoinStyle.Standard, style == JoinStyle.Mitre ? null : runsThrough);
+        var through = CoreThrough(bands, theirBands, elementSign, style == JoinStyle.Standard, style == JoinStyle.Mitre ? null : runsThrough);
 
         // The offset across the other wall at which an edge of the band stops.
-        double WorldRun(Band band, double value) => them.Turn(me, band, value, through);
+        double StopOffset(Band band, double value) => them.Turn(me, band, value, through);
 
         // How far past this end the band's edge at the offset value across this wall runs to the line
         // at the offset w across the other; dividing by the cross product stretches the run for skewed
         // joins, e.g. a cross of 0.5 doubles it.
-        double Mirror(double value, double w) =>
+        double Run(double value, double w) =>
             Vec2.Cross(os + od.Perp * w - at - left * value, od) / Vec2.Cross(atStart ? -dir : dir, od);
 
         // A layer that already spans the whole section gets no trim (default) when the core runs
         // through, or when this is a tee and the other wall's edge applies to the band; otherwise
         // it is pulled back to the other wall and turned at the corner.
-        return band => bands[0].From <= 0 && bands[^1].To >= 1 && (through ?? (tee && They(them, band))) ? default
-            : me.Pullback(band, (value, facing) => Mirror(value, WorldRun(band, value)), side).TurnBlocked();
+        return band => bands[0].From <= 0 && bands[^1].To >= 1 && (through ?? (tee && HoldsAgainst(them, band))) ? default
+            : me.Pullback(band, (value, facing) => Run(value, StopOffset(band, value)), side).Setbacks();
     }
 
     static Func<Band, List<(Cutter From, Cutter To)>> LayerCrossings
         (IModelView m, Entity wall, IPathElements paths, Vec2 start, Vec2 dir, IReadOnlyList<Band> bands, Func<Entity, int?> ranked)
     {
         var gaps = new Dictionary<int, List<(Cutter From, Cutter To)>>();
-        var to = dir.Perp;
+        var left = dir.Perp;
         string? reason = null;
         foreach (var relation in Joins.Of(m, wall.Id))
         {
@@ -153,14 +153,14 @@ public static partial class Walls
             var od = (end - os).Normalized();
             if (Math.Abs(Vec2.Cross(dir, od)) < 1e-6) continue;
 
-            var sections = Section(m, other);
+            var theirBands = Section(m, other);
 
-            var diff = ranked(wall) ?? 0;
-            var ot = ranked(other) ?? 0;
-            var comparison = Math.Sign(diff - ot);
+            var ownRank = ranked(wall) ?? 0;
+            var otherRank = ranked(other) ?? 0;
+            var comparison = Math.Sign(ownRank - otherRank);
             // Tees always cut; at crossings only the wall whose core loses is cut.
             var crossing = join.Kind == JoinKind.T
-                || CoreThrough(bands, sections, comparison, true, side.RunsThrough) == true;
+                || CoreThrough(bands, theirBands, comparison, true, side.RunsThrough) == true;
 
             Cutter At(double value) => new(os + od.Perp * value, od);
 
@@ -171,21 +171,21 @@ public static partial class Walls
                     : new[]
                     {
                         Math.Sign(Vec2.Dot(((os - join.Point).Length > (end - join.Point).Length
-                            ? os : end) - join.Point, to)),
+                            ? os : end) - join.Point, left)),
                     };
                 // A zero sign means the branch lies along this wall, so no side can be chosen.
                 if (sides[0] == 0) continue;
 
-                var elements = sections
+                var elements = theirBands
                     .Where(e => e.To - e.From > 1e-12)
                     .Select(e => (Element: e, Along: new List<(int Connection, double Value)>()))
                     .ToList();
                 // Each layer is cut by every band of the other wall ranked at least as high;
                 // overlapping or touching spans (within 1e-9) merge so one gap is cut per run.
-                foreach (var section in bands)
+                foreach (var layer in bands)
                 {
                     var spans = elements
-                        .Where(x => x.Element.Rank >= section.Rank)
+                        .Where(x => x.Element.Rank >= layer.Rank)
                         .Select(x => (From: x.Element.From, To: x.Element.To))
                         .OrderBy(x => x.From)
                         .ToList();
@@ -200,18 +200,18 @@ public static partial class Walls
                     }
 
                     foreach (var (low, high) in merged)
-                        Cut(section, At(low), At(high));
+                        Cut(layer, At(low), At(high));
                 }
             }
             else
             {
-                foreach (var section in bands)
+                foreach (var layer in bands)
                 {
-                    var v = TeeStop(section, sections, 1);
-                    var w = TeeStop(section, sections, -1);
+                    var v = TeeStop(layer, theirBands, 1);
+                    var w = TeeStop(layer, theirBands, -1);
                     // Cuts only when the stops bound a positive width, so a layer that nothing
                     // outranks keeps no gap.
-                    if (v > w + 1e-9) Cut(section, At(w), At(v));
+                    if (v > w + 1e-9) Cut(layer, At(w), At(v));
                 }
             }
         }

@@ -154,8 +154,8 @@ public static class Roof
         double longest = along.Max(i => Math.Abs(alongX ? Direction(i).X : Direction(i).Y));
         // Edges within 1e-6 of the longest projected length all count as longest. The lowest of
         // these, across the axis, is then taken by its midpoint.
-        var breadth = along.Where(i => Math.Abs(alongX ? Direction(i).X : Direction(i).Y) >= longest - 1e-6).ToList();
-        return breadth.MinBy(i => alongX ? outline[i].Y + Direction(i).Y / 2 : outline[i].X + Direction(i).X / 2);
+        var longestEdges = along.Where(i => Math.Abs(alongX ? Direction(i).X : Direction(i).Y) >= longest - 1e-6).ToList();
+        return longestEdges.MinBy(i => alongX ? outline[i].Y + Direction(i).Y / 2 : outline[i].X + Direction(i).X / 2);
     }
 
     /// <summary>
@@ -167,22 +167,22 @@ public static class Roof
     {
         int n = outline.Count;
         var a = outline[i];
-        var across = (outline[(i + 1) % n] - a).Normalized();
+        var dir = (outline[(i + 1) % n] - a).Normalized();
         // The edge must lie more than 1e-6 away to win, so a collinear edge never counts as
         // across. If none qualifies, the edge itself is returned.
-        int pick = i; double runs = 1e-6;
+        int pick = i; double farthest = 1e-6;
         for (int k = 0; k < n; k++)
         {
             if (k == i) continue;
-            var shape = outline[(k + 1) % n] - outline[k];
+            var edge = outline[(k + 1) % n] - outline[k];
             // Edges of zero length are skipped, as are edges whose direction differs by more than
             // 10° from the reference edge. The cross product of unit vectors is the sine of the
             // angle between them.
-            if (shape.Length < 1e-9 || Math.Abs(Vec2.Cross(across, shape.Normalized())) > Math.Sin(10 * Math.PI / 180)) continue;
+            if (edge.Length < 1e-9 || Math.Abs(Vec2.Cross(dir, edge.Normalized())) > Math.Sin(10 * Math.PI / 180)) continue;
             // The cross product with the unit direction is the perpendicular distance from the
             // edge's line to the other edge's midpoint.
-            double run = Math.Abs(Vec2.Cross(across, outline[k] + shape * 0.5 - a));
-            if (run > runs) { runs = run; pick = k; }
+            double run = Math.Abs(Vec2.Cross(dir, outline[k] + edge * 0.5 - a));
+            if (run > farthest) { farthest = run; pick = k; }
         }
         return pick;
     }
@@ -278,7 +278,7 @@ public static class Roof
         var eaves = EaveOutline(r);
         plan.Add(new PlanItem("overhead", true, eaves));
 
-        string tone = RoofCoverings.MaterialOf(roof, m), colour = RoofCoverings.ColorOf(roof, m, r.Covering);
+        string material = RoofCoverings.MaterialOf(roof, m), colour = RoofCoverings.ColorOf(roof, m, r.Covering);
         if (r.Flat)
         {
             // A flat roof is one stack of the deck and the covering over the
@@ -288,7 +288,7 @@ public static class Roof
             // deck stops, so the two never overlap.
             if (Prism.ExtrudeFootprint(eaves, r.BaseZ, r.StructureDepth, "deck") is { } structure) parts.Add(Deck(structure));
             if (Prism.ExtrudeFootprint(eaves, r.BaseZ + r.StructureDepth, r.Covering.Thickness, "covering") is { } coating)
-                parts.Add(new GeometryPart("Covering", colour, coating, tone, "covering"));
+                parts.Add(new GeometryPart("Covering", colour, coating, material, "covering"));
             return new ElementGeometry(parts, plan, [.. r.Outline.Select(p => new Vec3(p.X, p.Y, r.PlateZ))]);
         }
 
@@ -314,12 +314,12 @@ public static class Roof
 
         // The covering: a band over the structure, holed at the openings.
         var sheet = Band(r, shape, openings, r.StructureDepth, r.Covering.Thickness, "covering");
-        if (sheet.Count > 0) parts.Add(new GeometryPart("Covering", colour, Openings.Combine(sheet, "covering"), tone, "covering"));
+        if (sheet.Count > 0) parts.Add(new GeometryPart("Covering", colour, Openings.Combine(sheet, "covering"), material, "covering"));
 
         // The openings: roof window frames, dormer walls, dormer roofs and
         // glass, each kind gathered into one part.
-        var holes = new List<Solid>();
-        var frames = new List<Solid>();
+        var roofWindows = new List<Solid>();
+        var dormerWalls = new List<Solid>();
         var dormerRoofs = new List<Solid>();
         var glass = new List<Solid>();
         foreach (var opening in openings)
@@ -327,37 +327,37 @@ public static class Roof
             {
                 // A framed window cuts through the battens and the covering only. In an unframed
                 // roof it cuts through the full deck and covering.
-                var (ski, pane, item) = RoofOpenings.WindowGeometry(opening, r.Framed ? r.StructureDepth + r.Covering.Thickness : r.Thickness);
-                holes.AddRange(ski); glass.AddRange(pane); plan.Add(item);
+                var (windowFrames, pane, item) = RoofOpenings.WindowGeometry(opening, r.Framed ? r.StructureDepth + r.Covering.Thickness : r.Thickness);
+                roofWindows.AddRange(windowFrames); glass.AddRange(pane); plan.Add(item);
             }
             else
             {
                 var (walls, roofs, panes, legend) = RoofOpenings.DormerGeometry(opening, r.Covering.Thickness);
-                frames.AddRange(walls); dormerRoofs.AddRange(roofs); glass.AddRange(panes); plan.Add(legend);
+                dormerWalls.AddRange(walls); dormerRoofs.AddRange(roofs); glass.AddRange(panes); plan.Add(legend);
             }
 
-        if (holes.Count > 0) parts.Add(new GeometryPart("Roof windows", "#3c4247", Openings.Combine(holes, "roof-windows"), null, "roof-windows"));
-        if (frames.Count > 0) parts.Add(new GeometryPart("Dormer walls", "#ece8df", Openings.Combine(frames, "dormer-walls"), null, "dormer-walls"));
-        if (dormerRoofs.Count > 0) parts.Add(new GeometryPart("Dormer roofs", colour, Openings.Combine(dormerRoofs, "dormer-roofs"), tone, "dormer-roofs"));
+        if (roofWindows.Count > 0) parts.Add(new GeometryPart("Roof windows", "#3c4247", Openings.Combine(roofWindows, "roof-windows"), null, "roof-windows"));
+        if (dormerWalls.Count > 0) parts.Add(new GeometryPart("Dormer walls", "#ece8df", Openings.Combine(dormerWalls, "dormer-walls"), null, "dormer-walls"));
+        if (dormerRoofs.Count > 0) parts.Add(new GeometryPart("Dormer roofs", colour, Openings.Combine(dormerRoofs, "dormer-roofs"), material, "dormer-roofs"));
         if (glass.Count > 0) parts.Add(new GeometryPart("Glass", "#9cc7e6", Openings.Combine(glass, "glass"), null, "glass"));
 
         // The structure: each rafter and each truss member its own part, named
         // by its job and section, and numbered within its role.
         var counts = new Dictionary<string, int>();
-        foreach (var m2 in RoofParts.Framing(r, shape, openings))
+        foreach (var member in RoofParts.Framing(r, shape, openings))
         {
             // Members with no body are skipped and do not take a number.
-            if (m2.Body(m2.Role) is not { } body) continue;
+            if (member.Body(member.Role) is not { } body) continue;
             // Truss members carry their truss number, counted from 1, in the key. Each truss's
             // roles are then numbered on their own.
-            string role = m2.Truss >= 0 ? $"truss:{m2.Truss + 1}:{m2.Role}" : "timber:" + m2.Role;
+            string role = member.Truss >= 0 ? $"truss:{member.Truss + 1}:{member.Role}" : "timber:" + member.Role;
             counts[role] = counts.GetValueOrDefault(role) + 1;
             int n = counts[role];
-            parts.Add(new GeometryPart($"{RoofParts.RoleLabel(m2.Role)} {TimberSection(m2)}", "#b98a5a", body, null, $"{role}:{n}")
+            parts.Add(new GeometryPart($"{RoofParts.RoleLabel(member.Role)} {TimberSection(member)}", "#b98a5a", body, null, $"{role}:{n}")
             {
                 PropertySet = "Zensaren_Timber",
-                Properties = [("Role", RoofParts.RoleLabel(m2.Role)), ("Section", TimberSection(m2)),
-                              ("Grade", r.Grade), ("Length", Math.Round(m2.Length, 3).ToString(CultureInfo.InvariantCulture))]
+                Properties = [("Role", RoofParts.RoleLabel(member.Role)), ("Section", TimberSection(member)),
+                              ("Grade", r.Grade), ("Length", Math.Round(member.Length, 3).ToString(CultureInfo.InvariantCulture))]
             });
         }
         string metal = MetalColor(roof);
@@ -408,7 +408,7 @@ public static class Roof
     /// </summary>
     private static List<Solid> Band(Resolved r, RoofShape shape, IReadOnlyList<RoofOpenings.Placed> openings, double from, double depth, string tag)
     {
-        var bowl = new List<Solid>();
+        var solids = new List<Solid>();
         if (r.Barrel)
         {
             if (shape.Arc is { } arc)
@@ -418,9 +418,9 @@ public static class Roof
                     // first layer lies exactly on the solved surface.
                     var upper = from == 0 ? plane.Points : [.. plane.Points.Select(q => arc.Out(q, from))];
                     if (Shell([.. upper], [.. plane.Points.Select(q => arc.Out(q, from + depth))], tag) is { } vault)
-                        bowl.Add(vault);
+                        solids.Add(vault);
                 }
-            return bowl;
+            return solids;
         }
         for (int i = 0; i < shape.Planes.Count; i++)
         {
@@ -432,9 +432,9 @@ public static class Roof
             // The extrusion is vertical, so the band's thickness square to the plane is depth. Its
             // vertical height is scaled by the same 1/cos factor.
             if (Prism.Extrude(plane.Points.Select(q => q with { Z = q.Z + below }).ToArray(), holes,
-                    new Vec3(0, 0, depth / Math.Cos(plane.Pitch * Math.PI / 180)), tag) is { } band) bowl.Add(band);
+                    new Vec3(0, 0, depth / Math.Cos(plane.Pitch * Math.PI / 180)), tag) is { } band) solids.Add(band);
         }
-        return bowl;
+        return solids;
     }
 
     /// <summary>
@@ -507,8 +507,8 @@ public static class Roof
 
         if (!r.Framed)
         {
-            var allDeck = DeckSet(roof, r, m, files[0].Value, files[1].Value, geometry);
-            if (allDeck is not null) yield return allDeck;
+            var deckSet = DeckSet(roof, r, m, files[0].Value, files[1].Value, geometry);
+            if (deckSet is not null) yield return deckSet;
         }
         var dormerSet = DormerSet(roof, r, m, openings);
         if (dormerSet is not null) yield return dormerSet;
@@ -558,7 +558,7 @@ public static class Roof
             var built = geometry?.Parts.Where(p => p.Key?.StartsWith("downpipe:") ?? false).Select(Drainage.BuiltLength).ToList();
             // Built lengths are matched to free outlets by their order. Any outlet past the end of
             // the built list, or with no length, is traced again.
-            var putasideIds = all.Where(x => x.Item3 is null).Select((x, k) => built is not null && k < built.Count
+            var downpipeLengths = all.Where(x => x.Item3 is null).Select((x, k) => built is not null && k < built.Count
                 && built[k] is { } got ? got
                 : Drainage.LengthOf(Drainage.Chain(
                     Drainage.OutletAt(gutters[x.Item1], x.Item2, all.Where(y => y.Item1 == x.Item1).Select(y => y.Item2).ToList(), spec), gutters[x.Item1].Out,
@@ -569,10 +569,10 @@ public static class Roof
             };
             // Every gutter run counts two end caps, one at each end.
             if (spec.Ends) q.Add(new("GutterEndCount", gutters.Count * 2, "COUNT", "Gutter end caps"));
-            if (putasideIds.Count > 0)
+            if (downpipeLengths.Count > 0)
             {
-                q.Add(new("DownpipeCount", putasideIds.Count, "COUNT", "Downpipes"));
-                q.Add(new("DownpipeLength", putasideIds.Sum(), "LENGTH", "Downpipe Ø100"));
+                q.Add(new("DownpipeCount", downpipeLengths.Count, "COUNT", "Downpipes"));
+                q.Add(new("DownpipeLength", downpipeLengths.Sum(), "LENGTH", "Downpipe Ø100"));
             }
             yield return new QuantitySet("Zensaren_RoofDrainageQuantities", q, "drainage", "Gutters and downpipes");
         }

@@ -5,7 +5,7 @@ using Zensaren.Package;
 namespace Zensaren.Platform.Cde;
 
 /// <summary>The bytes of the session's issued files: those the project file it came from keeps, and those
-/// issued since, held until the project is saved (002's issue store).</summary>
+/// issued since, held until the project is saved (Zensaren.Package's issue store).</summary>
 public sealed class IssueStore
 {
     public PackageIssues Files { get; set; } = PackageIssues.Empty();

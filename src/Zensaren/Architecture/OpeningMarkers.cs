@@ -66,7 +66,7 @@ public static class OpeningMarkers
         var style = Standards.TextOf(c.Book, tag.Str("textStyle") ?? type.TextStyle);
         var color = style.Color ?? "#000000";
         var mark = new ViewMark(tag.Id);
-        mark.Line(outerStart, outerEnd, "TAG", Pens.Default.Item4, color);
+        mark.Line(outerStart, outerEnd, "TAG", Pens.Default.Overhead, color);
         var values = new Dictionary<string, string>
         {
             ["width"] = TagText.Length(p.Spec?.Width ?? p.Width, type.Unit, c.Book.Units),

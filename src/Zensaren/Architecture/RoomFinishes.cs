@@ -172,7 +172,7 @@ public static partial class RoomFinishes
     /// <summary>Holes of the slabs level with the floor whose centre lies in the room.</summary>
     private static List<IReadOnlyList<Vec2>> FloorHoles(IModelView m, Rooms.Outline o, double level) =>
         m.OfClass("IfcSlab").Where(s => Math.Abs(Slabs.Top(m, s) - level) < 0.6)
-            .SelectMany(s => Slabs.Holes(m, s.Id)).Select(h => h.Item2)
+            .SelectMany(s => Slabs.Holes(m, s.Id)).Select(h => h.Contour)
             .Where(h => o.Holds(Centre(h))).ToList();
 
     /// <summary>The nearest slab overhead at the room's stamp point, with the level of its

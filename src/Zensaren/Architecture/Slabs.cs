@@ -113,7 +113,7 @@ public static class Slabs
         if (rises == null)
             return (what == "A floor"
                 ? CheckContour(points).ToList()
-                : ArcOutline.Check(points, null, what).Item1.ToList(), null);
+                : ArcOutline.Check(points, null, what).Built.ToList(), null);
         return ArcOutline.Check(points, rises, what);
     }
 
@@ -290,7 +290,7 @@ public static class Slabs
                 // A wall solid only cuts the parts it overlaps in height by more than 1e-6, which
                 // keeps one touching a layer at a face from cutting it.
                 var cutters = taken.Where(x => bounds is { } pb && Measure.Bounds(x) is { } xb
-                    && xb.Item1.Z < pb.Item2.Z - 1e-6 && xb.Item2.Z > pb.Item1.Z + 1e-6).ToList();
+                    && xb.Low.Z < pb.High.Z - 1e-6 && xb.High.Z > pb.Low.Z + 1e-6).ToList();
                 if (cutters.Count == 0) return p;
                 try
                 {
@@ -415,8 +415,8 @@ public static class Slabs
         var section = Section(m, slab);
         if (pts.Count < 3 || section.Count == 0) return null;
         double top = Top(m, slab);
-        double z0 = top + section.Min(b => b.Item1) - 0.05;
-        double z1 = top + section.Max(b => b.Item2) + 0.05;
+        double z0 = top + section.Min(b => b.From) - 0.05;
+        double z1 = top + section.Max(b => b.To) + 0.05;
         return Prism.ExtrudeFootprint(pts, z0, z1 - z0, "opening");
     }
 
@@ -471,9 +471,9 @@ public static class Slabs
         var section = Section(m, slab);
         // The envelope takes the floor's contour with its arcs and ellipses but leaves out
         // openings and extents.
-        double top = Top(m, slab), bottom = section.Min(b => b.Item1);
+        double top = Top(m, slab), bottom = section.Min(b => b.From);
         return Prism.ExtrudeFootprint(c, OutlineHoles.Built(slab), top + bottom,
-            section.Max(b => b.Item2) - bottom, "slab");
+            section.Max(b => b.To) - bottom, "slab");
     }
 
     /// <summary>The area of a layer without thickness: that of the nearest layer with thickness on
@@ -505,7 +505,7 @@ public static class Slabs
         double area = Area(slab) - OutlineHoles.Area(slab);
         var section = Section(m, slab);
         // Width is the whole section's depth, so a 20, 50 and 150 mm set gives 0.22.
-        double width = section.Max(b => b.Item2) - section.Min(b => b.Item1);
+        double width = section.Max(b => b.To) - section.Min(b => b.From);
         // A framed floor reports the framing's own quantities first.
         if (BeamBlock.Of(m, slab) is { } framed)
             foreach (var set in BeamBlock.Quantities(framed, g, m, area * width))

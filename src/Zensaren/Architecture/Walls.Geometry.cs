@@ -69,7 +69,7 @@ public static partial class Walls
                                                                         yMax - yMin), m, services);
         // The built height is the taller of the wall's own height and the roof profile's highest
         // point; above the wall height the core gets a gable part.
-        var built = roofTop is null ? height : Math.Max(height, roofTop.Max(p => p.Item2));
+        var built = roofTop is null ? height : Math.Max(height, roofTop.Max(p => p.H));
         var placed = Openings.PlacedOn(m, wall.Id);
         var frame = new Openings.WallFrame(start, dir, left, z, yMin, yMax);
         var cutters = placed.SelectMany(c => Openings.OverlapCutters(m, c))
@@ -131,7 +131,7 @@ public static partial class Walls
             if (booleans is null || cutters.Count == 0) return part;
             try
             {
-                return booleans.Difference(part.Solid, cutters.Select(c => c.Item2).ToList(), part.Solid.Tag) is { } cut
+                return booleans.Difference(part.Solid, cutters.Select(c => c.Solid).ToList(), part.Solid.Tag) is { } cut
                     ? part with { Solid = cut }
                     : part;
             }
@@ -232,7 +232,7 @@ public static partial class Walls
                 parts = parts.Select(p =>
                 {
                     if (Measure.Bounds(p.Solid) is not { } pb) return p;
-                    var bottom = pb.Item1.Z;
+                    var bottom = pb.Low.Z;
                     if (!aboveBy.TryGetValue(bottom, out var above))
                     {
                         // The profile is measured from the wall's own start, not the trimmed one.
@@ -276,11 +276,11 @@ public static partial class Walls
             // and touches it at the matching face: the part's bottom for a downward extension, its
             // top for an upward one.
             var matching = parts.FindIndex(p => p.Key == piece.Key && p.Material == piece.Material &&
-                Measure.Bounds(p.Solid) is { } pb && pb.Item1.X < box.Item2.X - 1e-6 &&
-                pb.Item2.X > box.Item1.X + 1e-6 && pb.Item1.Y < box.Item2.Y - 1e-6 &&
-                pb.Item2.Y > box.Item1.Y + 1e-6 && (ext.Down
-                    ? Math.Abs(pb.Item1.Z - box.Item2.Z) < 1e-6
-                    : Math.Abs(pb.Item2.Z - box.Item1.Z) < 1e-6));
+                Measure.Bounds(p.Solid) is { } pb && pb.Low.X < box.High.X - 1e-6 &&
+                pb.High.X > box.Low.X + 1e-6 && pb.Low.Y < box.High.Y - 1e-6 &&
+                pb.High.Y > box.Low.Y + 1e-6 && (ext.Down
+                    ? Math.Abs(pb.Low.Z - box.High.Z) < 1e-6
+                    : Math.Abs(pb.High.Z - box.Low.Z) < 1e-6));
             Solid? joined = null;
             if (matching >= 0 && booleans is not null)
                 try

@@ -100,7 +100,7 @@ public static partial class Walls
             var volume = part.Sum(p => Measure.Volume(p.Solid));
             var boxes = part.Select(p => Measure.Bounds(p.Solid)!.Value).ToList();
             // Depth spans the lowest to highest Z over all pieces of one member, not per piece.
-            var depth = boxes.Max(b => b.Item2.Z) - boxes.Min(b => b.Item1.Z);
+            var depth = boxes.Max(b => b.High.Z) - boxes.Min(b => b.Low.Z);
             // Run length is volume over depth times the summed cross widths, so it is zero when
             // depth or volume is not positive; the 1e-9 floor keeps a zero width from dividing by
             // zero.

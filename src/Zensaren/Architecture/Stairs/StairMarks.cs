@@ -47,8 +47,8 @@ public static class StairMarks
             var plan = StairPlan.Of(r, cutRelative, ps.AboveCut, ps.Break, 3 * c.Mm);
             if (!cut)
             {
-                var outline = pens.Of(stair, "projection", filter?.Item2);
-                var above = pens.Of(stair, "overhead", filter?.Item2);
+                var outline = pens.Of(stair, "projection", filter?.Color);
+                var above = pens.Of(stair, "overhead", filter?.Color);
                 foreach (StairPlanLine run in plan.Lines.Concat(plan.Walk))
                 {
                     var (width, color, dash) = run.Above ? above : outline;
@@ -75,7 +75,7 @@ public static class StairMarks
                     if (!cut && ps.AboveCut == "hidden" && cutRelative is { } n && number * r.RiserHeight > n + 1e-9) continue;
                     Vec2 at = ToView(spot);
                     mark.Polyline(ViewMark.Circle(at, radius, 20), true, "STAIR-NUMBERS",
-                        Pens.Default.Item4, textColor, null);
+                        Pens.Default.Overhead, textColor, null);
                     mark.Text(new PenText(at, number.ToString(CultureInfo.InvariantCulture), size, 0, "middle", "middle", false, style.Font), textColor);
                 }
             }
@@ -97,8 +97,8 @@ public static class StairMarks
             foreach (string side in cut ? [] : new[] { "left", "right" })
             {
                 var rail = new ViewMark(StairBuilder.RailingId(stair.Id, side));
-                (double width, string color, double[] dash) railOutline = pens.Of(stair, "projection", filter?.Item2);
-                (double width, string color, double[] dash) railAbove = pens.Of(stair, "overhead", filter?.Item2);
+                (double width, string color, double[] dash) railOutline = pens.Of(stair, "projection", filter?.Color);
+                (double width, string color, double[] dash) railAbove = pens.Of(stair, "overhead", filter?.Color);
                 foreach (var run in StairBuilder.RailingLines(m, stair, side))
                     for (int i = 0; i + 1 < run.Count; i++)
                     {

@@ -480,9 +480,9 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
             {
                 // A site plan that highlights the parcel draws it red at twice the pen width.
                 if (SitePlans.Of(c.View) != null && SitePlans.Highlight(c.View))
-                    m.Polyline(outline, true, "PARCEL", Pens.Default.Item1 * 2, "#c62828", [6, 2, 1, 2]);
+                    m.Polyline(outline, true, "PARCEL", Pens.Default.Cut * 2, "#c62828", [6, 2, 1, 2]);
                 else
-                    m.Polyline(outline, true, "PARCEL", Pens.Default.Item1, "#6b4e2e", [6, 2, 1, 2]);
+                    m.Polyline(outline, true, "PARCEL", Pens.Default.Cut, "#6b4e2e", [6, 2, 1, 2]);
                 var centre = new Vec2(outline.Average(p => p.X), outline.Average(p => p.Y));
                 m.Text(new PenText(centre, $"S = {Zensaren.Platform.ArcOutline.AreaOf(e, "parcel", "parcelArcs"):0.0} m²",
                     text.Height, 0, "middle", "middle", true, text.Font), "#6b4e2e");

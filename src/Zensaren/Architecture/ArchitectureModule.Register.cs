@@ -255,7 +255,7 @@ public sealed partial class ArchitectureModule
                 var c = (JsonObject)o.DeepClone();
                 c["id"] ??= $"o{i + 1}";
                 c["kind"] ??= "window";
-                return (JsonNode)c;
+                return c;
             }).ToArray();
             if (written.Length == 0) { var none = next.CloneAttrs(); none.Remove("openings"); next = next.With(attrs: none); }
             ctx.Replace(next);

@@ -36,7 +36,7 @@ public static class LayerExtents
             var o = new JsonObject { ["layer"] = x.Layer, ["edge"] = x.Edge, ["offset"] = x.Offset };
             if (x.Index is { } i) o["index"] = i;
             if (x.Cuts) o["cuts"] = true;
-            return (JsonNode)o;
+            return o;
         })]);
 
     /// <summary>Per-edge extents carried to the edge of the new outline that runs between the same

@@ -78,7 +78,7 @@ public static class Slabs
         return (points, built);
     }
     public static JsonArray ContourJson(IEnumerable<Vec2> pts) =>
-        new(pts.Select(p => (JsonNode)new JsonArray { (JsonNode)p.X, p.Y }).ToArray());
+        new(pts.Select(p => new JsonArray { (JsonNode)p.X, p.Y }).ToArray());
     /// <summary>Writes the corners as the contour and the rises as the arcs.</summary>
     public static void SetOutline(JsonObject attrs, IReadOnlyList<Vec2> corners, IReadOnlyList<double> rises)
     {

@@ -37,7 +37,7 @@ public static class WallTops
 
     /// The profile as the stored JSON array form ([[x, h], ...], rounded to 1e-6).
     public static JsonArray ProfileJson(IEnumerable<(double X, double H)> p) =>
-        new(p.Select(q => (JsonNode)new JsonArray((JsonNode)Math.Round(q.X, 6), (JsonNode)Math.Round(q.H, 6))).ToArray());
+        new(p.Select(q => new JsonArray(Math.Round(q.X, 6), Math.Round(q.H, 6))).ToArray());
 
     /// The imported wall's own profile (stored as wall-local x, so the shift to the axis frame is -start),
     /// or null where absent, malformed, or on an arc.

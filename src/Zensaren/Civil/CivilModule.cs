@@ -182,7 +182,7 @@ public sealed class CivilModule : IZensarenModule, IViewAnnotations
         r.Service<IOutlinePieces>(new ParcelPieces());
         r.Catalog("plants", Plantings.SpeciesJson(Plantings.Catalog));
         r.Catalog("entourage", new JsonArray(Entourage.Kinds.Select(k =>
-            (JsonNode)new JsonObject { ["key"] = k.Key, ["label"] = k.Label, ["category"] = k.Category, ["height"] = k.Height, ["color"] = k.Color }).ToArray()));
+            new JsonObject { ["key"] = k.Key, ["label"] = k.Label, ["category"] = k.Category, ["height"] = k.Height, ["color"] = k.Color }).ToArray()));
         r.Catalog("sculptKinds", new JsonArray(
             SculptDab.Kinds.Select(k => (JsonNode?)k).ToArray()));
         SiteCommands.Register(r);

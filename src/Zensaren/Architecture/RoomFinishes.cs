@@ -188,7 +188,7 @@ public static partial class RoomFinishes
             var contour = Slabs.Contour(s);
             if (contour.Count < 3 || !Polygon2.Contains(contour, at)) continue;
             // The underside is the slab's top plus its lowest section offset.
-            var bottom = Slabs.Top(m, s) + Slabs.Section(m, s).Min(b => b.Item1);
+            var bottom = Slabs.Top(m, s) + Slabs.Section(m, s).Min(b => b.From);
             // Slabs within 1 above the room's level are taken as the floor, not a ceiling.
             if (bottom <= level + 1) continue;         // not overhead
             if (hit == null || bottom < hit.Value.Item2) hit = (s, bottom);
@@ -202,7 +202,7 @@ public static partial class RoomFinishes
     private static (double Top, List<IReadOnlyList<Vec2>> Holes) Ceiling(IModelView m, Entity room, Rooms.Outline o, double level)
     {
         if (SlabAbove(m, room, o, level) is { } slab)
-            return (slab.Top, Slabs.Holes(m, slab.Slab.Id).Select(h => h.Item2).Where(h => o.Holds(Centre(h))).ToList());
+            return (slab.Top, Slabs.Holes(m, slab.Slab.Id).Select(h => h.Contour).Where(h => o.Holds(Centre(h))).ToList());
         return (level + Rooms.HeightOf(room, m), []);
     }
 

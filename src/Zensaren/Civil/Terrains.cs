@@ -374,7 +374,7 @@ public static class Terrains
                     // 0.5 and 5, 2.5 and 5.0 are major and 3.0 is not.
                     bool major = Math.Abs(level / interval / majorEvery - Math.Round(level / interval / majorEvery)) < 1e-6;
                     foreach (var chain in Chain([.. t.Contour(level)
-                        .SelectMany(s => Outside(s.Item1, s.Item2, pads.Select(x => (x.Outline, x.Holes))))]))
+                        .SelectMany(s => Outside(s.A, s.B, pads.Select(x => (x.Outline, x.Holes))))]))
                         items.Add(new(major ? "contourMajor" : "contour", false, chain));
                 }
         }

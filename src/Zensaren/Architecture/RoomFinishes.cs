@@ -34,7 +34,7 @@ public static partial class RoomFinishes
         r.Catalog("roomFinishes", new System.Text.Json.Nodes.JsonObject
         {
             ["spec"] = RoomFinishSpec.Default("Room finish").ToJson(),
-            ["library"] = new System.Text.Json.Nodes.JsonArray(RoomFinishSpec.Library.Select(s => (System.Text.Json.Nodes.JsonNode)s.ToJson()).ToArray()),
+            ["library"] = new System.Text.Json.Nodes.JsonArray(RoomFinishSpec.Library.Select(s => s.ToJson()).ToArray()),
         });
 
         r.Command("createRoomFinishType", "New room finish", (ctx, a) =>

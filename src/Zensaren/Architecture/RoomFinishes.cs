@@ -574,10 +574,10 @@ public static partial class RoomFinishes
             var bottom = soffit;                                // layers stack downward from the soffit
             for (var j = 0; j < ceilingLayers.Count; j++)
             {
-                var el = ceilingLayers[j];
-                if (el.Thickness > 0) Add(el.Material, el.Material, Slab(outer, holes, bottom - el.Thickness, el.Thickness, "ceiling"), $"ceiling:{j}");
-                rows.Add((j, el.Material, el.Thickness, o.GrossArea, -1));
-                bottom -= el.Thickness;
+                var cl = ceilingLayers[j];
+                if (cl.Thickness > 0) Add(cl.Material, cl.Material, Slab(outer, holes, bottom - cl.Thickness, cl.Thickness, "ceiling"), $"ceiling:{j}");
+                rows.Add((j, cl.Material, cl.Thickness, o.GrossArea, -1));
+                bottom -= cl.Thickness;
             }
         }
 
@@ -620,8 +620,8 @@ public static partial class RoomFinishes
                     if (z0 >= height - 1e-9) break;
                     var top = Math.Min(height, z0 + piece.Height);
                     var thick = piece.Thickness ?? wl.Thickness;
-                    var worn = thick > 0;
-                    if (piece.Material.Length > 0 && top - z0 > 1e-9 && worn)
+                    var hasThickness = thick > 0;
+                    if (piece.Material.Length > 0 && top - z0 > 1e-9 && hasThickness)
                         foreach (var slab in WallSlabs(depth, depth + thick, z0, top - z0))
                         {
                             // Records the uncut band volume before the openings are subtracted;
@@ -645,7 +645,7 @@ public static partial class RoomFinishes
                         // height, recorded as a separate row with Uncut 0 so the sum of Uncut
                         // stays the band volumes.
                         rows.Add((j, piece.Material, thick, o.NetPerimeter * (top - z0), 0));
-                        foreach (var lining in worn ? linings : [])
+                        foreach (var lining in hasThickness ? linings : [])
                             foreach (var box in lining.Boxes(depth, depth + thick, z0, top, top >= height - 1e-9))
                             {
                                 Add(piece.Material, piece.Material, box, $"walls:{j}");

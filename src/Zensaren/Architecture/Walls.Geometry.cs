@@ -91,7 +91,7 @@ public static partial class Walls
             "Openings need the boolean library (manifold), missing here: the wall is drawn uncut.");
         // The same shift as for through-openings, applied to the linings of the wall's own
         // openings below.
-        var shift2 = Vec2.Dot(start - Start(wall), dir);
+        var shift = Vec2.Dot(start - Start(wall), dir);
         var lintelBoxes = new List<(Lintel, int, Solid)>();
         foreach (var item in LintelJoins.Resolve(wall, LintelPieces(wall, m, services, through), m, services,
                                                  out _))
@@ -115,7 +115,7 @@ public static partial class Walls
 
         var bounds = LayerSets.BandsOf(m, wall.Id);
         var gaps = placed.Concat(through)
-            .Where(Openings.RoughRequested).Select(Openings.Band).Select(g => (g.Item1 - shift2, g.Item2 - shift2))
+            .Where(Openings.RoughRequested).Select(Openings.Band).Select(g => (g.Item1 - shift, g.Item2 - shift))
             .OrderBy(g => g.Item1).ToList();
 
         // A point on the wall, along its axis and across it.
@@ -322,7 +322,7 @@ public static partial class Walls
 
         // The linings of the wall's own openings.
         foreach (var o in placed)
-            if (BareOpenings.Lining(m, o, frame, o.Along - shift2) is { } lining) parts.Add(lining);
+            if (BareOpenings.Lining(m, o, frame, o.Along - shift) is { } lining) parts.Add(lining);
         // Layer-extent cuts run last, after linings and lintels are in the part list.
         parts = LayerExtents.CutBy(wall, m, services, parts, problems);
         return new ElementGeometry(parts, plan, [new Vec3(start.X, start.Y, z), new Vec3(end.X, end.Y, z)],

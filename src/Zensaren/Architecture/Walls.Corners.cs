@@ -176,17 +176,17 @@ public static partial class Walls
                 // A zero sign means the branch lies along this wall, so no side can be chosen.
                 if (sides[0] == 0) continue;
 
-                var elements = theirBands
+                var thickBands = theirBands
                     .Where(e => e.To - e.From > 1e-12)
-                    .Select(e => (Element: e, Along: new List<(int Connection, double Value)>()))
+                    .Select(e => (Band: e, Along: new List<(int Connection, double Value)>()))
                     .ToList();
                 // Each layer is cut by every band of the other wall ranked at least as high;
                 // overlapping or touching spans (within 1e-9) merge so one gap is cut per run.
                 foreach (var layer in bands)
                 {
-                    var spans = elements
-                        .Where(x => x.Element.Rank >= layer.Rank)
-                        .Select(x => (From: x.Element.From, To: x.Element.To))
+                    var spans = thickBands
+                        .Where(x => x.Band.Rank >= layer.Rank)
+                        .Select(x => (From: x.Band.From, To: x.Band.To))
                         .OrderBy(x => x.From)
                         .ToList();
 

@@ -43,7 +43,7 @@ public static partial class Walls
 
     /// <summary>Plan cut height relative to the wall's base: 1.2 above its level, less the wall's base offset.</summary>
     private static double PlanCutAbove(IModelView m, Entity wall) =>
-        1.2 - wall.Num("baseOffset");
+        Views.DefaultCut - wall.Num("baseOffset");
     /// <summary>Clip a profile to the slab between <c>from</c> and <c>to</c>, measured along <c>dir</c> from <c>origin</c>.</summary>
     private static List<Vec2> ClipX(IReadOnlyList<Vec2> poly, Vec2 origin, Vec2 dir, double from, double to)
     {

@@ -156,7 +156,7 @@ public static class StairMarks
         IReadOnlyList<Vec2[]> paths)
     {
         double off = radius + gap;
-        bool right = StairPlan.NumbersOnLeft(r);
+        bool onLeft = StairPlan.NumbersOnLeft(r);
         var spots = new List<(Vec2, int)>();
         foreach (var (spot, number) in StepCentres(r))
         {
@@ -167,7 +167,7 @@ public static class StairMarks
                 // For split stairs the side comes from which side of the first flight's start this
                 // flight starts on, so numbers face outward; a flight in line with the first one
                 // uses the negated Left, the same as any flight on the first one's line.
-                Vec2 side = r.Spec.Shape != "split" ? (right ? fl.Left : fl.Left * -1)
+                Vec2 side = r.Spec.Shape != "split" ? (onLeft ? fl.Left : fl.Left * -1)
                     : Vec2.Dot(fl.Start - r.Flights[0].Start, fl.Left) is var d && Math.Abs(d) > 1e-6
                         ? (d > 0 ? fl.Left : fl.Left * -1) : fl.Left * -1;
                 at = spot + side * off;

@@ -18,7 +18,7 @@ public static class StairMarks
     {
         if (c.Kind != "plan") yield break;
         var m = c.Model; string storeyId = c.View.Str("storeyId");
-        var hidden = ((System.Text.Json.Nodes.JsonNode?)c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
+        var hidden = (c.View.Attrs["hiddenElements"] as System.Text.Json.Nodes.JsonArray)
             ?.Select(x => (string?)x).OfType<string>().ToHashSet() ?? new();
         var graphics = VisibilityGraphics.Of(m, c.View);
         bool Shown(Entity s) => !hidden.Contains(s.Id) && !graphics.Hides(s) && Spatial.StoreyOf(m, s.Id)?.Id == storeyId;

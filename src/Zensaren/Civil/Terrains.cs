@@ -266,14 +266,14 @@ public static class Terrains
                     {
                         // What has to come out of the ground and what has to be fetched to bring it up to the
                         // platform. A pad over an uneven site needs both somewhere, never one against the other.
-                        Solid? void_ = level < topZ ? Prism.ExtrudeFootprint(outline, holes, level, topZ - level, "cut") : null;
+                        Solid? removed = level < topZ ? Prism.ExtrudeFootprint(outline, holes, level, topZ - level, "cut") : null;
                         Solid? added = level > baseZ
                             ? Prism.ExtrudeFootprint(outline, holes, baseZ, level - baseZ, "fill")
                             : null;
 
                         // Measured against the body as it stands before this pad changes it. Later
                         // pads see the changes of earlier ones.
-                        double cut = void_ is not null && booleans.Intersection(body, void_) is { } dug ? Measure.Volume(dug) : 0;
+                        double cut = removed is not null && booleans.Intersection(body, removed) is { } dug ? Measure.Volume(dug) : 0;
                         // The whole of the added prism minus the part of it the ground already fills.
                         double fill = 0;
                         if (added is not null)
@@ -286,7 +286,7 @@ public static class Terrains
 
                         // When the boolean call returns null, the body from before that step is
                         // kept.
-                        if (void_ is not null) body = booleans.Difference(body, [void_], "terrain") ?? body;
+                        if (removed is not null) body = booleans.Difference(body, [removed], "terrain") ?? body;
                         // A fill too small to matter is not unioned, which spares a boolean call.
                         if (added is not null && fill > 1e-9) body = booleans.Union([body, added], "terrain") ?? body;
                         works.Add(new(pad.Id, cut, fill));

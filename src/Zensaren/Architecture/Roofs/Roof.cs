@@ -181,8 +181,8 @@ public static class Roof
             if (edge.Length < 1e-9 || Math.Abs(Vec2.Cross(dir, edge.Normalized())) > Math.Sin(10 * Math.PI / 180)) continue;
             // The cross product with the unit direction is the perpendicular distance from the
             // edge's line to the other edge's midpoint.
-            double run = Math.Abs(Vec2.Cross(dir, outline[k] + edge * 0.5 - a));
-            if (run > farthest) { farthest = run; pick = k; }
+            double distance = Math.Abs(Vec2.Cross(dir, outline[k] + edge * 0.5 - a));
+            if (distance > farthest) { farthest = distance; pick = k; }
         }
         return pick;
     }

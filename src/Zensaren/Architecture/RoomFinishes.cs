@@ -339,12 +339,12 @@ public static partial class RoomFinishes
         foreach (var layer in spec.Walls ?? [])
         {
             // A layer without parts counts as one full-height part of its own material.
-            var t = layer.Parts is { Count: > 0 } ? layer.Parts[0] : new FinishPart(layer.Material, double.PositiveInfinity);
-            var h = t.Thickness ?? layer.Thickness;
+            var piece = layer.Parts is { Count: > 0 } ? layer.Parts[0] : new FinishPart(layer.Material, double.PositiveInfinity);
+            var thick = piece.Thickness ?? layer.Thickness;
             // Only a first part with a material and a thickness counts, so an empty or zero-thick
             // lowest part does not push the face out.
-            if (t.Material.Length > 0 && h > 0)
-                reach = Math.Max(reach, face + h);
+            if (piece.Material.Length > 0 && thick > 0)
+                reach = Math.Max(reach, face + thick);
             face += layer.Thickness;
         }
 

@@ -114,7 +114,7 @@ public sealed class SolidBooleans : ISolidBooleans
 
     private static void Split(Plane plane, Poly poly, List<Poly> coFront, List<Poly> coBack, List<Poly> front, List<Poly> back)
     {
-        int kind = 0;
+        int kind = Coplanar;
         var types = new int[poly.Verts.Count];
         for (int i = 0; i < poly.Verts.Count; i++)
         {

@@ -61,7 +61,7 @@ public static class SnappyCodec
                     at += 2;
                     break;
                 default:                       // copy, a 4-byte offset
-                    Copy((tag >> 2) + 1, src[at] | src[at + 1] << 8 | src[at + 2] << 16 | (int)(src[at + 3] << 24));
+                    Copy((tag >> 2) + 1, src[at] | src[at + 1] << 8 | src[at + 2] << 16 | src[at + 3] << 24);
                     at += 4;
                     break;
             }

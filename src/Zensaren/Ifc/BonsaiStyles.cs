@@ -49,8 +49,8 @@ public static class BonsaiStyles
 		LineStyles.Resolver? lines = LineStyles.For(project?.Attrs["objectStyles"] as System.Text.Json.Nodes.JsonObject,
 			null, null, penTable, Scale, null);
 		StyleBook book = DraftingResources.Book(m);
-		(double cutPen, double thin, double presented, double flush, _) = Pens.Default;
-		Patterns patterns = new(DraftingResources.Patterns(m), flush);
+		(double cutPen, double seen, double hidden, double overhead, _) = Pens.Default;
+		Patterns patterns = new(DraftingResources.Patterns(m), overhead);
 
 		// The shared sheet: what the CSS has that doesn't vary by object.
 		StringBuilder css = new();
@@ -60,17 +60,17 @@ public static class BonsaiStyles
 			"   and cut, projection or surface; the hatches are in the patterns file beside this one (url(#id)). */\n\n");
 		css.Append("* { stroke-linecap: round; stroke-linejoin: round; }\n");
 		css.Append($".cut {{ fill: white; stroke: black; stroke-width: {N(cutPen)}; fill-rule: evenodd; }}\n");
-		css.Append($".projection {{ fill: white; stroke: black; stroke-width: {N(thin)}; }}\n");
+		css.Append($".projection {{ fill: white; stroke: black; stroke-width: {N(seen)}; }}\n");
 		css.Append(".surface { fill: white; stroke: none; }\n");
-		css.Append($"path.outline {{ stroke-width: {N(thin)}; }}\npath.boundary {{ stroke-width: {N(thin)}; }}\npath.crease {{ stroke-width: {N(presented)}; }}\n");
-		css.Append($"path.sharp {{ stroke-width: {N(presented)}; }}\npath.flush {{ stroke-width: {N(flush)}; }}\n");
-		css.Append($".IfcAnnotation {{ fill: none; stroke: black; stroke-width: {N(thin)}; }}\n");
+		css.Append($"path.outline {{ stroke-width: {N(seen)}; }}\npath.boundary {{ stroke-width: {N(seen)}; }}\npath.crease {{ stroke-width: {N(hidden)}; }}\n");
+		css.Append($"path.sharp {{ stroke-width: {N(hidden)}; }}\npath.flush {{ stroke-width: {N(overhead)}; }}\n");
+		css.Append($".IfcAnnotation {{ fill: none; stroke: black; stroke-width: {N(seen)}; }}\n");
 		double textHeight = book.TextStyles.FirstOrDefault()?.Height ?? 2.5;
 		css.Append($"text {{ fill: black; stroke: none; font-family: sans-serif; font-size: {N(textHeight)}px; }}\n");
-		foreach ((string weight, double factor) in new[] { ("title", 2.0), ("header", 1.4), ("large", 1.4),
+		foreach ((string size, double factor) in new[] { ("title", 2.0), ("header", 1.4), ("large", 1.4),
 			("regular", 1.0), ("small", 0.7) })
 		{
-			css.Append($"text.{weight} {{ font-size: {N(textHeight * factor)}px; }}\n");
+			css.Append($"text.{size} {{ font-size: {N(textHeight * factor)}px; }}\n");
 		}
 		css.Append('\n');
 
@@ -160,10 +160,10 @@ public static class BonsaiStyles
 			css.Append($"{string.Join(", ", members)} {{ fill: {fill ?? "white"}; }}\n");
 			// The projection: the elevation hatch over a white background.
 			ResolvedMaterial elevation = MaterialGraphics.Resolve(material, "elevation", name);
-			string? axonometric = patterns.Fill(elevation.Hatch, elevation.HatchScale, null, background: "white");
-			if (axonometric is not null)
+			string? projection = patterns.Fill(elevation.Hatch, elevation.HatchScale, null, background: "white");
+			if (projection is not null)
 			{
-				css.Append($".projection.material-{key}, .material-{key} .projection {{ fill: {axonometric}; }}\n");
+				css.Append($".projection.material-{key}, .material-{key} .projection {{ fill: {projection}; }}\n");
 			}
 		}
 	}

@@ -44,8 +44,8 @@ public sealed class IfcProducts(StepFile f)
                 while (solid.Type is "IFCBOOLEANCLIPPINGRESULT" or "IFCBOOLEANRESULT" && f.Get(solid[1]) is { } first) solid = first;
                 if (solid.Type == "IFCFACETEDBREP")
                 {
-                    if (Brep(solid, world, product.Type is "IFCBEAM" or "IFCMEMBER") is not { } cast) return ([], "its body is a boundary that is not a prism");
-                    prisms.Add(cast);
+                    if (Brep(solid, world, product.Type is "IFCBEAM" or "IFCMEMBER") is not { } brepPrism) return ([], "its body is a boundary that is not a prism");
+                    prisms.Add(brepPrism);
                     continue;
                 }
                 if (solid.Type != "IFCEXTRUDEDAREASOLID") return ([], $"its body is {solid.Type.ToLowerInvariant()[3..]}, not an extrusion");

@@ -143,8 +143,8 @@ public static partial class IfcExport
         private void Space(Entity e)
         {
             var g = source.Geometry(e.Id);
-            var floor = g?.Plan ?? Array.Empty<PlanItem>();
-            var room = floor.FirstOrDefault(p => p.Kind == "room")?.Points;
+            var planItems = g?.Plan ?? Array.Empty<PlanItem>();
+            var room = planItems.FirstOrDefault(p => p.Kind == "room")?.Points;
             // A room needs a closed outline of at least three points. Without one it is reported
             // and skipped.
             if (room is null || room.Count < 3)
@@ -152,7 +152,7 @@ public static partial class IfcExport
                 Notes.Add($"„{e.Name}” has no outline and was not exported.");
                 return;
             }
-            var islands = floor
+            var islands = planItems
               .Where(p => p.Kind == "roomIsland" && p.Points.Count >= 3)
               .Select(p => p.Points).ToList();
             // A room with no storey, or with a storey that was not written, goes under the

@@ -269,7 +269,7 @@ public static partial class IfcExport
         }
 
         /// <summary>The element's materials: one is associated as it is, several as a constituent set.</summary>
-        private void MaterialsOf(Entity e, string product, List<GeometryPart> parts, bool byParts, (string Key, string Type)? casting)
+        private void MaterialsOf(Entity e, string product, List<GeometryPart> parts, bool byParts, (string Key, string Type)? typeRef)
         {
             var ids = parts.Select(p => p.Material).OfType<string>().Where(id => m.Get(id) is { Class: Materials.Class }).Distinct().ToList();
             if (ids.Count == 0) return;

@@ -36,8 +36,8 @@ public static partial class IfcExport
                 }
                 // Members now belong to the assembly, so they are taken out of every storey
                 // containment list to avoid being contained twice.
-                foreach (var done in contained.Values)
-                    done.RemoveAll(members.Contains);
+                foreach (var owned in contained.Values)
+                    owned.RemoveAll(members.Contains);
                 f.Add("IFCRELAGGREGATES", [Gid(host.Id, "elements"), "$", "$", "$", assembly,
                     Step.L(members)]);
             }
@@ -162,11 +162,11 @@ public static partial class IfcExport
             // Materials carried in the element's own attributes are not written again.
             if (self?["material"] is null)
             {
-                (string, string)? casting = type is not null
-                    && types.TryGetValue(mirrored ? type.Id + MirrorKey : type.Id, out var cast)
-                    ? (type.Id + (mirrored ? MirrorKey : ""), cast.Item1)
+                (string, string)? typeRef = type is not null
+                    && types.TryGetValue(mirrored ? type.Id + MirrorKey : type.Id, out var typeEntry)
+                    ? (type.Id + (mirrored ? MirrorKey : ""), typeEntry.Item1)
                     : null;
-                MaterialsOf(e, product, ownParts, byParts, casting);
+                MaterialsOf(e, product, ownParts, byParts, typeRef);
             }
             if (byParts) Parts(e, k, ownParts, placed, frame, product, partItems);
             if (fittings.Count > 0) Parts(e, k, fittings, placed, frame, product, null);

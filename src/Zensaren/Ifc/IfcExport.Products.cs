@@ -280,8 +280,8 @@ public static partial class IfcExport
             // Joinery terms are chosen for the edition. Their operation comes before the type's
             // own operation, then NOTDEFINED.
             var joineryTerms = terms?.In(options.Ifc43);
-            var operation = E(joineryTerms?.Item1 ?? operationOfType ?? "NOTDEFINED");
-            var joinery = S(joineryTerms?.Item2);
+            var operation = E(joineryTerms?.Operation ?? operationOfType ?? "NOTDEFINED");
+            var joinery = S(joineryTerms?.UserDefined);
             return k.Class switch
             {
                 "IfcDoor" => f.Add(kind, [.. head, Opt(height), Opt(width), E(k.Predefined), operation, joinery]),

@@ -164,7 +164,7 @@ public static partial class IfcExport
             {
                 (string, string)? typeRef = type is not null
                     && types.TryGetValue(mirrored ? type.Id + MirrorKey : type.Id, out var typeEntry)
-                    ? (type.Id + (mirrored ? MirrorKey : ""), typeEntry.Item1)
+                    ? (type.Id + (mirrored ? MirrorKey : ""), typeEntry.Ref)
                     : null;
                 MaterialsOf(e, product, ownParts, byParts, typeRef);
             }

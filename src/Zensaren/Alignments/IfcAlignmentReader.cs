@@ -26,16 +26,16 @@ public static class IfcAlignmentReader
 			IReadOnlyList<HorizontalSegment> horizontal = [];
 			List<VerticalSegment>? vertical = null;
 			CantLayer? cant = null;
-			foreach (StepEntity curveSet in Nested(f, e.Id))
+			foreach (StepEntity layout in Nested(f, e.Id))
 			{
 				// The segment's geometry is its last argument, looked up through the
 				// IFCALIGNMENTSEGMENT that holds it; a reference that resolves to nothing is
 				// skipped.
-				List<StepEntity> segments = [.. Nested(f, curveSet.Id)
+				List<StepEntity> segments = [.. Nested(f, layout.Id)
 					.Where(s => s.Type == "IFCALIGNMENTSEGMENT")
 					.Select(s => f.Get(s[s.Args.Count - 1]))
 					.OfType<StepEntity>()];
-				switch (curveSet.Type)
+				switch (layout.Type)
 				{
 					case "IFCALIGNMENTHORIZONTAL":
 						horizontal = [.. segments
@@ -51,7 +51,7 @@ public static class IfcAlignmentReader
 						// The cant layout's last argument is scaled by the length unit like every
 						// cant distance; its segments keep their nesting order.
 						cant = new CantLayer(
-							Num(curveSet[curveSet.Args.Count - 1]) * length,
+							Num(layout[layout.Args.Count - 1]) * length,
 							[.. segments
 								.Where(d => d.Type == "IFCALIGNMENTCANTSEGMENT")
 								.Select(d => CantOf(d, length))]);

@@ -64,7 +64,7 @@ public sealed class MepModule : IZensarenModule
 				["key"] = p.Key, ["service"] = p.Service, ["flow"] = p.Flow.ToString().ToLowerInvariant(),
 				["pair"] = p.Pair
 			}).ToArray()),
-			["size"] = new JsonArray((JsonNode)x.Size.X, (JsonNode)x.Size.Y, (JsonNode)x.Size.Z),
+			["size"] = new JsonArray(x.Size.X, x.Size.Y, x.Size.Z),
 			["elevation"] = x.Elevation,
 			["duty"] = x.Duty,
 			["dutyUnit"] = x.DutyUnit,
@@ -138,7 +138,7 @@ public sealed class MepModule : IZensarenModule
 					{
 						["key"] = p.Port.Key, ["service"] = p.Port.Service,
 						["flow"] = p.Port.Flow.ToString().ToLowerInvariant(),
-						["at"] = new JsonArray((JsonNode)p.At.X, (JsonNode)p.At.Y, (JsonNode)p.At.Z),
+						["at"] = new JsonArray(p.At.X, p.At.Y, p.At.Z),
 						["taken"] = Runs.PortTaken(m, n, p.Port.Key),
 					}).ToArray()),
 				}).ToArray()),
@@ -181,7 +181,7 @@ public sealed class MepModule : IZensarenModule
 						result.Add((JsonNode)new JsonObject
 						{
 							["kind"] = "port", ["id"] = n.Id, ["name"] = n.Name,
-							["port"] = p.Port.Key, ["at"] = new JsonArray((JsonNode)p.At.X, (JsonNode)p.At.Y, (JsonNode)p.At.Z),
+							["port"] = p.Port.Key, ["at"] = new JsonArray(p.At.X, p.At.Y, p.At.Z),
 						});
 					}
 				}
@@ -198,7 +198,7 @@ public sealed class MepModule : IZensarenModule
 							result.Add((JsonNode)new JsonObject
 							{
 								["kind"] = "run", ["id"] = r.Id, ["name"] = r.Name,
-								["end"] = end, ["at"] = new JsonArray((JsonNode)at.X, (JsonNode)at.Y)
+								["end"] = end, ["at"] = new JsonArray(at.X, at.Y)
 							});
 						}
 			}

@@ -705,7 +705,7 @@ public static partial class Runs
             if (!IsRun(run)) throw new CommandException("Not a run.");
             string end = (string?)a["end"] ?? "end";
             // `to` is either { "nodeId": id, "port": key? } or { "runId": id, "station"|"at": … }.
-            ConnectEnd(ctx, run, end, a["to"] ?? (JsonNode)a);
+            ConnectEnd(ctx, run, end, a["to"] ?? a);
             return null;
         });
 

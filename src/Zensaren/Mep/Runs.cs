@@ -79,14 +79,14 @@ public static partial class Runs
         foreach (Relation r in ctx.Model.RelationsOf(run.Id, Connects).Where(r => r.Related.Contains(run.Id)
             && r.Relating != run.Id).ToList())
         {
-            double station2 = Json.Number(r.Attrs?["station"]) ?? 0;
+            double branchStation = Json.Number(r.Attrs?["station"]) ?? 0;
             // A branch at or before the split stays on the near run, whose stations are unchanged;
             // one past it moves to the far run with its station counted from the split, e.g. 7.5
             // on a run split at 4 becomes 3.5.
-            if (station2 <= station) continue;
+            if (branchStation <= station) continue;
             ctx.RemoveRelation(r.Id);
             var attrs = r.Attrs?.DeepClone() as JsonObject ?? new JsonObject();
-            attrs["station"] = station2 - station;
+            attrs["station"] = branchStation - station;
             ctx.AddRelation(new Relation(ctx.NewId(), Connects, r.Relating, [farRun.Id], attrs));
         }
         // The fitting stands on the run, turned along it.
@@ -329,7 +329,7 @@ public static partial class Runs
     /// the stored path (null where the laying inserted it), the levels, and where the ends sit.</summary>
     /// <param name="visiting">The runs already being followed on the way here, so that runs branching off
     /// each other are not followed forever.</param>
-    private static (List<Vec2> Points, List<int?> Station, List<double?>? Levels, Vec3? Start, Vec3? End) Follow(
+    private static (List<Vec2> Points, List<int?> VertexOf, List<double?>? Levels, Vec3? Start, Vec3? End) Follow(
         IModelView m, Entity run, Setting s, double zRun, HashSet<string>? visiting = null)
     {
         // The set is shared with the caller's copy only through the spread below, so sibling ends
@@ -338,19 +338,19 @@ public static partial class Runs
         visiting.Add(run.Id);
         var pts = Points(run);
         List<double?>? levels = LevelsOf(run);
-        var station = Enumerable.Range(0, pts.Count).Select(i => (int?)i).ToList();
+        var vertexOf = Enumerable.Range(0, pts.Count).Select(i => (int?)i).ToList();
         Vec3? start = null, end = null;
-        if (pts.Count < 2) return (pts, station, levels, start, end);
+        if (pts.Count < 2) return (pts, vertexOf, levels, start, end);
         foreach (string name in new[] { "start", "end" })
         {
             int i = name == "start" ? 0 : pts.Count - 1;
-            RunEnd? ends = EndOf(m, run, name);
-            if (ends is null) continue;
+            RunEnd? meets = EndOf(m, run, name);
+            if (meets is null) continue;
             Vec3? to = null;
             // Only a port that still exists on the node moves the end; a stale port leaves the end
             // where it was drawn.
-            if (ends.NodeId is not null && m.Get(ends.NodeId) is { } node
-                && Nodes.Port(m, node, ends.Port ?? "") is { } port)
+            if (meets.NodeId is not null && m.Get(meets.NodeId) is { } node
+                && Nodes.Port(m, node, meets.Port ?? "") is { } port)
             {
                 to = port.At;
                 // A paired run piped onto a supply/return node meets the other port too, halfway.
@@ -360,15 +360,15 @@ public static partial class Runs
                 if (s.Pair && other is not null && Nodes.Port(m, node, other.Key) is { } otherPort)
                     to = (port.At + otherPort.At) * 0.5;
             }
-            else if (ends.RunId is not null && !visiting.Contains(ends.RunId) && m.Get(ends.RunId) is { } trunk && IsRun(trunk))
+            else if (meets.RunId is not null && !visiting.Contains(meets.RunId) && m.Get(meets.RunId) is { } trunk && IsRun(trunk))
             {
                 // A branch leaves its trunk at the foot, at the height the trunk holds there.
                 List<Vec3> line = Centreline(m, trunk, SettingOf(m, trunk), out _, out _, [.. visiting]);
-                Vec2 p = Pipes.AtStation(Points(trunk), ends.Station).At;
+                Vec2 p = Pipes.AtStation(Points(trunk), meets.Station).At;
                 // A trunk with no centreline gives the branch its own height.
                 to = new Vec3(p.X, p.Y, line.Count > 0 ? ZAt(line, p) : zRun);
             }
-            if (to is not { } z) continue;
+            if (to is not { } meetAt) continue;
             // next and after are the vertices one and two in from this end; on a two-point run
             // next is the other end, which stays where it is.
             int next = i == 0 ? 1 : pts.Count - 2, after = i == 0 ? 2 : pts.Count - 3;
@@ -377,12 +377,12 @@ public static partial class Runs
                 Vec2 axis = pts[next] - pts[i];
                 // The neighbouring vertex moves to keep the leg square to the new end.
                 Vec2 corner = after is >= 0 && after < pts.Count && after != i
-                    && Pipes.Intersect(z.Xy, axis, pts[after], pts[next] - pts[after]) is { } c ? c
-                    : Math.Abs(axis.X) >= Math.Abs(axis.Y) ? new Vec2(pts[next].X, z.Y) : new Vec2(z.X, pts[next].Y);
+                    && Pipes.Intersect(meetAt.Xy, axis, pts[after], pts[next] - pts[after]) is { } c ? c
+                    : Math.Abs(axis.X) >= Math.Abs(axis.Y) ? new Vec2(pts[next].X, meetAt.Y) : new Vec2(meetAt.X, pts[next].Y);
                 pts[next] = corner;
             }
-            pts[i] = z.Xy;
-            if (i == 0) start = z; else end = z;
+            pts[i] = meetAt.Xy;
+            if (i == 0) start = meetAt; else end = meetAt;
         }
         // Only a straight two-point leg is offered to the laying rule, after both ends are placed.
         if (pts.Count == 2 && MepHooks.Laying is { } rule && rule.Breaks(s.Service, s.Material, pts))
@@ -392,24 +392,24 @@ public static partial class Runs
             pts.Insert(1, Math.Abs(step.X) >= Math.Abs(step.Y)
                 ? new Vec2(pts[1].X, pts[0].Y) : new Vec2(pts[0].X, pts[1].Y));
             // The inserted corner has no stored vertex, so its index is null.
-            station.Insert(1, null);
+            vertexOf.Insert(1, null);
             if (levels is not null)
             {
                 double? a = levels[0], b = levels[1];
                 // With one level missing the corner takes the other end's level.
                 levels.Insert(1, a is { } x && b is { } y ? (x + y) / 2 : a ?? b);
             }
-            List<Vec2> runp = rule.Lay(s.Service, s.Material, pts);
-            if (runp.Count != pts.Count)                              // the rule cut a corner
+            List<Vec2> laid = rule.Lay(s.Service, s.Material, pts);
+            if (laid.Count != pts.Count)                              // the rule cut a corner
             {
-                pts = runp;
+                pts = laid;
                 // After the rule reshapes the path only the two ends map to stored vertices, 0 and
                 // 1, matching a two-point stored path.
-                station = [.. pts.Select((_, k) => k == 0 ? 0 : k == pts.Count - 1 ? 1 : (int?)null)];
+                vertexOf = [.. pts.Select((_, k) => k == 0 ? 0 : k == pts.Count - 1 ? 1 : (int?)null)];
                 levels = null;                // the spread heights faced the old points
             }
         }
-        return (pts, station, levels, start, end);
+        return (pts, vertexOf, levels, start, end);
     }
 
     /// <summary>The run's laid path in plan, both ends dropped to what they meet.</summary>
@@ -432,7 +432,7 @@ public static partial class Runs
         vertexOf = [];
         // Fewer than two stored points give an empty line and empty vertexOf.
         if (Points(run).Count < 2) return [];
-        (List<Vec2> pts, List<int?> shifted, List<double?>? levels, Vec3? start, Vec3? end) = Follow(m, run, s, z, visiting);
+        (List<Vec2> pts, List<int?> indexOf, List<double?>? levels, Vec3? start, Vec3? end) = Follow(m, run, s, z, visiting);
         var line = new List<Vec3>(pts.Count + 2);
         // Levels take precedence over slope; a null level means the run's elevation.
         if (levels is not null)                                       // a path with levels runs between them
@@ -444,7 +444,7 @@ public static partial class Runs
             for (int i = 0; i < pts.Count; i++)
             {
                 line.Add(new Vec3(pts[i].X, pts[i].Y, z0 + (levels[i] ?? s.Elevation)));
-                vertexOf.Add(shifted[i]);
+                vertexOf.Add(indexOf[i]);
             }
             if (end is { } en && Math.Abs(en.Z - (z0 + (levels[^1] ?? s.Elevation))) > Eps)
             { line.Add(en); vertexOf.Add(null); }
@@ -465,7 +465,7 @@ public static partial class Runs
                     ? fromZ + (en.Z - fromZ) * (before / length)   // runs to an end that is connected
                     : fromZ - s.Slope * before;                    // falls along the run
                 line.Add(new Vec3(pts[i].X, pts[i].Y, at));
-                vertexOf.Add(shifted[i]);
+                vertexOf.Add(indexOf[i]);
             }
         }
         else
@@ -474,7 +474,7 @@ public static partial class Runs
             for (int i = 0; i < pts.Count; i++)
             {
                 line.Add(new Vec3(pts[i].X, pts[i].Y, z));
-                vertexOf.Add(shifted[i]);
+                vertexOf.Add(indexOf[i]);
             }
             if (end is { } en && Math.Abs(en.Z - z) > Eps) { line.Add(en); vertexOf.Add(null); }
         }
@@ -545,8 +545,8 @@ public static partial class Runs
         {
             (Vec2 foot, int _, Vec2 dir) = Pipes.AtStation(Points(run), station);
             // The tee is placed at the trunk's own height at the branch's station.
-            double floor = ZAt(line, foot);         // the branch meets the trunk, so it sits where it does
-            Vec3 across = new(-dir.Y, dir.X, 0), over = new(foot.X, foot.Y, floor);
+            double trunkZ = ZAt(line, foot);         // the branch meets the trunk, so it sits where it does
+            Vec3 across = new(-dir.Y, dir.X, 0), over = new(foot.X, foot.Y, trunkZ);
             if (Pipes.Tube(over - across * (radius * 1.6), over + across * (radius * 1.6), radius * 1.15, 0,
                            "tee") is { } body) items.Add(new GeometryPart("Tee", colour, body, null, "tee:" + branch.Id));
             // A short bar across the trunk with a tick toward the run direction marks the tee in
@@ -721,13 +721,13 @@ public static partial class Runs
             Entity run = ctx.Model.Get((string?)a["id"] ?? "") ?? throw new CommandException("Which run?");
             if (!IsRun(run)) throw new CommandException("Not a run.");
             int count = Points(run).Count;
-            var level = a["levels"] as JsonArray;
+            var levels = a["levels"] as JsonArray;
             // One entry per stored point is required; an all-null list removes the levels.
-            if (level is null || level.Count != count)
+            if (levels is null || levels.Count != count)
                 throw new CommandException($"One elevation per point ({count}), or null.");
             var attrs = run.CloneAttrs();
-            if (level.Any(x => Json.Number(x) is not null))
-                attrs["levels"] = new JsonArray(level.Select(x => Json.Number(x) is { } z ? (JsonNode)Math.Round(z, 4) : null).ToArray());
+            if (levels.Any(x => Json.Number(x) is not null))
+                attrs["levels"] = new JsonArray(levels.Select(x => Json.Number(x) is { } z ? (JsonNode)Math.Round(z, 4) : null).ToArray());
             else attrs.Remove("levels");
             ctx.Replace(run.With(attrs: attrs));
             return null;

@@ -73,9 +73,9 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
         var m = ctx.Model;
         // the join point is taken from the run as it was, so the coupling goes in at the old join.
         var oldLength = Pipes.Length(Runs.Points(e));
-        var sp0 = Runs.SettingOf(m, e);
+        var setting = Runs.SettingOf(m, e);
         bool splits = pieces.Count == 2;
-        Vec3? joinAt = splits ? On(Runs.Centreline(m, e, sp0, out _), new PolylineEdits.Line(Runs.Points(e), null).At(pieces[0].S1)) : null;
+        Vec3? joinAt = splits ? On(Runs.Centreline(m, e, setting, out _), new PolylineEdits.Line(Runs.Points(e), null).At(pieces[0].S1)) : null;
 
         // branches are re-pointed at the same station on the piece that holds them; one on the part cut away stops the command.
         foreach (var h in m.RelationsOf(e.Id, "IfcRelConnectsPorts")
@@ -114,11 +114,11 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
         }
 
         // the coupling carries the service across the new break; a pair setting or a declared coupling:false leaves it out.
-        if (!splits || sp0.Pair || (args["coupling"] is JsonValue cv && cv.TryGetValue<bool>(out var want) && !want)) return;
+        if (!splits || setting.Pair || (args["coupling"] is JsonValue cv && cv.TryGetValue<bool>(out var want) && !want)) return;
 
         var sys = Runs.SystemOf(ctx.Model, e);
         // Without a system or a storey the split stands, but no coupling is placed.
-        if (sys is null || Spatial.StoreyOf(ctx.Model, e.Id) is not { } st0) return;
+        if (sys is null || Spatial.StoreyOf(ctx.Model, e.Id) is not { } storey) return;
         var pts = Runs.Points(ctx.Model.Get(pieces[0].Id));
         // The first piece needs at least two points; its last segment gives the coupling's
         // direction.
@@ -128,7 +128,7 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
         // joinAt is set whenever splits is true, and the return above leaves only that case.
         var join = joinAt!.Value;
         double sysElev = Spatial.Elevation(ctx.Model, e);
-        var fitting = Nodes.Place(ctx, sys, coupling, st0.Id, new JsonObject
+        var fitting = Nodes.Place(ctx, sys, coupling, storey.Id, new JsonObject
         {
             ["x"] = System.Math.Round(join.X, 9), ["y"] = System.Math.Round(join.Y, 9),
             ["rotation"] = System.Math.Round(System.Math.Atan2(tail.Y, tail.X) * 180 / System.Math.PI, 6),

@@ -27,14 +27,12 @@ public static class Nodes
     {
         // Nodes can live under any role's express class, so every class is searched and the node
         // test filters the rest out.
-        var classes = Classes.ToArray();
-        return classes.SelectMany(m.OfClass).Where(e => IsNode(e) && e.Str("systemId") == systemId);
+        return Classes.SelectMany(m.OfClass).Where(e => IsNode(e) && e.Str("systemId") == systemId);
     }
 
     public static IEnumerable<Entity> All(IModelView m)
     {
-        var classes = Classes.ToArray();
-        return classes.SelectMany(m.OfClass).Where(IsNode);
+        return Classes.SelectMany(m.OfClass).Where(IsNode);
     }
 
     // ── Placement: plan (x, y, rotation, toStorey) + the host's elevation + own rise ──

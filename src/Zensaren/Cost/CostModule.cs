@@ -38,10 +38,10 @@ public sealed class CostModule : IZensarenModule
             {
                 ["header"] = header,
                 ["map"] = new JsonObject(map.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode?)kv.Value))),
-                ["headings"] = header >= 0 ? new JsonArray([.. table[header].Select(h => (JsonNode?)h)]) : new JsonArray(),
+                ["headings"] = header >= 0 ? new JsonArray([.. table[header]]) : new JsonArray(),
                 ["rows"] = result.Rows.Count,
                 ["skipped"] = result.Skipped,
-                ["notes"] = new JsonArray([.. result.Notes.Select(n => (JsonNode?)n)]),
+                ["notes"] = new JsonArray([.. result.Notes]),
             };
             if (given is null) return answer;
             var name = ((string?)a["name"])?.Trim() is { Length: > 0 } n ? n : "Price list";

@@ -84,12 +84,12 @@ public static class Costing
     // is "Not in Project").
     public static (bool Existing, bool Remove) WorkOn(Entity e, IReadOnlyDictionary<string, string> kinds)
     {
-        var cr = e.Str("phaseCreated");
-        var demo = e.Str("phaseDemolished");
+        var created = e.Str("phaseCreated");
+        var demolished = e.Str("phaseDemolished");
         // An element created and demolished in the same phase is not counted as removed. It can
         // still count as existing when that phase is an existing one.
-        var notInProject = cr != null && cr == demo;
-        return (cr != null && kinds.GetValueOrDefault(cr) == "existing", demo != null && !notInProject);
+        var notInProject = created != null && created == demolished;
+        return (created != null && kinds.GetValueOrDefault(created) == "existing", demolished != null && !notInProject);
     }
 
     /// The estimate with the given id, else the model's first one — or null when there is none.
@@ -174,17 +174,17 @@ public static class Costing
             foreach (var (e, sets) in Measured(q))
             {
                 var type = TypeOf(m, e);
-                var hits = ArticleRef.Of(type);
+                var articles = ArticleRef.Of(type);
                 var (existing, remove) = WorkOn(e, phases);
                 // A demolished element prices its demolition articles over the whole element,
                 // under their own chapter or Demolition.
                 if (remove)
-                    foreach (var a in hits.Where(x => x.Part == "demolition"))
+                    foreach (var a in articles.Where(x => x.Part == "demolition"))
                         Add(e, a with { Part = null, Chapter = a.Chapter ?? "Demolition" }, Parts.Select(m, e.Id, sets, null), true);
                 // Demolition has already been priced above, so an existing element that is
                 // demolished still carries its demolition work. It is skipped only for new work.
                 if (existing) continue;
-                var built = hits.Where(x => x.Part != "demolition").ToList();
+                var built = articles.Where(x => x.Part != "demolition").ToList();
                 // An element-level rule, one with no part, suppresses pricing of the remaining
                 // parts by their material.
                 var elementRule = false;                  // an element-level rule was in the estimate

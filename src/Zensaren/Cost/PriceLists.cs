@@ -264,7 +264,7 @@ public static class PriceLists
                 rows.Add(new PriceRow(code, Cell(line, "name"), Cell(line, "unit"),
                     kind == "material" ? price : 0, kind == "labour" ? price : 0,
                     kind == "equipment" ? price : 0, kind == "transport" ? price : 0,
-                    Num(line, "hours"), Cell(line, "trade") is { Length: > 0 } t1 ? t1 : null,
+                    Num(line, "hours"), Cell(line, "trade") is { Length: > 0 } trade ? trade : null,
                     article, kind, Num(line, "consumption") ?? 1));
             }
             else
@@ -279,7 +279,7 @@ public static class PriceLists
                     material = total;
                 }
                 rows.Add(new PriceRow(code, Cell(line, "name"), Cell(line, "unit"), material ?? 0, labour ?? 0, equipment ?? 0, transport ?? 0,
-                    Num(line, "hours"), Cell(line, "trade") is { Length: > 0 } t2 ? t2 : null));
+                    Num(line, "hours"), Cell(line, "trade") is { Length: > 0 } trade ? trade : null));
             }
         }
 

@@ -94,7 +94,7 @@ public static class Nodes
     {
         // A picked storey counts only when it resolves to an IfcBuildingStorey; the top is then
         // that storey's elevation plus toElevation, falling back to the rise role's own elevation.
-        if (e.Str("toStoreyId") is { } f && m.Get(f) is { Class: "IfcBuildingStorey" } storey)
+        if (e.Str("toStoreyId") is { } toStoreyId && m.Get(toStoreyId) is { Class: "IfcBuildingStorey" } storey)
             return storey.Num("elevation") + (e.NumOrNull("toElevation") ?? Elevation(e, Roles.Require("rise")));
         // With no storey picked or the pick not a storey, the top is measured from the node's own
         // storey, and without toElevation it defaults to the rise role's elevation plus 2, so an
@@ -170,10 +170,10 @@ public static class Nodes
         Vec2 B(double x, double y) => ToWorld(m, e, role, new Vec3(x, y, 0)).Xy;
         List<Vec2> Ell(double r) => Chords.Ring(new Vec2(0, 0), r).Select(q => B(q.X, q.Y)).ToList();
         // The rotated plan footprint itself, clickable: the generic frame a runner gets.
-        var fixture = new[] { B(-w, -d), B(w, -d), B(w, d), B(-w, d) };
+        var outline = new[] { B(-w, -d), B(w, -d), B(w, d), B(-w, d) };
         // The hit outline is added before any symbol so every role, including rise, stays
         // selectable by its footprint.
-        items.Add(new PlanItem("hit", true, fixture));
+        items.Add(new PlanItem("hit", true, outline));
 
         switch (role.Symbol)
         {
@@ -320,9 +320,9 @@ public static class Nodes
                 // A sounder-beacon reuses the sounder's horn and adds three rays at -0.6, 0 and
                 // 0.6 radians, from 0.14 to 0.2 m out.
                 if (role.Symbol == "sounderBeacon")
-                    foreach (var a2 in new[] { -0.6, 0.0, 0.6 })
+                    foreach (var angle in new[] { -0.6, 0.0, 0.6 })
                         items.Add(new PlanItem("symbol", false, [
-                            B(0.14 * Math.Cos(a2), 0.14 * Math.Sin(a2)), B(0.2 * Math.Cos(a2), 0.2 * Math.Sin(a2))]));
+                            B(0.14 * Math.Cos(angle), 0.14 * Math.Sin(angle)), B(0.2 * Math.Cos(angle), 0.2 * Math.Sin(angle))]));
                 break;
             case "fireTank": // the box with its over/under liquid levels
                 items.Add(new PlanItem("heavy", true, [B(-w, -d), B(w, -d), B(w, d), B(-w, d)]));
@@ -351,8 +351,8 @@ public static class Nodes
                 break;
             case "sprinkler":
                 items.Add(new PlanItem("symbol", true, Ell(0.06)));
-                foreach (var a3 in new[] { 0.25, 0.75, 1.25, 1.75 })
-                    items.Add(new PlanItem("symbol", false, [B(0.06 * Math.Cos(a3 * Math.PI), 0.06 * Math.Sin(a3 * Math.PI)), B(0.11 * Math.Cos(a3 * Math.PI), 0.11 * Math.Sin(a3 * Math.PI))]));
+                foreach (var halfTurns in new[] { 0.25, 0.75, 1.25, 1.75 })
+                    items.Add(new PlanItem("symbol", false, [B(0.06 * Math.Cos(halfTurns * Math.PI), 0.06 * Math.Sin(halfTurns * Math.PI)), B(0.11 * Math.Cos(halfTurns * Math.PI), 0.11 * Math.Sin(halfTurns * Math.PI))]));
                 break;
             default:
                 items.Add(new PlanItem("symbol", true, [B(-w, -d), B(w, -d), B(w, d), B(-w, d)]));

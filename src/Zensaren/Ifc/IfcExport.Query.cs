@@ -26,7 +26,7 @@ public static partial class IfcExport
         return new JsonObject
         {
             ["name"] = name, ["schema"] = new ExportOptions(ifc43).Schema, ["text"] = result.Text,
-            ["elements"] = result.Elements, ["parts"] = result.Parts, ["notes"] = new JsonArray([.. result.Notes.Select(n => (JsonNode)n)]),
+            ["elements"] = result.Elements, ["parts"] = result.Parts, ["notes"] = new JsonArray([.. result.Notes]),
             ["styles"] = new JsonObject { ["name"] = css, ["text"] = sheet.Css },
             ["patterns"] = new JsonObject { ["name"] = patterns, ["text"] = sheet.Patterns },
         };

@@ -68,13 +68,13 @@ public static class GltfWriter
                 return (c.Name, Pos: buffers.Vec3(c.Positions, bounds: true), Col: buffers.Vec3(colors, false, turn: false));
             }).ToList();
         // Textures the model's materials reference.
-        var textured = new List<MeshTexture>();
+        var images = new List<MeshTexture>();
         var texOf = new Dictionary<int, int>();                            // material -> image index
         var normalOf = new Dictionary<int, int>();                         // material -> normal-map image index
         var imageViews = new List<int>();                                  // bufferView per image, -1 as a data URL
         // In a GLB the image bytes go into the bin as a view with no target; in a .gltf the image
         // becomes a data URL and its view slot holds -1, never read.
-        int ImageOf(MeshTexture t) { textured.Add(t); imageViews.Add(binary ? buffers.Raw(t.Bytes) : -1); return textured.Count - 1; }
+        int ImageOf(MeshTexture t) { images.Add(t); imageViews.Add(binary ? buffers.Raw(t.Bytes) : -1); return images.Count - 1; }
         for (int m = 0; m < scene.Materials.Count; m++)
         {
             if (scene.Materials[m].Texture is { } tex) texOf[m] = ImageOf(tex);
@@ -204,12 +204,12 @@ public static class GltfWriter
                 w.WriteEndArray(); w.WriteEndObject();
             }
             w.WriteEndArray();
-            if (textured.Count > 0)
+            if (images.Count > 0)
             {
                 w.WriteStartArray("images");
-                for (int i = 0; i < textured.Count; i++)
+                for (int i = 0; i < images.Count; i++)
                 {
-                    var t = textured[i];
+                    var t = images[i];
                     w.WriteStartObject(); w.WriteString("name", t.Name);
                     if (binary) { w.WriteNumber("bufferView", imageViews[i]); w.WriteString("mimeType", t.Mime); }
                     else w.WriteString("uri", "data:" + t.Mime + ";base64," + Convert.ToBase64String(t.Bytes));
@@ -221,7 +221,7 @@ public static class GltfWriter
                 w.WriteNumber("wrapS", 10497); w.WriteNumber("wrapT", 10497);        // REPEAT
                 w.WriteEndObject(); w.WriteEndArray();
                 w.WriteStartArray("textures");
-                for (int i = 0; i < textured.Count; i++) { w.WriteStartObject(); w.WriteNumber("sampler", 0); w.WriteNumber("source", i); w.WriteEndObject(); }
+                for (int i = 0; i < images.Count; i++) { w.WriteStartObject(); w.WriteNumber("sampler", 0); w.WriteNumber("source", i); w.WriteEndObject(); }
                 w.WriteEndArray();
             }
             w.WriteStartArray("materials");

@@ -19,11 +19,11 @@ public sealed class ModelData : IModelView
     /// <summary>Each id's place in the order they were added.</summary>
     public IReadOnlyDictionary<string, int> Order => _order ??= Ids.Select((id, i) => (id, i)).ToDictionary(x => x.id, x => x.i);
 
-    public ModelData(ImmutableDictionary<string, Entity> byId, ImmutableDictionary<string, Relation> relations, ImmutableList<string> order)
+    public ModelData(ImmutableDictionary<string, Entity> byId, ImmutableDictionary<string, Relation> relationsById, ImmutableList<string> ids)
     {
         ById = byId;
-        RelationsById = relations;
-        Ids = order;
+        RelationsById = relationsById;
+        Ids = ids;
     }
 
     public Entity? Get(string id) => ById.GetValueOrDefault(id);

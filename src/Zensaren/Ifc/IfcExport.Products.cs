@@ -97,7 +97,7 @@ public static partial class IfcExport
         }
 
         /// <summary>Each opening swept out of the element, written as an IFCOPENINGELEMENT that voids it.</summary>
-        private void SweptOpenings(Entity e, IfcSweptBody b, string entity, string place, Frame fr)
+        private void SweptOpenings(Entity e, IfcSweptBody b, string product, string place, Frame fr)
         {
             for (int i = 0; i < b.Openings.Count; i++)
             {
@@ -105,15 +105,15 @@ public static partial class IfcExport
                 // The opening's ids are built from the element's id and its index, so they stay
                 // stable only while the order of the openings stays the same.
                 var cut = f.Add("IFCOPENINGELEMENT", Gid(e.Id, $"cut{i}"), "$", S("Cope"), "$", "$", Place(place), rep, "$", E("OPENING"));
-                f.Add("IFCRELVOIDSELEMENT", Gid(e.Id, $"cut{i}-rel"), "$", "$", "$", entity, cut);
+                f.Add("IFCRELVOIDSELEMENT", Gid(e.Id, $"cut{i}-rel"), "$", "$", "$", product, cut);
             }
         }
 
         /// <summary>The body's parts as elements of their own, aggregated under an element assembly that takes the element's place in its spatial container.</summary>
-        private void SweptParts(Entity e, IfcSweptBody b, string entity, string spatial, string place, Frame fr, List<GeometryPart> parts)
+        private void SweptParts(Entity e, IfcSweptBody b, string product, string spatial, string place, Frame fr, List<GeometryPart> parts)
         {
             // The element itself is the first child of the assembly, ahead of its parts.
-            var children = new List<string> { entity };
+            var children = new List<string> { product };
             // Every part takes the colour and material of the first geometry part. The caller must
             // pass at least one part.
             var color = parts[0].Color;
@@ -134,7 +134,7 @@ public static partial class IfcExport
             var assembly = f.Add("IFCELEMENTASSEMBLY", Gid(e.Id, "assembly"), "$", S(e.Name), "$", S(b.Assembly), Place(place), "$", S(e.Id + "/assembly"), E("FACTORY"), E("USERDEFINED"));
             // The element is taken out of every container before the assembly is contained.
             // Otherwise it would sit both in a storey and inside the assembly.
-            foreach (var owned in contained.Values) owned.Remove(entity);
+            foreach (var owned in contained.Values) owned.Remove(product);
             Contain(spatial, assembly);
             f.Add("IFCRELAGGREGATES", Gid(e.Id, "assembly-parts"), "$", "$", "$", assembly, L(children));
         }

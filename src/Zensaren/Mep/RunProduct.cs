@@ -78,22 +78,22 @@ public sealed class RunPieces : Zensaren.Platform.IPolylinePieces
         Vec3? joinAt = splits ? On(Runs.Centreline(m, e, setting, out _), new PolylineEdits.Line(Runs.Points(e), null).At(pieces[0].S1)) : null;
 
         // branches are re-pointed at the same station on the piece that holds them; one on the part cut away stops the command.
-        foreach (var h in m.RelationsOf(e.Id, "IfcRelConnectsPorts")
+        foreach (var branch in m.RelationsOf(e.Id, "IfcRelConnectsPorts")
                      .Where(r => r.Related.Contains(e.Id) && r.Relating != e.Id).ToList())
         {
             // A branch with no station counts as sitting at the start of the run.
-            double st = Json.Number(h.Attrs?["station"]) ?? 0;
+            double st = Json.Number(branch.Attrs?["station"]) ?? 0;
             // The 1e-6 tolerance lets a station just past either end still find a piece.
             var to = pieces.FirstOrDefault(p => st >= p.S0 - 1e-6 && st <= p.S1 + 1e-6);     // at the boundary itself ⇒ the earlier part
             if (to is null)
-                throw new CommandException($"„{m.Get(h.Relating)?.Name}” branches off „{e.Name}” on the part cut away: disconnect it first, or keep that part.");
-            var attrs = (h.Attrs?.DeepClone() as JsonObject) ?? new JsonObject();
+                throw new CommandException($"„{m.Get(branch.Relating)?.Name}” branches off „{e.Name}” on the part cut away: disconnect it first, or keep that part.");
+            var attrs = (branch.Attrs?.DeepClone() as JsonObject) ?? new JsonObject();
             // The tolerance can put st slightly below S0, so the station is clamped at 0 before
             // rounding.
             attrs["station"] = System.Math.Round(System.Math.Max(0, st - to.S0), 9);
-            ctx.ReplaceRelation(h with
+            ctx.ReplaceRelation(branch with
             {
-                Related = h.Related.Select(x => x == e.Id ? to.Id : x).ToList(),
+                Related = branch.Related.Select(x => x == e.Id ? to.Id : x).ToList(),
                 Attrs = attrs,
             });
         }

@@ -97,7 +97,7 @@ public static partial class IfcExport
         }
 
         /// <summary>Each opening swept out of the element, written as an IFCOPENINGELEMENT that voids it.</summary>
-        private void SweptOpenings(Entity e, IfcSweptBody b, string entity, string place, Frame fr)
+        private void SweptOpenings(Entity e, IfcSweptBody b, string product, string place, Frame fr)
         {
             for (int i = 0; i < b.Openings.Count; i++)
             {
@@ -105,15 +105,15 @@ public static partial class IfcExport
                 // The opening's ids are built from the element's id and its index, so they stay
                 // stable only while the order of the openings stays the same.
                 var cut = f.Add("IFCOPENINGELEMENT", Gid(e.Id, $"cut{i}"), "$", S("Cope"), "$", "$", Place(place), rep, "$", E("OPENING"));
-                f.Add("IFCRELVOIDSELEMENT", Gid(e.Id, $"cut{i}-rel"), "$", "$", "$", entity, cut);
+                f.Add("IFCRELVOIDSELEMENT", Gid(e.Id, $"cut{i}-rel"), "$", "$", "$", product, cut);
             }
         }
 
         /// <summary>The body's parts as elements of their own, aggregated under an element assembly that takes the element's place in its spatial container.</summary>
-        private void SweptParts(Entity e, IfcSweptBody b, string entity, string spatial, string place, Frame fr, List<GeometryPart> parts)
+        private void SweptParts(Entity e, IfcSweptBody b, string product, string spatial, string place, Frame fr, List<GeometryPart> parts)
         {
             // The element itself is the first child of the assembly, ahead of its parts.
-            var children = new List<string> { entity };
+            var children = new List<string> { product };
             // Every part takes the colour and material of the first geometry part. The caller must
             // pass at least one part.
             var color = parts[0].Color;
@@ -134,7 +134,7 @@ public static partial class IfcExport
             var assembly = f.Add("IFCELEMENTASSEMBLY", Gid(e.Id, "assembly"), "$", S(e.Name), "$", S(b.Assembly), Place(place), "$", S(e.Id + "/assembly"), E("FACTORY"), E("USERDEFINED"));
             // The element is taken out of every container before the assembly is contained.
             // Otherwise it would sit both in a storey and inside the assembly.
-            foreach (var owned in contained.Values) owned.Remove(entity);
+            foreach (var owned in contained.Values) owned.Remove(product);
             Contain(spatial, assembly);
             f.Add("IFCRELAGGREGATES", Gid(e.Id, "assembly-parts"), "$", "$", "$", assembly, L(children));
         }
@@ -143,8 +143,8 @@ public static partial class IfcExport
         private void Space(Entity e)
         {
             var g = source.Geometry(e.Id);
-            var floor = g?.Plan ?? Array.Empty<PlanItem>();
-            var room = floor.FirstOrDefault(p => p.Kind == "room")?.Points;
+            var planItems = g?.Plan ?? Array.Empty<PlanItem>();
+            var room = planItems.FirstOrDefault(p => p.Kind == "room")?.Points;
             // A room needs a closed outline of at least three points. Without one it is reported
             // and skipped.
             if (room is null || room.Count < 3)
@@ -152,7 +152,7 @@ public static partial class IfcExport
                 Notes.Add($"„{e.Name}” has no outline and was not exported.");
                 return;
             }
-            var islands = floor
+            var islands = planItems
               .Where(p => p.Kind == "roomIsland" && p.Points.Count >= 3)
               .Select(p => p.Points).ToList();
             // A room with no storey, or with a storey that was not written, goes under the
@@ -280,8 +280,8 @@ public static partial class IfcExport
             // Joinery terms are chosen for the edition. Their operation comes before the type's
             // own operation, then NOTDEFINED.
             var joineryTerms = terms?.In(options.Ifc43);
-            var operation = E(joineryTerms?.Item1 ?? operationOfType ?? "NOTDEFINED");
-            var joinery = S(joineryTerms?.Item2);
+            var operation = E(joineryTerms?.Operation ?? operationOfType ?? "NOTDEFINED");
+            var joinery = S(joineryTerms?.UserDefined);
             return k.Class switch
             {
                 "IfcDoor" => f.Add(kind, [.. head, Opt(height), Opt(width), E(k.Predefined), operation, joinery]),

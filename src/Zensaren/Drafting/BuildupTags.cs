@@ -30,8 +30,8 @@ public static class BuildupTags
             bool left = p.X < at.X;
             double x = left ? at.X - c.Mm : at.X + lay.Width * c.Mm + c.Mm;
             foreach (var y in type.Leaders == "per-layer" ? mids : [mids.Average()])
-                mark.Line(new Vec2(x, at.Y + y * c.Mm), p, "TAG", Pens.Default.Item4, color);
-            mark.Polyline(ViewMark.Circle(p, style.Height * c.Mm / 5), true, "TAG", Pens.Default.Item2, color);
+                mark.Line(new Vec2(x, at.Y + y * c.Mm), p, "TAG", Pens.Default.Overhead, color);
+            mark.Polyline(ViewMark.Circle(p, style.Height * c.Mm / 5), true, "TAG", Pens.Default.Seen, color);
             mark.Snaps.Add(p);
         }
         mark.Data = new JsonObject { ["at"] = new JsonArray(at.X, at.Y), ["shape"] = "buildup", ["of"] = e?.Id, ["width"] = lay.Width * c.Mm, ["height"] = lay.Height * c.Mm };

@@ -145,10 +145,10 @@ public static class DimensionKinds
             var (value, driven) = Measure(c, c.Model, dim);
             var color = driven ? "#c0392b" : style.Color ?? "#000000";
             var mm = c.Mm;
-            var w = style.DimLineWeightOr(Pens.Default.Item4);
+            var w = style.DimLineWeightOr(Pens.Default.Overhead);
             var lineColor = driven ? color : style.DimLineColor ?? color;
             var extColor = driven ? color : style.ExtColor ?? color;
-            var extWeight = style.ExtWeightOr(Pens.Default.Item4);
+            var extWeight = style.ExtWeightOr(Pens.Default.Overhead);
             var dash = Standards.DashOf(c.Book, style.DimLineType);
             var extDash = Standards.DashOf(c.Book, style.ExtLineType);
             var mk = new ViewMark(dim.Id);
@@ -359,10 +359,10 @@ public static class DimensionKinds
         {
             case "tick":
                 var t = (dir + n).Normalized() * (size / 2);
-                mk.Line(tip - t, tip + t, "DIMENSION", Pens.Default.Item2, lineColor);
+                mk.Line(tip - t, tip + t, "DIMENSION", Pens.Default.Seen, lineColor);
                 break;
             case "dot":
-                mk.Polyline(ViewMark.Circle(tip, size / 4, 12), true, "DIMENSION", Pens.Default.Item2, lineColor);
+                mk.Polyline(ViewMark.Circle(tip, size / 4, 12), true, "DIMENSION", Pens.Default.Seen, lineColor);
                 break;
             case "none":
                 break;

@@ -83,12 +83,12 @@ public static class Dimensions
                 // The style's extSuppress leaves off the line at the first point or the last, as a kind's at its a or b.
                 if (!((i == 0 || i == st.Count - 1) && style.SuppressesExtension(i == 0 ? 0 : 1)))
                     mk.Line(DimensionKinds.Ext(style, c.Mm, s.Point, away, (foot - s.Point).Length, s.Point + away * (style.ExtGap * c.Mm), 0),
-                        foot + away * (style.ExtOver * c.Mm), "DIMENSION", style.ExtWeightOr(Pens.Default.Item4), extColor, extDash);
+                        foot + away * (style.ExtOver * c.Mm), "DIMENSION", style.ExtWeightOr(Pens.Default.Overhead), extColor, extDash);
                 // Each end's mark points out of the line; a point within a chain takes one pointing along it.
-                DimensionKinds.Tick(mk, style, c.Mm, style.DimLineWeightOr(Pens.Default.Item4), lineColor, foot, Vec2.Dot(s.Point - sorted[0], u) < 1e-9 ? -u : u);
+                DimensionKinds.Tick(mk, style, c.Mm, style.DimLineWeightOr(Pens.Default.Overhead), lineColor, foot, Vec2.Dot(s.Point - sorted[0], u) < 1e-9 ? -u : u);
                 mk.Snaps.Add(s.Point);
             }
-            mk.Line(line[0], line[^1], "DIMENSION", style.DimLineWeightOr(Pens.Default.Item4), lineColor, dash);
+            mk.Line(line[0], line[^1], "DIMENSION", style.DimLineWeightOr(Pens.Default.Overhead), lineColor, dash);
             var offsets = OffsetsOf(dim.Attrs, line.Count - 1).ToList();
             var openings = OpeningRows(c, style) is { } f ? (f, OpeningHeights.Of(c)) : default;
             var angle = -Standards.ReadableDeg(-Math.Atan2(u.Y, u.X) * 180 / Math.PI);

@@ -30,12 +30,12 @@ public static class TagLeaders
             var y = at.Y + gap + (lines.Count - 1 - i) * pitch;
             mark.Text(turn.Text(new Vec2(at.X + side * gap, y), lines[i], style, side > 0 ? "start" : "end", "bottom"), color);
             if (underline == "each" || underline == "first" && i == lines.Count - 1 || underline == "last" && i == 0)
-                mark.Line(turn.P(new Vec2(at.X, y - gap)), turn.P(new Vec2(at.X + side * width, y - gap)), "TAG", Pens.Default.Item4, color);
+                mark.Line(turn.P(new Vec2(at.X, y - gap)), turn.P(new Vec2(at.X + side * width, y - gap)), "TAG", Pens.Default.Overhead, color);
         }
         if (leader && end is { } p)
         {
-            mark.Line(p, at, "TAG", Pens.Default.Item4, color);
-            mark.Polyline(ViewMark.Circle(p, h / 5), true, "TAG", Pens.Default.Item2, color);
+            mark.Line(p, at, "TAG", Pens.Default.Overhead, color);
+            mark.Polyline(ViewMark.Circle(p, h / 5), true, "TAG", Pens.Default.Seen, color);
         }
         return (mark, at, side);
     }

@@ -106,7 +106,7 @@ public static partial class Tags
         var halfW = (Math.Max(1, lines.Max(l => l.Length)) * height * 0.62 + height) / 2;
         var mark = new ViewMark(id);
         var corners = new[] { at + new Vec2(-halfW, -halfH), at + new Vec2(halfW, -halfH), at + new Vec2(halfW, halfH), at + new Vec2(-halfW, halfH) };
-        mark.Polyline(corners.Select(swung.P).ToArray(), true, "TAG", Pens.Default.Item4, color);
+        mark.Polyline(corners.Select(swung.P).ToArray(), true, "TAG", Pens.Default.Overhead, color);
         for (var i = 0; i < lines.Count; i++)
             mark.Text(swung.Text(new Vec2(at.X, at.Y + halfH - height / 4 - 1.5 * height * (i + 0.5)), lines[i], style, "middle", "middle"), color);
         var data = new JsonObject { ["at"] = J(at), ["leader"] = end is not null, ["shape"] = "straight" };
@@ -120,8 +120,8 @@ public static partial class Tags
                 // box's angle first and the exit point is swung out again afterwards. The leg
                 // heads for the elbow when there is one, else for the end.
                 var from = swung.P(Leaves(at, halfW, halfH, swung.Inv(elbow ?? p)));
-                mark.Polyline(elbow is { } b ? new[] { from, b, p } : new[] { from, p }, false, "TAG", Pens.Default.Item4, color);
-                mark.Polyline(ViewMark.Circle(p, height / 5), true, "TAG", Pens.Default.Item2, color); // the leader's end dot
+                mark.Polyline(elbow is { } b ? new[] { from, b, p } : new[] { from, p }, false, "TAG", Pens.Default.Overhead, color);
+                mark.Polyline(ViewMark.Circle(p, height / 5), true, "TAG", Pens.Default.Seen, color); // the leader's end dot
                 data["from"] = J(from); data["end"] = J(p);
                 if (elbow is { } k) data["elbow"] = J(k);
                 mark.Snaps.Add(p);
@@ -190,8 +190,8 @@ public static partial class Tags
         if (leaderOn && end is { } p && (shaped || (swung.Inv(p) - basepoint).Length > Math.Max(hw, hh) * 1.2))
         {
             var from = swung.P(Leaves(basepoint, hw, hh, swung.Inv(elbow ?? p)));
-            mark.Polyline(elbow is { } b ? new[] { from, b, p } : new[] { from, p }, false, "TAG", Pens.Default.Item4, color);
-            mark.Polyline(ViewMark.Circle(p, c.Mm * 0.5), true, "TAG", Pens.Default.Item2, color);
+            mark.Polyline(elbow is { } b ? new[] { from, b, p } : new[] { from, p }, false, "TAG", Pens.Default.Overhead, color);
+            mark.Polyline(ViewMark.Circle(p, c.Mm * 0.5), true, "TAG", Pens.Default.Seen, color);
             data["from"] = J(from); data["end"] = J(p);
             if (elbow is { } k) data["elbow"] = J(k);
             mark.Snaps.Add(p);

@@ -29,7 +29,7 @@ public static class Dimensions
     /// <summary>Writes the points and the elements they are held on; the offsets too when given.</summary>
     public static void Write(JsonObject attrs, List<(Vec2, StationRef?)> stations, List<Vec2?>? offsets)
     {
-        attrs["points"] = new JsonArray([.. stations.Select(s => (JsonNode)J(s.Item1))]);
+        attrs["points"] = new JsonArray([.. stations.Select(s => J(s.Item1))]);
         attrs["refs"] = new JsonArray([.. stations.Select(s => (JsonNode?)s.Item2?.Element)]);
         if (offsets is not null) WriteOffsets(attrs, offsets);
     }
@@ -39,7 +39,7 @@ public static class Dimensions
         Enumerable.Range(0, Math.Max(0, n)).Select(i => attrs["offsets"] is JsonArray o && i < o.Count ? Args.TryPoint(o[i]) : null);
 
     public static void WriteOffsets(JsonObject attrs, List<Vec2?> offsets) =>
-        attrs["offsets"] = new JsonArray([.. offsets.Select(o => o is { } v ? (JsonNode)J(v) : null)]);
+        attrs["offsets"] = new JsonArray([.. offsets.Select(o => o is { } v ? J(v) : null)]);
 
     /// <summary>The unit direction the dimension measures along: its own <c>dir</c>, else from a to b.</summary>
     public static Vec2? Along(JsonObject attrs, Vec2 a, Vec2 b)

@@ -42,7 +42,7 @@ public sealed class DraftingModule : IZensarenModule, IViewAnnotations
             if (Json.Number(a[key]) is { } v) attrs[key] = v;
         if ((string?)a["textStyle"] is { } style) attrs["textStyle"] = style;
         if (a["leader"] is JsonArray leader)
-            attrs["leader"] = new JsonArray([.. leader.Select(p => (JsonNode)J(Args.TryPoint(p) ?? throw new CommandException("A leader is its points: [[x, y], …].")))]);
+            attrs["leader"] = new JsonArray([.. leader.Select(p => J(Args.TryPoint(p) ?? throw new CommandException("A leader is its points: [[x, y], …].")))]);
         var e = new Entity(ctx.NewId(), "IfcAnnotation", "Text", attrs, "TEXT");
         ctx.Add(e);
         return new JsonObject { ["id"] = e.Id };

@@ -81,7 +81,7 @@ public sealed class AnnotationPlacement : IElementPlacement
                 // A draft's vector ink is carried like a drawing's, in its frame.
                 if (Drafts.ShapeOf(e) is { } s) a["shape"] = Map(s, t).ToJson();
                 if (a["hatch"] is JsonObject h)
-                    h["loops"] = new JsonArray([.. Drafts.HatchLoops(e).Select(l => (JsonNode)new JsonArray([.. l.Select(q => (JsonNode)J(t.Point(q)))]))]);
+                    h["loops"] = new JsonArray([.. Drafts.HatchLoops(e).Select(l => new JsonArray([.. l.Select(q => J(t.Point(q)))]))]);
                 break;
             case "TAG" or "LEGEND":
                 // A tag that has followed its element since it was tagged moves from where it is drawn.

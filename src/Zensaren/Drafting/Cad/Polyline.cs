@@ -8,6 +8,6 @@ public sealed record Polyline(IReadOnlyList<Vec2> Pts, bool Closed) : Shape
 {
     public override JsonNode ToJson() => new JsonObject
     {
-        ["kind"] = "polyline", ["points"] = new JsonArray([.. Pts.Select(p => (JsonNode)J(p))]), ["closed"] = Closed,
+        ["kind"] = "polyline", ["points"] = new JsonArray([.. Pts.Select(p => J(p))]), ["closed"] = Closed,
     };
 }

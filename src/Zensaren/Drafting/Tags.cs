@@ -331,10 +331,10 @@ public static partial class Tags
             if (a.ContainsKey("kind") && e.Str("kind") != kind)
             {
                 var booked = modelView.Get(Set.Booked(modelView));
-                var wasField = booked?.Attrs["items"] is JsonObject wi ? (string)wi[kind] : null;
+                var remembered = booked?.Attrs["items"] is JsonObject wi ? (string)wi[kind] : null;
                 // The tag's current field is remembered for the new kind only when one is already
                 // recorded and it differs.
-                if (wasField is not null && next.Str("field") != wasField) Setting.Remember(c, booked, Artist.Member(kind), next.Str("field"));
+                if (remembered is not null && next.Str("field") != remembered) Setting.Remember(c, booked, Artist.Member(kind), next.Str("field"));
             }
 
             return new JsonObject { ["id"] = next.Id };

@@ -60,17 +60,17 @@ public static class Generator
 
         // A plan only takes in the parts reaching from below the cutting plane into the depth
         // below it; each solid's height range is worked out once.
-        var span = new Dictionary<Solid, (double Min, double Max)>(ReferenceEqualityComparer.Instance);
+        var zRanges = new Dictionary<Solid, (double Min, double Max)>(ReferenceEqualityComparer.Instance);
         (double Min, double Max) zRange(Solid s)
         {
             // Solids are cached by reference, so two equal but distinct solids are measured
             // separately.
-            if (span.TryGetValue(s, out var z)) return z;
+            if (zRanges.TryGetValue(s, out var z)) return z;
             // A solid without vertices counts as spanning zero to zero rather than infinities.
-            if (s.Vertices.Length == 0) return span[s] = (0, 0);
+            if (s.Vertices.Length == 0) return zRanges[s] = (0, 0);
             var min = double.PositiveInfinity; var max = double.NegativeInfinity;
             foreach (var q in s.Vertices) { min = Math.Min(min, q.Z); max = Math.Max(max, q.Z); }
-            return span[s] = (min, max);
+            return zRanges[s] = (min, max);
         }
 
         // The second filter keeps a part whose bottom is below the cut and whose top is above the

@@ -213,11 +213,11 @@ public static class Generator
             }
         }
 
-        List<DFill>? side = null;
+        List<DFill>? fills = null;
         if (!plan && silhouettes != null && silhouettes.Count > 0)
-            DrawSilhouettes(silhouettes, v, lines, ref side);
+            DrawSilhouettes(silhouettes, v, lines, ref fills);
 
-        return new ViewDrawing(cut, lines, side, null, null);
+        return new ViewDrawing(cut, lines, fills, null, null);
     }
 
     /// <summary>

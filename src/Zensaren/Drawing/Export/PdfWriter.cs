@@ -486,10 +486,10 @@ public static class PdfWriter
             if (at < siblings.Count - 1) dict.Append($" /Next {node(siblings[at + 1])} 0 R");
             if (kids.Count > 0)
                 dict.Append($" /First {node(kids[0])} 0 R /Last {node(kids[^1])} 0 R /Count {count(i)}");
-            var pageObject = pages[items[i].Page];
+            var page = pages[items[i].Page];
             // The destination points at the page object 5+2·page, scrolled so that the item's y
             // (in mm from the top) is at the top of the view.
-            dict.Append($" /Dest [{5 + 2 * items[i].Page} 0 R /XYZ 0 {F((pageObject.H - items[i].Y) * Pt)} null] >>");
+            dict.Append($" /Dest [{5 + 2 * items[i].Page} 0 R /XYZ 0 {F((page.H - items[i].Y) * Pt)} null] >>");
             obj(dict.ToString());
         }
     }

@@ -605,7 +605,7 @@ public static class Standards
         _ => b.SuppressZeros,
     };
 
-    public static string FormatLevel(double z) => FormatLevel(z, 2, false);
+    public static string FormatLevel(double z) => FormatLevel(z, DefaultLevelDecimals, false);
 
     // Signed reading: "+" for above, "−" (true minus) for below, and "±" (or
     // "+" when asked) when the value rounds to zero — never a false sign on

@@ -74,8 +74,8 @@ public static class LineStyles
 
     public static JsonNode ToJson(PenTable t) => new JsonObject
     {
-        ["scales"] = new JsonArray([.. t.Scales.Select(x => (JsonNode)x)]),
-        ["widths"] = new JsonArray([.. t.Widths.Select(r => (JsonNode)new JsonArray([.. r.Select(x => (JsonNode)x)]))]),
+        ["scales"] = new JsonArray([.. t.Scales]),
+        ["widths"] = new JsonArray([.. t.Widths.Select(r => new JsonArray([.. r]))]),
     };
 
     /// <summary>How lines draw by the styles set: an element's own first, then the view's categories,

@@ -68,7 +68,7 @@ public static class LineStyles
     {
         if (n is not JsonObject o || o["scales"] is not JsonArray scales || o["widths"] is not JsonArray rows) return null;
         var s = scales.Select(x => Json.Number(x) is { } v ? (int)v : 0).ToList();
-        var w = rows.Select(r => (IReadOnlyList<double>)((r as JsonArray)?.Select(x => Json.Number(x) ?? 0).ToList() ?? [])).ToList();
+        var w = rows.Select(r => (r as JsonArray)?.Select(x => Json.Number(x) ?? 0).ToList() ?? []).ToList();
         return s.Count == 0 || s.Any(x => x <= 0) || w.Count == 0 || w.Any(r => r.Count != s.Count) ? null : new PenTable(s, w);
     }
 

@@ -75,9 +75,9 @@ public sealed partial class E57Reader : IPointReader
         var root = doc.Root!;
         var notes = new List<string>();
 
-        foreach (var x in Child(root, "data3D")?.Elements() ?? Enumerable.Empty<XElement>())
+        foreach (var scan in Child(root, "data3D")?.Elements() ?? Enumerable.Empty<XElement>())
         {
-            var pts = Child(x, "points");
+            var pts = Child(scan, "points");
             if (pts == null || (string?)pts.Attribute("type") != "CompressedVector") continue;
 
             var proto = Child(pts, "prototype");
@@ -113,7 +113,7 @@ public sealed partial class E57Reader : IPointReader
                 continue;
             }
 
-            var pose = Child(x, "pose");
+            var pose = Child(scan, "pose");
             var rot = Child(pose, "rotation");
             var move = Child(pose, "translation");
             var r = rot != null
@@ -125,8 +125,8 @@ public sealed partial class E57Reader : IPointReader
                 ? new[] { Number(Child(move, "x"), 0), Number(Child(move, "y"), 0), Number(Child(move, "z"), 0) }
                 : new[] { 0.0, 0.0, 0.0 };
 
-            var lim = Child(x, "intensityLimits");
-            var col = Child(x, "colorLimits");
+            var lim = Child(scan, "intensityLimits");
+            var col = Child(scan, "colorLimits");
             var inten = fields.FirstOrDefault(f => f.Name == "intensity");
             var red = fields.FirstOrDefault(f => f.Name == "colorRed");
             double iMin = lim != null ? Number(Child(lim, "intensityMinimum"), Lo(inten)) : Lo(inten);
@@ -135,7 +135,7 @@ public sealed partial class E57Reader : IPointReader
             double cMax = col != null ? Number(Child(col, "colorRedMaximum"), Hi(red)) : Hi(red);
 
             _scans.Add(new Scan(
-                (string?)Child(x, "name") ?? $"scan {_scans.Count + 1}",
+                (string?)Child(scan, "name") ?? $"scan {_scans.Count + 1}",
                 long.Parse((string)pts.Attribute("fileOffset")!, CultureInfo.InvariantCulture),
                 long.Parse((string)pts.Attribute("recordCount")!, CultureInfo.InvariantCulture),
                 fields, r, t, iMin, iMax, cMin, cMax));

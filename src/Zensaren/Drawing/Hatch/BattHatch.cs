@@ -57,8 +57,8 @@ public static class BattHatch
                 (f1, f2, s1, s2) = (s1, s2, -f2, -f1);
                 h = (s2 - s1) / 2;
             }
-            var j = (s1 + s2) / 2;
-            origin = dir * f1 + nrm * j;
+            var middle = (s1 + s2) / 2;
+            origin = dir * f1 + nrm * middle;
             // The wave: h·cos(d) across the channel, k·d less amp·sin(2d) along it, starting 2h
             // before the loop's near end.
             var k = 0.45 * h;                  // along-distance per radian

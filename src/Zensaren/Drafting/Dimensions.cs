@@ -30,7 +30,7 @@ public static class Dimensions
     public static void Write(JsonObject attrs, List<(Vec2, StationRef?)> stations, List<Vec2?>? offsets)
     {
         attrs["points"] = new JsonArray([.. stations.Select(s => J(s.Item1))]);
-        attrs["refs"] = new JsonArray([.. stations.Select(s => (JsonNode?)s.Item2?.Element)]);
+        attrs["refs"] = new JsonArray([.. stations.Select(s => s.Item2?.Element)]);
         if (offsets is not null) WriteOffsets(attrs, offsets);
     }
 

@@ -70,7 +70,7 @@ public static partial class Tags
         return new JsonObject
         {
             ["sample"] = e is null ? null : new JsonObject { ["id"] = e.Id, ["name"] = e.Name, ["class"] = e.Class },
-            ["shape"] = type.Shape, ["lines"] = new JsonArray([.. lines.Select(l => (JsonNode)l)]),
+            ["shape"] = type.Shape, ["lines"] = new JsonArray([.. lines]),
             ["textHeight"] = style.Height, ["bold"] = style.Bold,
             ["width"] = Math.Round(xs.Max() - xs.Min(), 3), ["height"] = Math.Round(ys.Max() - ys.Min(), 3),
         };

@@ -29,8 +29,8 @@ public static class Dimensions
     /// <summary>Writes the points and the elements they are held on; the offsets too when given.</summary>
     public static void Write(JsonObject attrs, List<(Vec2, StationRef?)> stations, List<Vec2?>? offsets)
     {
-        attrs["points"] = new JsonArray([.. stations.Select(s => (JsonNode)J(s.Item1))]);
-        attrs["refs"] = new JsonArray([.. stations.Select(s => (JsonNode?)s.Item2?.Element)]);
+        attrs["points"] = new JsonArray([.. stations.Select(s => J(s.Item1))]);
+        attrs["refs"] = new JsonArray([.. stations.Select(s => s.Item2?.Element)]);
         if (offsets is not null) WriteOffsets(attrs, offsets);
     }
 
@@ -39,7 +39,7 @@ public static class Dimensions
         Enumerable.Range(0, Math.Max(0, n)).Select(i => attrs["offsets"] is JsonArray o && i < o.Count ? Args.TryPoint(o[i]) : null);
 
     public static void WriteOffsets(JsonObject attrs, List<Vec2?> offsets) =>
-        attrs["offsets"] = new JsonArray([.. offsets.Select(o => o is { } v ? (JsonNode)J(v) : null)]);
+        attrs["offsets"] = new JsonArray([.. offsets.Select(o => o is { } v ? J(v) : null)]);
 
     /// <summary>The unit direction the dimension measures along: its own <c>dir</c>, else from a to b.</summary>
     public static Vec2? Along(JsonObject attrs, Vec2 a, Vec2 b)
@@ -83,12 +83,12 @@ public static class Dimensions
                 // The style's extSuppress leaves off the line at the first point or the last, as a kind's at its a or b.
                 if (!((i == 0 || i == st.Count - 1) && style.SuppressesExtension(i == 0 ? 0 : 1)))
                     mk.Line(DimensionKinds.Ext(style, c.Mm, s.Point, away, (foot - s.Point).Length, s.Point + away * (style.ExtGap * c.Mm), 0),
-                        foot + away * (style.ExtOver * c.Mm), "DIMENSION", style.ExtWeightOr(Pens.Default.Item4), extColor, extDash);
+                        foot + away * (style.ExtOver * c.Mm), "DIMENSION", style.ExtWeightOr(Pens.Default.Overhead), extColor, extDash);
                 // Each end's mark points out of the line; a point within a chain takes one pointing along it.
-                DimensionKinds.Tick(mk, style, c.Mm, style.DimLineWeightOr(Pens.Default.Item4), lineColor, foot, Vec2.Dot(s.Point - sorted[0], u) < 1e-9 ? -u : u);
+                DimensionKinds.Tick(mk, style, c.Mm, style.DimLineWeightOr(Pens.Default.Overhead), lineColor, foot, Vec2.Dot(s.Point - sorted[0], u) < 1e-9 ? -u : u);
                 mk.Snaps.Add(s.Point);
             }
-            mk.Line(line[0], line[^1], "DIMENSION", style.DimLineWeightOr(Pens.Default.Item4), lineColor, dash);
+            mk.Line(line[0], line[^1], "DIMENSION", style.DimLineWeightOr(Pens.Default.Overhead), lineColor, dash);
             var offsets = OffsetsOf(dim.Attrs, line.Count - 1).ToList();
             var openings = OpeningRows(c, style) is { } f ? (f, OpeningHeights.Of(c)) : default;
             var angle = -Standards.ReadableDeg(-Math.Atan2(u.Y, u.X) * 180 / Math.PI);

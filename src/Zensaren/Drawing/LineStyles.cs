@@ -68,14 +68,14 @@ public static class LineStyles
     {
         if (n is not JsonObject o || o["scales"] is not JsonArray scales || o["widths"] is not JsonArray rows) return null;
         var s = scales.Select(x => Json.Number(x) is { } v ? (int)v : 0).ToList();
-        var w = rows.Select(r => (IReadOnlyList<double>)((r as JsonArray)?.Select(x => Json.Number(x) ?? 0).ToList() ?? [])).ToList();
+        var w = rows.Select(r => (r as JsonArray)?.Select(x => Json.Number(x) ?? 0).ToList() ?? []).ToList();
         return s.Count == 0 || s.Any(x => x <= 0) || w.Count == 0 || w.Any(r => r.Count != s.Count) ? null : new PenTable(s, w);
     }
 
     public static JsonNode ToJson(PenTable t) => new JsonObject
     {
-        ["scales"] = new JsonArray([.. t.Scales.Select(x => (JsonNode)x)]),
-        ["widths"] = new JsonArray([.. t.Widths.Select(r => (JsonNode)new JsonArray([.. r.Select(x => (JsonNode)x)]))]),
+        ["scales"] = new JsonArray([.. t.Scales]),
+        ["widths"] = new JsonArray([.. t.Widths.Select(r => new JsonArray([.. r]))]),
     };
 
     /// <summary>How lines draw by the styles set: an element's own first, then the view's categories,

@@ -118,7 +118,7 @@ public static partial class Views
                 // ltri is lmm over the square root of 3, so the triangle has its apex on the line
                 // and a base of width 2·ltri at height lmm.
                 double lmm = levelSizeMm * c.Mm, ltri = lmm / Math.Sqrt(3);
-                Vec2 apex = new(ex2, y), down = new(ex2 - ltri, y + lmm), up = new(ex2 + ltri, y + lmm),
+                Vec2 apex = new(ex2, y), left = new(ex2 - ltri, y + lmm), right = new(ex2 + ltri, y + lmm),
                      flatPoint = new(ex2, y + lmm);
                 // A level mark uses the model's levelHead symbol when one is provided ("levelName" and
                 // "levelText" tokens fed in), otherwise the classed triangle.
@@ -145,15 +145,15 @@ public static partial class Views
                     case "filled":
                         // Filled and half share the outline; half fills only the left half, split
                         // by the vertical from apex to flatPoint.
-                        lvl.Fills.Add((new Vec2[][]{ [apex, down, up] }, "#222222"));
-                        lvl.Polyline([apex, down, up], true, "LEVEL", Pens.Default.Cut, "#222222");
+                        lvl.Fills.Add((new Vec2[][]{ [apex, left, right] }, "#222222"));
+                        lvl.Polyline([apex, left, right], true, "LEVEL", Pens.Default.Cut, "#222222");
                         break;
                     case "half":
-                        lvl.Fills.Add((new Vec2[][]{ [apex, down, flatPoint] }, "#222222"));
-                        lvl.Polyline([apex, down, up], true, "LEVEL", Pens.Default.Cut, "#222222");
+                        lvl.Fills.Add((new Vec2[][]{ [apex, left, flatPoint] }, "#222222"));
+                        lvl.Polyline([apex, left, right], true, "LEVEL", Pens.Default.Cut, "#222222");
                         lvl.Line(apex, flatPoint, "LEVEL", Pens.Default.Cut, "#222222");
                         break;
-                    default: lvl.Polyline([apex, down, up], true, "LEVEL", Pens.Default.Cut, "#222222"); break;
+                    default: lvl.Polyline([apex, left, right], true, "LEVEL", Pens.Default.Cut, "#222222"); break;
                 }
                 lvl.Text(new PenText(new Vec2(ex2 + ltri + 1.0 * c.Mm, y + lmm * 0.2), st.Name + " " + Standards.FormatLevel(z, c.Book, true), ts.Height, 0, "start", "bottom", false, font: ts.Font), "#555555");
                 yield return lvl;

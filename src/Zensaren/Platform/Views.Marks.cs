@@ -35,7 +35,7 @@ public static partial class Views
                     continue;
                 SectionPaths.Piece a = pieces[0], b = pieces[^1];
                 ViewMark mark = new(s.Id);
-                (double num, double sizeMm) = SectionMarkers.Sizes(c.Book, s, ts);
+                (double num, double textHeight) = SectionMarkers.Sizes(c.Book, s, ts);
                 // Every head dimension scales off the marker number size: len 0.7, barb 0.25,
                 // label 0.35 beyond the head.
                 double numMm = num * c.Mm, len = 0.7 * numMm, off = 0.25 * numMm;
@@ -55,9 +55,9 @@ public static partial class Views
                 {
                     // A head may be dragged off its end; a connecting centre line is drawn only
                     // when that offset is more than a rounding speck.
-                    Vec2 off2 = SectionHeads.Offset(s, end);
-                    Vec2 at2 = at + off2;
-                    if (off2.Length > 1e-9)
+                    Vec2 offset = SectionHeads.Offset(s, end);
+                    Vec2 at2 = at + offset;
+                    if (offset.Length > 1e-9)
                         mark.Line(at, at2, "SECTION", Pens.Default.Hidden);
                     // The head sits a distance len along the perpendicular, so with numMm of 10 it
                     // is 7 out, with barbs 2.5 back and 1.25 to either side.
@@ -69,7 +69,7 @@ public static partial class Views
                         mark.Line(at2, head, "SECTION", Pens.Default.Cut)
                             .Line(head, head - toward * off + toward.Perp * (off * 0.5), "SECTION", Pens.Default.Cut)
                             .Line(head, head - toward * off - toward.Perp * (off * 0.5), "SECTION", Pens.Default.Cut)
-                            .Text(new PenText(head + toward * (0.35 * numMm), s.Name, sizeMm, 0, "middle", "middle", false,
+                            .Text(new PenText(head + toward * (0.35 * numMm), s.Name, textHeight, 0, "middle", "middle", false,
                                 font: ts.Font), "#000000");
                     // The head position and offset go out rounded to six places, so the viewer can
                     // pick each end and move it.
@@ -77,7 +77,7 @@ public static partial class Views
                     {
                         ["end"] = end,
                         ["at"] = new JsonArray(Math.Round(at2.X, 6), Math.Round(at2.Y, 6)),
-                        ["offset"] = new JsonArray(Math.Round(off2.X, 6), Math.Round(off2.Y, 6))
+                        ["offset"] = new JsonArray(Math.Round(offset.X, 6), Math.Round(offset.Y, 6))
                     });
                 }
                 // Snap points are the path's own vertices, not the displaced heads.

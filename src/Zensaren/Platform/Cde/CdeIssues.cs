@@ -48,7 +48,7 @@ public static class CdeIssues
                    e.Str("folder"),
                    e.Str("note"),
                    files,
-                   e.NumOrNull("version") is { } v ? (int)v : (int?)null);
+                   e.NumOrNull("version") is { } v ? (int)v : null);
     }
 
     /// <summary>All issues in the model, oldest first by number.</summary>

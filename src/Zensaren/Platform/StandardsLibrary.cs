@@ -84,7 +84,7 @@ public static class StandardsLibrary {
         if (project.Attrs["symbolSlots"] is JsonObject slots) b["symbolSlots"] = new JsonObject(
             slots.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode?)(BuiltinSymbols.Is((string?)kv.Value) ? (string?)kv.Value
                                                                            : Symbols.NameOf(m, (string?)kv.Value)))));
-        if (project.Attrs["objectStyles"] is JsonObject) b["objectStyles"] = ((JsonObject)project.Attrs["objectStyles"]!).DeepClone();
+        if (project.Attrs["objectStyles"] is JsonObject os) b["objectStyles"] = os.DeepClone();
         if (project.Attrs["penTable"] is JsonObject pt) b["penTable"] = pt.DeepClone();
         if (project.Attrs["dimensionRules"] is JsonObject dr) b["dimensionRules"] = dr.DeepClone();
         return LibraryFile.Write(Spec, b, LibraryFile.SourceOf(m));
@@ -207,7 +207,7 @@ public static class StandardsLibrary {
             // Given dashes are checked. Otherwise the stored ones are checked again. A new line
             // type without dashes is refused.
             double[] dashes = a["dashes"] != null ? CheckDashes(a["dashes"])
-                : (mine?["dashes"] as JsonArray) is JsonArray m ? CheckDashes(m) : throw new CommandException("A new line type needs its dashes.");
+                : mine?["dashes"] is JsonArray m ? CheckDashes(m) : throw new CommandException("A new line type needs its dashes.");
             // A blank description keeps the old one. For a new line type it stays absent.
             JsonNode v = LineTypeJson(new LineTypeDef(newName, newName, dashes, ((string?)a["description"])?.Trim() is { Length: > 0 } description ? description : (string?)mine?["description"]));
             if (mine != null) list[list.IndexOf(mine)] = v; else list.Add(v);

@@ -426,7 +426,7 @@ public static class PointCloudLinks
         { throw new CommandException($"{source.Name} could not be read: {e.Message}"); }
         var placement = DefaultPlacement(ctx.Model, header);
         // The options the browser may choose with, overriding the file's own header.
-        if ((a["placement"] as JsonObject) is { } given)
+        if (a["placement"] is JsonObject given)
             foreach (var (k, v) in given) placement[k] = v?.DeepClone();
         CheckPlacement(placement);
         var link = Links.Create(ctx, Kind, source.Name, path);
@@ -473,7 +473,7 @@ public static class PointCloudLinks
             throw new CommandException($"A cloud's unit is one of {string.Join(", ", Units)}.");
         // Each offset value must be a finite number within 1e7 metres. A missing offset, mode or
         // unit is accepted and falls back to a default later.
-        if ((p["offset"] as JsonArray) is { } o && (o.Count != 3 || o.Any(v => Json.Number(v) is not { } c || !double.IsFinite(c) || Math.Abs(c) > 1e7)))
+        if (p["offset"] is JsonArray o && (o.Count != 3 || o.Any(v => Json.Number(v) is not { } c || !double.IsFinite(c) || Math.Abs(c) > 1e7)))
             throw new CommandException("A cloud's offset is three distances (x, y, z) within 10 000 km.");
     }
 

@@ -663,7 +663,7 @@ public static class PointCloudLinks
         r.Command("pointcloud.link", "Link point cloud", (ctx, a) => Link(ctx, a));
         r.Command("pointcloud.place", "Place point cloud", (ctx, a) =>
         {
-            var link = Links.Require(ctx.Model, (string?)a!["id"]);
+            var link = Links.Require(ctx.Model, (string?)a["id"]);
             if (!Is(link)) throw new CommandException("That link is not a point cloud.");
             var attrs = link.CloneAttrs();
             var placement = (attrs["placement"] as JsonObject)?.DeepClone() as JsonObject ?? new JsonObject();
@@ -680,7 +680,7 @@ public static class PointCloudLinks
         });
         r.Command("pointcloud.update", "Change point cloud", (ctx, a) =>
         {
-            var link = Links.Require(ctx.Model, (string?)a!["id"]);
+            var link = Links.Require(ctx.Model, (string?)a["id"]);
             if (!Is(link)) throw new CommandException("That link is not a point cloud.");
             var attrs = link.CloneAttrs();
             if ((string?)a["colorMode"] is { } cm)
@@ -697,7 +697,7 @@ public static class PointCloudLinks
         // The file is read again: a new identity means a new store, and indexing it starts here.
         r.Command("pointcloud.reload", "Reload point cloud", (ctx, a) =>
         {
-            var link = Links.Require(ctx.Model, (string?)a!["id"]);
+            var link = Links.Require(ctx.Model, (string?)a["id"]);
             if (!Is(link)) throw new CommandException("That link is not a point cloud.");
             var path = HostFiles.Check(link.Str("path") ?? throw new CommandException("This cloud has no file to read again (it was linked from a browser)."));
             if (!File.Exists(path)) throw new CommandException($"The file is gone: {path}.");
@@ -712,12 +712,12 @@ public static class PointCloudLinks
             Status(ctx.Model.Get(link.Id)!, ctx.Deliveries);
             return new JsonObject { ["changed"] = true };
         });
-        r.Query("pointcloud.status", (q, a) => Status(Links.Require(q.Model, (string?)a!["id"])!, q.Deliveries));
-        r.Query("pointcloud.hierarchy", (q, a) => Hierarchy(q.Model, Links.Require(q.Model, (string?)a!["id"])!));
+        r.Query("pointcloud.status", (q, a) => Status(Links.Require(q.Model, (string?)a["id"]), q.Deliveries));
+        r.Query("pointcloud.hierarchy", (q, a) => Hierarchy(q.Model, Links.Require(q.Model, (string?)a["id"])));
         // The warning a placement gets when its unit makes the cloud plainly the wrong size.
         r.Query("pointcloud.check", (q, a) =>
         {
-            var link = Links.Require(q.Model, (string?)a!["id"])!;
+            var link = Links.Require(q.Model, (string?)a["id"]);
             var units = (string?)a["units"]
                 ?? (string?)(link.Attrs["placement"] as JsonObject)?["units"] ?? "m";
             CheckPlacement(new JsonObject { ["units"] = units }); // refused as pointcloud.place refuses it, not checked as metres

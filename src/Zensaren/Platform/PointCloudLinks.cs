@@ -627,16 +627,16 @@ public static class PointCloudLinks
             if (StoreOf(link) is not { } store) return ([], []);
             var t = TransformOf(m, link);
             // The coarsest levels first, whole, till the next one would pass the maximum.
-            var chosen = store.Nodes.GroupBy(n => n.Name.Length).OrderBy(g => g.Key);
+            var levels = store.Nodes.GroupBy(n => n.Name.Length).OrderBy(g => g.Key);
             var pts = new List<float>(); var cols = new List<byte>();
-            foreach (var depth in chosen)
+            foreach (var level in levels)
             {
                 // A whole level is skipped, and every deeper level with it, once adding it would
                 // pass max. The first level is always taken, even when it alone is over max, so a
                 // non-empty store never samples to nothing. Points of hidden classes still count
                 // toward the size, though they are left out.
-                if (cols.Count / 3 + depth.Sum(n => n.Count) > max && cols.Count > 0) break;
-                foreach (var node in depth)
+                if (cols.Count / 3 + level.Sum(n => n.Count) > max && cols.Count > 0) break;
+                foreach (var node in level)
                 {
                     var p = store.Read(node.Name);
                     for (var i = 0; i < p.Count; i++)

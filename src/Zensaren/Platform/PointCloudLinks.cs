@@ -378,10 +378,10 @@ public static class PointCloudLinks
             var data = new int[p.Count];
             for (var i = 0; i < p.Count; i++)
             {
-                var (dx, dy, dz) = Apply(t, p.X(i), p.Y(i), p.Z(i));
+                var (x, y, z) = Apply(t, p.X(i), p.Y(i), p.Z(i));
                 // Positions are cast to float after the transform, so precision is kept only when
                 // the placed coordinates are near the drawing's origin.
-                pos[3 * i] = (float)dx; pos[3 * i + 1] = (float)dy; pos[3 * i + 2] = (float)dz;
+                pos[3 * i] = (float)x; pos[3 * i + 1] = (float)y; pos[3 * i + 2] = (float)z;
                 // Each channel is assumed to fit in a byte. RGB is packed as 0xRRGGBB, e.g. (255,
                 // 128, 0) becomes 0xFF8000.
                 col[i] = p.R(i) << 16 | p.G(i) << 8 | p.B(i);

@@ -45,11 +45,11 @@ public static class ParamFormulas
 				if (depth is < 0 or > 1) throw new CommandException("A field's braces do not match: {field}.");
 			}
 			if (depth != 0) throw new CommandException("A field's brace is not closed: {field}.");
-			var refs = new List<string>();
+			var errors = new List<string>();
 			// Every field reads as 1 here, so only the template's own formula fragments are
 			// checked; the first problem found is the one reported.
-			LiveText.Formulas(f, _ => XValue.Of(1), refs);
-			if (refs.Count > 0) throw new CommandException(refs[0]);
+			LiveText.Formulas(f, _ => XValue.Of(1), errors);
+			if (errors.Count > 0) throw new CommandException(errors[0]);
 			return f;
 		}
 		// Every name reads as 1 here: only the expression itself and its functions are checked,

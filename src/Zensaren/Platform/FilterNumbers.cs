@@ -117,15 +117,15 @@ public static class ElevationMarkers
         var attrs = view.CloneAttrs();
         // Read before the shift is removed, so an unset along keeps the value the old shift gave
         // it.
-        var (shift, stored, offset) = Placed(view);
+        var (storedAlong, storedDepth, offset) = Placed(view);
         attrs.Remove(ShiftKey);
-        var a = Math.Round(along ?? shift, 6);
+        var a = Math.Round(along ?? storedAlong, 6);
         // An along of zero is dropped instead of stored, so an unmoved marker carries no key.
         if (Math.Abs(a) < 1e-9) attrs.Remove(AlongKey);
         else attrs[AlongKey] = a;
         // A null depth leaves any stored depth as it was.
         if (depth is { } d) attrs[DepthKey] = Math.Round(d, 6);
-        else if (stored is null && Math.Abs(offset) >= 1e-9) attrs[ShiftKey] = new JsonArray(0.0, offset);
+        else if (storedDepth is null && Math.Abs(offset) >= 1e-9) attrs[ShiftKey] = new JsonArray(0.0, offset);
         return view.With(attrs: attrs);
     }
 

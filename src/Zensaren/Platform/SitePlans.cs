@@ -184,20 +184,20 @@ public static class SitePlans
             var r = 7.0 * mm;
             // The arrow's centre sits outside the frame's right edge, 4 mm plus the radius beyond
             // it, so the circle clears the frame, and a radius plus 6 mm below its top.
-            var tip = new Vec2(hi.X + 4 * mm + r, hi.Y - r - 6 * mm);
+            var centre = new Vec2(hi.X + 4 * mm + r, hi.Y - r - 6 * mm);
             var m = new ViewMark();
             if (SymbolSlots.SymbolFor(c.Model, "northArrow", c.View) is { } symbol)
             {
-                SymbolSlots.Draw(c, m, symbol, tip, up, false, 1, Layer, Ink, _ => (false, null));
+                SymbolSlots.Draw(c, m, symbol, centre, up, false, 1, Layer, Ink, _ => (false, null));
                 yield return m;
             }
             else
             {
-                m.Polyline(ViewMark.Circle(tip, r), true, Layer, Pens.Default.Overhead, Ink, null);
-                var north = tip + up * (r * 1.25);
-                var south = tip - up * (r * 0.80);
-                var west = tip - up * (r * 0.45) - right * (r * 0.45);
-                var east = tip - up * (r * 0.45) + right * (r * 0.45);
+                m.Polyline(ViewMark.Circle(centre, r), true, Layer, Pens.Default.Overhead, Ink, null);
+                var north = centre + up * (r * 1.25);
+                var south = centre - up * (r * 0.80);
+                var west = centre - up * (r * 0.45) - right * (r * 0.45);
+                var east = centre - up * (r * 0.45) + right * (r * 0.45);
                 m.Polyline(new[] { north, east, south, west }, true, Layer, Pens.Default.Overhead, Ink, null);
                 // Only the east half of the diamond is filled, giving the usual half-dark needle.
                 m.Fills.Add(([[north, east, south]], Ink));

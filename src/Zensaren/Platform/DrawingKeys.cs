@@ -226,16 +226,16 @@ public static class DrawingKeys
         // On paper, metres are mapped to sheet units by dividing by the scale. Off paper the model
         // is drawn in metres, so the factor is 1.
         var f = PaperViews.Is(c.View) ? 1 / scale : 1.0;
-        var g = e.NumOrNull("length") is { } l and > 0 ? l : NiceLength(scale);
+        var length = e.NumOrNull("length") is { } l and > 0 ? l : NiceLength(scale);
         // An out-of-range stored divisions value is clamped to 1 to 20 here, rather than making
         // the mark fail.
-        var n = Math.Clamp((int)(e.NumOrNull("divisions") ?? DivisionsOf(g)), 1, 20);
+        var n = Math.Clamp((int)(e.NumOrNull("divisions") ?? DivisionsOf(length)), 1, 20);
         var bar = 2 * mm;
         var text = Standards.ResolveText(c.Book, new());
         var mark = new ViewMark(e.Id);
         // This is the width of one division in drawing units. For a 5 m bar at 1:100 with 5
         // divisions, x = 1 × 0.01 = 0.01.
-        var x = g / n * f;
+        var x = length / n * f;
         for (var i = 0; i < n; i++)
         {
             var x0 = at.X + i * x; var x1 = at.X + (i + 1) * x;
@@ -245,10 +245,10 @@ public static class DrawingKeys
             mark.Polyline(box, true, ScaleBar, 0.18, "#000000", null);
             // Each division is labelled at its left edge, so the labels read 0, 1, 2 and so on,
             // and the end value is added separately below.
-            mark.Text(new PenText(new(x0, at.Y + bar + mm), Num(g / n * i), 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
+            mark.Text(new PenText(new(x0, at.Y + bar + mm), Num(length / n * i), 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
         }
-        var x1b = at.X + g * f;
-        mark.Text(new PenText(new(x1b, at.Y + bar + mm), Num(g) + " m", 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
+        var x1b = at.X + length * f;
+        mark.Text(new PenText(new(x1b, at.Y + bar + mm), Num(length) + " m", 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
         // The ratio is rounded to a whole number, so a scale of 1:50.5 shows as 1:50 or 1:51.
         mark.Text(new PenText(new(at.X, at.Y - TitleH * mm), $"1:{scale:0}", Label, 0, "start", "bottom", true, text.Font, false), "#000000");
         // The hit box extends 4 mm above and below the bar, so that it covers the labels and the
@@ -256,7 +256,7 @@ public static class DrawingKeys
         Vec2[] body = [new(at.X, at.Y - 4 * mm), new(x1b, at.Y - 4 * mm), new(x1b, at.Y + bar + 4 * mm), new(at.X, at.Y + bar + 4 * mm)];
         mark.Hit = (new[] { body }, true); // the whole body selects the bar
         mark.Snaps.AddRange([at, new(x1b, at.Y)]);
-        mark.Data = new JsonObject { ["scale"] = scale, ["length"] = g, ["divisions"] = n };
+        mark.Data = new JsonObject { ["scale"] = scale, ["length"] = length, ["divisions"] = n };
         return mark;
     }
 

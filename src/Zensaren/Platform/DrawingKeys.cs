@@ -68,17 +68,17 @@ public static class DrawingKeys
             // a cut without its own material reads the layer bands of its element
             var gen = p.Drawing.Generated;
             if (gen is null) continue;
-            var l = p.Drawing.Kind == "plan" ? "plan" : "section";
+            var look = p.Drawing.Kind == "plan" ? "plan" : "section";
             // Band lookups are cached per placed drawing, so an element cut many times is resolved
             // once. A null result is cached too, and that element then adds no materials.
             var bands = new Dictionary<string, IReadOnlyList<LayerBand>?>();
-            foreach (var pg in gen.Cuts)
+            foreach (var cut in gen.Cuts)
             {
                 IEnumerable<string> ids;
-                if (pg.Material is { } material) ids = [material];
+                if (cut.Material is { } material) ids = [material];
                 else
                 {
-                    if (!bands.TryGetValue(pg.Element, out var b)) b = bands[pg.Element] = LayerSets.BandsOf(m, pg.Element);
+                    if (!bands.TryGetValue(cut.Element, out var b)) b = bands[cut.Element] = LayerSets.BandsOf(m, cut.Element);
                     ids = b?.Select(x => x.Material) ?? [];
                 }
                 foreach (var id in ids.Where(x => !string.IsNullOrEmpty(x)))
@@ -86,8 +86,8 @@ public static class DrawingKeys
                     // The id is resolved as a model entity first. An id that is a valid GlobalId
                     // but absent from the model yields nothing. Any other string is treated as a
                     // material name and resolved by name alone.
-                    var card = m.Get(id) is { } mat ? MaterialGraphics.Resolve(mat, l, null)
-                        : GlobalId.IsValid(id) ? null : MaterialGraphics.Resolve(null, l, id);
+                    var card = m.Get(id) is { } mat ? MaterialGraphics.Resolve(mat, look, null)
+                        : GlobalId.IsValid(id) ? null : MaterialGraphics.Resolve(null, look, id);
                     // Membranes are left out. A hatch scale of zero or below is stored as 1, so
                     // the swatch hatch never collapses.
                     if (card is not null && !card.Membrane && !found.ContainsKey(card.Name))

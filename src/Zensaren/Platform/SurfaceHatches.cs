@@ -88,16 +88,16 @@ public static class SurfaceHatches
         string Group(ViewFaces.Seen s)
         {
             var part = parts[s.Face.Owner];
-            var part_key = Views.SeamKeyOf(m, part.Material, part.Class, seamKeys) ?? "\u0001" + part.Element;
+            var seamKey = Views.SeamKeyOf(m, part.Material, part.Class, seamKeys) ?? "\u0001" + part.Element;
             /// without joins, each element keeps a group of its own
-            if (!joins) part_key += "\0" + part.Element;
+            if (!joins) seamKey += "\0" + part.Element;
             var n = s.Face.Normal;
             // The plane's distance from the origin, so parallel faces at different depths fall
             // into separate groups.
             var offset = Vec3.Dot(s.Face.Loops[0][0], n);
             // Rounding to three decimals lets nearly equal normals and offsets share a group; the
             // invariant culture keeps the key independent of the locale's decimal separator.
-            return FormattableString.Invariant($"{part_key}|{Math.Round(n.X, 3)},{Math.Round(n.Y, 3)},{Math.Round(n.Z, 3)}|{Math.Round(offset, 3)}");
+            return FormattableString.Invariant($"{seamKey}|{Math.Round(n.X, 3)},{Math.Round(n.Y, 3)},{Math.Round(n.Z, 3)}|{Math.Round(offset, 3)}");
         }
         /// pens are shared by key across faces and pieces
         Pen Line(string key, Func<Pen> make) => pens.TryGetValue(key, out var p) ? p : pens[key] = make();

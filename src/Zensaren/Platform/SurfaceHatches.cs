@@ -100,7 +100,7 @@ public static class SurfaceHatches
             return FormattableString.Invariant($"{seamKey}|{Math.Round(n.X, 3)},{Math.Round(n.Y, 3)},{Math.Round(n.Z, 3)}|{Math.Round(offset, 3)}");
         }
         /// pens are shared by key across faces and pieces
-        Pen Line(string key, Func<Pen> make) => pens.TryGetValue(key, out var p) ? p : pens[key] = make();
+        Pen SharedPen(string key, Func<Pen> make) => pens.TryGetValue(key, out var p) ? p : pens[key] = make();
         CategoryGraphics? Category(string? cls)
         {
             var cat = LineStyles.CategoryOf(cls);
@@ -138,7 +138,7 @@ public static class SurfaceHatches
                 polys = [.. polys.Select(c => ClipBox(c, window.Value.Item1, window.Value.Item2)).Where(c => c.Length >= 3)];
             if (polys.Count == 0) continue;
             var loops = polys.Select(l => (IReadOnlyList<Vec2>)l).ToList();
-            if (g.Fill != null) Line("fill:" + g.Fill,
+            if (g.Fill != null) SharedPen("fill:" + g.Fill,
                 () => new Pen(FillLayer, null, 0, g.Fill)).Loops.AddRange(polys.Select(c => c.Select(Anchored).ToArray()));
             if (g.Hatch == null) continue;
             var pattern = HatchLibrary.Find(g.Hatch, options.Patterns);
@@ -149,7 +149,7 @@ public static class SurfaceHatches
             {
                 /// solid patterns: the element colour, else the material fill, else the hatch colour
                 var solid = options.ElementColors?.GetValueOrDefault(part.Element) ?? g.Fill ?? color;
-                Line("solid:" + solid, () => new Pen(Layer, null, 0, solid))
+                SharedPen("solid:" + solid, () => new Pen(Layer, null, 0, solid))
                     .Loops.AddRange(polys.Select(c => c.Select(Anchored).ToArray()));
                 continue;
             }
@@ -160,7 +160,7 @@ public static class SurfaceHatches
                 ? LineStyles.PenWidth(options.Table ?? LineStyles.DefaultPenTable(), pen, options.Scale)
                 : Pens.Default.Overhead;
 
-            var target = Line($"hatch:{color}:{width}", () => new Pen(Layer, color, width));
+            var target = SharedPen($"hatch:{color}:{width}", () => new Pen(Layer, color, width));
             if (BattHatch.Is(pattern))
             {
                 /// batt segments over the face's view, kept where their midpoint lies in a clipped cell

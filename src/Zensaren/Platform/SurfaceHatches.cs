@@ -189,7 +189,7 @@ public static class SurfaceHatches
                     var r = HatchFill.Segments([.. loops.Select(l => l.Select(Anchored).ToArray())],
                         pattern, new HatchOptions(g.HatchScale * mmScale, g.HatchAngle, null, budget)).lines;
                     budget -= r.Count;
-                    // The loops were already shifted at line 172, so the segments are used as they
+                    // The loops were already shifted before hatching, so the segments are used as they
                     // are.
                     target.Segments.AddRange(r.Select(x => (x.A, x.B)));
                 }

@@ -14,7 +14,7 @@ public static class ViewRanges
     public static ViewRange Default(double cut) =>
         new(new RangeEdge("above", 0), new RangeEdge("self", Math.Min(0, cut)), new RangeEdge("self", Math.Min(0, cut)));
 
-    /// <summary>The height of an edge seen from a storey at <paramref name="level"/>.</summary>
+    /// <summary>The height of an edge seen from <paramref name="storey"/>.</summary>
     public static double Height(IModelView m, Entity? storey, RangeEdge edge)
     {
         var self = storey?.Num("elevation") ?? 0;

@@ -103,9 +103,9 @@ public static class ParamFormulas
 			return Imported(imported);
 		// Numeric attributes, at the object, else its type.
 		foreach (var host in new[] { e, type })
-			if (host?.Attrs.FirstOrDefault(kv => TagText.Squash(kv.Key) == key).Value is JsonValue { } set
-				&& Json.Number(set) is { } sv)
-				return XValue.Of(sv);
+			if (host?.Attrs.FirstOrDefault(kv => TagText.Squash(kv.Key) == key).Value is JsonValue attr
+				&& Json.Number(attr) is { } number)
+				return XValue.Of(number);
 		// The full name is tried first, then the squashed last part, so a set-qualified quantity
 		// wins over a bare one of the same name.
 		if ((more?.Invoke(name) ?? more?.Invoke(key)) is { } sq) { return XValue.Of(sq); }

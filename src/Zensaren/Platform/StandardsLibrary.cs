@@ -395,8 +395,8 @@ public static class StandardsLibrary {
                 if (i < 0) { mine.Add(np); added++; continue; }
                 // Two patterns count as the same only when their serialized text is identical.
                 if (Zensaren.Drawing.Hatch.Pat.Serialize([mine[i]]) == Zensaren.Drawing.Hatch.Pat.Serialize([np])) { kept++; continue; }
-                string h = Choose("pattern", np.Name, same: false); if (h == "skip") { skipped++; continue; }
-                if (h == "both") {
+                string verdict = Choose("pattern", np.Name, same: false); if (verdict == "skip") { skipped++; continue; }
+                if (verdict == "both") {
                     // Hatch copies are numbered with an underscore, not the "(n)" of styles. For
                     // example, ANSI31 becomes ANSI31_2, or ANSI31_3 if that is taken.
                     int n = 2;

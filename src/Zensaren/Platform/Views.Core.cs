@@ -152,9 +152,9 @@ public static partial class Views
             {
                 var own = note.CloneAttrs();
                 own["viewId"] = copy.Id;
-                var moved = note with { Id = ctx.NewId(), Attrs = own };
-                ctx.Add(moved);
-                carried.Add(moved.Id);
+                var noteCopy = note with { Id = ctx.NewId(), Attrs = own };
+                ctx.Add(noteCopy);
+                carried.Add(noteCopy.Id);
             }
         return (copy, carried);
     }

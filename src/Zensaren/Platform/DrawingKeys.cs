@@ -247,15 +247,15 @@ public static class DrawingKeys
             // and the end value is added separately below.
             mark.Text(new PenText(new(x0, at.Y + bar + mm), Num(length / n * i), 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
         }
-        var x1b = at.X + length * f;
-        mark.Text(new PenText(new(x1b, at.Y + bar + mm), Num(length) + " m", 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
+        var barEnd = at.X + length * f;
+        mark.Text(new PenText(new(barEnd, at.Y + bar + mm), Num(length) + " m", 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
         // The ratio is rounded to a whole number, so a scale of 1:50.5 shows as 1:50 or 1:51.
         mark.Text(new PenText(new(at.X, at.Y - TitleH * mm), $"1:{scale:0}", Label, 0, "start", "bottom", true, text.Font, false), "#000000");
         // The hit box extends 4 mm above and below the bar, so that it covers the labels and the
         // ratio.
-        Vec2[] body = [new(at.X, at.Y - 4 * mm), new(x1b, at.Y - 4 * mm), new(x1b, at.Y + bar + 4 * mm), new(at.X, at.Y + bar + 4 * mm)];
+        Vec2[] body = [new(at.X, at.Y - 4 * mm), new(barEnd, at.Y - 4 * mm), new(barEnd, at.Y + bar + 4 * mm), new(at.X, at.Y + bar + 4 * mm)];
         mark.Hit = (new[] { body }, true); // the whole body selects the bar
-        mark.Snaps.AddRange([at, new(x1b, at.Y)]);
+        mark.Snaps.AddRange([at, new(barEnd, at.Y)]);
         mark.Data = new JsonObject { ["scale"] = scale, ["length"] = length, ["divisions"] = n };
         return mark;
     }

@@ -68,17 +68,17 @@ public static class DrawingKeys
             // a cut without its own material reads the layer bands of its element
             var gen = p.Drawing.Generated;
             if (gen is null) continue;
-            var l = p.Drawing.Kind == "plan" ? "plan" : "section";
+            var look = p.Drawing.Kind == "plan" ? "plan" : "section";
             // Band lookups are cached per placed drawing, so an element cut many times is resolved
             // once. A null result is cached too, and that element then adds no materials.
             var bands = new Dictionary<string, IReadOnlyList<LayerBand>?>();
-            foreach (var pg in gen.Cuts)
+            foreach (var cut in gen.Cuts)
             {
                 IEnumerable<string> ids;
-                if (pg.Material is { } material) ids = [material];
+                if (cut.Material is { } material) ids = [material];
                 else
                 {
-                    if (!bands.TryGetValue(pg.Element, out var b)) b = bands[pg.Element] = LayerSets.BandsOf(m, pg.Element);
+                    if (!bands.TryGetValue(cut.Element, out var b)) b = bands[cut.Element] = LayerSets.BandsOf(m, cut.Element);
                     ids = b?.Select(x => x.Material) ?? [];
                 }
                 foreach (var id in ids.Where(x => !string.IsNullOrEmpty(x)))
@@ -86,8 +86,8 @@ public static class DrawingKeys
                     // The id is resolved as a model entity first. An id that is a valid GlobalId
                     // but absent from the model yields nothing. Any other string is treated as a
                     // material name and resolved by name alone.
-                    var card = m.Get(id) is { } mat ? MaterialGraphics.Resolve(mat, l, null)
-                        : GlobalId.IsValid(id) ? null : MaterialGraphics.Resolve(null, l, id);
+                    var card = m.Get(id) is { } mat ? MaterialGraphics.Resolve(mat, look, null)
+                        : GlobalId.IsValid(id) ? null : MaterialGraphics.Resolve(null, look, id);
                     // Membranes are left out. A hatch scale of zero or below is stored as 1, so
                     // the swatch hatch never collapses.
                     if (card is not null && !card.Membrane && !found.ContainsKey(card.Name))
@@ -226,16 +226,16 @@ public static class DrawingKeys
         // On paper, metres are mapped to sheet units by dividing by the scale. Off paper the model
         // is drawn in metres, so the factor is 1.
         var f = PaperViews.Is(c.View) ? 1 / scale : 1.0;
-        var g = e.NumOrNull("length") is { } l and > 0 ? l : NiceLength(scale);
+        var length = e.NumOrNull("length") is { } l and > 0 ? l : NiceLength(scale);
         // An out-of-range stored divisions value is clamped to 1 to 20 here, rather than making
         // the mark fail.
-        var n = Math.Clamp((int)(e.NumOrNull("divisions") ?? DivisionsOf(g)), 1, 20);
+        var n = Math.Clamp((int)(e.NumOrNull("divisions") ?? DivisionsOf(length)), 1, 20);
         var bar = 2 * mm;
         var text = Standards.ResolveText(c.Book, new());
         var mark = new ViewMark(e.Id);
         // This is the width of one division in drawing units. For a 5 m bar at 1:100 with 5
         // divisions, x = 1 × 0.01 = 0.01.
-        var x = g / n * f;
+        var x = length / n * f;
         for (var i = 0; i < n; i++)
         {
             var x0 = at.X + i * x; var x1 = at.X + (i + 1) * x;
@@ -245,18 +245,18 @@ public static class DrawingKeys
             mark.Polyline(box, true, ScaleBar, 0.18, "#000000", null);
             // Each division is labelled at its left edge, so the labels read 0, 1, 2 and so on,
             // and the end value is added separately below.
-            mark.Text(new PenText(new(x0, at.Y + bar + mm), Num(g / n * i), 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
+            mark.Text(new PenText(new(x0, at.Y + bar + mm), Num(length / n * i), 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
         }
-        var x1b = at.X + g * f;
-        mark.Text(new PenText(new(x1b, at.Y + bar + mm), Num(g) + " m", 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
+        var barEnd = at.X + length * f;
+        mark.Text(new PenText(new(barEnd, at.Y + bar + mm), Num(length) + " m", 2, 0, "middle", "bottom", false, text.Font, false), "#000000");
         // The ratio is rounded to a whole number, so a scale of 1:50.5 shows as 1:50 or 1:51.
         mark.Text(new PenText(new(at.X, at.Y - TitleH * mm), $"1:{scale:0}", Label, 0, "start", "bottom", true, text.Font, false), "#000000");
         // The hit box extends 4 mm above and below the bar, so that it covers the labels and the
         // ratio.
-        Vec2[] body = [new(at.X, at.Y - 4 * mm), new(x1b, at.Y - 4 * mm), new(x1b, at.Y + bar + 4 * mm), new(at.X, at.Y + bar + 4 * mm)];
+        Vec2[] body = [new(at.X, at.Y - 4 * mm), new(barEnd, at.Y - 4 * mm), new(barEnd, at.Y + bar + 4 * mm), new(at.X, at.Y + bar + 4 * mm)];
         mark.Hit = (new[] { body }, true); // the whole body selects the bar
-        mark.Snaps.AddRange([at, new(x1b, at.Y)]);
-        mark.Data = new JsonObject { ["scale"] = scale, ["length"] = g, ["divisions"] = n };
+        mark.Snaps.AddRange([at, new(barEnd, at.Y)]);
+        mark.Data = new JsonObject { ["scale"] = scale, ["length"] = length, ["divisions"] = n };
         return mark;
     }
 

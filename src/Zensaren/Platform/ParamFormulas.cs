@@ -45,11 +45,11 @@ public static class ParamFormulas
 				if (depth is < 0 or > 1) throw new CommandException("A field's braces do not match: {field}.");
 			}
 			if (depth != 0) throw new CommandException("A field's brace is not closed: {field}.");
-			var refs = new List<string>();
+			var errors = new List<string>();
 			// Every field reads as 1 here, so only the template's own formula fragments are
 			// checked; the first problem found is the one reported.
-			LiveText.Formulas(f, _ => XValue.Of(1), refs);
-			if (refs.Count > 0) throw new CommandException(refs[0]);
+			LiveText.Formulas(f, _ => XValue.Of(1), errors);
+			if (errors.Count > 0) throw new CommandException(errors[0]);
 			return f;
 		}
 		// Every name reads as 1 here: only the expression itself and its functions are checked,
@@ -103,9 +103,9 @@ public static class ParamFormulas
 			return Imported(imported);
 		// Numeric attributes, at the object, else its type.
 		foreach (var host in new[] { e, type })
-			if (host?.Attrs.FirstOrDefault(kv => TagText.Squash(kv.Key) == key).Value is JsonValue { } set
-				&& Json.Number(set) is { } sv)
-				return XValue.Of(sv);
+			if (host?.Attrs.FirstOrDefault(kv => TagText.Squash(kv.Key) == key).Value is JsonValue attr
+				&& Json.Number(attr) is { } number)
+				return XValue.Of(number);
 		// The full name is tried first, then the squashed last part, so a set-qualified quantity
 		// wins over a bare one of the same name.
 		if ((more?.Invoke(name) ?? more?.Invoke(key)) is { } sq) { return XValue.Of(sq); }

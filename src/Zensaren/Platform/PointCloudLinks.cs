@@ -378,10 +378,10 @@ public static class PointCloudLinks
             var data = new int[p.Count];
             for (var i = 0; i < p.Count; i++)
             {
-                var (dx, dy, dz) = Apply(t, p.X(i), p.Y(i), p.Z(i));
+                var (x, y, z) = Apply(t, p.X(i), p.Y(i), p.Z(i));
                 // Positions are cast to float after the transform, so precision is kept only when
                 // the placed coordinates are near the drawing's origin.
-                pos[3 * i] = (float)dx; pos[3 * i + 1] = (float)dy; pos[3 * i + 2] = (float)dz;
+                pos[3 * i] = (float)x; pos[3 * i + 1] = (float)y; pos[3 * i + 2] = (float)z;
                 // Each channel is assumed to fit in a byte. RGB is packed as 0xRRGGBB, e.g. (255,
                 // 128, 0) becomes 0xFF8000.
                 col[i] = p.R(i) << 16 | p.G(i) << 8 | p.B(i);
@@ -426,7 +426,7 @@ public static class PointCloudLinks
         { throw new CommandException($"{source.Name} could not be read: {e.Message}"); }
         var placement = DefaultPlacement(ctx.Model, header);
         // The options the browser may choose with, overriding the file's own header.
-        if ((a["placement"] as JsonObject) is { } given)
+        if (a["placement"] is JsonObject given)
             foreach (var (k, v) in given) placement[k] = v?.DeepClone();
         CheckPlacement(placement);
         var link = Links.Create(ctx, Kind, source.Name, path);
@@ -473,7 +473,7 @@ public static class PointCloudLinks
             throw new CommandException($"A cloud's unit is one of {string.Join(", ", Units)}.");
         // Each offset value must be a finite number within 1e7 metres. A missing offset, mode or
         // unit is accepted and falls back to a default later.
-        if ((p["offset"] as JsonArray) is { } o && (o.Count != 3 || o.Any(v => Json.Number(v) is not { } c || !double.IsFinite(c) || Math.Abs(c) > 1e7)))
+        if (p["offset"] is JsonArray o && (o.Count != 3 || o.Any(v => Json.Number(v) is not { } c || !double.IsFinite(c) || Math.Abs(c) > 1e7)))
             throw new CommandException("A cloud's offset is three distances (x, y, z) within 10 000 km.");
     }
 
@@ -627,16 +627,16 @@ public static class PointCloudLinks
             if (StoreOf(link) is not { } store) return ([], []);
             var t = TransformOf(m, link);
             // The coarsest levels first, whole, till the next one would pass the maximum.
-            var chosen = store.Nodes.GroupBy(n => n.Name.Length).OrderBy(g => g.Key);
+            var levels = store.Nodes.GroupBy(n => n.Name.Length).OrderBy(g => g.Key);
             var pts = new List<float>(); var cols = new List<byte>();
-            foreach (var depth in chosen)
+            foreach (var level in levels)
             {
                 // A whole level is skipped, and every deeper level with it, once adding it would
                 // pass max. The first level is always taken, even when it alone is over max, so a
                 // non-empty store never samples to nothing. Points of hidden classes still count
                 // toward the size, though they are left out.
-                if (cols.Count / 3 + depth.Sum(n => n.Count) > max && cols.Count > 0) break;
-                foreach (var node in depth)
+                if (cols.Count / 3 + level.Sum(n => n.Count) > max && cols.Count > 0) break;
+                foreach (var node in level)
                 {
                     var p = store.Read(node.Name);
                     for (var i = 0; i < p.Count; i++)
@@ -663,7 +663,7 @@ public static class PointCloudLinks
         r.Command("pointcloud.link", "Link point cloud", (ctx, a) => Link(ctx, a));
         r.Command("pointcloud.place", "Place point cloud", (ctx, a) =>
         {
-            var link = Links.Require(ctx.Model, (string?)a!["id"]);
+            var link = Links.Require(ctx.Model, (string?)a["id"]);
             if (!Is(link)) throw new CommandException("That link is not a point cloud.");
             var attrs = link.CloneAttrs();
             var placement = (attrs["placement"] as JsonObject)?.DeepClone() as JsonObject ?? new JsonObject();
@@ -680,7 +680,7 @@ public static class PointCloudLinks
         });
         r.Command("pointcloud.update", "Change point cloud", (ctx, a) =>
         {
-            var link = Links.Require(ctx.Model, (string?)a!["id"]);
+            var link = Links.Require(ctx.Model, (string?)a["id"]);
             if (!Is(link)) throw new CommandException("That link is not a point cloud.");
             var attrs = link.CloneAttrs();
             if ((string?)a["colorMode"] is { } cm)
@@ -697,7 +697,7 @@ public static class PointCloudLinks
         // The file is read again: a new identity means a new store, and indexing it starts here.
         r.Command("pointcloud.reload", "Reload point cloud", (ctx, a) =>
         {
-            var link = Links.Require(ctx.Model, (string?)a!["id"]);
+            var link = Links.Require(ctx.Model, (string?)a["id"]);
             if (!Is(link)) throw new CommandException("That link is not a point cloud.");
             var path = HostFiles.Check(link.Str("path") ?? throw new CommandException("This cloud has no file to read again (it was linked from a browser)."));
             if (!File.Exists(path)) throw new CommandException($"The file is gone: {path}.");
@@ -712,12 +712,12 @@ public static class PointCloudLinks
             Status(ctx.Model.Get(link.Id)!, ctx.Deliveries);
             return new JsonObject { ["changed"] = true };
         });
-        r.Query("pointcloud.status", (q, a) => Status(Links.Require(q.Model, (string?)a!["id"])!, q.Deliveries));
-        r.Query("pointcloud.hierarchy", (q, a) => Hierarchy(q.Model, Links.Require(q.Model, (string?)a!["id"])!));
+        r.Query("pointcloud.status", (q, a) => Status(Links.Require(q.Model, (string?)a["id"]), q.Deliveries));
+        r.Query("pointcloud.hierarchy", (q, a) => Hierarchy(q.Model, Links.Require(q.Model, (string?)a["id"])));
         // The warning a placement gets when its unit makes the cloud plainly the wrong size.
         r.Query("pointcloud.check", (q, a) =>
         {
-            var link = Links.Require(q.Model, (string?)a!["id"])!;
+            var link = Links.Require(q.Model, (string?)a["id"]);
             var units = (string?)a["units"]
                 ?? (string?)(link.Attrs["placement"] as JsonObject)?["units"] ?? "m";
             CheckPlacement(new JsonObject { ["units"] = units }); // refused as pointcloud.place refuses it, not checked as metres

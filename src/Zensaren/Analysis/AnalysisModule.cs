@@ -83,7 +83,7 @@ public sealed class AnalysisModule : IZensarenModule
         {
             var pts = a["points"] is JsonArray ps ? ps.Select(Args.PointOf).ToList() : throw new CommandException("An area load's outline is its points: [[x, y], …].");
             if (pts.Count < 3 || Math.Abs(Polygon2.SignedArea(pts)) < 1e-6) throw new CommandException("An area load's outline needs three points at least, around an area.");
-            attrs["points"] = new JsonArray([.. pts.Select(p => (JsonNode)Pair(p))]);
+            attrs["points"] = new JsonArray([.. pts.Select(p => Pair(p))]);
         }));
         r.Command("analysis.setReleases", "End releases", (ctx, a) =>
         {

@@ -139,7 +139,7 @@ public static class Combinations
         ["key"] = c.Key,
         ["kind"] = c.Kind,
         ["name"] = c.Name,
-        ["factors"] = new JsonArray([.. c.Factors.Select(f => (JsonNode)new JsonObject { ["caseId"] = f.Case.Id, ["code"] = f.Case.Code, ["factor"] = f.Value })]),
+        ["factors"] = new JsonArray([.. c.Factors.Select(f => new JsonObject { ["caseId"] = f.Case.Id, ["code"] = f.Case.Code, ["factor"] = f.Value })]),
     };
 
     // The platform's view of a combination.

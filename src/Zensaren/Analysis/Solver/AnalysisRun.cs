@@ -213,7 +213,7 @@ public sealed class AnalysisRun
                 ["nodes"] = info.Nodes,
                 ["meshSize"] = info.MeshSize,
                 ["list"] = new JsonArray([.. Problem.Surfaces
-                    .OrderBy(x => x.Value.Name, StringComparer.Ordinal).Select(x => (JsonNode)new JsonObject
+                    .OrderBy(x => x.Value.Name, StringComparer.Ordinal).Select(x => new JsonObject
                     {
                         ["id"] = x.Key, ["sourceId"] = x.Value.Source, ["name"] = x.Value.Name, ["kind"] = x.Value.Kind,
                         ["elements"] = perGroup.GetValueOrDefault(x.Key),
@@ -221,7 +221,7 @@ public sealed class AnalysisRun
             };
         }
         // the combinations
-        run["combinations"] = new JsonArray([.. Combinations.Select(c => (JsonNode)new JsonObject { ["key"] = c.Key, ["kind"] = c.Kind, ["name"] = c.Name })]);
+        run["combinations"] = new JsonArray([.. Combinations.Select(c => new JsonObject { ["key"] = c.Key, ["kind"] = c.Kind, ["name"] = c.Name })]);
         if (Solution?.Mechanism is { } mech)
         {
             // The mechanism's node and elements are indices into the problem's lists; the message
@@ -235,7 +235,7 @@ public sealed class AnalysisRun
                 ["elements"] = new JsonArray([.. mech.Elements.Select(k => (JsonNode)p.Elements[k].Id)]),
                 ["sources"] = new JsonArray([.. mech.Elements.Select(k => p.Elements[k].SourceId).Distinct().Select(x => (JsonNode)x)]),
                 ["names"] = new JsonArray([.. mech.Elements.Select(k => p.Elements[k].Name).Distinct().Select(x => (JsonNode)x)]),
-                ["moving"] = new JsonArray([.. mech.Moving.Select(n => (JsonNode)new JsonObject { ["node"] = p.NodeIds[n], ["at"] = V3(p.Nodes[n]) })]),
+                ["moving"] = new JsonArray([.. mech.Moving.Select(n => new JsonObject { ["node"] = p.NodeIds[n], ["at"] = V3(p.Nodes[n]) })]),
                 ["movingElements"] = new JsonArray([.. mech.MovingElements.Select(k => (JsonNode)p.Elements[k].Id)]),
                 ["movingNames"] = new JsonArray([.. mech.MovingElements.Select(k => p.Elements[k].Name).Distinct().Select(x => (JsonNode)x)]),
                 ["message"] = $"A mechanism at node {p.NodeIds[mech.Node]} ({R(at.X, 3)}, {R(at.Y, 3)}, {R(at.Z, 3)}), {FrameSolver.DofName(mech.Dof)}: nothing holds it" +
@@ -243,7 +243,7 @@ public sealed class AnalysisRun
             };
         }
         if (Problem.Refused.Count > 0)
-            run["refused"] = new JsonArray([.. Problem.Refused.Select(r => (JsonNode)new JsonObject
+            run["refused"] = new JsonArray([.. Problem.Refused.Select(r => new JsonObject
                 { ["id"] = r.Frame.Id, ["sourceId"] = r.Frame.Source.SourceId, ["name"] = r.Frame.Source.Name, ["reason"] = r.Reason })]);
         run["notes"] = new JsonArray([.. Notes.Select(n => (JsonNode)n)]);
         return run;
@@ -644,7 +644,7 @@ public sealed class AnalysisRun
                 JsonObject o = new() { ["frame"] = e.Id, ["sourceId"] = e.SourceId, ["base"] = new JsonArray(V3(e.Pi), V3(e.Pj)) };
                 // Points are the member's axis position plus its local displacement turned into
                 // global axes by Ex, Ey, Ez and scaled.
-                o["points"] = new JsonArray([.. cs.Select(x => (JsonNode)V3(e.Pi + e.Ex * x.X + (e.Ex * x.Ux + e.Ey * x.Uy + e.Ez * x.Uz) * s))]);
+                o["points"] = new JsonArray([.. cs.Select(x => V3(e.Pi + e.Ex * x.X + (e.Ex * x.Ux + e.Ey * x.Uy + e.Ez * x.Uz) * s))]);
                 o["values"] = Arr(cs.Select(x => Math.Sqrt(x.Ux * x.Ux + x.Uy * x.Uy + x.Uz * x.Uz)), 9);
                 if (envelope) o["combination"] = sel.Sets[st].Key;
                 polylines.Add(o);
@@ -707,7 +707,7 @@ public sealed class AnalysisRun
                     ["frame"] = e.Id,
                     ["sourceId"] = e.SourceId,
                     ["base"] = new JsonArray(V3(e.Pi), V3(e.Pj)),
-                    ["points"] = new JsonArray([.. xs.Select((x, i) => (JsonNode)V3(e.Pi + e.Ex * x + dir * (vs[i] * scale.Value)))]),
+                    ["points"] = new JsonArray([.. xs.Select((x, i) => V3(e.Pi + e.Ex * x + dir * (vs[i] * scale.Value)))]),
                     ["values"] = Arr(vs),
                 };
                 if (bound is not null) o["bound"] = bound;
@@ -842,7 +842,7 @@ public sealed class AnalysisRun
             };
             if (shellId is not null)
             {
-                o["nodes"] = new JsonArray([.. idx.Select(k => (JsonNode)new JsonObject
+                o["nodes"] = new JsonArray([.. idx.Select(k => new JsonObject
                 {
                     ["node"] = p.NodeIds[keys[k].Node], ["at"] = V3(p.Nodes[keys[k].Node]),
                     ["values"] = new JsonObject(ShellQuantities.Select(q => KeyValuePair.Create(q, envelope
@@ -853,7 +853,7 @@ public sealed class AnalysisRun
                 // dictionary per set keyed by the element's index in the problem.
                 var shellStates = sel.Sets.Select(set => Enumerable.Range(0, p.Shells.Count).Where(k => p.Shells[k].Group == g)
                     .ToDictionary(k => k, k => ShellResult.Combine(set.Terms.Select(t => (Solution!.Cases[t.Case].Shells[k], t.Factor))))).ToList();
-                o["elements"] = new JsonArray([.. shellStates[0].Keys.Select(k => (JsonNode)new JsonObject
+                o["elements"] = new JsonArray([.. shellStates[0].Keys.Select(k => new JsonObject
                 {
                     ["id"] = p.Shells[k].Id,
                     ["centre"] = V3(p.Shells[k].Nodes.Aggregate(Vec3.Zero, (a, n) => a + p.Nodes[n]) * (1.0 / p.Shells[k].Count)),

@@ -127,9 +127,9 @@ public static class AnalysisTables
             // A unit must match the load's kind: a kN/m value on a point load is refused rather
             // than converted, since force, load per metre and load per square metre do not convert
             // into one another.
-            if (u.Item1 != group)
+            if (u.Group != group)
                 throw new CommandException($"„{unit}” is not a unit of {(group == "force" ? "force" : group == "lineLoad" ? "load per metre" : "load per square metre")} ({kind} load).");
-            factor = u.Item2.Factor;
+            factor = u.Def.Factor;
         }
         var v = value * factor;
 

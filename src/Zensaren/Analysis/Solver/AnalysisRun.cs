@@ -435,9 +435,9 @@ public sealed class AnalysisRun
         var p = Problem.Problem;
         var ms = Problem.Members;
         // `elementId` asks one bar; `shellId` alone asks one shell and no bars; neither asks the whole model
-        var single = ask.ShellId is not null && ask.ElementId is null;
-        var kis = single ? [] : ElementsFor(ask.ElementId);
-        var nodes = (single
+        var shellOnly = ask.ShellId is not null && ask.ElementId is null;
+        var kis = shellOnly ? [] : ElementsFor(ask.ElementId);
+        var nodes = (shellOnly
                 ? []
                 : ask.ElementId is null ? ms.SelectMany(e => new[] { e.I, e.J }) : kis.SelectMany(k => new[] { ms[k].I, ms[k].J }))
             .Distinct().OrderBy(n => n).ToList();
@@ -481,7 +481,7 @@ public sealed class AnalysisRun
         {
             // With one bar or one shell asked for, only reactions at the nodes listed above are
             // kept; a shell-only query lists no nodes, so it keeps none.
-            if ((ask.ElementId is not null || single) && !supported.Contains(n)) continue;
+            if ((ask.ElementId is not null || shellOnly) && !supported.Contains(n)) continue;
             // A set with no reaction at a support counts as zero there, so an envelope's bound can
             // be zero at a node only some combinations hold.
             var rs = states.Select(s => s.Reactions.TryGetValue(n, out var r) ? r : new double[6]).ToList();

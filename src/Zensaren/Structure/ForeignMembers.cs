@@ -142,8 +142,8 @@ public sealed class ForeignMembers : IIfcRecognizer
     /// </summary>
     private string? Beam(IEdit edit, ForeignElement e, RecognitionContext ctx)
     {
-        static bool Lying(ShapePrism p) => p.Horizontal || p.Vertical;
-        if (!One(e, ctx, Lying, "a beam whose body is not one prism", out var prism)) return null;
+        static bool HorizontalOrVertical(ShapePrism p) => p.Horizontal || p.Vertical;
+        if (!One(e, ctx, HorizontalOrVertical, "a beam whose body is not one prism", out var prism)) return null;
 
         var storey = edit.Model.Get(e.StoreyId);
         if (storey is null) { ctx.Skip("a beam without a storey"); return null; }
@@ -154,7 +154,7 @@ public sealed class ForeignMembers : IIfcRecognizer
         if (typeKey is not null && ctx.TypeIds.TryGetValue(typeKey, out var already)
             && Section.From(edit.Model.Get(already)?.Attrs["section"]) is { } known)
         {
-            foreach (var candidate in e.Prisms.Where(Lying).OrderByDescending(p => p.Height))
+            foreach (var candidate in e.Prisms.Where(HorizontalOrVertical).OrderByDescending(p => p.Height))
             {
                 // ReadBeam is called without a context here so rejected candidates leave no skip
                 // notes.

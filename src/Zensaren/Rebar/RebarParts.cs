@@ -17,7 +17,7 @@ internal sealed class RebarParts : ISplitFollower {
         var m = ctx.Model;
         // A host with both start and end has a path; bars are placed along it rather than by
         // outline.
-        var run = was.Attrs["start"] is JsonArray && was.Attrs["end"] is JsonArray
+        var hostPath = was.Attrs["start"] is JsonArray && was.Attrs["end"] is JsonArray
             ? PathCurve.Of(was) : null;
         foreach (var b in m.OfClass("ZensarenRebar").Where(b => b.Str("host") == was.Id).ToList()) {
             var frame = Rebar3D.FrameOf(m, ctx.Services, Views.Find(m, b.Str("viewId") ?? ""));
@@ -27,7 +27,7 @@ internal sealed class RebarParts : ISplitFollower {
             // testing against pieces.
             var w = frame.Origin + frame.Right * xy.X + frame.Up * xy.Y;
             string? home = null;
-            if (run is { } path) {
+            if (hostPath is { } path) {
                 var s = PathEdits.Along(path, w.Xy);
                 // Piece ranges get a small tolerance so a bar exactly on a cut still lands in a
                 // piece; the first match wins.

@@ -99,8 +99,8 @@ public static class RebarBvbs {
     private static List<(int Mark, RebarSpec Spec, int Count, Entity E)> Marks(IModelView m) {
         var all = new List<(int, RebarSpec, int, Entity)>();
         // Bars whose view is gone are left out of both the schedule and the export.
-        foreach (var h in m.OfClass("ZensarenRebar").Where(e => !e.Bool("excludeSchedule") && Views.Find(m, e.Str("viewId") ?? "") != null))
-            all.Add((Rebars.Mark(h), Rebars.SpecOf(h), Rebars.Pieces(h), h));
+        foreach (var bar in m.OfClass("ZensarenRebar").Where(e => !e.Bool("excludeSchedule") && Views.Find(m, e.Str("viewId") ?? "") != null))
+            all.Add((Rebars.Mark(bar), Rebars.SpecOf(bar), Rebars.Pieces(bar), bar));
         foreach (var run in m.OfClass("ZensarenRebarRun").Where(e => !e.Bool("excludeSchedule") && Views.Find(m, e.Str("viewId") ?? "") != null)) {
             var spec = Rebars.SpecOf(run);
             var positions = Rebars.RunOf(run, spec).Positions;

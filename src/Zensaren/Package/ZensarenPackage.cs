@@ -217,13 +217,13 @@ public static class ZensarenPackage
             {
                 // Carry the raw versions over as they were (spec §6.10.2).
                 HashSet<string> live = build.Parts.Select(p => p.Part.Sha256).ToHashSet(StringComparer.Ordinal);
-                if (versions.CopyRawTo(live, Entry) is { } received)
+                if (versions.CopyRawTo(live, Entry) is { } whyNotCarried)
                 {
                     // ??= keeps the first refusal; a later reason only adds a warning.
                     report.Refuse ??= "The project's versions could not be read (" + why + ") nor carried over ("
-                        + received + "): saving over its file would lose them. Save it under another name.";
+                        + whyNotCarried + "): saving over its file would lose them. Save it under another name.";
                     report.Warnings.Add("The project's versions could not be read ("
-                        + why + ") nor carried over (" + received + "): this file was written without them.");
+                        + why + ") nor carried over (" + whyNotCarried + "): this file was written without them.");
                 }
                 else report.Warnings.Add("The project's versions could not be read ("
                     + why + "): they were kept in the file as they were.");
@@ -265,12 +265,12 @@ public static class ZensarenPackage
 
         // Other tools' work leaves with the file (spec §6.10.3): each entry
         // put back where, and how fresh, the other tool left it.
-        if (foreign?.Unreadable is { } owned)
+        if (foreign?.Unreadable is { } reason)
         {
             report.Refuse ??= "Other tools' entries in the project's file could not be read ("
-                + owned + "): saving over it would lose them. Save it under another name.";
+                + reason + "): saving over it would lose them. Save it under another name.";
             report.Warnings.Add("Other tools' entries in the project's file could not be read ("
-                + owned + "): this file was written without them.");
+                + reason + "): this file was written without them.");
         }
         foreach (ForeignPart part in others)
         {

@@ -126,8 +126,8 @@ public sealed partial class PackageIssues
   {
     var sizes = new Dictionary<string, long>();
     foreach (var sha in written)
-      if (SizeOf(sha) is { } bytes)
-        sizes[sha] = bytes;
+      if (SizeOf(sha) is { } size)
+        sizes[sha] = size;
     return sizes;
   }
 

@@ -225,8 +225,8 @@ public sealed class WebConnect
         web.Name = name;
         web.Remembered = remembered;
         // Created as a reader; SetEdit below sets the real role on it.
-        Participant me = new($"w{n}", who, Colors[n % Colors.Length], "reader");
-        c.Participant = me;
+        Participant participant = new($"w{n}", who, Colors[n % Colors.Length], "reader");
+        c.Participant = participant;
         SetEdit(c, edit);
         // Paired is set only after the participant and caller exist, since Forget and List read it
         // to decide whether the client counts.
@@ -244,10 +244,10 @@ public sealed class WebConnect
         // Callers of SetEdit must pass a client with a Web; unpaired clients without a participant
         // only get the flag changed.
         c.Web!.Edit = edit;
-        if (c.Participant is { } me)
+        if (c.Participant is { } participant)
         {
-            me.Role = role;
-            c.Caller = new Caller(me.Id, role);
+            participant.Role = role;
+            c.Caller = new Caller(participant.Id, role);
         }
     }
 

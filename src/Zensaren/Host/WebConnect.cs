@@ -277,8 +277,7 @@ public sealed class WebConnect
 
     public async Task<JsonObject> Set(JsonObject p)
     {
-        string? raw = (string?)p["origin"];
-        string origin = WebOrigins.NormalizeTyped(raw) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
+        string origin = WebOrigins.NormalizeTyped((string?)p["origin"]) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
         if (!WebOrigins.Pairable(origin)) throw new CommandException("Only an https site that is not this app's own can be connected.");
         bool edit = p["edit"] is JsonValue v && v.TryGetValue<bool>(out bool b) && b;
         Sites.Set(origin, edit);
@@ -297,8 +296,7 @@ public sealed class WebConnect
 
     public async Task<JsonObject> Revoke(JsonObject p)
     {
-        string? raw = (string?)p["origin"];
-        string origin = WebOrigins.NormalizeTyped(raw) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
+        string origin = WebOrigins.NormalizeTyped((string?)p["origin"]) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
         bool removed = Sites.Revoke(origin);
         Pending? ask;
         lock (_lock)

@@ -731,9 +731,9 @@ public sealed class ScriptHost : IDisposable
         foreach (var (id, q) in _asks.ToArray())
             if (match(q) && _asks.TryRemove(id, out _))
             {
-                var nowhere = new JsonObject { ["cancelled"] = true };
-                if (stopped) nowhere["stopped"] = true;
-                q.Answer.TrySetResult(nowhere);
+                var answer = new JsonObject { ["cancelled"] = true };
+                if (stopped) answer["stopped"] = true;
+                q.Answer.TrySetResult(answer);
                 _ = _output(new JsonObject { ["type"] = "asked", ["ask"] = id });
             }
     }

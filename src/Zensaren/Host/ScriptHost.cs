@@ -241,9 +241,9 @@ public sealed class ScriptHost : IDisposable
             if (proc is null) return null;
             var reading = proc.StandardOutput.ReadToEndAsync();
             if (!proc.WaitForExit(5000)) { try { proc.Kill(true); } catch (InvalidOperationException) { } return null; }
-            var rest = reading.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            return proc.ExitCode == 0 && rest.Length >= 1 && Version.TryParse(rest[0], out var v)
-                ? new PythonFound(cmd, args, v, rest.Length > 1 ? rest[1] : cmd)
+            var lines = reading.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return proc.ExitCode == 0 && lines.Length >= 1 && Version.TryParse(lines[0], out var v)
+                ? new PythonFound(cmd, args, v, lines.Length > 1 ? lines[1] : cmd)
                 : null;
         }
         // any exception thrown when starting the probe

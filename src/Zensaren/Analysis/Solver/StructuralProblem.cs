@@ -116,7 +116,7 @@ public sealed partial class StructuralProblem
 			if (off.Length > 1e-9) offsetBars++;
 			// Shear areas count only as a pair; with either one missing both are zero and the
 			// element stays Euler–Bernoulli.
-			var asy = sec!.Av2 is { } a2 && sec.Av3 is { } a3 ? (a2, a3) : (0.0, 0.0);
+			var shearAreas = sec!.Av2 is { } a2 && sec.Av3 is { } a3 ? (a2, a3) : (0.0, 0.0);
 			if (sec.Av2 is null || sec.Av3 is null) noShear.Add(f.Source.Section.Name);
 			var rel = releases.GetValueOrDefault(f);
 			// A beam under a slab meshed as a shell hangs from the slab's nodes by its vertical offset.
@@ -128,7 +128,7 @@ public sealed partial class StructuralProblem
 				I = index[f.I], J = index[f.J],
 				OffI = f.OffI + off + foot, OffJ = f.OffJ + off + foot, Local2 = local2,
 				E = e.Value / 1000, G = g / 1000,
-				A = sec.Area, I22 = sec.I22, I33 = sec.I33, Jt = sec.J, As2 = asy.Item1, As3 = asy.Item2,
+				A = sec.Area, I22 = sec.I22, I33 = sec.I33, Jt = sec.J, As2 = shearAreas.Item1, As3 = shearAreas.Item2,
 				ReleaseI = rel?.I ?? new bool[6], ReleaseJ = rel?.J ?? new bool[6],
 			};
 			problem.Elements.Add(element);

@@ -288,10 +288,10 @@ public sealed partial class StructuralProblem
 		for (int i = 0; i < n; i++)
 		{
 			var a = plan[(i + n - 1) % n]; var b = plan[i]; var c = plan[(i + 1) % n];
-			var a2 = (b - a).Normalized(); var b2 = (c - b).Normalized();
+			var inDir = (b - a).Normalized(); var outDir = (c - b).Normalized();
 			// Corners that are collinear, within a cross product of 1e-4, are dropped; a full
 			// reversal of direction is kept.
-			if (Math.Abs(Vec2.Cross(a2, b2)) > 1e-4 || Vec2.Dot(a2, b2) < 0) keep.Add(i);
+			if (Math.Abs(Vec2.Cross(inDir, outDir)) > 1e-4 || Vec2.Dot(inDir, outDir) < 0) keep.Add(i);
 		}
 		if (keep.Count < 3) return null;
 

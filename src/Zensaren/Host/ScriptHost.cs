@@ -110,9 +110,9 @@ public sealed class ScriptHost : IDisposable
     public string? NewKernelToken()
     {
         KernelKey = new();
-        var b = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-        _token = b;
-        return b;
+        var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        _token = token;
+        return token;
     }
 
     /// <summary>Does the token match the running kernel's? Compared in

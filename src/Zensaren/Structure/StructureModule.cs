@@ -96,8 +96,8 @@ public sealed class StructureModule : IZensarenModule
     private static Func<Entity, bool>? Fits(Section? s, ICommandContext ctx, JsonObject a) => MaterialOf(a) is not { } material ? Fits(s)
         : t => (Fits(s)?.Invoke(t) ?? true) && string.Equals(ctx.Model.Get(t.Str("material") ?? "")?.Name, material, StringComparison.OrdinalIgnoreCase);
 
-    private static double Size(JsonObject a, string key, double or) =>
-        Json.Number(a[key]) is not { } v ? or : v > 0 ? v : throw new CommandException($"The {key} is more than nothing.");
+    private static double Size(JsonObject a, string key, double fallback) =>
+        Json.Number(a[key]) is not { } v ? fallback : v > 0 ? v : throw new CommandException($"The {key} is more than nothing.");
 
     /// <summary>The line a member runs along: x1, y1 to x2, y2, an arc where x3, y3 names a point on it.</summary>
     private static PathCurve CurveOf(JsonObject a, string what)

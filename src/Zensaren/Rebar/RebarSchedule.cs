@@ -61,8 +61,8 @@ public sealed class RebarSchedule : IScheduleSource
     {
         // A bar is scheduled only when it is not excluded and its viewId resolves to an existing
         // view; a missing viewId is looked up as an empty string.
-        bool Drawn(Entity i) => !i.Bool("excludeSchedule")
-            && Views.Find(m, i.Str("viewId") ?? "") is not null;
+        bool Drawn(Entity e) => !e.Bool("excludeSchedule")
+            && Views.Find(m, e.Str("viewId") ?? "") is not null;
         var list = new List<(Entity, Entry)>();
         foreach (var bar in m.OfClass("ZensarenRebar"))
         {

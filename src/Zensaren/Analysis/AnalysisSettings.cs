@@ -42,12 +42,12 @@ public sealed record AnalysisSettings(string Shells = "both", double MeshSize = 
         // rather than an error.
         if (Zensaren.Platform.Spatial.Project(m)?.Attrs[Key] is not JsonObject a) return new();
         // An unknown shells word reads as both.
-        string s = (string?)a["shells"] is { } v && ShellChoices.Contains(v) ? v : "both";
+        string shells = (string?)a["shells"] is { } v && ShellChoices.Contains(v) ? v : "both";
         // A mesh that is out of range, non-finite or not a number falls back to 0.50 m, so a bad
         // stored value never reaches the checks. For example, 0.04 or 6 reads as 0.5.
-        double e = Json.Number(a["meshSize"]) is { } g && double.IsFinite(g) && g is >= MinMesh and <= MaxMesh
+        double mesh = Json.Number(a["meshSize"]) is { } g && double.IsFinite(g) && g is >= MinMesh and <= MaxMesh
             ? g : DefaultMesh;
-        return new(s, e);
+        return new(shells, mesh);
     }
 
     /// <summary>What the record reports, the defaults spelt out.</summary>
@@ -84,8 +84,8 @@ public sealed record AnalysisSettings(string Shells = "both", double MeshSize = 
         {
             // Bounds are inclusive: 0.05 and 5 are accepted.
             if (a["meshSize"] is null) o.Remove("meshSize");
-            else if (Json.Number(a["meshSize"]) is { } e && double.IsFinite(e) && e is >= MinMesh and <= MaxMesh)
-                o["meshSize"] = e;
+            else if (Json.Number(a["meshSize"]) is { } mesh && double.IsFinite(mesh) && mesh is >= MinMesh and <= MaxMesh)
+                o["meshSize"] = mesh;
             else throw new CommandException(
                 $"The mesh size is a length in metres from {MinMesh.ToString(CultureInfo.InvariantCulture)} to "
                 + $"{MaxMesh.ToString(CultureInfo.InvariantCulture)}.");

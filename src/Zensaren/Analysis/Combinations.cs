@@ -88,15 +88,15 @@ public static class Combinations
         List<Combination> list = [];
         // Each variable, in turn, is the leading action — the one left at its full value,
         // its γQ: EN 1990 Table A1.2 (STR/GEO, set B), ψ₀·γQ of the rest.
-        void Multi(string key, string kind, LoadCase? lead, HashSet<LoadCase> others, double gp, double fl, Func<LoadCase, double> fo)
+        void Multi(string key, string kind, LoadCase? lead, HashSet<LoadCase> others, double permanentFactor, double leadFactor, Func<LoadCase, double> otherFactor)
         {
-            // The leader sits at its own factor, the others at fo; variables outside the chosen
+            // The leader sits at its own factor, the others at otherFactor; variables outside the chosen
             // set are left out entirely, not set to zero.
-            List<Factor> factors = [.. g.Select(c => new Factor(c, gp)), .. q.Where(c => c == lead || others.Contains(c)).Select(c => new Factor(c, c == lead ? fl : fo(c)))];
+            List<Factor> factors = [.. g.Select(c => new Factor(c, permanentFactor)), .. q.Where(c => c == lead || others.Contains(c)).Select(c => new Factor(c, c == lead ? leadFactor : otherFactor(c)))];
             // The alternative of a variable that ACTS at its ψ (companion or accessory)
             // belongs to the name: two alternatives of a combination would otherwise
             // be one combination read twice.
-            string tag = string.Concat(q.Where(c => c != lead && others.Contains(c) && multi.Contains(c) && Math.Abs(fo(c)) > 1e-12).Select(c => "+" + c.Id));
+            string tag = string.Concat(q.Where(c => c != lead && others.Contains(c) && multi.Contains(c) && Math.Abs(otherFactor(c)) > 1e-12).Select(c => "+" + c.Id));
             string full = key + tag;
             // The key carries the leader and every acting alternative, so an identical key means
             // an identical factor list; the first one made is kept and repeats are dropped.

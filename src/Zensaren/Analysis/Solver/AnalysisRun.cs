@@ -436,10 +436,10 @@ public sealed class AnalysisRun
         var ms = Problem.Members;
         // `elementId` asks one bar; `shellId` alone asks one shell and no bars; neither asks the whole model
         var shellOnly = ask.ShellId is not null && ask.ElementId is null;
-        var kis = shellOnly ? [] : ElementsFor(ask.ElementId);
+        var memberIndices = shellOnly ? [] : ElementsFor(ask.ElementId);
         var nodes = (shellOnly
                 ? []
-                : ask.ElementId is null ? ms.SelectMany(e => new[] { e.I, e.J }) : kis.SelectMany(k => new[] { ms[k].I, ms[k].J }))
+                : ask.ElementId is null ? ms.SelectMany(e => new[] { e.I, e.J }) : memberIndices.SelectMany(k => new[] { ms[k].I, ms[k].J }))
             .Distinct().OrderBy(n => n).ToList();
         // One state per set: one for a case or a combination, one per combination for an envelope,
         // every bound below taken over them.
@@ -501,7 +501,7 @@ public sealed class AnalysisRun
         (string Id, double X, double Value)? maxDef = null;
         var exMax = new (string Id, double X, double Value)?[6];
         var exMin = new (string Id, double X, double Value)?[6];
-        foreach (var k in kis)
+        foreach (var k in memberIndices)
         {
             var e = ms[k];
             var o = new JsonObject { ["id"] = e.Id, ["sourceId"] = e.SourceId, ["name"] = e.Name, ["length"] = R(e.L) };
@@ -604,7 +604,7 @@ public sealed class AnalysisRun
         if (!Quantities.Contains(quantity))
             throw new CommandException($"„{quantity}” is not a quantity: one of {string.Join(", ", Quantities)}.");
         var p = Problem.Problem;
-        var kis = ElementsFor(ask.ElementId);
+        var memberIndices = ElementsFor(ask.ElementId);
         var states = sel.Sets.Select(s => Combine(s.Terms)).ToList();
         var envelope = sel.Kind == "envelope";
         // the model's extent (the members' ends and the shells' nodes), at least 1; an explicit `scale` wins over the automatic one
@@ -622,7 +622,7 @@ public sealed class AnalysisRun
             var maxU = 0.0;
             var curves = new Dictionary<(int Set, int Frame), List<(double X, double Ux, double Uy, double Uz)>>();
             for (var st = 0; st < states.Count; st++)
-                foreach (var k in kis)
+                foreach (var k in memberIndices)
                 {
                     var e = Problem.Members[k];
                     var c = new List<(double X, double Ux, double Uy, double Uz)>();
@@ -662,7 +662,7 @@ public sealed class AnalysisRun
         // the force or moment at 21 stations along each member, plus either side of its breaks and at its extremes, bounded over the sets
         var curvesU = new Dictionary<int, (List<double> Xs, List<double> Lo, List<double> Hi)>();
         var maxV = 0.0;
-        foreach (var k in kis)
+        foreach (var k in memberIndices)
         {
             var e = Problem.Members[k];
             var xs = new List<double>();
@@ -688,7 +688,7 @@ public sealed class AnalysisRun
         // the scale over the model's biggest value (an explicit `scale` wins)
         scale = scale ?? (maxV > 1e-12 ? 0.1 * extent / maxV : 1);
         // one polyline per member, drawn along the component's local direction; an envelope's bounds as two
-        foreach (var k in kis)
+        foreach (var k in memberIndices)
         {
             var e = Problem.Members[k];
             // Moments of component 5 are drawn along −Ey, so they plot on the tension side;

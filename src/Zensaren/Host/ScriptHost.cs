@@ -110,9 +110,9 @@ public sealed class ScriptHost : IDisposable
     public string? NewKernelToken()
     {
         KernelKey = new();
-        var b = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-        _token = b;
-        return b;
+        var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        _token = token;
+        return token;
     }
 
     /// <summary>Does the token match the running kernel's? Compared in
@@ -241,9 +241,9 @@ public sealed class ScriptHost : IDisposable
             if (proc is null) return null;
             var reading = proc.StandardOutput.ReadToEndAsync();
             if (!proc.WaitForExit(5000)) { try { proc.Kill(true); } catch (InvalidOperationException) { } return null; }
-            var rest = reading.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            return proc.ExitCode == 0 && rest.Length >= 1 && Version.TryParse(rest[0], out var v)
-                ? new PythonFound(cmd, args, v, rest.Length > 1 ? rest[1] : cmd)
+            var lines = reading.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return proc.ExitCode == 0 && lines.Length >= 1 && Version.TryParse(lines[0], out var v)
+                ? new PythonFound(cmd, args, v, lines.Length > 1 ? lines[1] : cmd)
                 : null;
         }
         // any exception thrown when starting the probe
@@ -731,9 +731,9 @@ public sealed class ScriptHost : IDisposable
         foreach (var (id, q) in _asks.ToArray())
             if (match(q) && _asks.TryRemove(id, out _))
             {
-                var nowhere = new JsonObject { ["cancelled"] = true };
-                if (stopped) nowhere["stopped"] = true;
-                q.Answer.TrySetResult(nowhere);
+                var answer = new JsonObject { ["cancelled"] = true };
+                if (stopped) answer["stopped"] = true;
+                q.Answer.TrySetResult(answer);
                 _ = _output(new JsonObject { ["type"] = "asked", ["ask"] = id });
             }
     }

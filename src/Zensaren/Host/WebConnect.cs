@@ -225,8 +225,8 @@ public sealed class WebConnect
         web.Name = name;
         web.Remembered = remembered;
         // Created as a reader; SetEdit below sets the real role on it.
-        Participant me = new($"w{n}", who, Colors[n % Colors.Length], "reader");
-        c.Participant = me;
+        Participant participant = new($"w{n}", who, Colors[n % Colors.Length], "reader");
+        c.Participant = participant;
         SetEdit(c, edit);
         // Paired is set only after the participant and caller exist, since Forget and List read it
         // to decide whether the client counts.
@@ -244,10 +244,10 @@ public sealed class WebConnect
         // Callers of SetEdit must pass a client with a Web; unpaired clients without a participant
         // only get the flag changed.
         c.Web!.Edit = edit;
-        if (c.Participant is { } me)
+        if (c.Participant is { } participant)
         {
-            me.Role = role;
-            c.Caller = new Caller(me.Id, role);
+            participant.Role = role;
+            c.Caller = new Caller(participant.Id, role);
         }
     }
 
@@ -277,8 +277,7 @@ public sealed class WebConnect
 
     public async Task<JsonObject> Set(JsonObject p)
     {
-        string? raw = (string?)p["origin"];
-        string origin = WebOrigins.NormalizeTyped(raw) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
+        string origin = WebOrigins.NormalizeTyped((string?)p["origin"]) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
         if (!WebOrigins.Pairable(origin)) throw new CommandException("Only an https site that is not this app's own can be connected.");
         bool edit = p["edit"] is JsonValue v && v.TryGetValue<bool>(out bool b) && b;
         Sites.Set(origin, edit);
@@ -297,8 +296,7 @@ public sealed class WebConnect
 
     public async Task<JsonObject> Revoke(JsonObject p)
     {
-        string? raw = (string?)p["origin"];
-        string origin = WebOrigins.NormalizeTyped(raw) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
+        string origin = WebOrigins.NormalizeTyped((string?)p["origin"]) ?? throw new CommandException("That is not a site's origin (https://name[:port]).");
         bool removed = Sites.Revoke(origin);
         Pending? ask;
         lock (_lock)

@@ -213,7 +213,7 @@ public sealed class AnalysisRun
                 ["nodes"] = info.Nodes,
                 ["meshSize"] = info.MeshSize,
                 ["list"] = new JsonArray([.. Problem.Surfaces
-                    .OrderBy(x => x.Value.Name, StringComparer.Ordinal).Select(x => (JsonNode)new JsonObject
+                    .OrderBy(x => x.Value.Name, StringComparer.Ordinal).Select(x => new JsonObject
                     {
                         ["id"] = x.Key, ["sourceId"] = x.Value.Source, ["name"] = x.Value.Name, ["kind"] = x.Value.Kind,
                         ["elements"] = perGroup.GetValueOrDefault(x.Key),
@@ -221,7 +221,7 @@ public sealed class AnalysisRun
             };
         }
         // the combinations
-        run["combinations"] = new JsonArray([.. Combinations.Select(c => (JsonNode)new JsonObject { ["key"] = c.Key, ["kind"] = c.Kind, ["name"] = c.Name })]);
+        run["combinations"] = new JsonArray([.. Combinations.Select(c => new JsonObject { ["key"] = c.Key, ["kind"] = c.Kind, ["name"] = c.Name })]);
         if (Solution?.Mechanism is { } mech)
         {
             // The mechanism's node and elements are indices into the problem's lists; the message
@@ -235,7 +235,7 @@ public sealed class AnalysisRun
                 ["elements"] = new JsonArray([.. mech.Elements.Select(k => (JsonNode)p.Elements[k].Id)]),
                 ["sources"] = new JsonArray([.. mech.Elements.Select(k => p.Elements[k].SourceId).Distinct().Select(x => (JsonNode)x)]),
                 ["names"] = new JsonArray([.. mech.Elements.Select(k => p.Elements[k].Name).Distinct().Select(x => (JsonNode)x)]),
-                ["moving"] = new JsonArray([.. mech.Moving.Select(n => (JsonNode)new JsonObject { ["node"] = p.NodeIds[n], ["at"] = V3(p.Nodes[n]) })]),
+                ["moving"] = new JsonArray([.. mech.Moving.Select(n => new JsonObject { ["node"] = p.NodeIds[n], ["at"] = V3(p.Nodes[n]) })]),
                 ["movingElements"] = new JsonArray([.. mech.MovingElements.Select(k => (JsonNode)p.Elements[k].Id)]),
                 ["movingNames"] = new JsonArray([.. mech.MovingElements.Select(k => p.Elements[k].Name).Distinct().Select(x => (JsonNode)x)]),
                 ["message"] = $"A mechanism at node {p.NodeIds[mech.Node]} ({R(at.X, 3)}, {R(at.Y, 3)}, {R(at.Z, 3)}), {FrameSolver.DofName(mech.Dof)}: nothing holds it" +
@@ -243,7 +243,7 @@ public sealed class AnalysisRun
             };
         }
         if (Problem.Refused.Count > 0)
-            run["refused"] = new JsonArray([.. Problem.Refused.Select(r => (JsonNode)new JsonObject
+            run["refused"] = new JsonArray([.. Problem.Refused.Select(r => new JsonObject
                 { ["id"] = r.Frame.Id, ["sourceId"] = r.Frame.Source.SourceId, ["name"] = r.Frame.Source.Name, ["reason"] = r.Reason })]);
         run["notes"] = new JsonArray([.. Notes.Select(n => (JsonNode)n)]);
         return run;
@@ -435,11 +435,11 @@ public sealed class AnalysisRun
         var p = Problem.Problem;
         var ms = Problem.Members;
         // `elementId` asks one bar; `shellId` alone asks one shell and no bars; neither asks the whole model
-        var single = ask.ShellId is not null && ask.ElementId is null;
-        var kis = single ? [] : ElementsFor(ask.ElementId);
-        var nodes = (single
+        var shellOnly = ask.ShellId is not null && ask.ElementId is null;
+        var memberIndices = shellOnly ? [] : ElementsFor(ask.ElementId);
+        var nodes = (shellOnly
                 ? []
-                : ask.ElementId is null ? ms.SelectMany(e => new[] { e.I, e.J }) : kis.SelectMany(k => new[] { ms[k].I, ms[k].J }))
+                : ask.ElementId is null ? ms.SelectMany(e => new[] { e.I, e.J }) : memberIndices.SelectMany(k => new[] { ms[k].I, ms[k].J }))
             .Distinct().OrderBy(n => n).ToList();
         // One state per set: one for a case or a combination, one per combination for an envelope,
         // every bound below taken over them.
@@ -481,7 +481,7 @@ public sealed class AnalysisRun
         {
             // With one bar or one shell asked for, only reactions at the nodes listed above are
             // kept; a shell-only query lists no nodes, so it keeps none.
-            if ((ask.ElementId is not null || single) && !supported.Contains(n)) continue;
+            if ((ask.ElementId is not null || shellOnly) && !supported.Contains(n)) continue;
             // A set with no reaction at a support counts as zero there, so an envelope's bound can
             // be zero at a node only some combinations hold.
             var rs = states.Select(s => s.Reactions.TryGetValue(n, out var r) ? r : new double[6]).ToList();
@@ -501,7 +501,7 @@ public sealed class AnalysisRun
         (string Id, double X, double Value)? maxDef = null;
         var exMax = new (string Id, double X, double Value)?[6];
         var exMin = new (string Id, double X, double Value)?[6];
-        foreach (var k in kis)
+        foreach (var k in memberIndices)
         {
             var e = ms[k];
             var o = new JsonObject { ["id"] = e.Id, ["sourceId"] = e.SourceId, ["name"] = e.Name, ["length"] = R(e.L) };
@@ -604,7 +604,7 @@ public sealed class AnalysisRun
         if (!Quantities.Contains(quantity))
             throw new CommandException($"„{quantity}” is not a quantity: one of {string.Join(", ", Quantities)}.");
         var p = Problem.Problem;
-        var kis = ElementsFor(ask.ElementId);
+        var memberIndices = ElementsFor(ask.ElementId);
         var states = sel.Sets.Select(s => Combine(s.Terms)).ToList();
         var envelope = sel.Kind == "envelope";
         // the model's extent (the members' ends and the shells' nodes), at least 1; an explicit `scale` wins over the automatic one
@@ -622,7 +622,7 @@ public sealed class AnalysisRun
             var maxU = 0.0;
             var curves = new Dictionary<(int Set, int Frame), List<(double X, double Ux, double Uy, double Uz)>>();
             for (var st = 0; st < states.Count; st++)
-                foreach (var k in kis)
+                foreach (var k in memberIndices)
                 {
                     var e = Problem.Members[k];
                     var c = new List<(double X, double Ux, double Uy, double Uz)>();
@@ -644,7 +644,7 @@ public sealed class AnalysisRun
                 JsonObject o = new() { ["frame"] = e.Id, ["sourceId"] = e.SourceId, ["base"] = new JsonArray(V3(e.Pi), V3(e.Pj)) };
                 // Points are the member's axis position plus its local displacement turned into
                 // global axes by Ex, Ey, Ez and scaled.
-                o["points"] = new JsonArray([.. cs.Select(x => (JsonNode)V3(e.Pi + e.Ex * x.X + (e.Ex * x.Ux + e.Ey * x.Uy + e.Ez * x.Uz) * s))]);
+                o["points"] = new JsonArray([.. cs.Select(x => V3(e.Pi + e.Ex * x.X + (e.Ex * x.Ux + e.Ey * x.Uy + e.Ez * x.Uz) * s))]);
                 o["values"] = Arr(cs.Select(x => Math.Sqrt(x.Ux * x.Ux + x.Uy * x.Uy + x.Uz * x.Uz)), 9);
                 if (envelope) o["combination"] = sel.Sets[st].Key;
                 polylines.Add(o);
@@ -662,7 +662,7 @@ public sealed class AnalysisRun
         // the force or moment at 21 stations along each member, plus either side of its breaks and at its extremes, bounded over the sets
         var curvesU = new Dictionary<int, (List<double> Xs, List<double> Lo, List<double> Hi)>();
         var maxV = 0.0;
-        foreach (var k in kis)
+        foreach (var k in memberIndices)
         {
             var e = Problem.Members[k];
             var xs = new List<double>();
@@ -688,7 +688,7 @@ public sealed class AnalysisRun
         // the scale over the model's biggest value (an explicit `scale` wins)
         scale = scale ?? (maxV > 1e-12 ? 0.1 * extent / maxV : 1);
         // one polyline per member, drawn along the component's local direction; an envelope's bounds as two
-        foreach (var k in kis)
+        foreach (var k in memberIndices)
         {
             var e = Problem.Members[k];
             // Moments of component 5 are drawn along −Ey, so they plot on the tension side;
@@ -707,7 +707,7 @@ public sealed class AnalysisRun
                     ["frame"] = e.Id,
                     ["sourceId"] = e.SourceId,
                     ["base"] = new JsonArray(V3(e.Pi), V3(e.Pj)),
-                    ["points"] = new JsonArray([.. xs.Select((x, i) => (JsonNode)V3(e.Pi + e.Ex * x + dir * (vs[i] * scale.Value)))]),
+                    ["points"] = new JsonArray([.. xs.Select((x, i) => V3(e.Pi + e.Ex * x + dir * (vs[i] * scale.Value)))]),
                     ["values"] = Arr(vs),
                 };
                 if (bound is not null) o["bound"] = bound;
@@ -842,7 +842,7 @@ public sealed class AnalysisRun
             };
             if (shellId is not null)
             {
-                o["nodes"] = new JsonArray([.. idx.Select(k => (JsonNode)new JsonObject
+                o["nodes"] = new JsonArray([.. idx.Select(k => new JsonObject
                 {
                     ["node"] = p.NodeIds[keys[k].Node], ["at"] = V3(p.Nodes[keys[k].Node]),
                     ["values"] = new JsonObject(ShellQuantities.Select(q => KeyValuePair.Create(q, envelope
@@ -853,7 +853,7 @@ public sealed class AnalysisRun
                 // dictionary per set keyed by the element's index in the problem.
                 var shellStates = sel.Sets.Select(set => Enumerable.Range(0, p.Shells.Count).Where(k => p.Shells[k].Group == g)
                     .ToDictionary(k => k, k => ShellResult.Combine(set.Terms.Select(t => (Solution!.Cases[t.Case].Shells[k], t.Factor))))).ToList();
-                o["elements"] = new JsonArray([.. shellStates[0].Keys.Select(k => (JsonNode)new JsonObject
+                o["elements"] = new JsonArray([.. shellStates[0].Keys.Select(k => new JsonObject
                 {
                     ["id"] = p.Shells[k].Id,
                     ["centre"] = V3(p.Shells[k].Nodes.Aggregate(Vec3.Zero, (a, n) => a + p.Nodes[n]) * (1.0 / p.Shells[k].Count)),

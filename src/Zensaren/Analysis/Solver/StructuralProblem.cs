@@ -116,7 +116,7 @@ public sealed partial class StructuralProblem
 			if (off.Length > 1e-9) offsetBars++;
 			// Shear areas count only as a pair; with either one missing both are zero and the
 			// element stays Euler–Bernoulli.
-			var asy = sec!.Av2 is { } a2 && sec.Av3 is { } a3 ? (a2, a3) : (0.0, 0.0);
+			var shearAreas = sec!.Av2 is { } a2 && sec.Av3 is { } a3 ? (a2, a3) : (0.0, 0.0);
 			if (sec.Av2 is null || sec.Av3 is null) noShear.Add(f.Source.Section.Name);
 			var rel = releases.GetValueOrDefault(f);
 			// A beam under a slab meshed as a shell hangs from the slab's nodes by its vertical offset.
@@ -128,7 +128,7 @@ public sealed partial class StructuralProblem
 				I = index[f.I], J = index[f.J],
 				OffI = f.OffI + off + foot, OffJ = f.OffJ + off + foot, Local2 = local2,
 				E = e.Value / 1000, G = g / 1000,
-				A = sec.Area, I22 = sec.I22, I33 = sec.I33, Jt = sec.J, As2 = asy.Item1, As3 = asy.Item2,
+				A = sec.Area, I22 = sec.I22, I33 = sec.I33, Jt = sec.J, As2 = shearAreas.Item1, As3 = shearAreas.Item2,
 				ReleaseI = rel?.I ?? new bool[6], ReleaseJ = rel?.J ?? new bool[6],
 			};
 			problem.Elements.Add(element);
@@ -288,10 +288,10 @@ public sealed partial class StructuralProblem
 		for (int i = 0; i < n; i++)
 		{
 			var a = plan[(i + n - 1) % n]; var b = plan[i]; var c = plan[(i + 1) % n];
-			var a2 = (b - a).Normalized(); var b2 = (c - b).Normalized();
+			var inDir = (b - a).Normalized(); var outDir = (c - b).Normalized();
 			// Corners that are collinear, within a cross product of 1e-4, are dropped; a full
 			// reversal of direction is kept.
-			if (Math.Abs(Vec2.Cross(a2, b2)) > 1e-4 || Vec2.Dot(a2, b2) < 0) keep.Add(i);
+			if (Math.Abs(Vec2.Cross(inDir, outDir)) > 1e-4 || Vec2.Dot(inDir, outDir) < 0) keep.Add(i);
 		}
 		if (keep.Count < 3) return null;
 

@@ -31,7 +31,7 @@ public static class ZensarenPackage
 
     /// Save the project to `path` (spec §10.1). The versions are copied as
     /// the backup layout writes them: `index.json`, then one blob per SHA-256.
-    public static void Write(string path, IModelView model, Func<string, string> moduleOf,
+    public static PackageWriteReport Write(string path, IModelView model, Func<string, string> moduleOf,
         Func<string, string> storeyOf, string app, string product, IReadOnlyList<PackageModule> modules,
         JsonObject? document = null, PackageVersions? versions = null)
         => Replace(path, file => Write(file, model, moduleOf, storeyOf, app, product, modules, document, versions));

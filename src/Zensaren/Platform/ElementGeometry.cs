@@ -7,7 +7,7 @@ namespace Zensaren.Platform;
 public sealed record ElementGeometry(IReadOnlyList<GeometryPart> Parts, IReadOnlyList<PlanItem>? Plan = null,
     IReadOnlyList<Vec3>? Points = null, IReadOnlyList<string>? Diagnostics = null)
 {
-    /// <summary>Whether the bodies take a section's real shape when asked for finely.</summary>
+    /// <summary>Whether the bodies took a section's real shape, being asked for finely.</summary>
     public bool FineShape { get; init; }
 
     /// <summary>Where the element is drawn from a body shared with others (a unit placed many times).</summary>

@@ -67,7 +67,7 @@ public static class Beams
         var names = new List<string>();
         var parts = CutPriorities.Apply(e, m, services, [new(e.Name, Materials.ColorOf(m, material), body, material, "body")], names);
         return new ElementGeometry(parts, [new("overhead", true, foot)], [span.Start.At(top), span.End.At(top)],
-            names.Count > 0 ? names : null) { FineShape = section.HasRealShape };
+            names.Count > 0 ? names : null) { FineShape = section.HasRealShape && !span.Curve.IsArc && services?.Get<GeometryOptions>()?.Fine == true };
     }
 
     public static IEnumerable<QuantitySet> Quantities(Entity e, ElementGeometry? g, IModelView m)
@@ -80,7 +80,7 @@ public static class Beams
             new Quantity("Length", length, "LENGTH"),
             new Quantity("CrossSectionArea", section.Area, "AREA", "Cross section"),
             new Quantity("GrossVolume", section.Area * length, "VOLUME", "Gross volume"),
-            new Quantity("NetVolume", g.Parts.Sum(p => Measure.Volume(p.Solid)) * section.RealRatio, "VOLUME", "Net volume"),
+            new Quantity("NetVolume", g.Parts.Sum(p => Measure.Volume(p.Solid)) * (g.FineShape ? 1 : section.RealRatio), "VOLUME", "Net volume"),
         ]);
     }
 }

@@ -98,7 +98,7 @@ public static class Columns
         parts = LayerExtentCuts.Apply(column, m, services, parts, names);
         // The plan cut always uses the plain outline, even when the body takes the real shape.
         var foot = Place.Placed(section.Outline(), Place.Point(column), column.Num("rotation", 0));
-        return new ElementGeometry(parts, [new("cut", true, foot, 0, 2)], [Place.Point(column).At(Place.Elevation(m, column))], names.Count > 0 ? names : null) { FineShape = section.HasRealShape };
+        return new ElementGeometry(parts, [new("cut", true, foot, 0, 2)], [Place.Point(column).At(Place.Elevation(m, column))], names.Count > 0 ? names : null) { FineShape = fine && section.HasRealShape };
     }
 
     public static IEnumerable<QuantitySet> Quantities(Entity column, ElementGeometry? g, IModelView m)
@@ -106,9 +106,9 @@ public static class Columns
         // Without geometry or parts there are no quantities at all.
         if (g is null || g.Parts.Count == 0) { yield break; }
         var (section, _, height) = Spec(m, column);
-        // The body's measured volume is scaled by the section's RealRatio; gross volume comes from
-        // area times height instead, with no cuts.
-        var netVolume = g.Parts.Sum(p => Measure.Volume(p.Solid)) * section.RealRatio;
+        // A plain body's measured volume is scaled by the section's RealRatio, a body in the real shape's
+        // is the member's already; gross volume comes from area times height instead, with no cuts.
+        var netVolume = g.Parts.Sum(p => Measure.Volume(p.Solid)) * (g.FineShape ? 1 : section.RealRatio);
         yield return new QuantitySet("Qto_ColumnBaseQuantities",
         [
             new Quantity("Length", height, "LENGTH"),
